@@ -1,0 +1,13 @@
+using BRIVOTEC.Network.Logical.Data;
+using BRIVOTEC.NetStd.Data.Conventions;
+
+namespace BRIVOTEC.Consensus.Data
+{
+    /// <summary>
+    /// Consensus keys to be refreshed.
+    /// </summary>
+    public class RefreshData
+    {
+        public ConsensusKey[] Keys;
+    }
+}

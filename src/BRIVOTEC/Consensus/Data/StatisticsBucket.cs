@@ -1,0 +1,15 @@
+using Common;
+using BRIVOTEC.NetStd.Data.Conventions;
+using System.Collections.Concurrent;
+
+namespace BRIVOTEC.Consensus.Data
+{
+	/// <summary>
+	/// One statistics bucket: affinity and key count.
+	/// </summary>
+	public class StatisticsBucket
+	{
+		public double Affinity;
+		public long NumberOfKeys;
+	}
+}

@@ -1,0 +1,10 @@
+namespace BRIVOTEC.Diagnostics
+{
+
+	/// <summary>
+	/// Marker type for CubeMif client input and output tracing.
+	/// </summary>
+	public class CubeMifClientIOTraceFlags : CubeMifTraceFlag
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace BRIVOTEC.Diagnostics
+{
+	/// <summary>
+	/// Marker type for CubeMif service event tracing.
+	/// </summary>
+	public class CubeMifServiceEventsTraceFlag : CubeMifTraceFlag
+	{
+	}
+}

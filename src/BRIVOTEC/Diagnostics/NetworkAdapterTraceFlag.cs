@@ -1,0 +1,11 @@
+using Common;
+
+namespace BRIVOTEC.Diagnostics
+{
+	/// <summary>
+	/// Abstract base for network adapter trace flags.
+	/// </summary>
+	public abstract class NetworkAdapterTraceFlag : NetworkTraceFlag
+	{
+	}
+}

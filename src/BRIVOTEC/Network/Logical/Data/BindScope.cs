@@ -1,0 +1,15 @@
+namespace BRIVOTEC.Network.Logical.Data
+{
+    /// <summary>
+    /// Identifies the endpoint scope for an endpoint instance
+    /// </summary>
+    public enum BindScope
+    {
+        /// <summary>
+        /// Scope of the endpoints that are returned.
+        /// </summary>
+        Default = 0,
+        Local = 1,
+        Public = 2
+    }
+}

@@ -1,0 +1,12 @@
+using Common;
+
+namespace BRIVOTEC.Security
+{
+	public static class SecurityFactory
+	{
+		public static ISecurityProvider CreateProvider()
+		{
+			return ObjectFactory.CreateInstance<ISecurityProvider>();
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using System.Threading.Tasks;
+
+namespace BRIVOTEC.Utilities.Commands
+{
+    using Common;
+    using BRIVOTEC.Utilities.Abstract;
+    using QUASADEX.Process.Data;
+    using Common.Operators;
+
+    /// <summary>
+    /// Reached as "c" or "connections"; prints the adapter's connection table.
+    /// </summary>
+    [AdapterCommand("c", "connections")]
+    internal class ConnectionListingInstruction : Instruction
+    {
+        protected override Task ExecuteOverride()
+        {
+            this.Print($"D4851-01: CUBE adapter {this.Adapter.LocalAddress?.ToString()} [{this.Adapter?.ToString()}] connections:\n" + CubeMifResultFormatter.ConnectionsToDebugString(this.Adapter));
+            // Work is synchronous; the completed task just satisfies the async contract.
+            return Task.FromResult(0);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Common.Exceptions
+{
+	public class CommandBufferException : Exception
+    {
+		public CommandBufferException(string message) : base(message) { }
+	}
+}

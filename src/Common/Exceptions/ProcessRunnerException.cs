@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Exceptions
+{
+	public class ProcessRunnerException : Exception
+	{
+		public ProcessRunnerException(string message, Exception innerException) : base(message, innerException)
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Exceptions
+{
+	public class TypeResolverException : Exception
+	{
+		public TypeResolverException(string message) : base(message)
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Common.Exceptions
+{
+	public class XmlTokenException : Exception
+    {
+		public XmlTokenException(string message) : base(message) { }
+	}
+}

@@ -1,0 +1,19 @@
+namespace Common.Logging
+{
+    /// <summary>
+    /// unspecified is 0, so a format that was never set reads as unspecified.
+    /// </summary>
+    public enum LogPrinterFormat
+    {
+        unspecified,
+        minimal,
+        extended
+    }
+    /// <summary>
+    /// Adds an output format on top of the severity filter.
+    /// </summary>
+    public interface ILogFollowerFormat : ILogFollowerFilter, ILogFollower
+    {
+        LogPrinterFormat Format { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+
+namespace Common
+{
+	/// <summary>
+	/// Untyped predicate over an object.
+	/// </summary>
+	public delegate bool Predicate(object item);
+}

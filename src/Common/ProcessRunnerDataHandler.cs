@@ -1,0 +1,10 @@
+using Common.Interprocess;
+
+
+namespace Common
+{
+	/// <summary>
+	/// Handler for process runner data events.
+	/// </summary>
+	public delegate void ProcessRunnerDataHandler(object sender, ProcessRunnerDataEvent e);
+}

@@ -1,0 +1,23 @@
+using System;
+
+using Communication.Interfaces;
+using Communication.Exceptions;
+using Communication.Server.HTTP;
+
+namespace Communication
+{
+	/// <summary>
+	/// Lists the HTTP communication types, including the session serializer and authentication
+	/// exception.
+	/// </summary>
+	class HttpCommunicationTypeSet
+	{
+		private static readonly Type[] _types = {typeof(IWebHandlerProcessSession),
+												 typeof(IHttpHandler),
+												 typeof(IWebHandlerWithSessionSupport),
+												 typeof(HttpVirtualPath),
+												 typeof(SessionDataSerializer),
+												 typeof(WebSessionAuthenticationException)
+												};
+	}
+}

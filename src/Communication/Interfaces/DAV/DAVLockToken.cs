@@ -1,0 +1,61 @@
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using Common;
+
+namespace Communication.Interfaces.DAV
+{
+	/// <summary>
+	/// A DAV lock token.
+	/// </summary>
+	public class DAVLockToken : ILockToken
+	{
+		public DAVLockSpec Spec { get; }
+
+		public string Key { get; }
+
+		public object LockHandle { get; set; }
+
+		public DAVLockToken(DAVLockSpec spec)
+		{
+			Spec = spec;
+
+			// 32 random bytes give 256 bits, which in base-32 text come to 52 characters.
+			var random = new byte[32];
+
+			RandomNumberGenerator.Create().GetBytes(random);
+
+			// The key has the form "quasadex:dav-lock:" followed by 52 characters, and Validate must
+			// agree with this shape for issued tokens to be accepted.
+			Key = "quasadex:dav-lock:"+random.ToBase32();
+		}
+
+		public DAVLockToken(DAVLockSpec spec, string token, object handle)
+		{
+			Spec       = spec;
+			Key        = token;
+			LockHandle = handle;
+		}
+
+		/// <summary>
+		/// Key is never assigned here, so a token built from lock information has a null Key, and
+		/// ToString shows an empty key.
+		/// </summary>
+		public DAVLockToken(IDAVLockInformation info)
+		{
+			Spec       = new DAVLockSpec("unspecified@lockowner.example");
+			LockHandle = info.Handle;
+		}
+
+		public override string ToString()
+		{
+			return "DAVLockToken("+Key+")";
+		}
+
+		public static bool Validate(string key)
+		{
+			// The pattern allows only "quasadex:" followed by exactly 52 upper-case letters or digits;
+			// a fresh Regex is built on every call.
+			return new Regex("^quasadex\\:[A-Z0-9]{52}$").IsMatch(key);
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Communication.Interfaces.DNS.Records
+{
+  public class TXT : DnsRecord
+  {
+    public string Value;
+  }
+}

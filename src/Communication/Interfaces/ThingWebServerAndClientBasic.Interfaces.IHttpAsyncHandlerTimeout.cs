@@ -1,0 +1,10 @@
+namespace Communication.Interfaces
+{
+    /// <summary>
+    /// Adds an int DurationLimit to the asynchronous handler contract.
+    /// </summary>
+    public interface IHttpAsyncHandlerTimeout : IHttpAsyncHandler
+    {
+        int DurationLimit { get; }
+    }
+}

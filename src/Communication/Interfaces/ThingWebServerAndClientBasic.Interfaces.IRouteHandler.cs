@@ -1,0 +1,10 @@
+namespace Communication.Interfaces
+{
+    /// <summary>
+    /// Maps a RequestContext to the IHttpHandler that serves it.
+    /// </summary>
+    public interface IRouteHandler
+    {
+        IHttpHandler GetHttpHandler(RequestContext rc);
+    }
+}

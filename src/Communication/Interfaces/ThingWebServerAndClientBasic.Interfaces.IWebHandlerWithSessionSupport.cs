@@ -1,0 +1,10 @@
+namespace Communication.Interfaces
+{
+    /// <summary>
+    /// Hands the handler the ISessionManager it should use.
+    /// </summary>
+    public interface IWebHandlerWithSessionSupport
+    {
+        void SetSessionManager(ISessionManager manager);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Communication.Interfaces
+{
+    /// <summary>
+    /// Standard event signature carrying NetworkClientValidationEventArgs.
+    /// </summary>
+    public delegate void NetworkClientValidationEventHandler(object sender, NetworkClientValidationEventArgs args);
+}

@@ -1,0 +1,7 @@
+namespace Communication.Monitoring
+{
+    /// <summary>
+    /// Standard event signature carrying CommunicationMonitorEventArgs.
+    /// </summary>
+    public delegate void CommunicationMonitorEventHandler(object sender, CommunicationMonitorEventArgs args);
+}

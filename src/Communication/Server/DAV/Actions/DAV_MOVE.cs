@@ -1,0 +1,13 @@
+using Common;
+using Communication.Interfaces.DAV;
+using Communication.Interfaces;
+using Communication.Interfaces.Streams;
+
+namespace Communication.Server.DAV.Actions
+{
+    // [DAVContext.Execute]
+    internal class DAV_MOVE : DAVCopyMoveAction
+    {
+        public DAV_MOVE(DAVContext davc) : base(davc,move:true) {}
+    }
+}

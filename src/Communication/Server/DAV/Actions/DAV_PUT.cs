@@ -1,0 +1,49 @@
+using System;
+using Common;
+using Communication.Interfaces;
+using Communication.Interfaces.Streams;
+
+// 
+// DAV/HTTP "PUT" Method
+//
+
+namespace Communication.Server.DAV.Actions
+{
+    // [DAVContext.Execute] [Angular.BlobSave]
+    internal class DAV_PUT : DAVAction 
+    {
+        public DAV_PUT(DAVContext davc) : base(davc) { }
+
+        public override void Execute()
+        {
+            Exception error = null;
+            try
+            {
+                IDAVObject info = Info;
+                if (!info.IsExisting)
+                {
+                    info = FileSystem.CreateFile(info);
+                    Response.StatusCode = 201;
+                }
+                else if (info.IsCollection)
+                {
+                    throw new DAVException(405,"M4423-06: object is a collection.");
+                }
+                CheckPreconditionsAndLocks(info,checkLock:true);
+
+                var stream = FileSystem.GetStreamBinding(info,AcquiredLock);
+
+                stream.Write(Request.InputStream);
+            }
+            catch(Exception xif)
+            {
+                error = xif;
+                throw xif.PreserveStackTrace();
+            }
+            finally
+            {
+                TraceSummary("PUT",error);
+            }
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using Communication.Interfaces;
+using Communication.Interfaces.HTTP;
+using Communication.Server.HTTP.Abstract;
+using System.Web;
+
+namespace Communication.Server.HTTP.Wrappers
+{
+    internal class CallHandlerWrapper : WebHandlerWrapper, IHttpAsyncHandler, IHttpCallHandlerWrapper
+    {
+        public IWebHandlerCall Handler { get; }
+
+        public bool IsReusable => false;
+
+        public CallHandlerWrapper(IWebHandlerCall handler) : base(handler)
+        {
+            Handler = handler;
+        }
+
+        // IHttpAsyncHandler member
+        public System.IAsyncResult BeginProcessRequest(HttpContextBase context, System.AsyncCallback cb, object extraData)
+        {
+            _ = Handler;
+
+            HttpAsyncCallContext cc = new HttpAsyncCallContext(context, cb, extraData);
+            cc.SetWrapper(this, new Interfaces.HttpVirtualPath(context.Request.Path, null));
+
+            new System.Threading.Tasks.Task(() =>
+            {
+                Process(cc);
+            }).Start();
+
+            return cc;
+        }
+
+        // IHttpAsyncHandler member
+        public void EndProcessRequest(System.IAsyncResult result)
+        {
+        }
+
+        // IHttpCallHandlerWrapper member
+        public void Process(IHttpCallContext call)
+        {
+            Handler.Process(call);
+        }
+    }
+}

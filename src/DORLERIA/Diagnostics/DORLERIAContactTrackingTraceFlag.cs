@@ -1,0 +1,9 @@
+using Common;
+
+namespace DORLERIA.Diagnostics;
+/// <summary>
+/// Controls trace for contact tracking operations
+/// </summary>
+public class DORLERIAContactTrackingTraceFlag
+{
+}

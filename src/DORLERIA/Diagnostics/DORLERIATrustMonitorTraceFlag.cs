@@ -1,0 +1,10 @@
+using Common;
+
+namespace DORLERIA.Diagnostics;
+
+/// <summary>
+/// Controls trace for trust monitoring operations
+/// </summary>
+public class DORLERIATrustMonitorTraceFlag
+{
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace DORLERIA.Notifications {
+  /// <summary>
+  /// Expands a notification event into its info records.
+  /// </summary>
+  public interface INotificationAcquirer {
+    Task<INotificationInfo[]> GetInfo(NotificationEventArgs args);
+  }
+}

@@ -1,0 +1,16 @@
+#region Using directives
+
+
+#endregion
+
+namespace DORLERIA.Publications.Data;
+
+/// <summary>
+/// The kind of a service and where it is located.
+/// </summary>
+public class ServiceDescriptor
+{
+	public string ServiceKind;
+
+	public string Location;
+}

@@ -1,0 +1,16 @@
+using DORLERIA.Changes;
+using Security.Credentials;
+
+namespace DORLERIA.Security.Data
+{
+    /// <summary>
+    /// Marks a certificate, by hash, as trusted.
+    /// </summary>
+    public class CertificateTrustAssertion
+    {
+        /// <summary>
+        /// The certificate we assert as truthful (trusted).
+        /// </summary>
+        public byte[] CertHash;
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORLERIA.Security.Data
+{
+    public class SubscriptionResult
+    {
+        /// <summary>
+        /// Disposition is a bare integer status code.
+        /// </summary>
+        public int Disposition;
+        public byte[] Content;
+    }
+}

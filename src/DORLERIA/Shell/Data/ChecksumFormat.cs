@@ -1,0 +1,8 @@
+namespace DORLERIA.Shell.Data
+{
+    public enum ChecksumFormat
+    {
+        Default = 0,
+        Compact = 1,
+    }
+}

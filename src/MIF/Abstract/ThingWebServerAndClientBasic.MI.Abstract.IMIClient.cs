@@ -1,0 +1,15 @@
+using System.Threading.Tasks;
+using Common;
+using Common.Tasks;
+
+namespace MIF.Abstract
+{
+    [Common.ObjectFactoryAttribute]
+    public interface IMIClient : IMISource
+    {
+        /// <summary>
+        /// Asynchronous; the destination is given as a string.
+        /// </summary>
+        Task Connect(string destination);
+    }
+}

@@ -1,0 +1,13 @@
+using Common.Configuration;
+using Common.Logging;
+using Common.Streaming;
+
+using MIF.Abstract;
+using MIF.Converters;
+using MIF.Data;
+using MIF.Data.RecordSets;
+using MIF.Serialization;
+
+namespace MIF.Monitor.Data
+{
+ }

@@ -1,0 +1,18 @@
+using SQL2DB.BlockDevices.Abstract;
+
+
+namespace SQL2DB.BlockDevices.Data
+{
+
+  internal class StartingBlock : Abstract.BlockHeader
+  {
+
+    public override BlockType Type => BlockType.StartingBlock;
+
+    public StartingBlock()
+    {
+    }
+    
+  }
+
+}

@@ -1,0 +1,32 @@
+using System;
+using SQL2DB.DataTypes.Abstract;
+using SQL2DB.PhysicalSchema;
+
+namespace SQL2DB.DataTypes;
+
+/// <summary>
+/// Complete.
+/// </summary>
+class TEXT : ImageDataType
+{
+    public TEXT()
+        : base(DataTypeIdentifier.TEXT)
+    {
+    }
+
+    /// <summary>
+    /// The runtime type is Int32, not string.
+    /// </summary>
+    public override Type GetRuntimeType()
+    {
+        return typeof(System.Int32);
+    }
+
+    /// <summary>
+    /// Serialized as network char, which TEXT_NetworkBlob decodes as UTF-8.
+    /// </summary>
+    protected override DataTypeIdentifier GetSerializationDataType()
+    {
+        return DataTypeIdentifier.NETWORK_CHAR;
+    }
+}

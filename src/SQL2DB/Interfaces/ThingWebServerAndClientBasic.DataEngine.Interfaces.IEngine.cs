@@ -1,0 +1,15 @@
+using Common.Extensions;
+using SQL2DB.BlockDevices;
+using SQL2DB.LogicalSchema;
+using SQL2DB.Records;
+
+namespace SQL2DB.Interfaces
+{
+    public interface IEngine
+    {
+        /// <summary>
+        /// Parser is typed as ISQLCompiler.
+        /// </summary>
+        SQL2DB.ISQLCompiler Parser { get; }
+    }
+}

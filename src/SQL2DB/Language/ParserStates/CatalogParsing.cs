@@ -1,0 +1,13 @@
+using SQL2DB.Language.Abstract;
+using SQL2DB.Tokens;
+
+namespace SQL2DB.Language.ParserStates
+{
+	/// <summary>
+	/// General parser state used as a type marker; no members of its own.
+	/// </summary>
+	internal class CatalogParsing
+		: SQLParserGeneralState
+	{
+	}
+}

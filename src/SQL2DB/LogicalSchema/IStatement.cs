@@ -1,0 +1,16 @@
+using Common;
+using QP.VisualTree;
+
+namespace SQL2DB.LogicalSchema
+{
+    /// <summary>
+    /// A statement with an ID.
+    /// </summary>
+    public interface IStatement
+    {
+        public int ID
+        {
+            get;
+        }
+    }
+}

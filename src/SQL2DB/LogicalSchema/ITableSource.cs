@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using QP.VisualTree;
+using SQL2DB.Language.Abstract;
+
+namespace SQL2DB.LogicalSchema
+{
+    /// <summary>
+    /// FROM-clause tables with their join conditions.
+    /// </summary>
+    public interface ITableSource
+    {
+        public IEnumerable<ITableAlias> Tables
+        {
+            get;
+        }
+
+        public ICondition GetConditions();
+    }
+}

@@ -1,0 +1,10 @@
+using SQL2DB.LogicalSchema.Types;
+using SQL2DB.PhysicalSchema;
+
+namespace SQL2DB.LogicalSchema.Operators
+{
+    public class LikeOperator : Operator, BinaryOperator
+    {
+
+    }
+}

@@ -1,0 +1,56 @@
+using SQL2DB.Language;
+using SQL2DB.Extensions;
+using SQL2DB.Common;
+using SQL2DB.Interfaces;
+
+namespace SQL2DB.Op.Flow
+{
+    /// <summary>
+    /// Holds a label and its resolved address. Emit writes the offset relative to this instruction.
+    /// </summary>
+    internal abstract class Branch : FlowInstruction
+    {
+        #region Properties
+
+        public Label Label { get; }
+
+        /// <summary>
+        /// A value of 0 means unresolved.
+        /// </summary>
+        public int TargetAddress { get; set; }
+
+        #endregion
+
+        #region Construction
+
+        protected Branch(Label label)
+        {
+            Label = label;
+        }
+
+        #endregion
+
+        protected override string DecorateToString(string result)
+        {
+            // Skips the base decoration, printing only the result and the label tag.
+            return result + Label.Tag;
+        }
+
+        public override void Emit(IInstructionWriter writer)
+        {
+            // An address of 0 is treated as unresolved, so a real target at address 0 cannot be
+            // encoded.
+            if (TargetAddress == 0)
+            {
+                // -1 marks the target as unresolved.
+                writer.WriteIndex(-1);
+            }
+            else
+            {
+                // A relative offset. For example, a target of 120 from address 100 is written as
+                // 20.
+                writer.WriteIndex(TargetAddress - Address);
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Linq;
+
+namespace SQL2DB.Op.RowState
+{
+    /// <summary>
+    /// Has no operands and leaves the stack unchanged.
+    /// </summary>
+    [Opcode(OpcodeClass.Single, false)]
+    class RowCountReset : RowCountIndication
+    {
+    }
+}

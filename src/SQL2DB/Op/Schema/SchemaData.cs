@@ -1,0 +1,17 @@
+using System;
+using System.Linq;
+
+using SQL2DB.Language;
+using SQL2DB.Interfaces;
+using SQL2DB.LogicalSchema;
+using SQL2DB.PhysicalSchema;
+using SQL2DB.Op.Abstract;
+
+
+namespace SQL2DB.Op.Schema
+{
+    [Opcode(OpcodeClass.Single, true)]
+    class SchemaData : SchemaInstruction
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using SQL2DB.Interop;
+
+namespace SQL2DB.Op.Statements
+{
+    [Opcode]
+    internal class RaiseError: Instruction
+    {
+        /// <summary>
+        /// Carries no operands.
+        /// </summary>
+        public RaiseError() : base()
+        {
+        }
+    }
+}

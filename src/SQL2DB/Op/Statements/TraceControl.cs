@@ -1,0 +1,13 @@
+namespace SQL2DB.Op.Statements
+{
+    [Opcode]
+    internal class TraceControl : Instruction
+    {
+        /// <summary>
+        /// Carries no operands.
+        /// </summary>
+        public TraceControl() : base()
+        {
+        }
+    }
+}

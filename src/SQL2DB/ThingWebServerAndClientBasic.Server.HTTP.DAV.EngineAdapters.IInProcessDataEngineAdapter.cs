@@ -1,0 +1,43 @@
+using System;
+
+using SQL2DB.BlockDevices;
+using SQL2DB.LogicalSchema;
+using SQL2DB.Interfaces;
+using Common;
+using SQL2DB.Parser;
+using SQL2DB.IO;
+using System.Collections.Concurrent;
+using Common.Files;
+using Common.Tasks;
+using SQL2DB.Records;
+using SQL2DB.DataSchema;
+using Common.Tokenization;
+using Common.Extensions;
+using SQL2DB.Records.Bsonized;
+using Platform.IO;
+using SQL2DB.Language;
+using SQL2DB.BlockDevices.BasicIO;
+
+namespace SQL2DB
+{
+    /// <summary>
+    /// Settable configuration for an engine that runs in-process.
+    /// </summary>
+    [Common.ObjectFactoryAttribute]
+    public interface IInProcessDataEngineAdapter : IDataEngineAdapter
+    {
+        String FilesDirectory { get; set; }
+        String SchemaDLL { get; set; }
+        String CatalogName { get; set; }
+        String BlockDeviceDriver { get; set; }
+        ProtectionParameters Protection { get; set; }
+        Boolean Verbose { get; set; }
+        Boolean ShowMessage { get; set; }
+        Boolean ShowInstructions { get; set; }
+
+        /// <summary>
+        /// Takes no arguments and reports the result as a LibraryStatus.
+        /// </summary>
+        LibraryStatus CheckInstallation();
+    }
+}

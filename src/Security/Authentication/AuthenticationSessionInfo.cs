@@ -1,0 +1,30 @@
+using Security.ASN1;
+using Security.Cryptography;
+using Security.Cryptography.X509Certificates;
+using Security.Interfaces;
+using Security.Interfaces.Authentication;
+using Security.Protocol.SASP2;
+using Security.Cipher;
+using Security.Serialization;
+
+namespace Security.Authentication
+{
+    public class AuthenticationSessionInfo
+    {
+        public bool IsAuthenticated;
+        public byte[] AuthenticationIdentification;
+        public object AuthenticationSession;
+
+        public byte[] ChannelIdentification;
+        public object LocalIdentity;
+        public object RemoteIdentity;
+        public IAuthenticationContext2 Context;
+        public object Protection;
+
+        public AuthenticationSessionInfo()
+        {
+        }
+
+        public AuthenticationSessionInfo Clone() => (AuthenticationSessionInfo) MemberwiseClone();
+    }
+}

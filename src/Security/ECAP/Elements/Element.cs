@@ -1,0 +1,9 @@
+namespace Security.ECAP.Elements
+{
+    /// <summary>
+    /// Marker base for all protocol elements.
+    /// </summary>
+    public abstract class Element
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Security.Serialization;
+
+namespace Security.ECAP.Elements
+{
+    /// <summary>
+    /// Subscriber element type whose only data is the inherited Name.
+    /// </summary>
+    [BERProtocolSerialization(SecuritySerializationIdentifier.EmailSubscriberElement)]
+    class EmailSubscriberElement : SubscriberElement
+    {
+    }
+}

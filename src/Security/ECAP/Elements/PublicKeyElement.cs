@@ -1,0 +1,9 @@
+namespace Security.ECAP.Elements
+{
+    /// <summary>
+    /// Base for public keys loaded through the key store.
+    /// </summary>
+    public abstract class PublicKeyElement : BinaryElement
+    {
+    }
+}

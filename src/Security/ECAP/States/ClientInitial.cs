@@ -1,0 +1,9 @@
+namespace Security.ECAP.States
+{
+    /// <summary>
+    /// Start state for the client side of the protocol.
+    /// </summary>
+    class ClientInitial : Initial
+    {
+    }
+}

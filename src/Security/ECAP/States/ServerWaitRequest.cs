@@ -1,0 +1,9 @@
+namespace Security.ECAP.States
+{
+    /// <summary>
+    /// Entered after every status reply; accepts further credential requests.
+    /// </summary>
+    class ServerWaitRequest : Pending
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Security.Methods.Asymmetric
+{
+    public abstract class ECDSAMethod : AsymmetricMethod
+    {
+    }
+
+    public class ECDSAPublicKey : ECDSAMethod, IAsymmetricPublicKey { }
+}

@@ -1,0 +1,4 @@
+namespace Security.Methods
+{
+    public class DotNetX509CertificateMethod : X509CertificateMethod { }
+}

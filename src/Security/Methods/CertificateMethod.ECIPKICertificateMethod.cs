@@ -1,0 +1,6 @@
+namespace Security.Methods
+{
+    public abstract class ECICertificateMethod : CertificateMethod
+    {
+    }
+}

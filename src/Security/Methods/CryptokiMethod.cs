@@ -1,0 +1,9 @@
+using Security.Serialization;
+
+namespace Security.Methods
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.CryptokiMethod)]
+    internal class CryptokiMethod : CredentialMethod
+    {
+    }
+}

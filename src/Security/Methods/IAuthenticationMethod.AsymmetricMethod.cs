@@ -1,0 +1,4 @@
+namespace Security.Methods
+{
+    public abstract class AsymmetricMethod : SecurityMethod { }
+}

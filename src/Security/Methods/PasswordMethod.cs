@@ -1,0 +1,9 @@
+using Security.Serialization;
+
+namespace Security.Methods
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.PasswordMethod)]
+    public class PasswordMethod : CredentialMethod
+    {
+    }
+}

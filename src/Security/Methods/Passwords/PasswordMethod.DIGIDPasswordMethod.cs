@@ -1,0 +1,6 @@
+namespace Security.Methods.Passwords
+{
+    public class DIGIDPasswordMethod : PasswordMethod
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Security.Methods.Passwords
+{
+    public class PBKDF2PasswordMethod : PasswordMethod
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Security.Serialization;
+
+namespace Security.Methods.Symmetric
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.AesGcmProtectionMethod)]
+    public class AesGcmProtectionMethod : SymmetricProtectionMethod
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Security.Serialization;
+
+namespace Security.Methods.Symmetric
+{
+    public abstract class SymmetricProtectionMethod : ProtectionMethod
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using Security.Interfaces;
+using Security.Catalogs;
+using Security.Interfaces.Persistence;
+
+namespace Security.Persistence
+{
+	/// <summary>
+	/// Provides in-memory volatile security stroage.
+	/// </summary>
+	public class VolatileStorage : Storage
+	{
+		//---------------------------------------------------------------------------
+
+		public override ICatalog OpenCatalog(Object datasource) { return new VolatileCatalog(); }
+	}   // class VolatileStorage
+}   // namespace Security.Persistence

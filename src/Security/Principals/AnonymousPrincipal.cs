@@ -1,0 +1,12 @@
+namespace Security.Principals
+{
+	class AnonymousPrincipal : BasicPrincipal
+	{
+		public override bool IsTrustedName {
+			get { return true; }
+		}
+
+		public AnonymousPrincipal() : base("anonymous") {}
+	}
+
+}

@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Security;
+using System.Security.Cryptography;
+
+using Common;
+
+namespace Security.Streams
+{
+	/// <summary>
+	/// Read-through stream that hashes every byte it returns. The digest is final on first access,
+	/// and reading afterwards would feed an already finalized hash.
+	/// </summary>
+	public class SHA256DigestReadStream : Stream
+	{
+		public static readonly String Name;
+
+		private readonly Lazy<byte[]> _hash;
+		private readonly SHA256 _sha;
+		private readonly Stream _base;
+		private bool _canwrite = true;
+		private long _writecount = 0;
+
+		public byte[] DigestCopy => _hash.Value;
+
+		public SHA256DigestReadStream(Stream basestream)
+		{
+			_base = basestream;
+			_sha = SHA256.Create();
+			_hash = new Lazy<byte[]>(() =>
+			{
+				// Lazy makes this finalization run only once, however often DigestCopy is read.
+				_sha.TransformFinalBlock([], 0, 0);
+				return _sha.Hash;
+			});
+		}
+
+		/// <summary>
+		/// Leaves the base stream open; the caller keeps ownership of it.
+		/// </summary>
+		public override void Close()
+		{
+		}
+
+		public override void Flush()
+		{
+		}
+
+		public override long Seek(long offset, SeekOrigin origin)
+		{
+			return _base.Seek(offset, origin);
+		}
+
+		public override void SetLength(long value)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override int Read(byte[] buffer, int offset, int length)
+		{
+			if (!_canwrite)
+				throw new InvalidOperationException();
+			// Only the bytes actually read, c, are hashed; at end of stream c is 0 and nothing is
+			// added.
+			var c = _base.Read(buffer, offset, length);
+			_sha.TransformBlock(buffer, offset, c, null, 0);
+			_writecount += c;
+			return c;
+		}
+
+		public override void Write(byte[] buffer, int offset, int length)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override bool CanRead => true;
+		public override bool CanSeek => _base.CanSeek;
+		public override bool CanWrite => false;
+		public override long Length => _base.Length;
+
+		public override long Position
+		{
+			get => _writecount;
+			set => throw new NotSupportedException();
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Serialization.MIME.Headers
+{
+    public class MessageReferenceHeader : IdentificationHeader
+    {
+        public MessageReferenceHeader(string key, string value)
+            : base(key, value)
+        {
+        }
+    }
+}

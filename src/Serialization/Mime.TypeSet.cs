@@ -1,0 +1,15 @@
+using Common;
+using System;
+using System.Collections.Generic;
+
+namespace Serialization
+{
+    internal class MimeSerializationTypeSet : ITypeSet
+    {
+        public IEnumerable<Type> GetTypes()
+        {
+            yield return typeof(MIME.MimeReadStream);
+            yield return typeof(MIME.MimeWriteStream);
+        }
+    }
+}

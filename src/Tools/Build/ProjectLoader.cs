@@ -1,0 +1,9 @@
+namespace Tools.Build
+{
+    /// <summary>
+    /// Load build project.
+    /// </summary>
+    public abstract class ProjectLoader
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Tools.SoftwareDetectors
+{
+    /// <summary>
+    /// Marks detectors that apply only to Windows.
+    /// </summary>
+    public abstract class WindowsSoftwareDetector : SoftwareDetector
+    {
+    }
+}
