@@ -1,13 +1,8 @@
-using CUBE3042.Consensus;
-using CUBE3342.Identifiers;
 using BRIVOTEC.Consensus.Client;
 using BRIVOTEC.Consensus.Client.Operations;
-using BRIVOTEC.Consensus.Nodes;
-using BRIVOTEC.Data;
 using BRIVOTEC.Exceptions;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;
-using CUBE4275.Location;
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;

@@ -3,20 +3,19 @@ using Common.Stateful;
 using BRIVOTEC.Consensus.Client;
 using BRIVOTEC.Consensus.Client.Operations.Abstract;
 using BRIVOTEC.Consensus.Network;
-using BRIVOTEC.Consensus.Security;
 using BRIVOTEC.Consensus.Statistics;
 using BRIVOTEC.Network;
 using DRATAVEL;
 using DRATAVEL.Data;
 using ELNEVAN.Monitoring;
 using ELNEVAN.Monitoring.Abstract;
+using IContentReader = ELNEVAN.Monitoring.Abstract.IContentReader;
 using ELNEVAN.Monitoring.Data;
 using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using Common.Syntax;
 
 namespace ELNEVAN
 {

@@ -5,8 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Common;
 using Common.Collections;
-using Common.Hex;
-using Common.Syntax;
 using BRIVOTEC.Consensus.Client;
 using BRIVOTEC.Consensus.Client.Events;
 using BRIVOTEC.Consensus.Client.Operations;
@@ -20,7 +18,6 @@ using BRIVOTEC.Network.Sockets;
 using BRIVOTEC.Security;
 using DRATAVEL;
 using DRATAVEL.Data;
-using DRATAVEL.Drivers;
 using ELNEVAN.Drivers;
 using ELNEVAN.Monitoring;
 using ELNEVAN.Monitoring.Abstract;
@@ -481,7 +478,7 @@ namespace ELNEVAN
         
         public async Task<IContingentAccessTicket> GetTicket(X509Certificate2 credential)
         {
-            var username = credential.GetQualifiedUserName();
+            var username = CubeNetSecurityConverter.GetQualifiedUserName(credential);
             return await GetTicketEntry(username, credential).Ticket;
         }
         

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Common;
-using Common.Syntax;
 using BRIVOTEC.Contingent;
 using BRIVOTEC.Network;
 using DRATAVEL;

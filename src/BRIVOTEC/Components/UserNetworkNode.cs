@@ -10,6 +10,7 @@ using Common.Stateful;
 
 using BRIVOTEC.Components.Data;
 using BRIVOTEC.Exceptions;
+using ServicePublicationException = BRIVOTEC.Exceptions.ServicePublicationException;
 using BRIVOTEC.Infrastructure;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Exceptions;

@@ -1,9 +1,6 @@
-using BRIVOTEC.Aids;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Consensus.Data;
-using BRIVOTEC.Consensus.Pipeline;
-using BRIVOTEC.Consensus.Rounds;
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Serialization;
 

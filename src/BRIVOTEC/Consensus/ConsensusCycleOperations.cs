@@ -5,7 +5,6 @@ using BRIVOTEC.Network;
 using BRIVOTEC.Consensus.Abstract;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Exceptions;
-using BRIVOTEC.Simulation.Annealing;
 
 namespace BRIVOTEC.Consensus
 {

@@ -13,8 +13,8 @@ using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Messages.Abstract;
 using BRIVOTEC.Consensus.Network;
 using BRIVOTEC.Consensus.Replication;
-using BRIVOTEC.Consensus.Update;
 using BRIVOTEC.Contingent;
+using IContingentNodeMonitor = BRIVOTEC.Contingent.IContingentNodeMonitor;
 using BRIVOTEC.Converters;
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Network;
@@ -296,7 +296,7 @@ namespace BRIVOTEC.Consensus
             _rt = new Lazy<ContingentRoutingTable>(ValidateRT);
             Timers = new Common.TimerScheduler();
             DSR = new DistributedStateRepository(this);
-            this.RefreshMonitor = new Consensus.Update.RefreshMonitor() { Tag = Tag };
+            this.RefreshMonitor = new Consensus.RefreshMonitor() { Tag = Tag };
             DSM = new DistributedStateCache(DSR);
             this.Urn = new Urn();
             this.AddHandler<LoadDatabaseStartEvent>(ProcessLoadDatabaseStart);

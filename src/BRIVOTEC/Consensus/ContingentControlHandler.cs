@@ -28,7 +28,7 @@ namespace BRIVOTEC.Consensus
         /// Returns the response message at once while the body is written by a background task, so
         /// the caller may start sending output before any frame bytes are in it.
         /// </summary>
-        public IEnumerable<Network.Message> ReceiveMessage(IFunctionCallContext context, RelayMessage input)
+        public IEnumerable<BRIVOTEC.Network.Message> ReceiveMessage(IFunctionCallContext context, RelayMessage input)
         {
             var output = MessageFactory.CreateResponse(input);
             var response = new ControlResponseHeader();

@@ -8,6 +8,7 @@ namespace BRIVOTEC.Consensus
     using BRIVOTEC.Consensus.Data;
     using BRIVOTEC.Security;
     using BRIVOTEC.Security.Abstract;
+    using ICertificateStore = BRIVOTEC.Security.Abstract.ICertificateStore;
     using BRIVOTEC.Security.Data;
 
     public static class ContingentMonitorExtensions

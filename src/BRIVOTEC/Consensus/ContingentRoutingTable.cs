@@ -14,17 +14,17 @@ namespace BRIVOTEC.Consensus
 {
     class ContingentRoutingTable : IContingentRoutingTable
     {
-        readonly Dictionary<Network.NetworkAddress, RoutingVector> _routes;
+        readonly Dictionary<BRIVOTEC.Network.NetworkAddress, RoutingVector> _routes;
 
         public ContingentRoutingTable()
         {
-            _routes = new Dictionary<Network.NetworkAddress, RoutingVector>();
+            _routes = new Dictionary<BRIVOTEC.Network.NetworkAddress, RoutingVector>();
         }
 
         // Temporary ownership tag name.
         public string Tag;
 
-        public IEnumerable<Network.NetworkAddress> Addresses => GetAddresses();
+        public IEnumerable<BRIVOTEC.Network.NetworkAddress> Addresses => GetAddresses();
 
         public IEnumerable<RoutingRecord> AllRoutes => GetAllRoutes();
 
@@ -49,7 +49,7 @@ namespace BRIVOTEC.Consensus
         /// Inserts an unknown address, or replaces an existing route only when the new Version is
         /// strictly higher; an equal or older version is ignored and false is returned.
         /// </summary>
-        public bool UpdateRoute(Network.NetworkAddress address, RoutingVector route)
+        public bool UpdateRoute(BRIVOTEC.Network.NetworkAddress address, RoutingVector route)
         {
             // Detect route table changes, accepting
             // new routes and updates by newer version.
@@ -106,7 +106,7 @@ namespace BRIVOTEC.Consensus
         /// <summary>
         /// Returns the type's default (null for a reference type) when the address is unknown.
         /// </summary>
-        public RoutingVector GetRoute(Network.NetworkAddress address)
+        public RoutingVector GetRoute(BRIVOTEC.Network.NetworkAddress address)
         {
             // Return matched node record from (Address, Route) table.
 
@@ -121,7 +121,7 @@ namespace BRIVOTEC.Consensus
         /// <summary>
         /// Enumerates routing table Addresses.
         /// </summary>
-        IEnumerable<Network.NetworkAddress> GetAddresses()
+        IEnumerable<BRIVOTEC.Network.NetworkAddress> GetAddresses()
         {
             // Copies the keys under the lock so callers can enumerate without holding it or seeing
             // later changes.

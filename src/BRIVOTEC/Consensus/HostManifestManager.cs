@@ -1,5 +1,4 @@
 using BRIVOTEC.Consensus.Abstract;
-using BRIVOTEC.Consensus.Cache.Internal;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Network;
 using BRIVOTEC.Consensus.Serialization;

@@ -1,5 +1,4 @@
 using BRIVOTEC.Consensus.Abstract;
-using BRIVOTEC.Consensus.Cache.Internal;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Physical;
 using Common;

@@ -1,5 +1,4 @@
 using System.Text;
-using BRIVOTEC.Common;
 using BRIVOTEC.Consensus;
 using BRIVOTEC.Consensus.Data.Persistent;
 using Common;

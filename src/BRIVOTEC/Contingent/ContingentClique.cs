@@ -1,4 +1,3 @@
-using BRIVOTEC.Common;
 using BRIVOTEC.Security;
 using Common;
 

@@ -1,5 +1,6 @@
 using BRIVOTEC.Consensus;
 using BRIVOTEC.Consensus.Abstract;
+using ConsensusNode = BRIVOTEC.Consensus.ConsensusNode;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Data.Persistent;
 using BRIVOTEC.Diagnostics;

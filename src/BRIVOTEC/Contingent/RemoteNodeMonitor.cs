@@ -2,25 +2,17 @@ using Common;
 using Common.Stateful;
 using BRIVOTEC.Consensus;
 using BRIVOTEC.Consensus.Data;
-using BRIVOTEC.Consensus.Encoding;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;
-using BRIVOTEC.Network.Utility;
-using BRIVOTEC.Network.Messaging;
 using BRIVOTEC.Network.Physical.Elements;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Consensus.Data.Logical;
 using BRIVOTEC.Consensus.Data.Persistent;
-using BRIVOTEC.Consensus.Data.Wire;
 using BRIVOTEC.Consensus.Messages;
-using BRIVOTEC.Consensus.Messaging;
 using BRIVOTEC.Consensus.Network;
 using BRIVOTEC.Consensus.Exceptions;
-using BRIVOTEC.Consensus.Elections;
-using BRIVOTEC.Consensus.Transaction.Data;
 
 namespace BRIVOTEC.Contingent
 {

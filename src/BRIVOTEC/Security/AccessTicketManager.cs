@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Security.Converters;
 using BRIVOTEC.Security.Exceptions;
 
 using Serialization.BER;

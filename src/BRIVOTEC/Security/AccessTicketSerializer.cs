@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using BRIVOTEC.Common;
-using BRIVOTEC.Serialization.BER;
+using Common;
+using Serialization.BER;
 using BRIVOTEC.Security.Data;
 using BRIVOTEC.Security.Exceptions;
 

@@ -3,7 +3,6 @@ using BRIVOTEC.Contingent;
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Security.Abstract;
-using BRIVOTEC.Security.Certificates;
 using BRIVOTEC.Security.Data;
 using BRIVOTEC.Security.P4759;
 using Common;

@@ -1,4 +1,4 @@
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Security.Data;
 
 namespace BRIVOTEC.Security

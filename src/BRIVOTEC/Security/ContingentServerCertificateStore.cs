@@ -1,6 +1,5 @@
 using BRIVOTEC.Contingent;
 using BRIVOTEC.Network;
-using BRIVOTEC.Security.Certificates;
 using BRIVOTEC.Security.Data;
 using System;
 

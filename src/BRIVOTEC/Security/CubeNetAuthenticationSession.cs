@@ -10,7 +10,6 @@ using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Network.Physical.Serialization;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Security.Protocols;
 using BRIVOTEC.Security.Abstract;
 
 namespace BRIVOTEC.Security
@@ -253,7 +252,7 @@ namespace BRIVOTEC.Security
 
             _perfe.Dispose();
             Trace(Verbose,
-                    (error == null) ? LogSeverity.milestone : LogSeverity.error,
+                    (error == null) ? LogSeverity.indication : LogSeverity.error,
                     "R5198-07: authentication session " + ((error == null) ? "successful" : "failed") + ".", error);
 
             // A null error completes every queued waiter successfully; otherwise each waiter

@@ -101,7 +101,7 @@ namespace BRIVOTEC.Security
             }
 
             Trace(Verbose,
-                    result ? LogSeverity.detail : LogSeverity.warning,
+                    result ? LogSeverity.debug : LogSeverity.warning,
                     "M5230-12: contains (" + subject.NetworkName + " ← " + issuer.NetworkName + ") => " + result);
 
             return result;

@@ -4,7 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 
 using BRIVOTEC.Exceptions;
-using BRIVOTEC.Network.Data;
 
 namespace BRIVOTEC.Security
 {

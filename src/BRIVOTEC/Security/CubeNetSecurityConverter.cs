@@ -1,6 +1,6 @@
-using BRIVOTEC.Common;
-using BRIVOTEC.Common.X509;
-using BRIVOTEC.Serialization.BER;
+using Common;
+using Common.X509;
+using Serialization.BER;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
-using BRIVOTEC.Common;
-using BRIVOTEC.Common.X509;
+using Common;
+using Common.X509;
 using BRIVOTEC.Security.Data;
 namespace BRIVOTEC.Security;
 

@@ -1,9 +1,9 @@
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Exceptions;
 using BRIVOTEC.Security.Abstract;
 using BRIVOTEC.Security.Data;
 using BRIVOTEC.Security.Drivers;
-using BRIVOTEC.Serialization.BER;
+using Serialization.BER;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -452,7 +452,7 @@ namespace BRIVOTEC.Security
                             argument = cert.Export(X509ContentType.Cert);
                             break;
                         case SecurityFormat.SubjectPublicKey:
-                            argument = BRIVOTEC.Common.X509.CommonX509Methods.GetSubjectPublicKeyInfo(cert);
+                            argument = Common.X509.CommonX509Methods.GetSubjectPublicKeyInfo(cert);
                             break;
                         default:
                             throw new ArgumentException("E4048-07: argument [" + argument + "] format " + format + " was not supported.");

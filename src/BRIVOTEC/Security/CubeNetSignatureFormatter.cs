@@ -1,5 +1,5 @@
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Serialization.BER;
+using Serialization.BER;
 using System;
 using System.Linq;
 

@@ -10,11 +10,21 @@ namespace BRIVOTEC.Security
     /// of the object used for protecting a conversation. Supports both Initiator and Responder sides.
     /// See ConnectorAuthenticationSession for an implementation.
     /// </summary>
+    /// <remarks>
+    /// A authentication session is maintained within the scope of an adapter (or adapters) and is used to coordinate authentication of credentials provided in
+    /// a given context, and recognizable in protection context with respect to key signed messages and encrypted participation in other sessions based on the
+    /// session key, or zero session key in the case of authentication of unsigned values and immplicitly untrusted service access.
+    /// 
+    /// The session is not an active entry, but rather is a shared value
+    /// </remarks>
     public interface IAuthenticationSession : IDisposable
     {
         /// <summary>
         /// The other-party's network address.
         /// </summary>
+        /// <remarks>For one-way authentication (the default), this represents the network
+        /// node resource being accessed. For two-way authentication, this represents the
+        /// service being accessed.</remarks>
         NetworkAddress Destination { get; }
 
         /// <summary>
@@ -59,5 +69,30 @@ namespace BRIVOTEC.Security
         /// account information.
         /// </summary>
         byte[] SessionIdentifier { get; }
+
+        /// <summary>
+        /// Sends one message within the session and completes with the reply.
+        /// </summary>
+        Task<Message> Transact(Message input);
+
+        /// <summary>
+        /// Derives the session's current 32-byte hash key, with optional tweak 
+        /// </summary>
+        byte[] DeriveSessionKey(byte[]? tweak = null);
+
+        /// <summary>
+        /// Completes when the waiter's turn comes.
+        /// </summary>
+        Task EnqueueWaiter();
+
+        /// <summary>
+        /// Reports the outcome of the session; a null error means success.
+        /// </summary>
+        SessionResponseStatus Report(Exception? error);
+
+        /// <summary>
+        /// Text used for debugging.
+        /// </summary>
+        string ToDebugString();
     }
 }

@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Security.Data;
 using BRIVOTEC.Security.Exceptions;
-using BRIVOTEC.Serialization.BER;
+using Serialization.BER;
 
 namespace BRIVOTEC.Security
 {

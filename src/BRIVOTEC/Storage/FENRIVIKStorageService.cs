@@ -73,9 +73,9 @@ namespace BRIVOTEC.Storage
         {
             if (ShowIO)
             {
-                // Failures are logged at optional error severity, and successes at network
+                // Failures are logged at error severity, and successes at network
                 // severity.
-                var severity = ((error == null) ? LogSeverity.network : LogSeverity.optional | LogSeverity.error);
+                var severity = ((error == null) ? LogSeverity.network : LogSeverity.error);
                 Trace(true, severity, $"M4769-03: CUBE storage {action} <==== {result.ContentKey?.To20String()}", result.ToDebugString(), error);
             }
         }

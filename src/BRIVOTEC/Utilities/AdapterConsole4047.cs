@@ -11,11 +11,9 @@ using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Consensus;
 using BRIVOTEC.Security;
 using BRIVOTEC.Configuration;
-using SimpleConsoleForwarder;
 
 using Common;
 using Common.Buffering;
-using BRIVOTEC.Node;
 using BRIVOTEC.Converters;
 
 namespace BRIVOTEC.Utilities

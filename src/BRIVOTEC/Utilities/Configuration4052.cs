@@ -7,7 +7,6 @@ using System.Reflection;
 using BRIVOTEC.Network;
 using System.Net.Sockets;
 using System.Collections.Generic;
-using SimpleConsoleForwarder;
 
 namespace BRIVOTEC.Utilities
 {

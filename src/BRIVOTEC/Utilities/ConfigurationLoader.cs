@@ -2,12 +2,7 @@ using Common;
 using Common.Xml;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Abstract;
-using BRIVOTEC.Network.Implement;
-using BRIVOTEC.Network.Implement.Processing;
-using BRIVOTEC.Network.Logical.Abstract;
 using BRIVOTEC.Network.Logical.Data;
-using BRIVOTEC.Network.Logical.Models;
-using BRIVOTEC.Network.Services.Host;
 using BRIVOTEC.Security;
 using System;
 using System.Collections.Generic;
@@ -192,7 +187,7 @@ namespace BRIVOTEC.Utilities
                         yield return svalue;
                     else
                     if (typeof(IPEndPoint).IsAssignableFrom(p.ParameterType))
-                        yield return Configuration4052.ParseIPEndPoint(svalue);
+                        yield return ParseIPEndPoint(svalue);
                     else
                         throw new NotSupportedException($"E4052-13: parameter {p.Name.Quote()} type [{p.ParameterType}] was not supported.");
                 else

@@ -197,7 +197,7 @@ namespace ELNEVAN.Monitoring
 
                 driver.SetParameters(Configuration.Parameters);
 
-                Trace(true, LogSeverity.Notice, $"M4778-21: CUBE simulator [{driver}] starting ...");
+                Trace(true, LogSeverity.indication, $"M4778-21: CUBE simulator [{driver}] starting ...");
 
                 await driver.Start();
                 

@@ -7,6 +7,7 @@ using QUASADEX.Commands;
 using QUASADEX.Converter;
 
 using Communication.Interfaces;
+using IHttpAsyncHandler = Communication.Interfaces.IHttpAsyncHandler;
 
 using Common;
 using Common.Stateful;
@@ -100,7 +101,7 @@ namespace ELNEVAN.Monitoring
         {
             if (ShowCalls)
                 Log
-                    .Create(error == null ? LogSeverity.Trace : LogSeverity.Warning)
+                    .Create(error == null ? LogSeverity.debug : LogSeverity.warning)
                         .WithHeader("[{0,-30}] M4777-16: CUBE viewer {1} {2,-20} {3,-6} {4}",
                                 $"{this}", prefix, e.Operation?.ToString()?.SQLIDQuote(), e.Context.Request.HttpMethod, error?.Message)
                         .WithExceptionData(error)

@@ -156,14 +156,14 @@ namespace BRIVOTEC.Consensus.Abstract
         /// </summary>
         protected sealed class TransactContext : IDisposable
         {
-            private readonly List<Network.Message>
+            private readonly List<BRIVOTEC.Network.Message>
                 _output;
 
-            public Network.Message Input { get; }
+            public BRIVOTEC.Network.Message Input { get; }
             public IContingentNodeMonitor Node { get; }
-            public IEnumerable<Network.Message> Output => _output;
+            public IEnumerable<BRIVOTEC.Network.Message> Output => _output;
             public IContingentAccessTicket Ticket { get; }
-            public TransactContext(Network.Message input, IContingentNodeMonitor node, 
+            public TransactContext(BRIVOTEC.Network.Message input, IContingentNodeMonitor node, 
                 IContingentAccessTicket ticket)
             {
                 Input = input;
@@ -171,16 +171,16 @@ namespace BRIVOTEC.Consensus.Abstract
                 // A monitor for the sender is required, because the handlers read context.Node
                 // without checking it.
                 Node = node ?? throw new ArgumentNullException(nameof(node));
-                _output = new List<Network.Message>();
+                _output = new List<BRIVOTEC.Network.Message>();
             }
             public void Dispose()
             {                                                                                   // no known resource
             }
-            public void Send(Network.Message message)
+            public void Send(BRIVOTEC.Network.Message message)
             {
                 _output.Add(message);
             }
-            public void Send(IEnumerable<Network.Message> messages)
+            public void Send(IEnumerable<BRIVOTEC.Network.Message> messages)
             {
                 _output.AddRange(messages);
             }

@@ -20,6 +20,7 @@ using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Messages;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Abstract;
+using ICertificateStore = BRIVOTEC.Security.Abstract.ICertificateStore;
 using BRIVOTEC.Security.Data;
 using BRIVOTEC.Security.Store;
 
@@ -45,7 +46,7 @@ namespace BRIVOTEC.Consensus.Abstract
         public abstract IBRIVOTECDA Database { get; }
         protected abstract object InstanceKeyPair { get; }
 
-        protected abstract void SendToNetwork(Network.Message message);
+        protected abstract void SendToNetwork(BRIVOTEC.Network.Message message);
         protected abstract IFunctionCallContext CreateCallContext(IAuthorizationTicket ticket = null);
         protected IFunctionCallContext CreateCallContext(IContingentAccessTicket ticket)
         {
@@ -174,7 +175,7 @@ namespace BRIVOTEC.Consensus.Abstract
         /// Only received messages are traced, and network status messages are skipped. A '@' marks
         /// a message that carries authentication data.
         /// </summary>
-        protected void TraceIO(Network.Message message, bool sending, string tag)
+        protected void TraceIO(BRIVOTEC.Network.Message message, bool sending, string tag)
         {
             if (ShowIO && !sending && !(message is NetworkStatusMessage))
             {
@@ -199,7 +200,7 @@ namespace BRIVOTEC.Consensus.Abstract
                 .WithData(data)
                 .Submit();
         }
-        protected void ReportUnexpectedMessage(Network.Message message)
+        protected void ReportUnexpectedMessage(BRIVOTEC.Network.Message message)
         {
             Warning(true, "W4747-06: message [" + message + "] was unexpected and ignored.", Log.GetStackTrace());
         }
@@ -264,7 +265,7 @@ namespace BRIVOTEC.Consensus.Abstract
         /// dispatched, and every produced message passes through OnBeforeSend before the collected
         /// output is returned.
         /// </summary>
-        public IEnumerable<Network.Message> Transact(Network.Message input)
+        public IEnumerable<BRIVOTEC.Network.Message> Transact(BRIVOTEC.Network.Message input)
         {
             TraceIO(input, false, "M4058-19");
             var monitor = Contingent.AcquireMonitor(input.Sender);
@@ -402,7 +403,7 @@ namespace BRIVOTEC.Consensus.Abstract
 
         #region Connection and disconnection
 
-        protected virtual IContingentAccessTicket GetMessageTicket(Network.Message request)
+        protected virtual IContingentAccessTicket GetMessageTicket(BRIVOTEC.Network.Message request)
         {
             return null;
         }
@@ -787,7 +788,7 @@ namespace BRIVOTEC.Consensus.Abstract
         /// </summary>
         private void Receive_INJECTION(TransactContext context, StatusMessage status)
         {
-            Network.Message response;
+            BRIVOTEC.Network.Message response;
             var node = context.Node;
 
             try

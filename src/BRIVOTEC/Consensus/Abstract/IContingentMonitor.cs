@@ -45,7 +45,7 @@ namespace BRIVOTEC.Consensus.Abstract {
 
 		NetworkAddress Address { get; }
 
-		IEnumerable<Network.Physical.Elements.AdapterData> Bindings { get; }
+		IEnumerable<BRIVOTEC.Network.Physical.Elements.AdapterData> Bindings { get; }
 
 		CertificateSubjectStatus CertificateStatus { get; }
 
@@ -61,7 +61,7 @@ namespace BRIVOTEC.Consensus.Abstract {
 		Data.SynchronizationState Synchronization { get; }
 		System.DateTime LastRTS { get; }
 
-		void RegisterEndpoint(Network.Logical.Data.ServiceEndpointDescriptor sep);
+		void RegisterEndpoint(BRIVOTEC.Network.Logical.Data.ServiceEndpointDescriptor sep);
 
 		void RegisterService(string servicename);
 

@@ -7,12 +7,10 @@ using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Messages.Abstract;
 using BRIVOTEC.Diagnostics;
-using BRIVOTEC.Framework;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;
-using BRIVOTEC.Network.Messages;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Security;
 using Common;
@@ -24,13 +22,6 @@ using System.Threading.Tasks;
 
 namespace BRIVOTEC.Consensus.Client
 {
-    public interface IContingentClientNode
-    {
-        event ContingentTicketEventHandler TicketEvent;
-        event AccessTokenEventHandler TokenEvent;
-        bool RegisterNotificationListener( IContingentClientNotificationListener listener, bool remove = false );
-    }
-
     public class ContingentClientNode : UserNetworkNode, IContingentClientNode, IOperationContext
     {
         protected class Starting : StateBase

@@ -144,7 +144,7 @@ public class CubeContingentClient : IBRIRORIOClient
 
 		if (added)
 		{
-			Node.RegisterNotificationListener(listener, initialize: false);
+			Node.RegisterNotificationListener(listener, remove: false);
 		}
 
 		return Task.FromResult((INotificationListener)listener);

@@ -1,9 +1,7 @@
 using Common;
 using Common.Collections;
-using Common.Logical;
 using BRIVOTEC.Consensus.Client.Events;
 using BRIVOTEC.Contingent;
-using BRIVOTEC.Net;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Sockets;
 using BRIVOTEC.Security;
@@ -154,7 +152,7 @@ internal class CubeContingentEntry : IContingentEntry
 		foreach (var ep in epa!)
 		{
 			Trace("M4776-16: CUBE client [" + result?.ToString() + "] connect " + ep.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + " ...");
-			result!.Bind(ep, Network.Logical.Data.BindAction.Connect);
+			result!.Bind(ep, BRIVOTEC.Network.Logical.Data.BindAction.Connect);
 		}
 
 		return result!;

@@ -1,5 +1,4 @@
-using BRIVOTEC.Common;
-using BRIVOTEC.Consensus.Client.Messages;
+using Common;
 using BRIVOTEC.Consensus.Client.Operations;
 using BRIVOTEC.Consensus.Client.Operations.Single;
 using BRIVOTEC.Consensus.Data;
@@ -7,11 +6,9 @@ using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Serialization;
 using BRIVOTEC.Contingent;
 using BRIVOTEC.Diagnostics;
-using BRIVOTEC.Diagnostics.Tracing;
 using BRIVOTEC.Network;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Timing;
 using DRATAVEL;
 using DRATAVEL.Network;
 using System;

@@ -1,3 +1,4 @@
+using BRIVOTEC.Consensus.Client.Events;
 using BRIVOTEC.Consensus.Client.Operations.Abstract;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Network;
@@ -21,6 +22,8 @@ public interface IContingentClientNode
     /// </summary>
     NetworkAddress[] ContingentNodes { get; }
 
+    event ContingentTicketEventHandler TicketEvent;
+    event AccessTokenEventHandler TokenEvent;
 
     /// <summary>
     /// Runs an operation and completes with the operation once it has finished.

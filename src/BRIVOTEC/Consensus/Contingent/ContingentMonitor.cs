@@ -13,8 +13,6 @@ using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical.Elements;
 using BRIVOTEC.Security.Abstract;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Utilities.WorkManager;
-using Common.Extensions.Collections;
 
 namespace BRIVOTEC.Consensus.Contingent
 {
@@ -554,7 +552,7 @@ namespace BRIVOTEC.Consensus.Contingent
         /// and return. False indicates this does not match the current active request.
         /// </summary>
         /// <param name="message"></param>
-        public bool ClearPending_STATUS(Network.Message message)
+        public bool ClearPending_STATUS(BRIVOTEC.Network.Message message)
         {
             // presume we do not clear the status.
             bool result = false;

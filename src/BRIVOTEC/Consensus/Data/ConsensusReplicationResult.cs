@@ -1,6 +1,4 @@
-using BRIVOTEC.Consensus.Forwards;
 using BRIVOTEC.Consensus.Messages;
-using BRIVOTEC.Consensus.Replications;
 using BRIVOTEC.Network;
 using Common;
 

@@ -1,4 +1,3 @@
-using BRIVOTEC.NetStd.Data.Conventions;
 
 namespace BRIVOTEC.Consensus.Data
 {

@@ -1,5 +1,3 @@
-using BRIVOTEC.Consensus.Replications;
-using BRIVOTEC.NetStd.Data.Conventions;
 using System;
 
 namespace BRIVOTEC.Consensus.Data

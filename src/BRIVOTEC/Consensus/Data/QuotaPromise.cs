@@ -1,4 +1,3 @@
-using BRIVOTEC.NetStd.Data.Conventions;
 using BRIVOTEC.Network.Logical.Data;
 
 namespace BRIVOTEC.Consensus.Data

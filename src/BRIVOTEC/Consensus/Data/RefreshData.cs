@@ -1,5 +1,4 @@
 using BRIVOTEC.Network.Logical.Data;
-using BRIVOTEC.NetStd.Data.Conventions;
 
 namespace BRIVOTEC.Consensus.Data
 {

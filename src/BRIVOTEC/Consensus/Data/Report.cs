@@ -1,6 +1,5 @@
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Network;
-using BRIVOTEC.NetStd.Data.Conventions;
 using System.Collections.Generic;
 using System.Linq;
 

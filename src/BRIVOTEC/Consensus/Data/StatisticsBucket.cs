@@ -1,5 +1,4 @@
 using Common;
-using BRIVOTEC.NetStd.Data.Conventions;
 using System.Collections.Concurrent;
 
 namespace BRIVOTEC.Consensus.Data

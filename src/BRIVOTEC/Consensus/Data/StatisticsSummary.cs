@@ -1,6 +1,5 @@
 using System;
 using Common;
-using BRIVOTEC.NetStd.Data.Conventions;
 using System.Collections.Concurrent;
 
 namespace BRIVOTEC.Consensus.Data

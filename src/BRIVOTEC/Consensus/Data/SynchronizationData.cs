@@ -1,5 +1,4 @@
 using BRIVOTEC.Consensus.Data.Persistent;
-using BRIVOTEC.NetStd.Data.Conventions;
 using BRIVOTEC.Network.Logical.Data;
 using System;
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using Serialization.S4450;
 using BRIVOTEC.Network;
+using MessageKind = BRIVOTEC.Network.MessageKind;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Network.Physical.Serialization;
 using BRIVOTEC.Network.Logical.Data;

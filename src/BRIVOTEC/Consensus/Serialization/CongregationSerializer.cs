@@ -6,7 +6,6 @@ using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Serialization;
 using DRATAVEL.Data;
-using Serialization.Binary;
 
 namespace BRIVOTEC.Consensus.Serialization;
 

@@ -6,6 +6,7 @@ using BRIVOTEC.Consensus.Factory;
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Messages.Abstract;
 using BRIVOTEC.Network;
+using MessageKind = BRIVOTEC.Network.MessageKind;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;

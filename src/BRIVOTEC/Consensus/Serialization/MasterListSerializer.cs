@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Factory;
+using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Physical.Serialization;
 using DRATAVEL.Data;

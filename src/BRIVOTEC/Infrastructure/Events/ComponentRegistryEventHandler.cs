@@ -1,4 +1,3 @@
-using BRIVOTEC.Consensus.Common.Data;
 
 namespace BRIVOTEC.Infrastructure.Events;
 

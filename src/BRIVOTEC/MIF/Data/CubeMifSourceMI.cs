@@ -1,6 +1,5 @@
 using BRIVOTEC.MIF.Abstract;
 using Common;
-using Common.History;
 using MIF;
 using MIF.Data;
 using MIF.Data.Attributes;

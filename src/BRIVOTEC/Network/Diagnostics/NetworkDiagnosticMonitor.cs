@@ -1,6 +1,6 @@
 using System.Text;
 using System.IO;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network.Logical;
 
 namespace BRIVOTEC.Network.Diagnostics;

@@ -1,3 +1,4 @@
+using BRIVOTEC.Converters;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;
 using Common;

@@ -5,7 +5,7 @@ using System.Text;
 using System.IO;
 using System.Linq;
 using BRIVOTEC.Security;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Converters;
 using BRIVOTEC.Security.Data;
 using System.Data.Common;

@@ -1,4 +1,4 @@
-using BRIVOTEC.Common;
+using Common;
 using System;
 
 using BRIVOTEC.Network.Abstract;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using BRIVOTEC.Security;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Diagnostics;
-using BRIVOTEC.Common;
+using Common;
 
 namespace BRIVOTEC.Network.Logical
 {

@@ -5,7 +5,7 @@ using System.Reflection;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;
 using BRIVOTEC.Network.Physical;
-using BRIVOTEC.Common;
+using Common;
 
 namespace BRIVOTEC.Network.Logical
 {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Infrastructure;
 using BRIVOTEC.Network.Abstract;
-using BRIVOTEC.Network.Collections;
 using BRIVOTEC.Network.Diagnostics;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Logical;
@@ -1042,7 +1041,7 @@ namespace BRIVOTEC.Network.Logical
             }
 
             if (ShowBind)
-                Log.Create(error == null ? LogSeverity.Info : LogSeverity.Warning)
+                Log.Create(error == null ? LogSeverity.information : LogSeverity.warning)
                     .WithHeader("[{0,-30}] M4032-08: bind ({1,-10}: {2})", this, e.Action, e.Argument)
                     .Submit();
 
@@ -1401,7 +1400,7 @@ namespace BRIVOTEC.Network.Logical
                     // Capture
                     NetworkDiagnosticMonitor.Report(this, message);
 
-                    Trace(ShowIO, LogSeverity.Report,
+                    Trace(ShowIO, LogSeverity.information,
                         $"M4028-13: <---- ({message.Sender.ToPrintableString().PadRight(12)} => {message.Recipient.ToPrintableString().PadRight(12)}) {(message.RequestTimestamp == default ? "Q" : "R")}{(message.AuthenticationData != null ? "A" : " ")} {message.Hop} {message.Timestamp.Ticks % 10000:D4} {message.ToString().PadRight(48)} [{route}] ...");
                 }
 

@@ -2,12 +2,10 @@ using System;
 using System.Security.Cryptography;
 
 using Common;
-using Common.Extensions;
 
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Logical.Data;
-using BRIVOTEC.Network.Logical.Extensions;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;
 

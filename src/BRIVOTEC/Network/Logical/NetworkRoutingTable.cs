@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Common;
-using Common.Extensions;
 
-using BRIVOTEC.Network.Logical.Extensions;
 
 namespace BRIVOTEC.Network.Logical
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Physical.Connections;
 using BRIVOTEC.Network.Physical.Elements;

@@ -1,4 +1,4 @@
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical.Serialization;
 

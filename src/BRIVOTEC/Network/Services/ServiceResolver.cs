@@ -1,4 +1,4 @@
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Exceptions;
@@ -11,7 +11,6 @@ using BRIVOTEC.Network.Services.Resolver;
 using BRIVOTEC.Network.Services.Resolver.Abstract;
 using BRIVOTEC.Network.Services.Resolver.Contexts;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Services.NetworkConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ namespace BRIVOTEC.Network.Sockets
 {
    using Common;
    using Common.Stateful;
-   using Common.Stateful.StateMachine;
    using Logical.Data;
 
    using Abstract;

@@ -1,6 +1,6 @@
-using BRIVOTEC.Common;
-using BRIVOTEC.Common.Buffering;
-using BRIVOTEC.Common.Stateful;
+using Common;
+using Common.Buffering;
+using Common.Stateful;
 using BRIVOTEC.Converters;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Logical;

@@ -1,4 +1,4 @@
-using BRIVOTEC.Common.Buffering;
+using Common.Buffering;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Network.Physical.Elements;

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using BRIVOTEC.Common;
-using BRIVOTEC.Common.Stateful;
+using Common;
+using Common.Stateful;
 using BRIVOTEC.Security.Data;
 
 namespace BRIVOTEC.Security.Abstract;

@@ -1,4 +1,4 @@
-using BRIVOTEC.Serialization.BER;
+using Serialization.BER;
 using Common;
 using System;
 using System.Security.Cryptography;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using BRIVOTEC.Common;
+using Common;
 
 namespace BRIVOTEC.Security.Data;
 

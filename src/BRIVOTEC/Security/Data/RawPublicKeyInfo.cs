@@ -1,7 +1,7 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
-using BRIVOTEC.Common;
-using BRIVOTEC.Serialization.BER;
+using Common;
+using Serialization.BER;
 
 namespace BRIVOTEC.Security.Data;
 

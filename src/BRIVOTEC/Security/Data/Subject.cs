@@ -1,5 +1,5 @@
 using System;
-using BRIVOTEC.Common;
+using Common;
 
 namespace BRIVOTEC.Security.Data;
 

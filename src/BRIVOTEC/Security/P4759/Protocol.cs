@@ -13,7 +13,7 @@ using BRIVOTEC.Network;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Security.Abstract;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Serialization.BER;
+using Serialization.BER;
 
 namespace BRIVOTEC.Security.P4759
 {

@@ -155,7 +155,7 @@ namespace BRIVOTEC.Security.Store
                     {
                         series = new SignerEntry(this, item, certificate.Disposition);
                         this._signers[keyid] = series;
-                        Trace(Verbose, exists ? Common.LogSeverity.report : Common.LogSeverity.detail, 
+                        Trace(Verbose, exists ? Common.LogSeverity.information : Common.LogSeverity.debug, 
                             "R5217-01: signer " + keyid.To7String() + " " + (exists ? "updated" : "added"  ) + " (" + _signers.Count.ToString() + ").");
                         didchange = true;
                     }

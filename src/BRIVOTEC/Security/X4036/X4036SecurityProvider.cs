@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using BRIVOTEC.Security.Abstract;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Serialization.BER;
+using Serialization.BER;
 using Common;
 using System.Security.Cryptography.X509Certificates;
 

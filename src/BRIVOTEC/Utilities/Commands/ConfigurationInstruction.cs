@@ -1,6 +1,5 @@
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Data;
-using BRIVOTEC.Network.Logical.Models;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 

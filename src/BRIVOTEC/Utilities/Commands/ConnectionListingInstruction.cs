@@ -4,8 +4,6 @@ namespace BRIVOTEC.Utilities.Commands
 {
     using Common;
     using BRIVOTEC.Utilities.Abstract;
-    using QUASADEX.Process.Data;
-    using Common.Operators;
 
     /// <summary>
     /// Reached as "c" or "connections"; prints the adapter's connection table.

@@ -4,8 +4,6 @@ namespace BRIVOTEC.Utilities.Commands
 {
     using Common;
     using BRIVOTEC.Utilities.Abstract;
-    using QUASADEX.Process.Data;
-    using Common.Operators;
 
     /// <summary>
     /// Reached as "r" or "routes"; prints the adapter's routing table.

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 
-using DRATAVEL.Contingent;
 
 using ELNEVAN.Monitoring.Abstract;
 

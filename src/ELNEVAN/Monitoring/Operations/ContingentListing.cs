@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 using QUASADEX.Database;
 
-using DRATAVEL.Contingent;
 
 using ELNEVAN.Monitoring.Abstract;
 using ELNEVAN.Monitoring.Data;

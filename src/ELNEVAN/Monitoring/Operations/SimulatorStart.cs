@@ -2,14 +2,11 @@ using System.Threading.Tasks;
 
 using ELNEVAN.Configuration;
 
-using DRATAVEL.Contingent;
 
 using ELNEVAN.Monitoring.Abstract;
 using ELNEVAN.Monitoring.Data;
 
 using BRIVOTEC.Contingent;
-using BRIVOTEC.Contingent.Abstract;
-using BRIVOTEC.Contingent.Repository;
 
 using Common;
 

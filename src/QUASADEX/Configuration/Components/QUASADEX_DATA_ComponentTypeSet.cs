@@ -17,14 +17,10 @@ namespace QUASADEX.Configuration.Components
         private static readonly System.Type[] _types = new System.Type[]
         {
 				typeof(QUASADEX.Database.RecordSetDescriptorFactory),
-				typeof(QUASADEX.Commands.Database.Results.RecordSetPaginationResult),
-				typeof(QUASADEX.Commands.Database.Results.ColumnHeaderDescriptor),
 				typeof(QUASADEX.Commands.RecordSource<>),
 				typeof(QUASADEX.Commands.Errors.ExceptionErrorInfo),
 				typeof(QUASADEX.Commands.CommandResult),
-				typeof(QUASADEX.Commands.Workspace.ActionMenuCommandList),
 				typeof(QUASADEX.Converter.ErrorInfoBasicConverter),
-				typeof(QUASADEX.Database.SqlQueryBuilder)
         };
     }
 }

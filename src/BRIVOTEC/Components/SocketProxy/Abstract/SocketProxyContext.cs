@@ -4,7 +4,6 @@ using System.Diagnostics;
 
 using BRIVOTEC.Components.SocketProxy.Events;
 using BRIVOTEC.Components.SocketProxy.Events.Abstract;
-using BRIVOTEC.Components.SocketProxy.Exceptions;
 using BRIVOTEC.Diagnostics;
 
 using Common;

@@ -1,12 +1,8 @@
-using BRIVOTEC.Collections;
 using BRIVOTEC.Consensus.Client.Operations.Abstract;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Messages.Abstract;
-using BRIVOTEC.Contingent.Data;
-using BRIVOTEC.Contingent.Message;
 using BRIVOTEC.Network;
-using BRIVOTEC.Network.Data;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Security;

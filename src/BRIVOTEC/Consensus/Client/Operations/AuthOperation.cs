@@ -1,18 +1,14 @@
 using DRATAVEL;
-using BRIVOTEC.Timing;
-using BRIVOTEC.Collections;
 using BRIVOTEC.Consensus.Client.Operations.Abstract;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Messages;
-using BRIVOTEC.Contingent.Data;
-using BRIVOTEC.Contingent.Message;
 using BRIVOTEC.Diagnostics;
-using BRIVOTEC.Diagnostics.Tracing;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Abstract;
+using IAuthenticationProtocolHost = BRIVOTEC.Security.IAuthenticationProtocolHost;
 using BRIVOTEC.Security.Data;
 using BRIVOTEC.Security.P4759;
 using DRATAVEL.Security;
@@ -22,8 +18,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
-using BRIVOTEC.Security.P3411;
-using BRIVOTEC.Common;
+using Common;
 using System.IO;
 
 namespace BRIVOTEC.Consensus.Client.Operations
@@ -211,7 +206,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
                     Check(TicketReceived != null);
                     // PROTOCOL COMPLETE
                     var remote = Protocol.RemoteCertificate;
-                    Trace(ShowVerbose, LogSeverity.info, $"M5235-17: CUBE contingent access-ticket received{(remote != null ? " from " + remote.ExtractUserName().Quote() : null)}:", TicketReceived.ToDebugString());
+                    Trace(ShowVerbose, LogSeverity.information, $"M5235-17: CUBE contingent access-ticket received{(remote != null ? " from " + remote.ExtractUserName().Quote() : null)}:", TicketReceived.ToDebugString());
                     SetState(new Succeeded());
                 }
             }

@@ -1,10 +1,10 @@
 using BRIVOTEC.Consensus.Abstract;
 using BRIVOTEC.Consensus.Client.Operations.Abstract;
+using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Storage.Data;
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Network;
-using BRIVOTEC.Network.Data;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Security;
@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using BRIVOTEC.Diagnostics.Tracing;
 
 namespace BRIVOTEC.Consensus.Client.Operations
 {

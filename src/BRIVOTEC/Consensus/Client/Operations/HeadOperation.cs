@@ -1,4 +1,4 @@
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Consensus.Client.Operations.Abstract;
 using BRIVOTEC.Consensus.Client.Operations.Single;
 using BRIVOTEC.Consensus.Factory;
@@ -6,7 +6,6 @@ using BRIVOTEC.Diagnostics;
 using DRATAVEL.Data;
 using System.Linq;
 using BRIVOTEC.Consensus.Data;
-using BRIVOTEC.Diagnostics.Tracing;
 
 namespace BRIVOTEC.Consensus.Client.Operations
 {

@@ -47,7 +47,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             }
         }
 
-        protected override void OnTransact(Network.Message message)
+        protected override void OnTransact(BRIVOTEC.Network.Message message)
         {
             if (message is RelayMessage relay && relay.Type.Kind == MessageKind.MANIFEST)
             {

@@ -158,7 +158,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             }
         }
 
-        protected override void OnTransact(Network.Message input)
+        protected override void OnTransact(BRIVOTEC.Network.Message input)
         {
             if (State is QuotaInquiry && input is QuotaControlMessage quotacontrol && quotacontrol.IsResponse)
             {

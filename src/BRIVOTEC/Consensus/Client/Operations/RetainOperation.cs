@@ -127,7 +127,7 @@ public class RetainOperation : MultiMasteredOperation<SingleRetainOperation>
         }
 
 
-    protected override void OnTransact(Network.Message message)
+    protected override void OnTransact(BRIVOTEC.Network.Message message)
         {
         bool handled = false;
 
@@ -377,7 +377,7 @@ public class RetainOperation : MultiMasteredOperation<SingleRetainOperation>
             }
         }
 
-    private bool DequeuePendingRequest(Network.Message message)
+    private bool DequeuePendingRequest(BRIVOTEC.Network.Message message)
         {
         bool success;
 

@@ -60,7 +60,7 @@ namespace BRIVOTEC.Consensus.Client.Operations;
             }
         }
 
-    protected override void OnTransact(Network.Message message)
+    protected override void OnTransact(BRIVOTEC.Network.Message message)
         {
         if (message.IsResponse)
             {

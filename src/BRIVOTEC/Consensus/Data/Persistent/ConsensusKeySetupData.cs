@@ -1,6 +1,5 @@
 using System;
 using BRIVOTEC.Network;
-using BRIVOTEC.NetStd.Data.Conventions;
 using System.Xml.Serialization;
 using System.Net.Sockets;
 using System.Xml.Schema;

@@ -1,5 +1,4 @@
 using BRIVOTEC.Network;
-using BRIVOTEC.NetStd.Data.Conventions;
 using Common;
 using System;
 using System.Net.Sockets;

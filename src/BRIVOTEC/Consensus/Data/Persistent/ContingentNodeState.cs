@@ -1,4 +1,4 @@
-using BRIVOTEC.Common;
+using Common;
 
 namespace BRIVOTEC.Consensus.Data.Persistent;
 

@@ -6,7 +6,7 @@ namespace BRIVOTEC.Consensus.Messages.Abstract;
 /// <summary>
 /// Base for messages that may carry an access token.
 /// </summary>
-public abstract class ContingentMessage : Network.Message
+public abstract class ContingentMessage : BRIVOTEC.Network.Message
 {
     public byte[] AccessToken;
 

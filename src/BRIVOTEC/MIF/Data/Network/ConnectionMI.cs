@@ -1,5 +1,4 @@
 using Common;
-using Common.Reflection;
 using MIF;
 using MIF.Data;
 using MIF.Data.Attributes;

@@ -1,6 +1,4 @@
-using BRIVOTEC.MIF.Interface;
 using Common;
-using Common.History;
 using MIF;
 using MIF.Data;
 using MIF.Data.Attributes;

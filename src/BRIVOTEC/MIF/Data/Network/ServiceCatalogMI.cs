@@ -1,6 +1,4 @@
-using BRIVOTEC.MIF.Interface;
 using Common;
-using Common.Reflection;
 using Common.Xml;
 using MIF;
 using MIF.Data;

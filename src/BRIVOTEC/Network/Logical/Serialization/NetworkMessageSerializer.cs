@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;

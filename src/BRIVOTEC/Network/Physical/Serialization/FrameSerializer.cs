@@ -1,9 +1,8 @@
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Physical.Elements;
-using BRIVOTEC.Network.Physical.Frames;
 using BRIVOTEC.Network.Routing;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;

@@ -7,7 +7,6 @@ using System.Linq;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Physical.Elements;
-using BRIVOTEC.Network.Physical.Frames;
 using BRIVOTEC.Network.Routing;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;

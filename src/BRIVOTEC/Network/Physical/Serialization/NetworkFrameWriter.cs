@@ -8,7 +8,6 @@ using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical.Elements;
-using BRIVOTEC.Network.Physical.Frames;
 using BRIVOTEC.Network.Routing;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;

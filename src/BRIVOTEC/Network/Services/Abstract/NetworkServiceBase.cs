@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BRIVOTEC.Common;
-using BRIVOTEC.Common.Stateful;
+using Common;
+using Common.Stateful;
 using BRIVOTEC.Infrastructure;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;

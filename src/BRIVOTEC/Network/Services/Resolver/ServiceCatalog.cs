@@ -1,4 +1,4 @@
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Exceptions;

@@ -1,13 +1,11 @@
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Network.Abstract;
-using BRIVOTEC.Network.Definition;
 using BRIVOTEC.Network.Diagnostics;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Network.Physical.Elements;
 using BRIVOTEC.Network.Routing;
-using BRIVOTEC.Network.Serializing;
 using Common;
 using Common.Buffering;
 using Common.Statistics;

@@ -7,6 +7,7 @@ using BRIVOTEC.Consensus.Client.Operations.Abstract;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Network;
+using MessageKind = BRIVOTEC.Network.MessageKind;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Network.Physical.Serialization;
 using DRATAVEL.Data;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;
 
@@ -58,7 +58,7 @@ namespace BRIVOTEC.Network.Services.Resolver.Abstract
 			} finally {
 				if (Verbose || err != null) {
 					// Failures are always logged; successes only when Verbose is set.
-					Log.Create(err == null ? LogSeverity.Debug : LogSeverity.Error).WithHeader("[" + ToString().PadRight(30) + "] R4034-11: service-resolver forwarding response " + (err == null ? "successful" : "failed") + ":").WithFormattedData(response).Submit();
+					Log.Create(err == null ? LogSeverity.debug : LogSeverity.error).WithHeader("[" + ToString().PadRight(30) + "] R4034-11: service-resolver forwarding response " + (err == null ? "successful" : "failed") + ":").WithFormattedData(response).Submit();
 				}
 			}
 

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network.Exceptions;
-using BRIVOTEC.Network.Logical.Actions;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;
 using BRIVOTEC.Network.Services.Resolver.Abstract;
@@ -67,7 +66,7 @@ namespace BRIVOTEC.Network.Services.Resolver.Contexts
 				}
 
 				response.ErrorMessage = err.ToSummaryString();
-			} else if (response.Endpoints?.Count is 0 or null && Request.Action == ServiceResolveAction.Lookup) {
+			} else if (response.Endpoints?.Count is 0 or null && Request.Action == ServiceResolverAction.Lookup) {
 				response.StatusCode = ServiceResolverStatusCode.ServiceNotFound;
 			} else {
 				response.StatusCode = Status;
