@@ -33,19 +33,10 @@ using
 	DORLERIA.Exceptions;
 using
 
-	Base.Security;
-using
-
 	DORLERIA.Security.Data;
 using
 
 	DORLERIA.Repositories;
-using
-
-	DORLERIA.Repositories.Extended;
-using
-
-	GroupData = global::Security.P4536.GroupMapResolution;
 using
 
 	DORLERIA.Repositories.Data;
@@ -55,9 +46,6 @@ using
 using
 
 	DORLERIA.Diagnostics;
-using
-
-	DORLERIA.Replication.Memory;
 
 namespace
 
@@ -126,7 +114,7 @@ class ReplicationBindTask
 
 			if (security !=  null)
 			{
-				Warning (Verbose, $"{nameof(M4707)}-19: using collection security [{security}] ...");
+				Warning (Verbose, $"M4707-19: using collection security [{security}] ...");
 
 				RC.RegisterCPK(await security.GetProtectionKeys());
 			}
@@ -136,13 +124,13 @@ class ReplicationBindTask
 		// group disposition and user for diagnosis.
 		if (!RC.IsCPKAvailable)
 		{
-			Warning(true, $"{nameof(E4539)}-15: collection {RC.CollectionURI.Quote()} protection key unavailable on repository {Repository.Location.Quote()}.", ObjectDebugFormatter.ToDebugString(new
+			Warning(true, $"E4539-15: collection {RC.CollectionURI.Quote()} protection key unavailable on repository {Repository.Location.Quote()}.", ObjectDebugFormatter.ToDebugString(new
 				{
 					Disposition	= gmstatus?.Disposition,
 					UserName	= RC.Security?.UserName
 				}));
 
-			throw new ProtectionKeyUnavailableException($"{nameof(E4539)}-15: collection protection key unavailable.");
+			throw new ProtectionKeyUnavailableException($"E4539-15: collection protection key unavailable.");
 		}
 
 		result.Manifest =  new CollectionManifestPublication
@@ -183,7 +171,7 @@ class ReplicationBindTask
 		}
 		else
 		{
-			Warning (true, $"{nameof (W4539)}-04: group security mapper service unavailable.");
+			Warning (true, $"W4539-04: group security mapper service unavailable.");
 		}
 	
 		return result;

@@ -24,9 +24,6 @@ using
 
 using
 
-	DORLERIA.Security.Identity;
-using
-
 	DORLERIA.Security.Streams;
 using
 

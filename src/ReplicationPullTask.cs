@@ -37,12 +37,6 @@ using
 
 using
 
-	Factory		= DORLERIA.Replication.Diagnostics.DorleriaReplicationPullTraceFlag;
-using
-
-	Primary		= DORLERIA.Replication.Diagnostics.DorleriaReplicationPullTraceFlag;
-using
-
 	DORLERIA.Publications.Data;
 using
 
@@ -53,9 +47,6 @@ using
 using
 
 	DORLERIA.Replication.Abstract;
-using
-
-	DORLERIA.Replication.Memory;
 
 namespace
 

@@ -52,16 +52,7 @@ using
 
 using
 
-	Factory		= DORLERIA.Replication.Diagnostics.DorleriaReplicationPushTraceFlag;
-using
-
-	Primary		= DORLERIA.Replication.Diagnostics.DorleriaReplicationPushTraceFlag;
-using
-
 	DORLERIA.Replication.Abstract;
-using
-
-	DORLERIA.Replication.Memory;
 
 namespace
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using DORLERIA.Interfaces;
 using DORLERIA.Streams;
 using Security.Context;
-using Server;
 
 namespace DORLERIA {
   /// <summary>

@@ -1,12 +1,10 @@
 using DORLERIA.Content;
 using Common;
-using Common.BEREncoding;
 using Common.Segmentation;
 using DORLERIA.Repositories;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Security;
 using DORLERIA.Streams;
-using DORLERIA.Streams.Internal;
 using Microsoft.VisualBasic;
 using System.IO;
 

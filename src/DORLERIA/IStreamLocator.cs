@@ -1,8 +1,6 @@
 using Common;
 using Common.Segmentation;
-using DORLERIA.Security.Transforms;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Internal;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,7 +8,6 @@ using System.Security.Cryptography;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
 using DORLERIA.Streams;
-using Common.BEREncoding;
 using System.Net.NetworkInformation;
 
 namespace DORLERIA {

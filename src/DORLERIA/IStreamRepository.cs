@@ -1,13 +1,11 @@
 using DORLERIA.Content;
 using Common;
-using Common.BEREncoding;
 using Common.Segmentation;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Security;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
 using Microsoft.VisualBasic;
-using Security.Authentication.SRP;
 using System.IO;
 using System.Linq;
 using static System.Runtime.InteropServices.JavaScript.JSType;

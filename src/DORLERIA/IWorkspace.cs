@@ -1,12 +1,10 @@
 using DORLERIA.Changes;
 using DORLERIA.Collections;
 using DORLERIA.Collections.Inventory;
-using DORLERIA.Keystore;
 using DORLERIA.Manifest.Builder;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
 using Security.Context;
-using DORLERIA.Publications.Namespace;
 using System;
 using System.Threading.Tasks;
 using DORLERIA.Streams;
@@ -15,7 +13,6 @@ using DORLERIA.Publications.Data;
 using DORLERIA.Collections.Data;
 using DORLERIA.Manifest;
 using DORLERIA.Messages;
-using Common.BEREncoding;
 using DORLERIA.Publications;
 using DORLERIA.Collections.Abstract;
 

@@ -1,6 +1,4 @@
 using Common;
-using DORLERIA.Changes.Abstract;
-using DORLERIA.Changes.Basic;
 using DORLERIA.Namespaces;
 using DORLERIA.Repositories;
 using DORLERIA.Streams.Abstract;
@@ -9,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using DORLERIA.Publications;
-using DORLERIA.Publications.Anchor;
 
 namespace DORLERIA.Changes {
   /// <summary>

@@ -91,7 +91,7 @@ namespace DORLERIA.Collections;
             };
 
             // Trace the creation of the new collection entry.
-            Trace(Verbose, LogSeverity.info, $"M4339-10: collection {uri.ToString().Quote()} => [{result}] created.");
+            Trace(Verbose, LogSeverity.information, $"M4339-10: collection {uri.ToString().Quote()} => [{result}] created.");
             return result;
         }
 

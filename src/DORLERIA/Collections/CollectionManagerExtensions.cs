@@ -80,9 +80,9 @@ namespace DORLERIA.Collections;
             // see the same segments.
             IEnumerable<string> pas = PathBuilder.Parse(path).ToArray();
 
-            // The lookup is asked to throw when no collection matches, so the null branch below
-            // only runs if it returns null instead.
-            var entry = collections.OpenCollection(pas, exceptionif: true);
+            // The lookup takes the collection along the path that holds the file; the null branch
+            // below runs when no collection matches.
+            var entry = collections.OpenCollection(pas, ancestor: true);
             if (entry != null)
             {
                 // The collection's own presentation prefix is removed so the delete receives a

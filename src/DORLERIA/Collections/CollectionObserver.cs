@@ -172,7 +172,7 @@ namespace DORLERIA.Collections;
 
                     // Always continue;
                     return true;
-                }, suppress: false);
+                });
             }
 
             // Scan over the set of entries that should be notified

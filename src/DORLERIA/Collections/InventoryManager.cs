@@ -9,23 +9,15 @@ using Security.Context;
 using DORLERIA.Repositories.Data;
 using System.Collections.Generic;
 using DORLERIA.Manifest;
-using DORLERIA.Manifest.Data;
-using DORLERIA.Collections.Utility;
 using DORLERIA.FileSystems;
-using DORLERIA.FileSystems.FileSystemObjects;
 using DORLERIA.Repositories;
 using DORLERIA.Diagnostics;
 using DORLERIA.Notifications;
 using System.Runtime.InteropServices.Marshalling;
 using System.Linq;
-using Common.Extensions;
-using Common.Extensions.Values;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Interfaces;
-using DORLERIA.Collections.Exceptions;
-using DORLERIA.Parameterization;
-using static Common.Stateful.IInterchangeableExtensions;
 using DORLERIA.Exceptions;
 using DORLERIA.Contacts;
 using DORLERIA.Shell;
@@ -286,7 +278,7 @@ namespace DORLERIA.Collections
             Publications.Report(centry.CollectionURI
                         , centry.IsReady || centry.IsMounting
                             ? PublicationEventKind.Mounted
-                            : PublicationEventKind.Unmounted
+                            : PublicationEventKind.UnMounted
                         , centry.Manifest.GetReportParameters(Security));
         }
         public void UnMounting()

@@ -13,7 +13,6 @@ using DORLERIA.Validation;
 using Common;
 using Common.Collections;
 using Common.Stateful;
-using Common.Xml.Serialization;
 
 namespace DORLERIA.Collections
 {

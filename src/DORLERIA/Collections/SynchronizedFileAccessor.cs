@@ -233,7 +233,7 @@ public class SynchronizedFileAccessor : StatefulObject, IFileAccessor
         }
         else if (this.State is Opened)
         {
-            _openwaiters.Complete(error: null, value: null);
+            _openwaiters.Complete(error: null);
         }
         else if (this.State is Closing closing)
         {
@@ -241,15 +241,15 @@ public class SynchronizedFileAccessor : StatefulObject, IFileAccessor
         }
         else if (this.State is Closed)
         {
-            _closewaiters.Complete(error: null, value: null);
+            _closewaiters.Complete(error: null);
             if (WasDisposed)
             {
                 this.QueueEvent(new DisposeEvent());
-                _openwaiters.Complete(error: new ObjectDisposedException(nameof(SynchronizedFileAccessor)), value: null);
+                _openwaiters.Complete(error: new ObjectDisposedException(nameof(SynchronizedFileAccessor)));
             }
             else if (this.State is Failed failed)
             {
-                _openwaiters.Complete(error: failed.Error, value: null);
+                _openwaiters.Complete(error: failed.Error);
             }
             else
             {

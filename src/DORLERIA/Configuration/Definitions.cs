@@ -1,7 +1,6 @@
 using DORLERIA.Interfaces;
 using DORLERIA.Changes;
 using Common;
-using Common.Extensions;
 
 namespace DORLERIA.Configuration
 {

@@ -1,6 +1,5 @@
 using DORLERIA.Interfaces;
 using DORLERIA.Namespaces;
-using DORLERIA.Namespaces.Directory;
 using DORLERIA.Repositories;
 using Common;
 using System;

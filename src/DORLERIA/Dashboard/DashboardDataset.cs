@@ -3,7 +3,6 @@ using System.Data;
 using Common;
 using Common.Xml;
 using DORLERIA.Dashboard.Tables;
-using DORLERIA.Namespaces.Directory;
 using System.Xml.Serialization;
 using DORLERIA.Exceptions;
 

@@ -425,7 +425,7 @@ namespace DORLERIA.Database
             result.ID = reader.GetInt32(1);
             // Procedures must return at least Tag, ID and Disposition. IncarnationTime and
             // ChangeTime are read only when 5 or more columns come back.
-            result.Disposition = reader.IsDBNull(2) ? RegistrationDisposition.NONE : (RegistrationDisposition) reader.GetInt32(2);
+            result.Disposition = reader.IsDBNull(2) ? RegistrationDisposition.Unmodified : (RegistrationDisposition) reader.GetInt32(2);
             if (5 <= reader.FieldCount)
             {
               result.IncarnationTime = reader.GetDateTime(3);

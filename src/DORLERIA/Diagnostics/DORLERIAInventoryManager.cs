@@ -1,7 +1,6 @@
 using DORLERIA.Diagnostics;
 using DORLERIA.Exceptions;
 using DORLERIA.Interfaces;
-using DORLERIA.StateObjects;
 using Common;
 using Common.Stateful;
 

@@ -91,7 +91,7 @@ namespace DORLERIA.Extensions
           // Only this line is indented by depth; disposition and frozen lines are not.
           sb.Append( prefix + " → " + c.BindingSource.ToSeparatorList() );
         }
-        if (c.Disposition != Disposition.none)
+        if (c.Disposition != ChangeDisposition.none)
         {
           sb.AppendLine();
           sb.Append( " • disposition [" + c.Disposition + "]" );
@@ -174,28 +174,6 @@ namespace DORLERIA.Extensions
       foreach(var location in locations)
         container = container.WithRepository(location);
       return container;
-    }
-  }
-
-
-  partial class ChangeExtensions
-  {
-    public static string ToXml(this ChangeSet cset)
-    {
-      var sb         = new StringBuilder();
-      var xmlsettings = new XmlWriterSettings
-      {
-        Indent = true,
-        OmitXmlDeclaration = true,
-        ConformanceLevel = ConformanceLevel.Fragment,
-      };
-      // Disposing the writer flushes it into sb, so ToString has to follow the using block.
-      using (var writer = XmlWriter.Create(sb, xmlsettings))
-      {
-        new XmlChangeSetSerializer().Write(cset, writer);
-      }
-
-      return sb.ToString();
     }
   }
 }

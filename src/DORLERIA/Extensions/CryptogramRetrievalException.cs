@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using DORLERIA.Primitives;
 
 namespace DORLERIA.Extensions
 {

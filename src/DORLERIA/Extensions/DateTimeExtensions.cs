@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics.Contracts;
-using DORLERIA.Services;
-using DORLERIA.Storage;
 using Common;
 
 namespace DORLERIA.Extensions

@@ -5,7 +5,6 @@ using System.Linq;
 using DORLERIA.Changes;
 using DORLERIA.Content;
 using DORLERIA.Interfaces;
-using DORLERIA.IO;
 using DORLERIA.Namespaces;
 using DORLERIA.Streams;
 using Common;

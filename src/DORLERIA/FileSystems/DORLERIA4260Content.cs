@@ -1,15 +1,13 @@
 using System;
 using System.IO;
 
-using DORLERIA.Networking;
-
 namespace DORLERIA.FileSystems
 {
     /// <summary>
     /// Content described entirely by a stream locator. The digest and size come from the locator,
     /// and CalculateDigest returns the stored key without reading any data.
     /// </summary>
-    public class DORLERIA4260Content : DORLERIA.Interfaces.IStreamContent, DORLERIA.Streams.IDynamicStreamContent, IDisposable
+    public class DORLERIA4260Content : DORLERIA.IStreamContent, DORLERIA.Streams.IDynamicStreamContent, IDisposable
     {
         public byte[] OriginalDigest => Locator.ContentKey;
         public long? FileSize => Locator.ContentLength;

@@ -22,7 +22,6 @@ using Common;
 using Common.Collections;
 using Common.Configuration;
 using Common.Data;
-using Common.IO;
 using Common.Stateful;
 using Security;
 using DORLERIA.Extensions;
@@ -30,7 +29,6 @@ using DORLERIA.Repositories;
 using Common.Xml;
 using DORLERIA.Diagnostics;
 using Security.Context;
-using Common.Uris;
 using DORLERIA.FileSystems;
 using DORLERIA.Exceptions;
 
@@ -818,9 +816,9 @@ namespace DORLERIA.FileSystems
                         _replications.TryGetValue(locator, out replicator);
                     }
 
-                    // A publication without a live replicator is reported as Disabled and not
+                    // A publication without a live replicator is reported as Unavailable and not
                     // enabled; only a Ready replicator counts as enabled.
-                    pub.State = (replicator == null ? ReplicatorState.Disabled : replicator.GetReplicatorState());
+                    pub.State = (replicator == null ? ReplicatorState.Unavailable : replicator.GetReplicatorState());
                     pub.IsEnabled = pub.State == ReplicatorState.Ready;
                 }
             }

@@ -1,4 +1,5 @@
 #region using
+using DORLERIA.Changes;
 using DORLERIA.Diagnostics;
 using DORLERIA.Repositories;
 using DORLERIA.Replication.Data;

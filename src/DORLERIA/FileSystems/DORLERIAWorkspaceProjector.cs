@@ -2,8 +2,7 @@ using System;
 using System.Linq;
 using System.IO;
 
-using DORLERIA.Common;
-using DORLERIA.FileSystems.Local;
+using Common;
 using DORLERIA.Changes;
 using DORLERIA.Collections;
 using DORLERIA.Diagnostics;
@@ -12,8 +11,6 @@ using DORLERIA.Extensions;
 using DORLERIA.Manifest;
 using DORLERIA.Streams;
 using DORLERIA.Replication.Data;
-using DORLERIA.Streams.Local;
-using DORLERIA.Streams.Events;
 using DORLERIA.Interfaces;
 
 namespace DORLERIA.FileSystems

@@ -1,7 +1,5 @@
 using DORLERIA.Changes;
 using DORLERIA.Collections;
-using DORLERIA.CommandLine.Internal;
-using DORLERIA.DataSource;
 using DORLERIA.Namespaces;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
@@ -13,7 +11,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using DORLERIA.Interfaces;
 using DORLERIA.Content;
-using DORLERIA.Logging;
 using DORLERIA.Replication;
 
 namespace DORLERIA.FileSystems {

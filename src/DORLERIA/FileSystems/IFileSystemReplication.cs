@@ -1,7 +1,5 @@
 using DORLERIA.Changes;
 using DORLERIA.Collections;
-using DORLERIA.CommandLine.Internal;
-using DORLERIA.DataSource;
 using DORLERIA.Namespaces;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
@@ -11,7 +9,6 @@ using DORLERIA.Replication.Data;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using DORLERIA.Interfaces;
-using DORLERIA.Logging;
 using DORLERIA.Replication;
 using System.Threading.Tasks;
 using DORLERIA.Streams;

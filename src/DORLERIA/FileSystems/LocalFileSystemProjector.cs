@@ -3,15 +3,13 @@ using System.Linq;
 using System.IO;
 using System.Collections.Generic;
 
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Local;
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
 using DORLERIA.Manifest;
 using DORLERIA.Streams;
 using DORLERIA.Replication.Data;
-using DORLERIA.Streams.Local;
-using DORLERIA.Streams.Events;
 using DORLERIA.Interfaces;
 
 namespace DORLERIA.FileSystems

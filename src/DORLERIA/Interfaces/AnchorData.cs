@@ -3,7 +3,6 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
-using DORLERIA.Xml;
 using Common.Xml;
 
 namespace DORLERIA.Interfaces

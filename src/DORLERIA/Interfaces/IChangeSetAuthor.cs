@@ -1,5 +1,4 @@
 using DORLERIA.Changes;
-using DORLERIA.CommandLine;
 using DORLERIA.Publications;
 using DORLERIA.Security;
 using Security.Context;

@@ -1,5 +1,4 @@
 using Common;
-using DORLERIA.Adapters;
 using DORLERIA.Interfaces;
 using System.IO;
 using System.Security.Cryptography;

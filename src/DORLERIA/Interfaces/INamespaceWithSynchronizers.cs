@@ -4,7 +4,6 @@ using Common;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Resources;
-using KNS = DORLERIA.Namespaces.NamespacesExtensions;
 using System.Security.Cryptography;
 using System.IO.Compression;
 

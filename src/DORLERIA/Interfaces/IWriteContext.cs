@@ -1,5 +1,4 @@
 using DORLERIA.Changes;
-using DORLERIA.Publications.Anchor;
 using System.Collections.Generic;
 
 namespace DORLERIA.Interfaces {

@@ -7,7 +7,6 @@ using DORLERIA.Changes;
 using DORLERIA.Content;
 using DORLERIA.Extensions;
 using DORLERIA.Interfaces;
-using DORLERIA.Networking;
 using DORLERIA.Namespaces;
 
 using Common;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 
 using DORLERIA.Changes;
-using DORLERIA.Networking;
 
 using Common;
 

@@ -8,7 +8,6 @@ using DORLERIA.Changes;
 using DORLERIA.Content;
 using DORLERIA.Extensions;
 using DORLERIA.Interfaces;
-using DORLERIA.Networking;
 
 using Common;
 

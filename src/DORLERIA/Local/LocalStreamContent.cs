@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 
 using DORLERIA.Content;
-using DORLERIA.Networking;
 
 using Common;
 

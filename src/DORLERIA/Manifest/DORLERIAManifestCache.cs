@@ -13,16 +13,8 @@ using DORLERIA.Exceptions;
 using Common;
 using Common.Stateful;
 using Security.Context;
-using DORLERIA.Repositories.Uri;
 using DORLERIA.Diagnostics;
-using Common.PostProcess;
-using Common.Concurrency;
 using DORLERIA.Messages.Tables;
-using DORLERIA.Repositories.Local;
-using DORLERIA.Runtime;
-using Common.Streaming;
-using Common.Protocol;
-using Common.Compatibility;
 
 namespace DORLERIA.Manifest
 {

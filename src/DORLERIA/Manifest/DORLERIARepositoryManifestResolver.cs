@@ -10,19 +10,11 @@ using DORLERIA.Exceptions;
 using DORLERIA.Publications.Data;
 using DORLERIA.Repositories;
 using DORLERIA.Repositories.Data;
-using DORLERIA.Repositories.Local;
 using DORLERIA.Publications;
 using DORLERIA.Messages;
-using DORLERIA.Messages.Utilities;
 using DORLERIA.Messages.Tables;
 using DORLERIA.Security;
 using Security.Context;
-using Common.Text;
-using Common.PostProcess;
-using Common.Streaming;
-using Common.Protocol;
-using Common.Compatibility;
-using Common.Concurrency;
 
 namespace DORLERIA.Manifest
 {

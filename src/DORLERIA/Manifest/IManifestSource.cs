@@ -3,7 +3,6 @@ using DORLERIA.Security;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.IO;
-using Streams;
 using DORLERIA.Streams;
 
 namespace DORLERIA.Manifest {

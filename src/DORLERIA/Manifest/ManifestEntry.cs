@@ -1,5 +1,6 @@
 using DORLERIA.Changes;
 using DORLERIA.Diagnostics;
+using DORLERIA.Extensions;
 using Common;
 using System;
 using System.Collections.Generic;

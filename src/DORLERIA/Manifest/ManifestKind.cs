@@ -20,6 +20,9 @@ namespace DORLERIA.Manifest {
     GroupManifest          = 10,
     Message                = 11,
     Posting                = 12,
-    DomainManifest         = 13
+    DomainManifest         = 13,
+    MemberGroup            = 14,
+    SubordinateGroup       = 15,
+    OrganizationGroup      = 16
   }
 }

@@ -27,7 +27,7 @@ namespace DORLERIA.Messages {
 		/// </summary>
 		public static ChannelParameters GetChannelParameters(MessageChannelBinding binding, ICertificateManager certmgr) {
 			var parameters = new ChannelParameters {
-				Security = certmgr.LookupContext(binding.OwnerName, requestdevice: false),
+				Security = certmgr.LookupContext(binding.OwnerName),
 				QueueIdentifier = binding.QueueIdentifier
 			};
 			var repositories = binding.Repositories;

@@ -1,4 +1,3 @@
-using DORLERIA.Publications.Anchor;
 using DORLERIA.Publications.Data;
 using DORLERIA.Security;
 using Common;

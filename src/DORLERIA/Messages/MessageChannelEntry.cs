@@ -15,7 +15,6 @@ namespace DORLERIA.Messages {
 	using DORLERIA.Exceptions;
 	using DORLERIA.Diagnostics;
 	using global::Security.Context;
-	using Common.WaitCollections.Diagnostics;
 
 	/// <summary>
 	/// State machine for one message channel: Setup registers for anchor notifications, Fetching

@@ -560,7 +560,7 @@ namespace DORLERIA.Messages
                 {
                     switch (filter.Property)
                     {
-                        case nameof(MessageReadingParameters.SearchArgument):
+                        case "SearchArgument":
                             list = list ?? new List<string>();
                             list.Add(nameof(MessageManifestHeaderRecord.DisplayName)
                                 + " like " + filter.Value.Quote());
@@ -576,7 +576,7 @@ namespace DORLERIA.Messages
                                 + nameof(PublicationManifestHeaderRecord.PublicationIdentifier) + " = " + filter.Value.Quote()
                                 + ")");
                             break;
-                        case nameof(MessageReadingParameters.ParticipantNames):
+                        case "ParticipantNames":
                             list = list ?? new();
                             // Each name matches either a recipient or the signer, and any name
                             // matching is enough. A recipient list holding several names does not

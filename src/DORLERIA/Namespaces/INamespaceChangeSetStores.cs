@@ -1,4 +1,3 @@
-using DORLERIA.Adapters;
 using DORLERIA.Changes;
 using Common;
 using System.Runtime.CompilerServices;

@@ -342,7 +342,7 @@ namespace DORLERIA.Namespaces
 			var disposition = write.OutputDisposition;
 			// Runs outside the lock, so the root's pre-write handling cannot deadlock against this
 			// namespace.
-			if ((disposition == ChangeDisposition.notified) || (disposition == ChangeDisposition.triggered )) Root.BeforeWriteChange(write);
+			if (disposition >= ChangeDisposition.added) Root.BeforeWriteChange(write);
 			// Child changes are applied only after the parent's entry exists, so the recursion
 			// always has a target namespace.
 			if (ns != null) ns.AddElements(write);

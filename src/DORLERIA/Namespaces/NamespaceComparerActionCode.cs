@@ -1,5 +1,4 @@
 using DORLERIA.Changes;
-using DORLERIA.Streams.Loader;
 using Common;
 
 namespace DORLERIA.Namespaces {

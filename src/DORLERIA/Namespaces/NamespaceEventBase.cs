@@ -1,5 +1,4 @@
 using DORLERIA.Changes;
-using DORLERIA.CommandLine;
 using static System.Collections.Specialized.BitVector32;
 
 namespace DORLERIA.Namespaces {

@@ -1,10 +1,7 @@
 using DORLERIA.Changes;
 using DORLERIA.Repositories;
 using Security.Context;
-using Security.Data;
 using System;
-using UC = Security.Credentials.UserCredential;
-using GC = Security.Credentials.GroupCredential;
 using DORLERIA.Namespaces.Implementation;
 using System.Security;
 using DORLERIA.Interfaces;

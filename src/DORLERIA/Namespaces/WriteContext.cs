@@ -153,7 +153,7 @@ namespace DORLERIA.Namespaces
 
          // MTA3:  the purpose of this call is to modified entries up the tree that may have changed due to a deeper write.
 
-         if (d >= ChangeDisposition.appended)
+         if (d >= ChangeDisposition.added)
             Parent?.NotifyChildModified();
       }
 

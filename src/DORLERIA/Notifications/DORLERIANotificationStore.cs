@@ -139,9 +139,9 @@ namespace DORLERIA.Notifications
 
             if (row != null)
             {
-                // A null status reads as Unspecified, so setting Unspecified on such a row is no
+                // A null status reads as Unseen, so setting Unseen on such a row is no
                 // change.
-                NotificationReceiptStatus stat = row.IsNull("ReceiptStatus") ? NotificationReceiptStatus.Unspecified : (NotificationReceiptStatus)row["ReceiptStatus"];
+                NotificationReceiptStatus stat = row.IsNull("ReceiptStatus") ? NotificationReceiptStatus.Unseen : (NotificationReceiptStatus)row["ReceiptStatus"];
 
                 if (stat != e.Status)
                 {
@@ -316,7 +316,7 @@ namespace DORLERIA.Notifications
 
                 Actions = row["Actions"] as string;
 
-                Status = row.Row.IsNull("ReceiptStatus") ? NotificationReceiptStatus.Unspecified : (NotificationReceiptStatus)row["ReceiptStatus"];
+                Status = row.Row.IsNull("ReceiptStatus") ? NotificationReceiptStatus.Unseen : (NotificationReceiptStatus)row["ReceiptStatus"];
             }
         }
     }

@@ -448,7 +448,7 @@ namespace DORLERIA.Notifications
 			finally
 			{ 
 				Trace
-				(Verbose, exception == null ? LogSeverity.trace : LogSeverity.warning, 
+				(Verbose, exception == null ? LogSeverity.debug : LogSeverity.warning, 
 					"R5094-09: notification " + e.Info.Kind.Quote() + " info dispatch " + (exception == null ? (eventhandler == null ? "NO handler" : "forwarded") : "failed") + ":", exception
 				);
 			}

@@ -8,7 +8,6 @@ using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
 using DORLERIA.Publications.Data;
 using DORLERIA.Serialization;
-using DORLERIA.StateObjects;
 using Common;
 using Common.Stateful;
 using static Common.Log;
@@ -308,9 +307,9 @@ public class DORLERIAPublicationManager :
             // Every report on an existing publication touches ModifiedTime, so a repeated report
             // with a new time still counts as an update.
             updated |= WriteField(row, "ModifiedTime", ts);
-            // Unknown kind and null fields leave stored values untouched; a partial report never
+            // Unspecified kind and null fields leave stored values untouched; a partial report never
             // blanks out earlier details.
-            if (p.ManifestKind != ManifestKind.Unknown)
+            if (p.ManifestKind != ManifestKind.Unspecified)
                 updated |= WriteField(row, "ManifestKind", p.ManifestKind.ToString());
             if (p.DisplayName != null)
                 updated |= WriteField(row, "DisplayName", p.DisplayName);

@@ -81,6 +81,6 @@ public class DetachTask : PublisherTask<PublicationResultCollection>
             Action = "detach"
         };
 
-        return await GetPublicationService(bucket.Binding.RepositoryURI).Write(cpwp, security: null);
+        return await GetPublicationService(bucket.Binding.RepositoryURI).Write(cpwp);
     }
 }

@@ -1,6 +1,5 @@
 using DORLERIA.Messages;
 using DORLERIA.Messages.Data;
-using DORLERIA.Publications.Anchor;
 using DORLERIA.Publications.Data;
 using System;
 using System.Threading.Tasks;

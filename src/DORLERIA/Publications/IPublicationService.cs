@@ -1,5 +1,4 @@
 using DORLERIA.Publications.Data;
-using DORLERIA.Publications.Service;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Security;
 using System.Threading.Tasks;

@@ -15,7 +15,7 @@ public static class PublicationCache
     public static PublicationEntry Lookup(PublicationRecord argument)
     {
         // The entry is created on first use; later lookups of the same key reuse it.
-        var entry = StreamKeyManager.Attach(argument.ContentKey, CreatePublicationEntry, preload: true);
+        var entry = StreamKeyManager.Attach(argument.ContentKey, CreatePublicationEntry);
 
         // Listeners are told only when the record actually changed the entry.
         if (entry.AddRecord(argument))

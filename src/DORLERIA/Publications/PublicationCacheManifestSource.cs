@@ -31,7 +31,8 @@ public class PublicationCacheManifestSource : IManifestSource
             // Invalidates the entry's folder and its parents, so listings of "~" are refreshed
             // too.
             string[] path = ["~", pentry.ContentKey.ToBase32()];
-            Cache.Invalidate(path, up: true);
+            for (int index = path.Length; 0 <= index; index--)
+                Cache.Invalidate(path.Take(index), false);
         }
     }
 

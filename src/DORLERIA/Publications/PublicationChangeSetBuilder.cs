@@ -1,7 +1,6 @@
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
-using DORLERIA.Schemas;
 using DORLERIA.Streams;
 using Common;
 using Change = DORLERIA.Changes.Change;

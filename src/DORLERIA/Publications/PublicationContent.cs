@@ -1,14 +1,10 @@
 using DORLERIA.Changes;
-using DORLERIA.FileSystems.Content;
-using DORLERIA.FileSystems.IO;
 using DORLERIA.Publications.Data;
-using DORLERIA.Schemas;
 using DORLERIA.Serialization;
 using DORLERIA.Streams;
 using DORLERIA.Streams.IO;
 using DORLERIA.Streams.IO.Contexts;
 using Common;
-using Container = DORLERIA.Schemas.Container;
 
 namespace DORLERIA.Publications;
 

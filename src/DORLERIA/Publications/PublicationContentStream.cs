@@ -10,7 +10,7 @@ namespace DORLERIA.Publications;
 public class PublicationContentStream : DORLERIAStream
 {
     public PublicationContentStream(PublicationContent content, IStreamLocator locator)
-        : base(locator, shared: true)
+        : base(locator)
     {
         this.Content = content;
     }

@@ -149,7 +149,7 @@ namespace DORLERIA.Publications
             }
 
             // Any decoded object other than a manifest header is rejected below with E4382-04.
-            object o = new PublicationEncoder(null).Decode(record);
+            object o = new PublicationEncoder().Decode(record);
 
             if (o is PublicationManifestHeader)
             {

@@ -25,7 +25,7 @@ namespace DORLERIA.Publications
             return GetSuperseeded(previous, new[] { current });
         }
 
-        public static IEnumerable<PublicationResult> GetSuperseeded(IEnumerable<PublicationResult> previous, IEnumerable<PublicationResult> published)
+        public static IEnumerable<PublicationResult> GetSuperseeded(this IEnumerable<PublicationResult> previous, IEnumerable<PublicationResult> published)
         {
             // An earlier result with no matching header in published is returned whole. For a
             // matching one, only the bindings that published lacks are returned; if it lacks none,
@@ -120,7 +120,7 @@ namespace DORLERIA.Publications
 
         // ---
 
-        public static IEnumerable<PublicationResult> ConvertSearchResult(PublicationSearchResult sresult)
+        public static IEnumerable<PublicationResult> ConvertSearchResult(this PublicationSearchResult sresult)
         {
             // A null search result or null publication list yields an empty list rather than null.
             return sresult?.Publications?.Select(p => ConvertPublicationRecordToResult(sresult, p)).ToList() ?? (new List<PublicationResult>(0));

@@ -8,9 +8,9 @@ namespace DORLERIA.Publications
     /// <summary>
     /// Flattens results into one bucket per binding, so a result with n bindings gives n buckets.
     /// </summary>
-    public class PublicationResultExpander
+    public static class PublicationResultExpander
     {
-        public static IEnumerable<PublicationResultBucket> GetBuckets(IEnumerable<PublicationResult> prlist)
+        public static IEnumerable<PublicationResultBucket> GetBuckets(this IEnumerable<PublicationResult> prlist)
         {
             return prlist.SelectMany(
                 pr => pr.Bindings.Select(b => new PublicationResultBucket(b, pr)));

@@ -17,7 +17,6 @@ using Security.Context;
 using DORLERIA.Changes;
 
 using System;
-using DORLERIA.UserContent;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
 
@@ -214,7 +213,7 @@ namespace DORLERIA.Publications
             // store
             if (0 < anchors.Count)
             {
-                var tasks = anchors.Select(s => new RepositoryStreamUploadTask(this.Repository, s, this.Security, whole: false).Start());
+                var tasks = anchors.Select(s => new RepositoryStreamUploadTask(this.Repository, s, this.Security).Start());
                 // All uploads must finish before the record is written, so the publication never
                 // points at content absent from the repository.
                 await Task.WhenAll(tasks.ToArray());
@@ -227,7 +226,7 @@ namespace DORLERIA.Publications
                 PublicationKey = PublicationIdentifier?.ToSHA256()
             };
 
-            PublicationWriteParameters pwp = await PublicationFactory.GetPublicationWriteParameters(h, this._acl, protection: null);
+            PublicationWriteParameters pwp = await PublicationFactory.GetPublicationWriteParameters(h, this._acl, Protection: null);
             pwp.ContentType = this.ContentTypeAttachment;
             pwp.AttachmentIndex = this.ContentIndex;
             pwp.Anchors = this.Anchors;

@@ -1,8 +1,6 @@
 using DORLERIA.Replication.IO;
 using DORLERIA.Configuration;
-using DORLERIA.Data;
 using DORLERIA.Database;
-using DORLERIA.Database.DataAbstract;
 using DORLERIA.Diagnostics;
 using DORLERIA.Exceptions;
 using DORLERIA.Extensions;
@@ -766,7 +764,7 @@ namespace DORLERIA.Replication
 
 			using (db = new DbCommandContext(IO.GetConnection(), true))
 			{
-				DORLERIAReplicationDA.ReportReplicationStatus(db, CollectionURI, Repository.Location, rtslast: rtslast, atlast: atlast);
+				DORLERIAReplicationDA.ReportReplicationStatus(db, CollectionURI, Repository.Location, rtssubmitted: rtslast, atapplied: atlast);
 			}
 		}
 

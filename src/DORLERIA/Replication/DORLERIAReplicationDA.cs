@@ -11,12 +11,10 @@ using DORLERIA.Extensions;
 using DORLERIA.Changes;
 using DORLERIA.Publications;
 using DORLERIA.Repositories.Data;
-using DORLERIA.Repositories.Entities;
 using DORLERIA.Replication.Data;
 using DORLERIA.Security.Data;
 using DORLERIA.Serialization;
 using DORLERIA.Streams.Data;
-using DORLERIA.Processes.Entities;
 
 namespace DORLERIA.Replication
 {

@@ -8,7 +8,6 @@ using DORLERIA.Security.Data;
 
 using Security;
 using Security.Certificates;
-using Security.Cryptography;
 using Security.Context;
 
 namespace DORLERIA.Replication

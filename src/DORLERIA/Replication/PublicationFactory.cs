@@ -15,16 +15,11 @@ using DORLERIA.Repositories.Data;
 using DORLERIA.Replication.Data;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
-using DORLERIA.Security.RSA;
 using DORLERIA.Serialization;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
-using DORLERIA.Processes;
 using DORLERIA.Repositories;
 
-using Security.Cryptography.RSA;
-using Security.Cryptography;
-using Security.Entities;
 using Security.Interfaces;
 using Security;
 

@@ -64,7 +64,6 @@ namespace DORLERIA.Replication
 			using( var contentreader = new DORLERIAStream
 			(
 				new LocatorFactory( repository ).Load( encodedlocator )
-				, preserveowning: false
 			) )
 			{
 				result = new XmlChangeSetSerializer().Read( contentreader , null );

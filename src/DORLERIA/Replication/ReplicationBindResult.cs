@@ -2,7 +2,6 @@ using Common;
 
 using DORLERIA.Changes;
 using DORLERIA.Repositories;
-using DORLERIA.Repositories.Entities;
 using System.Linq;
 
 namespace DORLERIA.Replication

@@ -11,7 +11,6 @@ using DORLERIA;
 using DORLERIA.Configuration;
 using DORLERIA.Repositories.Data;
 using Common;
-using Common.Annotations;
 using Common.Collections;
 using Security.Context;
 using DORLERIA.Publications.Data;

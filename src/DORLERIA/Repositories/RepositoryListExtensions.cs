@@ -1,4 +1,3 @@
-using DORLERIA.Message;
 using DORLERIA.Streams;
 using Common;
 using System.Collections.Generic;

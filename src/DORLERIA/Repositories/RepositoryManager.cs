@@ -7,7 +7,6 @@ using DORLERIA.Streams.Caching;
 using DORLERIA.Streams.IO;
 using DORLERIA.Validation;
 using Common;
-using Common.Architecture;
 using Common.Collections;
 using Common.Configuration;
 using Common.Stateful;

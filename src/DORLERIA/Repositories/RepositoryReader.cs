@@ -53,7 +53,7 @@ namespace DORLERIA.Repositories
       // if [local independent] (MODE-1) we create the [PseudoIoContext] for the duration of method scope.
       // this allows block inception is the later [Start()] call.
       // note: in NON [PseudoIoContext] the [RepositoryReadCompositeTask] parent will create block inception (MODE-2)
-      using(RepositoryReadContext pseudoio = (IoContext.Current == null) ? new RepositoryReadContext(owner: "RepositoryReader", id: null) : null)
+      using(RepositoryReadContext pseudoio = (IoContext.Current == null) ? new RepositoryReadContext(label: "RepositoryReader") : null)
       {
         read = CreateReadTask(map, position, buffer, offset, count);
       }

@@ -343,11 +343,11 @@ public class RepositoryWriter : RepositoryIoBase, IRepositoryWriter
 		}
 		else
 		{
-			// Without a digest, a key is taken only from exactly one file-data segment; otherwise
+			// Without a digest, a key is taken only from exactly one content segment; otherwise
 			// null is returned with a warning.
 			var seg = writeresult.Segments.Count == 1 ? writeresult.Segments[0] : null;
 
-			if (seg != null && seg.Format == SegmentFormat.FileData)
+			if (seg != null && seg.Format == SegmentFormat.Content)
 			{
 				result = seg.ContentKey;
 			}

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 
 using DORLERIA.Content;
-using DORLERIA.Hashtree;
 using DORLERIA.Streams;
 using Common;
 

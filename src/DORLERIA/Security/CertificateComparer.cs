@@ -3,8 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 
 using Common;
 
-using Security.Data;
-
 namespace DORLERIA.Security
 {
 	/// <summary>

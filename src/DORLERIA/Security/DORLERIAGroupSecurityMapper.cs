@@ -1,5 +1,4 @@
 using Common;
-using Common.Interfaces;
 
 using Security.Context;
 using Security.P4536;

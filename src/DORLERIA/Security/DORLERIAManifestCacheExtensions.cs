@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 using DORLERIA.Streams;
 using DORLERIA.Changes;
-using DORLERIA.Eras;
 using DORLERIA.Extensions;
 using DORLERIA.Manifest;
 

@@ -8,14 +8,9 @@ using Security.P4536.Data;
 #if DEBUG
 #endif
 
-using ConfigurationExtensions = DORLERIA.Configuration.ConfigurationExtensions;
 using DORLERIA.Configuration;
 
-using DistinguishedName = Security.P9.Data.DistinguishedName;
-
 using DORLERIA.Streams;
-
-using KeyIdentifier = Security.Data.KeyIdentifier;
 
 namespace DORLERIA.Security
 {

@@ -3,14 +3,9 @@ using System.Threading.Tasks;
 
 using Common;
 
-using Security.P9;
-using Security.P9.Data;
-using Security.P12.Data;
 using Security.Context;
 
 using DORLERIA.Extensions;
-using DORLERIA.Tokens;
-using DORLERIA.Eras;
 using DORLERIA.Collections;
 using DORLERIA.Validation;
 

@@ -6,16 +6,9 @@ using System.Threading.Tasks;
 
 using Common;
 using Common.Collections;
-using Common.Interfaces;
 using Common.Stateful;
-using Common.Cryptography;
 
-using Security.Data;
 using Security.Context;
-
-using Security.X509.Types;
-using Security.X509.Data;
-using Security.P9.Data;
 
 using DORLERIA.Diagnostics;
 using DORLERIA.Exceptions;
@@ -160,7 +153,7 @@ namespace DORLERIA.Security
 			var added = GetEntry(tinfo.PID, true).Add(tinfo);
 
 			// Logged at detail level when the info was newly added, and at debug level otherwise.
-			Trace(ShowTracking, added ? LogSeverity.detail : LogSeverity.debug, $"M4516-11: DORLERIA trust {tinfo.PID.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} -> ({tinfo.Manifest.Template.ToString()}, {tinfo.PublicationTime.ToString("u")}, {tinfo.Manifest.GetPropertyText("Version")})");
+			Trace(ShowTracking, added ? LogSeverity.debug : LogSeverity.debug, $"M4516-11: DORLERIA trust {tinfo.PID.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} -> ({tinfo.Manifest.Template.ToString()}, {tinfo.PublicationTime.ToString("u")}, {tinfo.Manifest.GetPropertyText("Version")})");
 
 			return added;
 		}

@@ -5,7 +5,7 @@ using Common;
 using Security;
 using Security.Context;
 using Security.Interfaces.Certificates;
-using Security.Data;
+using Security.Interfaces.KeyStores;
 
 namespace DORLERIA.Security
 {

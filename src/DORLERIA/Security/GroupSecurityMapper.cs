@@ -595,7 +595,7 @@ namespace DORLERIA.Security {
     }
 
     private bool IsGroupAdministrator(GroupCertificateEntry certificate) {
-      return GroupRoleNumber.ADMINISTRATOR <= certificate.Role;
+      return SharingRole.Administrator <= certificate.Role;
     }
 
     #endregion

@@ -14,7 +14,7 @@ namespace DORLERIA.Security
     /// <summary>
     /// Certificate request record for DIGID P4671 certificate authority client.
     /// </summary>
-    public class P4671CertificateRequest : Stateful.StatefulObject
+    public class P4671CertificateRequest : Common.Stateful.StatefulObject
     {
         //  Requesting user presented access token.
         //  - The credentials with CN name must exist and match the user requested CN.

@@ -142,7 +142,7 @@ namespace DORLERIA.Security
                 ? new List<X509Certificate2>()
                 : entry.Certificates;
 
-            Trace(Verbose, result.Any() ? LogSeverity.Debug : LogSeverity.Error,
+            Trace(Verbose, result.Any() ? LogSeverity.debug : LogSeverity.error,
                 $"R5124-06: PFX cache {dn.Format(false).Quote()} found {result.Count()} certificate(s):", result.ToDebugString());
 
             return result;

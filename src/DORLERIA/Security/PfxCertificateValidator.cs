@@ -421,7 +421,7 @@ namespace DORLERIA.Security
         /// </summary>
         public bool ShouldAccept(DORLERIACertificateUsage purpose, X509Certificate2 certificate, X509Chain chain = null, SslPolicyErrors sslPolicyErrors = SslPolicyErrors.None)
         {
-            if (purpose == DORLERIACertificateUsage.None)
+            if (purpose == DORLERIACertificateUsage.Unspecified)
             {
                 throw new ArgumentException("E5030-08: purpose specification required.");
             }

@@ -339,7 +339,7 @@ namespace DORLERIA.Security
                 // The validator cache returns one entry per certificate set. AssociateCredential
                 // calls CreateCredential only when the entry has no credential yet, so repeated
                 // opens of the same chain share one context.
-                PfxCertificateCacheEntry certset = this.Validator.GetCertificateEntry(argcerts);
+                ICertificateEntry certset = this.Validator.GetCertificateEntry(argcerts);
                 cred = certset.AssociateCredential(this.CreateCredential);
             }
             catch (Exception e)

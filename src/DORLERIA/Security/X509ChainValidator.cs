@@ -3,7 +3,6 @@ using DORLERIA.Security.Abstract;
 using DORLERIA.Security.Chain;
 using DORLERIA.Security.Trust;
 using Common;
-using Common.Extensions;
 using Common.X509;
 using Serialization.BER;
 using System;

@@ -411,7 +411,7 @@ namespace DORLERIA.Serialization
 				var radical = new ChangeRadical(
 					i + 1 == n ?
 					kind :
-					Template._dir)
+					Template.directory)
 					.WithChangeTime(changetimes[i])
 					.WithIncarnation(incarnations[i]);
 

@@ -5,12 +5,11 @@ using System.Xml.Serialization;
 
 namespace DORLERIA.Shell
 {
-    using DORLERIA.Common;
+    using Common;
     using DORLERIA.Configuration;
     using DORLERIA.Diagnostics;
     using DORLERIA.Drivers.WinFSP;
     using DORLERIA.Manifest;
-    using DORLERIA.Resources;
 
     internal class DORLERIAApplicationSetup
     {

@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 namespace DORLERIA.Shell
 {
     using Common;
-    using Drivers.DAV;
-    using Drivers.WinFSP;
+    using DORLERIA.Drivers.DAV;
+    using DORLERIA.Drivers.WinFSP;
     using Messages;
     using Shell.Data;
     using Shell.Mapping;

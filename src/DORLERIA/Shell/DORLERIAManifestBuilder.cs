@@ -3,7 +3,6 @@ using DORLERIA.Configuration;
 using DORLERIA.Content;
 using DORLERIA.Converters;
 using DORLERIA.Diagnostics;
-using DORLERIA.Encodings;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
@@ -873,7 +872,7 @@ public class DORLERIAManifestBuilder : IPublicationSource
 
 	/// <summary>
 	/// An existing manifest file wins over Kind; Kind is used only to create a new template when no
-	/// file is found, and INVALID with no file is an error.
+	/// file is found, and Unspecified with no file is an error.
 	/// </summary>
 	private IPublicationManifestTemplate CreateTemplate()
 	{
@@ -895,7 +894,7 @@ public class DORLERIAManifestBuilder : IPublicationSource
 				ShowValidation,
 				"M4507-10: using manifest " + _manifestoriginaldigest.To20String() + " from file " + mf.Quote() + ".");
 		}
-		else if (Kind != ManifestKind.INVALID)
+		else if (Kind != ManifestKind.Unspecified)
 		{
 			result = XmlManifestFactory.Create(Kind);
 
@@ -1552,7 +1551,7 @@ public class DORLERIAManifestBuilder : IPublicationSource
 		// The stream stays open so the content can still be read when the change-set is written.
 		future.AddElement(ChangeSetFactory.File(
 			"manifest.xml", 
-			new AdHocStreamContent(output, leaveopen: true)));
+			new AdHocStreamContent(output, owner: false)));
 
 		// (2) new include files (but not from underlying working directory)
 

@@ -5,21 +5,15 @@ using System.Threading.Tasks;
 using Common;
 using Common.Stateful;
 using Security.Context;
-using DORLERIA.Concepts;
 using DORLERIA.Manifest;
 using DORLERIA.Interfaces;
 using DORLERIA.Exceptions;
-using DORLERIA.Appliance;
 using DORLERIA.Changes;
 using DORLERIA.Repositories;
 using DORLERIA.Streams;
-using DORLERIA.IPS;
-using DORLERIA.IPS.ZMTP;
 using DORLERIA.Messages.Data;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
-using DORLERIA.Security.X509;
-using DORLERIA.Utilities.Search;
 using DORLERIA.Security;
 using DORLERIA.Extensions;
 
@@ -94,8 +88,8 @@ namespace DORLERIA.Shell
             Trace(true,LogSeverity.highlight, "M4973-11: posting manager publish:", builder.ToDebugString());
             ((IServiceProvider)Collections).TryGetService<IPublicationManager>(out var fallback);
             result.PublicationResults = await DORLERIAPublisher.Publish(
-                builder: builder, cancellationtoken: null, callback: null,
-                actor: actor, fallback: fallback);
+                source: builder,
+                signer: actor, pubman: fallback);
             // Publishing has already happened here, so a manifest that cannot be saved only
             // produces a warning and the result is still returned.
             if (builder.CanManifestBeSaved)

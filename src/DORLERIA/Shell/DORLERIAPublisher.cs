@@ -19,10 +19,8 @@ using DORLERIA.Publications.Data;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
-using DORLERIA.Storage;
 using DORLERIA.Streams;
 using DORLERIA.Validation;
-using Security.Cryptography;
 using Security.Context;
 
 namespace DORLERIA.Shell
@@ -157,7 +155,7 @@ namespace DORLERIA.Shell
         {
             var security = ValidateSecurity(source);
 
-            SearchResult result;
+            PublicationSearchResult result;
             var repocontext = ValidateRepositoryAccessContext(security);
             var tobedetached = source.Publications.ToList() as IEnumerable<PublicationResult>;
             if (enablesearch)

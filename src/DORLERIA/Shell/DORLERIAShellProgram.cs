@@ -25,8 +25,6 @@ using BRIVOTEC.Security;
 using DRATAVEL.Diagnostics;
 using DRATAVEL.Network;
 using DRATAVEL.Security;
-using DRATAVEL.TrustNetwork;
-using Identifiers;
 using MIF.Diagnostics;
 using Security;
 using Security.Context;
@@ -34,16 +32,11 @@ using Security.Interfaces.Passwords;
 using Security.P4363;
 using SQL2DB;
 using SQL2DB.Interop;
-using DORLERIA.Applications;
 using DORLERIA.Collections;
 using DORLERIA.Configuration;
-using DORLERIA.Configuration.Abstract;
 using DORLERIA.Diagnostics;
-using DORLERIA.Downlinks;
 using DORLERIA.FileSystems;
 using DORLERIA.Management;
-using DORLERIA.Model;
-using DORLERIA.Network.Logical;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
 using DORLERIA.Security.Abstract;
@@ -896,7 +889,9 @@ namespace DORLERIA.Shell
 
                 try
                 {
-                    ConfigurationHelper.ApplyTo(ConfigurationHelper.LoadAppSettings(ConfigurationFile), csp);
+                    var document = new DRATAVEL.Configuration.ConfigurationDocument();
+                    document.Load(ConfigurationFile);
+                    DRATAVEL.Configuration.ConfigurationHelper.Apply(csp, document.AppSettings);
                 }
                 catch (Exception e)
                 {

@@ -296,8 +296,7 @@ namespace DORLERIA.Shell
                 location = (30 < location.Length) ? location.Substring(0, 30) : location;
                 switch( mtr.MountState)
                 {
-                    case MountState.Loading:
-                    case MountState.Loaded:
+                    case MountState.Mounting:
                     case MountState.Mounted:
                         details = mtr.MountPath ;
                         break;

@@ -368,7 +368,7 @@ namespace DORLERIA.Streams
                     long location = this.WB.Position = this.WB.Length;
                     this.WB.Write(e.Buffer, e.Offset, count);
 
-                    StaticSegment segment = new(buffer: this.WB, location, length: count, Data.SegmentFormat.Content);
+                    StaticSegment segment = new(basestream: this.WB, location, length: count, Data.SegmentFormat.Content);
                     // This write may cover earlier segments; the map decides what remains visible
                     // at each offset.
                     this.SegmentMap.Write(offset: this._position, length: count, baseoffset: 0, segment);
@@ -591,10 +591,10 @@ namespace DORLERIA.Streams
 
         protected virtual RepositoryReadContext CreateRepositoryContext()
         {
-            RepositoryReadContext result = new(description: this.ToString());
+            RepositoryReadContext result = new(label: this.ToString());
             return result
-                .WithRepositoryBindings(bindings: this.BindingSourceLocator)
-                .WithRepositoryBindings(bindings: this.BindingSourceGiven);
+                .WithRepositoryBindings(bs: this.BindingSourceLocator)
+                .WithRepositoryBindings(bs: this.BindingSourceGiven);
         }
 
         private void SetPosition(long value)

@@ -134,7 +134,7 @@ namespace DORLERIA.Streams
             IStreamLocator nested;
             using (DORLERIAStream stream = new(map: segments))
             {
-                nested = new LocatorSerializer().Deserialize(input: stream);
+                nested = new LocatorSerializer().Deserialize(source: stream);
             }
             this.PopulateLocator(nested, nestinglevel + 1);
         }
@@ -174,7 +174,7 @@ namespace DORLERIA.Streams
             IStreamLocator nested;
             using (DORLERIAStream stream = new(map: segments))
             {
-                nested = new LocatorSerializer().Deserialize(input: stream);
+                nested = new LocatorSerializer().Deserialize(source: stream);
             }
             return this.EnumeratorRepositoryStreams(segments: nested.Segments, nestinglevel + 1);
         }

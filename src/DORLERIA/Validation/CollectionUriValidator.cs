@@ -1,7 +1,5 @@
 using System;
 
-using DORLERIA.IO;
-
 namespace DORLERIA.Validation
 {
     public static class CollectionUriValidator

@@ -4,7 +4,6 @@ using System.Linq;
 
 using Common;
 using Common.Collections;
-using Common.Runtime;
 
 namespace DORLERIA.Validation
 {

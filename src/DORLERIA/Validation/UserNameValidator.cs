@@ -3,10 +3,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 using Common;
-using Common.Runtime;
 
 using DORLERIA.Exceptions;
-using DORLERIA.Runtime;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 

@@ -293,7 +293,7 @@ namespace DORLERIA.Collections.Abstract
             }
             else
             {
-                this.Warning(footnote: "M4525-09: dispose in processing ignored.");
+                this.Warning(true, "M4525-09: dispose in processing ignored.");
             }
 
             rv = rv ?? Task.FromResult(0);
@@ -316,7 +316,7 @@ namespace DORLERIA.Collections.Abstract
             }
             else
             {
-                this.Warning(footnote: "M4525-09: dispose in processing ignored.");
+                this.Warning(true, "M4525-09: dispose in processing ignored.");
             }
         }
 

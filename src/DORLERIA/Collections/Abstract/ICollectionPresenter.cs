@@ -1,17 +1,10 @@
-using Server;
-using Server.UIModel;
-using Server.UIModel.Agency;
 using DORLERIA.FileSystems;
 using DORLERIA.Messages;
-using DORLERIA.Push;
 using DORLERIA.Security;
 using System;
-using DORLERIA.Threading;
 using System.Collections.Concurrent;
 using Security.Context;
 using DORLERIA.Manifest;
-using DORLERIA.Publications.Anchor;
-using DORLERIA.Logging;
 using DORLERIA.Publications;
 using System.Dynamic;
 using DORLERIA.Publications.Data;
@@ -20,8 +13,6 @@ using DORLERIA.Collections.Data;
 using DORLERIA.Collections.Inventory;
 using DORLERIA.Changes;
 using DORLERIA;
-using DORLERIA.Changes.Abstract;
-using DORLERIA.Changes.Basic;
 using DORLERIA.Collections.Abstract;
 
 namespace DORLERIA.Collections.Abstract {

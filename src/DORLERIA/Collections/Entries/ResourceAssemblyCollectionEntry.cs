@@ -56,7 +56,7 @@ namespace DORLERIA.Collections.Entries
             if(stream != null)
             {
                 // The content takes ownership of the stream, so disposing the change closes it.
-                rc = ChangeSetFactory.File(rname, new AdHocStreamContent(stream, takeownership: true));
+                rc = ChangeSetFactory.File(rname, new AdHocStreamContent(stream, owner: true));
             }
 
             ///----------------------------

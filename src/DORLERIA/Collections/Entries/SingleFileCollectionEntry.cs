@@ -7,6 +7,7 @@ using Common;
 using DORLERIA.FileSystems;
 using DORLERIA.Collections.Abstract;
 using DORLERIA.Content;
+using DORLERIA.Changes;
 
 namespace DORLERIA.Collections.Entries
 {
@@ -36,7 +37,7 @@ namespace DORLERIA.Collections.Entries
         {
             var rc = ChangeSetFactory.CreateChangeSet();
             var fileName = URI.Segments.Last();
-            IStreamContent stream = new AdHocStreamContent(File.OpenRead(LocalPath), takeownership: true);
+            IStreamContent stream = new AdHocStreamContent(File.OpenRead(LocalPath), owner: true);
 
             var c = ChangeSetFactory.File(fileName, stream);
 

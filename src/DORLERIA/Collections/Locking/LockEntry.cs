@@ -177,7 +177,7 @@ namespace DORLERIA.Collections.Locking
 		private void TraceLock (string prefix,LockHandle next)
 		{
 			if (ShowLocks)
-				Log.Create(next.IsExclusive ? LogSeverity.Critical : LogSeverity.Warning)
+				Log.Create(next.IsExclusive ? LogSeverity.error : LogSeverity.warning)
 					.WithHeader("M4325-02: LOCK " + prefix + " <" + next.Token + "> " + Path.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + " (" + (next.IsExclusive ? "exclusive" : "shared") + ").")
 					.Submit();
 		}

@@ -137,7 +137,7 @@ namespace DORLERIA.Collections.Locking
 		{
 			lock (SyncRoot)
 			{
-				if (State == LockState.Entered)
+				if (State == LockState.Initial)
 				{
 					SetState(LockState.Waiting);
 				}
@@ -147,13 +147,13 @@ namespace DORLERIA.Collections.Locking
 		}
 
 		/// <summary>
-		/// Only Entered or Waiting handles are signalled, so late grants or cancels after release
+		/// Only Initial or Waiting handles are signalled, so late grants or cancels after release
 		/// are ignored.
 		/// </summary>
 		public void Signal(bool active)
 		{
 			lock (SyncRoot)
-				if (State == LockState.Waiting || State == LockState.Entered)
+				if (State == LockState.Waiting || State == LockState.Initial)
 				{
 					if (active)
 					{

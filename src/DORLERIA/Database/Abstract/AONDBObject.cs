@@ -89,12 +89,12 @@ namespace DORLERIA.Database.Abstract
         /// <summary>
         /// Logging happens when the caller asks, when ShowSP is on, or whenever an error is passed,
         /// so failures are logged even with tracing off; errors log at error severity, others at
-        /// trace3.
+        /// debug.
         /// </summary>
         protected void TraceSP(Boolean condition, DbCommandContext db, Exception error = null, String suffix = null)
         {
             if (condition || ShowSP || error != null)
-                Log.Create(error==null?LogSeverity.trace3:LogSeverity.error).WithHeader("[{0,-30}] {1}", this, $"M4186-15: DORLERIA call {db.Command.CommandText.SQLIDQuote()}{(suffix==null?null:" "+suffix)}:").WithData(db.ToDebugString()).WithExceptionData(error).Submit();
+                Log.Create(error==null?LogSeverity.debug:LogSeverity.error).WithHeader("[{0,-30}] {1}", this, $"M4186-15: DORLERIA call {db.Command.CommandText.SQLIDQuote()}{(suffix==null?null:" "+suffix)}:").WithData(db.ToDebugString()).WithExceptionData(error).Submit();
         }
 
         /// <summary>

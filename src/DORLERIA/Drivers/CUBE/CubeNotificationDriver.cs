@@ -16,7 +16,6 @@ using System.Xml.XPath;
 using Security.Context;
 using Newtonsoft.Json;
 using DRATAVEL;
-using DRATAVEL.Bundles;
 using DRATAVEL.Data;
 using DRATAVEL.Network;
 using DRATAVEL.Security;

@@ -15,8 +15,6 @@ using System.Xml.XPath;
 using Security.Context;
 using Newtonsoft.Json;
 using DRATAVEL;
-using DRATAVEL.Bundles;
-using DRATAVEL.Client;
 using DRATAVEL.Data;
 using DRATAVEL.Network;
 using DRATAVEL.Security;
@@ -73,7 +71,7 @@ namespace DORLERIA.Drivers.CUBE
                     {
                         Fetch = chunksize,
                         ContentType = ContentType,
-                        Direction = Forward ? QueryDirection.FORWARD : QueryDirection.REVERSE,
+                        Direction = Forward ? QueryDirection.Forward : QueryDirection.Backward,
                         After = After,
                         Before = Before
                     }

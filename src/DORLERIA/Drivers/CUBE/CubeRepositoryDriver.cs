@@ -1,14 +1,10 @@
 using DORLERIA.Converters;
-using DORLERIA.Drivers.DORLERIA;
 using DORLERIA.Drivers.CUBE.Converters;
 using DORLERIA.Drivers.CUBE.Data;
-using DORLERIA.Drivers.CUBE.Exceptions;
-using DORLERIA.Drivers.CUBE.Security;
 using DORLERIA.Exceptions;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Exceptions;
 using DRATAVEL.Data;
 using DRATAVEL.Network;
 using Common;
@@ -27,7 +23,6 @@ using DORLERIA.Diagnostics;
 using System.Collections.Generic;
 using Security.Context;
 using DORLERIA.Drivers.CUBE.Abstract;
-using DORLERIA.Exceptions.Rollback;
 using DORLERIA.Publications;
 using DRATAVEL.Security;
 using DRATAVEL;
@@ -66,12 +61,12 @@ namespace DORLERIA.Drivers.CUBE
 		
 		/// <summary>
 		/// Returns what the communication monitor reports; callers use it to gate their own warning
-		/// or recovery messages. A null error reports Resumed, a non-null one reports Failed.
+		/// or recovery messages. A null error reports Success, a non-null one reports ConnectionFailed.
 		/// </summary>
 		private bool ReportNetworkStatus(Exception error = null) =>
 			Communication.Monitoring.CommunicationMonitor.Report((error == null)? 
-				Communication.Monitoring.CommunicationMonitorEventCode.Resumed 
-					: Communication.Monitoring.CommunicationMonitorEventCode.Failed, "cube", Location, Security?.UserName, error);
+				Communication.Monitoring.CommunicationMonitorEventCode.Success 
+					: Communication.Monitoring.CommunicationMonitorEventCode.ConnectionFailed, "cube", Location, Security?.UserName, error);
 
 		/// <summary>
 		/// Rejects a null or empty list or any null anchor before attaching, so no ATTACH is sent
@@ -405,9 +400,9 @@ namespace DORLERIA.Drivers.CUBE
 
 				signaturevalid = ValidateSignature(sigdat, signer);
 
-				// An invalid signature is mapped to NotFound rather than Failed; Failed is
+				// An invalid signature is mapped to NotPresent rather than Failed; Failed is
 				// reserved for exceptions.
-				result.Disposition = signaturevalid ? SignatureDisposition.Verified : SignatureDisposition.NotFound;
+				result.Disposition = signaturevalid ? SignatureDisposition.Valid : SignatureDisposition.NotPresent;
 			}
 			catch (Exception error)
 			{

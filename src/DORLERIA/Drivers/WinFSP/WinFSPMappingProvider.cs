@@ -15,7 +15,7 @@ class WinFSPMappingProvider : IDriveMappingProvider
     /// </summary>
     public async Task<object> Connect(IWorkspace workspace, DriveMappingParameters parameters)
     {
-        var manager = new WinFSPServiceManager(workspace);
+        var manager = new WinFSPServiceManager((ICollectionManager)workspace);
         manager.DriveLetter = parameters.MountPoint;
         manager.ShareName = parameters.ShareName;
         await manager.Start();

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System;
 
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams;
 using DORLERIA.Changes;
 using DORLERIA.Content;
-using DORLERIA.Querying;
 using DORLERIA.Replication.Data;
-using DORLERIA.Streams.Local;
 using DORLERIA.Diagnostics;
 using DORLERIA.Streams.Data;
 

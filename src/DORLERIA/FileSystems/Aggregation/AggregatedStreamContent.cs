@@ -3,17 +3,15 @@ using System.Collections.Concurrent;
 using System.IO;
 using System;
 
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Content;
 using DORLERIA.Interfaces;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Local;
 using DORLERIA.Streams.Data;
 using DORLERIA.Diagnostics;
 using DORLERIA.Streams.Segments;
 using DORLERIA.Messages;
-using DORLERIA.Messages.Model;
 
 namespace DORLERIA.FileSystems.Aggregation
 {

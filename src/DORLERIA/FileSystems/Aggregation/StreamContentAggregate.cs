@@ -13,11 +13,9 @@ using DORLERIA.Interfaces;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Data;
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Diagnostics;
-using DORLERIA.Streams.Local;
 using DORLERIA.Streams.Segments;
-using DORLERIA.Streams.Data.Model;
 
 namespace DORLERIA.FileSystems.Aggregation
 {

@@ -1,20 +1,12 @@
 using DORLERIA.Changes;
 using DORLERIA.Exceptions;
-using DORLERIA.Namespaces.Operations;
-using DORLERIA.Parsing;
-using DORLERIA.Providers;
-using DORLERIA.Providers.Delivery;
-using DORLERIA.Providers.RepositoryHandling;
-using DORLERIA.Scanning;
 using DORLERIA.Streams;
 using Common;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Diagnostics;
-using DORLERIA.Namespaces.Normalization;
 using DORLERIA.Interfaces;
-using DORLERIA.Namespaces.Caching;
 
 namespace DORLERIA.Namespaces.Implementation;
 

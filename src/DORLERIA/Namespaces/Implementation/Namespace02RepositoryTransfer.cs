@@ -1,6 +1,5 @@
 using DORLERIA.Exceptions;
 using DORLERIA.Interfaces;
-using DORLERIA.Namespaces.Operations;
 using DORLERIA.Streams;
 using Common;
 using System;

@@ -1,10 +1,6 @@
 using DORLERIA.Changes;
 using DORLERIA.Exceptions;
-using DORLERIA.Scanning;
 using Common;
-using DORLERIA.Mutations;
-using DORLERIA.Keys;
-using DORLERIA.Providers;
 
 namespace DORLERIA.Namespaces.Implementation;
 

@@ -2,7 +2,6 @@
 
 using DORLERIA.Extensions;
 using DORLERIA.Repositories;
-using DORLERIA.Repositories.Assertions;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Caching;
 using Common;

@@ -1,7 +1,6 @@
 #region Using directives
 
 using DORLERIA.Manifest;
-using DORLERIA.Repositories.Assertions;
 using DORLERIA.Validation;
 using Common;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DORLERIA.Streams.IO;
 using static Common.DigestFormatter;
-using static Common.DateTimeFormatExtensions;
 using Common;
 
 namespace DORLERIA.Replication.Data

@@ -52,15 +52,12 @@ using
 using
 
 	DORLERIA.Repositories.Data;
-using
-
-	DORLERIA.Repositories.Extended;
 
 using
 
 	static
 
-	DORLERIA.Replication.IO.GroupCertificateSupplier;
+	DORLERIA.Replication.GroupCertificateSupplier;
 using
 
 	DORLERIA.Exceptions;

@@ -5,7 +5,6 @@ using DORLERIA.Publications.Data;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using Common;
-using Common.Contracts;
 using Security.Context;
 using System.Collections;
 

@@ -1,5 +1,4 @@
 using DORLERIA.Changes;
-using Security.Credentials;
 
 namespace DORLERIA.Security.Data
 {

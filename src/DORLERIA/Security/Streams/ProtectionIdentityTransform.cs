@@ -1,5 +1,4 @@
 using Common;
-using Common.Extensions;
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;

@@ -42,8 +42,8 @@ namespace DORLERIA.Security.Trust
         {
             TrustRelation relation = info.Relation;
 
-            // Information with relation None has no pivot and is rejected.
-            return relation != TrustRelation.None ?
+            // Information with relation Unspecified has no pivot and is rejected.
+            return relation != TrustRelation.Unspecified ?
                         GetPivot(relation).Add(info) : throw new ArgumentException();
         }
 

@@ -1,6 +1,5 @@
 using Common;
 using Common.Stateful;
-using DORLERIA.Gateway;
 using DORLERIA.Shell.Abstract;
 
 namespace DORLERIA.Shell.Data

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace DORLERIA.Shell.Data
 {
-    using Security.Context;
+    using global::Security.Context;
 
     /// <summary>
     /// Snapshot of a logged-in user, its repositories and its default flag.

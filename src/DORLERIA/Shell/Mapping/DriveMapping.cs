@@ -2,18 +2,15 @@ using System.Threading.Tasks;
 
 using Common;
 using Common.Stateful;
-using Common.Memory;
 
 using DORLERIA.Shell.Data;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Collections;
 using DORLERIA.Exceptions;
 using System;
-using Common.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using DORLERIA.Shell.Mapping;
-using DORLERIA.Shell.Framework;
 
 namespace DORLERIA.Shell.Mapping
 {

@@ -6,12 +6,8 @@ using DORLERIA.Shell.Attributes;
 using Common;
 using Common.Collections;
 using DORLERIA.FileSystems;
-using Common.Debug;
 using DORLERIA.Extensions;
 using DORLERIA.Streams.IO.Contexts;
-using static DORLERIA.Streams.StreamContentFunctions;
-using DORLERIA.Changes.MarkFormat;
-using static DORLERIA.Shell.Instructions.InstructionFunctions;
 using Security.Streams;
 using static DORLERIA.Shell.Data.ChecksumFormat;
 

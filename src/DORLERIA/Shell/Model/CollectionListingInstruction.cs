@@ -3,10 +3,8 @@ using Common;
 using System.Runtime;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Collections;
-using DORLERIA.Shell.Text;
 using DORLERIA.Collections.Data;
 using DORLERIA.Interfaces;
-using static DORLERIA.Shell.Instructions.InstructionFunctions;
 
 namespace DORLERIA.Shell.Model;
 

@@ -3,7 +3,6 @@ using Common;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Interfaces;
 using DORLERIA.Collections;
-using DORLERIA.WorkContexts.Abstract;
 
 namespace DORLERIA.Shell.Model;
 

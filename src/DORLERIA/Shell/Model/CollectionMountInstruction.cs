@@ -5,11 +5,8 @@ using DORLERIA.Shell.Abstract;
 using DORLERIA.Collections.Data;
 using DORLERIA.FileSystems;
 using DORLERIA.Repositories;
-using DORLERIA.Collections.Families;
 using DORLERIA.Interfaces;
-using Common.Debug;
 using DORLERIA.Collections;
-using DORLERIA.Shell.Instructions;
 
 namespace DORLERIA.Shell.Model;
 

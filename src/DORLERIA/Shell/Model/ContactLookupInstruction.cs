@@ -10,14 +10,11 @@ using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
-using DORLERIA.Paths;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Repositories;
-using DORLERIA.Security.Context;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
-using DORLERIA.Security.Operations;
 using DORLERIA.Shell.Data;
 
 namespace DORLERIA.Shell.Model

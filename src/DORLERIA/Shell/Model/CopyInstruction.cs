@@ -3,7 +3,6 @@ using DORLERIA.Collections;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
-using DORLERIA.Paths;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
 using Common;
@@ -14,7 +13,6 @@ using System.Linq;
 using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
-using DORLERIA.Security.Operations;
 
 namespace DORLERIA.Shell.Model
 {

@@ -7,18 +7,14 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Common;
 using DORLERIA.Changes;
-using anf_archive_manager.Manager;
 using DORLERIA.Collections;
 using DORLERIA.FileSystems;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
-using DORLERIA.Collections.Producers;
 using DORLERIA.Manifest;
-using DORLERIA.Paths;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using SQL2DB.BlockDevices;
-using DORLERIA.Security.Context;
 using DORLERIA.Interfaces;
 
 namespace DORLERIA.Shell.Model

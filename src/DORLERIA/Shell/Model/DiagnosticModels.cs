@@ -9,10 +9,8 @@ using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
-using SQL2DB.Access;
 using Common.Statistics;
 using DORLERIA.Extensions;
-using Common.Text;
 
 namespace DORLERIA.Shell.Model
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Common;
 using DORLERIA.Shell.Abstract;
-using DORLERIA.Paths;
 using DORLERIA.Shell.Attributes;
 
 namespace DORLERIA.Shell.Model

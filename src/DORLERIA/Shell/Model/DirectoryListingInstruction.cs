@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Common;
 using DORLERIA.Changes;
-using DORLERIA.Paths;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
 using DORLERIA.Extensions;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Common;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
-using DORLERIA.Collections.Producers;
 using DORLERIA.Shell.Data;
 
 namespace DORLERIA.Shell.Model

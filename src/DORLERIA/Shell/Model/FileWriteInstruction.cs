@@ -1,11 +1,9 @@
-using DORLERIA.Paths;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
 using Common;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using DORLERIA.FileSystems.Operations;
 
 namespace DORLERIA.Shell.Model
 {

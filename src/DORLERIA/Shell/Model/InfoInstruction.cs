@@ -89,7 +89,7 @@ namespace DORLERIA.Shell.Model
             if (!path.IsLocal)
             {
                 // Only repository paths open a collection; local paths leave CollectionURI null.
-                collection = ic.Collections.OpenCollection(path.Segments, readonlyrequest: true);
+                collection = ic.Collections.OpenCollection(path.Segments, ancestor: true);
             }
 
             var entry = new InfoRecord();
@@ -144,7 +144,7 @@ namespace DORLERIA.Shell.Model
 
             if (!path.IsLocal)
             {
-                collection = ic.Collections.OpenCollection(path.Segments, readonlyrequest: true);
+                collection = ic.Collections.OpenCollection(path.Segments, ancestor: true);
             }
 
             var change = projector.Stats(pathname);                 

@@ -438,11 +438,11 @@ public class PublishInstruction : InstructionModelAsync
             {
             ic.Print( "M4513-18: concealing " + mbuilder.Kind.ToString().Quote() + " ...", LogSeverity.unspecified );
 
-            await DORLERIAPublisher.Recall( mbuilder, resolver: null, conceal: true );
+            await DORLERIAPublisher.Recall( mbuilder, resolver: null );
             }
         else if( Action == "query" )
             {
-            PublicationResult[] result = await DORLERIAPublisher.Query( mbuilder, resolver: null, attachmentAuth: null );
+            PublicationResult[] result = await DORLERIAPublisher.Query( mbuilder, resolver: null );
 
             ic.PrintPublicationResults( result );
             }
@@ -498,7 +498,7 @@ public class PublishInstruction : InstructionModelAsync
         IRepositoryMonitor repmon = ic.Collections.Repositories;
         // All repository status queries run at once, and one combined exception lists every
         // unwritable location.
-        IEnumerable< RepositoryMonitorStatus > unwritable = ( await Task.WhenAll( repositories.Select( r => repmon.GetMonitorStatus( r, agent: null, force: false ) ) ) ).Where( m => ! IsRepositoryWritable( m ) );
+        IEnumerable< RepositoryMonitorStatus > unwritable = ( await Task.WhenAll( repositories.Select( r => repmon.GetMonitorStatus( r, security: null, nocache: false ) ) ) ).Where( m => ! IsRepositoryWritable( m ) );
 
         if( unwritable.Any() ) throw new RepositoryAccessException( "E4951-13: repository write access denied: " + unwritable.Select( r => r.Location ).ToSeparatorList() );
         }
@@ -631,9 +631,9 @@ public class PublishInstruction : InstructionModelAsync
         
         mbuilder.WithRepositories( repositories );
 
-        // Catalog repositories are resolved without force or authority, so the builder's
-        // publishers set may hold fewer entries than CatalogRepositories.
-        IEnumerable< IRepositoryLocator > publishers = ic.GetRepositories( this.CatalogRepositories, force: false, authority: false );
+        // With no catalog repositories given, the publishers are the default repository, if
+        // there is one.
+        IEnumerable< IRepositoryLocator > publishers = ic.GetRepositories( this.CatalogRepositories );
         mbuilder.WithPublishers( publishers );
         }
     private async Task PublishWork( IInstructionContext ic, DORLERIAManifestBuilder mbuilder )
@@ -772,7 +772,7 @@ public class PublishInstruction : InstructionModelAsync
         }
     private ISecurityContext EnsureAuthor( IInstructionContext ic )
         {
-        ISecurityContext author = ic.GetSecurity( Author, force: false );
+        ISecurityContext author = ic.GetSecurity( Author );
         if( author == null ) throw new ArgumentException( "E4515-20: publication author required." );
 
         return author;

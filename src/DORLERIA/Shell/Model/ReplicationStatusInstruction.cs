@@ -8,7 +8,6 @@ namespace DORLERIA.Shell.Model
 {
     using DORLERIA.Collections;
     using DORLERIA.Shell.Abstract;
-    using DORLERIA.Shell.Extensions;
 
     using Common;
 

@@ -7,7 +7,6 @@ using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
 using DORLERIA.Validation;
 using Common;
-using Common.Text;
 using Security;
 using Security.Interfaces.Passwords;
 

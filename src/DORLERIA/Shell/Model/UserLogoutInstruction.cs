@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using Common.Memory;
-
 using DORLERIA.Collections;
 using DORLERIA.Shell.Attributes;
 using DORLERIA.Shell.Data;
@@ -57,7 +55,7 @@ namespace DORLERIA.Shell.Model
 
             // The default security is cleared after the workspace closes, so closing still runs
             // under the user's context.
-            ic.SetSecurity( null );
+            ic.SetSecurity( (ISecurityContext)null );
         }
 
 

@@ -3,18 +3,14 @@ using DORLERIA.Shell.Abstract;
 using Common;
 using DORLERIA.Shell.Attributes;
 using System.Collections.Generic;
-using Common.Net.Http;
 using System;
 using DORLERIA.Shell.Data;
 using Microsoft.Win32;
 using System.Net.Http;
-using Common.Extensions;
-using Common.Network;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Reflection;
 using DORLERIA.Security;
-using DORLERIA.Shell.Framework;
 
 namespace DORLERIA.Shell.Model
 {

@@ -2,12 +2,10 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Common;
-using Security.Cryptography;
 using DORLERIA.Diagnostics;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.IO;
 using DORLERIA.Repositories;
-using DORLERIA.Streams.Encoding;
 
 namespace DORLERIA.Streams.Abstract
 {

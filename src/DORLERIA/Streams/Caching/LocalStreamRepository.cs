@@ -9,9 +9,7 @@ using System.Threading.Tasks;
 using Security.Streams;
 using Common;
 using DORLERIA.Streams.Data;
-using DORLERIA.Presistence;
 using DORLERIA.Repositories;
-using DORLERIA.Streams.Agent;
 
 namespace DORLERIA.Streams.Caching
 {

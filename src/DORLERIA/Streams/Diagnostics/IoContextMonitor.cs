@@ -45,7 +45,7 @@ namespace DORLERIA.Streams.Diagnostics
         void ReportWork(IoContext context, IoContextStatusCode status, Exception error)
         {
             if (Verbose)
-                Log.Create(context.IsTop ? LogSeverity.ActionTraceType : LogSeverity.Debug)
+                Log.Create(context.IsTop ? LogSeverity.debug : LogSeverity.debug)
                     .WithHeader("M4316-01: I/O context " + ("[" + context + "]").PadRight(60) + " status [" + status + "].")
                     .WithStackTrace().Submit();
 

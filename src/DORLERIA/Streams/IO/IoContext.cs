@@ -102,9 +102,9 @@ public abstract class IoContext : IDisposable
 				// Restores the previous context; disposing out of nesting order or on another
 				// thread would leave the wrong current context.
 				_current.Value = _previous;
-				// A top context with tasks still pending is reported Suspended; TaskReport reports
+				// A top context with tasks still pending is reported Disposed; TaskReport reports
 				// Completed later.
-				IoContextMonitor.Report(this,_tasks.Count == 0 ? IoContextStatusCode.Completed : IoContextStatusCode.Suspended);
+				IoContextMonitor.Report(this,_tasks.Count == 0 ? IoContextStatusCode.Completed : IoContextStatusCode.Disposed);
 			}
 		}
 	}
@@ -206,7 +206,7 @@ public abstract class IoContext : IDisposable
 		}
 		if(Verbose)
 		{
-			Log.Create(result.Repositories.Count == 0 ? LogSeverity.Conditional : LogSeverity.Debug)
+			Log.Create(result.Repositories.Count == 0 ? LogSeverity.debug : LogSeverity.debug)
 				.WithHeader("M4313-57: stream " + streamkey.To20String() + " context [" + this + "] download found "
 					+ result.Repositories.Count + " locations:")
 				.WithFormattedData(result)

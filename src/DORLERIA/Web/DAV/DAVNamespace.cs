@@ -5,7 +5,6 @@ using DORLERIA.Interfaces;
 using DORLERIA.Namespaces;
 using Common;
 using Communication.Client.DAV.Data;
-using Communication.Stubs;
 using System;
 using System.IO;
 using System.Linq;

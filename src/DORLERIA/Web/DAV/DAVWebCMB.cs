@@ -15,7 +15,6 @@ using DORLERIA.Diagnostics;
 using DORLERIA.Extensions;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
-using DORLERIA.Metadata;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Transformations;
 using DORLERIA.Repositories;

@@ -84,7 +84,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
         {
             if (Verbose)
             {
-                Common.LogSeverity severity = Exclusive ? Common.LogSeverity.lock_exclusive : Common.LogSeverity.lock_shared;                
+                Common.LogSeverity severity = Exclusive ? Common.LogSeverity.debug : Common.LogSeverity.debug;                
                 Common.Log.Create(severity)
                     .WithHeader("M4610-04: CDLM " + message + " " + Common.DigestFormatter.To20String(AnchorKey))
                     .Submit();

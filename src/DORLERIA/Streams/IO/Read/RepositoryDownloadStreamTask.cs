@@ -5,7 +5,6 @@ using DORLERIA.Diagnostics;
 using DORLERIA.Exceptions;
 using DORLERIA.Repositories;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Compiler.Serializers;
 using DORLERIA.Streams.Segments;
 
 using Common;

@@ -1,5 +1,6 @@
 using System;
 using DORLERIA.Streams.Segments;
+using DORLERIA.Streams.Abstract;
 
 using ArgumentNullException = System.ArgumentNullException;
 

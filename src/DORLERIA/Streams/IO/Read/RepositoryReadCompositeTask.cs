@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
-using DORLERIA.Data;
 using DORLERIA.Repositories;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Caching;

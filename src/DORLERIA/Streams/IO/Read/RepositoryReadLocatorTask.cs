@@ -6,6 +6,7 @@ using DORLERIA.Streams.Caching;
 using DORLERIA.Streams.IO.Contexts;
 using DORLERIA.Streams.Segments;
 using DORLERIA.Streams.Data;
+using DORLERIA.Streams.Abstract;
 
 using Common;
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using DORLERIA.Streams.Segments;
+using DORLERIA.Streams.Abstract;
 
 namespace DORLERIA.Streams.IO.Read
 {

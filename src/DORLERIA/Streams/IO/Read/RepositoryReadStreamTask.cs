@@ -197,7 +197,7 @@ namespace DORLERIA.Streams.IO.Read
                    cascade = ProtectStream = ProtectorFactory.Open(cascade, Segment.Protection, range);
                 }
 
-                if (Compression != CompressionMethod.NONE)
+                if (Compression != CompressionMethod.None)
                 {
                     // Decompression sits on top of decryption, reversing the order used when
                     // writing.

@@ -225,7 +225,7 @@ namespace DORLERIA.Streams.IO.Write
             // bytes stored on disk (StreamKey).
             cascade = DestinationDigestStream = new SHA256DigestWriteStream(cascade);
 
-            if (Protection.Method != ProtectionMethod.NONE)
+            if (Protection.Method != ProtectionMethod.None)
             {
                 ProtectionParameters parameters = CreateProtection(contentkey);
                 // The content digest goes into the protection parameters, so protected output
@@ -233,7 +233,7 @@ namespace DORLERIA.Streams.IO.Write
                 cascade = ProtectStream = ProtectorFactory.Open(cascade, parameters, null);
             }
 
-            if (Compression != CompressionMethod.NONE)
+            if (Compression != CompressionMethod.None)
             {
                 cascade = CompressStream = CreateCompressStream(Compression, cascade);
             }
@@ -252,7 +252,7 @@ namespace DORLERIA.Streams.IO.Write
                 FileOffset = Section.Offset,
                 FileLength = Section.Length,
                 Compression = Compression,
-                Protection = (Protection == null) ? ProtectionMethod.NONE : Protection.Method,
+                Protection = (Protection == null) ? ProtectionMethod.None : Protection.Method,
                 Format = Format,
             };
 

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 
-using DORLERIA.Threading;
-
 namespace DORLERIA.Web.DAV.Abstract
 {
     /// <summary>
