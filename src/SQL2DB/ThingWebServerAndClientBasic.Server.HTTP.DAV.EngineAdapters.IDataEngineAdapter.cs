@@ -6,7 +6,6 @@ using SQL2DB.LogicalSchema;
 using SQL2DB.Interfaces;
 using SQL2DB.Language;
 using SQL2DB.DataSchema;
-using SQL2DB.Records.Bsonized;
 
 namespace SQL2DB
 {

@@ -5,18 +5,11 @@ using SQL2DB.LogicalSchema;
 using SQL2DB.Interfaces;
 using Common;
 using SQL2DB.Parser;
-using SQL2DB.IO;
 using System.Collections.Concurrent;
-using Common.Files;
-using Common.Tasks;
 using SQL2DB.Records;
 using SQL2DB.DataSchema;
 using Common.Tokenization;
-using Common.Extensions;
-using SQL2DB.Records.Bsonized;
-using Platform.IO;
 using SQL2DB.Language;
-using SQL2DB.BlockDevices.BasicIO;
 
 namespace SQL2DB
 {

@@ -1,6 +1,6 @@
 using System;
 
-using Common.Files;
+using Common;
 using SQL2DB.Language;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Interfaces;

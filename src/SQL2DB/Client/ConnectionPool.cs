@@ -1,5 +1,5 @@
 using System;
-using SQL2DB.Security.P4363;
+using Security.P4363;
 using SQL2DB.BlockDevices;
 using System.Text;
 using System.Linq;

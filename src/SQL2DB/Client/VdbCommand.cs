@@ -376,7 +376,7 @@ namespace SQL2DB.Client
                     // Only the first 49 characters go into the header; the full text goes in the
                     // data.
                     header = (49 < header.Length) ? header.Substring(0, 49) : header;
-                    Log.Create(islengthy ? LogSeverity.warning : LogSeverity.diagnostic)
+                    Log.Create(islengthy ? LogSeverity.warning : LogSeverity.debug)
                         .WithHeader("W2134-09: VDB catalog {2} command {0,-50} took {1:0.000000}s",
                             header, report.Watch.Elapsed.TotalSeconds,
                             ((Statement as IInProcessDataEngineAdapter)?.CatalogName))

@@ -6,7 +6,6 @@ using System.Linq;
 
 using Common;
 
-using SQL2DB.Abstract;
 using SQL2DB.Records;
 using SQL2DB.LogicalSchema;
 using SQL2DB.PhysicalSchema;
@@ -16,6 +15,7 @@ using SQL2DB.Language.Schemas;
 using SQL2DB.Language.Procedures;
 using SQL2DB.Interfaces;
 using SQL2DB.Configuration;
+using SQL2DB.DataSchema;
 
 
 namespace SQL2DB.CodeGeneration
@@ -350,11 +350,11 @@ namespace SQL2DB.CodeGeneration
 
 				o.Append(string.Format("\"{0}\"", column.Name).PadRight(30));
 				o.AppendFormat(", {0,3}", column.ColumnId);
-                var x = field.Column.IsNullable ? (int)RecordFieldFlags.Nullable : 0;
+                var x = field.Column.IsNullable ? (int)DB_FIELD_DESC_FLAGS.DbFieldOptional : 0;
                 // Takes the first column name that matches, so duplicate names all get the first
                 // one's sort order.
                 if (colnames.Where(n => n.MatchName(field.Name)).First().Order == SortOrder.Descending)
-                    x |= (int)RecordFieldFlags.Descending;
+                    x |= (int)DB_FIELD_DESC_FLAGS.DbFieldDescending;
                 o.AppendFormat(", {0}", x);
 				var dt = column.DataType;
                 String s;
@@ -407,8 +407,8 @@ namespace SQL2DB.CodeGeneration
 				identitycolumn = table.IdentityColumnID;
 			o.Append(", " + identitycolumn.ToString());
 			var flags = 0;
-			if (table.HasIdentity) flags = flags | ((int)(TableDescriptorFlags.HasIdentity));
-			if (table.HasImageData) flags = flags | ((int)(TableDescriptorFlags.HasImageData));
+			if (table.HasIdentity) flags = flags | ((int)(DB_TABLE_FLAGS.TableHasIdentity));
+			if (table.HasImageData) flags = flags | ((int)(DB_TABLE_FLAGS.TableHasImageData));
 			o.Append(", " + flags.ToString());
 
 			EmitCode("{ " + o + " },");

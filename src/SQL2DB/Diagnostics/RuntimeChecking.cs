@@ -1,4 +1,4 @@
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Exceptions;
 
 namespace SQL2DB.Diagnostics;

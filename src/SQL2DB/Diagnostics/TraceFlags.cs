@@ -1,11 +1,6 @@
-using SQL2DB.Base;
 using SQL2DB.Diagnostics;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Op;
-using SQL2DB.Op.Name;
-using SQL2DB.Op.Procedure;
-using SQL2DB.Op.Syntax;
-using SQL2DB.Op.Table;
 
 namespace SQL2DB.Diagnostics;
 

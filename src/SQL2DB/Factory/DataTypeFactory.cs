@@ -20,6 +20,7 @@ namespace SQL2DB.Factory
 
         public static IDataType BIT { get; }
         public static IDataType INT { get; }
+        public static IDataType UNDEFINED { get; }
 
         static DataTypeFactory()
         {
@@ -43,6 +44,7 @@ namespace SQL2DB.Factory
 
             BIT = new BIT();
             INT = new INT();
+            UNDEFINED = new UndefinedDataType();
         }
 
         public static DataType Create(string typename)
@@ -72,8 +74,8 @@ namespace SQL2DB.Factory
         {
             DataType dt;
 
-            // UNDEFINED is handled apart because it has no entry in the id map.
-            if (dbtypeid == DataTypeIdentifier.UNDEFINED)
+            // Undefined is handled apart because it has no entry in the id map.
+            if (dbtypeid == DataTypeIdentifier.Undefined)
             {
                 dt = new UndefinedDataType();
             }

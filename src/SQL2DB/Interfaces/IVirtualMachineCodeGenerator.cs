@@ -1,22 +1,11 @@
 using SQL2DB;
 using SQL2DB.Op;
 using SQL2DB.Op.Aggregate;
-using SQL2DB.Op.Binary;
-using SQL2DB.Op.Branch;
-using SQL2DB.Op.Call;
 using SQL2DB.Op.Cursor;
-using SQL2DB.Op.Cursor.Abstract;
 using SQL2DB.Op.Load;
-using SQL2DB.Op.Load.Abstract;
-using SQL2DB.Op.Procedure;
 using SQL2DB.Op.Record;
-using SQL2DB.Op.RowCount;
 using SQL2DB.Op.Schema;
 using SQL2DB.Op.Spooler;
-using SQL2DB.Op.Unary;
-using SQL2DB.Op.Variable;
-using SQL2DB.Op.Variable.Abstract;
-using SQL2DB.Op.Work;
 using SQL2DB.Interop;
 
 namespace SQL2DB.Interfaces

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 using SQL2DB.BlockDevices;
 
 using SQL2DB.Records;
-using SQL2DB.Records.Bsonized;
-using Common.Extensions;
+using Common;
 using SQL2DB.LogicalSchema;
 
 namespace SQL2DB.Interfaces

@@ -1,4 +1,4 @@
-using Common.Extensions;
+using Common;
 using SQL2DB.BlockDevices;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Records;

@@ -6,7 +6,6 @@ using SQL2DB.Exceptions;
 using SQL2DB.Language.Queries;
 using SQL2DB.Parser;
 using SQL2DB.PhysicalSchema;
-using SQL2DB.LogicalSchema.Types;
 using SQL2DB.Op.Load;
 using SQL2DB.Factory;
 using SQL2DB.CodeGeneration;

@@ -1,6 +1,5 @@
-using Common.Trace;
+using Common;
 using SQL2DB.Extensions;
-using SQL2DB.Instructions.DSC.Value;
 using SQL2DB.Interfaces;
 using SQL2DB.Language.Abstract;
 using SQL2DB.Language.Queries;

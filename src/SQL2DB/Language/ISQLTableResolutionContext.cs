@@ -1,4 +1,3 @@
-using QP.VisualTree;
 using SQL2DB.Language.Abstract;
 using SQL2DB.LogicalSchema;
 

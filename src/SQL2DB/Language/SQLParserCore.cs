@@ -1,8 +1,7 @@
 using Common;
-using Common.Trace;
-using SQL2DB.Contract;
 using SQL2DB.Diagnostics;
 using SQL2DB.Exceptions;
+using SQL2DB.Interfaces;
 using SQL2DB.Language;
 using SQL2DB.Language.Abstract;
 using SQL2DB.Language.Procedures;
@@ -12,6 +11,7 @@ using SQL2DB.Language.Statements.Flow;
 using SQL2DB.Language.Syntax;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Op.Load;
+using SQL2DB.Parser;
 using SQL2DB.PhysicalSchema;
 using SQL2DB.Tokens;
 using System;

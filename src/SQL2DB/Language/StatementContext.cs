@@ -600,14 +600,15 @@ namespace SQL2DB.Language
         }
 
         /// <summary>
-        /// Cursors may not be used while a bucket map is active and the cursor's alias is in the
-        /// spool stage.
+        /// Cursors of read (SELECT) aliases may not be used while a bucket map is active: in the
+        /// spool stage their values come from the spooler, and only the statement's target table
+        /// (delete, update, insert) is still reached through its cursor.
         /// </summary>
         void CheckCursorAccess(CursorOperation cop)
         {
             if (BucketMap != null)
             {
-                if (cop.Cursor.Alias.Action == PartitionFunction.Spool)
+                if (cop.Cursor.Alias.Action == TableAction.SELECT)
                 {
                     throw new Exception("R4210-05: attempt to use cursor in spooler stage.");
                 }

@@ -1,5 +1,4 @@
 using Common;
-using QP.VisualTree;
 
 namespace SQL2DB.LogicalSchema
 {

@@ -1,4 +1,3 @@
-using QP.VisualTree;
 using SQL2DB.PhysicalSchema;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using QP.VisualTree;
 using SQL2DB.Language.Abstract;
 
 namespace SQL2DB.LogicalSchema

@@ -1,4 +1,3 @@
-using QP.VisualTree;
 
 namespace SQL2DB.LogicalSchema
 {

@@ -1,4 +1,3 @@
-using SQL2DB.Emitter;
 using SQL2DB.Interfaces;
 using SQL2DB.Language;
 using SQL2DB.LogicalSchema;

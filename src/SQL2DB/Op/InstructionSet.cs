@@ -13,7 +13,7 @@ namespace SQL2DB.Op
             yield return typeof(Statements.TraceControl);
             yield return typeof(Statements.StatementCompleted);
             yield return typeof(Schema.SchemaData);
-            yield return typeof(Statements.RaiseError);
+            yield return typeof(Errors.RaiseError);
             yield return typeof(Catalog.CatalogOpen);
             yield return typeof(Statements.Warning);
         }

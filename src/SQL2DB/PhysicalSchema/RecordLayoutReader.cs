@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using Common;
+using SQL2DB.DataTypes.Abstract;
 using SQL2DB.Diagnostics;
 using SQL2DB.Extensions;
 using SQL2DB.Factory;

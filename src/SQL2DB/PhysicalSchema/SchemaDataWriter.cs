@@ -4,8 +4,6 @@ using Common.Tokenization;
 using SQL2DB.DataSchema;
 using SQL2DB.Diagnostics;
 using SQL2DB.Language;
-using SQL2DB.Language.DDL;
-using SQL2DB.Language.Values;
 using SQL2DB.LogicalSchema;
 
 namespace SQL2DB.PhysicalSchema

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Diagnostics;
 using SQL2DB.Language;
 using SQL2DB.Language.Abstract;

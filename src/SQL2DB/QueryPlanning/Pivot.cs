@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.LogicalSchema;
 
 namespace SQL2DB.QueryPlanning;

@@ -41,7 +41,7 @@ public abstract class BoundArgument : SearchArgumentKind
         CursorDirection needed = order != tofit ? CursorDirection.Reverse : CursorDirection.Forward;
         switch (already)
         {
-            case CursorDirection.Any:
+            case CursorDirection.AnyDirection:
                 break;
             default:
                 // Once an earlier argument has fixed a direction, a conflicting one returns false

@@ -8,18 +8,15 @@ using System.Linq;
 using System.Text;
 using Common;
 using Common.Data;
-using Common.Files;
 using Common.Logging;
 using SQL2DB.BlockDevices;
 using SQL2DB.BlockDevices.Abstract;
 using SQL2DB.BlockDevices.Data;
 using SQL2DB.Bootstrap;
 using SQL2DB.Client;
-using SQL2DB.Codelets.Interpretation;
 using SQL2DB.Diagnostics;
 using SQL2DB.Interfaces;
 using SQL2DB.Interop;
-using SQL2DB.ProcessEngine;
 using Tools.Build;
 
 namespace SQL2DB.Shell

@@ -6,7 +6,6 @@ using System.Linq;
 using SQL2DB.Interfaces;
 using SQL2DB.Language.Queries.Aggregates;
 using SQL2DB.LogicalSchema.Operators;
-using SQL2DB.Data;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Language.Converters;
 using Common;

@@ -196,7 +196,7 @@ namespace Tools.Build
         private CCompiler ChooseCompiler()
         {
             CCompiler compiler;
-            if (UseProduct == CCompilerProduct.Unspecified)
+            if (UseProduct == CCompilerProduct.Generic)
             {
                 if (Environment.OSVersion.Platform == PlatformID.Unix)
                     compiler = CCompiler.Create(CCompilerProduct.GCC);

@@ -1,6 +1,5 @@
 using System.Threading;
 using SQL2DB.BlockDevices.Data;
-using SQL2DB.DBIO;
 
 
 namespace SQL2DB.BlockDevices.Abstract

@@ -1,6 +1,5 @@
 using System;
 using SQL2DB.BlockDevices.Abstract;
-using SQL2DB.DBIO;
 
 
 namespace SQL2DB.BlockDevices.Data
@@ -21,7 +20,7 @@ namespace SQL2DB.BlockDevices.Data
 
     public long LBALimit => LBA + Length;
 
-    public override BlockType Type => BlockType.FileData;
+    public override Abstract.BlockType Type => Abstract.BlockType.FileData;
 
     /// <summary>
     /// Length of this block when written to an external file.

@@ -12,7 +12,7 @@ namespace SQL2DB.BlockDevices.Data
 
     public DeviceKind Characteristic;
 
-    public override BlockType Type => BlockType.FileHeader;
+    public override Abstract.BlockType Type => Abstract.BlockType.FileHeader;
 
 
     public FileHeader()

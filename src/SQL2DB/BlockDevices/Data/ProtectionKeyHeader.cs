@@ -19,7 +19,7 @@ namespace SQL2DB.BlockDevices.Data
 
     public string KeyIdentifier;
 
-    public override BlockType Type => BlockType.ProtectionKey;
+    public override Abstract.BlockType Type => Abstract.BlockType.ProtectionKey;
 
 
     public ProtectionKeyHeader()

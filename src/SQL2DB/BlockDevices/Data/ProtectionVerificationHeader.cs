@@ -14,7 +14,7 @@ namespace SQL2DB.BlockDevices.Data
 
     public byte[] Data;
 
-    public override BlockType Type => BlockType.ProtectionVerifier;
+    public override Abstract.BlockType Type => Abstract.BlockType.ProtectionVerifier;
 
     public override string ToString()
     {

@@ -7,7 +7,7 @@ namespace SQL2DB.BlockDevices.Data
   internal class StartingBlock : Abstract.BlockHeader
   {
 
-    public override BlockType Type => BlockType.StartingBlock;
+    public override Abstract.BlockType Type => Abstract.BlockType.StartingBlock;
 
     public StartingBlock()
     {

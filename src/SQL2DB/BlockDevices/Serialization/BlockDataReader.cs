@@ -21,7 +21,7 @@ namespace SQL2DB.BlockDevices.Serialization
 
       //  BLOCKHEADERFIXED
 
-      var type = (BlockType)ReadByte();
+      var type = (Abstract.BlockType)ReadByte();
       var flags = ReadByte();
       var length = ReadUInt16();
 
@@ -29,12 +29,12 @@ namespace SQL2DB.BlockDevices.Serialization
 
       switch (type)
       {
-        case BlockType.StartingBlock: block = ReadStartingBlock(); break;
-        case BlockType.ProtectionKey: block = ReadProtectionKey(); break;
-        case BlockType.ProtectionVerifier: block = ReadProtectionVerify(); break;
+        case Abstract.BlockType.StartingBlock: block = ReadStartingBlock(); break;
+        case Abstract.BlockType.ProtectionKey: block = ReadProtectionKey(); break;
+        case Abstract.BlockType.ProtectionVerifier: block = ReadProtectionVerify(); break;
 
-        case BlockType.FileHeader: block = ReadFileHeader(flags); break;
-        case BlockType.FileData: block = ReadFileData(flags); break;
+        case Abstract.BlockType.FileHeader: block = ReadFileHeader(flags); break;
+        case Abstract.BlockType.FileData: block = ReadFileData(flags); break;
 
         default: throw new NotSupportedException($"E4193-08: block type {type} was not supported at position {position} in [{BaseStream}].");
       }

@@ -667,7 +667,7 @@ namespace SQL2DB.CodeGeneration.VM
 
             foreach (PhysicalSchema.FunctionIdentifier item in Enum.GetValues(typeof(PhysicalSchema.FunctionIdentifier)))
             {
-                if ((int)item < (int)FunctionIdentifier.BeginBuiltInResultSets)
+                if ((int)item < (int)FunctionIdentifier.UseCallVar)
                 {
                     EmitCode($"DB_STATUS Vm{item.ToString()}(VM_ICTX c);");
                 }
@@ -702,8 +702,8 @@ namespace SQL2DB.CodeGeneration.VM
 
             foreach (PhysicalSchema.FunctionIdentifier item in System.Enum.GetValues(typeof(PhysicalSchema.FunctionIdentifier)))
             {
-                // NONE is excluded and falls to the default case, DB_E_FUNCTION_UNDEFINED.
-                if (item != FunctionIdentifier.NONE && (int)item < (int)FunctionIdentifier.BeginBuiltInResultSets)
+                // Undefined is excluded and falls to the default case, DB_E_FUNCTION_UNDEFINED.
+                if (item != FunctionIdentifier.Undefined && (int)item < (int)FunctionIdentifier.UseCallVar)
                 {
                     // CHECK must assign Status; the __finally block raises any nonzero Status on
                     // the context, including the undefined-function default.
@@ -748,9 +748,9 @@ namespace SQL2DB.CodeGeneration.VM
 
             foreach (PhysicalSchema.FunctionIdentifier item in System.Enum.GetValues(typeof(PhysicalSchema.FunctionIdentifier)))
             {
-                // The comparison is strict, so BeginBuiltInResultSets gets no case here. It is
+                // The comparison is strict, so UseCallVar gets no case here. It is
                 // also excluded from VmCall, yet a prototype for it is still declared.
-                if (item != FunctionIdentifier.NONE && (int)FunctionIdentifier.BeginBuiltInResultSets < (int)item)
+                if (item != FunctionIdentifier.Undefined && (int)FunctionIdentifier.UseCallVar < (int)item)
                 {
                     EmitCode($"case VM_BuiltInFunction_{item.ToString()}: CHECK(Vm{item.ToString()}(c, ins)); break;");
                 }

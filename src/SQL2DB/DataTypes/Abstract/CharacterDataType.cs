@@ -2,7 +2,6 @@ using System;
 
 using SQL2DB.Language;
 using SQL2DB.PhysicalSchema;
-using SQL2DB.Language.Expressions;
 
 
 namespace SQL2DB.DataTypes.Abstract

@@ -1,5 +1,4 @@
 using SQL2DB.Language;
-using SQL2DB.Language.Values;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Op.Load;
 using SQL2DB.PhysicalSchema;

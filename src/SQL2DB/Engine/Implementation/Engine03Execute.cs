@@ -9,10 +9,10 @@ using SQL2DB.Op;
 using SQL2DB.Op.Schema;
 using SQL2DB.Interop;
 using SQL2DB.Interfaces;
+using SQL2DB.Exceptions;
 using SQL2DB.LogicalSchema;
 using SQL2DB.PhysicalSchema;
 
-using IH = SQL2DB.Interop.InteropHelper;
 
 using Common;
 
@@ -239,7 +239,7 @@ namespace SQL2DB.Engine.Implementation
       return new ExecuteEvent(command, lc, isinternal, releaselc, schemaread);
     }
 
-    protected ExecuteEvent CreateExecuteEvent(object command, EngineExecuteOptions options)
+    protected ExecuteEvent CreateExecuteEvent(object command, EngineExecuteOptions options = null)
     {
       return new ExecuteEvent(command, options);
     }
@@ -305,7 +305,7 @@ namespace SQL2DB.Engine.Implementation
         if (ShowExecute)
         {
           Log
-            .Create(errorex != null ? LogSeverity.Error : LogSeverity.Information)
+            .Create(errorex != null ? LogSeverity.error : LogSeverity.information)
             .WithHeader("[{0,-30}] {1}", this, $"M4222-23: command [{e.Command}] {(errorex != null ? $"failed: {errorex.Message}" : "succeeded.")}")
             .WithData((e.Command as IDataEngineCodelet)?.Listing)
             .WithData(e.Command is Instruction[] ? ((Instruction[]) e.Command).ToSeparatorList("\n") : null)

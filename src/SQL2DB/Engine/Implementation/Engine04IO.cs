@@ -13,7 +13,6 @@ using SQL2DB.Exceptions;
 using SQL2DB.Interfaces;
 using SQL2DB.PhysicalSchema;
 
-using IH = SQL2DB.Interop.InteropHelper;
 
 using Common;
 using SQL2DB.LogicalSchema;

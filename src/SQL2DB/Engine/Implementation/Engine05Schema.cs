@@ -18,7 +18,6 @@ using SQL2DB.LogicalSchema;
 using SQL2DB.PhysicalSchema;
 
 using Common;
-using SQL2DB.Schema;
 
 namespace SQL2DB.Engine.Implementation
 {

@@ -1,6 +1,5 @@
 using System.Reflection.Metadata;
-using SQL2DB.Base;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Diagnostics;
 using SQL2DB.Interfaces;
 

@@ -1,13 +1,10 @@
 using System;
-using SQL2DB.Base;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Diagnostics;
 using SQL2DB.Exceptions;
 using SQL2DB.Interfaces;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Op;
-using SQL2DB.Op.Procedure;
-using SQL2DB.Op.Syntax;
 
 namespace SQL2DB.Engine.Implementation;
 

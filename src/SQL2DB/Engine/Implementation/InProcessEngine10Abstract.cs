@@ -1,9 +1,8 @@
 using System;
 using System.Net.Sockets;
-using SQL2DB.Base;
 using SQL2DB.BlockDevices;
 using SQL2DB.BlockDevices.Data;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Diagnostics;
 using SQL2DB.Exceptions;
 using SQL2DB.Interfaces;

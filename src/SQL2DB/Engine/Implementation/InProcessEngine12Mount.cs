@@ -1,5 +1,4 @@
-using SQL2DB.Base;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Op.Schema;
 
 namespace SQL2DB.Engine.Implementation;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using SQL2DB.Base;
 using SQL2DB.DataTypes;
 using SQL2DB.Exceptions;
 using SQL2DB.Interop;

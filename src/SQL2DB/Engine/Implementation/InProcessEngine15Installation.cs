@@ -1,5 +1,4 @@
 using System;
-using SQL2DB.Base;
 
 namespace SQL2DB.Engine.Implementation;
 

@@ -1,3 +1,5 @@
+using Common;
+
 namespace SQL2DB.Engine.Implementation;
 
 /// <summary>

@@ -20,5 +20,11 @@ namespace SQL2DB.Language.Constraints
 		public ForeignKeyConstraint(string name)
 			: base(name)
 		{ }
+
+		/// <summary>
+		/// Foreign keys build no index of their own (the table ignores them), so the leaf holds only
+		/// the constraint's columns.
+		/// </summary>
+		public override IEnumerable<IColumnName> LeafColumns => Columns;
 	}
 }

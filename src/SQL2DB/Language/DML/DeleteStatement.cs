@@ -1,7 +1,6 @@
 using SQL2DB.Extensions;
 using SQL2DB.Interfaces;
 using SQL2DB.Language.Abstract;
-using SQL2DB.Language.Code;
 using SQL2DB.Language.Queries;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.LogicalSchema;

@@ -2,8 +2,8 @@ using System.Linq;
 
 using SQL2DB.Exceptions;
 using SQL2DB.Extensions;
-using SQL2DB.Language.Code;
 using SQL2DB.Language.Statements.Abstract;
+using SQL2DB.Language.Queries;
 using SQL2DB.LogicalSchema;
 using SQL2DB.QueryPlanning;
 using SQL2DB.QueryPlanning.Plans;

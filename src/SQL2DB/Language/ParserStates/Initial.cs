@@ -8,16 +8,12 @@ using SQL2DB.Tokens;
 using Op = SQL2DB.Op;
 using SQL2DB.Language.DQL;
 using SQL2DB.Op.Load;
-using Common.ASCII;
-using static SQL2DB.Diagnostics.QueryAnalyzer;
-using SQL2DB.Language.DDL.Lexicals;
 
 namespace SQL2DB.Language.ParserStates
 {
     using System.Diagnostics.Metrics;
     using SQL2DB.Diagnostics;
     using SQL2DB.LogicalSchema;
-    using SQL2DB.Op.Subscript;
 
     /// <summary>
     /// General parser state with all behaviour inherited; the type alone tells states apart.

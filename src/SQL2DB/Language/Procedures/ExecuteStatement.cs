@@ -2,7 +2,6 @@ namespace SQL2DB.Language.Procedures;
 
 using SQL2DB.Language.Abstract;
 using SQL2DB.LogicalSchema;
-using SQL2DB.Language.Exceptions;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.Op.Execute;
 using SQL2DB.Op.Variables;

@@ -65,7 +65,7 @@ namespace SQL2DB.Language.Procedures
 	//-- Procedure base
 	//-----------------------------
 
-	internal abstract class Procedure : SchemaElement, IProcedure
+	internal abstract class Procedure : SchemaElement, IProcedure, IBucketContainer, ISQLResolutionContext, ISQLTableResolutionContext, ISQLSchemaResolutionContext, ISQLProcedureResolutionContext
 	{
 		//------------------
 		//-- Member variables
@@ -106,8 +106,9 @@ namespace SQL2DB.Language.Procedures
 			_locks = new Lazy<ILockRequest[]>(() => ValidateLocks()?.ToArray());
 		}
 
-		public Procedure(ISQLResolutionContext parent, IQualifiedName procname, int id = -1) : this(procname.TableName)
+		public Procedure(ISQLResolutionContext parent, IQualifiedName name, int id = -1) : this(name.TableName)
 		{
+			this.ID = id;
 			this._parentnc = parent;
 			// The return value is declared first, so parameters and locals start at stack index 1.
 			ReturnValue = AddVariable(new Variable("$RETVAL", DataTypeIdentifier.INT));
@@ -206,6 +207,11 @@ namespace SQL2DB.Language.Procedures
 		public void RegisterLocks(IEnumerable<ILockRequest> arguments)
 		{
 			_requestedlocks.AddRange(arguments);
+		}
+
+		public void RegisterLocks(ILockRequest argument)
+		{
+			_requestedlocks.Add(argument);
 		}
 
 		private IEnumerable<ILockRequest> ValidateLocks()

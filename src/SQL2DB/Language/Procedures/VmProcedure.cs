@@ -11,7 +11,6 @@ using SQL2DB.LogicalSchema;
 using SQL2DB.Parser;
 using SQL2DB.PhysicalSchema;
 using SQL2DB.Records;
-using SQL2DB.Tracing;
 namespace SQL2DB.Language.Procedures
 {
 	//------------------------------------------------------------------------------------------------

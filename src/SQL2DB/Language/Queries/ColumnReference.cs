@@ -1,4 +1,5 @@
 using SQL2DB.Language.Abstract;
+using SQL2DB.Extensions;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Tokens;
 

@@ -1,6 +1,6 @@
 namespace SQL2DB.Language.Queries;
 
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Diagnostics;
 using SQL2DB.LogicalSchema;
 using SQL2DB.LogicalSchema.Operators;

@@ -1,7 +1,7 @@
 namespace SQL2DB.Language.Queries;
 
 using SQL2DB.LogicalSchema;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Language.Abstract;
 using SQL2DB.Language.Expressions;
 using SQL2DB.Language.Procedures;

@@ -1,12 +1,12 @@
 namespace SQL2DB.Language.Queries;
 
-using SQL2DB.Common;
+using Common;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Language.Abstract;
 using SQL2DB.Diagnostics;
 using SQL2DB.Exceptions;
+using SQL2DB.Extensions;
 using SQL2DB.QueryPlanning;
-using SQL2DB.Language.Expressions;
 using SQL2DB.Language.Procedures;
 using SQL2DB.PhysicalSchema;
 

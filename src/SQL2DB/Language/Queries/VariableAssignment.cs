@@ -2,9 +2,8 @@ namespace SQL2DB.Language.Queries;
 
 using SQL2DB.Diagnostics;
 using SQL2DB.LogicalSchema;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Language.Abstract;
-using SQL2DB.Op.Expressions;
 using SQL2DB.Language.Procedures;
 using SQL2DB.Op.Variables;
 using SQL2DB.Op.Stack;

@@ -11,7 +11,6 @@ using SQL2DB.Language.Queries.Conditions;
 using SQL2DB.Language.Relations.Abstract;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.LogicalSchema;
-using SQL2DB.LogicalSchema.Tables;
 using SQL2DB.Op.Stack;
 using SQL2DB.Op.Variables;
 using SQL2DB.QueryPlanning;

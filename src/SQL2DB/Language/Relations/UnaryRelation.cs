@@ -1,10 +1,10 @@
 using System.Linq;
 using SQL2DB.Language.Abstract;
+using SQL2DB.Extensions;
 using SQL2DB.Language.Queries.Conditions;
 using SQL2DB.Language.Relations.Abstract;
 using SQL2DB.LogicalSchema;
 using SQL2DB.LogicalSchema.Operators;
-using SQL2DB.LogicalSchema.Tables;
 
 using SQL2DB.Op.Stack;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Common;
-using Common.Extensions;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Exceptions;
 using SQL2DB.Extensions;

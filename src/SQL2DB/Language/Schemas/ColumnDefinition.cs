@@ -1,6 +1,5 @@
 using System;
 using Common;
-using Common.Extensions;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Exceptions;
 using SQL2DB.Extensions;

@@ -11,7 +11,6 @@ using SQL2DB.Language.Constraints;
 using SQL2DB.Language.Queries;
 using SQL2DB.Extensions;
 
-using SQL2DB.SystemObjects;
 using Common;
 
 namespace SQL2DB.Language.Schemas

@@ -1,5 +1,5 @@
 using System;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Exceptions;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Factory;

@@ -1,6 +1,6 @@
 using System;
 using SQL2DB.Exceptions;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Language.ParserStates;
 using SQL2DB.Language.Schemas;

@@ -4,8 +4,8 @@ using SQL2DB.Language.Expressions;
 using SQL2DB.Language.DML;
 using SQL2DB.Language.Functions;
 using SQL2DB.Language.Queries;
+using SQL2DB.Language.Relations;
 using SQL2DB.Language.Statements.Abstract;
-using SQL2DB.Bucket;
 using SQL2DB.LogicalSchema;
 using SQL2DB.LogicalSchema.Operators;
 using SQL2DB.PhysicalSchema;
@@ -70,13 +70,13 @@ namespace SQL2DB.Language.Syntax
         /// Parses a sum of terms left to right; a single term is returned as is, with no Expression
         /// wrapper.
         /// </summary>
-        public static Bucket.Bucket Parse(ISQLParserContext reader)
+        public static Bucket Parse(ISQLParserContext reader)
         {
-            Bucket.Bucket term = null;
+            Bucket term = null;
             Operator op = new IdentityOperator();
             while (true)
             {
-                Bucket.Bucket right = ParseTerm(reader);
+                Bucket right = ParseTerm(reader);
                 // here, right could be null (example:select fn(var) r.depart depart, b.decr*a.premium fldr, b.incr*a.premium fldi from tvar a, prem b)
                 if (term == null)
                     term = right;
@@ -104,10 +104,10 @@ namespace SQL2DB.Language.Syntax
         /// <summary>
         /// Parses OR-separated AND groups; a single group comes back unwrapped.
         /// </summary>
-        public static Bucket.Bucket ParseCondition(ISQLParserContext reader)
+        public static Bucket ParseCondition(ISQLParserContext reader)
         {
-            Bucket.Bucket right;
-            Bucket.Bucket left = null;
+            Bucket right;
+            Bucket left = null;
             while (true)
             {
                 right = ParseANDCondition(reader);
@@ -125,7 +125,7 @@ namespace SQL2DB.Language.Syntax
             return left;
         }
 
-        public static Bucket.Bucket ParseFunctionCall(Token identifier, ISQLParserContext reader)
+        public static Bucket ParseFunctionCall(Token identifier, ISQLParserContext reader)
         {
             ValueList parameters = null;
             FunctionIdentifier funcId = QualifiedNameSyntax.ParseFunctionName(identifier.Value);
@@ -158,13 +158,13 @@ namespace SQL2DB.Language.Syntax
         /// Parses a product of factors; binding '*' and '/' here, below Parse, gives them priority
         /// over '+' and '-'.
         /// </summary>
-        private static Bucket.Bucket ParseTerm(ISQLParserContext reader)
+        private static Bucket ParseTerm(ISQLParserContext reader)
         {
-            Bucket.Bucket expression = null;
+            Bucket expression = null;
             Operator op = new IdentityOperator();
             while (true)
             {
-                Bucket.Bucket right = ParseFactor(reader);
+                Bucket right = ParseFactor(reader);
                 if (expression == null)
                     expression = right;
                 else
@@ -186,9 +186,9 @@ namespace SQL2DB.Language.Syntax
             return expression;
         }
 
-        private static Bucket.Bucket ParseFactor(ISQLParserContext reader)
+        private static Bucket ParseFactor(ISQLParserContext reader)
         {
-            Bucket.Bucket bucket;
+            Bucket bucket;
 
             // The order of these checks matters: COUNT is read before the generic aggregate match,
             // and a leading minus recurses into ParseFactor, so "--x" nests two negations.
@@ -231,11 +231,11 @@ namespace SQL2DB.Language.Syntax
             return bucket;
         }
 
-        private static Bucket.Bucket ParseBracketedExpression(ISQLParserContext reader)
+        private static Bucket ParseBracketedExpression(ISQLParserContext reader)
         {
             reader.ReadBracketOpen();
 
-            Bucket.Bucket expression;
+            Bucket expression;
             // Inside brackets, SELECT begins a scalar subquery; anything else is a grouped
             // expression kept as a BracketedExpression node.
             if (reader.Read(typeof(SELECT)))
@@ -261,7 +261,7 @@ namespace SQL2DB.Language.Syntax
             return new SubQueryExpression(query);
         }
 
-        private static Bucket.Bucket ParseCase(ISQLParserContext reader)
+        private static Bucket ParseCase(ISQLParserContext reader)
         {
             reader.Read(typeof(CASE));
 
@@ -310,7 +310,7 @@ namespace SQL2DB.Language.Syntax
             return result;
         }
 
-        private static Bucket.Bucket ParseCount(ISQLParserContext reader)
+        private static Bucket ParseCount(ISQLParserContext reader)
         {
             reader.ReadBracketOpen();
             // Only COUNT(*) is accepted here; COUNT(expr) fails.
@@ -322,7 +322,7 @@ namespace SQL2DB.Language.Syntax
             return new Language.Queries.Aggregates.CountFunction();
         }
 
-        private static Bucket.Bucket ParseAggregateFunction(ISQLParserContext reader)
+        private static Bucket ParseAggregateFunction(ISQLParserContext reader)
         {
             Token token = reader.Current;
             var aggr = token as IAggregateFunctionName;
@@ -344,10 +344,10 @@ namespace SQL2DB.Language.Syntax
         /// <summary>
         /// and = relation ('AND' relation)*
         /// </summary>
-        private static Bucket.Bucket ParseANDCondition(ISQLParserContext reader, int level = 0)
+        private static Bucket ParseANDCondition(ISQLParserContext reader, int level = 0)
         {
-            Bucket.Bucket right;
-            Bucket.Bucket left = null;
+            Bucket right;
+            Bucket left = null;
             while (true)
             {
                 right = ParseRelation(reader);
@@ -368,13 +368,13 @@ namespace SQL2DB.Language.Syntax
         /// <summary>
         /// Creates R-condition bucket by adding aditional relational condition into L-condition (if it exists).
         /// </summary>
-        private static Bucket.Bucket CreateCondition(Bucket.Bucket left, Bucket.Bucket right, Operator op)
+        private static Bucket CreateCondition(Bucket left, Bucket right, Operator op)
         {
             RuntimeChecking.Check(right != null);
             RuntimeChecking.Check(op is LogicalOperator);
             RuntimeChecking.Check(op is BinaryOperator);
 
-            Bucket.Bucket newVersion;
+            Bucket newVersion;
 
             if (left == null)
                 newVersion = right;
@@ -390,18 +390,18 @@ namespace SQL2DB.Language.Syntax
                     newVersion = left;
                 }
                 else if (op is LogicalANDOperator)
-                    newVersion = new Language.Queries.Conditions.AllCondition(new Bucket.Bucket[] { left, right });
+                    newVersion = new Language.Queries.Conditions.AllCondition(new Bucket[] { left, right });
                 else if (op is LogicalOROperator)
-                    newVersion = new Language.Queries.Conditions.AnyCondition(new Bucket.Bucket[] { left, right });
+                    newVersion = new Language.Queries.Conditions.AnyCondition(new Bucket[] { left, right });
                 else
                     throw new ParserException("E4211-01: expected logical operator, found " + op + ".");
             }
             return newVersion;
         }
 
-        private static Bucket.Bucket ParseRelation(ISQLParserContext reader)
+        private static Bucket ParseRelation(ISQLParserContext reader)
         {
-            Bucket.Bucket condition;
+            Bucket condition;
             // A bracket opens a nested condition. This means "(a+b) > c" is parsed as a condition,
             // not as an expression.
             if (reader.Read<BracketOpen>())
@@ -411,7 +411,7 @@ namespace SQL2DB.Language.Syntax
             }
             else
             {
-                Bucket.Bucket left = reader.ParseExpression();
+                Bucket left = reader.ParseExpression();
 
                 // if the result of expression turned out to be a relation we must return it immediately
                 if (left is Language.Relations.Abstract.Relation)
@@ -425,17 +425,17 @@ namespace SQL2DB.Language.Syntax
                     condition = new InRelation(left, ParseSubQuery(reader, new Language.ParserStates.InSubQuery()));
                 else if (reader.Read<LIKE>())
                 {
-                    Bucket.Bucket right = reader.ParseExpression();
+                    Bucket right = reader.ParseExpression();
                     condition = new Language.Relations.BinaryRelation(left, right, new LikeOperator());
                 }
                 else if (reader.Read<BETWEEN>())
                 {
-                    Bucket.Bucket right = reader.ParseExpression();
+                    Bucket right = reader.ParseExpression();
                     reader.ReadExpect<AND>();
-                    Bucket.Bucket high = reader.ParseExpression();
+                    Bucket high = reader.ParseExpression();
                     // "x BETWEEN lo AND hi" becomes x >= lo AND x <= hi. The AND is read here, so
                     // it does not end the surrounding AND list.
-                    var bucket = new Language.Queries.Conditions.AllCondition(null);
+                    var bucket = new Language.Queries.Conditions.AllCondition();
                     bucket.AddRelation(new Language.Relations.BinaryRelation(left, right, new CompareGreaterEqualOperator()));
                     bucket.AddRelation(new Language.Relations.BinaryRelation(left, high, new CompareLessEqualOperator()));
                     condition = bucket;
@@ -443,7 +443,7 @@ namespace SQL2DB.Language.Syntax
                 else if (reader.Current is IRelationOperator oper)
                 {
                     reader.Read();
-                    Bucket.Bucket right = reader.ParseExpression();
+                    Bucket right = reader.ParseExpression();
                     condition = new Language.Relations.BinaryRelation(left, right, oper.Op);
                 }
                 else

@@ -1,6 +1,5 @@
 using SQL2DB.Exceptions;
 using SQL2DB.Language.Queries.Sources;
-using SQL2DB.Bucket;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Tokens;
 
@@ -123,7 +122,7 @@ namespace SQL2DB.Language.Syntax
                     // <table-spec> <join-condition>
                     case 6:
                         rightside = ParseTable(reader);
-                        Bucket.Bucket condition;
+                        Bucket condition;
                         // A comma join is a cross join and takes no ON clause. Every other join
                         // type requires ON.
                         if (joinType != JoinType.Cross)

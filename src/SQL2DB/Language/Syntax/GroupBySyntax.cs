@@ -1,4 +1,3 @@
-using SQL2DB.Language.Expressions;
 using SQL2DB.Language.DQL;
 using SQL2DB.Tokens;
 

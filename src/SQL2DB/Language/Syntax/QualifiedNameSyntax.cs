@@ -6,7 +6,6 @@ using SQL2DB.Exceptions;
 using SQL2DB.Language.Schemas;
 using SQL2DB.Language.Expressions;
 using SQL2DB.Interfaces;
-using SQL2DB.Bucket;
 using SQL2DB.PhysicalSchema;
 using SQL2DB.Tokens;
 using SQL2DB.Language.Queries;
@@ -37,9 +36,9 @@ namespace SQL2DB.Language.Syntax
         /// Reads names joined by dots. A bracket right after a single name makes it a function
         /// call.
         /// </summary>
-        public static Bucket.Bucket ParseColumnReferenceOrFunctionCall(ISQLParserContext reader)
+        public static Bucket ParseColumnReferenceOrFunctionCall(ISQLParserContext reader)
         {
-            Bucket.Bucket bucket = null;
+            Bucket bucket = null;
             List<Token> nameList;
             int state = 0;
 

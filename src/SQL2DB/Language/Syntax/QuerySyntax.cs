@@ -113,7 +113,7 @@ namespace SQL2DB.Language.Syntax
 		{
 			// WHERE conditions are collected first and attached only if there are any, so a query
 			// without WHERE gets no empty condition.
-			AllCondition where = new(null);
+			AllCondition where = new();
 			// Clauses are read in the fixed order FROM, WHERE, GROUP, ORDER; a clause that appears
 			// out of this order is not consumed here.
 			if (reader.Read<FROM>())

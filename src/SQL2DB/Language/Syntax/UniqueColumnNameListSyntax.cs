@@ -1,4 +1,3 @@
-using SQL2DB.Language.DDL;
 using SQL2DB.Language.Queries;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Tokens;

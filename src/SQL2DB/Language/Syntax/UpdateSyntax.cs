@@ -1,6 +1,5 @@
 using SQL2DB.Exceptions;
 using SQL2DB.Language.DML;
-using SQL2DB.Language.Expressions;
 using SQL2DB.Language.ParserStates;
 using SQL2DB.Tokens;
 

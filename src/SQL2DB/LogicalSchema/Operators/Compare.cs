@@ -1,10 +1,7 @@
 using SQL2DB.LogicalSchema;
-using SQL2DB.LogicalSchema.Types;
 using SQL2DB.PhysicalSchema;
 using SQL2DB.QueryPlanning;
-using Common.Extensions;
-using Common.Type;
-using Common.Values;
+using Common;
 
 namespace SQL2DB.LogicalSchema.Operators
 {

@@ -1,4 +1,3 @@
-using SQL2DB.LogicalSchema.Types;
 using SQL2DB.PhysicalSchema;
 
 namespace SQL2DB.LogicalSchema.Operators

@@ -2,7 +2,6 @@ using SQL2DB.Op.Cursor;
 using SQL2DB.Interfaces;
 using System;
 using SQL2DB.LogicalSchema;
-using SQL2DB.HighLevelProgramming;
 
 namespace SQL2DB.Op.Abstract
 {

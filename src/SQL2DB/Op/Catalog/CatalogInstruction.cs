@@ -3,9 +3,7 @@ using SQL2DB.LogicalSchema;
 using SQL2DB.Interfaces;
 using System;
 using SQL2DB.PhysicalSchema;
-using PlatformLayer = Common.PlatformLayer;
 using SQL2DB.Factory;
-using SQL2DB.MicroCode.Interfaces;
 using SQL2DB.QueryPlanning;
 using SQL2DB.Op.Load;
 

@@ -1,5 +1,5 @@
 using System;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Op.Abstract;
 using SQL2DB.Interfaces;
 using SQL2DB.LogicalSchema;

@@ -3,7 +3,7 @@ using SQL2DB.Language;
 using SQL2DB.Op.Abstract;
 using SQL2DB.LogicalSchema;
 using SQL2DB.PhysicalSchema;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Diagnostics;
 
 namespace SQL2DB.Op.Cursor

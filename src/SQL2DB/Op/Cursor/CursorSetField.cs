@@ -1,6 +1,5 @@
 using SQL2DB.Interfaces;
 using SQL2DB.LogicalSchema;
-using SQL2DB.HighLevelProgramming;
 using SQL2DB.Parser;
 using System;
 using SQL2DB.PhysicalSchema;

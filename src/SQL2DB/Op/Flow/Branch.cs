@@ -1,6 +1,6 @@
 using SQL2DB.Language;
 using SQL2DB.Extensions;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Interfaces;
 
 namespace SQL2DB.Op.Flow

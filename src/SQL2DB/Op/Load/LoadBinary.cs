@@ -3,7 +3,7 @@ using SQL2DB.DataTypes;
 using SQL2DB.DataTypes.Abstract;
 using SQL2DB.Language;
 using SQL2DB.Extensions;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Factory;
 using SQL2DB.Interfaces;
 using SQL2DB.PhysicalSchema;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using SQL2DB.Language;
 using SQL2DB.Extensions;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Interfaces;
 
 namespace SQL2DB.Op.Load

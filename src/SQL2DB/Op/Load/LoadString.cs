@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using SQL2DB.DataTypes;
 using SQL2DB.Language;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Interfaces;
 using SQL2DB.PhysicalSchema;
 

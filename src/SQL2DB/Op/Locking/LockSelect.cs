@@ -1,4 +1,4 @@
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Interfaces;
 using SQL2DB.LogicalSchema;
 using SQL2DB.PhysicalSchema;

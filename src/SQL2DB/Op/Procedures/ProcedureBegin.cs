@@ -3,7 +3,6 @@ using SQL2DB.Factory;
 using SQL2DB.Interfaces;
 using SQL2DB.LogicalSchema;
 using SQL2DB.PhysicalSchema;
-using SQL2DB.Tokenization;
 using System;
 using System.IO;
 using System.Linq;

@@ -3,7 +3,6 @@ using System.Linq;
 using SQL2DB.Interfaces;
 using SQL2DB.Language;
 using SQL2DB.PhysicalSchema;
-using SQL2DB.DataTypes.Helper;
 
 namespace SQL2DB.Op.Record
 {

@@ -1,8 +1,7 @@
 using System;
 using System.Linq;
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Diagnostics;
-using SQL2DB.DataTypes.Helper;
 using SQL2DB.Language;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Interfaces;

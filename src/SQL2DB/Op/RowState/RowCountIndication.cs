@@ -1,6 +1,5 @@
 using SQL2DB.Interfaces;
 using SQL2DB.Op.Flow;
-using SQL2DB.Language.Emit;
 
 namespace SQL2DB.Op.RowState
 {

@@ -3,10 +3,8 @@ using SQL2DB.Op.Abstract;
 using SQL2DB.Interfaces;
 using SQL2DB.Extensions;
 using SQL2DB.Language;
-using SQL2DB.Language.DmlCommands;
 using SQL2DB.LogicalSchema;
 using SQL2DB.DataTypes.Abstract;
-using SQL2DB.DataTypes.Helper;
 using SQL2DB.PhysicalSchema;
 
 

@@ -1,5 +1,4 @@
 using Common;
-using SQL2DB.Emitter.LoadInfo;
 using SQL2DB.Interfaces;
 using SQL2DB.LogicalSchema;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using SQL2DB.Emitter;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Op.Abstract;
 

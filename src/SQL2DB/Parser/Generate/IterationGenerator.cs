@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Extensions;
 using SQL2DB.Factory;
 using SQL2DB.Language;
@@ -11,7 +11,6 @@ using SQL2DB.Language.Queries;
 using SQL2DB.Language.Queries.Conditions;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.LogicalSchema;
-using SQL2DB.LogicalSchema.LCursor;
 using SQL2DB.LogicalSchema.Operators;
 using SQL2DB.Op;
 using SQL2DB.Op.Cursor;
@@ -371,7 +370,7 @@ namespace SQL2DB.Parser.Generate
 
         protected AllCondition GenerateBoundaryCondition(Iteration entry)
         {
-            AllCondition boundary = new(null);
+            AllCondition boundary = new();
             // Collects boundary terms in search-argument order and stops after the first bound
             // argument; later arguments cannot narrow a contiguous key range.
             foreach (var argument in entry.Pivot.SearchArguments)

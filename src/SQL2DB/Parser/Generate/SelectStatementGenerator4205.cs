@@ -8,12 +8,10 @@ using SQL2DB.Language.DQL;
 using SQL2DB.Language.Queries;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.LogicalSchema;
-using SQL2DB.LogicalSchema.Abstract;
 using SQL2DB.Op;
 using SQL2DB.Op.Errors;
 using SQL2DB.Op.Flow;
 using SQL2DB.Op.Load;
-using SQL2DB.Op.OpList;
 using SQL2DB.Op.Record;
 using SQL2DB.Op.RowState;
 using SQL2DB.Op.Spooler;
@@ -21,8 +19,6 @@ using SQL2DB.Op.Variables;
 using SQL2DB.Parser.Generate.Abstract;
 using SQL2DB.PhysicalSchema;
 using SQL2DB.QueryPlanning.Plans;
-using SQL2DB.QueryPlanning.Plans.Abstract;
-using SQL2DB.Util;
 using static SQL2DB.Extensions.ISQLRewriteElementExtensions;
 using static SQL2DB.Language.BucketOperations;
 using static SQL2DB.Language.ValueListExtensions;
@@ -240,7 +236,7 @@ internal class SelectStatementGenerator4205 : DataStatementGenerator
         {
             EmitComment
             (
-                $"\nAggregates:\n{ToDebugListing(Statement.Aggregates.Select(e => e.Function))}"
+                $"\nAggregates:\n{BucketOperations.ToDebugListing(Statement.Aggregates.Select(e => e.Function))}"
             );
         }
 
@@ -581,7 +577,7 @@ internal class SelectStatementGenerator4205 : DataStatementGenerator
 
         SetLabel(docontinue);
 
-        EmitComment($"U4211-06: compute aggregates:\n{ToDebugListing(Statement.Aggregates.Select(e => e.Function))}");
+        EmitComment($"U4211-06: compute aggregates:\n{BucketOperations.ToDebugListing(Statement.Aggregates.Select(e => e.Function))}");
 
         foreach (var aggregate in Statement.Aggregates)
         {
@@ -596,7 +592,7 @@ internal class SelectStatementGenerator4205 : DataStatementGenerator
     private void EmitStage(Stage stage)
     {
         EmitComment(stage.Name);
-        EmitComment(ToDebugListing(stage.Values));
+        EmitComment(BucketOperations.ToDebugListing(stage.Values));
 
         SetLabel(stage.StartLabel);
         EmitStageHeader(stage);

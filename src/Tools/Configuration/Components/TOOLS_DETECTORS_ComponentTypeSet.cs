@@ -14,10 +14,7 @@ namespace Tools.Configuration.Components
         private static readonly System.Type[] _types = new System.Type[]
         {
             typeof(ISoftwareDetector),
-            typeof(BrowserDetector),
-            typeof(BrowserVersionConfigurator),
             typeof(CppCompilerDetectorFactory),
-            typeof(GccCompilerDetector),
             typeof(MicrosoftCppCompilerSoftwareDetector),
             typeof(MicrosoftDotNetFrameworkDetector),
         };

@@ -4,7 +4,6 @@ using SQL2DB.LogicalSchema;
 using SQL2DB.LogicalSchema.Operators;
 using SQL2DB.Language.Abstract;
 using SQL2DB.Exceptions;
-using SQL2DB.Language.Consts;
 
 /// <summary>
 /// AND of its relations; nested AllConditions are flattened, so AND(a, AND(b, c)) holds a, b, c.

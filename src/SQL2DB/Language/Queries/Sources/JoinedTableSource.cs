@@ -2,7 +2,8 @@ namespace SQL2DB.Language.Queries.Sources;
 
 using Conditions;
 using SQL2DB.Language.Abstract;
-using SQL2DB.Common;
+using SQL2DB.Extensions;
+using Common;
 using SQL2DB.LogicalSchema;
 using SQL2DB.LogicalSchema.Operators;
 

@@ -1,7 +1,8 @@
 namespace SQL2DB.Language.Queries.Sources;
 
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Language.Abstract;
+using SQL2DB.Extensions;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Language.Queries.Conditions;
 

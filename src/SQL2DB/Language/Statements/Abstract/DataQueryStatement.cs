@@ -1,10 +1,8 @@
 using Common;
 using SQL2DB.Extensions;
 using SQL2DB.Language.Abstract;
-using SQL2DB.Language.Internal;
 using SQL2DB.Language.Queries;
 using SQL2DB.LogicalSchema;
-using SQL2DB.Parsers;
 using System.Linq;
 
 

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Common;
-using Common.Extensions;
 using SQL2DB.Diagnostics;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Language;
@@ -228,7 +227,7 @@ namespace SQL2DB.Language.Statements.Abstract
 			_tables = new Lazy<ITableAlias[]>(ValidateTables);
 			_givensources = new List<ITableSource>();
 			_sources = new Lazy<ITableSource[]>(ValidateSources);
-			_condition = new AllCondition(null);
+			_condition = new AllCondition();
 			_givensubqueries = new List<ISubQueryStatement>();
 			_includedsubqueries = new Lazy<ISubQueryStatement[]>(ValidateIncludedSubQueries);
 			_orderingvalues = new Lazy<ValueList>(ValidateOrderingValues);
@@ -481,7 +480,7 @@ namespace SQL2DB.Language.Statements.Abstract
 				return null;
 			}
 
-			var initial = new QueryPlanning.IndexSelector4197()
+			var initial = new QueryPlanning.IndexSelector()
 						.WithTables(this.Tables)
 						.WithSources(Sources)
 						.WithCondition(Condition)

@@ -1,5 +1,4 @@
 using Common;
-using Common.Extensions;
 using SQL2DB.Diagnostics;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Language.Procedures;

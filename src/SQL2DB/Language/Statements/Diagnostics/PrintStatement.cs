@@ -1,7 +1,6 @@
-using SQL2DB.Common;
+using Common;
 using SQL2DB.Extensions;
 using SQL2DB.Language.Abstract;
-using SQL2DB.Language.Expressions;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.Op.Statements;
 using System.Collections.Generic;

@@ -1,8 +1,6 @@
-using SQL2DB.Common.Data;
-using SQL2DB.Language.Expressions;
+using Common.Data;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.LogicalSchema;
-using SQL2DB.LogicalSchema.Abstract;
 using SQL2DB.Op.Statements;
 
 namespace SQL2DB.Language.Statements.Diagnostics

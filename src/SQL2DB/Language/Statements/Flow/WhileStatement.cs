@@ -1,6 +1,5 @@
 using SQL2DB.Extensions;
 using SQL2DB.Language.Abstract;
-using SQL2DB.Language.Expressions;
 using SQL2DB.Language.Statements.Abstract;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Op;

@@ -1,8 +1,5 @@
-using Common.Extensions;
-using Common.Type;
-using Common.Values;
+using Common;
 using SQL2DB.Exceptions;
-using SQL2DB.LogicalSchema.Types;
 using System;
 using NotSupportedException = System.NotSupportedException;
 
