@@ -1,5 +1,4 @@
 using System;
-using Serialization.ASN;
 using Serialization.BER;
 
 namespace Security {

@@ -40,7 +40,7 @@ namespace Security
 			{
 				// Denials are logged as errors with a stack trace; both kinds are logged only when
 				// verbose tracing is on.
-				Log.Create(granted ? LogSeverity.Status : LogSeverity.Error).WithHeader("M4914-08: {0,-10} {1,-30} {2} {3}", component, username, privilege, granted ? "granted" : "denied").WithStackTrace().Submit();
+				Log.Create(granted ? LogSeverity.status : LogSeverity.error).WithHeader("M4914-08: {0,-10} {1,-30} {2} {3}", component, username, privilege, granted ? "granted" : "denied").WithStackTrace().Submit();
 			}
 		}
 	}

@@ -82,7 +82,7 @@ public class SecurityTypeSet
 		yield return typeof(IPasswordStore2);
 		yield return typeof(IPasswordService);
 		yield return typeof(IPasswordContext);
-		yield return typeof(ICertificateAuthority);
+		yield return typeof(Interfaces.Authorities.IPrincipalAuthority);
 		yield return typeof(EllipticCurveMethod);
 		yield return typeof(SHA256DigestReadStream);
 		yield return typeof(SHA256DigestWriteStream);

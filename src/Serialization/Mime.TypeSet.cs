@@ -9,7 +9,6 @@ namespace Serialization
         public IEnumerable<Type> GetTypes()
         {
             yield return typeof(MIME.MimeReadStream);
-            yield return typeof(MIME.MimeWriteStream);
         }
     }
 }

@@ -1,10 +1,5 @@
-using Security.ASN1;
-using Security.Cryptography;
-using Security.Cryptography.X509Certificates;
 using Security.Interfaces;
 using Security.Interfaces.Authentication;
-using Security.Protocol.SASP2;
-using Security.Cipher;
 using Security.Serialization;
 
 namespace Security.Authentication

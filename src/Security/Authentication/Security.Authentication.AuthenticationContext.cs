@@ -1,5 +1,4 @@
 using Common;
-using Security.Cryptography.X509Certificates;
 using Security.ECAP;
 using Security.Handles;
 using Security.Interfaces;

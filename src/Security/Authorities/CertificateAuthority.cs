@@ -3,22 +3,15 @@ using System.Diagnostics;
 
 using Common;
 
-using Security.ASN1;
-using Security.Cryptography;
-using Security.Keys;
 using Security.Serialization;
 using Security.ECIC;
 using Security.ECIC.Elements;
 using Security.Interfaces;
-using Security.Providers;
 using Security.Certificates;
-using Security.Principal;
 using Security.Interfaces.Certificates;
 using Security.Interfaces.Catalogs;
-using Security.Signatures;
 using Security.Validation;
 using Security.Tickets;
-using Security.Interfaces.Principal;
 using Security.Algorithms.GHASH;
 
 namespace Security.Authorities

@@ -1,6 +1,5 @@
 using Security;
 using Security.Interfaces.Certificates;
-using Security.Interfaces.Ciphers;
 using Security.Interfaces.Principals;
 using Security.Methods;
 using Serialization.BER;

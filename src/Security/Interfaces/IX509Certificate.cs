@@ -3,7 +3,6 @@ using Security.Interfaces.Certificates;
 using Security.Interfaces.Principals;
 using Security.X500;
 using Security.X509;
-using Serialization.ASN;
 using Serialization.BER;
 using Security.Methods;
 using System.Security.Cryptography.X509Certificates;

@@ -4,6 +4,7 @@ using Common;
 using Security.Interfaces.KeyStores;
 using Security.Exceptions;
 using Security.Interfaces;
+using Security.Interfaces.Catalogs;
 using Security.Diagnostics;
 
 namespace Security.KeyStores {

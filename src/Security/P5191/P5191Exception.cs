@@ -9,7 +9,7 @@ namespace Security.P5191
 	/// that need it.
 	/// </summary>
 	[Serializable]
-	public class P5191Exception : CoreException
+	public class P5191Exception : Exception
 	{
 		/// <summary>
 		/// Serialization constructor.

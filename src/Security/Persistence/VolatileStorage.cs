@@ -1,7 +1,6 @@
 using System;
 using Security.Interfaces;
 using Security.Catalogs;
-using Security.Interfaces.Persistence;
 
 namespace Security.Persistence
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 
-using Common.Helpers;
 
 using Security.Serialization;
 using Security.Interfaces;

@@ -1,6 +1,5 @@
 using System;
 
-using Common.Helpers;
 
 using Security.Serialization;
 using Security.Interfaces;

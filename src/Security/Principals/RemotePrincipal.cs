@@ -2,7 +2,6 @@ namespace Security.Principals;
 
 using System;
 using Common;
-using Security.Binding;
 using Security.ECAP;
 using Security.Interfaces;
 using Security.Interfaces.Principals;

@@ -2,7 +2,6 @@ namespace Security.Principals;
 
 using System;
 using System.IO;
-using Security.Binding;
 using Security.Interfaces;
 using Security.Serialization;
 

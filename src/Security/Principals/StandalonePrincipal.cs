@@ -112,7 +112,7 @@ namespace Security.Principals
 		/// <param name="certificate"></param>
 		public ISecurityPrincipal LoadCertificate(Byte[] encoded, Object context)
 		{
-			ICertificate certificate = Security.Certificates.CertificateFactory.LoadCertificate(encoded, null);
+			ICertificate certificate = Security.CertificateFactory.LoadCertificate(encoded, null);
 			// The loaded certificate is validated against this principal before a principal is
 			// built from it, so a failing check throws and yields nothing.
 			certificate.Validate(this);

@@ -6,7 +6,6 @@ using System.IO;
 
 using Security.Exceptions;
 using Security.Interfaces;
-using Security.InternalResources;
 
 namespace Security.Protection
 {

@@ -2,15 +2,15 @@ using System.Security.Cryptography;
 
 namespace Security.Protection
 {
-	public class Rfc2898Service : Interfaces.IRfc2898Service
+	public class Rfc2898Service : IRfc2898Service
 	{
-		public Interfaces.IRfc2898Instance DeriveBytes(string password, byte[] salt)
+		public IRfc2898Instance DeriveBytes(string password, byte[] salt)
 		{
 			return new Rfc2898Instance(password, salt);
 		}
 	}
 
-	public class Rfc2898Instance : Interfaces.IRfc2898Instance
+	public class Rfc2898Instance : IRfc2898Instance
 	{
 		private Rfc2898DeriveBytes _derive;
 

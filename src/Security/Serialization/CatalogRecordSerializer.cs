@@ -7,7 +7,6 @@ namespace Security.Serialization
     using global::Serialization.BER;
 
     using Security.Interfaces.Catalogs;
-    using Security.InternalResources;
 
     public class CatalogRecordSerializer
     {

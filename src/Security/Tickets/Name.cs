@@ -1,4 +1,3 @@
-using Security.ASN1;
 using Security.Serialization;
 
 namespace Security.Tickets

@@ -3,7 +3,6 @@ using Security.Interfaces.KeyStores;
 using Serialization.BER;
 using System.Security.Cryptography;
 using Security.Exceptions;
-using Security.Cryptography.X509Certificates;
 using Security.Interfaces.Principals;
 
 namespace Security.Tickets

@@ -57,12 +57,12 @@ namespace Security.X500
             _tag = node.Tag;
             switch ((GeneralNameKind)node.Tag.Number)
             {
-                case GeneralNameKind.RFC822Name:
-                case GeneralNameKind.DNSName:
-                case GeneralNameKind.UniformResourceIndicator:
+                case GeneralNameKind.rfc822Name:
+                case GeneralNameKind.dNSName:
+                case GeneralNameKind.uniformResourceIdentifier:
                     _value = node.GetUTF8String();
                     break;
-                case GeneralNameKind.DirectoryName:
+                case GeneralNameKind.directoryName:
                     // A directory name wraps the DN sequence in its first child.
                     _value = new DistinguishedName(node.Nodes[0]);
                     break;
@@ -84,7 +84,7 @@ namespace Security.X500
             else if(_value is DistinguishedName)
             {
                 var dnseq = (_value as DistinguishedName).ToNode();
-                return BERNode.CreateContextSpecific((int)GeneralNameKind.DirectoryName, dnseq);
+                return BERNode.CreateContextSpecific((int)GeneralNameKind.directoryName, dnseq);
             }
             else
             {

@@ -8,9 +8,8 @@ namespace Security.X509
 	using Security.Methods;
 	using Security.Methods.Asymmetric;
 
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using Common;
-	using Common.Serialization;
 	using Security.Exceptions;
 
 	/// <summary>

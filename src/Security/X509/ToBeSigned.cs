@@ -6,8 +6,7 @@ namespace Security.X509
 	using System.Reflection;
 
 	using Common;
-	using Serialization.ASN;
-	using Serialization.BER;
+	using global::Serialization.BER;
 
 	using Security.X500;
 	using Security.Methods;

@@ -5,7 +5,7 @@ namespace Security.X509
 	using System.Security.Cryptography.X509Certificates;
 
 	using Common;
-	using Serialization.BER;
+	using global::Serialization.BER;
 
 	using Security.X500;
 	using Security.Converters;

@@ -8,7 +8,7 @@ namespace Security.X509
 	using System.Collections.Generic;
 	using System.Security.Cryptography.X509Certificates;
 
-	using Serialization.BER;
+	using global::Serialization.BER;
 
 	using Common;
 	using Security.X500;

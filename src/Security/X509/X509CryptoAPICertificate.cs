@@ -11,10 +11,8 @@ namespace Security.X509
 
 	using Common;
 
-	using Serialization.BER;
-	using Serialization.ASN;
+	using global::Serialization.BER;
 
-	using Security.Asn1.ExtensibleAuthenticationProtocol;
 
 	using Security.X500;
 	using Security.Interfaces;

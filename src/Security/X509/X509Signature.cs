@@ -7,8 +7,7 @@ namespace Security.X509
 	using System.Security.Cryptography;
 	using System.Security.Cryptography.X509Certificates;
 
-	using Serialization.BER;
-	using Serialization.ASN;
+	using global::Serialization.BER;
 
 	using Security.Converters;
 	using Security.Exceptions;

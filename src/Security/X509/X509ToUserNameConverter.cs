@@ -8,7 +8,7 @@ namespace Security.X509
 	using System.Security.Cryptography;
 	using System.Security.Cryptography.X509Certificates;
 
-	using Serialization.BER;
+	using global::Serialization.BER;
 
 	using Security.X500;
 	using Security.Converters;

@@ -149,7 +149,7 @@ namespace Serialization.BER
 					_stack.Push(new Bucket(this.Tag, _p1 + 1, _length));
 					_state = State.Initial;
 					// determine event type
-					this.Event = this.Tag.IsConstructed ? TLVParseEvent.ENTER : TLVParseEvent.ATOMIC;
+					this.Event = this.Tag.IsConstructed ? TLVParseEvent.ENTER : TLVParseEvent.VALUE;
 				}
 
 				// still input data available

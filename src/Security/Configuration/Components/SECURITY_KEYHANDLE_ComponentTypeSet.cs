@@ -1,9 +1,7 @@
 using System;
 
 using Security.Certificates;
-using Security.Composition;
 using Security.Configuration;
-using Security.Entities;
 using Security.Exceptions;
 using Security.Extensions;
 using Security.Interfaces;

@@ -3,7 +3,6 @@ using System;
 using Security.Interfaces;
 using Security.Interfaces.Principals;
 using Security.Interfaces.Authentication;
-using Security.Entities;
 
 using Security.Methods;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using Security.Interfaces.Certificates;
-using Serialization.ASN;
 using Serialization.BER;
 
 namespace Security.Interfaces.Certificates {

@@ -1,7 +1,5 @@
 using System;
 using Common;
-using IStub = Binding.IStub;
-using Binding;
 
 namespace Security.Interfaces.Factory
 {

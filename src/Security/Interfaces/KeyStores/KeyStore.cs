@@ -24,6 +24,7 @@ namespace Security.Interfaces.KeyStores
 		Certificate,
 		PasswordData,
 		SharedSecret,
+		ConsortiumShared,
 	};
 
 	/// <summary>

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Common;
 using global::Serialization.BER;
-using Security.Contexts;
 using Security.Foundation;
 using Security.Exceptions;
 using Security.Interfaces;

@@ -2,9 +2,7 @@ using Security.Foundation;
 using System.Numerics;
 using Security.Exceptions;
 using Security.Principals;
-using Security.Cryptography;
 using Common;
-using Security.Krypto;
 
 #pragma warning disable CA1303 // Do not pass literals as localized parameters
 

@@ -1,7 +1,6 @@
 using Security.Interfaces;
 using Security.Interfaces.KeyStores;
 using Serialization;
-using Serialization.Asn1;
 using Security.Diagnostics;
 using Security.Exceptions;
 using Security.Handles;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 
 using Common;
-using Security.P4811.Abstract;
 using System.Security.Cryptography;
 
 #nullable enable

@@ -1,8 +1,5 @@
 using System;
 
-using Common.Helpers;
-using Common.Encoding;
-using Common.Platform.Threading;
 
 using Security.Interfaces;
 using Security.Interfaces.KeyStores;

@@ -1,7 +1,5 @@
 using System;
 
-using Common.Helpers;
-using Common.Encoding;
 
 using Security.Interfaces;
 using Security.Interfaces.KeyStores;

@@ -1,8 +1,6 @@
 using System;
 
 using Common;
-using Common.Helpers;
-using Common.Encoding;
 
 using Security.Interfaces;
 using Security.Interfaces.KeyStores;

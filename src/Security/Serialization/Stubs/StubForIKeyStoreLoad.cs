@@ -1,9 +1,6 @@
 using System;
 
 using Common;
-using Common.Helpers;
-using Common.Encoding;
-using Common.Platform.Threading;
 
 using Security.Interfaces;
 using Security.Interfaces.KeyStores;

@@ -3,7 +3,7 @@ namespace Security.X509.Extensions
 	using System;
 
 	using Security.X500;
-	using Serialization.BER;
+	using global::Serialization.BER;
 
 	public class AuthorityKeyIdentifierExtension : EncodedExtension
 	{

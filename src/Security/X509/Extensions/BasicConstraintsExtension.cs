@@ -1,10 +1,8 @@
 namespace Security.X509.Extensions
 {
-	using Serialization.ASN;
-	using Serialization.BER;
+	using global::Serialization.BER;
 
 	using Security.X500;
-	using Common.Serialization;
 
 	public class BasicConstraintsExtension : EncodedExtension
 	{

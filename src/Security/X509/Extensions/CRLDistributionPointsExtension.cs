@@ -5,7 +5,7 @@ namespace Security.X509.Extensions
 	using System.Linq;
 	using Security.X500;
 
-	using Serialization.BER;
+	using global::Serialization.BER;
 
 	public class CRLDistributionPointsExtension : EncodedExtension
 	{

@@ -1,6 +1,6 @@
 namespace Security.X509.Extensions
 {
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using Security.X500;
 
 	using Common;

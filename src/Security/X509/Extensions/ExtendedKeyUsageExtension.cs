@@ -5,7 +5,7 @@ namespace Security.X509.Extensions
 	using System.Linq;
 	using System.Linq.Expressions;
 
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using Security.X500;
 
 	public class ExtendedKeyUsageExtension : EncodedExtension

@@ -1,4 +1,3 @@
-using Common.Collection;
 
 namespace Serialization.MIME.Headers
 {

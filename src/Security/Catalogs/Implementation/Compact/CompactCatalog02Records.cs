@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Common;
-using Security.Catalogs.Protections;
 using Security.Interfaces.Catalogs;
 
 namespace Security.Catalogs.Implementation.Compact

@@ -1,6 +1,5 @@
 using System.ComponentModel.Design;
 using Common;
-using Security.Catalogs.Protections;
 using Security.Interfaces.Catalogs;
 
 namespace Security.Catalogs.Implementation.Compact

@@ -5,44 +5,61 @@ using System.Security.Cryptography;
 namespace Security.Streams
 {
 	/// <summary>
-	/// Write-through stream that hashes every byte on its way to the base stream. Position counts
-	/// the bytes written, not the base position.
+	/// Write-through stream that hashes every byte on its way to the base stream (if any). Position
+	/// and Length count the bytes written, not the base position.
 	/// </summary>
-	public class SHA256DigestWriteStream : Stream
+	public abstract class DigestWriteStream : Stream
 	{
 		public static readonly string Name;
 
-		private readonly SHA256 _sha;
+		private readonly HashAlgorithm _sha;
 		private readonly Stream _base;
+		private readonly Lazy<byte[]> _hash;
 		private bool _canwrite = true;
 		private long _writecount = 0;
 
 		/// <summary>
-		/// Valid only after Close has finalized the hash; before that, Hash throws.
+		/// Finalizes the hash on first access, like GetDigest.
 		/// </summary>
 		public byte[] DigestCopy
 		{
 			get
 			{
-				var d = new byte[_sha.Hash!.Length];
-				Buffer.BlockCopy(_sha.Hash, 0, d, 0, d.Length);
+				var d = new byte[_hash.Value.Length];
+				Buffer.BlockCopy(_hash.Value, 0, d, 0, d.Length);
 				return d;
 			}
 		}
 
-		public SHA256DigestWriteStream(Stream basestream)
+		/// <param name="basestream">receives the written bytes; null to only hash them.</param>
+		protected DigestWriteStream(Stream basestream, HashAlgorithm algorithm)
 		{
 			_base = basestream;
-			_sha = SHA256.Create();
+			_sha = algorithm;
+			_hash = new Lazy<byte[]>(() =>
+			{
+				// Lazy makes this finalization run only once, however often it is asked for.
+				_sha.TransformFinalBlock([], 0, 0);
+				return _sha.Hash;
+			});
 		}
 
 		/// <summary>
-		/// Finalizes the digest only. The base stream is neither flushed nor closed, and a second
-		/// Close would finalize again.
+		/// Finalizes the digest (once) and returns it; later writes do not change it.
+		/// </summary>
+		public byte[] GetDigest() => _hash.Value;
+
+		/// <summary>
+		/// Number of bytes written through this stream.
+		/// </summary>
+		public long GetComputedLength() => _writecount;
+
+		/// <summary>
+		/// Finalizes the digest only. The base stream is neither flushed nor closed.
 		/// </summary>
 		public override void Close()
 		{
-			_sha.TransformFinalBlock(new byte[] { }, 0, 0);
+			_ = _hash.Value;
 		}
 
 		public override void Flush()
@@ -66,7 +83,7 @@ namespace Security.Streams
 			if (!_canwrite)
 				throw new InvalidOperationException();
 			_sha.TransformBlock(buffer, offset, length, null, 0);
-			_base.Write(buffer, offset, length);
+			_base?.Write(buffer, offset, length);
 			_writecount += length;
 		}
 
@@ -74,11 +91,11 @@ namespace Security.Streams
 
 		public override bool CanRead { get { return false; } }
 
-		public override bool CanSeek { get { return _base.CanSeek; } }
+		public override bool CanSeek { get { return _base?.CanSeek ?? false; } }
 
 		public override bool CanWrite { get { return true; } }
 
-		public override long Length { get { return _base.Length; } }
+		public override long Length { get { return _writecount; } }
 
 		public override long Position
 		{

@@ -11,22 +11,22 @@ namespace Security.Streams
 	/// Read-through stream that hashes every byte it returns. The digest is final on first access,
 	/// and reading afterwards would feed an already finalized hash.
 	/// </summary>
-	public class SHA256DigestReadStream : Stream
+	public abstract class DigestReadStream : Stream
 	{
 		public static readonly String Name;
 
 		private readonly Lazy<byte[]> _hash;
-		private readonly SHA256 _sha;
+		private readonly HashAlgorithm _sha;
 		private readonly Stream _base;
 		private bool _canwrite = true;
 		private long _writecount = 0;
 
 		public byte[] DigestCopy => _hash.Value;
 
-		public SHA256DigestReadStream(Stream basestream)
+		protected DigestReadStream(Stream basestream, HashAlgorithm algorithm)
 		{
 			_base = basestream;
-			_sha = SHA256.Create();
+			_sha = algorithm;
 			_hash = new Lazy<byte[]>(() =>
 			{
 				// Lazy makes this finalization run only once, however often DigestCopy is read.
