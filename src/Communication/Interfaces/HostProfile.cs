@@ -1,7 +1,6 @@
 using System;
 using Common;
 using Communication.Diagnostics;
-using Communication.Exceptions;
 using Communication.Server.HTTP.Abstract;
 
 namespace Communication.Interfaces

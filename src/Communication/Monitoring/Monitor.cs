@@ -95,7 +95,7 @@ namespace Communication.Monitoring
 			var changed = entry.Report(_event.Code, error);
 
 			if (ShowVerbose)
-				Log.Create(CommunicationMonitorEventCode.Success == eventcode ? LogSeverity.debug3 : LogSeverity.warning).WithHeader("R5169-15: communication report ({0}, {1}, {2}) {3}", protocol, endpoint, actor, eventcode).Submit();
+				Log.Create(CommunicationMonitorEventCode.Success == eventcode ? LogSeverity.debug : LogSeverity.warning).WithHeader("R5169-15: communication report ({0}, {1}, {2}) {3}", protocol, endpoint, actor, eventcode).Submit();
 
 			return changed;
 		}

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using Common.Stateful;
 using MIF.Data;
-using StateBase = Common.Stateful.StatefulObject.StateBase;
 
 namespace MIF.Abstract
 {

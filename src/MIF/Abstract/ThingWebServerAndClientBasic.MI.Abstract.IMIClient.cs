@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Common;
-using Common.Tasks;
 
 namespace MIF.Abstract
 {

@@ -9,7 +9,6 @@ using MIF.Abstract;
 using Common.Stateful;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
-using MIF.Monitor.Converters;
 using System.Security.Principal;
 using System.Runtime.ExceptionServices;
 

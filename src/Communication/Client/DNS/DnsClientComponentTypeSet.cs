@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Communication.Interfaces.DNS;
-using Communication.Client.DNS.Diagnostics;
 using Communication.Interfaces.DNS.Serialization;
 
 namespace Communication.Client.DNS
@@ -22,7 +21,6 @@ namespace Communication.Client.DNS
             typeof(DnsSerializer),
             typeof(DnsType),
             typeof(DnsRecordTypeSet),
-            typeof(DnsRecordDebugFormatter),
         };
 
         public IEnumerable<Type> GetTypes()

@@ -202,7 +202,7 @@ namespace Communication.Client.DNS
                 address = null;
             }
             Log.CreateDebug().
-                WithSeverity(Verbose ? LogSeverity.norestraint : LogSeverity.network).
+                WithSeverity(Verbose ? LogSeverity.information : LogSeverity.network).
                 WithHeader("M2614-33: using DNS resolver [{0}] on {1}.", result, address != null ? address.ToString() : "default").
                 Submit();
             return result;

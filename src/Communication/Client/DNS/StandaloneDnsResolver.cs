@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 
-using Communication.Client.DNS.Cache;
 using Communication.Client.DNS.Exceptions;
 using Communication.Interfaces;
 using Communication.Interfaces.DNS;

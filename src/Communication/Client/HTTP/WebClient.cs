@@ -2,10 +2,10 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using Common;
 
 namespace Communication.Client.HTTP;
 
-using Managed.Interop;
 
 /// <summary>
 /// Adaptation of System.Net.WebClient ot communicaton internal

@@ -10,7 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Common;
 using Communication.Diagnostics;
-using Communication.Resources;
 using Serialization.MIME;
 using static Communication.Client.SMTP.Implementation.SmtpClient00Abstract;
 

@@ -174,7 +174,7 @@ namespace Communication.Client.WebSocket
 		protected virtual void OnEnterClosed()
 		{
 			if (ShowSummary)
-				Log.Create((null != Error) ? LogSeverity.warning : LogSeverity.trace2).WithHeader("M4737-09: web-socket connection #" + ID + " to " + (URI.Host + ":" + URI.Port).Quote() + " " + ((null != Error) ? "failed" : "closed") + ".").Submit();
+				Log.Create((null != Error) ? LogSeverity.warning : LogSeverity.debug).WithHeader("M4737-09: web-socket connection #" + ID + " to " + (URI.Host + ":" + URI.Port).Quote() + " " + ((null != Error) ? "failed" : "closed") + ".").Submit();
 
 			Cleanup();
 		}

@@ -1,3 +1,5 @@
+using System.Net.WebSockets;
+
 namespace Communication.Client.WebSocket;
 
 /// <summary>

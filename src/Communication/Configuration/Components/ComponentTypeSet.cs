@@ -45,8 +45,6 @@ namespace Communication.Configuration.Components
 			typeof(Communication.Interfaces.DNS.DnsType),
 			typeof(Communication.Interfaces.DNS.DnsRecordTypeSet),
 
-			typeof(Communication.Client.DNS.Diagnostics.DnsRecordDebugFormatter),
-
 			typeof(Communication.Client.DNS.HostsFileEmulator),
 
 			typeof(Communication.Client.DNS.HostsFileManipulator),

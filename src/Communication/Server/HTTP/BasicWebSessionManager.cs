@@ -9,7 +9,6 @@ using Communication.Server.HTTP.Implementation.Manager;
 using Common;
 using System.Timers;
 using System.IO;
-using Communication.Server.HTTP.Implementation.Manager.Events;
 
 namespace Communication.Server.HTTP
 {

@@ -8,7 +8,6 @@ using System.Web;
 using Common;
 using Communication.Interfaces;
 using Communication.Server.HTTP.Abstract;
-using Communication.Server.HTTP.Factory;
 
 namespace Communication.Server.HTTP
 {

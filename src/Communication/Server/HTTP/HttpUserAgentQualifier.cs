@@ -1,6 +1,7 @@
 using System;
 using System.Web;
 using System.Linq;
+using Common;
 
 using Communication.Interfaces;
 

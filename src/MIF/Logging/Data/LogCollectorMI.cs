@@ -1,4 +1,3 @@
-using MIF.Serialization.Conversion;
 
 namespace MIF.Logging.Data
 {

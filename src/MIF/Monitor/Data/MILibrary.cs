@@ -1,6 +1,5 @@
 using Common.Configuration;
 using Common.Logging;
-using Common.Streaming;
 
 using MIF.Abstract;
 using MIF.Converters;

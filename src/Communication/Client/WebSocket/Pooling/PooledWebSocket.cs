@@ -1,6 +1,5 @@
 namespace Communication.Client.WebSocket.Pooling;
 
-using Managed.Interop;
 
 internal class PooledWebSocket : ClientWebSocket
 {

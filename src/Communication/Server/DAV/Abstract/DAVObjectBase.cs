@@ -1,5 +1,4 @@
 using System;
-using Communication.Server.Framework;
 using Communication.Server.DAV.Factory;
 using Communication.Server.DAV.Data;
 using Communication.Interfaces;

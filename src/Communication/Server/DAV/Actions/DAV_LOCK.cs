@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Common;
 using Communication.Interfaces;
 using Communication.Interfaces.DAV;
-using Communication.Interfaces.Streams;
 using Communication.Server.DAV.Abstract;
 using Communication.Server.DAV.Data;
 

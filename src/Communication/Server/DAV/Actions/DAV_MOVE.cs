@@ -1,7 +1,6 @@
 using Common;
 using Communication.Interfaces.DAV;
 using Communication.Interfaces;
-using Communication.Interfaces.Streams;
 
 namespace Communication.Server.DAV.Actions
 {

@@ -3,7 +3,6 @@ using System.IO;
 using Common;
 using Communication.Interfaces;
 using Communication.Interfaces.DAV;
-using Communication.Interfaces.Streams;
 using Communication.Server.DAV.Abstract;
 using Communication.Server.DAV.Data;
 

@@ -1,7 +1,6 @@
 using System;
 using Common;
 using Communication.Interfaces;
-using Communication.Interfaces.Streams;
 
 // 
 // DAV/HTTP "PUT" Method

@@ -1,5 +1,4 @@
 using System.Web;
-using Common.Tasks;
 
 namespace Communication.Server.HTTP.Abstract
 {

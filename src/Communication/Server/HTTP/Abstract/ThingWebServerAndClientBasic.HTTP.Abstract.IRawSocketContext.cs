@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Web;
-using Security.Cryptography.X509Certificates;
 
 namespace Communication.Server.HTTP.Abstract
 {

@@ -3,14 +3,12 @@ using Communication.Interfaces;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using System.Xml.Serialization;
-using Common.Compression;
 using Communication.Server.HTTP.Abstract;
 using Common.Logging;
 using Communication.Interfaces.HTTP;
 using System.Net.NetworkInformation;
 using Communication.Client.WebSocket;
 using Common;
-using Common.Extensions;
 
 namespace Communication.Server.HTTP.Implementation
 {

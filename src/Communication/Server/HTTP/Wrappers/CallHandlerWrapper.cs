@@ -2,6 +2,7 @@ using Communication.Interfaces;
 using Communication.Interfaces.HTTP;
 using Communication.Server.HTTP.Abstract;
 using System.Web;
+using IHttpAsyncHandler = Communication.Interfaces.IHttpAsyncHandler;
 
 namespace Communication.Server.HTTP.Wrappers
 {

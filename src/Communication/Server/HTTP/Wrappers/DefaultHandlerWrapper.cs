@@ -1,6 +1,7 @@
 using Communication.Interfaces;
 using System;
 using System.Web;
+using IHttpHandler = Communication.Interfaces.IHttpHandler;
 
 namespace Communication.Server.HTTP.Wrappers
 {

@@ -13,6 +13,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
+using IHttpAsyncHandler = Communication.Interfaces.IHttpAsyncHandler;
 
 namespace Communication.Server.HTTP.X5262
 {

@@ -3,8 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 
 using Common;
-using Communication.Client.DNS.Cache;
-using Communication.Client.DNS.Exceptions;
 using Communication.Diagnostics;
 using Communication.Interfaces.DNS;
 using Communication.Interfaces.DNS.Serialization;

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 
 using Common;
 using Communication.Client.DNS.Cache;
-using Communication.Client.DNS.Exceptions;
 using Communication.Diagnostics;
 using Communication.Interfaces;
 using Communication.Interfaces.DNS;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 
 using Common;
-using Communication.Client.DNS.Cache;
 using Communication.Client.DNS.Exceptions;
 using Communication.Diagnostics;
 using Communication.Interfaces;

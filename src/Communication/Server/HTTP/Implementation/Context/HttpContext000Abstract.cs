@@ -12,7 +12,6 @@ using Common.Stateful;
 using Communication.Diagnostics;
 using Communication.Interfaces.HTTP;
 using Communication.Server.HTTP.Abstract;
-using Communication.Server.HTTP.Implementation.Internal;
 using Communication.Server.HTTP.Readers;
 
 namespace Communication.Server.HTTP.Implementation.Context

@@ -7,7 +7,6 @@ using Common.Statistics;
 using Communication.Diagnostics;
 using Communication.Server.HTTP.Abstract;
 
-using static Communication.Server.HTTP.Implementation.Internal.HttpSpecificationMethods;
 
 namespace Communication.Server.HTTP.Implementation.Context
 { 

@@ -4,8 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 using Common.Stateful;
 using Communication.Server.HTTP.Abstract;
-using Communication.Server.HTTP.Implementation.Internal;
-using static Communication.Server.HTTP.Implementation.Internal.HttpSpecificationMethods;
 
 
 namespace Communication.Server.HTTP.Implementation.Context

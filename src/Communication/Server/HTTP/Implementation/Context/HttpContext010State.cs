@@ -407,7 +407,7 @@ namespace Communication.Server.HTTP.Implementation.Context
         {
             if (ShowWarnings)
             {
-                Log.CreateWarning().WithSeverity(ShowWarnings ? LogSeverity.warning : LogSeverity.verbose).WithHeader("E2395-11: HTTP context [" + ID.ToString() + "] terminal error [" + e.Error?.GetType().Name + "] in state [" + State?.ToString() + "]:").WithExceptionData(e.Error).Submit();
+                Log.CreateWarning().WithSeverity(ShowWarnings ? LogSeverity.warning : LogSeverity.debug).WithHeader("E2395-11: HTTP context [" + ID.ToString() + "] terminal error [" + e.Error?.GetType().Name + "] in state [" + State?.ToString() + "]:").WithExceptionData(e.Error).Submit();
             }
             QueueEvent(new CloseEvent(e));
         }

@@ -1,6 +1,5 @@
 using System;
 using Common;
-using Communication.Exceptions;
 using Communication.Interfaces;
 using Communication.Interfaces.HTTP;
 using Communication.Server.HTTP.Abstract;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using System.Web;
 using Common;
 using Communication.Server.HTTP.Abstract;
 using Communication.Diagnostics;

@@ -1,10 +1,8 @@
 using System;
 using System.Web;
 using System.Net.Sockets;
-using Communication.Exceptions;
 using Common;
 using Communication.Server.HTTP.Abstract;
-using Server.Implementation.Server;
 using Communication.Server.HTTP.Implementation.Server;
 
 namespace Communication.Server.HTTP.Implementation.Response {

@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Web;
 using Common;
 using Communication.Server.HTTP.Abstract;
-using Server.Implementation.Server;
 
 namespace Communication.Server.HTTP.Implementation.Response {
     /// <summary>

@@ -7,7 +7,6 @@ using System.Text;
 using System.Web;
 using Common;
 using Communication.Server.HTTP.Abstract;
-using Server.Implementation.Server;
 
 namespace Communication.Server.HTTP.Implementation.Response {
     /// <summary>

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Web;
 using Common;
-using Server.Implementation.Server;
+using Communication.Server.HTTP.Implementation.Server;
 
 namespace Communication.Server.HTTP.Implementation.Response {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using Common;
 using Communication.Server.HTTP.Abstract;
-using Server.Implementation.Server;
 
 namespace Communication.Server.HTTP.Implementation.Server {
     /// <summary>

@@ -1,3 +1,7 @@
+using Common;
+using Communication.Interfaces;
+using Security;
+
 namespace Communication.Server.HTTP.Implementation.Session;
 
 /// <summary>

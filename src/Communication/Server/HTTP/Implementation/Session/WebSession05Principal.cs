@@ -1,3 +1,6 @@
+using Communication.Interfaces;
+using Security;
+
 namespace Communication.Server.HTTP.Implementation.Session;
 
 public abstract class WebSession05Principal : WebSession04Authentication

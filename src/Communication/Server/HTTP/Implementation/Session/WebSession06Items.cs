@@ -1,3 +1,6 @@
+using Common;
+using Communication.Interfaces;
+
 namespace Communication.Server.HTTP.Implementation.Session;
 
 public abstract class WebSession06Items : WebSession05Principal

@@ -1,3 +1,5 @@
+using Communication.Interfaces;
+
 namespace Communication.Server.HTTP.Implementation.Session;
 
 public abstract class WebSession07Synchronization : WebSession06Items

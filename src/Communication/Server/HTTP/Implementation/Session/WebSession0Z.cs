@@ -1,3 +1,6 @@
+using Common;
+using Communication.Interfaces;
+using Security;
 using Security.Interfaces.Authentication;
 
 namespace Communication.Server.HTTP.Implementation.Session;
