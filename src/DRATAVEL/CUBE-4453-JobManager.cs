@@ -3,10 +3,8 @@ using DRATAVEL.Diagnostics;
 using DRATAVEL.Extensions;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Security;
-using DRATAVEL.Security.Policies;
 using DRATAVEL.SQL;
 using Common;
-using Common.Security;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -119,7 +117,7 @@ namespace DRATAVEL
             /// pulls the next job, Idle releases waiting synchronizers and Final releases dispose
             /// waiters before tearing down the base.
             /// </summary>
-            protected override void OnEnterState(Stateful.StatefulObject.StateBase snew)
+            protected override void OnEnterState(Common.Stateful.StatefulObject.StateBase snew)
             {
                 base.OnEnterState(snew);
 
@@ -320,7 +318,7 @@ namespace DRATAVEL
                 // Blocks on the dispose event, so it must not run on the event thread that would
                 // have to handle that event.
                 EnsureNotProcessing(); // check -- dispose must be called only after wait
-                TaskBase task = QueueEvent(new DisposeEvent());
+                var task = QueueEvent(new DisposeEvent());
                 task.Wait();
 
             }
@@ -336,7 +334,7 @@ namespace DRATAVEL
             /// </summary>
             public Task Synchronize()
             {
-                TaskBase task = QueueEvent(new SynchronizeEvent());
+                var task = QueueEvent(new SynchronizeEvent());
                 return task.Task;
             }
 
@@ -421,7 +419,7 @@ namespace DRATAVEL
                 var tags = new string[] { "CUBE.Job." + job.JobType };
                 // Disposed in the finally block, which ends the timing measurement for this job
                 // type.
-                var perfe = new Statistics.PerformanceEvent(tags);
+                var perfe = new Common.Statistics.PerformanceEvent(tags);
 
                 try
                 {
@@ -460,7 +458,7 @@ namespace DRATAVEL
                     // are sent only ONE event should be sent if all went well, but an exception may cause the exit at any
                     // point before we setup the second event. Send an event on either path...
 
-                    perfe = new Statistics.PerformanceEvent(new string[] { "CUBE.Job." + job.JobType + "." + error.GetType().Name });
+                    perfe = new Common.Statistics.PerformanceEvent(new string[] { "CUBE.Job." + job.JobType + "." + error.GetType().Name });
                 }
                 finally
                 {

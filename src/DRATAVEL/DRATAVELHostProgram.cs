@@ -475,7 +475,7 @@ namespace DRATAVEL
                         DORLERIACertificateUsage.ServerAuthentication,
                         ctx.EndCertificate, null, default);
 
-                    this.Trace(!success || Verbose, success ? LogSeverity.information : LogSeverity.failure,
+                    this.Trace(!success || Verbose, success ? LogSeverity.information : LogSeverity.error,
                         "R5258-13: repository owner " + ctx.UserName.Quote() + " trust check " + (success ? "passed" : "rejected") + "."
                         );
 
@@ -959,7 +959,7 @@ namespace DRATAVEL
             if (File.Exists(defaultconfigFilename))
             {
                 this.Trace(Verbose, "M5183-07: loading configuration file " + defaultconfigFilename.Quote() + " ...");
-                parm = CubeRepositoryConfigurationHelper.LoadConfigurationParameters(defaultconfigFilename, excludeNull: true);
+                parm = ConfigurationHelper.LoadConfigurationParameters(defaultconfigFilename);
             }
             else if (ConfigurationFileName is not null)
             {
@@ -1120,7 +1120,7 @@ namespace DRATAVEL
                     param.Name = hostcertfilename;
                 }
 
-                cert = Protection.OpenCredential(param).GetX509Certificate2(publicOnly: false);
+                cert = Protection.OpenCredential(param).GetX509Certificate2();
             }
             if (cert is not null)
             {

@@ -5,8 +5,6 @@ using MIF;
 using MIF.Converters;
 using MIF.Data;
 using MIF.Data.Attributes;
-using MIF.Regression;
-using MIF.Regression.Data;
 
 namespace DRATAVEL.MIF
 {

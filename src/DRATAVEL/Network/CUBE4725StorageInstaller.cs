@@ -7,7 +7,6 @@ using DRATAVEL.Data;
 using DRATAVEL.Diagnostics;
 using DRATAVEL.Exceptions;
 using DRATAVEL.Network.Abstract;
-using DRATAVEL.Network.Handlers.DA;
 using DRATAVEL.Replication;
 using DRATAVEL.Security;
 using Common;
@@ -40,7 +39,7 @@ internal class CUBE4725StorageInstaller : StatefulObject
     { get; }
     protected bool IsStorageReady => Status.StorageKey != null;
     protected bool IsBackupAvailable => BUP?.IsAvailable ?? false;
-    protected bool IsBackupRegistered => BackupStatus.Disposition != BackupDisposition.Unregistered;
+    protected bool IsBackupRegistered => BackupStatus.Disposition != BackupDisposition.Unspecified;
     protected bool IsBackupConfigured => !string.IsNullOrEmpty(BackupMediaURLParameter);
 
     public CUBE4725StorageInstaller(IFunctionCallContext fcc)
@@ -147,7 +146,7 @@ internal class CUBE4725StorageInstaller : StatefulObject
             Log.Create(LogSeverity.success)
                 .WithHeader("M4727-05: CUBE storage READY with storage-key " + DigestFormatter.To20String(Status.StorageKey) + ".").Submit();
 
-        _installwaiters.Complete(options: e => { e.Result = Status; });
+        _installwaiters.Complete(post: e => { e.Result = Status; });
     }
 #endregion
 #region State - Installing
@@ -415,7 +414,7 @@ internal class CUBE4725StorageInstaller : StatefulObject
     {
         try
         {
-            var bup = await BackupFileManager.OpenFile(uri: BackupMediaURL, FCC.LSR);
+            var bup = await BackupFileManager.OpenFile(filename: BackupMediaURL, FCC.LSR);
 
             Trace(Verbose, "R4724-01: CUBE storage BACKUP using file [" + bup + "].",
                 new { bup.FileName, RTS = bup.LastRTS.ToString("O"), bup.IsAvailable }.ToDebugString());

@@ -9,7 +9,6 @@ using DRATAVEL.Exceptions.Abstract;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Network.Services;
 using DRATAVEL.SQL;
-using DRATAVEL.Streams.Controller;
 using Common;
 using Common.Statistics;
 using Newtonsoft.Json;
@@ -65,7 +64,7 @@ namespace DRATAVEL.Network
 
                 var hcc = fcc.HC != null ? "[" + fcc.HC.ToString().PadRight(30) + "] " : String.Empty;
 
-                Log.Create(error == null ? LogSeverity.Debug : LogSeverity.Warning)
+                Log.Create(error == null ? LogSeverity.debug : LogSeverity.warning)
                    .WithHeader("{0}M4838-13: CUBE method {1,-12} {2,5} {3} {4}", hcc,
                         method, error == null ? "OK" : "error", fcc.Ticket?.UserName,
                         error?.GetType().Name.SQLIDQuote())
@@ -785,7 +784,7 @@ namespace DRATAVEL.Network
                 }
                 else if (fcc.Ticket.IsAuthenticated)
                 {
-                    if (p.ActionCode == AttachActionCode.Attach)
+                    if (p.ActionCode == AttachAction.Attach)
                     {
                         throw new CubeSignatureException("E4688-06: CUBE attachment signature required.");
                     }
@@ -859,7 +858,7 @@ namespace DRATAVEL.Network
             {
                 if (ShowVerbose || error != null)
                 {
-                    Log.Create(error == null ? LogSeverity.Info : LogSeverity.Error)
+                    Log.Create(error == null ? LogSeverity.information : LogSeverity.error)
                        .WithHeader("M4937-11: CUBE access-control request from " + fcc.Ticket.UserName.Quote() + (error == null ? " successful" : " failed") + ":")
                        .WithFormattedData(parser?.Records)
                        .WithFormattedData(res)

@@ -74,21 +74,22 @@ class CUBERepositoryServiceNode
 		Trace(true, "R5123-15: @EstablishCallContext!");
 
 		var session = this.SAM.AcquireSession(request.Recipient, request.Sender, true);
+		IAuthorizationTicket ticket;
 
 		if (session != null)
 		{
 			Trace(true, $"R5123-15: session [{session}]");
 			
-			_ = this.CreateTicket(session);
+			ticket = this.CreateTicket(session);
 		}
 		else
 		{
 			Trace(true, $"R5123-15: session unavailable -> anonymous");
 
-			_ = this.CreateAnonymousTicket();
+			ticket = this.CreateAnonymousTicket();
 		}
 
-		return new CUBE5122CallContext(this.Server.Dispatcher);
+		return new CUBE5122CallContext(this.Server.Dispatcher, ticket);
 	}
 
 	private IAuthorizationTicket CreateAnonymousTicket()

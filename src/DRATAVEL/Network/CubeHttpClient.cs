@@ -911,8 +911,8 @@ public class CubeHttpClient : StatefulObject, IBRIRORIOClient, ICubeHttpClient
             throw new CubeClientException(
                 $"E4267-03: CUBE client HTTP request at" +
                 $" {Location.Quote()} failed ({(int)response.StatusCode}).",
-                innerException: protocolerror,
-                rawcontent: responsetext);
+                inner: protocolerror,
+                responsetext: responsetext);
         }
         //
         // Extract response.
@@ -1032,7 +1032,7 @@ public class CubeHttpClient : StatefulObject, IBRIRORIOClient, ICubeHttpClient
                 }
                 throw new CubeClientException(
                     $"E4552-03: CUBE client {Location.Quote()} transaction failed.",
-                    innerException: e);
+                    inner: e);
             }
             finally
             {

@@ -14,6 +14,7 @@ namespace DRATAVEL.Network
     using BRIVOTEC.Diagnostics;
     using BRIVOTEC.Security;
     using BRIVOTEC.Security.Abstract;
+    using IAuthenticationProtocolHost = BRIVOTEC.Security.IAuthenticationProtocolHost;
     using BRIVOTEC.Security.Data;
     using BRIVOTEC.Security.P4759;
     using DRATAVEL.Data;

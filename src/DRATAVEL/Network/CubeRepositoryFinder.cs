@@ -228,7 +228,7 @@ namespace DRATAVEL.Network
         }
 
         /// <summary>
-        /// An owner mismatch is fatal only for Selfish repositories; other kinds and endpoint host
+        /// An owner mismatch is fatal only for Standard repositories; other kinds and endpoint host
         /// mismatches only log a warning.
         /// </summary>
         static void CheckRepositoryStatus(string epuri, RepositoryStatus rs, string hostname)
@@ -237,7 +237,7 @@ namespace DRATAVEL.Network
 
             if (!MatchName(hostname, rs.Owner))
             {
-                if (rs.Kind == RepositoryKind.Selfish)
+                if (rs.Kind == RepositoryKind.Standard)
                     problems.Add(new CubeBindingException(
                         $"E5166-23: repository {epuri.Quote()} owner {rs.Owner.Quote()} does not match hostname {hostname.Quote()}."));
                 else

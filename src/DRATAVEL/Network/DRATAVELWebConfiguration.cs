@@ -6,8 +6,6 @@ using DRATAVEL.Converters;
 using DRATAVEL.Data;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Security;
-using DRATAVEL.Types;
-using DRATAVEL.Security.Abstract;
 namespace DRATAVEL.Network;
 /// <summary>
 /// Inputs for a web node; the version bounds accept 2.0.0 through 2.0.9999.

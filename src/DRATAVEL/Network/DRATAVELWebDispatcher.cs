@@ -27,17 +27,11 @@ namespace DRATAVEL.Network
   using DRATAVEL.Exceptions;
   using DRATAVEL.Publisher;
   using DRATAVEL.Network.Abstract;
-  using DRATAVEL.Security.AccessGrant;
 
-  using ICertificateManager =  Communication.Interfaces.ICertificateManager;
-  using CertificateValidationEventArgs =  Communication.Server.TCP.Data.CertificateValidationEventArgs;
   using CertificateValidationParameters = Communication.Server.HTTP.Data.CertificateValidationParameters;
   using SecurityMonitor = global::Security.SecurityMonitor;
-  using GrantReference =  Communication.Interfaces.GrantReference;
   using SignerReference = global::Security.Context.SignerReference;
   using DRATAVEL.Data;
-  using DRATAVEL.Exceptions.Extensions;
-  using DORLERIA.Streams.Abstract.Flags;
 
   internal class DRATAVELWebDispatcher : StatefulObject, IWebDispatcher, ICubeRepositoryDispatcher
   {
@@ -832,7 +826,7 @@ namespace DRATAVEL.Network
       {
         var username = e.Task?.Ticket?.UserName;
 
-        Log.Create(failure == null ? LogSeverity.info : LogSeverity.warning)
+        Log.Create(failure == null ? LogSeverity.information : LogSeverity.warning)
           .WithHeader("M4296-10: CUBE context #" + e.ID.ToString("D6") + " method " + (e.Task?.Method ?? "").PadRight(10)
             + (username != null ? " as [" + username + "]" : ""))
           .WithExceptionData(failure)

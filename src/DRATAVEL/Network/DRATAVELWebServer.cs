@@ -1,9 +1,7 @@
 using DRATAVEL.Extensions;
-using DRATAVEL.GeneratorServices;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Security;
 using Common;
-using Common.Extensions;
 using Communication.Server.HTTP;
 using System;
 using System.Collections.Generic;
@@ -14,7 +12,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Communication.Server.HTTP.Data;
 using Security.Context;
-using Security.Context.Extensions;
 using DORLERIA.Database;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;

@@ -13,20 +13,16 @@ using Common.Data;
 using DORLERIA;
 using DORLERIA.Serialization;
 using Security.Context;
-using DRATAVEL.Context;
 using DRATAVEL.Data;
 using DRATAVEL.Diagnostics;
 using DRATAVEL.Exceptions;
-using DRATAVEL.Reporting;
 using DRATAVEL.Security;
 using DRATAVEL.Serialization;
 using DRATAVEL.SQL;
 using DRATAVEL.SQL.Abstract;
-using DRATAVEL.Storage;
 using DRATAVEL.Converters;
 using DRATAVEL.Replication.Data;
 
-using static global::DRATAVEL.SQL.SqlEnumLiterals;
 
 namespace DRATAVEL.Replication
 {

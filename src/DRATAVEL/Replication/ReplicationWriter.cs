@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 using Common.Data;
 using DORLERIA;
-using DORLERIA.Events;
 using DORLERIA.Serialization;
 using Security.Context;
 using DRATAVEL.Data;
@@ -15,10 +14,8 @@ using DRATAVEL.Security;
 using DRATAVEL.Serialization;
 using DRATAVEL.SQL;
 using DRATAVEL.SQL.Abstract;
-using DRATAVEL.Storage;
 using DRATAVEL.Replication.Data;
 
-using static global::DRATAVEL.SQL.SqlEnumLiterals;
 using DRATAVEL.Exceptions;
 
 namespace DRATAVEL.Replication

@@ -3,7 +3,6 @@ using System.IO;
 using System.Data;
 using System.Threading.Tasks;
 using Common;
-using static global::DRATAVEL.SQL.SqlEnumLiterals;
 using DORLERIA;
 using DRATAVEL.Diagnostics;
 using DRATAVEL.Replication.Data;

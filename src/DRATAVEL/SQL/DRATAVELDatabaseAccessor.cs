@@ -194,7 +194,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 			db.AddParameter("ContentKey20", contentkey.To20String());
 			db.AddParameter("ContentLength", filesize);
 			db.AddParameter("ContainerURI", containeruri);
-			db.AddParameter("ContainerKind", (int)ContentContainerKind.Directory);
+			db.AddParameter("ContainerKind", (int)ContentContainerKind.LocalCacheDirectory);
 			TraceSQL(db, "M4265-05: CUBE procedure [CUBE_P_ContentReport] " + contentkey.To20String() + ", " + eventcode.ToString() + ":");
 			// ContentReport and ContainerRegister each expect exactly one status row back.
 			return this.ReadRecords(db).OfType<ContentStatus>().TheOneAndOnly();
@@ -265,7 +265,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 		using (var db = new Common.Data.DbCommandContext(GetConnection(), true)) {
 			this.PrepareProcedure(db, "CUBE_P_ContentControl", timestamp, "ContainerRegister");
 			db.AddParameter("URI", uri);
-			db.AddParameter("Kind", (int)ContentContainerKind.Directory);
+			db.AddParameter("Kind", (int)ContentContainerKind.LocalCacheDirectory);
 			TraceSQL(db, "M4729-14: CUBE procedure [CUBE_P_ContentControl] ContainerRegister:");
 			return this.ReadRecords(db).OfType<ContentContainerStatus>().TheOneAndOnly();
 		}
@@ -578,7 +578,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 		var inquiry = RetentionInquire(db, itemkey, parameters);
 		var agg2 = RetentionAggregator.ValidateParameters(parameters, Ticket, actioncode).ToArray();
 		var agg5 = RetentionAggregator.Aggregate(inquiry, agg2, Ticket, actioncode).ToArray();
-		Trace(ShowRetention, LogSeverity.Detail, "M4364-12: CUBE retention " + itemkey.To20String() + " action " + actioncode.ToString() + " apply " + agg5.Count() + " change(s):",
+		Trace(ShowRetention, LogSeverity.debug, "M4364-12: CUBE retention " + itemkey.To20String() + " action " + actioncode.ToString() + " apply " + agg5.Count() + " change(s):",
 			ObjectDebugFormatter.ToDebugString(inquiry),
 			ObjectDebugFormatter.ToDebugString(agg2),
 			ObjectDebugFormatter.ToDebugString(agg5));
@@ -735,9 +735,9 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 	public void JobReport(JobResult jobresult) {
 		var timestamp = UniqueTimeSource.GetUniqueTime();
 		DbCommandContext db;
-		// A null error message marks the job Completed; any message, even empty, marks it
-		// Exception.
-		var disposition = jobresult.ErrorMessage == null ? DRATAVEL.Data.JobDisposition.Completed : DRATAVEL.Data.JobDisposition.Exception;
+		// A null error message marks the job Succeeded; any message, even empty, marks it
+		// Failed.
+		var disposition = jobresult.ErrorMessage == null ? DRATAVEL.Data.JobDisposition.Succeeded : DRATAVEL.Data.JobDisposition.Failed;
 		using (db = OpenDatabase()) {
 			db.PrepareProcedure("CUBE_P_JobReport");
 			db.AddDateTimeParameter("Timestamp", timestamp);

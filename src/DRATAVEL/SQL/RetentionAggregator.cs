@@ -25,7 +25,7 @@ namespace DRATAVEL.SQL
 			requested = ValidateParameters(requested, ticket);
 			foreach (RetentionParameters r in requested)
 			{
-				var action = r.ActionCode == RetentionAction.Undefined ? defaultaction : r.ActionCode;
+				var action = r.ActionCode == RetentionAction.Unspecified ? defaultaction : r.ActionCode;
 				if (statusmap.TryGetValue(r.PolicyName, out var status))
 				{
 					if (action == RetentionAction.Unretain)
@@ -56,7 +56,7 @@ namespace DRATAVEL.SQL
 				foreach (var r in requested)
 				{
 					PolicyNameConverter.ExtractPolicyName(ticket.UserName, r.PolicyName, out var owner, out var code);
-					yield return new RetentionParameters { PolicyName = PolicyNameConverter.BuildPolicyName(owner, code), ActionCode = r.ActionCode == RetentionAction.Undefined ? action : r.ActionCode};
+					yield return new RetentionParameters { PolicyName = PolicyNameConverter.BuildPolicyName(owner, code), ActionCode = r.ActionCode == RetentionAction.Unspecified ? action : r.ActionCode};
 				}
 		}
 	}

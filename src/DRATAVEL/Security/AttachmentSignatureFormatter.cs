@@ -65,7 +65,7 @@ namespace DRATAVEL.Security
             if(sr.UserName == null) throw new ArgumentNullException(nameof(sr.UserName));
 
             // A default signature time selects SignatureMethod.Default, and any other time selects
-            // SignatureTimeV1, so the method stored below always matches the bytes that were
+            // P4689, so the method stored below always matches the bytes that were
             // signed.
             var x = this.EncodeTBS(p, signaturetime, sr.KeyIdentifier);
             var tobesigned = x.tbsdata;
@@ -107,13 +107,13 @@ namespace DRATAVEL.Security
 
         /// <summary>
         /// A given mexpected overrides the time-based choice; otherwise a default tsig yields
-        /// SignatureMethod.Default and any other value yields SignatureTimeV1.
+        /// SignatureMethod.Default and any other value yields P4689.
         /// </summary>
         private (byte[] tbsdata, SignatureMethod method) EncodeTBS(AttachmentToBeSigned p,
             System.DateTime tsig, string keyid = null, SignatureMethod? mexpected = null)
         {
             var se = new AttachmentSerializer();
-            var m = mexpected ?? (tsig == default ? SignatureMethod.Default : SignatureMethod.SignatureTimeV1);
+            var m = mexpected ?? (tsig == default ? SignatureMethod.Default : SignatureMethod.P4689);
 
             var tbsdata = se.SerializeAttachmentToBeSigned(p, m, tsig, keyid);
             return (tbsdata, m);

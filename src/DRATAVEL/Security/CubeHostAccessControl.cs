@@ -181,11 +181,11 @@ namespace DRATAVEL.Security
 
                     if (refresh)
                     {
-                        severity = present ? Common.LogSeverity.Notice : Common.LogSeverity.Error;
+                        severity = present ? Common.LogSeverity.indication : Common.LogSeverity.error;
                     }
                     else
                     {
-                        severity = present ? Common.LogSeverity.Debug : Common.LogSeverity.Warning;
+                        severity = present ? Common.LogSeverity.debug : Common.LogSeverity.warning;
                     }
 
                     Common.Log.Create(severity).

@@ -13,6 +13,7 @@ using Communication.Server.HTTP;
 using DRATAVEL.Setup.Abstract;
 
 using Communication.Interfaces;
+using IHttpHandler = Communication.Interfaces.IHttpHandler;
 using Communication.Server;
 using DORLERIA.Security;
 using Security.Context;

@@ -9,7 +9,6 @@ using System.Xml;
 
 using Common;
 using Common.Stateful;
-using Common.Security;
 
 using DRATAVEL.UI.STK;
 

@@ -33,8 +33,8 @@ namespace DRATAVEL.Jobs.Content
                     // content unreported.
                     jc.Dispatcher.LSR.Delete(content.ContentKey);
 
-                    jc.Database.ContentReport(content.ContentKey,ContentEventCode.Discard,
-                        location: jc.Dispatcher.LSR.PhysicalLocation);
+                    jc.Database.ContentReport(content.ContentKey,ContentEventCode.LocalCacheDeleted,
+                        containeruri: jc.Dispatcher.LSR.PhysicalLocation);
                 }
                 else
                 {

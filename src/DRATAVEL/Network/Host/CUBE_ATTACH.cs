@@ -5,7 +5,6 @@ using DRATAVEL.Data;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Security;
 using global::Security.Context;
-using static Common.Format;
 
 /// <remarks>
 /// HTTP verb: POST <br />

@@ -12,7 +12,6 @@ using global::Common;
 using global::Security.Context;
 using global::Security.OAuth;
 
-using static global::Common.Format;
 
 /// <remarks> HTTP verb: * <br /> path: * </remarks>
 internal class CUBE_AUTH: WebTask

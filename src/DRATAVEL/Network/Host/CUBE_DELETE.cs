@@ -2,7 +2,6 @@ namespace DRATAVEL.Network.Host;
 
 using DRATAVEL.Data;
 using DRATAVEL.Network.Abstract;
-using Common.Streams;
 
 /// <remarks>
 /// HTTP verb: DELETE <br />

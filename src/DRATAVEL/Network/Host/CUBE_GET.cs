@@ -4,7 +4,6 @@ using DRATAVEL.Data;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Network.WS;
 using Common;
-using Common.Streams;
 using Communication.Exceptions;
 using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.WebSockets;
@@ -13,7 +12,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
-using static Common.Format;
 using static Common.RuntimeAssemblyExtensions;
 
 /// <summary>Handles HTTP 'GET' methods against CUBE API.</summary>

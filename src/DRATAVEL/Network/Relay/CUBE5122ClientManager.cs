@@ -5,14 +5,12 @@ using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Sockets;
 using DRATAVEL.Diagnostics;
 using Common;
-using Common.Dispatcher;
 using Common.Stateful;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using static Common.Format;
 
 public class CUBE5122ClientManager: StatefulObject
 {

@@ -8,14 +8,12 @@ using BRIVOTEC.Network.Sockets;
 using DRATAVEL.Data;
 using DRATAVEL.Diagnostics;
 using DRATAVEL.Serialization;
-using Chattel;
 using Common;
 using global::Serialization.S4450;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using static Common.Format;
 
 /// <summary>Extended network node type for client programs reaching through relay node(s).</summary>
 /// <remarks>Target network model: [Client] <--> [RelayHub] <--> [TargetHost].</remarks>

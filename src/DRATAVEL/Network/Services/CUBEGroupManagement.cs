@@ -8,7 +8,6 @@ using DRATAVEL.Network.Abstract;
 using DRATAVEL.Converters;
 using DRATAVEL.Diagnostics;
 using DRATAVEL.Security;
-using DRATAVEL.Serialization.S4984;
 using DRATAVEL.Publisher;
 
 using Serialization.S4450;

@@ -59,7 +59,7 @@ namespace DRATAVEL.Network.Services
         // Every request is logged with the raw document, the request and the result, and the
         // severity depends on the error.
         Log
-          .Create(error is null ? LogSeverity.info : LogSeverity.warning)
+          .Create(error is null ? LogSeverity.information : LogSeverity.warning)
           .WithHeader($"E5026-07: CUBE repository SVTP request" + (error is null ? " successful" : $" error: {error.Message}"))
           .WithExceptionData(error)
           .WithData(xd.OuterXml)

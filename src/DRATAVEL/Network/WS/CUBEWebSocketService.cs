@@ -227,7 +227,7 @@ namespace DRATAVEL.Network.WS
         if (State is Running)
           {
           // Only a running socket gets a close frame; other states go straight to Final.
-          Protocol.Close(WebSocketCloseStatus.ProtocolError, e.Error.Message);
+          Protocol.Close((int)System.Net.WebSockets.WebSocketCloseStatus.ProtocolError, e.Error.Message);
           SetState(new Final());
           }
         else

@@ -400,10 +400,10 @@ namespace DRATAVEL.SQL.Abstract
 				{
 					result.ContentLength = reader.ReadInt64(2, true);
 					result.Content = reader.ReadBinary(3, true);
-					// ContentAvailable is ORed in only when content bytes were returned. A
+					// StoredInCatalog is ORed in only when content bytes were returned. A
 					// zero-length or null content leaves Disposition unchanged apart from that
 					// flag.
-					result.Disposition |= result.Content == null ? 0 : Replication.Data.ContentRecordDisposition.ContentAvailable;
+					result.Disposition |= result.Content == null ? 0 : Replication.Data.ContentRecordDisposition.StoredInCatalog;
 				}
 			return result;
 		}

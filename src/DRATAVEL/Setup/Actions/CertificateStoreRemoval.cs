@@ -24,7 +24,7 @@ internal class CertificateStoreRemoval : CertStoreConfiguratorAction
         // not an error.
         NumberOfCertificatesRemoved = 0;
         EnumerateStores();
-        Trace(true, 0 < NumberOfCertificatesRemoved ? LogSeverity.Info : LogSeverity.Warning,
+        Trace(true, 0 < NumberOfCertificatesRemoved ? LogSeverity.information : LogSeverity.warning,
 			$"M5025-03: removed {NumberOfCertificatesRemoved} certificate(s) from certstores.");
         return Task.FromResult(0);
     }
