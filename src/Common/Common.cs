@@ -1,5 +1,3 @@
-using Common.Interprocess;
-
 namespace Common
 {
 	public enum LogSeverity
@@ -17,14 +15,20 @@ namespace Common
 		debug = 100,
 		restraint = 105,
 		network = 110,
+		basic = 115,
 		status = 120,
+		test = 140,
 		security = 160,
+		thread = 170,
 		highlight = 180,
 		pimp = 181,
+		confer = 190,
 		information = 200,
+		cache = 230,
 		indication = 240,
 		success = 250,
 		warning = 300,
+		except = 350,
 		error = 400,
 		/// <summary>
 		/// Highest value, above every other severity.

@@ -6,14 +6,12 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
-using Common.IO;
-
 namespace Common.Logging
 {
     /// <summary>
     /// This class is the default instance of a message placed onto the current log.
     /// </summary>
-    internal class BasicLogMessage : ILogMessageTemplate
+    internal class BasicLogMessage : ILogMessageTemplate, ILogMessage
     {
         private readonly List<ILogMessageContent> _content = new List<ILogMessageContent>();
         private static readonly string _origin;

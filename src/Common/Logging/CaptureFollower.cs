@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-using Common.IO;
 using Common.Logging;
 
 namespace Common.Logging

@@ -1,4 +1,3 @@
-using Common.Linq;
 using System;
 
 namespace Common.Logging

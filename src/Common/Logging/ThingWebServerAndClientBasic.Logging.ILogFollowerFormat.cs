@@ -6,6 +6,7 @@ namespace Common.Logging
     public enum LogPrinterFormat
     {
         unspecified,
+        Default = unspecified,
         minimal,
         extended
     }
