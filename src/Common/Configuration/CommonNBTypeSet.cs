@@ -13,9 +13,6 @@ namespace Common.Configuration
 			yield return typeof(INBReader);
 			yield return typeof(INBWriter);
 			yield return typeof(NBStreamExtensions);
-			yield return typeof(NBInterfaceExtensions);
-			yield return typeof(NBStreamWriter);
-			yield return typeof(NBStreamReader);
 		}
 	}
 }
