@@ -1,6 +1,3 @@
-using Common.Interprocess;
-
-
 namespace Common
 {
 	/// <summary>

@@ -99,7 +99,7 @@ namespace Common
         /// names are not trimmed. Repeated names accumulate, e.g. "?a=1&amp;b&amp;=2&amp;a=%203"
         /// gives a -&gt; "1","3".
         /// </summary>
-        public static NameValueCollection DecodeQueryString(string argument)
+        public static NameValueCollection DecodeQueryString(this string argument)
         {
             NameValueCollection nvc = new NameValueCollection();
             if (!string.IsNullOrWhiteSpace(argument))
@@ -178,7 +178,7 @@ namespace Common
             return (Convert.FromBase64String(base64));
         }
 
-        public static string Combine(string baseURI, string relativepath)
+        public static string Combine(this string baseURI, string relativepath)
         {
             // OfType drops a null relativepath, so only the base is combined.
             return (Combine(baseURI, (new[] { relativepath }).OfType<string>()));

@@ -25,9 +25,7 @@ namespace Common.Configuration
 
             typeof(CommonTestingTypeSet),
 
-            typeof(NameValueCollectionExtensions),
             typeof(NameValueParser),
-            typeof(NaturalComparer),
             typeof(TypeCacheBase),
             typeof(ObjectDebugFormatter),
             typeof(Common.Exceptions.ServiceBusyException),

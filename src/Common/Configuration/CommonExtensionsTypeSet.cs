@@ -15,7 +15,6 @@ namespace Common.Configuration
 			yield return typeof(NBStreamExtensions);
 			yield return typeof(StringExtensions);
 			yield return typeof(StreamExtensions);
-			yield return typeof(Permutation);
 			yield return typeof(PathBuilderExtensions);
 			yield return typeof(TypeExtensions);
 			yield return typeof(ExceptionExtensions);

@@ -26,7 +26,7 @@ namespace Common.Data
         {
             // Only table, stored procedure, view and function are supported; any other flag, alone
             // or combined, gives false.
-            const SqlSchemaObjectType XMAP = SqlSchemaObjectType.table | SqlSchemaObjectType.storedprocedure | SqlSchemaObjectType.view | SqlSchemaObjectType.function;
+            const SqlSchemaObjectType XMAP = SqlSchemaObjectType.table | SqlSchemaObjectType.procedure | SqlSchemaObjectType.view | SqlSchemaObjectType.function;
             return 0 == (sotype & ~XMAP);
         }
 

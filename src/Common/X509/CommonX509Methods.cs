@@ -1,5 +1,5 @@
 using Common;
-using Common.Serialization.BER;
+using Serialization.BER;
 using System;
 using System.Collections.Generic;
 using System.Linq;
