@@ -9,8 +9,8 @@ namespace Common
     /// <summary>
     /// Event-driven state machine. Events are processed one at a time, in the order they were
     /// queued. A thread that queues into an idle machine processes the queue itself before
-    /// QueueEvent returns; an event queued while processing runs (from a handler or from another
-    /// thread) is left to the thread already processing, after the events queued before it.
+    /// QueueEvent returns. An event queued while another event is processed (by a handler, or by
+    /// another thread) is only queued: the processing thread runs it after the events before it.
     /// </summary>
     public abstract class EventStateMachine<TEvent, TState> : IDisposable
     {
