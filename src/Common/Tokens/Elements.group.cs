@@ -142,6 +142,7 @@ namespace Common.Tokens
 	}
 
 	//MultiLineCCommentInitiator.token94.cs.part
+	[RegularExpression(@"/\*", TokenPriority.SimpleToken)]
 	public sealed class MultiLineCCommentInitiator : CommentSeparator
 	{
 		protected override void SetDefaultText()
@@ -151,6 +152,7 @@ namespace Common.Tokens
 	}
 
 	//MultiLineCCommentTerminator.token95.cs.part
+	[RegularExpression(@"\*/", TokenPriority.SimpleToken)]
 	public sealed class MultiLineCCommentTerminator : CommentSeparator
 	{
 		protected override void SetDefaultText()
@@ -165,7 +167,7 @@ namespace Common.Tokens
 		public SingleLineCComment(IEnumerable<Token> tokens)
 		{
 			_elements = tokens.ToArray();
-			_text = _elements.ToSeparatorList();
+			_text = _elements.ToSeparatorList("");
 
 			WithLocation(tokens.First());
 		}
@@ -177,7 +179,7 @@ namespace Common.Tokens
 		public MultiLineCComment(IEnumerable<Token> tokens)
 		{
 			_elements = tokens.ToArray();
-			_text = _elements.ToSeparatorList();
+			_text = _elements.ToSeparatorList("");
 
 			WithLocation(tokens.First());
 		}
@@ -216,7 +218,12 @@ namespace Common.Tokens
 
 	    protected virtual void UpdateText(TypeSelector expand = null )
 	    {
-	        _text = _elements.Expand(expand).ToSeparatorList();
+	        _text = _elements.Expand(expand).ToSeparatorList("");
+	    }
+
+	    public override IEnumerable<Token> ToElements(TypeSelector expand = null)
+	    {
+	        return _elements.Expand(expand);
 	    }
 	}
 
@@ -612,7 +619,7 @@ namespace Common.Tokens
         {
             var elements = _elements.Skip( 1 ).Take( _elements.Length - 2 );
             
-            _text = elements.Select(t => Convert(t).Value).ToSeparatorList();
+            _text = elements.Select(t => Convert(t).Value).ToSeparatorList("");
         }
 
         protected virtual Token Convert( Token token )
@@ -839,6 +846,33 @@ namespace Common.Tokens
 	    protected virtual void SetDefaultText()
 	    {
 	        _text = null;
+	    }
+
+	    /// <summary>
+	    /// How strongly the token binds as a separator; tokens that separate nothing are lowest.
+	    /// </summary>
+	    public SeparatorPriority GetSeparatorPriority()
+	    {
+	        switch (this)
+	        {
+	            case LineBreak _: return SeparatorPriority.endofline;
+	            case Whitespace _: return SeparatorPriority.whitespace;
+	            case ColonSeparator _: return SeparatorPriority.url;
+	            case PathSeparator _: return SeparatorPriority.path;
+	            case Dollar _: return SeparatorPriority.asset;
+	            case DotSeparator _: return SeparatorPriority.dot;
+	            case DashSeparator _: return SeparatorPriority.dash;
+	            default: return SeparatorPriority.lowest;
+	        }
+	    }
+
+	    /// <summary>
+	    /// The parts of a composite token, those of a type the selector names replaced by their own
+	    /// parts; an atomic token has none.
+	    /// </summary>
+	    public virtual IEnumerable<Token> ToElements(TypeSelector expand = null)
+	    {
+	        return Enumerable.Empty<Token>();
 	    }
 
 	    public static TokenKind GetTokenKind(System.Type type)
