@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using Common.Linq;
 using Common.Tokenization;
 using Common.Tokens;
 
