@@ -34,7 +34,12 @@ namespace Common
 		/// Every Begin must be paired with an End for the same element before Finish.
 		/// </summary>
 		HtmlElement Begin(HtmlElement element);
+		/// <summary>
+		/// Begins the element and returns a scope whose Dispose ends it.
+		/// </summary>
+		HtmlContainer Start(HtmlElement element);
 		void Write(string text, HtmlTextKind tkind = HtmlTextKind.plain);
+		void WriteSpace();
 		void End(HtmlElement element);
 		void Finish();
 	}

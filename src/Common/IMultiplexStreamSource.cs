@@ -8,7 +8,7 @@ namespace Common
 	public interface IMultiplexStreamSource
 	{
 		/// <summary>
-		/// The returned value is the position the reader starts from.
+		/// The returned value is the length of the content the reader sees.
 		/// </summary>
 		long RegisterReader(MultiplexReadStream reader);
 		/// <summary>

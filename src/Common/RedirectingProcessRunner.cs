@@ -18,6 +18,12 @@ public class RedirectingProcessRunner : ProcessRunner
 
     public RedirectingProcessRunner() : base() { }
 
+    protected override void SetupProcessInfo(ProcessStartInfo info)
+    {
+        base.SetupProcessInfo(info);
+        info.RedirectStandardInput = true;
+    }
+
     protected override void SetupIO() { }
 
     protected override void StartIO() { }

@@ -25,6 +25,7 @@ namespace Common.Configuration
 
             typeof(CommonTestingTypeSet),
 
+            typeof(NameValueCollectionExtensions),
             typeof(NameValueParser),
             typeof(TypeCacheBase),
             typeof(ObjectDebugFormatter),

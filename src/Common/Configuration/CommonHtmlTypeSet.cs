@@ -16,7 +16,6 @@ namespace Common.Configuration
 			typeof(HtmlElement),
 			typeof(HtmlElementFactory),
 			typeof(HtmlWriterBase),
-			typeof(HtmlWriterExtensions),
 			typeof(IBrowserHtmlWriter),
 			typeof(HtmlCompactifier),
 			typeof(HtmlEncoding),

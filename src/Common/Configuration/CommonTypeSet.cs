@@ -86,7 +86,6 @@ namespace Common.Configuration
             typeof(Keywords.KeywordUtilities),
             typeof(Keywords.KeywordStatistics),
             typeof(InformationSchema.DocumentMetaData),
-            typeof(Common.Exceptions.IExceptionFromUserIncident),
             typeof(CopyStreamAsync),
             typeof(ServiceQualityMonitor),
             typeof(PartialReadStream),

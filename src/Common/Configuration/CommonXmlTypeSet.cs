@@ -17,7 +17,6 @@ namespace Common.Configuration
             yield return typeof(IXmlSerializer);
             yield return typeof(XmlAttributeExtensions);
             yield return typeof(XmlSerializableExtensions);
-            yield return typeof(RewritingXmlWriter);
             yield return typeof(XmlDocumentExtensions);
         }
     }

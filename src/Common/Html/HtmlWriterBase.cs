@@ -81,6 +81,10 @@ namespace Common.Html
 		
 		public void Finish() => Unwind(null);
 
+		public HtmlContainer Start(HtmlElement element) => new HtmlContainer(this, element);
+
+		public void WriteSpace() => Write(" ", HtmlTextKind.raw);
+
 		public virtual void Write(string text, HtmlTextKind tkind = HtmlTextKind.plain)
 		{
 			if(!_iscloaked)
