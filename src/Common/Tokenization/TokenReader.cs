@@ -4,7 +4,9 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
+using Common.ParserFramework;
 using Common.Tokenization.Attributes;
+using Common.Tokenization.RuleSets;
 using Common.Tokens;
 
 namespace Common.Tokenization
@@ -20,7 +22,8 @@ namespace Common.Tokenization
     /// starts a <see cref="QuotedString"/> up to its closing quote, reading the quote's escape
     /// (a <see cref="NonDefault"/> class) inside it, and "/*" starts a
     /// <see cref="MultiLineCComment"/> up to "*/". A quote or comment start that is never closed
-    /// is read as a token of its own.
+    /// is read as a token of its own. The rule set of the settings then joins these atomic tokens
+    /// into composite ones (URLs, dotted, dashed and path strings, ...).
     /// </remarks>
     public class TokenReader
     {
@@ -30,8 +33,24 @@ namespace Common.Tokenization
 
         public IEnumerable<Token> Read(string text)
         {
-            var cursor = new Cursor(text);
+            IEnumerable<Token> tokens = ReadAtomic(new Cursor(text));
 
+            if (Settings.RuleSet != null)
+                tokens = Reduce(tokens, Settings.RuleSet);
+
+            foreach (Token token in tokens)
+            {
+                // The rules see the whitespace; whitespace inside strings, comments and composite
+                // tokens stays in their text.
+                if (Settings.OmitWhitespace && token is Whitespace)
+                    continue;
+
+                yield return token;
+            }
+        }
+
+        private static IEnumerable<Token> ReadAtomic(Cursor cursor)
+        {
             yield return new StartOfFile().WithLocation(cursor.GetLocation(0));
 
             while (!cursor.AtEnd)
@@ -43,14 +62,41 @@ namespace Common.Tokenization
                 else if (token is MultiLineCCommentInitiator)
                     token = ReadComment(cursor, token);
 
-                // Whitespace inside strings and comments stays in their text.
-                if (Settings.OmitWhitespace && token is Whitespace)
-                    continue;
-
                 yield return token;
             }
 
             yield return new EndOfFile().WithLocation(cursor.GetLocation(0));
+        }
+
+        /// <summary>
+        /// Shifts each token up to the <see cref="EndOfFile"/> onto a reduction stack, with the
+        /// token after it as lookahead, and hands on the tokens the rules emit; those left on the
+        /// stack follow at the end.
+        /// </summary>
+        private static IEnumerable<Token> Reduce(IEnumerable<Token> tokens, ReductionRuleCollection rules)
+        {
+            var stack = new TokenizerReductionStack(rules);
+            Token previous = null;
+
+            foreach (Token token in tokens)
+            {
+                if (previous != null)
+                {
+                    stack.Shift(previous, token);
+
+                    foreach (Token emitted in stack.TakeEmitted())
+                        yield return emitted;
+                }
+
+                previous = token;
+            }
+
+            stack.Emit();
+
+            foreach (Token emitted in stack.TakeEmitted())
+                yield return emitted;
+
+            yield return previous;
         }
 
         private static Token ReadQuotedString(Cursor cursor, Quote quote)
@@ -245,5 +291,11 @@ namespace Common.Tokenization
         /// Leaves whitespace and line breaks out of the tokens read; <b>true</b> by default.
         /// </summary>
         public bool OmitWhitespace { get; set; } = true;
+
+        /// <summary>
+        /// The rules that join the atomic tokens into composite ones (<see cref="DefaultRuleSetWithXml"/>
+        /// by default); with none, the tokens are read as they match.
+        /// </summary>
+        public ReductionRuleCollection RuleSet { get; set; } = new DefaultRuleSetWithXml();
     }
 }

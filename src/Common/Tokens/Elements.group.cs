@@ -312,6 +312,9 @@ namespace Common.Tokens
     {
         public WildcardString(IEnumerable<Token> tokens) : base(tokens)
         {}
+
+        public WildcardString(Token first, Token second) : this(new[] { first, second })
+        {}
     }
 
 	//FileDelimiter.token106.cs.part

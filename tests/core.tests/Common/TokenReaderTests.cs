@@ -21,8 +21,19 @@ public class TokenReaderTests
     public void PrioritiesPreferFractionsAndSignedIntegers()
     {
         Assert.Equal("StartOfFile() Identifier(x) EqualSign(=) DecimalFraction(1.25) DashSeparator(-) " +
-            "DecimalInteger(3) DecimalInteger(-4) Identifier(a) DashSeparator(-) Identifier(b) EndOfFile()",
+            "DecimalInteger(3) DecimalInteger(-4) DashedString(a-b) EndOfFile()",
             Describe(Read("x = 1.25 - 3 -4 a-b")));
+    }
+
+    [Fact]
+    public void RulesJoinUrlsAndSeparatedStrings()
+    {
+        var tokens = Read("see http://example.com/a/b?x=1&y=2, file.txt utf-8 *.log text/html");
+
+        Assert.Equal("StartOfFile() Identifier(see) UrlString(http://example.com/a/b?x=1&y=2) CommaSeparator(,) " +
+            "DottedString(file.txt) DashedString(utf-8) WildcardString(*.log) PathString(text/html) EndOfFile()",
+            Describe(tokens));
+        Assert.Equal(4, tokens[2].Location.StartPosition);
     }
 
     [Fact]
