@@ -164,7 +164,6 @@ namespace Serialization.BER
 			switch(Event)
 			{
 			case TLVParseEvent.READ:
-			case TLVParseEvent.LEAVE:
 			case TLVParseEvent.EOF:
 				return false;
 			default:
