@@ -10,9 +10,9 @@ namespace Common
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class ColumnDescriptorAttribute : Attribute
     {
-        public string CellTemplate { get; }
+        public string CellTemplate { get; private set; }
 
-        public bool IsVisibleByDefault { get; }
+        public bool IsVisibleByDefault { get; private set; }
 
         public string TextAlign { get; }
 
@@ -26,11 +26,20 @@ namespace Common
         /// </summary>
         public string Width { get; set; }
 
-        public string MappingName { get; set; }
+        /// <summary>
+        /// The cell template under another name (the positional form's first argument).
+        /// </summary>
+        public string MappingName { get => CellTemplate; set => CellTemplate = value; }
 
-        public bool CanRead { get; set; }
+        /// <summary>
+        /// Whether the column shows by default, under another name.
+        /// </summary>
+        public bool CanRead { get => IsVisibleByDefault; set => IsVisibleByDefault = value; }
 
-        public string DefaultWidth { get; set; }
+        /// <summary>
+        /// The width under another name.
+        /// </summary>
+        public string DefaultWidth { get => Width; set => Width = value; }
 
         public ColumnDescriptorAttribute(
             string template = null,

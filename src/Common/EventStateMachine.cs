@@ -158,21 +158,41 @@ namespace Common
         {
         }
 
+        /// <summary>
+        /// Processing ends when the queue is empty. Should an exception escape the error path of
+        /// ProcessEvent (a follower or a completion handler that throws), processing is released
+        /// too, so that the next QueueEvent starts it again.
+        /// </summary>
         private void ProcessQueue()
         {
-            while (true)
+            bool drained = false;
+            try
             {
-                TEvent e;
-                lock (_syncroot)
+                while (true)
                 {
-                    if (_queue.Count == 0)
+                    TEvent e;
+                    lock (_syncroot)
+                    {
+                        if (_queue.Count == 0)
+                        {
+                            _processing = null;
+                            drained = true;
+                            return;
+                        }
+                        e = _queue.Dequeue();
+                    }
+                    ProcessEvent(e);
+                }
+            }
+            finally
+            {
+                if (!drained)
+                {
+                    lock (_syncroot)
                     {
                         _processing = null;
-                        return;
                     }
-                    e = _queue.Dequeue();
                 }
-                ProcessEvent(e);
             }
         }
 

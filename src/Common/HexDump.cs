@@ -16,15 +16,11 @@ namespace Common
 		}
 
 		/// <summary>
-		/// Dumps the stream from its current position to its end.
+		/// Dumps the content of the stream as StreamExtensions.ReadArray reads it.
 		/// </summary>
 		public static string Convert(Stream stream, int width = 16)
 		{
-			using (var buffer = new MemoryStream())
-			{
-				stream.CopyTo(buffer);
-				return Convert(buffer.ToArray(), width);
-			}
+			return Convert(stream.ReadArray(), width);
 		}
 
 		public static string Convert(byte[] data, int offset, int length, int width)

@@ -8,22 +8,16 @@ namespace Common
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Enum)]
     public class HtmlConverterBindingAttribute : Attribute
     {
-        public string ConverterTypeName { get; }
-
-        public Type ConverterType { get; }
-
         public HtmlConverterBindingAttribute()
         {
         }
 
         public HtmlConverterBindingAttribute(string typename)
         {
-            ConverterTypeName = typename;
         }
 
         public HtmlConverterBindingAttribute(Type type)
         {
-            ConverterType = type;
         }
     }
 }

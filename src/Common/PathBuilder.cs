@@ -30,7 +30,7 @@ public static class PathBuilder
     public static string CombineURL(string url, string path, bool escape)
     {
         var names = Parse(path ?? string.Empty);
-        return url.TrimEnd('/') + "/" + (escape ? names.Select(Uri.EscapeDataString) : names).ToPath();
+        return UriConverter.Combine(url, escape ? names.Select(Uri.EscapeDataString) : names);
     }
 
     /// <summary>

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
+using Common.Keywords;
 
 namespace Common.Commands
 {
     /// <summary>
     /// Finds command types by the leading words of a command. Each type is entered under the words
-    /// of its class name, split before each capital letter once a trim suffix is cut off:
+    /// of its class name, split into its camel-case humps once a trim suffix is cut off:
     /// CreateTableSyntax with the suffix "Syntax" is entered as "Create" "Table".
     /// </summary>
     /// <remarks>
@@ -19,7 +19,7 @@ namespace Common.Commands
     /// </remarks>
     public class CommandDictionary
     {
-        private static readonly Regex _wordsplit = new Regex("(?<!^)(?=[A-Z])");
+        private static readonly CamlNameConverter _wordsplit = new CamlNameConverter();
 
         private readonly List<string> _names = new List<string>();
         private readonly Dictionary<string, int> _nameids = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -48,7 +48,7 @@ namespace Common.Commands
                 if (suffix != null)
                     name = name.Substring(0, name.Length - suffix.Length);
 
-                _entries.Add(new CommandEntry(this, _wordsplit.Split(name), type,
+                _entries.Add(new CommandEntry(this, _wordsplit.ToCamlElements(name), type,
                     type.GetCustomAttribute<CommandSelectionPriorityAttribute>()));
             }
         }

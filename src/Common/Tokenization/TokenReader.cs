@@ -22,8 +22,8 @@ namespace Common.Tokenization
     /// starts a <see cref="QuotedString"/> up to its closing quote, reading the quote's escape
     /// (a <see cref="NonDefault"/> class) inside it, and "/*" starts a
     /// <see cref="MultiLineCComment"/> up to "*/". A quote or comment start that is never closed
-    /// is read as a token of its own. The rule set of the settings then joins these atomic tokens
-    /// into composite ones (URLs, dotted, dashed and path strings, ...).
+    /// is read as a token of its own. The rule set <see cref="DefaultRuleSetWithXml"/> then joins
+    /// these atomic tokens into composite ones (URLs, dotted, dashed and path strings, ...).
     /// </remarks>
     public class TokenReader
     {
@@ -33,10 +33,7 @@ namespace Common.Tokenization
 
         public IEnumerable<Token> Read(string text)
         {
-            IEnumerable<Token> tokens = ReadAtomic(new Cursor(text));
-
-            if (Settings.RuleSet != null)
-                tokens = Reduce(tokens, Settings.RuleSet);
+            IEnumerable<Token> tokens = Reduce(ReadAtomic(new Cursor(text)), new DefaultRuleSetWithXml());
 
             foreach (Token token in tokens)
             {
@@ -291,11 +288,5 @@ namespace Common.Tokenization
         /// Leaves whitespace and line breaks out of the tokens read; <b>true</b> by default.
         /// </summary>
         public bool OmitWhitespace { get; set; } = true;
-
-        /// <summary>
-        /// The rules that join the atomic tokens into composite ones (<see cref="DefaultRuleSetWithXml"/>
-        /// by default); with none, the tokens are read as they match.
-        /// </summary>
-        public ReductionRuleCollection RuleSet { get; set; } = new DefaultRuleSetWithXml();
     }
 }

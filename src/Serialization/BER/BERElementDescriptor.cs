@@ -27,17 +27,12 @@ namespace Serialization.BER
             }
         }
 
-        public object ParseFrom(IBERSerializerContext context, BERNode element)
-        {
-            return Read(context, element);
-        }
-
         /// <summary>
         /// Adds the encoded value as the children of the context element.
         /// </summary>
         protected abstract void Write(IBERSerializerContext context, BERNode element, object value);
 
-        protected abstract object Read(IBERSerializerContext context, BERNode element);
+        public abstract object ParseFrom(IBERSerializerContext context, BERNode element);
     }
 
     public class BERStringElementDescriptor : BERElementDescriptor
@@ -47,7 +42,7 @@ namespace Serialization.BER
             element.Nodes.Add(BERNode.CreateUTF8String((string)value));
         }
 
-        protected override object Read(IBERSerializerContext context, BERNode element)
+        public override object ParseFrom(IBERSerializerContext context, BERNode element)
         {
             return element.Nodes[0].GetUTF8String();
         }
@@ -60,7 +55,7 @@ namespace Serialization.BER
             element.Nodes.Add(BERNode.CreateOctetString((byte[])value));
         }
 
-        protected override object Read(IBERSerializerContext context, BERNode element)
+        public override object ParseFrom(IBERSerializerContext context, BERNode element)
         {
             return element.Nodes[0].Value;
         }
@@ -73,7 +68,7 @@ namespace Serialization.BER
             element.Nodes.Add(BERNode.CreateSignedInteger((long)value));
         }
 
-        protected override object Read(IBERSerializerContext context, BERNode element)
+        public override object ParseFrom(IBERSerializerContext context, BERNode element)
         {
             return element.Nodes[0].GetInt64();
         }
@@ -89,7 +84,7 @@ namespace Serialization.BER
             element.Nodes.Add(BERNode.CreateGeneralizedTime((DateTime)value));
         }
 
-        protected override object Read(IBERSerializerContext context, BERNode element)
+        public override object ParseFrom(IBERSerializerContext context, BERNode element)
         {
             return element.Nodes[0].GetGeneralizedTime();
         }
@@ -105,7 +100,7 @@ namespace Serialization.BER
             element.Nodes.Add(BERNode.CreateSignedInteger(Convert.ToInt64(value)));
         }
 
-        protected override object Read(IBERSerializerContext context, BERNode element)
+        public override object ParseFrom(IBERSerializerContext context, BERNode element)
         {
             return Enum.ToObject(Member.Type, element.Nodes[0].GetInt64());
         }
@@ -121,7 +116,7 @@ namespace Serialization.BER
             element.Nodes.Add(context.SerializeToNode(value));
         }
 
-        protected override object Read(IBERSerializerContext context, BERNode element)
+        public override object ParseFrom(IBERSerializerContext context, BERNode element)
         {
             return context.DeserializeFromNode(element.Nodes[0]);
         }
@@ -141,7 +136,7 @@ namespace Serialization.BER
             }
         }
 
-        protected override object Read(IBERSerializerContext context, BERNode element)
+        public override object ParseFrom(IBERSerializerContext context, BERNode element)
         {
             object[] items = element.Nodes.Select(context.DeserializeFromNode).ToArray();
             Type type = Member.Type;
