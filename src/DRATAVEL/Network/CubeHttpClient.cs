@@ -184,6 +184,11 @@ public class CubeHttpClient : StatefulObject, IBRIRORIOClient, ICubeHttpClient
     protected Task<string> AccessToken => GetAccessToken();
 
     /// <summary>
+    /// The access tokens of this client, as its requests use them.
+    /// </summary>
+    public IAccessTokenFactory TokenFactory => new AccessTokenSource(GetAccessToken);
+
+    /// <summary>
     /// Version of the interface we expect to use.
     /// </summary>
     private static string InterfaceVersion => DRATAVEL_InterfaceTypeSet.InterfaceVersion;
@@ -781,6 +786,15 @@ public class CubeHttpClient : StatefulObject, IBRIRORIOClient, ICubeHttpClient
     public async Task<PushResult> Push(PushRequest request)
     {
         return await TransactAPI<PushRequest, PushResult>("PUSH", request);
+    }
+
+    /// <summary>
+    /// Control operations are served over CUBE.NET only; the HTTP host has no CONTROL method.
+    /// </summary>
+    public Task<ControlResponse> Control(ControlRequest request)
+    {
+        return Task.FromException<ControlResponse>(
+            new NotSupportedException($"E5155-11: CUBE method CONTROL was not supported on {Location.Quote()}."));
     }
 
     /// <summary>

@@ -11,6 +11,7 @@ namespace DRATAVEL.Network
     using DRATAVEL.Data;
     using DRATAVEL.Factory;
     using DRATAVEL.Serialization;
+    using global::Serialization.S4450;
 
     /// <summary>
     /// State machine over one websocket: each StartEvent starts at most one pending receive, each

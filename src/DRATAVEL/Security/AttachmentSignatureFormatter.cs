@@ -1,4 +1,5 @@
 using System;
+using Common;
 using DRATAVEL.Serialization;
 using DRATAVEL.Data;
 

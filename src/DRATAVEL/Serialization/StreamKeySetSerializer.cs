@@ -2,6 +2,7 @@ using DRATAVEL.Data;
 using DRATAVEL.Exceptions;
 using Common;
 using Serialization.S4450;
+using TagMap = Serialization.S4450.TagMap;
 using System;
 using System.Collections.Generic;
 using System.IO;
