@@ -14,7 +14,7 @@ namespace Security.Protection
 	/// </summary>
 	public class AesCbcHmacSha256Encryption : ProtectionBase,
 		IProtocolProtection,
-		ISecurityStreamProtection
+		ISecurityStreamProtectionSetup
 	{
 		private System.Security.Cryptography.Aes           _aes;
 		private byte[]                                     _key;

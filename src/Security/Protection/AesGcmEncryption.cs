@@ -24,6 +24,7 @@ namespace Security.Protection
 	[ObjectFactory]
 	public class AesGcmEncryption : ProtectionBase,
 		IProtocolProtection,
+		ISecurityStreamProtectionSetup,
 		IStreamProtectionSupport,
 		IKeyStreamFactory
 	{

@@ -56,6 +56,13 @@ namespace Serialization.MIME
         {
         }
 
+        /// <summary>
+        /// Marks a state that starts a new item, whose headers replace those of the previous one.
+        /// </summary>
+        protected interface IHeadersReset
+        {
+        }
+
         #endregion
 
         #region Private: Machine

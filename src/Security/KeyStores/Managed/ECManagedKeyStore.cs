@@ -15,7 +15,7 @@ using Security.Serialization;
 
 namespace Security.KeyStores.Managed
 {
-	internal class ECManagedKeyStore : KeyStore, IKeyStoreImplementation, IKeyStoreInitializeLabel, IKeyStoreInitializeCatalog, IKeyStoreDiagnostics, IKeyStoreService, IKeyStoreSecret, IKeyStoreLoad, IKeyStoreTrust, IKeyStoreAttributes, IKeyStoreEncryption, IKeyStoreInfo, IKeyStorePassword, IPasswordStore, IDSASigner, IHCDCSPS, IECIC, IAP2
+	internal class ECManagedKeyStore : KeyStore, IKeyStore, IKeyStoreImplementation, IKeyStoreInitializeLabel, IKeyStoreInitializeCatalog, IKeyStoreDiagnostics, IKeyStoreService, IKeyStoreSecret, IKeyStoreLoad, IKeyStoreTrust, IKeyStoreAttributes, IKeyStoreEncryption, IKeyStoreInfo, IKeyStorePassword, IPasswordStore, IDSASigner, IHCDCSPS, IECIC, IAP2
 	{
 		private readonly ECDomainParameters _domain;
         private readonly SignatureCache _signaturecache;
