@@ -7,6 +7,7 @@ namespace Security
 	/// creation and agreement, loading and export, attributes and key queries.
 	/// </summary>
 	public interface IKeyStore :
+		IKeyStoreProvider,
 		IKeyStoreImplementation,
 		IKeyStoreSecret,
 		IKeyStoreLoad,

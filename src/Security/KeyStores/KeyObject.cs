@@ -78,6 +78,7 @@ namespace Security.KeyStores {
         if (value) { if (_qualifiers.Add("trustedkey")) { SetModified(); } }
         else { if (_qualifiers.Remove("trustedkey")) { SetModified(); } } }
     }
+    internal KeyExportPermission ExportPermission => _export;
     public KeyPersistState PersistState {
       get {
         return _persist;
@@ -184,7 +185,7 @@ namespace Security.KeyStores {
     /// Sets export to true in private key import (only), set once.
     /// </summary>
     /// <exception cref="KeyStorePermissionException"></exception>
-    protected void SetExportAllowed(KeyExportPermission allowexport) {
+    protected internal void SetExportAllowed(KeyExportPermission allowexport) {
       // The first call fixes the permission; later calls may only repeat the same value, otherwise
       // they throw.
       if (_export == KeyExportPermission.Undetermined) { _export = allowexport; return; }

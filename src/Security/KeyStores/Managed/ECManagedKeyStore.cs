@@ -207,6 +207,33 @@ namespace Security.KeyStores.Managed
 			}
 		}
 
+		public void SetExportable ( Key key, bool exportable )
+		{
+			using ( MethodContext mc = new MethodContext ( this ) )
+			{
+				mc.TranslateKey ( key, out ECKeyObject seo );
+				seo.SetExportAllowed ( exportable ? KeyExportPermission.Allowed : KeyExportPermission.NotAllowed );
+			}
+		}
+
+		public bool IsExportable ( Key key )
+		{
+			using ( MethodContext mc = new MethodContext ( this ) )
+			{
+				mc.TranslateKey ( key, out ECKeyObject seo );
+				return seo.ExportPermission == KeyExportPermission.Allowed;
+			}
+		}
+
+		public bool IsPersisted ( Key key )
+		{
+			using ( MethodContext mc = new MethodContext ( this ) )
+			{
+				mc.TranslateKey ( key, out ECKeyObject seo );
+				return seo.IsPersisted;
+			}
+		}
+
 		#endregion
 
 		#region IKeyStoreLabel
@@ -685,6 +712,42 @@ namespace Security.KeyStores.Managed
                 a[j] ^= t[i];
             }
             return a;
+        }
+
+        /// <summary>
+        /// Creates a new key and outputs a = a1 || (sk xor kdf(password, salt(upn, a1))), from
+        /// which LoadPasswordSecret recovers the same key.
+        /// </summary>
+        public Key CreatePasswordSecret ( string upn, string password, out byte[] a )
+        {
+            using ( new MethodContext ( this ) )
+            {
+                int n = Domain.LBytes;
+                ECKeyObject seo = CreateNewKey ();
+
+                byte[] a1 = new byte[n];
+                RandomSource.GetBytes ( a1 );
+                byte[] a2 = CalculatePasswordSalt ( upn, a1, n );
+                byte[] a3 = DigestFactory.DeriveBytesRfc2898 ( password, a2, 1000 ).GetBytes ( n );
+
+                byte[] sk = seo.Private.ToBigInteger ().EncodeOctetString ( n );
+                byte[] ensk = new byte[n];
+                for (int i = 0; i < n; i++)
+                {
+                    ensk[i] = (byte)( sk[i] ^ a3[i] );
+                }
+                a = a1.Concat ( ensk ).ToArray ();
+                return seo;
+            }
+        }
+
+        /// <summary>
+        /// Keys written to the catalog from now on are protected with the session key derived
+        /// from the given key.
+        /// </summary>
+        public void SetCatalogEncryptionKey ( Key key )
+        {
+            SetProtection ( new ProtectionFactory ( this ).CreateDefaultProtection ( key ) );
         }
 
         public Key LoadPasswordSecret ( string upn, string password, byte[] a )
