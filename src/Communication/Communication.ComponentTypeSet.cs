@@ -1,7 +1,6 @@
 using System;
 
 using Communication.Interfaces;
-using Communication.Exceptions;
 using Communication.Server.HTTP;
 
 namespace Communication
@@ -15,9 +14,7 @@ namespace Communication
 		private static readonly Type[] _types = {typeof(IWebHandlerProcessSession),
 												 typeof(IHttpHandler),
 												 typeof(IWebHandlerWithSessionSupport),
-												 typeof(HttpVirtualPath),
-												 typeof(SessionDataSerializer),
-												 typeof(WebSessionAuthenticationException)
+												 typeof(HttpVirtualPath)
 												};
 	}
 }

@@ -42,7 +42,6 @@ namespace Communication
             yield return typeof(IWebServerManager);
             yield return typeof(UpnpServiceDescriptor);
             yield return typeof(UpnpNetworkStatus);
-            yield return typeof(ICookieWebSessionBinder);
             yield return typeof(ISessionDataSerializer);
             yield return typeof(IAuthenticationPrincipalSession);
             yield return typeof(IApplicationAuthenticationSettings);

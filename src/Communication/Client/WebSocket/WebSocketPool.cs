@@ -1,5 +1,6 @@
 namespace Communication.Client.WebSocket;
 
+using Common;
 using Pooling;
 using MIF;
 

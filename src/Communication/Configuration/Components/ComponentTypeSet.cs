@@ -17,8 +17,6 @@ namespace Communication.Configuration.Components
         /// </summary>
         private static readonly Type[] _types = new Type[]
         {
-			typeof(Communication.Client.DAV.DAVClient),
-			typeof(Communication.Client.DAV.Data.DAVOptionsResult),
         };
 
 		public COMMUNICATION_DAV_ComponentTypeSet()
@@ -107,11 +105,8 @@ namespace Communication.Configuration.Components
 			typeof(Communication.Interfaces.ServerManifest),
 			typeof(Communication.Interfaces.SessionAuthenticationData),
 			typeof(Communication.Interfaces.IWebServerManager),
-			typeof(Communication.Interfaces.ICookieWebSessionBinder),
 			typeof(Communication.Interfaces.ICORSWebHandlerSupport),
 
-			typeof(Communication.Diagnostics.WebSessionTraceFlag),
-			typeof(Communication.Diagnostics.WebSessionAuthenticationTraceFlag),
 			typeof(Communication.Interfaces.WebSessionSettings),
 			typeof(Communication.Interfaces.IAuthenticationPrincipalSession),
 			typeof(Communication.Interfaces.SessionType)
@@ -170,9 +165,6 @@ namespace Communication.Configuration.Components
 			typeof(Communication.Server.HTTP.HttpHandlerWrapperFactory),
 			typeof(Communication.Interfaces.HttpVirtualPath),
 			typeof(Communication.Server.HTTP.Writers.HttpChunkedWriter),
-			typeof(Communication.Server.HTTP.SQL.SqlWebSessionManagerSchema),
-			typeof(Communication.Server.HTTP.SessionDataSerializer),
-			typeof(Communication.Exceptions.WebSessionAuthenticationException),
 			typeof(Communication.Server.HTTP.WebSockets.WebSocketHandlerHelper),
 			typeof(Communication.Server.HTTP.HttpUserAgentQualifier)
         };

@@ -1,5 +1,6 @@
 namespace Communication.Client.WebSocket.Abstract;
 
+using Common;
 using Diagnostics;
 
 /// <summary>

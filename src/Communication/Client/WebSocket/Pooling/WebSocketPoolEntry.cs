@@ -1,5 +1,6 @@
 namespace Communication.Client.WebSocket.Pooling;
 
+using Common;
 using MIF;
 
 internal class WebSocketPoolEntry

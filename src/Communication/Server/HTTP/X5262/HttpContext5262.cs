@@ -27,9 +27,18 @@ namespace Communication.Server.HTTP.X5262
         private Stream _io;
         private IRawSocketService _rsservice;
         private object _rsparam;
+        private CountingStream5262 _counter;
+        private long _inputmark, _outputmark;
+        private DateTime _starttime;
 
         public override TcpClient Client { get; }
         public override System.Net.EndPoint ClientIP => Client.Client.RemoteEndPoint;
+        public override System.Net.EndPoint ServerIP => Client.Client.LocalEndPoint;
+        public override DateTime StartTime => _starttime;
+        public override long BytesReceived => _counter?.BytesRead ?? 0;
+        public override long BytesSent => _counter?.BytesWritten ?? 0;
+        public override long InputBytes => BytesReceived - _inputmark;
+        public override long OutputBytes => BytesSent - _outputmark;
         public override int ID { get; }
 
         internal override HttpServer S { get; }
@@ -79,14 +88,17 @@ namespace Communication.Server.HTTP.X5262
         {
             try
             {
-                _io = Client.GetStream();
+                _io = _counter = new CountingStream5262(Client.GetStream());
                 if (S.ServerCertificate is X509Certificate2 servercert)
                 {
                     _io = await SecurityHandshake(servercert);
                 }
                 while (true)
                 {
+                    _inputmark = BytesReceived;
+                    _outputmark = BytesSent;
                     MemoryStream headerStream = await ReadUntilDoubleCRLFAsync(_io);
+                    _starttime = DateTime.UtcNow;
 
                     (HttpRequest5262 rq, HttpResponse5262 rs) = ParseRequestHeader(headerStream);
                     _request = rq;

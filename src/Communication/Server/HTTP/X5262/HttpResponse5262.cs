@@ -135,7 +135,7 @@ namespace Communication.Server.HTTP.X5262
             else
             {
                 EnsureHeadersWritten();
-                stream = _chunked ?? new ChunkedWriteStream(this);
+                stream = _chunked ?? (_chunked = new ChunkedWriteStream(this));
             }
             return new ContentWriteStream(stream);
         }
@@ -148,8 +148,7 @@ namespace Communication.Server.HTTP.X5262
             }
             else
             {
-                EnsureHeadersWritten();
-                C.IO.Write(bytes);
+                OutputStream.Write(bytes);
             }
         }
         private void EnsureHeadersWritten()

@@ -101,7 +101,7 @@ public abstract class HttpContext050Execution : HttpContext040Diagnostics
 		{
 			return;
 		}
-		if (base.R == null)
+		if (R == null)
 		{
 			QueueEvent(new ErrorEvent(new InvalidOperationException("E2332-02: HTTP response unavailable.")));
 			return;
@@ -210,7 +210,7 @@ public abstract class HttpContext050Execution : HttpContext040Diagnostics
 
 	private void ExecuteSynchronousHandler()
 	{
-		ValidateEventProcessing(forestep: false);
+		ValidateEventProcessing(inside: false);
 		_handler.Process(this, null, null);
 		QueueEvent(new ExecuteCompletedEvent());
 	}

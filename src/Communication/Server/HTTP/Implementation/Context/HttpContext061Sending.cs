@@ -240,7 +240,7 @@ public abstract class HttpContext061Sending : HttpContext050Execution
 
             // After each chunk, more pending content loops back to ReadResponseContent; otherwise
             // the sending state is cleared and the transaction ends.
-            if (base.R.HasPendingContent())
+            if (R.HasPendingContent())
             {
                 SetState(new WriteContent());
                 SetSending(new ReadResponseContent());
@@ -312,7 +312,7 @@ public abstract class HttpContext061Sending : HttpContext050Execution
 
 	protected sealed override void OnSendComplete()
 	{
-		if (base.R.HasPendingContent())
+		if (R.HasPendingContent())
 		{
 			SetState(new WriteContent());
 			QueueEvent(new SendStartEvent());

@@ -55,7 +55,7 @@ namespace Communication.Server.HTTP.Implementation.Response {
         /// <summary>
         /// context to peripheral
         /// </summary>
-        internal IHttpContextToResponse C2R => Context;
+        internal IHttpContextToResponse C2R => (IHttpContextToResponse)Context;
 
         /// <summary>
         /// current request

@@ -1,0 +1,9 @@
+namespace Communication.Diagnostics
+{
+    /// <summary>
+    /// Marker type for WebDAV handler tracing.
+    /// </summary>
+    public class DAVHandlerTraceFlag
+    {
+    }
+}
