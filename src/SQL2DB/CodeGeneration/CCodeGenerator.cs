@@ -14,7 +14,6 @@ using SQL2DB.Language;
 using SQL2DB.Language.Schemas;
 using SQL2DB.Language.Procedures;
 using SQL2DB.Interfaces;
-using SQL2DB.Configuration;
 using SQL2DB.DataSchema;
 
 

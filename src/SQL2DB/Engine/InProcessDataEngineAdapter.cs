@@ -29,7 +29,7 @@ namespace SQL2DB.Engine
     /// In-process engine that mounts a catalog from a directory or block device driver and runs
     /// compiled command code against it.
     /// </summary>
-    internal sealed class InProcessDataEngineAdapter : InProcessEngine1Z, IInProcessDataEngineAdapter
+    internal sealed class InProcessDataEngineAdapter : InProcessEngine1Z, IInProcessDataEngineAdapter, ISQLParserEngineCallback
     {
         public override string FilesDirectory { get; set; }
         public override string CatalogName { get; set; }

@@ -6,7 +6,7 @@ namespace SQL2DB.LogicalSchema
     /// <summary>
     /// FROM-clause tables with their join conditions.
     /// </summary>
-    public interface ITableSource
+    internal interface ITableSource
     {
         public IEnumerable<ITableAlias> Tables
         {

@@ -91,5 +91,13 @@ namespace SQL2DB.Language.Abstract
             if (context != null) return context.GetProcedure(procname);
             throw new NotSupportedException("E4413-20: context [" + nc + "] does not support procedure resolution.");
         }
+
+		/// <summary>
+		/// Get the procedure the context belongs to.
+		/// </summary>
+		public static IProcedure GetProcedure(this ISQLResolutionContext nc)
+		{
+			return nc.GetProcedure(null);
+		}
 	}
 }

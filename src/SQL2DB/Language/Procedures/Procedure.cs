@@ -65,7 +65,7 @@ namespace SQL2DB.Language.Procedures
 	//-- Procedure base
 	//-----------------------------
 
-	internal abstract class Procedure : SchemaElement, IProcedure, IBucketContainer, ISQLResolutionContext, ISQLTableResolutionContext, ISQLSchemaResolutionContext, ISQLProcedureResolutionContext
+	internal abstract class Procedure : SchemaElement, IProcedure, IBucketContainer, ISQLContainer, ISQLResolutionContext, ISQLTableResolutionContext, ISQLSchemaResolutionContext, ISQLProcedureResolutionContext
 	{
 		//------------------
 		//-- Member variables

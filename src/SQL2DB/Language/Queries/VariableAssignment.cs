@@ -54,6 +54,11 @@ internal class VariableAssignment
         SetDataType(this.Variable.DataType);
     }
 
+    public override void AllocateVariables(StatementContext context)
+    {
+        Value.AllocateVariables(context);
+    }
+
     public void Emit(StatementContext context)
     {
         context.Emit(Value);

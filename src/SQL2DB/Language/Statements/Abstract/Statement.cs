@@ -10,7 +10,7 @@ namespace SQL2DB.Language.Statements.Abstract
 	/// <summary>
     /// Root class for all classes that implement statements.
     /// </summary>
-    internal abstract class Statement : Bucket, IStatement
+    internal abstract class Statement : Bucket, IStatement, IAllocateVariables
 	{
 		/// <summary>
 		/// Shared by all statements and never reset, so IDs are unique within the process and start

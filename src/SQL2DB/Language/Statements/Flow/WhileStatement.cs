@@ -33,6 +33,7 @@ namespace SQL2DB.Language.Statements.Flow
 
         public override void AllocateVariables(StatementContext context)
         {
+            Condition.AllocateVariables(context);
             if (InnerStatement is IAllocateVariables) (InnerStatement as IAllocateVariables).AllocateVariables(context);
         }
 

@@ -42,6 +42,14 @@ namespace SQL2DB.Language.Statements.Variables
 		/// <summary>
 		/// Assignments are emitted in the order they were added.
 		/// </summary>
+		public override void AllocateVariables(StatementContext context)
+		{
+			foreach (var assignment in Assignments)
+			{
+				assignment.AllocateVariables(context);
+			}
+		}
+
 		public override void Emit(StatementContext context)
 		{
 			foreach (var assignment in Assignments)

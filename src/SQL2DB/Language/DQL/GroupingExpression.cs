@@ -1,0 +1,10 @@
+namespace SQL2DB.Language.DQL
+{
+	/// <summary>
+	/// The GROUP BY list.
+	/// </summary>
+	internal class GroupingExpression
+		: ValueList
+	{
+	}
+}
