@@ -961,6 +961,8 @@ namespace SQL2DB.BlockDevices
                         }
                     case DataBlock data:
                         this.LoadData(data);
+                        // New blocks continue the time stamps found, so they count as newer.
+                        _lastblockts = (int)Math.Max(_lastblockts, data.TS);
                         break;
                     default:
                         throw new NotSupportedException($"E4193-10: BDCS block [{header}] was not supported.");

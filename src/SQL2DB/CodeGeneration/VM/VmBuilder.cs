@@ -646,7 +646,7 @@ namespace SQL2DB.CodeGeneration.VM
         }
 
         /// <summary>
-        /// Function ids below BeginBuiltInResultSets take only the context; ids from there on also
+        /// Function ids below UseCallVar take only the context; ids above it also
         /// take the instruction. VmCall and VmCallVarg dispatch on this same split.
         /// </summary>
         private void EmitFunctionIdentifierDeclaration()
