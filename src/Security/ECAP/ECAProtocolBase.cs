@@ -465,7 +465,7 @@ namespace Security.ECAP
         /// signs a challenge; a client preparing its response signs a response bound to the
         /// challenge signature s2.
         /// </summary>
-        protected byte[] SignElements(Key r1, IEnumerable<object> c, Key r2, byte[] s2)
+        protected byte[] SignElements(Key r1, IEnumerable<object> c, Key r2, byte[] s2 = null)
         {
             Trace("sign " + c.Select(e => e.GetType().Name.SQLIDQuote()).ToSeparatorList() + " ...");
 
@@ -508,7 +508,7 @@ namespace Security.ECAP
         /// signature are gathered and signed over; the signature must verify and must be the last
         /// item.
         /// </summary>
-        protected byte[] Validate(IEnumerable<object> elements, byte[] s2)
+        protected byte[] Validate(IEnumerable<object> elements, byte[] s2 = null)
         {
             var
                 v = new List<object>();

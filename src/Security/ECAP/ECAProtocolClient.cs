@@ -178,7 +178,7 @@ namespace Security.ECAP
             c.Add(CreateSequence());
 
             c.Add(new CertificateElement(
-                certificate: this.Local.GetEncodedCertificate()));
+                buffer: this.Local.GetEncodedCertificate()));
 
             if (ServiceIdentification != null)
             {

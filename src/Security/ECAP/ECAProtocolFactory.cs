@@ -9,7 +9,7 @@ namespace Security.ECAP
     /// Represents protocol factory.
     /// </summary>
     /// 
-    public class ECAProtocolFactory
+    public class ECAProtocolFactory : IECAProtocolFactory
     {
         /// <summary>
         /// Gets or sets a hint to skip serialization.
