@@ -114,7 +114,7 @@ namespace Communication.Server.DAV.Actions
 			}
 			// Locks and If conditions on the destination must hold even when it does not exist
 			// yet.
-			CheckPreconditionsAndLocks(single, required: true);
+			CheckPreconditionsAndLocks(single, checkLock: true);
 			// The parent of the destination must be an existing collection, otherwise the request
 			// fails with 409.
 			IDAVObject single2 = FileSystem.GetSingle(destination.Take(destination.Length - 1).ToArray(), false);

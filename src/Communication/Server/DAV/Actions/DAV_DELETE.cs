@@ -30,7 +30,7 @@ namespace Communication.Server.DAV.Actions
 				}
 				// Deletion is refused unless the If conditions and any locks on the resource allow
 				// it.
-				CheckPreconditionsAndLocks(info, required: true);
+				CheckPreconditionsAndLocks(info, checkLock: true);
 				FileSystem.Delete(info);
 			}
 			catch (Exception ex3)

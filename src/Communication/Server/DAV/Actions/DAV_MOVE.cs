@@ -7,6 +7,6 @@ namespace Communication.Server.DAV.Actions
     // [DAVContext.Execute]
     internal class DAV_MOVE : DAVCopyMoveAction
     {
-        public DAV_MOVE(DAVContext davc) : base(davc,move:true) {}
+        public DAV_MOVE(DAVContext davc) : base(davc,ismove:true) {}
     }
 }

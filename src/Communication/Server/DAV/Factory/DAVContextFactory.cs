@@ -152,14 +152,13 @@ namespace Communication.Server.DAV.Factory
 
 		public DAVContext CreateContext()
 		{
-			// The Prefix is never set in this class, so BaseURI is built from a null prefix unless
-			// a subclass assigns it.
+			// A base URI given by WithBaseURI wins; otherwise it is the host of the request.
 			DAVContext davContext = new DAVContext
 			{
 				Context = Context,
 				Binding = Binding,
 				FileSystem = Binding,
-				BaseURI = new Uri(Common.UriConverter.ConstructHostUri(Context.Request.Url, Common.PathBuilder.Parse(Prefix), null)),
+				BaseURI = new Uri(BaseURI ?? Common.UriConverter.ConstructHostUri(Context.Request.Url, Common.PathBuilder.Parse(Prefix ?? string.Empty), null)),
 				Session = _sessionargument,
 				Precondition = Condition,
 				Path = Path
