@@ -88,9 +88,9 @@ namespace MIF.Reader
         public IEnumerable<MIRecordResult<T>>
         GetRecords<T>(RecordSetFilter filter = null)
         {
-            // Only record sets whose Descriptor is exactly typeof(T) are kept; a descriptor for a
-            // derived or related type does not match.
-            var rss = GetRecordSets(filter).Where(rs => rs.RecordSet.Descriptor == typeof(T));
+            // Only record sets whose descriptor's record type is exactly typeof(T) are kept; a
+            // descriptor for a derived or related type does not match.
+            var rss = GetRecordSets(filter).Where(rs => rs.RecordSet.Descriptor?.RecordType == typeof(T));
 
             foreach (var rs in rss)
             {
