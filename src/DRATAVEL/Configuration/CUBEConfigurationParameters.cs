@@ -45,6 +45,7 @@ namespace DRATAVEL.Configuration
         public string LogDestination;
         public string LogDirectory;
         public string TraceFlags;
+        public string CertificateServiceLocation;
 
         /// <summary>
         /// DataDirectory, taken relative to WorkingDirectory; WorkingDirectory when not given.

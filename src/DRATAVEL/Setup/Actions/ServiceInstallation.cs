@@ -21,6 +21,14 @@ internal class ServiceInstallation : ConfiguratorAction
 	}
 
 	/// <summary>
+	/// The service menu's form: with forceUpdate the service is installed (when it is not yet)
+	/// and started, without it only started.
+	/// </summary>
+	public ServiceInstallation(bool forceUpdate) : this(install: forceUpdate, start: true)
+	{
+	}
+
+	/// <summary>
 	/// Install and start are each skipped when already done; the wait loop below runs regardless of
 	/// ShouldStart.
 	/// </summary>
