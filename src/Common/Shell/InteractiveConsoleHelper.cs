@@ -11,8 +11,8 @@ namespace Common.Shell
 
   /// <summary>
   ///   Prompts and boxes of an interactive console dialog: a request shows a header, a
-  ///   description and a list of options, then reads one line after the label. The end of
-  ///   the input, or CTRL-C while a line is read, counts as a cancelled request.
+  ///   description and a list of options, then reads one line after the label. CTRL-C while
+  ///   a line is read cancels the request, and so does the end of the input, once.
   /// </summary>
   public class InteractiveConsoleHelper
   {
@@ -35,6 +35,8 @@ namespace Common.Shell
     #endregion
 
     #region Properties
+
+    private bool _endofinput;
 
     /// <summary>The console input and output; the process console unless set otherwise.</summary>
     public TextReader Input { get; set; }
@@ -80,11 +82,16 @@ namespace Common.Shell
         try
         {
           var text = In.ReadLine();
+          var ended = false;
           if (text == null)
           {
             o.WriteLine();
+            // The end of the input cancels the request that meets it; later requests get no
+            // text, so that menus take their default choice (which quits).
+            ended = !_endofinput;
+            _endofinput = true;
           }
-          return new InputResult { Text = text, WasCancelled = cancelled || text == null };
+          return new InputResult { Text = text, WasCancelled = cancelled || ended };
         }
         finally
         {
