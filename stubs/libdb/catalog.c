@@ -1100,6 +1100,7 @@ static int ddl_alter(CATALOG *cat, TABLE *a)
 		if (tab_colno(t, a->cols[j].name) >= 0)
 			return E_SCHEMA_EXISTS;
 	oldn = t->ncols;
+	cat_end_command(cat);
 	for (int j = 0; j < a->ncols; j++)
 		tab_column(t, a->cols[j].name, a->cols[j].type, a->cols[j].maxlen, a->cols[j].flags | 1);
 	n = t->idx[0].nrows;
