@@ -33,7 +33,7 @@ VDB_API const unsigned char VdbLibraryVersionBlock[64] =
 typedef int (BDCALL *BD_SETUP)(int action, const char *filename, int characteristic, int *handle, int64_t *filesize);
 typedef int (BDCALL *BD_IO)(int action, int handle, int64_t lba, void *buffer, int length);
 
-enum { BD_OPEN = 1, BD_CLOSE = 2, BD_READ = 3, BD_WRITE = 4, BD_FLUSH = 5 };
+enum { BD_STATUS = 0, BD_OPEN = 1, BD_CLOSE = 2, BD_READ = 3, BD_WRITE = 4, BD_FLUSH = 5 };
 
 static BD_SETUP bd_setup;
 static BD_IO bd_io;
@@ -232,96 +232,137 @@ VDB_API int VdbRead(void *u, uint8_t *buffer, int buflen, int *outlen)
 /* ---- block-device files ----
  * A file is "<directory>/<name>": the directory is what CatalogMount got (the container key
  * "cs:..." or a plain directory). Offsets are byte offsets. Each file starts with a 16-byte
- * header ("VDB1", payload length) followed by the payload. Without callbacks plain files are used.
+ * header ("VDB1", payload length) followed by the payload. A file stays open while its catalog is
+ * mounted; without callbacks plain files are used.
  */
 
-static char *bd_path(const char *dir, const char *name)
+typedef struct BDFILE
 {
-	char *p = xmalloc(strlen(dir) + strlen(name) + 2);
-	sprintf(p, "%s/%s", dir, name);
-	return p;
+	char *path;
+	int handle;
+	FILE *f;
+} BDFILE;
+
+static BDFILE *bdfiles;
+static int nbdfiles;
+
+static int bd_reopen(BDFILE *b, int create)
+{
+	int64_t size = 0;
+	if (bd_setup)
+		return bd_setup(BD_OPEN, b->path, 0, &b->handle, &size) ? E_DEVICE_NOT_FOUND : 0;
+	b->f = fopen(b->path, "r+b");
+	if (!b->f && create)
+		b->f = fopen(b->path, "w+b");
+	return b->f ? 0 : E_DEVICE_NOT_FOUND;
 }
 
-static int bd_open(const char *path, int *handle, int64_t *size, FILE **f, int create)
+/* the open file of a path; a file that does not exist is only created for writing */
+static BDFILE *bd_file(const char *dir, const char *name, int create, int *rc)
 {
-	if (bd_setup)
-		return bd_setup(BD_OPEN, path, 0, handle, size) ? E_DEVICE_NOT_FOUND : 0;
-	*f = fopen(path, "r+b");
-	if (!*f && create)
-		*f = fopen(path, "w+b");
-	if (!*f)
+	char *path = xmalloc(strlen(dir) + strlen(name) + 2);
+	BDFILE b = { path, 0, NULL };
+	sprintf(path, "%s/%s", dir, name);
+	for (int i = 0; i < nbdfiles; i++)
+		if (!strcmp(bdfiles[i].path, path))
+		{
+			free(path);
+			*rc = 0;
+			return &bdfiles[i];
+		}
+	if ((*rc = bd_reopen(&b, create)))
 	{
-		*size = 0;
-		return create ? E_OS_ERROR : 0;
+		free(path);
+		return NULL;
 	}
-	fseek(*f, 0, SEEK_END);
-	*size = ftell(*f);
+	bdfiles = realloc(bdfiles, (nbdfiles + 1) * sizeof(BDFILE));
+	bdfiles[nbdfiles] = b;
+	return &bdfiles[nbdfiles++];
+}
+
+static int bd_size(BDFILE *b, int64_t *size)
+{
+	*size = 0;
+	if (bd_setup)
+		return bd_setup(BD_STATUS, b->path, 0, &b->handle, size) &&
+			(bd_reopen(b, 1) || bd_setup(BD_STATUS, b->path, 0, &b->handle, size)) ? E_OS_ERROR : 0;
+	fseek(b->f, 0, SEEK_END);
+	*size = ftell(b->f);
 	return 0;
 }
 
-static int bd_rw(int action, int handle, FILE *f, int64_t off, void *buf, int len)
+/* a handle left over from a container that was closed meanwhile is opened again once */
+static int bd_rw(BDFILE *b, int action, int64_t off, void *buf, int len)
 {
 	if (bd_io)
-		return bd_io(action, handle, off, buf, len) ? E_OS_ERROR : 0;
-	if (!f || fseek(f, off, SEEK_SET))
+	{
+		if (!bd_io(action, b->handle, off, buf, len))
+			return 0;
+		if (bd_reopen(b, 1) || bd_io(action, b->handle, off, buf, len))
+			return E_OS_ERROR;
+		return 0;
+	}
+	if (fseek(b->f, off, SEEK_SET))
 		return E_OS_ERROR;
 	if (action == BD_READ)
-		return fread(buf, 1, len, f) == (size_t)len ? 0 : E_OS_ERROR;
-	return fwrite(buf, 1, len, f) == (size_t)len ? 0 : E_OS_ERROR;
+		return fread(buf, 1, len, b->f) == (size_t)len ? 0 : E_OS_ERROR;
+	return fwrite(buf, 1, len, b->f) == (size_t)len && !fflush(b->f) ? 0 : E_OS_ERROR;
 }
 
-static void bd_close(const char *path, int handle, FILE *f)
+/* closes the files "<directory>/<prefix>..." (those of one catalog when it is unmounted) */
+void bd_close(const char *dir, const char *prefix)
 {
-	int64_t size = 0;
-	if (bd_setup)
+	size_t n = strlen(dir);
+	for (int i = 0; i < nbdfiles; i++)
 	{
-		if (bd_io)
-			bd_io(BD_FLUSH, handle, 0, NULL, 0);
-		bd_setup(BD_CLOSE, path, 0, &handle, &size);
+		BDFILE *b = &bdfiles[i];
+		int64_t size = 0;
+		if (strncmp(b->path, dir, n) || b->path[n] != '/' || strncmp(b->path + n + 1, prefix, strlen(prefix)))
+			continue;
+		if (bd_setup)
+			bd_setup(BD_CLOSE, b->path, 0, &b->handle, &size);
+		else
+			fclose(b->f);
+		free(b->path);
+		bdfiles[i--] = bdfiles[--nbdfiles];
 	}
-	else if (f)
-		fclose(f);
 }
 
-/* reads the payload of a file; a missing or empty file gives *data == NULL */
+/* reads a file: *data gets header and payload, *len the payload length; a missing or empty file
+ * gives *data == NULL */
 int bd_load(const char *dir, const char *name, uint8_t **data, size_t *len)
 {
-	char *path = bd_path(dir, name);
-	int handle = 0, rc, opened;
+	int rc;
 	int64_t size = 0;
-	FILE *f = NULL;
 	uint8_t hdr[16];
+	BDFILE *b = bd_file(dir, name, bd_setup != NULL, &rc);
 	*data = NULL;
 	*len = 0;
-	rc = bd_open(path, &handle, &size, &f, 0);
-	opened = !rc;
+	if (!b)
+		return bd_setup ? rc : 0;
+	rc = bd_size(b, &size);
 	if (!rc && size >= 16)
 	{
-		rc = bd_rw(BD_READ, handle, f, 0, hdr, 16);
+		rc = bd_rw(b, BD_READ, 0, hdr, 16);
 		if (!rc && !memcmp(hdr, "VDB1", 4) && (uint32_t)le32(hdr + 4) <= size - 16)
 		{
 			*len = (uint32_t)le32(hdr + 4);
 			*data = xmalloc(*len + 16);
 			memcpy(*data, hdr, 16);
-			rc = *len ? bd_rw(BD_READ, handle, f, 16, *data + 16, (int)*len) : 0;
+			rc = *len ? bd_rw(b, BD_READ, 16, *data + 16, (int)*len) : 0;
 		}
 	}
-	if (opened)
-		bd_close(path, handle, f);
-	vdb_trace("load %s: %d bytes, status %d", path, (int)*len, rc);
-	free(path);
+	vdb_trace("load %s/%s: %d bytes, status %d", dir, name, (int)*len, rc);
 	return rc;
 }
 
 /* writes header and payload, only the bytes that differ from the last image */
 int bd_store(const char *dir, const char *name, uint8_t **image, size_t *imagelen, const uint8_t *data, size_t len)
 {
-	char *path = bd_path(dir, name);
 	uint8_t *img = xmalloc(len + 16);
 	size_t n = len + 16, first = 0, last, oldn = *image ? *imagelen + 16 : 0;
-	int handle = 0, rc;
-	int64_t size = 0;
-	FILE *f = NULL;
+	int rc = 0;
+	BDFILE *b;
 	memcpy(img, "VDB1", 4);
 	img[4] = len & 255; img[5] = (len >> 8) & 255; img[6] = (len >> 16) & 255; img[7] = (len >> 24) & 255;
 	memset(img + 8, 0, 8);
@@ -332,18 +373,13 @@ int bd_store(const char *dir, const char *name, uint8_t **image, size_t *imagele
 	if (n <= oldn)
 		while (last > first && img[last - 1] == (*image)[last - 1])
 			last--;
-	rc = 0;
-	if (last > first)
+	if (last > first && (b = bd_file(dir, name, 1, &rc)))
 	{
-		rc = bd_open(path, &handle, &size, &f, 1);
-		if (!rc)
-		{
-			rc = bd_rw(BD_WRITE, handle, f, first, img + first, (int)(last - first));
-			bd_close(path, handle, f);
-		}
+		rc = bd_rw(b, BD_WRITE, first, img + first, (int)(last - first));
+		if (!rc && bd_io)
+			bd_io(BD_FLUSH, b->handle, 0, NULL, 0);
 	}
-	vdb_trace("store %s: %d of %d bytes, status %d", path, (int)(last - first), (int)n, rc);
-	free(path);
+	vdb_trace("store %s/%s: %d of %d bytes, status %d", dir, name, (int)(last - first), (int)n, rc);
 	if (rc)
 	{
 		free(img);

@@ -932,8 +932,14 @@ CATALOG *cat_mount(const char *dir, const char *name, int *status)
 
 void cat_unmount(CATALOG *cat)
 {
+	char *prefix = xmalloc(strlen(cat->name) + 2);
 	cat_save(cat);
 	cat_clear(cat);
+	sprintf(prefix, "%s.", cat->name);
+	bd_close(cat->dir, prefix);
+	free(prefix);
+	free(cat->image);
+	cat->image = NULL;
 	cat->mounted = 0;
 }
 

@@ -217,6 +217,7 @@ void vdb_trace(const char *fmt, ...);
 extern int vdb_instrace;
 int bd_load(const char *dir, const char *name, uint8_t **data, size_t *len);
 int bd_store(const char *dir, const char *name, uint8_t **image, size_t *imagelen, const uint8_t *data, size_t len);
+void bd_close(const char *dir, const char *prefix);
 
 /* util (value.c) */
 void *ar_alloc(size_t n);

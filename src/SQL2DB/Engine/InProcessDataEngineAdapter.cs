@@ -143,7 +143,8 @@ namespace SQL2DB.Engine
                     {
                         Trace(Verbose, "M4295-02: close catalog unmounting ...");
                         var op = new CatalogUnMount(CatalogUnMountOption.Current);
-                        ExecuteEvent e = CreateExecuteEvent(op);
+                        // Internal, as only internal work may run while closing.
+                        ExecuteEvent e = CreateExecuteEvent(op, null, true);
                         // FinalUnmountEvent is queued whether the unmount succeeded or failed.
                         e.OnComplete += (_, _) => { QueueEvent(new FinalUnmountEvent()); };
                         QueueEvent(e);

@@ -1,0 +1,108 @@
+using System.Data;
+using Common.Data;
+using global::SQL2DB.BlockDevices;
+using global::SQL2DB.Client;
+using global::SQL2DB.Exceptions;
+using global::SQL2DB;
+using global::SQL2DB.PhysicalSchema;
+using Xunit;
+
+namespace core.tests.SQL2DB;
+
+/// <summary>
+/// The engine's containers are process-wide (BlockDeviceManager.Cleanup closes them all), so these
+/// tests run apart from the others.
+/// </summary>
+[CollectionDefinition("SQL2DB engine", DisableParallelization = true)]
+public class EngineCollection
+{
+}
+
+/// <summary>
+/// The SQL2DB engine on the libdb stand-in (stubs/libdb), through VdbConnection as the programs
+/// open it, on a new container file per test.
+/// </summary>
+[Collection("SQL2DB engine")]
+public class LibdbTests : IDisposable
+{
+    private readonly string _file = Path.Combine(Path.GetTempPath(), "libdb-" + Guid.NewGuid().ToString("N") + ".vdb");
+
+    private const string CreatePeople = "CREATE TABLE people (RID INT IDENTITY NOT NULL, name VARCHAR(20) NOT NULL, city VARCHAR(20) NULL, age INT NULL, CONSTRAINT people_PK PRIMARY KEY (RID))";
+
+    public void Dispose()
+    {
+        Unmount();
+        File.Delete(_file);
+    }
+
+    private VdbConnection Open()
+    {
+        var connection = new VdbConnection($"Data Source={_file};Initial Catalog=shop;BlockDeviceDriver=cs:");
+        connection.Open();
+        return connection;
+    }
+
+    /// <summary>
+    /// Unmounts the catalog and closes the container, so the next open reads the files again.
+    /// </summary>
+    private static void Unmount()
+    {
+        ConnectionPool.Instance.Clear();
+        BlockDeviceManager.Cleanup();
+    }
+
+    private static void Execute(IDbConnection connection, string sql)
+    {
+        using var db = new DbCommandContext(connection, false);
+        db.PrepareSQL(sql);
+        db.Command.ExecuteNonQuery();
+    }
+
+    private static List<string> Rows(DbCommandContext db)
+    {
+        var rows = new List<string>();
+        using var reader = db.Command.ExecuteReader();
+        do
+            while (reader.Read())
+                rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? "NULL" : reader.GetValue(i).ToString())));
+        while (reader.NextResult());
+        return rows;
+    }
+
+    private static List<string> Query(IDbConnection connection, string sql)
+    {
+        using var db = new DbCommandContext(connection, false);
+        db.PrepareSQL(sql);
+        return Rows(db);
+    }
+
+    [Fact]
+    public void CreatedTableAndProcedureAreInTheSchemaReadAfterReopening()
+    {
+        using (var connection = Open())
+        {
+            Execute(connection, CreatePeople);
+            Execute(connection, "CREATE PROCEDURE greet @who VARCHAR(20) AS PRINT 'hello ' + @who");
+        }
+        Unmount();
+
+        using (var connection = Open())
+        {
+            var engine = (IDataEngineAdapter)connection.GetService(typeof(IDataEngineAdapter));
+            Assert.NotNull(engine.GetProcedureCodelet("greet"));
+            Assert.NotNull(engine.GenerateDynamicCode(null, "SELECT name FROM people", null));
+            Assert.Equal(new[] { "0|0|SYSTEM_TABLES", "0|1|SYSTEM_PROCEDURES", "1|0|people" }, Query(connection, "SELECT SchemaID, TableID, TableName FROM SYSTEM_TABLES"));
+        }
+    }
+
+    [Fact]
+    public void CreatingATableThatExistsRaisesTheEngineError()
+    {
+        using var connection = Open();
+        Execute(connection, CreatePeople);
+
+        var error = Assert.Throws<RaiseErrorException>(() => Execute(connection, CreatePeople));
+
+        Assert.Equal(DB_STATUS.E_TABLE_EXISTS, error.Status);
+    }
+}
