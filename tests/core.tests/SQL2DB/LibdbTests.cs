@@ -105,4 +105,65 @@ public class LibdbTests : IDisposable
 
         Assert.Equal(DB_STATUS.E_TABLE_EXISTS, error.Status);
     }
+
+    [Fact]
+    public void InsertedRowsAreFilteredOrderedAndGrouped()
+    {
+        using (var connection = Open())
+        {
+            Execute(connection, CreatePeople);
+            using var db = new DbCommandContext(connection, false);
+            foreach (var (name, city, age) in new[] { ("ann", "Bern", 30), ("ben", "Basel", 25), ("cid", "Bern", 41), ("dan", "Zug", 19) })
+            {
+                db.PrepareSQL("INSERT INTO people (name, city, age) VALUES (@name, @city, @age)");
+                db.AddParameter("@name", name);
+                db.AddParameter("@city", city);
+                db.AddParameter("@age", age);
+                db.Command.ExecuteNonQuery();
+            }
+            Execute(connection, "UPDATE people SET age = age + 1 WHERE city = 'Bern'");
+            Execute(connection, "DELETE FROM people WHERE age < 20");
+        }
+        Unmount();
+
+        using (var connection = Open())
+        {
+            Assert.Equal(new[] { "cid|42", "ann|31" }, Query(connection, "SELECT name, age FROM people WHERE age > 26 ORDER BY age DESC"));
+            Assert.Equal(new[] { "Basel|1|25", "Bern|2|73" }, Query(connection, "SELECT city, COUNT(*), SUM(age) FROM people GROUP BY city"));
+        }
+    }
+
+    [Fact]
+    public void StoredProcedureTakesParametersAndReturnsItsValue()
+    {
+        using var connection = Open();
+        Execute(connection, CreatePeople);
+        Execute(connection, "INSERT INTO people (name, age) VALUES ('ann', 30)");
+        Execute(connection, "INSERT INTO people (name, age) VALUES ('ben', 50)");
+        Execute(connection, "CREATE PROCEDURE older @min INT, @bonus INT = 5 AS BEGIN SELECT name, age + @bonus FROM people WHERE age >= @min RETURN @min * 2 END");
+
+        using (var db = new DbCommandContext(connection, false))
+        {
+            db.PrepareProcedure("older");
+            db.AddParameter("@min", 40);
+            Assert.Equal(new[] { "ben|55" }, Rows(db));
+        }
+        Assert.Equal(new[] { "ann|31", "ben|51", "40" }, Query(connection, "DECLARE @r INT EXECUTE @r = older 20, 1 SELECT @r"));
+    }
+
+    [Theory]
+    [InlineData("CREATE PROCEDURE fail AS RAISERROR('failed', 16, 1)", "EXECUTE fail", DB_STATUS.E_RAISERROR)]
+    [InlineData(null, "PRINT 1 / 0", DB_STATUS.E_INTEGER_OVERFLOW)]
+    [InlineData(null, "INSERT INTO people (city) VALUES ('Zug')", DB_STATUS.E_NULL_VALUE)]
+    public void RaisedErrorReachesTheCallerAsItsException(string setup, string sql, DB_STATUS status)
+    {
+        using var connection = Open();
+        Execute(connection, CreatePeople);
+        if (setup != null)
+            Execute(connection, setup);
+
+        var error = Assert.Throws<RaiseErrorException>(() => Execute(connection, sql));
+
+        Assert.Equal(status, error.Status);
+    }
 }
