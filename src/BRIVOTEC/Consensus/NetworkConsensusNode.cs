@@ -758,7 +758,7 @@ namespace BRIVOTEC.Consensus
                     {
                     case ServiceResolverAction.Lookup           : messageok = ReceiveServiceLookupResponse(sre, networkstatus);
                                                                   break;
-                    case ServiceResolverAction.Publish          :
+                    case ServiceResolverAction.Publication          :
                     case ServiceResolverAction.Revoke           : messageok = ReceiveServicePublishResponse(sre);
                                                                   break;
                     default                                     : Warning(Verbose, $"W5203-15: service resolve action {sre.Action} was not used.");

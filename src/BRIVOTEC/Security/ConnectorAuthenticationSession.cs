@@ -48,6 +48,33 @@ namespace BRIVOTEC.Security
 
         public byte[] SessionIdentifier => _sessionidentifier.Value;
 
+        /// <summary>
+        /// The connector finished the handshake before this session was registered, so no
+        /// authentication message has anything left to carry and none is answered.
+        /// </summary>
+        public Task<Message> Transact(Message input)
+        {
+            return Task.FromResult<Message>(null);
+        }
+
+        public byte[] DeriveSessionKey(byte[]? tweak = null)
+        {
+            return Protocol.DeriveSessionKey(tweak);
+        }
+
+        /// <summary>
+        /// Already authenticated, so a waiter's turn has come.
+        /// </summary>
+        public Task EnqueueWaiter()
+        {
+            return Task.CompletedTask;
+        }
+
+        public SessionResponseStatus Report(Exception? error)
+        {
+            return (error == null) ? SessionResponseStatus.Continue : SessionResponseStatus.Abort;
+        }
+
         public string ToDebugString()
         {
             var suffix = IsResponder ? "<=" : "=>";

@@ -196,6 +196,40 @@ namespace BRIVOTEC.Security
             return QueueEvent(new WaiterEvent()).Task;
         }
 
+        /// <inheritdoc />
+        public SessionResponseStatus Report(Exception error)
+        {
+            return (error == null) ? SessionResponseStatus.Continue : SessionResponseStatus.Abort;
+        }
+
+        /// <summary>
+        /// A session holds no ticket store: the client side keeps the token it was given, and the
+        /// host side hands out a fresh one.
+        /// </summary>
+        AccessTokenInfo IAuthenticationProtocolHost.Register(IContingentAccessTicket ticket, AccessTokenInfo token, int options)
+        {
+            return token ?? AccessTokenFactory.CreateAccessToken(ticket);
+        }
+
+        /// <summary>
+        /// A peer certificate is accepted when its key is trusted for the other party's network name.
+        /// </summary>
+        bool IAuthenticationProtocolHost.Validate(System.Security.Cryptography.X509Certificates.X509Certificate2 cert, string purpose)
+        {
+            var key = Manager.Security.LoadPublicKey(cert);
+            return BRIVOTEC.Network.Logical.NetworkAddressManager.ValidateNetworkAddressTrust(this, key, Destination.NetworkName);
+        }
+
+        System.Security.Cryptography.X509Certificates.X509Certificate2 ICertificateKeyMap.Lookup(string keyid)
+        {
+            return _certmap.Lookup(keyid);
+        }
+
+        bool ICertificateKeyMap.Insert(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+        {
+            return _certmap.Insert(cert);
+        }
+
 
         #region State Event Handlers
 
@@ -461,7 +495,7 @@ namespace BRIVOTEC.Security
         private Message AcceptAuthResponse(RelayMessage authres)
         {
             RelayMessage authrep = null;
-            Timestamp requestts = authres.RequestTimestamp;
+            DateTime requestts = authres.RequestTimestamp;
 
             byte[] decisiondata = Protocol.Transact(authres.AuthenticationData);
             // Null output from the protocol means the client has nothing more to send, which marks
@@ -559,6 +593,7 @@ namespace BRIVOTEC.Security
         private Common.Statistics.PerformanceEvent _perfe;
         private readonly Lazy<byte[]> _sessionidentifier;
         private readonly WaitableEventQueue<WaiterEvent> _completionwaiters;
+        private readonly X509CertificateKeyMap _certmap = new X509CertificateKeyMap();
         private int _id;
 
         #endregion

@@ -428,7 +428,7 @@ namespace BRIVOTEC.Security
 
             // The argument is unwrapped step by step down to bytes. For example, Subject becomes
             // CubeNetPublicKeyInfo, then the key object, then the encoded public key.
-            while (!(argument is byte[] encoded))
+            while (!(argument is byte[]))
             {
                 if (argument is Subject sub)
                     argument = sub.PublicKey;
@@ -448,7 +448,7 @@ namespace BRIVOTEC.Security
                 {
                     switch (format)
                     {
-                        case SecurityFormat.X509Certificate:
+                        case SecurityFormat.Certificate:
                             argument = cert.Export(X509ContentType.Cert);
                             break;
                         case SecurityFormat.SubjectPublicKey:
@@ -468,7 +468,7 @@ namespace BRIVOTEC.Security
                     throw new ArgumentException("E4049-06: argument required [" + orig?.GetType()?.Name + "].");
             }
 
-            return encoded;
+            return (byte[])argument;
         }
 
         public virtual byte[] Decrypt(object key, byte[] content, SecurityEncryptParameters? parameters = null)

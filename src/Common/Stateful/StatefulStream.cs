@@ -128,7 +128,7 @@ namespace Common.Stateful
       #endregion
     }
 
-    protected abstract class WaitableEventBase : WaitableEventAsyncResult
+    protected internal abstract class WaitableEventBase : WaitableEventAsyncResult
     {
       #region WaitableEventBase
 
@@ -156,7 +156,7 @@ namespace Common.Stateful
     /// An I/O request over a buffer window. Offset and Count advance as bytes are consumed, and
     /// InitialCount keeps the requested size.
     /// </summary>
-    protected abstract class IoEventBase : WaitableEventBase
+    protected internal abstract class IoEventBase : WaitableEventBase
     {
       #region WaitableIoBase.Construction
 
@@ -263,7 +263,7 @@ namespace Common.Stateful
       #endregion
     }
 
-    protected class ReadEvent : IoEventBase
+    protected internal class ReadEvent : IoEventBase
     {
       #region ReadEvent.Construction
 
@@ -288,7 +288,7 @@ namespace Common.Stateful
       #endregion
     }
 
-    protected class WriteEvent : IoEventBase
+    protected internal class WriteEvent : IoEventBase
     {
       #region WriteEvent.Construction
 

@@ -52,7 +52,7 @@ namespace BRIVOTEC.Network.Logical
             _networkname = networkname;
             // A raw key never replaces a certificate-backed key, and a key is otherwise only
             // replaced by one that adds a private key.
-            if ((_publickey?.Format == CubeNetKeyFormat.X509EncodedCertificate) && (key.Format == CubeNetKeyFormat.RawEd25519))
+            if ((_publickey?.Format == CubeNetKeyFormat.X509EncodedCertificate) && (key.Format == CubeNetKeyFormat.SubjectPublicKey))
                 Log.Create(LogSeverity.warning).WithHeader("R5249-14: address " + this + " assign key format " + key.Format + " skipped.").WithFormattedData(key).WithStackTrace().Submit(); else
             if (_publickey == null || !_publickey.HasPrivateKey && key.HasPrivateKey) _publickey = key;
         }

@@ -35,6 +35,18 @@ namespace BRIVOTEC.Network.Logical
 
         private bool Verbose => ClassTrace.IsTraceEnabled(typeof(AddressManager));
 
+        /// <summary>
+        /// Hands out the manager itself and its security provider.
+        /// </summary>
+        public object GetService(Type stype)
+        {
+            if (stype.IsInstanceOfType(this))
+                return this;
+            else if (stype.IsInstanceOfType(Security))
+                return Security;
+            return null;
+        }
+
         public void Clear()
         {
             lock (_entries)

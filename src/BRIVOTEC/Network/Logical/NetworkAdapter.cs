@@ -1094,6 +1094,15 @@ namespace BRIVOTEC.Network.Logical
         }
 
         /// <summary>
+        /// Processes a dispatch request queued as an event, the same way as <see cref="Dispatch"/>
+        /// </summary>
+        /// <param name="e">The <see cref="DispatchEvent"/> that occurred</param>
+        private void ProcessDispatch(DispatchEvent e)
+        {
+            ProcessContext(ContextCreate(e.Message, e.Source));
+        }
+
+        /// <summary>
         /// Processes a context activation request on the instance
         /// </summary>
         /// <param name="context">The <see cref="MessageContext"/> to process</param>

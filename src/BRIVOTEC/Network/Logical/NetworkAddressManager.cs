@@ -200,7 +200,7 @@ namespace BRIVOTEC.Network.Logical
         public static CubeNetCertificate CreateCertificate(NetworkAddress address, bool disabled = false)
         {
             CubeNetPublicKeyInfo publickey = address.PublicKey;
-            CertificateDisposition disposition = disabled ? CertificateDisposition.Disabled : CertificateDisposition.Approved;
+            CertificateDisposition disposition = disabled ? CertificateDisposition.Disabled : CertificateDisposition.Active;
             Subject subject = new Subject(address.NetworkName, publickey);
 
             if (!publickey.HasPrivateKey)

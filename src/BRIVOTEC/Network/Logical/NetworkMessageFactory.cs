@@ -145,7 +145,7 @@ namespace BRIVOTEC.Network.Logical
             ServiceResolverElement resolver = new ServiceResolverElement()
             {
                 ServiceName = servicename,
-                Action = revoke ? ServiceResolverAction.Revocation : ServiceResolverAction.Publication,
+                Action = revoke ? ServiceResolverAction.Revoke : ServiceResolverAction.Publication,
                 MaximumDepth = (scope == BindScope.Local) ? 0 : 1,
             };
 

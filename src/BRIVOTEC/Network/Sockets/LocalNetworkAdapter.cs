@@ -580,7 +580,7 @@ namespace BRIVOTEC.Network.Sockets
         {
             var abs = base.AdapterBindingQuery(scope).ToList();
 
-            if (BindScope.Publication == scope)
+            if (BindScope.Public == scope)
             {
                 abs.AddRange(CM.QueryPublicationEndpoints());
             }

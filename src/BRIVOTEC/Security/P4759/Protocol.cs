@@ -205,6 +205,34 @@ namespace BRIVOTEC.Security.P4759
         }
 
         /// <summary>
+        /// Hashes both secrets and both nonces with the tweak; each side holds all four once the
+        /// ticket has been exchanged.
+        /// </summary>
+        public byte[] DeriveSessionKey(byte[] tweak = null)
+        {
+            if (!IsCompleted)
+            {
+                throw new InvalidOperationException("E4760-26: CUBE authentication P4759 not completed.");
+            }
+            return _secretC.Concat(_secretH, _nonceC, _nonceH, tweak ?? new byte[0]).ToSHA256();
+        }
+
+        /// <summary>
+        /// Encodes one message field; null gives no node.
+        /// </summary>
+        protected BERNode EncodeValue<V>(V value)
+        {
+            switch (value)
+            {
+                case null: return null;
+                case byte[] b: return BERNode.CreateOctetString(b);
+                case int i: return BERNode.CreateSignedInteger(i);
+                case DateTime t: return BERNode.CreateGeneralizedTime(t);
+                default: throw new NotSupportedException("E4763-25: encoding of [" + typeof(V).Name + "].");
+            }
+        }
+
+        /// <summary>
         /// Throws an authentication exception when the condition fails.
         /// </summary>
         /// <param name="condition">Condition to check.</param>
@@ -830,6 +858,7 @@ namespace BRIVOTEC.Security.P4759
                 );
 
             this.Decode<Ticket>(v, out Ticket y);
+            _secretH = y.Secret;
 
             // retrieve access-ticket if available:
 
@@ -1012,6 +1041,7 @@ namespace BRIVOTEC.Security.P4759
             Check(clientcert != null, "E4760-24: client certificate unavailable.");
 
             this.Decode<Response>(v, out Response w);
+            _secretC = w.Secret;
 
             Trace(
                 ShowIO,

@@ -13,7 +13,7 @@ namespace BRIVOTEC.Network.Logical.Serialization
     /// </summary>
     public class MessageReader : NetworkFrameReader
     {
-        public MessageReader(Stream input, bool leaveOpen) : base(input, Encoding.UTF8, leaveOpen)
+        public MessageReader(Stream input, bool leaveOpen = false) : base(input, Encoding.UTF8, leaveOpen)
         {
         }
 

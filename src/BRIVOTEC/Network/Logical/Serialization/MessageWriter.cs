@@ -9,7 +9,7 @@ namespace BRIVOTEC.Network.Logical.Serialization
 {
     public class MessageWriter : NetworkFrameWriter
     {
-        public MessageWriter(Stream output, bool leaveOpen) : base(output, Encoding.UTF8, leaveOpen)
+        public MessageWriter(Stream output, bool leaveOpen = false) : base(output, Encoding.UTF8, leaveOpen)
         {
         }
 

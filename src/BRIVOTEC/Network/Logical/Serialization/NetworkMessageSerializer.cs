@@ -94,10 +94,11 @@ public class NetworkMessageSerializer: IMessageSerializer
                 // Converts the element until it becomes a NetworkStatusElement; an already-wrapped
                 // element is written as it is, and anything but a ServiceResolverElement throws on
                 // the first conversion.
-                while (element is not NetworkStatusElement output)
+                while (element is not NetworkStatusElement)
                 {
                     element = SerializeNetworkStatusElement(element);
                 }
+                var output = (NetworkStatusElement)element;
 
                 // Each entry is a 16-bit tag followed by a length-prefixed buffer, so a decoder
                 // can skip tags it does not know.

@@ -50,7 +50,7 @@ namespace BRIVOTEC.Network.Physical.Serialization
                             frame.Flags = (FrameFlags)reader.ReadByte();
                         //CEL informaiton
                         if ((bitmap & FrameBitmap.ControlData) != 0)
-                            frame.ControlElements = DeserializeControlElements(reader.ReadBuffer()).ToList();
+                            frame.ControlElements.AddRange(DeserializeControlElements(reader.ReadBuffer()));
                         //binary data
                         if ((bitmap & FrameBitmap.Data) != 0)
                         {

@@ -20,11 +20,11 @@ namespace BRIVOTEC.Network.Physical.Serialization
     /// </summary>
     public class NetworkFrameReader : BinaryReader
     {
-        public NetworkFrameReader(Stream input, Encoding encoding, bool leaveopen)
-            : base(input, encoding, leaveopen) { }
+        public NetworkFrameReader(Stream input, Encoding encoding, bool leaveOpen)
+            : base(input, encoding, leaveOpen) { }
 
-        public NetworkFrameReader(System.IO.Stream input, bool leaveopen)
-            : base(input, Encoding.UTF8, leaveopen) { }
+        public NetworkFrameReader(System.IO.Stream input, bool leaveOpen = false)
+            : base(input, Encoding.UTF8, leaveOpen) { }
 
         public NetworkAddress ReadAddress()
         {

@@ -20,16 +20,16 @@ namespace BRIVOTEC.Network.Physical.Serialization
     public class NetworkFrameWriter : BinaryWriter
     {
         readonly bool _leaveopen;
-        public NetworkFrameWriter(Stream output, Encoding encoding, bool leaveopen)
-            : base(output, encoding, leaveopen) 
+        public NetworkFrameWriter(Stream output, Encoding encoding, bool leaveOpen)
+            : base(output, encoding, leaveOpen) 
         { 
-            _leaveopen = leaveopen; 
+            _leaveopen = leaveOpen; 
         }
         
-        public NetworkFrameWriter(System.IO.Stream output, bool leaveopen)
-            : base(output, Encoding.UTF8, leaveopen) 
+        public NetworkFrameWriter(System.IO.Stream output, bool leaveOpen = false)
+            : base(output, Encoding.UTF8, leaveOpen) 
         { 
-            _leaveopen = leaveopen; 
+            _leaveopen = leaveOpen; 
         }
 
         /// <summary>

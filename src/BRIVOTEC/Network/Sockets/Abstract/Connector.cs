@@ -68,7 +68,7 @@ namespace BRIVOTEC.Network.Sockets.Abstract
 		protected bool ShowRouting => ClassTrace.IsTraceEnabled(typeof(ConnectorRoutingTraceFlag));
 		protected virtual bool ShowWarnings => Verbose || ClassTrace.IsTraceEnabled(typeof(ConnectorWarningTraceFlags));
 		public override string ToString() => base.ToString() + "(" + _sequence + ")";
-		protected void Warning(string message, params object[] data) => LogMessageExtensions.Submit(LogMessageExtensions.WithData(LogMessageExtensions.WithHeader(Log.CreateWarning(), message), data));
+		protected void Warning(string message, params object[] data) => LogMessageExtensions.WithData(LogMessageExtensions.WithHeader(Log.CreateWarning(), message), data).Submit();
 		protected override bool ShouldShowEvent(object e) => !(e is TickEvent);
 		#endregion
 

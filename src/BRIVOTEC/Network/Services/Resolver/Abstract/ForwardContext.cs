@@ -50,7 +50,7 @@ namespace BRIVOTEC.Network.Services.Resolver.Abstract
 					throw new ApplicationException("E5098-01: service resolver element missing.");
 				}
 
-				if (srel.StatusCode != ServiceResolverStatusCode.Success) {
+				if (srel.StatusCode != ServiceResolverStatusCode.Successful) {
 					throw new ApplicationException("E5098-02: service resolver action not successful (" + srel.StatusCode + ").");
 				}
 			} catch (Exception ex) {

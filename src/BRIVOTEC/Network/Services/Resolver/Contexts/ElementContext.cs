@@ -59,7 +59,7 @@ namespace BRIVOTEC.Network.Services.Resolver.Contexts
 			if (err != null) {
 				// An error with a status still at Success is mapped to a code from the error's
 				// type; any other status set explicitly is kept.
-				if (Status == ServiceResolverStatusCode.Success) {
+				if (Status == ServiceResolverStatusCode.Successful) {
 					response.StatusCode = (err is ServiceNameException) ? ServiceResolverStatusCode.InvalidServiceName : ServiceResolverStatusCode.UnspecifiedError;
 				} else {
 					response.StatusCode = Status;
