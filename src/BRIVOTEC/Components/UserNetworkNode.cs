@@ -169,7 +169,7 @@ namespace BRIVOTEC.Components
 
             var element = msg.Contents[0] as ServiceResolverElement;
             Check("Element", element != null);
-            if (element.StatusCode != ServiceStatusCode.Successful)
+            if (element.StatusCode != ServiceResolverStatusCode.Successful)
             {
                 throw new ServiceLookupException($"E5122-11: service {servicename.Quote()} resolution failed.")
                     .ParseSummaryErrorMessage(element.ErrorMessage);
@@ -201,7 +201,7 @@ namespace BRIVOTEC.Components
 
             var element = msgresponse.Contents[0] as ServiceResolverElement;
             Check("Element", element != null);
-            if (element.StatusCode != ServiceStatusCode.Successful)
+            if (element.StatusCode != ServiceResolverStatusCode.Successful)
             {
                 throw new ServicePublicationException($"E5170-07: service {servicename.Quote()} publication failed ({element.StatusCode}).")
                     .ParseSummaryErrorMessage(element.ErrorMessage);

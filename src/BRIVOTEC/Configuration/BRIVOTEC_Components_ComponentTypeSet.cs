@@ -15,6 +15,5 @@ public class BRIVOTEC_Components_ComponentTypeSet
         typeof(UserNetworkNode),
         typeof(AuthenticatedClient),
         typeof(AuthenticatedService),
-        typeof(ServicePublisher),
     ];
 }

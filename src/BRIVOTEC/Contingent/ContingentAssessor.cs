@@ -146,7 +146,7 @@ namespace BRIVOTEC.Contingent
         {
             // Relies on enum order: every state below SocketConnecting counts as not yet
             // connecting.
-            return this.SSVS[index].LS < ContingentNodeState.SocketConnecting;
+            return this.SSVS[index].LS < ContingentNodeState.Connecting;
         }
 
         bool ShouldConcludeConnect(int index)

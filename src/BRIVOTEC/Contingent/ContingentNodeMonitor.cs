@@ -47,7 +47,7 @@ namespace BRIVOTEC.Contingent
                 // A local node has nothing to synchronize from itself, so it starts as Completed.
                 // A remote node must go through StartSynchronization or SynchronizationReceived
                 // first.
-                SetSyncState(IsLocal ? SynchronizationState.Completed : SynchronizationState.Uninitialized);
+                SetSyncState(IsLocal ? SynchronizationState.Completed : SynchronizationState.NotStarted);
                 _certificates = new SortedList<DateTime, CertificateSubjectStatus>();
                 _bindings = new Dictionary<NetworkAddress, AdapterData>();
                 _servicenames = new HashSet<string>();
@@ -519,7 +519,7 @@ namespace BRIVOTEC.Contingent
         {
             lock (_syncroot)
             {
-                if (SynchronizationState.Uninitialized == Synchronization)
+                if (SynchronizationState.NotStarted == Synchronization)
                 {
                     SetSyncState(SynchronizationState.Pending);
                     LastRTS = lastrts;
@@ -537,7 +537,7 @@ namespace BRIVOTEC.Contingent
         {
             lock (_syncroot)
             {
-                if (SynchronizationState.Uninitialized == Synchronization)
+                if (SynchronizationState.NotStarted == Synchronization)
                 {
                     SetSyncState(SynchronizationState.Pending);
                 }

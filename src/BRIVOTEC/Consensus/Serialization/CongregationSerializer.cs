@@ -1,3 +1,4 @@
+using Serialization.S4450;
 using Common;
 using BRIVOTEC.Consensus;
 using BRIVOTEC.Consensus.Data;
@@ -152,7 +153,7 @@ namespace BRIVOTEC.Consensus.Serialization;
       /// Ticks are always read back as UTC, whatever kind the written DateTime had.
       /// </summary>
       DateTime DeserializeTimestamp(MessageReader reader) => new DateTime(reader.ReadInt64(), DateTimeKind.Utc);
-      MasterList DeserializeMasterList(MessageReader reader) => ContingentMessageSerializer.MasterListSerializer.Deserialize(reader.ReadBuffer());
+      MasterList DeserializeMasterList(MessageReader reader) => ContingentMessageSerializer.S4061.Deserialize(reader.ReadBuffer());
       AttachParameters[] DeserializeAttachments(MessageReader reader) => ContingentMessageSerializer.DeserializeAttachParameters(reader);
       CycleIdentifier DeserializeCycle(MessageReader reader)
       {
@@ -357,7 +358,7 @@ namespace BRIVOTEC.Consensus.Serialization;
       }
       void SerializeMasterList(MessageWriter writer, MasterList ml)
       {
-         writer.WriteBuffer(ContingentMessageSerializer.MasterListSerializer.Serialize(ml));
+         writer.WriteBuffer(ContingentMessageSerializer.S4061.Serialize(ml));
       }
       void SerializeCycle(MessageWriter writer, CycleIdentifier cycle)
       {

@@ -175,7 +175,7 @@ namespace BRIVOTEC.Consensus.Serialization
 
             flags |= status.Routing != null ? 0x02 : 0x00;
             flags |= status.LastRTS != default(System.DateTime) ? 0x04 : 0x00;
-            flags |= status.SenderNodeState != ContingentNodeState.Neutral ? 0x08 : 0x00;
+            flags |= status.SenderNodeState != ContingentNodeState.Initial ? 0x08 : 0x00;
             flags |= status.SOCMID != null ? 0x10 : 0x00;
             flags |= status.Certificates != null ? 0x20 : 0x00;
 
@@ -438,7 +438,7 @@ namespace BRIVOTEC.Consensus.Serialization
             int flags = 0;
             flags |= master.Key != null ? 0x01 : 0x00;
             flags |= master.List == null ? 0x00 : 0x02;
-            flags |= master.Disposition == MasterDisposition.Undefined ? 0x00 : 0x04;
+            flags |= master.Disposition == MasterDisposition.unspecified ? 0x00 : 0x04;
             flags |= master.LastModified == default(System.DateTime) ? 0x00 : 0x08;
             flags |= master.Routing == null ? 0x00 : 0x10;
 
@@ -505,7 +505,7 @@ namespace BRIVOTEC.Consensus.Serialization
         private void SerializeQuota(MessageWriter writer, QuotaControlMessage quota)
         {
             int flags = 0;
-            flags |= quota.Action != QuotaInquiryAction.Inquiry ? 0x01 : 0x00;
+            flags |= quota.Action != QuotaInquiryAction.QuotaStatus ? 0x01 : 0x00;
             flags |= quota.BytesAffected == 0 ? 0x00 : 0x02;
             flags |= quota.Promises == null ? 0x00 : 0x04;
 
