@@ -224,7 +224,10 @@ namespace BRIVOTEC.Components
             // This waiter matches on msg.Timestamp, so the timestamp is set before the waiter is
             // created and before the message is sent.
             var waiter = new ResponseWaiter<NetworkStatusMessage>(msg.Timestamp);
-            this.Waiters.Add(waiter);
+            lock (this.Waiters)
+            {
+                this.Waiters.Add(waiter);
+            }
             Send(msg);
             // The default timeout is 5 seconds. The return value is ignored here; on a timeout,
             // Response stays null and the next Check throws.
@@ -484,7 +487,15 @@ namespace BRIVOTEC.Components
             }
             else
             {
-                Warning(true, "W5062-40: incoming [" + message + "] response was not matched by a waiter.");
+                // Pings wait in the waiter list instead; a matched waiter leaves it.
+                lock (this.Waiters)
+                {
+                    login = this.Waiters.RemoveAll(w => w.Match(message)) != 0;
+                }
+                if (!login)
+                {
+                    Warning(true, "W5062-40: incoming [" + message + "] response was not matched by a waiter.");
+                }
             }
             return login;
         }

@@ -10,7 +10,7 @@ namespace BRIVOTEC.Network.Logical
     /// possible.
     /// </summary>
     internal class LocalNodeRoute
-        : ILocalRoute
+        : ILocalRoute, ILogicalRouteOptions
     {
         protected INetworkAdapter Adapter
         {

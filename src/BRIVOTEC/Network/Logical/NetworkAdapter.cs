@@ -1882,6 +1882,7 @@ namespace BRIVOTEC.Network.Logical
 
                 case BindScope.Default:
                 case BindScope.Public:
+                case BindScope.Publication:
                     endpoints.AddRange(GetPublicEndpoints());
                     break;
 

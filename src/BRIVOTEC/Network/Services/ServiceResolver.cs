@@ -564,7 +564,7 @@ namespace BRIVOTEC.Network.Services
                 {
                     // Derive ServiceResolver addresses:
 
-                    var remoteAddresses = new HashSet<NetworkAddress>(Adapter.GetAdapterBindings(BindScope.Default).Select(e => e.AdapterAddress));
+                    var remoteAddresses = new HashSet<NetworkAddress>(Adapter.GetAdapterBindings(BindScope.Publication).Select(e => e.AdapterAddress));
 
                     // This resolver's own address is dropped from the forward targets; the result
                     // shows whether it was bound at all.

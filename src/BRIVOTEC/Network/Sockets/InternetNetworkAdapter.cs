@@ -146,10 +146,11 @@ namespace BRIVOTEC.Network.Sockets
          }
          if(!handled)
          {
-            handled
-               = base.BindHandler(e);
+            return base.BindHandler(e);
          }
-         return handled;
+         // The result tells whether the bind event is left queued; a publication is done at
+         // once, so the event completes now.
+         return false;
       }
       private bool BindPublishIPEndpoint(IPEndPoint ep)
       {

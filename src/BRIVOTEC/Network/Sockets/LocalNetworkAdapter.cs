@@ -473,7 +473,8 @@ namespace BRIVOTEC.Network.Sockets
         private bool BindServiceEndpointDescriptor(BindAction action, ServiceEndpointDescriptor sep)
         {
             var bound = false;
-            if (action == BindAction.Connect)
+            // Lookups bind the descriptor they found with Bind; Connect does the same.
+            if (action == BindAction.Bind || action == BindAction.Connect)
             {
                 foreach (var k in sep.Bindings)
                 {
@@ -580,7 +581,7 @@ namespace BRIVOTEC.Network.Sockets
         {
             var abs = base.AdapterBindingQuery(scope).ToList();
 
-            if (BindScope.Public == scope)
+            if (BindScope.Publication == scope)
             {
                 abs.AddRange(CM.QueryPublicationEndpoints());
             }

@@ -191,7 +191,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
                 Trace(ShowIO, $"M4760-01: CUBE operation AUTH ----> in state [{State}]", request.ToDebugString(), request.ProtocolData.ToHexDump());
                 Check(request.ProtocolID == this.ProtocolID, "E4760-04: CUBE operation AUTH protocol mismatch.");
 
-                if ((request.Disposition & (int)Disposition.Error) != 0)
+                if ((request.Disposition & (int)AuthenticationDisposition.Failed) != 0)
                     throw new ApplicationException(request.ErrorMessage ?? $"E4760-11: CUBE authentication error.");
 
                 response = Protocol.Transact(request.ProtocolData);

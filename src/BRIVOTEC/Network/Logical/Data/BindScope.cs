@@ -10,6 +10,11 @@ namespace BRIVOTEC.Network.Logical.Data
         /// </summary>
         Default = 0,
         Local = 1,
-        Public = 2
+        Public = 2,
+        /// <summary>
+        /// The public endpoints together with those of the connected adapters, where service
+        /// names are published and looked up.
+        /// </summary>
+        Publication = 3
     }
 }

@@ -1,0 +1,49 @@
+using BRIVOTEC.Components;
+using BRIVOTEC.Network;
+using BRIVOTEC.Network.Exceptions;
+using Xunit;
+
+namespace core.tests.BRIVOTEC;
+
+public class NetworkAdapterTests
+{
+    private class Node : UserNetworkNode
+    {
+        public Node(INetworkAdapter adapter) : base(adapter)
+        {
+        }
+    }
+
+    [Fact]
+    public async Task AdaptersAuthenticateEachOtherAndCarryALookupAndAPing()
+    {
+        using var net = new LoopbackAdapters();
+        var a = net.Create("A");
+        var b = net.Create("B");
+        LoopbackAdapters.Connect(a, b);
+
+        var service = net.Add(new Node(a));
+        await service.ServicePublishAsync("ping-service");
+
+        var client = net.Add(new Node(b));
+        Assert.Equal(service.Address, await client.ServiceLookupAsync("ping-service"));
+        // Throws unless the reply comes back with the text that was sent.
+        client.ServicePing("hello over loopback");
+    }
+
+    [Fact]
+    public async Task LookupFromAnAdapterWhoseCertificateIsNotGrantedIsRefused()
+    {
+        using var net = new LoopbackAdapters();
+        var a = net.Create("A");
+        var c = net.Create("C");
+        LoopbackAdapters.Connect(a, c, grantread: false);
+
+        var service = net.Add(new Node(a));
+        await service.ServicePublishAsync("ping-service");
+
+        var client = net.Add(new Node(c));
+        var x = await Assert.ThrowsAsync<ServiceLookupException>(() => client.ServiceLookupAsync("ping-service"));
+        Assert.Contains("rejected", x.InnerException?.Message);
+    }
+}
