@@ -1,0 +1,122 @@
+using System.Data;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Common;
+using Common.Data;
+using DRATAVEL.Converters;
+using DRATAVEL.Data;
+using DRATAVEL.Security;
+using DRATAVEL.Serialization;
+using DRATAVEL.SQL;
+using global::SQL2DB.BlockDevices;
+using global::SQL2DB.Client;
+using Xunit;
+
+namespace core.tests.DRATAVEL;
+
+/// <summary>
+/// The repository schema installed through DRATAVELDatabaseFactory into new containers of the
+/// SQL2DB engine (stubs/libdb), and its procedures called through DRATAVELDatabaseAccessor as the
+/// routes call them.
+/// </summary>
+[Collection("SQL2DB engine")]
+public class DatabaseSchemaTests : IDisposable
+{
+    private readonly List<string> _files = new();
+
+    public void Dispose()
+    {
+        Unmount();
+        foreach (var file in _files)
+            File.Delete(file);
+    }
+
+    private static void Unmount()
+    {
+        ConnectionPool.Instance.Clear();
+        BlockDeviceManager.Cleanup();
+    }
+
+    private string NewContainer()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "cube-" + Guid.NewGuid().ToString("N") + ".vdb");
+        _files.Add(file);
+        DbProviderDetector.DetectDrivers();
+        return $"Provider=VDB;Data Source={file};Initial Catalog=cube;BlockDeviceDriver=cs:";
+    }
+
+    private static Func<IDbConnection> Install(string cs)
+    {
+        var factory = new DRATAVELDatabaseFactory(cs);
+        Assert.True(factory.WasSchemaInstalled);
+        return factory.GetConnection;
+    }
+
+    private static DRATAVELDatabaseAccessor Accessor(Func<IDbConnection> connections, string username)
+    {
+        return new DRATAVELDatabaseAccessor(connections, new AuthorizationTicket { UserName = username, IsAuthenticated = true });
+    }
+
+    [Fact]
+    public void SchemaIsInstalledIntoANewContainerAndFoundInstalledAfterReopening()
+    {
+        var cs = NewContainer();
+        var connections = Install(cs);
+        var schema = new DRATAVELDatabaseSchema();
+        var installed = new List<string>();
+        using (var db = new DbCommandContext(connections(), true))
+        {
+            db.PrepareSQL("SELECT TableName FROM SYSTEM_TABLES");
+            using (var reader = db.Command.ExecuteReader())
+                while (reader.Read())
+                    installed.Add(reader.GetString(0));
+            db.PrepareSQL("SELECT ProcedureName FROM SYSTEM_PROCEDURES");
+            using (var reader = db.Command.ExecuteReader())
+                while (reader.Read())
+                    installed.Add(reader.GetString(0));
+        }
+        Assert.Empty(schema.Objects.Select(o => o.Name).Except(installed));
+        Unmount();
+
+        var again = new SqlSchemaInstaller(DbConnectionFactory.GetBinding(cs).GetSchemaHost()).Install(schema);
+
+        Assert.Equal(0, again.NumberOfElementsCreated + again.NumberOfElementsUpdated);
+        Assert.IsType<StorageStatus>(Accessor(Install(cs), "supervisor").Status(new StatusRequest()).Items.Single());
+    }
+
+    [Fact]
+    public void CertificateUserAuthenticatesAttachesAndQueries()
+    {
+        var connections = Install(NewContainer());
+        var supervisor = Accessor(connections, "supervisor");
+        using var rsa = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=alice", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var parameters = CertificateConverter.PopulateCertificateParameters(certificate, new AuthRequestParameters { ClientIP = "127.0.0.1" });
+        Assert.Equal(supervisor.CertificateRegister(parameters).CertificateID, supervisor.CertificateRegister(parameters).CertificateID);
+
+        // CUBE_AUTH: the challenge stores verifier and token, the verifier releases the token once
+        var verifier = RandomNumberGenerator.GetBytes(32);
+        var token = RandomNumberGenerator.GetBytes(16).ToBase32();
+        supervisor.AuthRequest(verifier, token, parameters);
+        Assert.Equal(token, supervisor.AuthValidate(verifier).AccessToken);
+        Assert.Throws<ApplicationException>(() => supervisor.AuthValidate(verifier));
+        var ticket = supervisor.AuthCheck(token);
+        Assert.Equal(parameters.UserName, ticket.UserName);
+        Assert.Equal(parameters.KeyIdentifier, ticket.KeyIdentifier);
+
+        var user = new DRATAVELDatabaseAccessor(connections, ticket);
+        var anchor = "anchor".ToSHA256();
+        var content = "attached".ToUTF8();
+        var p = new AttachParameters { ActionCode = AttachAction.Attach, Content = content, ContentKey = content.ToSHA256(), ContentType = "text/plain", Index = "1" };
+        Assert.Equal(AttachDisposition.Inserted, user.Attach(anchor, p, null).Disposition);
+        Assert.Equal(AttachDisposition.Selected, user.Attach(anchor, p, null).Disposition);
+
+        var found = user.Query(anchor, new QueryParameters { Direction = QueryDirection.Forward }).Attachments.Single();
+        Assert.Equal(content, found.Content);
+        Assert.Equal("text/plain", found.ContentType);
+        Assert.Equal(ticket.SessionIdentifier, user.Status(new StatusRequest()).Items.OfType<SessionStatus>().Single().SessionIdentifier);
+        var attachmentkey = new AttachmentSerializer().ComputeAttachmentKey(anchor, p);
+        Assert.Equal(parameters.UserName + ":", user.RetentionControl(attachmentkey, RetentionAction.Inquiry, null, RetentionKind.Attachment).Entries.Single().PolicyName);
+    }
+}
