@@ -3,8 +3,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Common;
 using Common.Data;
+using Newtonsoft.Json;
 using DRATAVEL.Converters;
 using DRATAVEL.Data;
+using DRATAVEL.Replication;
+using DRATAVEL.Replication.Data;
 using DRATAVEL.Security;
 using DRATAVEL.Serialization;
 using DRATAVEL.SQL;
@@ -118,5 +121,72 @@ public class DatabaseSchemaTests : IDisposable
         Assert.Equal(ticket.SessionIdentifier, user.Status(new StatusRequest()).Items.OfType<SessionStatus>().Single().SessionIdentifier);
         var attachmentkey = new AttachmentSerializer().ComputeAttachmentKey(anchor, p);
         Assert.Equal(parameters.UserName + ":", user.RetentionControl(attachmentkey, RetentionAction.Inquiry, null, RetentionKind.Attachment).Entries.Single().PolicyName);
+    }
+
+    [Fact]
+    public void JobsAreFetchedAndReportedAsTheJobManagerCallsThem()
+    {
+        var connections = Install(NewContainer());
+        var user = Accessor(connections, "bob");
+        var jobs = Accessor(connections, "job-manager");
+        var key = "kept".ToUTF8().ToSHA256();
+        user.ContentReport(key, ContentEventCode.LocalCacheInserted, 4, "cache");
+        user.RetentionControl(key, RetentionAction.Retain, "g");
+        user.RetentionControl(key, RetentionAction.Retain, null);
+        user.RetentionControl(key, RetentionAction.Unretain, "g");
+
+        // PolicyCollect: the content is still retained by the default policy
+        var collect = jobs.JobFetch(default, 1).Jobs.Single();
+        Assert.Equal("PolicyCollect", collect.JobType);
+        jobs.RetentionCollect(collect.SubjectID);
+        jobs.JobReport(new JobResult { JobID = collect.JobID });
+        Assert.Empty(jobs.JobFetch(collect.DueTime, 1).Jobs);
+
+        user.RetentionControl(key, RetentionAction.Unretain, null);
+        collect = jobs.JobFetch(collect.DueTime, 1).Jobs.Single();
+        jobs.RetentionCollect(collect.SubjectID);
+        jobs.JobReport(new JobResult { JobID = collect.JobID });
+
+        // ContentCleanup: no retention left, the content leaves the local cache
+        var cleanup = jobs.JobFetch(collect.DueTime, 1).Jobs.Single();
+        Assert.Equal("ContentCleanup", cleanup.JobType);
+        var content = jobs.ContentInfo(cleanup.SubjectID, null);
+        Assert.Equal(key, content.ContentKey);
+        Assert.Null(content.Retentions);
+        Assert.Equal(0, jobs.ContentReport(key, ContentEventCode.LocalCacheDeleted, containeruri: "cache").LocalState);
+        jobs.JobReport(new JobResult { JobID = cleanup.JobID, ErrorMessage = "reported" });
+        Assert.Empty(jobs.JobFetch(default, 1).Jobs);
+    }
+
+    [Fact]
+    public void ReplicationReadIsWrittenIntoASecondContainerAndReadBackEqual()
+    {
+        var source = Install(NewContainer());
+        var target = Install(NewContainer());
+        var user = Accessor(source, "erin");
+        var anchor = "replicated".ToSHA256();
+        foreach (var text in new[] { "one", "two" })
+        {
+            var content = text.ToUTF8();
+            user.Attach(anchor, new AttachParameters
+            {
+                ActionCode = AttachAction.Attach, Content = content, ContentKey = content.ToSHA256(), ContentType = "text/plain", Index = text,
+                AccessControl = new AttachmentAccessControl { Entries = [new AccessControlEntry { UserName = "frank", Privilege = AccessPrivilege.Read }] }
+            }, null);
+        }
+        var put = "put".ToUTF8().ToSHA256();
+        user.ContentReport(put, ContentEventCode.LocalCacheInserted, 3, "cache");
+        user.RetentionControl(put, RetentionAction.Retain, "archive");
+
+        var reader = new CUBE4456ReplicationReader(source);
+        var read = reader.ReplicationRead(new ReplicationReadParameters());
+        Assert.False(read.Trailer.IsEffective);
+        Assert.True(reader.ReplicationRead(new ReplicationReadParameters { RID = read.RID }).Trailer.IsEffective);
+        new CUBE4456ReplicationWriter(target).Write(new ReplicationWriteParameters { Records = read.Records });
+        var back = new CUBE4456ReplicationReader(target).ReplicationRead(new ReplicationReadParameters());
+
+        Assert.Equal(read.Records.Select(JsonConvert.SerializeObject), back.Records.Select(JsonConvert.SerializeObject));
+        Assert.Equal([2, 2, 3], new[] { read.Records.OfType<AttachmentReplicationRecord>().Count(), read.Records.OfType<AccessControlReplicationRecord>().Count(), read.Records.OfType<RetentionReplicationRecord>().Count() });
+        Assert.Equal(Accessor(source, "erin").ReplicationStatus(null, null).LastModified, Accessor(target, "erin").ReplicationStatus(null, null).LastModified);
     }
 }
