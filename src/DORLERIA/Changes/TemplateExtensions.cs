@@ -9,10 +9,10 @@ namespace DORLERIA.Changes
         /// <returns>true if the template is a (singular) user visble element; otherwise <b>false</b>.</returns>
         public static bool IsUserVisible(this Template template)
         {
-            // File is not in this list, while root, attribute and directory are.
             switch(template)
             {
                 case Template.root: return true;
+                case Template.file: return true;
                 case Template.attribute: return true;
                 case Template.directory: return true;
             }

@@ -165,7 +165,7 @@ namespace DORLERIA.Collections;
             string result = Directory.GetCurrentDirectory();
             // Unlike the "project" handling for entries, this is rooted at the process working
             // directory, not the configured project directory.
-            result = Path.Combine(result, uri.Segments.ToSeparatorList());
+            result = Path.Combine(result, uri.Segments.ToSeparatorList(""));
             return CreateLocalFileSystemProjector(new(result));
         }
 
@@ -265,7 +265,7 @@ namespace DORLERIA.Collections;
             }
             else if (!uri.IsAbsoluteUri)
             {
-                result = Path.Combine(GetProjectDirectory(), uri.Segments.ToSeparatorList());
+                result = Path.Combine(GetProjectDirectory(), uri.OriginalString);
             }
             else
             {

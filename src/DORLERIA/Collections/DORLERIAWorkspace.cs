@@ -425,7 +425,7 @@ namespace DORLERIA.Collections
         Trace(Verbose, "M4428-10: inventory attempting auto-mount ...");
         Mount().ContinueWith((t) =>
         {
-          var x = t.Exception;
+          Exception x = t.Exception;
           if (x != null)
           {
             x = x.PruneToSignificant();

@@ -13,7 +13,7 @@ namespace DORLERIA.Database {
   /// <summary>
   /// A namespace that is backed by a database connection.
   /// </summary>
-  public interface INamespaceWithDatabase : INamespace {
+  public interface INamespaceWithDatabase : INamespace, INamespaceIO {
     System.Data.IDbConnection GetConnection();
   }
 }

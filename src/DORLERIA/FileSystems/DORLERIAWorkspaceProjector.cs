@@ -121,5 +121,8 @@ namespace DORLERIA.FileSystems
 
         /// <inheritdoc/>
         public DORLERIA.Changes.Change Stats(string pathspec) => IO.GetStats(pathspec);
+
+        /// <inheritdoc/>
+        public System.Collections.Generic.IEnumerable<string> GetFiles(string pathspec) => IO.GetFiles(pathspec);
     }
 }

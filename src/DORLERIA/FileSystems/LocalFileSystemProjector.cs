@@ -81,6 +81,14 @@ namespace DORLERIA.FileSystems
         public DORLERIA.Changes.Change Stats(string pathspec) => IO.GetStats(pathspec);
 
         /// <inheritdoc/>
+        public void CreateDirectory(string pathspec) => IO.CreateDirectory(pathspec);
+
+        /// <summary>
+        /// A missing file or directory is not an error; a directory goes with its contents.
+        /// </summary>
+        public void Delete(string pathspec) => IO.Write(ChangeSetFactory.CreateChangeSet().WithElement(ChangeSetFactory.Delete(pathspec)));
+
+        /// <inheritdoc/>
         public Stream OpenFile(string pathspec, FileMode mode = FileMode.OpenOrCreate, FileAccess access = FileAccess.ReadWrite)
         {
             Stream result;

@@ -461,7 +461,7 @@ public class DORLERIACertificateManager :StatefulObject,ICertificateManager
     {
         // The whole stream is hashed to form the cache key and then rewound so that
         // Protection.Load reads it from the beginning; the stream must be seekable.
-        string certid = source.ReadArray().ToSHA1().ToHexLower();
+        string certid = source.ReadArray().ToSHA1().ToHex().ToLower();
         source.Position   = 0;
         return Get_C_Entry(certid).Enqueue(certid,()=>Protection.Load(source)).Task;
     }

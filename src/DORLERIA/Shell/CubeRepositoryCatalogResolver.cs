@@ -89,7 +89,7 @@ namespace DORLERIA.Shell
             anchors = new[] { canonicallocation.ToSHA256() };
             Trace(Verbose, "M5265-13: repository " + canonicallocation.Quote() + " searching at " + repository.Location.Quote() + " ...");
 
-            var search = new SearchTask(repository);
+            var search = new SearchTask(repository, default(ISecurityContext));
             search.WithContentType("x-application/pub-4504-17-repository");
             search.WithAnchors(anchors);
             var result = await search.Start();

@@ -72,10 +72,10 @@ namespace DORLERIA.Shell
         }
 
         // trace helpers
-        private static bool ShowActions => ClassTrace.IsTraceEnabled<DORLERIAPublisherActionsTraceFlag>();
-        private static bool ShowWarnings => ClassTrace.IsTraceEnabled<DORLERIAPublisherWarningsTraceFlag>();
-        private static bool Verbose => ClassTrace.IsTraceEnabled<DORLERIAPublisherVerboseTraceFlag>();
-        private static bool IgnoreInvalidChannels => ClassTrace.IsTraceEnabled<DORLERIAPublisherIgnoreInvalidChannelsTraceFlag>();
+        private static bool ShowActions => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherActionsTraceFlag));
+        private static bool ShowWarnings => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherWarningsTraceFlag));
+        private static bool Verbose => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherVerboseTraceFlag));
+        private static bool IgnoreInvalidChannels => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherIgnoreInvalidChannelsTraceFlag));
 
         private static void Trace(bool condition, string message, params object[] data)
         {

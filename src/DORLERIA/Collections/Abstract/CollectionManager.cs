@@ -1003,7 +1003,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
   }
 
   private CollectionEntry AcquireCompleted(CollectionEntry entry, Task<IFileSystemProjector?> task) {
-    if (task.Exception is {} exception) {
+    if (task.Exception is Exception exception) {
       exception = exception.PruneToSignificant();
       // A missing file or an unavailable protection key is rethrown as it is, so callers can tell
       // these apart. Every other failure is wrapped in a CollectionMountException that names the

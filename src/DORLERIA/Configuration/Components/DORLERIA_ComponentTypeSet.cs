@@ -60,12 +60,10 @@ namespace DORLERIA.Configuration.Components
 			// CONTENT
 			typeof(IObjectRepository),
 			typeof(VolatileStreamRepository),
-			typeof(StaticStreamContentFactory),
 
 			// NAMESPACE
             typeof(ObservableNamespace),
 
-			typeof(LocalFileSystemMonitor),
 			typeof(LocalFileSystemNamespace),
 			typeof(FileStoreIOTraceFlag), typeof(CubeStoreTraceFlag),
 			typeof(IStreamRepository4292),

@@ -108,6 +108,12 @@ namespace DORLERIA.FileSystems.Aggregation
         public byte[] CalculateDigest() => OriginalContent.OriginalDigest;
 
         /// <summary>
+        /// Reads the content where it is stored now, in the aggregate container.
+        /// </summary>
+        /// <returns>Returns a read-only stream.</returns>
+        public Stream GetContent() => new DORLERIAStream(Locator, forreadonly: true);
+
+        /// <summary>
         /// Wrapper for LSR binding.
         /// </summary>
         /// <param name="requestor">The requestor of this object.</param>

@@ -49,4 +49,11 @@ namespace DORLERIA.Shell.Abstract
         DORLERIA.Repositories.IRepositoryAccessContext GetRAC(global::Security.Context.ISecurityContext security = null);
         string ReadPasswordFromConsole(string prompt = null);
     }
+
+    /// <summary>
+    /// An instruction context handed to its creator, who disposes it when done.
+    /// </summary>
+    public interface IInstructionContextHolder : IInstructionContext, System.IDisposable
+    {
+    }
 }

@@ -1,3 +1,4 @@
+using Common;
 using DORLERIA.Collections;
 using DORLERIA.Diagnostics;
 using DORLERIA.Repositories;

@@ -121,5 +121,20 @@ namespace DORLERIA.Shell.Model
 		{
 			return new DiagnosticLogInstruction();
 		}
+
+		/// <summary>
+		/// Prints the log settings of the shell: the lowest severity that is logged and where the
+		/// log is forwarded to (none when forwarding is off).
+		/// </summary>
+		public override System.Threading.Tasks.Task ExecuteAsync(IInstructionContext ic)
+		{
+			var log = new {
+				Common.Logging.LogContext.Default.MinimumSeverity,
+				ic.Parent.LogDestination,
+			};
+
+			ic.Print(ObjectDebugFormatter.ToDebugString(log), LogSeverity.unspecified);
+			return System.Threading.Tasks.Task.CompletedTask;
+		}
 	}
 }

@@ -18,18 +18,18 @@ namespace DORLERIA.Shell.Model
             => Parse<ReplicationPullInstruction>(tokens);
 
         /// <summary>
-        /// Pulls the collection's replication, either from all its repositories at once or from
+        /// Pulls the collection's replication, either from its default repository or from
         /// each named repository in parallel.
         /// </summary>
         public override async Task ExecuteAsync(IInstructionContext ic)
         {
             var entry = this.GetEntry(ic);
 
-            // With no repository named, a single parameterless pull is issued rather than one pull
-            // per repository.
+            // With no repository named, a single pull from the collection's default repository is
+            // issued rather than one pull per repository.
             if (!this.Repositories.Any())
             {
-                await entry.Replication.PullAsync();
+                await entry.Replication.PullAsync(entry.Replication.DefaultRepository);
             }
             else
             {

@@ -18,7 +18,7 @@ namespace DORLERIA.Shell.Model
             => Parse<ReplicationPushInstruction>(tokens);
 
         /// <summary>
-        /// Pushes the collection's replication, either to all its repositories at once or to each
+        /// Pushes the collection's replication, either to its default repository or to each
         /// named repository in parallel.
         /// </summary>
         public override async Task ExecuteAsync(IInstructionContext ic)
@@ -27,11 +27,11 @@ namespace DORLERIA.Shell.Model
 
             var replication = entry.Replication;
 
-            // With no repository named, a single parameterless push is issued rather than one push
-            // per repository.
+            // With no repository named, a single push to the collection's default repository is
+            // issued rather than one push per repository.
             if (!this.Repositories.Any())
             {
-                await replication.PushAsync();
+                await replication.PushAsync(replication.DefaultRepository);
             }
             else
             {

@@ -141,7 +141,7 @@ namespace BRIVOTEC.Consensus.Client.Operations.Abstract
                     this.ReceiveResponse(response);
                 }).ContinueWith(t =>
                 {
-                    var exception = t.Exception;
+                    Exception exception = t.Exception;
                     if (exception != null)
                         {
                         exception = exception.PruneToSignificant();
