@@ -168,6 +168,18 @@ namespace Common
             return (GetResultsAlong(path).Where(r => r.Value != null).Select(r => r.Value));
         }
 
+        /// <summary>
+        /// Calls the action for each value down the path, root first, with the depth of its node:
+        /// the given depth at the root, one more for each name below it.
+        /// </summary>
+        public void ForAllAlong(IEnumerable<string> path, Action<int, T> action, int depth = 0)
+        {
+            foreach (var r in GetResultsAlong(path).Where(r => r.Value != null))
+            {
+                action(depth + r.Path.Length, r.Value);
+            }
+        }
+
         private Node Find(IEnumerable<string> path)
         {
             Node node = _root;

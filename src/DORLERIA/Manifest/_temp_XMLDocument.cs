@@ -914,6 +914,22 @@ namespace DORLERIA.Manifest
       }
     }
 
+    public void RemoveRepository(string location)
+    {
+      location = RepositoryUriValidator.NormalizeRepositoryURI(location);
+
+      // Matches the way AddRepository finds an existing entry: normalized, ignoring case.
+      var container = GetContainer("Repositories", createif: false);
+      var elements  = container?.SelectNodes("m:Repository", NM).OfType<XmlElement>()
+                        .Where(e => RepositoryUriValidator.NormalizeRepositoryURI(e.InnerText).Equals(location, StringComparison.InvariantCultureIgnoreCase)).ToList();
+
+      if (elements != null && elements.Any())
+      {
+        elements.ForEach(e => container!.RemoveChild(e));
+        InvalidateRepositories();
+      }
+    }
+
     public void ClearKeywords()
     {
       RemoveContainer("Keywords");

@@ -47,9 +47,25 @@ public partial class PublicationCacheProjector : IFileSystemProjector, INamespac
 
     public INamespaceIO IO => this;
 
+    public string CollectionName => "search-results";
+
     public void CreateDirectory(string pathspec)
     {
         throw new NotSupportedException("E4544-05: publication cache does not allow writing.");
+    }
+
+    public void Delete(string pathspec)
+    {
+        throw new NotSupportedException("E4544-05: publication cache does not allow writing.");
+    }
+
+    /// <summary>
+    /// The paths of the files directly below the path.
+    /// </summary>
+    public IEnumerable<string> GetFiles(string pathspec)
+    {
+        var path = PathBuilder.Parse(pathspec).ToArray();
+        return Read(new ReadOptions(pathspec)).Elements.Where(e => e.Kind == Template.@file).Select(e => path.Concat(new[] { e.Name }).ToPath()).ToList();
     }
 
     /// <summary>

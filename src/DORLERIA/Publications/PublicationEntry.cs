@@ -49,7 +49,7 @@ namespace DORLERIA.Publications
         {
             ContentKey = contentkey;
             _records = new SortedDictionary<DateTime, PublicationRecord>();
-            ContentRepositories = new RepositoryLocatorList(best: true);
+            ContentRepositories = new RepositoryLocatorList(validate: true);
             Invalidate();
         }
 

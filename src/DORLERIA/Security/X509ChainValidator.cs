@@ -225,6 +225,13 @@ namespace DORLERIA.Security
                     new ChainPolicy();
 
         /// <summary>
+        /// The platform chain policy of a validator; the chain builder here applies Policy, and
+        /// trust in a root comes from OnIsTrustedRoot.
+        /// </summary>
+        protected virtual X509ChainPolicy GetChainPolicy() =>
+                    new X509ChainPolicy();
+
+        /// <summary>
         /// Select the end certificate: an end-entity certificate, otherwise a self-signed certificate,
         /// otherwise the first of the given certificates.
         /// </summary>

@@ -385,8 +385,8 @@ namespace DORLERIA.Serialization
 			//
 			// deprecated v10 compatibility: one element may carry an entire relative path.
 			//
-			var names = PathBuilder.Parse(reader.GetAttribute("rn"));
-			var n = names.Count;
+			var names = PathBuilder.Parse(reader.GetAttribute("rn")).ToArray();
+			var n = names.Length;
 			if (n == 0)
 			{
 				throw new Exception("invalid v10 changeset.");
@@ -529,9 +529,9 @@ namespace DORLERIA.Serialization
 			reader.Skip();
 
 			result = new StaticStreamContent(
-				originaldigest: oriref,
-				filesize: length,
-				specifier: source);
+				oriref,
+				length,
+				source);
 
 			if (_selectedrepository != null) result = (IStreamContent)StreamContentExtensions.WithRepository(result, _selectedrepository);
 

@@ -148,11 +148,11 @@ namespace DORLERIA.Streams
 
         #region Debugging
 
-        protected virtual bool ShowWarnings => Common.ClassTrace.IsTraceEnabled(typeof(Diagnostics.DORLERIAStreamWarningsTraceFlag));
-        protected override bool ShowEvents => Common.ClassTrace.IsTraceEnabled(typeof(Diagnostics.DORLERIAStreamEventsTraceFlag));
-        protected override bool ShowState => Common.ClassTrace.IsTraceEnabled(typeof(Diagnostics.DORLERIAStreamStateTraceFlag));
-        protected virtual bool ShowIO => Common.ClassTrace.IsTraceEnabled(typeof(Diagnostics.DORLERIAStreamIOTraceFlag));
-        protected virtual bool ShowLocator => Common.ClassTrace.IsTraceEnabled(typeof(Diagnostics.DORLERIAStreamLocatorTraceFlag));
+        protected virtual bool ShowWarnings => Common.ClassTrace.IsTraceEnabled(typeof(DORLERIAStreamWarningsTraceFlag));
+        protected override bool ShowEvents => Common.ClassTrace.IsTraceEnabled(typeof(DORLERIAStreamEventsTraceFlag));
+        protected override bool ShowState => Common.ClassTrace.IsTraceEnabled(typeof(DORLERIAStreamStateTraceFlag));
+        protected virtual bool ShowIO => Common.ClassTrace.IsTraceEnabled(typeof(DORLERIAStreamIOTraceFlag));
+        protected virtual bool ShowLocator => Common.ClassTrace.IsTraceEnabled(typeof(DORLERIAStreamLocatorTraceFlag));
         protected virtual bool ShowCalls => false;
 
         protected virtual bool ShowModified => false;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Common;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Serialization;
 using DORLERIA.Streams.Caching;
@@ -231,11 +232,11 @@ namespace DORLERIA.Streams
             {
                 // Nested locators are flattened by reading only the slice this instruction covers
                 // from the inner locator.
-                foreach (var segment in lseg.Locator.Read(ri.ContentOffset, ri.Length))
+                foreach (var inner in lseg.Locator.Read(ri.ContentOffset, ri.Length))
                 {
-                    // Inner file offsets are relative to the slice; adding the outer offset makes
-                    // them absolute, e.g. 0x100 + 0x20 = 0x120.
-                    segment.FileOffset = ri.FileOffset + segment.FileOffset;
+                    // Inner file offsets are taken relative to the slice; adding the outer offset
+                    // makes them absolute, e.g. 0x100 + 0x20 = 0x120.
+                    var segment = new Common.Segmentation.ReadInstruction<StreamSegment>(ri.FileOffset + (inner.FileOffset - ri.ContentOffset), inner.Length, inner.Content, inner.ContentOffset);
                     foreach (SegmentData serialized in ConvertSegment(segment))
                     {
                         yield return serialized;

@@ -208,6 +208,13 @@ namespace DORLERIA.Namespaces.Implementation
       }
 
       /// <summary>
+      /// Marks the states in which attribute inserts are processed; in the others they wait.
+      /// </summary>
+      protected interface IAcceptAttributes
+      {
+      }
+
+      /// <summary>
       /// Initial and Loading come from OpeningState, so they also accept attributes, as Ready does.
       /// </summary>
       protected sealed class Initial : OpeningState

@@ -2,6 +2,7 @@
 
 using System;
 using System.IO;
+using Common;
 
 namespace DORLERIA.Streams.Abstract
 {

@@ -49,7 +49,7 @@ namespace DORLERIA.Streams.IO.Read
             try
             {
                 /// Need to make sure that this is the right service.
-                Repository.GetRepositoryService<IStreamRepositoryAsync>(out IStreamRepositoryAsync repo);
+                Repository.GetRepositoryService<IStreamRepositoryAsync>(out IStreamRepositoryAsync repo, null);
                 // The stream that comes back is disposed right away, so this task only signals
                 // whether the fetch worked.
                 content = await repo.Get(StreamKey);

@@ -208,7 +208,7 @@ namespace DORLERIA.Streams.IO.Read
                 {
                     // Compressed data cannot be seeked, so the bytes before the wanted offset are
                     // read and thrown away.
-                    cascade.CopySection(NullWriteStream.Instance, ContentOffset);
+                    cascade.CopySection(new NullWriteStream(), ContentOffset);
                 }
 
                 ReadStart(cascade);
