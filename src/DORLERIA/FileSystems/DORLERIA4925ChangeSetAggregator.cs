@@ -174,11 +174,11 @@ namespace DORLERIA.FileSystems
           while (dr.Read())
           {
             // read the change:
-            var crec = dr.ReadChangeRecord();
+            var crec = DORLERIADatabaseReader.ReadChangeRecord(dr);
             // The last path element is used as the keyword below, so an empty path would fail
             // there.
             Check(0 < crec.ItemPath.Count);
-            var scon = crec.ParseStreamLocator() as IStreamContent;
+            var scon = DORLERIADatabaseReader.ParseStreamLocator(crec) as IStreamContent;
             if (null != scon && !scon.IsAggregated)
             {
               // see if we can aggregate the content into the single change set:
@@ -197,7 +197,7 @@ namespace DORLERIA.FileSystems
             var posn = fullpath.Count;
             var keyword = fullpath[posn - 1];
 
-            var change = crec.ParseChange(keyword, scon);
+            var change = DORLERIADatabaseReader.ParseChange(crec, keyword, scon);
             ar.GetAggregation(csinfo.UserName)
               .WithOriginalChangeSet(csinfo.ID)
               .WithChange(crec.ItemPath, change);

@@ -349,7 +349,7 @@ namespace DORLERIA.Shell
 
             var cysource = new CryptogramSource();
             var secrepos = source.Repositories;
-            var pp = actor.CreatePublicationProtection();
+            var pp = DORLERIASecurityOperations.CreatePublicationProtection(actor);
             await pp.AddParticipants(cplist.Select(cp => cp.Security).ToArray());
             cysource.ContentKey = await pp.Push(secrepos.First());
             await Task.WhenAll(secrepos.Skip(1).Select(r => pp.Push(r)));

@@ -117,7 +117,7 @@ namespace DORLERIA.FileSystems.Aggregation
                 {
                     var segment = locator.Segments.Segments.First();
 
-                    if (segment != null && segment.Format == StreamSegmentFormat.repository)
+                    if (segment != null && segment.Format == SegmentFormat.Content)
                     {
                         if (segment is RepositorySegment repositorysegment && 0 == repositorysegment.StreamOffset)
                         {
