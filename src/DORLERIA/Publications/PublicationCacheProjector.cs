@@ -151,7 +151,7 @@ public partial class PublicationCacheProjector : IFileSystemProjector, INamespac
             var pentry = PublicationCache.Lookup(contentkey);
             if (pentry != null)
             {
-                path = path.Skip(1);
+                path = path.Skip(1).ToArray();
                 rval.BindingSource = pentry.ContentRepositories.Locations.ToList();
                 parent.WithElements(ConvertToChange(pentry, query.IncludeSelf, depth, path));
             }

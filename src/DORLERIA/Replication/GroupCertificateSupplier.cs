@@ -7,7 +7,6 @@ using DORLERIA.Security;
 using DORLERIA.Security.Data;
 
 using Security;
-using Security.Certificates;
 using Security.Context;
 
 namespace DORLERIA.Replication

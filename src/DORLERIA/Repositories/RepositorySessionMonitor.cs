@@ -202,7 +202,7 @@ internal class RepositorySessionMonitor : StatefulObject
     {
 		// Requeued events are processed again later, which keeps the result computed by the normal
 		// handler path.
-		_ = this._readywaiters.Requeue(e => this.QueueEvent(e)); //DontRespectEnabled
+		this._readywaiters.Requeue(e => this.QueueEvent(e)); //DontRespectEnabled
 
 		this._manifestwaiters.Complete(
 			error,

@@ -121,7 +121,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
   private IManifestCache ValidateManifestCache() {
     var manifestcache = new DORLERIAManifestCache(this); 
     manifestcache.RegisterSource(this);
-    manifestcache.RegisterSource(new PublicationCacheManifestSource(manifestcache), "~");
+    manifestcache.RegisterSource(new PublicationCacheManifestSource(manifestcache), new[] { "~" });
     Trace(ShowValidation, $"M4504-06: using manifest-cache [{manifestcache}].");
     return manifestcache;
   }
@@ -912,7 +912,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
   }
 
   public ILockEntry? GetLockEntry(IEnumerable<string> path) {
-    return LM.GetEntry(path);
+    return LM.GetEntry(path, false);
   }
 
   public IEnumerable<ILockEntry> GetLockEntries() {
