@@ -7,114 +7,92 @@ using DORLERIA.Streams;
 namespace DORLERIA.Content.Streams
 {
   /// <summary>
-  /// Content as a namespace holds it: the content that was written, and the stored copies of it
-  /// that repositories took (RegisterStaticContent), at most one per repository. Current is the
-  /// one whose repository the owner scores highest; the written content while no copy scores above
-  /// it. The other members act on Current, pinning on the written content.
+  /// Stream content as a namespace (its owner) holds it: the content it was given, and the copies
+  /// of the same bytes registered for further repositories once transferred there. Current is the
+  /// version whose repository the owner scores highest (the first one on a tie), and reading,
+  /// digest and source go to it.
   /// </summary>
-  public class DirectedStreamContent : IDirectedStreamContent
+  public class DirectedStreamContent : StreamContentBase, IDirectedStreamContent
   {
     private readonly List<IStreamContent> _items;
 
-    public IDirectedStreamOwner Owner { get; }
-
+    /// <summary>
+    /// Directed content given as content is taken apart, so the new owner directs the same versions.
+    /// </summary>
     public DirectedStreamContent(IDirectedStreamOwner owner, IStreamContent content)
     {
-      content = content ?? throw new ArgumentNullException(nameof(content));
       Owner = owner;
-      _items = content is DirectedStreamContent other ? other.Items.ToList() : [content];
+      content = content ?? throw new ArgumentNullException(nameof(content));
+      _items = content is IDirectedStreamContent directed ? directed.GetUndirectedContents().ToList() : new List<IStreamContent> { content };
+    }
+
+    public IDirectedStreamOwner Owner { get; }
+
+    public bool IsOwner(object owner) => ReferenceEquals(Owner, owner);
+
+    public IEnumerable<IStreamContent> Items
+    {
+      get { lock (_items) { return _items.ToList(); } }
     }
 
     public IStreamContent Current
     {
       get
       {
-        lock (_items)
-        {
-          // The first of the best scores wins, so equal scores keep the written content.
-          var result = _items[0];
-          var best = GetScore(result);
-          foreach (var item in _items.Skip(1))
-          {
-            var score = GetScore(item);
-            if (best < score)
-            {
-              result = item;
-              best = score;
-            }
-          }
-          return result;
-        }
-      }
-    }
-
-    public IEnumerable<IStreamContent> Items
-    {
-      get
-      {
-        lock (_items)
-        {
-          return _items.ToArray();
-        }
+        var items = Items;
+        return Owner == null ? items.First() : items.OrderByDescending(i => Owner.GetRepositoryScore(i.SelectedRepository)).First();
       }
     }
 
     public IPendingWrite PendingWrite { get; set; }
 
-    public byte[] OriginalDigest => Current.OriginalDigest;
-    public long? FileSize => Current.FileSize;
-    public string Source => Current.Source;
-    public bool IsAggregated => Current.IsAggregated;
-    public bool IsDynamic => Current.IsDynamic;
-    public object SelectedRepository => Current.SelectedRepository;
-    public IDynamicContentSource ContentSource => Current.ContentSource;
+    public override byte[] OriginalDigest => Current.OriginalDigest;
+    public override long? FileSize => Items.Select(i => i.FileSize).FirstOrDefault(s => s != null);
+    public override string Source => Current.Source;
+    public override bool IsAggregated => Current.IsAggregated;
+    public override bool IsDynamic => Current.IsDynamic;
+    public override object SelectedRepository => Current.SelectedRepository;
 
-    public override string ToString() => GetType().Name + "(" + Current + ")";
+    public override void SetSelectedRepository(object argument) => Current.SetSelectedRepository(argument);
 
-    public bool IsOwner(IDirectedStreamOwner owner) => Owner == owner;
+    public override byte[] CalculateDigest() => Current.CalculateDigest();
+
+    public override Stream GetContent() => Current.GetContent();
 
     /// <summary>
-    /// A copy for a repository that already has one is not added.
+    /// Pins the current version for the requestor and returns it.
+    /// </summary>
+    public IStreamContent PinCurrent(object requestor)
+    {
+      var current = Current;
+      current.Pin(requestor);
+      return current;
+    }
+
+    /// <summary>
+    /// Adds the version held in a repository; it replaces an earlier one of the same repository.
     /// </summary>
     public void RegisterStaticContent(IStreamContent sc)
     {
+      sc = sc ?? throw new ArgumentNullException(nameof(sc));
       lock (_items)
       {
-        if (!HasRepository(sc.SelectedRepository))
-          _items.Add(sc);
+        var given = _items[0];
+        _items.RemoveAll(i => i != given && Equals(i.SelectedRepository, sc.SelectedRepository));
+        _items.Add(sc);
       }
     }
 
-    public bool HasRepository(object r) => TryGetRepositoryContent(r, out _);
+    public bool HasRepository(object r) => Items.Any(i => Equals(i.SelectedRepository, r));
 
     public bool TryGetRepositoryContent(object r, out IStreamContent sc)
     {
-      lock (_items)
-      {
-        sc = _items.FirstOrDefault(e => e.SelectedRepository != null && Equals(e.SelectedRepository, r));
-      }
+      sc = Items.FirstOrDefault(i => Equals(i.SelectedRepository, r));
       return sc != null;
     }
 
     public IEnumerable<IStreamContent> GetUndirectedContents() => Items;
 
-    /// <summary>
-    /// Pins the current content for the requestor and returns it; the requestor unpins it.
-    /// </summary>
-    public IStreamContent PinCurrent(object requestor)
-    {
-      var result = Current;
-      result.Pin(requestor);
-      return result;
-    }
-
-    public void SetSelectedRepository(object argument) => Current.SetSelectedRepository(argument);
-    public byte[] CalculateDigest() => Current.CalculateDigest();
-    public Stream GetContent() => Current.GetContent();
-
-    public bool Pin(object requestor) => Items.First().Pin(requestor);
-    public bool UnPin(object requestor) => Items.First().UnPin(requestor);
-
-    private double GetScore(IStreamContent item) => item.SelectedRepository == null || Owner == null ? 0 : Owner.GetRepositoryScore(item.SelectedRepository);
+    public override string ToString() => GetType().Name + "(" + ID + ", " + Items.Count() + ")";
   }
 }
