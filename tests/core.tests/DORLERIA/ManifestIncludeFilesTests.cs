@@ -4,9 +4,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using DORLERIA;
-using DORLERIA.FileSystems;
 using DORLERIA.Manifest.Builder;
 using DORLERIA.Manifest.Inspection;
+using DORLERIA.Shell;
 using Xunit;
 
 namespace core.tests.DORLERIA;
@@ -25,35 +25,32 @@ public class ManifestIncludeFilesTests : IDisposable
         return bytes;
     }
 
-    private IncludeFiles CreateIncludeFiles() => new() { Working = new LocalFileSystemProjector(_dir), WorkingDirectory = new Uri(_dir).ToString() };
+    private DORLERIAManifestBuilder CreateBuilder() => new() { WorkingDirectory = new Uri(_dir).ToString() };
 
     private static byte[] DigestOf(IncludeFile file) => ((IStreamContent)file.Element.Content).CalculateDigest();
 
     [Fact]
-    public void IncludeFilesAreListedByNameWithTheirDigests()
+    public void ManifestListsItsIncludeFilesWithTheirDigests()
     {
         var a = WriteFile("a.txt", "first");
         var b = WriteFile("sub/b.txt", "second");
-        var includes = CreateIncludeFiles();
+        var c = WriteFile("elsewhere/c.txt", "third");
 
-        includes.Add("a.txt", IncludeDisposition.Attachment);
-        includes.Add(new Uri(Path.Combine(_dir, "sub", "b.txt")).ToString(), IncludeDisposition.Attachment);
+        var builder = CreateBuilder().WithIncludeFiles(["a.txt", "sub/b.txt", new Uri(Path.Combine(_dir, "elsewhere", "c.txt")).ToString()], IncludeDisposition.Attachment);
 
-        Assert.Equal(["a.txt", "b.txt"], includes.Files.Select(f => f.Name));
-        Assert.Equal(SHA256.HashData(a), DigestOf(includes.Files.First()));
-        Assert.Equal(SHA256.HashData(b), DigestOf(includes.Files.Last()));
+        var files = builder.IncludeFiles.Files.ToList();
+        Assert.Equal(["a.txt", "b.txt", "c.txt"], files.Select(f => f.Name));
+        Assert.Equal([SHA256.HashData(a), SHA256.HashData(b), SHA256.HashData(c)], files.Select(DigestOf));
     }
 
     [Fact]
-    public void StreamTakesThePlaceOfTheFileOfTheSameName()
+    public void OverlayTakesThePlaceOfTheFileOfTheSameName()
     {
         WriteFile("a.txt", "on disk");
-        var includes = CreateIncludeFiles();
-        includes.Add("a.txt", IncludeDisposition.Inline);
 
-        includes.Add("pages/a.txt", new MemoryStream(Encoding.UTF8.GetBytes("rewritten")));
+        var builder = CreateBuilder().WithIncludeFile("a.txt").WithOverlayFile("a.txt", Encoding.UTF8.GetBytes("rewritten"));
 
-        var file = Assert.Single(includes.Files);
+        var file = Assert.Single(builder.IncludeFiles.Files);
         Assert.IsType<StaticIncludeFile>(file);
         Assert.Equal(SHA256.HashData(Encoding.UTF8.GetBytes("rewritten")), DigestOf(file));
     }
@@ -61,7 +58,7 @@ public class ManifestIncludeFilesTests : IDisposable
     [Fact]
     public void MissingIncludeFileIsRefused()
     {
-        var e = Assert.Throws<FileNotFoundException>(() => CreateIncludeFiles().Add("missing.txt", IncludeDisposition.Attachment));
+        var e = Assert.Throws<FileNotFoundException>(() => CreateBuilder().WithIncludeFile("missing.txt"));
         Assert.StartsWith("E4966-11", e.Message);
     }
 }
