@@ -72,10 +72,10 @@ namespace DORLERIA.Shell
         }
 
         // trace helpers
-        private static bool ShowActions => ClassTrace.IsTraceEnabled<DORLERIAPublisherActionsTraceFlag>();
-        private static bool ShowWarnings => ClassTrace.IsTraceEnabled<DORLERIAPublisherWarningsTraceFlag>();
-        private static bool Verbose => ClassTrace.IsTraceEnabled<DORLERIAPublisherVerboseTraceFlag>();
-        private static bool IgnoreInvalidChannels => ClassTrace.IsTraceEnabled<DORLERIAPublisherIgnoreInvalidChannelsTraceFlag>();
+        private static bool ShowActions => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherActionsTraceFlag));
+        private static bool ShowWarnings => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherWarningsTraceFlag));
+        private static bool Verbose => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherVerboseTraceFlag));
+        private static bool IgnoreInvalidChannels => ClassTrace.IsTraceEnabled(typeof(DORLERIAPublisherIgnoreInvalidChannelsTraceFlag));
 
         private static void Trace(bool condition, string message, params object[] data)
         {
@@ -349,7 +349,7 @@ namespace DORLERIA.Shell
 
             var cysource = new CryptogramSource();
             var secrepos = source.Repositories;
-            var pp = actor.CreatePublicationProtection();
+            var pp = DORLERIASecurityOperations.CreatePublicationProtection(actor);
             await pp.AddParticipants(cplist.Select(cp => cp.Security).ToArray());
             cysource.ContentKey = await pp.Push(secrepos.First());
             await Task.WhenAll(secrepos.Skip(1).Select(r => pp.Push(r)));

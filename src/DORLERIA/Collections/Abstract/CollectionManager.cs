@@ -121,7 +121,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
   private IManifestCache ValidateManifestCache() {
     var manifestcache = new DORLERIAManifestCache(this); 
     manifestcache.RegisterSource(this);
-    manifestcache.RegisterSource(new PublicationCacheManifestSource(manifestcache), "~");
+    manifestcache.RegisterSource(new PublicationCacheManifestSource(manifestcache), new[] { "~" });
     Trace(ShowValidation, $"M4504-06: using manifest-cache [{manifestcache}].");
     return manifestcache;
   }
@@ -912,7 +912,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
   }
 
   public ILockEntry? GetLockEntry(IEnumerable<string> path) {
-    return LM.GetEntry(path);
+    return LM.GetEntry(path, false);
   }
 
   public IEnumerable<ILockEntry> GetLockEntries() {
@@ -1003,7 +1003,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
   }
 
   private CollectionEntry AcquireCompleted(CollectionEntry entry, Task<IFileSystemProjector?> task) {
-    if (task.Exception is {} exception) {
+    if (task.Exception is Exception exception) {
       exception = exception.PruneToSignificant();
       // A missing file or an unavailable protection key is rethrown as it is, so callers can tell
       // these apart. Every other failure is wrapped in a CollectionMountException that names the
