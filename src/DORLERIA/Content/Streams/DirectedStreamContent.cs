@@ -7,92 +7,114 @@ using DORLERIA.Streams;
 namespace DORLERIA.Content.Streams
 {
   /// <summary>
-  /// Stream content as a namespace (its owner) holds it: the content it was given, and the copies
-  /// of the same bytes registered for further repositories once transferred there. Current is the
-  /// version whose repository the owner scores highest (the first one on a tie), and reading,
-  /// digest and source go to it.
+  /// Content as a namespace holds it: the content that was written, and the stored copies of it
+  /// that repositories took (RegisterStaticContent), at most one per repository. Current is the
+  /// one whose repository the owner scores highest; the written content while no copy scores above
+  /// it. The other members act on Current, pinning on the written content.
   /// </summary>
-  public class DirectedStreamContent : StreamContentBase, IDirectedStreamContent
+  public class DirectedStreamContent : IDirectedStreamContent
   {
     private readonly List<IStreamContent> _items;
 
-    /// <summary>
-    /// Directed content given as content is taken apart, so the new owner directs the same versions.
-    /// </summary>
-    public DirectedStreamContent(IDirectedStreamOwner owner, IStreamContent content)
-    {
-      Owner = owner;
-      content = content ?? throw new ArgumentNullException(nameof(content));
-      _items = content is IDirectedStreamContent directed ? directed.GetUndirectedContents().ToList() : new List<IStreamContent> { content };
-    }
-
     public IDirectedStreamOwner Owner { get; }
 
-    public bool IsOwner(object owner) => ReferenceEquals(Owner, owner);
-
-    public IEnumerable<IStreamContent> Items
+    public DirectedStreamContent(IDirectedStreamOwner owner, IStreamContent content)
     {
-      get { lock (_items) { return _items.ToList(); } }
+      content = content ?? throw new ArgumentNullException(nameof(content));
+      Owner = owner;
+      _items = content is DirectedStreamContent other ? other.Items.ToList() : [content];
     }
 
     public IStreamContent Current
     {
       get
       {
-        var items = Items;
-        return Owner == null ? items.First() : items.OrderByDescending(i => Owner.GetRepositoryScore(i.SelectedRepository)).First();
+        lock (_items)
+        {
+          // The first of the best scores wins, so equal scores keep the written content.
+          var result = _items[0];
+          var best = GetScore(result);
+          foreach (var item in _items.Skip(1))
+          {
+            var score = GetScore(item);
+            if (best < score)
+            {
+              result = item;
+              best = score;
+            }
+          }
+          return result;
+        }
+      }
+    }
+
+    public IEnumerable<IStreamContent> Items
+    {
+      get
+      {
+        lock (_items)
+        {
+          return _items.ToArray();
+        }
       }
     }
 
     public IPendingWrite PendingWrite { get; set; }
 
-    public override byte[] OriginalDigest => Current.OriginalDigest;
-    public override long? FileSize => Items.Select(i => i.FileSize).FirstOrDefault(s => s != null);
-    public override string Source => Current.Source;
-    public override bool IsAggregated => Current.IsAggregated;
-    public override bool IsDynamic => Current.IsDynamic;
-    public override object SelectedRepository => Current.SelectedRepository;
+    public byte[] OriginalDigest => Current.OriginalDigest;
+    public long? FileSize => Current.FileSize;
+    public string Source => Current.Source;
+    public bool IsAggregated => Current.IsAggregated;
+    public bool IsDynamic => Current.IsDynamic;
+    public object SelectedRepository => Current.SelectedRepository;
+    public IDynamicContentSource ContentSource => Current.ContentSource;
 
-    public override void SetSelectedRepository(object argument) => Current.SetSelectedRepository(argument);
+    public override string ToString() => GetType().Name + "(" + Current + ")";
 
-    public override byte[] CalculateDigest() => Current.CalculateDigest();
-
-    public override Stream GetContent() => Current.GetContent();
-
-    /// <summary>
-    /// Pins the current version for the requestor and returns it.
-    /// </summary>
-    public IStreamContent PinCurrent(object requestor)
-    {
-      var current = Current;
-      current.Pin(requestor);
-      return current;
-    }
+    public bool IsOwner(IDirectedStreamOwner owner) => Owner == owner;
 
     /// <summary>
-    /// Adds the version held in a repository; it replaces an earlier one of the same repository.
+    /// A copy for a repository that already has one is not added.
     /// </summary>
     public void RegisterStaticContent(IStreamContent sc)
     {
-      sc = sc ?? throw new ArgumentNullException(nameof(sc));
       lock (_items)
       {
-        var given = _items[0];
-        _items.RemoveAll(i => i != given && Equals(i.SelectedRepository, sc.SelectedRepository));
-        _items.Add(sc);
+        if (!HasRepository(sc.SelectedRepository))
+          _items.Add(sc);
       }
     }
 
-    public bool HasRepository(object r) => Items.Any(i => Equals(i.SelectedRepository, r));
+    public bool HasRepository(object r) => TryGetRepositoryContent(r, out _);
 
     public bool TryGetRepositoryContent(object r, out IStreamContent sc)
     {
-      sc = Items.FirstOrDefault(i => Equals(i.SelectedRepository, r));
+      lock (_items)
+      {
+        sc = _items.FirstOrDefault(e => e.SelectedRepository != null && Equals(e.SelectedRepository, r));
+      }
       return sc != null;
     }
 
     public IEnumerable<IStreamContent> GetUndirectedContents() => Items;
 
-    public override string ToString() => GetType().Name + "(" + ID + ", " + Items.Count() + ")";
+    /// <summary>
+    /// Pins the current content for the requestor and returns it; the requestor unpins it.
+    /// </summary>
+    public IStreamContent PinCurrent(object requestor)
+    {
+      var result = Current;
+      result.Pin(requestor);
+      return result;
+    }
+
+    public void SetSelectedRepository(object argument) => Current.SetSelectedRepository(argument);
+    public byte[] CalculateDigest() => Current.CalculateDigest();
+    public Stream GetContent() => Current.GetContent();
+
+    public bool Pin(object requestor) => Items.First().Pin(requestor);
+    public bool UnPin(object requestor) => Items.First().UnPin(requestor);
+
+    private double GetScore(IStreamContent item) => item.SelectedRepository == null || Owner == null ? 0 : Owner.GetRepositoryScore(item.SelectedRepository);
   }
 }
