@@ -79,6 +79,24 @@ public class DORLERIAStreamTests : IDisposable
     }
 
     [Fact]
+    public void ContentOfSeveralFragmentsIsStoredBehindADeferredLocator()
+    {
+        var data = new byte[600 * 1024];
+        new Random(4253).NextBytes(data);
+
+        IStreamLocator locator;
+        using (var stream = new DORLERIAStream())
+        {
+            stream.Write(data, 0, data.Length);
+            locator = stream.PersistedLocator;
+        }
+
+        Assert.Equal(1, locator.Segments.SegmentCount);
+        Assert.Equal(SegmentFormat.LocatorData, locator.Segments.Segments.Single().Format);
+        Assert.Equal(data, ReadAll(LocatorFormatter.FromSourceString(LocatorFormatter.ToSourceString(locator))));
+    }
+
+    [Fact]
     public void AWrongProtectionKeyFailsToRead()
     {
         var locator = Store(Content(), ProtectionMethod.SP4253);
