@@ -29,7 +29,7 @@ namespace SQL2DB.Engine
     /// In-process engine that mounts a catalog from a directory or block device driver and runs
     /// compiled command code against it.
     /// </summary>
-    internal sealed class InProcessDataEngineAdapter : InProcessEngine1Z, IInProcessDataEngineAdapter
+    internal sealed class InProcessDataEngineAdapter : InProcessEngine1Z, IInProcessDataEngineAdapter, ISQLParserEngineCallback
     {
         public override string FilesDirectory { get; set; }
         public override string CatalogName { get; set; }
@@ -143,7 +143,8 @@ namespace SQL2DB.Engine
                     {
                         Trace(Verbose, "M4295-02: close catalog unmounting ...");
                         var op = new CatalogUnMount(CatalogUnMountOption.Current);
-                        ExecuteEvent e = CreateExecuteEvent(op);
+                        // Internal, as only internal work may run while closing.
+                        ExecuteEvent e = CreateExecuteEvent(op, null, true);
                         // FinalUnmountEvent is queued whether the unmount succeeded or failed.
                         e.OnComplete += (_, _) => { QueueEvent(new FinalUnmountEvent()); };
                         QueueEvent(e);
