@@ -99,12 +99,13 @@ namespace SQL2DB
                     if (ShowInstallation)
                         Log.CreateDebug().WithSeverity(LogSeverity.information).WithHeader("M3349-17: DB library " + lib.InstallFileName + " version " + lib.AcceptedVersion + " loaded.").Submit();
 
-                    // WasBuilt, Platform and Bitness are left at their defaults here; only the
-                    // name, directory and version are filled.
+                    // WasBuilt is left at its default here.
                     status = new LibraryStatus();
                     status.FileName = "libdb.dll";
                     status.InstallationDirectory = lib.InstallationDirectory;
                     status.Version = lib.AcceptedVersion;
+                    status.Platform = lib.AcceptedPlatform.ToString();
+                    status.Bitness = lib.AcceptedBitness;
                 }
                 else
                 {

@@ -38,4 +38,14 @@ public class BIT : DataType
     {
         return typeof(Boolean);
     }
+
+    public override object ExtractRecordValue(byte[] buffer, int offset)
+    {
+        return ExtractInt32(buffer, offset) != 0;
+    }
+
+    public override object ExtractBareValue(byte[] buffer)
+    {
+        return ExtractRecordValue(buffer, 0);
+    }
 }

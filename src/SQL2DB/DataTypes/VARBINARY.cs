@@ -29,4 +29,9 @@ class VARBINARY : VariableLengthDataType
     {
         return typeof(System.Byte[]);
     }
+
+    public override object ExtractBareValue(byte[] buffer)
+    {
+        return buffer;
+    }
 }

@@ -15,8 +15,10 @@ namespace SQL2DB.PhysicalSchema
             switch (id)
             {
                 case FunctionIdentifier.GETUTCDATE:
+                case FunctionIdentifier.DATEADD:
                     return DataTypeFactory.Create(DataTypeIdentifier.DATETIME);
                 case FunctionIdentifier.DATALENGTH:
+                case FunctionIdentifier.DATEDIFF:
                 case FunctionIdentifier.LEN:
                     return DataTypeFactory.Create(DataTypeIdentifier.INT);
                 case FunctionIdentifier._GET_IDENTITY:

@@ -269,6 +269,12 @@ namespace Tools.Build
         public Version AcceptedVersion { get; private set; }
 
         /// <summary>
+        /// Gets the platform and bitness the accepted library carries.
+        /// </summary>
+        public LibraryPlatform AcceptedPlatform { get; private set; }
+        public int AcceptedBitness { get; private set; }
+
+        /// <summary>
         /// Gets or sets the library installation file name (dll) to check for existence.
         /// </summary>
         public string InstallFileName { get; set; }
@@ -358,6 +364,8 @@ namespace Tools.Build
                             Trace($"library {StringExtensions.Quote(InstallFileName)} " +
                                 $"version {ivr.Version} is ok.");
                             AcceptedVersion = ivr.Version;
+                            AcceptedPlatform = ivr.Platform;
+                            AcceptedBitness = ivr.Bitness;
                             if (null != lastBuildCompiler)
                                 TriggerBuildSucceeded(lastBuildCompiler, installfile);
                         }

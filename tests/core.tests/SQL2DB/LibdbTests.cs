@@ -151,6 +151,27 @@ public class LibdbTests : IDisposable
         Assert.Equal(new[] { "ann|31", "ben|51", "40" }, Query(connection, "DECLARE @r INT EXECUTE @r = older 20, 1 SELECT @r"));
     }
 
+    [Fact]
+    public void BitColumnsAndVarbinaryPrintsAreRead()
+    {
+        using var connection = Open();
+        Execute(connection, "CREATE TABLE flags (id INT NOT NULL, f BIT NULL, CONSTRAINT flags_PK PRIMARY KEY (id))");
+        Execute(connection, "INSERT INTO flags (id, f) VALUES (1, 1)");
+        Execute(connection, "INSERT INTO flags (id, f) VALUES (2, 0)");
+
+        Assert.Equal(new[] { "1|True", "2|False" }, Query(connection, "SELECT id, f FROM flags"));
+        Execute(connection, "DECLARE @v VARBINARY(4) SET @v = 0x0102 PRINT @v");
+    }
+
+    [Fact]
+    public void LibraryStatusCarriesThePlatformAndBitnessOfTheFile()
+    {
+        var status = LibraryInstaller.Status.Result;
+
+        Assert.Equal(OperatingSystem.IsWindows() ? "Windows" : "Linux", status.Platform);
+        Assert.Equal(64, status.Bitness);
+    }
+
     [Theory]
     [InlineData("CREATE PROCEDURE fail AS RAISERROR('failed', 16, 1)", "EXECUTE fail", DB_STATUS.E_RAISERROR)]
     [InlineData(null, "PRINT 1 / 0", DB_STATUS.E_INTEGER_OVERFLOW)]

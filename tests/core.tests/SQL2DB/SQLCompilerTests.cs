@@ -130,6 +130,30 @@ CREATE TABLE 2 shop.orders (id INT NOT NULL, customer INT NOT NULL, amount INT N
     }
 
     [Fact]
+    public void DatePartGoesAsItsTicksAndCoalesceTakesTheFirstTypedArgument()
+    {
+        var body = string.Join("|", Body(Compile("SELECT DATEADD(day, 1, GETUTCDATE()), DATEDIFF(hh, GETUTCDATE(), GETUTCDATE()), COALESCE(NULL, 'x')")));
+
+        // the record's values go in reverse order
+        Assert.StartsWith("RowCountReset|RecordSetHeader ( DATETIME (0), INT, VARCHAR (1) )", body);
+        Assert.Contains("LoadNull|LoadString x|CallVarg COALESCE (2, VARCHAR (1))|LoadInt64 36000000000|Call GETUTCDATE|Call GETUTCDATE|Call DATEDIFF"
+            + "|LoadInt64 864000000000|LoadInt32 1|Call GETUTCDATE|Call DATEADD", body);
+    }
+
+    [Fact]
+    public void GroupedCaseReadsItsColumnsFromTheSpoolerAndInsertFromSelectSendsNoRecordSet()
+    {
+        var grouped = string.Join("|", Body(Compile("SELECT c.name, SUM(CASE WHEN o.amount IS NULL THEN 1 ELSE 0 END) FROM customers c JOIN orders o ON o.customer = c.id GROUP BY c.name")));
+        var insert = Body(Compile("INSERT INTO customers (id, name) SELECT o.id, 'x' FROM orders o"));
+
+        // the operand of IS NULL is spooled, as the aggregation stage reads no cursor
+        Assert.Matches(@"SpoolerCreate [^|]*Fields: [^|]*\[o\]\.\[amount\]", grouped);
+        Assert.Matches(@"SpoolerGetField \S+ 2\|UnaryOperation IS NULL\|BranchIfFalse", grouped);
+        Assert.Contains(insert, t => t.StartsWith("CursorInsert"));
+        Assert.DoesNotContain(insert, t => t.StartsWith("RecordSet"));
+    }
+
+    [Fact]
     public void SyntaxErrorNamesItsLine()
     {
         var e = Assert.Throws<ParserSyntaxErrorException>(() => Compile("DECLARE @a INT\nSET @a = 1 + * 2\nPRINT @a"));

@@ -18,8 +18,8 @@ namespace SQL2DB.Language.Functions
 		}
 
 		/// <summary>
-		/// Result type is that of the first argument; later arguments are not considered.
+		/// Result type is that of the first argument with a type (a NULL has none).
 		/// </summary>
-		protected override IDataType GetReturnType() => (from c in Arguments select c.BucketDataType).First();
+		protected override IDataType GetReturnType() => (from c in Arguments select c.BucketDataType).FirstOrDefault(t => !t.IsUndefined) ?? Arguments[0].BucketDataType;
 	}
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SQL2DB.Language.Abstract;
 using SQL2DB.Language.Expressions;
+using SQL2DB.Language.Queries;
 using SQL2DB.LogicalSchema;
 using SQL2DB.Op.Flow;
 using SQL2DB.PhysicalSchema;
@@ -44,8 +45,23 @@ namespace SQL2DB.Language.Functions
 
 		protected override bool GetIsConstant() => Arguments.All(a => a.IsConstant);
 
+		/// <summary>
+		/// The date parts DATEADD and DATEDIFF name as their first argument, with their length in
+		/// DATETIME ticks (month, quarter and year by their mean length).
+		/// </summary>
+		private static readonly (string Names, long Ticks)[] DateParts =
+		{
+			("year|yy|yyyy", 315569520000000), ("quarter|qq|q", 78892380000000), ("month|mm|m", 26297460000000),
+			("week|wk|ww", 6048000000000), ("day|dd|d|dayofyear|dy|y|weekday|dw", 864000000000), ("hour|hh", 36000000000),
+			("minute|mi|n", 600000000), ("second|ss|s", 10000000), ("millisecond|ms", 10000)
+		};
+
 		public override void Validate(ISQLResolutionContext nc)
 		{
+			// the date part is a name, not a column: it goes to the VM as its length in ticks
+			if ((ID == FunctionIdentifier.DATEADD || ID == FunctionIdentifier.DATEDIFF) && Arguments.FirstOrDefault() is ColumnReference part
+				&& DateParts.FirstOrDefault(p => p.Names.Split('|').Contains(part.Name.ToLowerInvariant())) is { Names: not null } datepart)
+				Arguments[0] = new TimeInterval(datepart.Ticks);
 			Arguments.Validate(nc);
 			SetDataType(GetReturnType());
 		}

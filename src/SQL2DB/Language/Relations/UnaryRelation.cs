@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using SQL2DB.Language.Abstract;
 using SQL2DB.Extensions;
@@ -13,7 +14,7 @@ namespace SQL2DB.Language.Relations;
 /// <summary>
 /// Intent is IS NULL and IS NOT NULL in a where clause.
 /// </summary>
-internal class UnaryRelation : Relation
+internal class UnaryRelation : Relation, IBucketContainer
 {
     #region Fields
 
@@ -30,6 +31,8 @@ internal class UnaryRelation : Relation
         this.Operator = op;
     }
     #endregion Construction
+
+    IEnumerable<Bucket> IBucketContainer.GetDescendants() => new[] { Argument };
 
 
     protected override bool GetIsConstant()

@@ -764,10 +764,11 @@ internal class SelectStatementGenerator4205 : DataStatementGenerator
             var statement = Parent.Statement;
 
             // Intermediate stages always build a record for the next spooler; the last stage does
-            // so only for a plain SELECT that neither assigns nor yields an expression.
+            // so only for a plain SELECT that neither assigns, yields an expression nor feeds an
+            // INSERT.
             if (IsLastStage)
             {
-                result = statement is SelectStatement &&
+                result = statement is SelectStatement && Parent is not InsertSelectStatementGenerator &&
                     !Parent.Statement.IsAssignment &&
                     !Parent.Statement.IsExpression
                 ;
