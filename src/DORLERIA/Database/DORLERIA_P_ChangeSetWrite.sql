@@ -22,7 +22,8 @@ BEGIN
 			EXECUTE @RepositoryID = DORLERIA_P_RepositoryRegister @OriginalRepositoryURI, @Timestamp
 		INSERT INTO DORLERIA_CHANGE_SET (CollectionID, UserID, ChangeSetIdentifier, ChangeSetTime, ChangeSetKey, OriginalRepositoryID, IsAggregate, RTS)
 			VALUES (@CollectionID, @UserID, @ChangeSetIdentifier, @ChangeSetTime, @ChangeSetKey, @RepositoryID, COALESCE(@IsAggregate, 0), @Timestamp)
-		SELECT 2, @@IDENTITY, 1
+		SET @ChangeSetID = @@IDENTITY
+		SELECT 2, @ChangeSetID, 1
 	END
 	ELSE
 		SELECT 2, @ChangeSetID, 0

@@ -15,7 +15,8 @@ BEGIN
 	BEGIN
 		EXECUTE @UserID = DORLERIA_P_UserRegister @UserName, @IncarnationTime
 		INSERT INTO DORLERIA_COLLECTION (CollectionURI, DisplayName, UserID, IncarnationTime, InstanceKey) VALUES (@CollectionURI, @DisplayName, @UserID, @IncarnationTime, @InstanceKey)
-		SELECT 1, @@IDENTITY, 1, @IncarnationTime, @IncarnationTime
+		SET @CollectionID = @@IDENTITY
+		SELECT 1, @CollectionID, 1, @IncarnationTime, @IncarnationTime
 	END
 	ELSE
 		SELECT 1, @CollectionID, 0, @Incarnation, @Incarnation

@@ -26,7 +26,8 @@ BEGIN
 	BEGIN
 		INSERT INTO DORLERIA_STREAM_REPOSITORY (CollectionID, ChangeSetID, ContentID, LocatorID, RepositoryID, ContentClass, IsAggregated, RTS)
 			VALUES (@CollectionID, @ChangeSet, @ContentID, @LocatorID, @RepositoryID, COALESCE(@ContentClass, 0), COALESCE(@IsAggregated, 0), @Timestamp)
-		SELECT 4, @@IDENTITY, 1
+		SET @StreamID = @@IDENTITY
+		SELECT 4, @StreamID, 1
 	END
 	ELSE
 		SELECT 4, @StreamID, 0
