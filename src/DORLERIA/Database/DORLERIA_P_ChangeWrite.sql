@@ -44,12 +44,14 @@ BEGIN
 	BEGIN
 		IF @Depth > 0
 		BEGIN
-			SELECT @ParentID = NameID, @SortKey = SortKey FROM DORLERIA_NAME WHERE CollectionID = @CollectionID AND ItemPath = @ContainerPath
+			SELECT @ParentID = NameID, @SortKey = SortKey, @ContainerPath = ItemPath FROM DORLERIA_NAME WHERE CollectionID = @CollectionID AND ItemPath = @ContainerPath
 			IF @ParentID IS NULL
 			BEGIN
 				RAISERROR('E4186-11: DORLERIA change container was not found.', 16, 1)
 				RETURN 1
 			END
+			-- the path as its container has it, where the database compares names without case
+			SET @ItemPath = @ContainerPath + '/' + @ItemName
 		END
 		INSERT INTO DORLERIA_NAME (CollectionID, ParentID, ItemName, ItemPath, Depth, SortKey)
 			VALUES (@CollectionID, @ParentID, @ItemName, @ItemPath, @Depth, COALESCE(@SortKey, CONVERT(VARBINARY(1), '')) + CONVERT(VARBINARY(1024), @ItemName) + 0x00)
