@@ -13,9 +13,9 @@ public static class PathBuilder
 
     /// <summary>
     /// The names of a path, split at '/' and '\'; empty names (leading, trailing or doubled
-    /// separators) are left out, so "/" and "" give none.
+    /// separators) are left out, so "/", "" and null give none.
     /// </summary>
-    public static IEnumerable<string> Parse(string path) => path.Split(_separators, StringSplitOptions.RemoveEmptyEntries);
+    public static IEnumerable<string> Parse(string path) => (path ?? string.Empty).Split(_separators, StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>
     /// The path with one '/' between the two parts: "/Publications" and "x" give

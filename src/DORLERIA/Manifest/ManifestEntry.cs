@@ -157,7 +157,7 @@ namespace DORLERIA.Manifest
 				// Manifest may come back null; that does not fail population, and the entry still
 				// becomes ready.
 				manifest = await TryReadManifest(self.ExtractChange("manifest.xml"));
-				Trace(Verbose, $"M4431-05: DORLERIA manifest {WorkspaceURI.Quote()} populated:", manifest.ToDebugString(), cset.ToDebugString());
+				Trace(Verbose, $"M4431-05: DORLERIA manifest {WorkspaceURI.Quote()} populated:", manifest?.ToDebugString(), cset.ToDebugString());
 				return new PopulateResult()
 				{
 					Manifest = manifest,

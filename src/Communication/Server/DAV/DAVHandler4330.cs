@@ -12,8 +12,8 @@ namespace Communication.Server.DAV
 {
     /// <summary>
     /// The WebDAV HTTP handler: builds the DAV context of each request over the binding, runs the
-    /// action selected for its method off the server's event thread, and answers a DAVException
-    /// with its status. Mapped under Prefix, request paths are taken relative to it.
+    /// action selected for its method off the server's event thread, and leaves a DAVException to
+    /// the server, which answers it with its status. Mapped under Prefix, request paths are taken relative to it.
     /// </summary>
     public class DAVHandler4330 : DAVObjectBase, IHttpAsyncHandler, IWebHandler, IWebDAVHttpHandlerV2
     {
@@ -82,8 +82,10 @@ namespace Communication.Server.DAV
             }
             catch (DAVException e)
             {
+                // The server answers the exception with its status and the response formatter's
+                // error page.
                 Warning(ShowWarnings, "W4330-23: DAV " + context.Request.HttpMethod + " " + context.Request.Path.Quote() + " answered " + e.Status + ": " + e.Message);
-                context.Response.StatusCode = e.Status;
+                throw;
             }
         }
     }

@@ -12,8 +12,7 @@ using DORLERIA.Converters;
 namespace DORLERIA.Collections.Entries
 {
     /// <summary>
-    /// Serves built-in resources from the dorleria.host assembly, which is loaded in the
-    /// constructor, so a missing assembly fails construction.
+    /// Serves built-in resources from the assembly that holds them (this one).
     /// </summary>
     internal class ResourceAssemblyCollectionEntry : CollectionEntry
     {
@@ -26,7 +25,7 @@ namespace DORLERIA.Collections.Entries
         {
             this.AddHandler<AcquireEvent>(ProcessAcquire);
 
-            ResourceAssembly = Assembly.Load("dorleria.host");
+            ResourceAssembly = typeof(ResourceAssemblyCollectionEntry).Assembly;
         }
 
         /// <summary>

@@ -87,15 +87,12 @@ class DAVMappingProviderFactory : IDriveMappingProvider
         runner.FileName = "net.exe";
         runner.Arguments = command;
         runner.ShowOutput = true;
-        runner.Start();
-        Common.Log.Information("M5263-14: connect script " + runner.Arguments.Quote() + " ...");
-
-        // The exit handler is attached after Start; a process that exits before this line is
-        // attached may never complete the task.
         runner.OnExited += (object sender, EventArgs args) =>
         {
             signal.SetResult(runner.Process.ExitCode);
         };
+        runner.Start();
+        Common.Log.Information("M5263-14: connect script " + runner.Arguments.Quote() + " ...");
 
         return signal.Task;
     }

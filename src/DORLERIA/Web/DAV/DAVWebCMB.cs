@@ -10,6 +10,7 @@ using Common;
 
 using DORLERIA.Changes;
 using DORLERIA.Collections;
+using DORLERIA.Content;
 using DORLERIA.Converters;
 using DORLERIA.Diagnostics;
 using DORLERIA.Extensions;
@@ -203,9 +204,10 @@ namespace DORLERIA.Web.DAV
         ChangeSet
           cs;
 
+        // The new file is written with empty content, which every namespace can make a stream of.
         cs = ChangeSetFactory.
           CreateChangeSet().
-          WithElement(ChangeSetFactory.Change(p, Template.file));
+          WithElement(ChangeSetFactory.File(p.ToPath(), new AdHocStreamContent(new MemoryStream(), owner: true)));
 
         cs = davo.Projector.IO.Write(cs);
       }
@@ -787,7 +789,18 @@ namespace DORLERIA.Web.DAV
 
     protected virtual Change GetStats(out ICollectionManagerEntry? collection, String[]? path)
     {
-      return(Collections.GetStats(out collection, path));
+      Change?
+        stats = Collections.GetStats(out collection, path);
+
+      // The built-in style sheet and logo that listings and error pages link to are served at the
+      // top level from the resources of this assembly, unless the workspace holds that name.
+      if ((stats == null) && (path?.Length == 1) && BuiltInResourceMapper.IsResourceName(path[0]))
+      {
+        stats = ChangeSetFactory.File(path[0], new AdHocStreamContent(
+          GetType().Assembly.GetResourceStream(BuiltInResourceMapper.TranslateResourceName(path[0])), owner: true));
+      }
+
+      return(stats);
     }
 
     private String GetContentType(String filename)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Common;
 
 namespace DORLERIA.Web.DAV.Abstract
 {
