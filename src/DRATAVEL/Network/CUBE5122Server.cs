@@ -1,4 +1,5 @@
 using BRIVOTEC.Network;
+using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Sockets;
 
 using DRATAVEL.Diagnostics;

@@ -1,0 +1,41 @@
+using DRATAVEL;
+using DRATAVEL.Configuration;
+using Xunit;
+
+namespace core.tests.DRATAVEL;
+
+public class HostProgramTests
+{
+    // The host's parsing as Run does it: the argument parser first, then the action list.
+    class Host : DRATAVELHostProgram
+    {
+        public Host(params string[] args) => ArgumentParser.Parse(args).ToArray();
+
+        public string[] ActionNames => Actions.Select(a => a.Name).ToArray();
+
+        public CUBEConfigurationParameters Given => CommandLineParameters;
+    }
+
+    [Fact]
+    public void ActionsRunInTheGivenOrderAndPropertiesKeepTextAfterTheFirstEqualSign()
+    {
+        using var host = new Host("status", "-p", "RepositoryLocalHttpPort=4713", "Config", "-p", "LogDestination=http://a/?b=c", "-s", "repo1", "remove");
+
+        Assert.Equal(new[] { "status", "Config", "remove" }, host.ActionNames);
+        Assert.Equal("4713", host.Given.RepositoryLocalHttpPort);
+        Assert.Equal("http://a/?b=c", host.Given.LogDestination);
+        Assert.Equal("repo1", host.Given.RepositoryName);
+
+        using var none = new Host("-v");
+        Assert.Equal(new[] { "help" }, none.ActionNames);
+    }
+
+    [Fact]
+    public void AnUnknownActionOrPropertyIsRefused()
+    {
+        using var host = new Host("status", "frobnicate");
+        Assert.Contains("E4834-04", Assert.Throws<ArgumentException>(() => host.ActionNames).Message);
+
+        Assert.Contains("E4630-10", Assert.Throws<ArgumentException>(() => new Host("-p", "HttpPort=4713")).Message);
+    }
+}
