@@ -1,6 +1,7 @@
 namespace BRIVOTEC.Components;
 
 using Common;
+using BRIVOTEC.Components.Security;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Physical;
 
@@ -34,6 +35,11 @@ public abstract class AuthenticatedService : UserNetworkNode
     /// <value>Returns <b>true</b> if verbose log messages should be shown; otherwise <b>false</b>.</value>
     /// <remarks>Default value is <b>false</b>.</remarks>
     protected virtual bool ShowVerbose => false;
+
+    /// <summary>
+    /// Gets the authentication sessions between this service and its peers.
+    /// </summary>
+    protected SessionAuthenticationManager SAM => new SessionAuthenticationManager(AuthMgr);
 
     
     /// <inheritdoc />

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using Common;
+using Communication.Server.HTTP.Data;
 
 namespace BRIVOTEC.Security
 {
@@ -33,6 +34,23 @@ namespace BRIVOTEC.Security
                 }
             }
             return context;
+        }
+
+        public CertificateValidationResult ValidateCertificate(CertificateValidationParameters p)
+        {
+            // The store keeps no sessions: a certificate is accepted once a security context opens
+            // from it.
+            var result = new CertificateValidationResult();
+            try
+            {
+                result.SecurityContext = Protection.OpenCredential(new X509Certificate2(p.Certificate.GetRawCertData()));
+                result.Accepted = true;
+            }
+            catch (Exception)
+            {
+                result.Accepted = false;
+            }
+            return result;
         }
     }
 }
