@@ -105,7 +105,17 @@ class CUBERepositoryServiceNode
 		Trace(true, LogSeverity.restraint, $"R5123-16: ticket for authentication session:",
 			session.ToDebugString());
 
-		throw new NotImplementedException("R5123-16: TODO: CreateTicket for session!");
+		var subject = session.Certificate?.Subject;
+
+		return new AuthorizationTicket()
+		{
+			IsAuthenticated = session.IsAuthenticated && subject != null,
+			UserName = subject?.NetworkName ?? "anonymous",
+			KeyIdentifier = subject?.PublicKey?.KeyIdentifier,
+			SessionIdentifier = session.Session.SessionIdentifier?.ToBase32(),
+			AuthenticationMethod = "AuthenticationSession",
+			Origin = this.ToString(),
+		};
 	}
 
 	private Boolean SendErrorIndication(RelayMessage request, Exception error)
