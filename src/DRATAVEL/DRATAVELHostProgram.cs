@@ -637,6 +637,8 @@ namespace DRATAVEL
         
         void ConfigureServerDatabase(DRATAVELWebServer server)
         {
+            // DataSource creates the data-source directory the VDB connection string names.
+            _ = DataSource;
             server.ConnectionString = ConnectionString;
             server.ActiveBackupMediaURL = BackupFileName;
         }

@@ -36,6 +36,6 @@ public class HostProgramTests
         using var host = new Host("status", "frobnicate");
         Assert.Contains("E4834-04", Assert.Throws<ArgumentException>(() => host.ActionNames).Message);
 
-        Assert.Contains("E4630-10", Assert.Throws<ArgumentException>(() => new Host("-p", "HttpPort=4713")).Message);
+        Assert.Contains("'HttpPort'", Assert.Throws<ArgumentException>(() => new Host("-p", "HttpPort=4713")).Message);
     }
 }
