@@ -1,5 +1,6 @@
 using DRATAVEL;
 using DRATAVEL.Configuration;
+using DRATAVEL.Shell;
 using Xunit;
 
 namespace core.tests.DRATAVEL;
@@ -37,5 +38,26 @@ public class HostProgramTests
         Assert.Contains("E4834-04", Assert.Throws<ArgumentException>(() => host.ActionNames).Message);
 
         Assert.Contains("'HttpPort'", Assert.Throws<ArgumentException>(() => new Host("-p", "HttpPort=4713")).Message);
+    }
+
+    [Fact]
+    public void ShellEndsAtQuitOrAtTheEndOfInput()
+    {
+        using var host = new Host();
+        var input = new StringReader("bogus\nquit\nconfig\n");
+        var console = Console.In;
+        Console.SetIn(input);
+        try
+        {
+            new CUBERepositoryShell(host).Run();
+            Assert.Equal('c', (char)input.Peek());
+
+            new CUBERepositoryShell(host).Run();
+            Assert.Equal(-1, input.Peek());
+        }
+        finally
+        {
+            Console.SetIn(console);
+        }
     }
 }
