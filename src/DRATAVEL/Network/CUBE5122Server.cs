@@ -32,8 +32,11 @@ public class CUBE5122Server
 
 	public bool IsRunning => this._node != null;
 
-	/// <summary>Gets the locator clients use, e.g. "crrp:repo1?r=tcp:127.0.0.1:4040".</summary>
-	public string Location => "crrp:" + this.Dispatcher.RepositoryName +
+	/// <summary>Gets the service name published on the relays: the repository certificate's common name.</summary>
+	public string ServiceName => this.Dispatcher.Security?.CommonName;
+
+	/// <summary>Gets the locator clients use, e.g. "crrp:repo1?r=127.0.0.1:4040".</summary>
+	public string Location => "crrp:" + this.ServiceName +
 		(this._endpoints.Any() ? "?" + this._endpoints.Select(e => "r=" + Uri.EscapeDataString(e)).ToSeparatorList("&") : "");
 
 	protected bool ShowVerbose => ClassTrace.IsTraceEnabled(typeof(CUBE5122VerboseTraceFlag));
@@ -59,13 +62,13 @@ public class CUBE5122Server
 		this.Adapter.WaitForConnections(10).Wait();
 
 		this._node = new CUBERepositoryServiceNode(this, this.Adapter);
-		this._node.ServicePublish(this.Dispatcher.RepositoryName);
+		this._node.ServicePublish(this.ServiceName);
 		this.Dispatcher.RegisterServer(this);
 
 		this.Trace(true, "M5122-06: CUBE.NET server " + this.Location.Quote() + " started.");
 	}
 
-	public override string ToString() => "CUBE5122Server(" + this.Dispatcher.RepositoryName + ")";
+	public override string ToString() => "CUBE5122Server(" + this.ServiceName + ")";
 
 	protected override void Dispose(bool disposing)
 	{
