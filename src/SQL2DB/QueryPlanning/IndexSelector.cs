@@ -118,7 +118,7 @@ internal class IndexSelector
         // sources.
         var all = Enumerable.OfType<ISearchArgumentSource>(new AllCondition[]
         {
-            _givenconditions
+            new AllCondition(_givenconditions.Relations.Where(r => !IsOuterWhere(r)))
         });
         if (_ordering != null && 0 < _ordering.Count)
         {
@@ -280,6 +280,13 @@ internal class IndexSelector
         return plan;
     }
 
+    /// <summary>
+    /// A WHERE relation on an outer table's columns holds for the joined row, the null row too:
+    /// it is no search argument and is tested after all loops.
+    /// </summary>
+    private bool IsOuterWhere(Bucket relation)
+        => _givenconditions.Relations.Contains(relation) && relation.GetSelfAndDescendants().OfType<IQueryColumn>().Any(c => c.Alias.IsOuter);
+
     private AllCondition GetSelectedConditions(ref AllCondition condition, IPivot pivot)
     {
         List<Bucket> conditions = new();
@@ -291,7 +298,7 @@ internal class IndexSelector
             {
                 // Constant conditions go to the current iteration; the rest carry over through the
                 // ref parameter to later tables.
-                if (buc.IsConstant)
+                if (buc.IsConstant && !IsOuterWhere(buc))
                 {
                     conditions.Add(buc);
                 }

@@ -164,6 +164,18 @@ public class LibdbTests : IDisposable
     }
 
     [Fact]
+    public void WhereOnTheOuterTableOfALeftJoinFiltersTheJoinedRows()
+    {
+        using var connection = Open();
+        Execute(connection, "CREATE TABLE a (aid INT NOT NULL, CONSTRAINT a_PK PRIMARY KEY (aid))");
+        Execute(connection, "CREATE TABLE b (bid INT NOT NULL, aid INT NOT NULL, CONSTRAINT b_PK PRIMARY KEY (bid))");
+        Execute(connection, "INSERT INTO a (aid) VALUES (1) INSERT INTO a (aid) VALUES (2) INSERT INTO b (bid, aid) VALUES (10, 1)");
+
+        Assert.Equal(new[] { "1|10" }, Query(connection, "SELECT a.aid, b.bid FROM a LEFT JOIN b ON b.aid = a.aid WHERE b.bid = 10"));
+        Assert.Equal(new[] { "2|NULL" }, Query(connection, "SELECT a.aid, b.bid FROM a LEFT JOIN b ON b.aid = a.aid WHERE b.bid IS NULL"));
+    }
+
+    [Fact]
     public void LibraryStatusCarriesThePlatformAndBitnessOfTheFile()
     {
         var status = LibraryInstaller.Status.Result;
