@@ -1428,7 +1428,7 @@ namespace BRIVOTEC.Consensus
         {
             BRIVOTEC.Security.Data.CertificateValidationResult result;
             //
-            if (BRIVOTEC.Security.Data.CertificateValidationResult.Success != (result = NetworkSecurity.ValidateCertificate(certificate)))
+            if (BRIVOTEC.Security.Data.CertificateValidationResult.Validated != (result = NetworkSecurity.ValidateCertificate(certificate)))
             {
                 throw new BadCertificateException("E4068-13: certificate [" + certificate + "] was not accepted (" + result + ").");
             }

@@ -821,7 +821,7 @@ namespace BRIVOTEC.Consensus
 
             lock (_syncroot)
             {
-                Candidate cnd = Cycle.GetCandidate(Node.Address);
+                Candidate cnd = Cycle.Contains(Node.Address) ? Cycle.GetCandidate(Node.Address, 0) : null;
 
                 if (cnd != null)
                 {

@@ -185,7 +185,7 @@ namespace BRIVOTEC.Consensus
             string keycontainerfilename = KeyContainerFileName;
             CubeNetPublicKeyInfo instancekeypair = NetworkSecurity.CreatePublicKey(keycontainerfilename, new CubeCredentialParameters() { UserName = NetworkName, OrganizationUnit = ContingentName });
 
-            Trace(Verbose, $"U4068-02: using key {To20String(instancekeypair.KeyIdentifier)} format {instancekeypair.Format} from '{keycontainerfilename}/{NetworkSecurity.SecurityDirectory}':", ObjectDebugFormatter.ToDebugString(instancekeypair), instancekeypair.KeyCertificate.Subject);
+            Trace(Verbose, $"U4068-02: using key {DigestFormatter.To20String(instancekeypair.KeyIdentifier)} format {instancekeypair.Format} from '{keycontainerfilename}/{NetworkSecurity.SecurityDirectory}':", ObjectDebugFormatter.ToDebugString(instancekeypair), instancekeypair.KeyCertificate.Subject);
             return instancekeypair;
             }
         private global::Security.Context.ISecurityContext ValidateApplicationSecurity()

@@ -33,6 +33,14 @@ namespace BRIVOTEC.Infrastructure {
 		/// </summary>
 		public override bool CanWrite { get { return true; } }
 
+		public override long Length { get { throw new NotSupportedException(); } }
+
+		public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+
+		public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+
+		public override void SetLength(long value) { throw new NotSupportedException(); }
+
 		/// <summary>
 		/// Instantiates a new instance of the EchoStream class.
 		/// </summary>

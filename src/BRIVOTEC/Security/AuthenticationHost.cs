@@ -270,7 +270,7 @@ namespace BRIVOTEC.Security
             var cert = CertMap.Lookup(keyid);
             if (cert == null)
             {
-                var name = Node.CS.GetOtherNodeCert4765(keyid);
+                var name = Node.CS.GetOtherNodeCert4765(keyid, null);
                 if (name != null)
                     cert = CreateNodeValidationCertificate(name);
             }

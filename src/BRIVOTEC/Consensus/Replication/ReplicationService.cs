@@ -341,7 +341,7 @@ namespace BRIVOTEC.Consensus.Replication
         {
             foreach (var record in rr.Records)
             {
-                Serializer.SerializeToStream<ReplicationRecord>(body, record);
+                Serializer.SerializeToStream(body, record);
             }
         }
 

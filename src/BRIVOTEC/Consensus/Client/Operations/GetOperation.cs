@@ -9,6 +9,7 @@ using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Security;
 using BRIVOTEC.Storage.Serialization;
+using Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -435,7 +435,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
                 spec.Index = "$";
                 // Gives anonymous read access so that locators can be resolved without the
                 // writer's identity.
-                spec.AccessControl = WithEntry(new AttachmentAccessControl(), "anonymous", AccessPrivilege.Read);
+                spec.AccessControl = AttachmentAccessConverter.WithEntry(new AttachmentAccessControl(), "anonymous", AccessPrivilege.Read);
                 var signer = Security?.AttachmentSigner;
                 if (signer!=null)
                 {
@@ -472,7 +472,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             {
                 // Exactly one result is expected because exactly one attachment spec was sent.
                 var result = attach.Results.TheOneAndOnly();
-                if (result.Disposition == AttachDisposition.Failed || result.ErrorCode != AttachErrorCode.None)
+                if (result.Disposition == AttachDisposition.Failed || result.ErrorCode != ErrorStatusCode.Success)
                 {
                     throw new BRIVOTEC.Exceptions.ContingentException("E4753-04: CUBE operation PUT locator ATTACH failed (" + result.ErrorCode + ").")
                         .ParseSummaryErrorMessage(result.ErrorMessage);

@@ -94,7 +94,7 @@ public class RetainOperation : MultiMasteredOperation<SingleRetainOperation>
         {
         if (State is Operation.Initial)
             {
-            // Get and RecordDescriptor go to every contingent node; any other action needs
+            // PolicyListing and StreamListing go to every contingent node; any other action needs
             // affected keys and runs one single operation per key.
             if (IsMultiKeyOperation())
                 {
@@ -305,8 +305,8 @@ public class RetainOperation : MultiMasteredOperation<SingleRetainOperation>
         {
         return Action switch
             {
-            RetentionAction.Get => false,
-            RetentionAction.RecordDescriptor => false,
+            RetentionAction.PolicyListing => false,
+            RetentionAction.StreamListing => false,
             _ => true
             };
         }
