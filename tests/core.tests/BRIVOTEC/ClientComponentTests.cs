@@ -91,4 +91,31 @@ public class ClientComponentTests
         Assert.Equal(sent, got);
         echo.Stop();
     }
+
+    [Fact]
+    public async Task AForwardedConnectionIsClosedWhenTheStubCannotReachItsDestination()
+    {
+        using var net = new LoopbackAdapters();
+        var a = net.Create("A");
+        var b = net.Create("B");
+        LoopbackAdapters.Connect(a, b);
+
+        net.Add(new SocketProxyStub(a, "closed-service")).Start();
+        var local = LoopbackAdapters.FreeEndpoint();
+        net.Add(new SocketProxyForwarder(b, "closed-service", local, LoopbackAdapters.FreeEndpoint().ToString())).Start();
+
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(local);
+        await tcp.GetStream().WriteAsync(Encoding.UTF8.GetBytes("nobody listens"));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var count = 0;
+        try
+        {
+            count = await tcp.GetStream().ReadAsync(new byte[16], timeout.Token);
+        }
+        catch (IOException)
+        {
+        }
+        Assert.Equal(0, count);
+    }
 }
