@@ -21,7 +21,8 @@ public class ClientComponentTests
 
         protected override bool OnRelayRequestReceived(RelayMessage request)
         {
-            Peer = SAM.AcquireSession(request.Recipient, request.Sender, true)?.Peer?.ToString();
+            var session = SAM.AcquireSession(request.Recipient, request.Sender, true);
+            Peer = session?.IsAuthenticated == true ? session.Certificate?.Subject?.NetworkName : null;
             var text = new StreamReader(request.Body).ReadToEnd();
             var response = RelayMessage.CreateResponse(request);
             response.Timestamp = global::Common.UniqueTimeSource.GetUniqueTime();
@@ -58,7 +59,7 @@ public class ClientComponentTests
 
         var reply = await ((INetworkClientNode)client).TransactStream(new MemoryStream(Encoding.UTF8.GetBytes("hello service")));
         Assert.Equal("HELLO SERVICE", new StreamReader(reply).ReadToEnd());
-        Assert.Equal(client.Address.ToString(), service.Peer);
+        Assert.Equal(client.Address.NetworkName, service.Peer);
     }
 
     [Fact]

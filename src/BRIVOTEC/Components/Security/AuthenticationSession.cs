@@ -1,6 +1,5 @@
 namespace BRIVOTEC.Components.Security;
 
-using BRIVOTEC.Network;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Data;
 
@@ -18,11 +17,6 @@ public class AuthenticationSession
     /// The adapter's session.
     /// </summary>
     public IAuthenticationSession Session { get; }
-
-    /// <summary>
-    /// The peer's address.
-    /// </summary>
-    public NetworkAddress Peer => Session.IsResponder ? Session.Origin : Session.Destination;
 
     /// <summary>
     /// The certificate the peer authenticated with; null until the session is authenticated.
