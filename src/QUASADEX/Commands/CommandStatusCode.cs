@@ -1,0 +1,7 @@
+namespace QUASADEX.Commands
+{
+    public enum CommandStatusCode
+    {
+        completed,
+    }
+}
