@@ -18,7 +18,6 @@ using BRIVOTEC.Network.Sockets;
 using BRIVOTEC.Security;
 using DRATAVEL;
 using DRATAVEL.Data;
-using ELNEVAN.Drivers;
 using ELNEVAN.Monitoring;
 using ELNEVAN.Monitoring.Abstract;
 using ELNEVAN.Monitoring.Data;
@@ -495,7 +494,7 @@ namespace ELNEVAN
         
         public async Task<IBRIRORIOClient> GetClient(X509Certificate2 credential)
         {
-            return new ELNEVANContingentClient(await ClientNode, credential);
+            return new CubeContingentClient(await ClientNode, credential);
         }
         
         #endregion

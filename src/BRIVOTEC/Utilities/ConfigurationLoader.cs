@@ -240,7 +240,7 @@ namespace BRIVOTEC.Utilities
 
             // Start is called when the node type has a public Start method; otherwise the node is
             // only constructed.
-            var m = ctor.DeclaringType.GetMethod(nameof(IActive.Start), BindingFlags.Public | BindingFlags.Instance);
+            var m = ctor.DeclaringType.GetMethod("Start", BindingFlags.Public | BindingFlags.Instance);
             m?.Invoke(o, new object[0]);
         }
 

@@ -18,7 +18,6 @@ using ELNEVAN.Monitoring.Abstract;
 using ELNEVAN.Monitoring.Serialization;
 using ELNEVAN.Monitoring.Data;
 using ELNEVAN.Monitoring.Operations;
-using ELNEVAN.Monitoring.Extension;
 using System.Collections.Generic;
 
 namespace ELNEVAN.Monitoring

@@ -68,7 +68,7 @@ namespace BRIVOTEC.MIF.Accessors
             {
                 result = result.WithRecordSet(GetSelfRS()).WithRecordSet(GetCollectionRS());
             }
-            else if (qa.Names.First() is var name && string.Equals(name, nameof(IServiceCatalog.ServicePublication)))
+            else if (qa.Names.First() is var name && string.Equals(name, "ServicePublication"))
             {
                 result = result.WithRecordSet(GetCatalogRS());
             }
@@ -88,12 +88,12 @@ namespace BRIVOTEC.MIF.Accessors
 
         public MIRecordSet GetCollectionRS()
         {
-            return MIRecordSetFactory.CreateCollection(new MICollection(nameof(IServiceCatalog.ServicePublication)));
+            return MIRecordSetFactory.CreateCollection(new MICollection("ServicePublication"));
         }
 
         public MIRecordSet GetCatalogRS()
         {
-            return MIRecordSetFactory.Create(nameof(IServiceCatalog.ServicePublication), EnumerateServices(Catalog), MIRecordSetFlags.None);
+            return MIRecordSetFactory.Create("ServicePublication", EnumerateServices(Catalog), MIRecordSetFlags.None);
         }
     }
 }
