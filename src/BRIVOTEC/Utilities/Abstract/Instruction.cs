@@ -87,9 +87,9 @@ namespace BRIVOTEC.Utilities.Abstract
         protected void PrintHelpTopic(string topic)
         {
             // A null topic falls back to "default". For example, topic "trace" reads the resource
-            // "help.trace.txt".
+            // "BRIVOTEC/help.trace.txt" (the shell's help.<topic>.txt share the assembly).
             topic = topic ?? "default";
-            var file = "help." + topic + ".txt";
+            var file = "BRIVOTEC/help." + topic + ".txt";
             using (var stream = GetType().Assembly.GetResourceStream(file))
             using (var reader = new StreamReader(stream))
             {
