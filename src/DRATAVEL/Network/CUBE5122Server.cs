@@ -37,7 +37,7 @@ public class CUBE5122Server
 
 	/// <summary>Gets the locator clients use, e.g. "crrp:repo1?r=127.0.0.1:4040".</summary>
 	public string Location => "crrp:" + this.ServiceName +
-		(this._endpoints.Any() ? "?" + this._endpoints.Select(e => "r=" + Uri.EscapeDataString(e)).ToSeparatorList("&") : "");
+		(this._endpoints.Any() ? "?" + this._endpoints.Select(e => "r=" + e).ToSeparatorList("&") : "");
 
 	protected bool ShowVerbose => ClassTrace.IsTraceEnabled(typeof(CUBE5122VerboseTraceFlag));
 
