@@ -1749,7 +1749,8 @@ namespace DRATAVEL
             {
                 cert = new X509Certificate2(certificate);
             }
-            return Protection.Validator.ShouldAccept(DORLERIACertificateUsage.ServerAuthentication, cert, chain, sslPolicyErrors);
+            // --promtls (promiscuous TLS) accepts every server certificate, as the shell's option does.
+            return PromiscuousTls || Protection.Validator.ShouldAccept(DORLERIACertificateUsage.ServerAuthentication, cert, chain, sslPolicyErrors);
         }
 
 
