@@ -51,7 +51,7 @@ using DORLERIA.Web.DAV;
 
 namespace DORLERIA.Shell
 {
-    public class DORLERIAShellProgram : MarshalByRefObject, IDisposable
+    public partial class DORLERIAShellProgram : MarshalByRefObject, IDisposable
     {
         private readonly HashSet<string> _certspassed = new HashSet<string>();
 
