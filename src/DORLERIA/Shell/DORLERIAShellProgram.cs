@@ -610,7 +610,11 @@ namespace DORLERIA.Shell
             {
                 severity = severity == LogSeverity.unspecified ? LogSeverity.network : severity;
 
-                Log.Create(severity).WithHeader(message).Submit();
+                // a log message needs a header: an empty print (an empty listing) prints nothing.
+                if (!string.IsNullOrWhiteSpace(message))
+                {
+                    Log.Create(severity).WithHeader(message).Submit();
+                }
             }
             else
             {
