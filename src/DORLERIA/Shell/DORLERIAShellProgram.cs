@@ -2082,8 +2082,9 @@ namespace DORLERIA.Shell
                 if (LogForwarder != null)
                 {
                     //
-                    // appender for the log forwarder.
+                    // appender for the log forwarder; the collector takes the messages of the application named.
                     //
+                    Common.Logging.LogContext.Default.Application ??= ProgramName;
                     Common.Logging.LogContext.Default.AddFollower(LogForwarder);
 
                     Print($"M4298-03: DORLERIA shell log-forwarding to {LogDestination.Quote()} enabled.");
