@@ -7,8 +7,8 @@ using DRATAVEL.Replication;
 /// <remarks>
 /// HTTP verb: POST <br />
 /// path: /PUSH <br />
-/// Pulls the catalog's replication records from the repository named by Source and writes them
-/// into this repository.
+/// Pulls the catalog's replication records, under this repository's own credential, from the
+/// repository named by Source and writes them into this repository.
 /// </remarks>
 internal class CUBE_PUSH: WebCubeTask<PushRequest,PushResult>
 {
@@ -29,7 +29,7 @@ internal class CUBE_PUSH: WebCubeTask<PushRequest,PushResult>
 	{
 		CUBEFunctionDriver.CheckAccess(this,PermissionLevel.All);
 
-		IBRIRORIOClient source = DRATAVELFactory.GetClient(this.APIRequest.Source);
+		IBRIRORIOClient source = DRATAVELFactory.GetClient(this.APIRequest.Source, this.DispatcherR.Security);
 		PullResult pulled = await source.Pull(new PullParameters { Destination = this.Dispatcher.Server.Location });
 
 		new CUBE4456ReplicationWriter(this.Dispatcher.ConnectionFactory) { CertificateCache = this.Dispatcher.Server.CCM }
