@@ -1,0 +1,48 @@
+using BRIVOTEC.Diagnostics;
+using BRIVOTEC.Utilities;
+using Common;
+using Common.Logging;
+using Xunit;
+
+namespace core.tests.BRIVOTEC;
+
+public class AdapterConsoleTests
+{
+    [Fact]
+    public void CommandsPrintWhatTheAdapterHoldsAndAnUnknownCommandIsRefused()
+    {
+        using var net = new LoopbackAdapters();
+        var adapter = net.Create("A");
+        var ep = LoopbackAdapters.FreeEndpoint();
+        adapter.Bind(ep);
+        using var console = new AdapterConsole4850(adapter);
+        var capture = new CaptureFollower();
+
+        string Run(string line)
+        {
+            var start = capture.Read().Count();
+            Assert.True(console.RunCommandLine(line));
+            return string.Join("\n", capture.Read(start).Select(m => m.Header));
+        }
+
+        using (var context = LogContextFactory.CreateExclusiveContext(this))
+        {
+            context.AddFollower(capture);
+            Assert.Contains("list, l, lu, lr, lc, ln, lm", Run("help"));
+            Assert.Contains("Prints the adapter's address and its bindings", Run("help status"));
+            Assert.Contains($"binding [local]     {adapter.LocalAddress} local  with 1 endpoint(s): tcp:{ep}", Run("status"));
+            Assert.Contains(adapter.LocalAddress.NetworkName, Run("config"));
+            Assert.Contains($"D5197-11: {adapter.LocalAddress}|", Run("list addresses"));
+            Assert.Contains("Lists the collections named", Run("list"));
+
+            Run("trace RelayStreamStateTraceFlag");
+            Assert.True(ClassTrace.IsTraceEnabled(typeof(RelayStreamStateTraceFlag)));
+            Run("trace -c RelayStreamStateTraceFlag");
+            Assert.False(ClassTrace.IsTraceEnabled(typeof(RelayStreamStateTraceFlag)));
+
+            Assert.Contains("E4850-08: command parsing error", Run("bind"));
+            Assert.Contains("E4850-07: command 'nosuch' was not supported.", Run("nosuch"));
+            Assert.False(console.RunCommandLine("exit"));
+        }
+    }
+}
