@@ -1,4 +1,6 @@
+using BRIVOTEC.Components;
 using BRIVOTEC.Diagnostics;
+using BRIVOTEC.Network;
 using BRIVOTEC.Utilities;
 using Common;
 using Common.Logging;
@@ -44,5 +46,38 @@ public class AdapterConsoleTests
             Assert.Contains("E4850-07: command 'nosuch' was not supported.", Run("nosuch"));
             Assert.False(console.RunCommandLine("exit"));
         }
+    }
+
+    private class Node : UserNetworkNode
+    {
+        public Node(INetworkAdapter adapter) : base(adapter)
+        {
+        }
+    }
+
+    /// <summary>
+    /// status and list connections print through the adapter's MI accessors.
+    /// </summary>
+    [Fact]
+    public async Task StatusListsPublishedServicesAndListShowsTheConnections()
+    {
+        using var net = new LoopbackAdapters();
+        var a = net.Create("A");
+        var b = net.Create("B");
+        LoopbackAdapters.Connect(a, b);
+        await net.Add(new Node(a)).ServicePublishAsync("console-service");
+        using var console = new AdapterConsole4850(a);
+        var capture = new CaptureFollower();
+
+        using (var context = LogContextFactory.CreateExclusiveContext(this))
+        {
+            context.AddFollower(capture);
+            console.RunCommandLine("status");
+            console.RunCommandLine("lc");
+        }
+
+        var text = string.Join("\n", capture.Read().Select(m => m.Header));
+        Assert.Contains("D4852-04: console-service", text);
+        Assert.Contains($"|{b.LocalAddress.ToPrintableString(),-12}|*|in", text);
     }
 }
