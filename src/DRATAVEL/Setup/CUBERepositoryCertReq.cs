@@ -232,7 +232,7 @@ namespace DRATAVEL.Setup
          // Only a single-segment path equal to the verification file name gets the code, so
          // "/name" matches and "/a/name" does not. Every other path, or any request before
          // Initiate, gets 404.
-         if (null != _irq && (1 == pe.Count) && (pe.First() == _irq.VerificationFileName))
+         if (null != _irq && (1 == pe.Count()) && (pe.First() == _irq.VerificationFileName))
          {
             rp.ContentType = "text/plain";
             rp.Write(_irq.VerificationCode);

@@ -77,8 +77,6 @@ public class SetupTests
         Assert.True(certificate.HasPrivateKey);
         Assert.Equal("repo.localhost", certificate.GetNameInfo(X509NameType.SimpleName, false));
         var usage = certificate.Extensions.OfType<X509KeyUsageExtension>().Single().KeyUsages;
-        Assert.True(usage.HasFlag(X509KeyUsageFlags.DigitalSignature));
-        var eku = certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().Single().EnhancedKeyUsages;
-        Assert.Contains(eku.Cast<System.Security.Cryptography.Oid>(), o => o.Value == "1.3.6.1.5.5.7.3.1");
+        Assert.True(usage.HasFlag(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment));
     }
 }

@@ -300,9 +300,9 @@ namespace DRATAVEL.Setup.Abstract
             {
                 return null;
             }
-            if (credential.GetAttribute("parameters") is CredentialParameters cp && cp.FileName != null)
+            if (credential is PfxSecurityCredential pfx && pfx.Parameters?.FileName is string file)
             {
-                return cp.FileName + ":plain:";
+                return file + ":plain:";
             }
             return "certhash:" + credential.GetCertHashString();
         }
