@@ -5,7 +5,7 @@
 //   GET                                the root certificate (DER);
 //   POST of a host verification request (JSON, application/vnd.altatro.hvp):
 //     "verify-initiate"                an access token, a verification file name and code;
-//     "verify-promote"                 fetches the file from the requester's service URL and, when it
+//     "verify-promote"                 fetches the file over HTTP at the requester's service URL and, when it
 //                                      holds the code, binds the token to the service's host name;
 //   POST of a PKCS#10 request           with "Authorization: Bearer <token>" of a verified host whose
 //                                      name is the request's common name: the issued certificate and
@@ -37,7 +37,19 @@ namespace Stubs.Authority
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, Verification> _tokens = new ConcurrentDictionary<string, Verification>();
-        private readonly HttpClient _fetcher = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        // Names under "localhost" are this machine (RFC 6761), whether or not the resolver knows them.
+        private readonly HttpClient _fetcher = new HttpClient(new SocketsHttpHandler
+        {
+            ConnectCallback = async (context, cancel) =>
+            {
+                var host = context.DnsEndPoint.Host;
+                var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp) { NoDelay = true };
+                await (host.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase)
+                    ? socket.ConnectAsync(new IPEndPoint(IPAddress.Loopback, context.DnsEndPoint.Port), cancel)
+                    : socket.ConnectAsync(context.DnsEndPoint, cancel));
+                return new System.Net.Sockets.NetworkStream(socket, true);
+            },
+        }) { Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>The root certificate (public part) of this authority.</summary>
         public X509Certificate2 RootCertificate { get; }
@@ -151,7 +163,9 @@ namespace Stubs.Authority
                     string served;
                     try
                     {
-                        served = (await _fetcher.GetStringAsync(new Uri(new Uri(pending.ServiceURL), pending.FileName))).Trim();
+                        // the file is fetched over plain HTTP at the service's host and port (the host has no trusted certificate yet)
+                        var file = new UriBuilder(new Uri(new Uri(pending.ServiceURL), pending.FileName)) { Scheme = "http" };
+                        served = (await _fetcher.GetStringAsync(file.Uri)).Trim();
                     }
                     catch (Exception x)
                     {

@@ -403,19 +403,19 @@ namespace DORLERIA.Security
             {
                 // A resource that cannot be read or parsed is only warned about. The remaining
                 // resources and the folder still load.
-                using (var stream = GetType().Assembly.GetResourceStream(resource))
-                using (var memory = new MemoryStream())
+                try
                 {
-                    try
+                    using (var stream = GetType().Assembly.GetResourceStream(resource))
+                    using (var memory = new MemoryStream())
                     {
                         stream.CopyTo(memory);
                         var cert = new X509Certificate2(memory.ToArray());
                         RegisterCertificate(cert, "resource:" + resource);
                     }
-                    catch (Exception x)
-                    {
-                        Warning(Verbose, $"W5001-15: certificate resource {resource.Quote()} was not loaded:", x);
-                    }
+                }
+                catch (Exception x)
+                {
+                    Warning(Verbose, $"W5001-15: certificate resource {resource.Quote()} was not loaded:", x);
                 }
             }
         }
