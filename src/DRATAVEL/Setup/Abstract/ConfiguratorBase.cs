@@ -72,7 +72,7 @@ namespace DRATAVEL.Setup.Abstract
 
         protected ConfiguratorBase()
         {
-            _shell = new Lazy<DORLERIAShellProgram>(() => new DORLERIAShellProgram());
+            _shell = new Lazy<DORLERIAShellProgram>(() => new DORLERIAShellProgram { Security = Credential });
             P = new CUBEConfigurationParameters();
             _persisted = new CUBEConfigurationParameters();
             Status = new AssessmentStatus();
@@ -279,9 +279,14 @@ namespace DRATAVEL.Setup.Abstract
 
         // Credential
 
+        /// <summary>The credential is also the shell's: the setup acts on the repository as its owner.</summary>
         protected void CredentialSet(ISecurityContext credential)
         {
             Credential = credential;
+            if (_shell.IsValueCreated)
+            {
+                _shell.Value.Security = credential;
+            }
         }
 
         public void CertificateInstalled(ISecurityContext credential)
