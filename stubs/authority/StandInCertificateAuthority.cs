@@ -37,19 +37,7 @@ namespace Stubs.Authority
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, Verification> _tokens = new ConcurrentDictionary<string, Verification>();
-        // Names under "localhost" are this machine (RFC 6761), whether or not the resolver knows them.
-        private readonly HttpClient _fetcher = new HttpClient(new SocketsHttpHandler
-        {
-            ConnectCallback = async (context, cancel) =>
-            {
-                var host = context.DnsEndPoint.Host;
-                var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp) { NoDelay = true };
-                await (host.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase)
-                    ? socket.ConnectAsync(new IPEndPoint(IPAddress.Loopback, context.DnsEndPoint.Port), cancel)
-                    : socket.ConnectAsync(context.DnsEndPoint, cancel));
-                return new System.Net.Sockets.NetworkStream(socket, true);
-            },
-        }) { Timeout = TimeSpan.FromSeconds(10) };
+        private readonly HttpClient _fetcher = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>The root certificate (public part) of this authority.</summary>
         public X509Certificate2 RootCertificate { get; }
