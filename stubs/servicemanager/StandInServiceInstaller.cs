@@ -77,7 +77,8 @@ namespace Platform.Services
             return ReadState(servicename) ?? throw new InvalidOperationException($"E4990-02: service {servicename.Quote()} was not installed.");
         }
 
-        /// <summary>The process recorded for the service, if it still runs (the start time guards against a reused id).</summary>
+        /// <summary>The process recorded for the service, if it still runs (the start time guards against a reused id; each process derives it
+        /// from the boot time anew, so it is compared to the second).</summary>
         private static Process FindProcess(Dictionary<string, string> state)
         {
             if (state == null || !state.TryGetValue("pid", out var pid) || !state.TryGetValue("started", out var started))
@@ -87,7 +88,7 @@ namespace Platform.Services
             try
             {
                 var process = Process.GetProcessById(int.Parse(pid));
-                if (!process.HasExited && process.StartTime.Ticks.ToString() == started)
+                if (!process.HasExited && Math.Abs(process.StartTime.Ticks - long.Parse(started)) < TimeSpan.TicksPerSecond)
                 {
                     return process;
                 }
