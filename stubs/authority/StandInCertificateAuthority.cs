@@ -5,7 +5,7 @@
 //   GET                                the root certificate (DER);
 //   POST of a host verification request (JSON, application/vnd.altatro.hvp):
 //     "verify-initiate"                an access token, a verification file name and code;
-//     "verify-promote"                 fetches the file from the requester's service URL and, when it
+//     "verify-promote"                 fetches the file over HTTP at the requester's service URL and, when it
 //                                      holds the code, binds the token to the service's host name;
 //   POST of a PKCS#10 request           with "Authorization: Bearer <token>" of a verified host whose
 //                                      name is the request's common name: the issued certificate and
@@ -151,7 +151,9 @@ namespace Stubs.Authority
                     string served;
                     try
                     {
-                        served = (await _fetcher.GetStringAsync(new Uri(new Uri(pending.ServiceURL), pending.FileName))).Trim();
+                        // the file is fetched over plain HTTP at the service's host and port (the host has no trusted certificate yet)
+                        var file = new UriBuilder(new Uri(new Uri(pending.ServiceURL), pending.FileName)) { Scheme = "http" };
+                        served = (await _fetcher.GetStringAsync(file.Uri)).Trim();
                     }
                     catch (Exception x)
                     {
