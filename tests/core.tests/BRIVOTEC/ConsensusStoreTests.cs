@@ -1,8 +1,13 @@
 using System.Security.Cryptography;
 using System.Text;
+using BRIVOTEC.Consensus;
 using BRIVOTEC.Consensus.Database;
+using BRIVOTEC.Contingent;
 using BRIVOTEC.Consensus.Factory;
+using BRIVOTEC.Infrastructure;
 using BRIVOTEC.Network.Logical;
+using BRIVOTEC.Network.Logical.Data;
+using BRIVOTEC.Utilities;
 using Common.Data;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
@@ -45,5 +50,31 @@ public class ConsensusStoreTests : IDisposable
         var read = da.ReadAttachments(address, key, new QueryParameters { Direction = QueryDirection.Forward }).Single();
         Assert.Equal(("text/plain", "one", "inserted content"), (read.ContentType, read.ContentIndex, Encoding.UTF8.GetString(read.Content)));
         Assert.Empty(da.ReadAttachments(address, ConsensusKeyFactory.FromText("other " + Guid.NewGuid()), new QueryParameters()));
+    }
+
+    [Fact]
+    public async Task NodeOfABrivotecXmlIsCreatedByTypeNameStartedAndOpensItsStore()
+    {
+        using var net = new LoopbackAdapters();
+        var adapter = net.Create("A");
+        var port = LoopbackAdapters.FreeEndpoint().Port;
+        var dir = Path.Combine(Path.GetTempPath(), "brivotec-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "store.test.xml"), $"<ContingentManifest xmlns='urn:bralera.com:contingent:4776'><ContingentName>store.test</ContingentName><EndPoint>127.0.0.1:{port}</EndPoint></ContingentManifest>");
+        ContingentManifestCache.Instance.SearchPath.Add(dir);
+        DbProviderDetector.DetectDrivers();
+        var name = "n" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var xml = Path.Combine(dir, "brivotec.xml");
+        File.WriteAllText(xml, $"<Configuration><Machine condition='*'><Bind endpoint='127.0.0.1:{port}'/>"
+            + $"<Node type='BRIVOTEC.Consensus.NetworkConsensusNode' networkname='{name}' database='Provider=VDB;Data Source={_file};Initial Catalog=cube;BlockDeviceDriver=cs:' contingent='store.test' localdirectory='{dir}'/></Machine></Configuration>");
+
+        new ConfigurationLoader().WithFile(xml).Apply(adapter);
+
+        NetworkConsensusNode node = null;
+        for (var i = 0; i < 100 && node?.Address == null; i++, await Task.Delay(300))
+            node = ComponentRegistry.Instance.GetComponents().OfType<NetworkConsensusNode>().FirstOrDefault(n => n.NetworkName == name);
+        node?.Stop();
+        Assert.NotNull(node?.Address);
+        Assert.Contains($"127.0.0.1:{port}", string.Join(" ", adapter.GetAdapterBindings(BindScope.Local).SelectMany(b => b.PhysicalEndpoints)));
     }
 }
