@@ -74,6 +74,7 @@ public class ConsensusStoreTests : IDisposable
         for (var i = 0; i < 100 && node?.Address == null; i++, await Task.Delay(300))
             node = ComponentRegistry.Instance.GetComponents().OfType<NetworkConsensusNode>().FirstOrDefault(n => n.NetworkName == name);
         node?.Stop();
+        ComponentRegistry.Instance.UnRegister(node);
         Assert.NotNull(node?.Address);
         Assert.Contains($"127.0.0.1:{port}", string.Join(" ", adapter.GetAdapterBindings(BindScope.Local).SelectMany(b => b.PhysicalEndpoints)));
     }
