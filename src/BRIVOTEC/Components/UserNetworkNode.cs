@@ -109,7 +109,7 @@ namespace BRIVOTEC.Components
                 Recipient = this.Adapter.LocalAddress,
                 Timestamp = UniqueTimeSource.GetUniqueTime(),
             };
-            msg.WithContent(NetworkMessageFactory.CreateServicePublication(this.Adapter, this, servicename, revoke));
+            msg.WithContent(NetworkMessageFactory.CreateServicePublication(this.Adapter, this, servicename, revoke, BindScope.Publication));
             return msg;
         }
         void ProcessRequestContinue(RequestContinueEvent e)

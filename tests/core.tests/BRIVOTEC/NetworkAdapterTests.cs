@@ -1,6 +1,7 @@
 using BRIVOTEC.Components;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Exceptions;
+using BRIVOTEC.Security;
 using Xunit;
 
 namespace core.tests.BRIVOTEC;
@@ -45,5 +46,24 @@ public class NetworkAdapterTests
         var client = net.Add(new Node(c));
         var x = await Assert.ThrowsAsync<ServiceLookupException>(() => client.ServiceLookupAsync("ping-service"));
         Assert.Contains("rejected", x.InnerException?.Message);
+    }
+
+    [Fact]
+    public async Task AServicePublishedBehindARelayIsFoundThroughTheRelay()
+    {
+        using var net = new LoopbackAdapters();
+        var relay = net.Create("R");
+        var server = net.Create("S");
+        var client = net.Create("C");
+        LoopbackAdapters.Connect(relay, server);
+        relay.ACL.AddEntry(CredentialSelectorFactory.CreateSelector(server.LocalAddress.PublicKey), "write");
+        LoopbackAdapters.Connect(relay, client);
+
+        var service = net.Add(new Node(server));
+        await service.ServicePublishAsync("relayed-service");
+
+        var node = net.Add(new Node(client));
+        Assert.Equal(service.Address, await node.ServiceLookupAsync("relayed-service"));
+        node.ServicePing("hello through the relay");
     }
 }
