@@ -61,7 +61,7 @@ public class AdapterConsoleTests
     [Fact]
     public async Task StatusListsPublishedServicesAndListShowsTheConnections()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var a = net.Create("A");
         var b = net.Create("B");
         LoopbackAdapters.Connect(a, b);

@@ -44,7 +44,7 @@ public class ClientComponentTests
     [Fact]
     public async Task AnAuthenticatedClientRequestReachesItsServiceAndTheResponseReturns()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var a = net.Create("A");
         var b = net.Create("B");
         LoopbackAdapters.Connect(a, b);
@@ -65,7 +65,7 @@ public class ClientComponentTests
     [Fact]
     public async Task ASocketProxyCarriesBytesToAnEchoServerBehindTheStubAndBack()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var a = net.Create("A");
         var b = net.Create("B");
         LoopbackAdapters.Connect(a, b);
@@ -96,7 +96,7 @@ public class ClientComponentTests
     [Fact]
     public async Task AForwardedConnectionIsClosedWhenTheStubCannotReachItsDestination()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var a = net.Create("A");
         var b = net.Create("B");
         LoopbackAdapters.Connect(a, b);

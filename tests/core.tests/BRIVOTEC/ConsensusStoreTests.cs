@@ -55,7 +55,7 @@ public class ConsensusStoreTests : IDisposable
     [Fact]
     public async Task NodeOfABrivotecXmlIsCreatedByTypeNameStartedAndOpensItsStore()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var adapter = net.Create("A");
         var port = LoopbackAdapters.FreeEndpoint().Port;
         var dir = Path.Combine(Path.GetTempPath(), "brivotec-" + Guid.NewGuid().ToString("N"));

@@ -14,7 +14,7 @@ namespace core.tests.BRIVOTEC;
 /// Internet adapters on loopback ports, each with its own key from a PFX written here into the
 /// security directory the provider reads its key containers from.
 /// </summary>
-internal sealed class LoopbackAdapters : IDisposable
+internal sealed class LoopbackAdapters : IDisposable, IAsyncDisposable
 {
     private static readonly string SecurityDirectory = CreateSecurityDirectory();
     private readonly List<IDisposable> _disposables = new();
@@ -37,6 +37,14 @@ internal sealed class LoopbackAdapters : IDisposable
     {
         foreach (var d in Enumerable.Reverse(_disposables))
             d.Dispose();
+    }
+
+    // An awaited adapter operation may resume the test on the adapters' completion worker, which
+    // their disposal waits for: leave that thread first.
+    public async ValueTask DisposeAsync()
+    {
+        await Task.Yield();
+        Dispose();
     }
 
     public InternetNetworkAdapter Create(string prefix)

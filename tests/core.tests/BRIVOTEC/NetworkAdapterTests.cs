@@ -18,7 +18,7 @@ public class NetworkAdapterTests
     [Fact]
     public async Task AdaptersAuthenticateEachOtherAndCarryALookupAndAPing()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var a = net.Create("A");
         var b = net.Create("B");
         LoopbackAdapters.Connect(a, b);
@@ -35,7 +35,7 @@ public class NetworkAdapterTests
     [Fact]
     public async Task LookupFromAnAdapterWhoseCertificateIsNotGrantedIsRefused()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var a = net.Create("A");
         var c = net.Create("C");
         LoopbackAdapters.Connect(a, c, grantread: false);
@@ -51,7 +51,7 @@ public class NetworkAdapterTests
     [Fact]
     public async Task AServicePublishedBehindARelayIsFoundThroughTheRelay()
     {
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var relay = net.Create("R");
         var server = net.Create("S");
         var client = net.Create("C");

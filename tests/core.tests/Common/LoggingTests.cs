@@ -4,6 +4,15 @@ using Xunit;
 
 namespace core.tests.Common;
 
+/// <summary>
+/// Tests that set Console's streams run apart from the others, one at a time.
+/// </summary>
+[CollectionDefinition("console", DisableParallelization = true)]
+public class ConsoleCollection
+{
+}
+
+[Collection("console")]
 public class LoggingTests
 {
     [Fact]

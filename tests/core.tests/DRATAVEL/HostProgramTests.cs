@@ -5,6 +5,7 @@ using Xunit;
 
 namespace core.tests.DRATAVEL;
 
+[Collection("console")]
 public class HostProgramTests
 {
     // The host's parsing as Run does it: the argument parser first, then the action list.
