@@ -23,7 +23,7 @@ BEGIN
 				LEFT JOIN CUBE_USER u ON u.UserID = ce.UserID
 			WHERE f.ConfigurationID = (SELECT MIN(ConfigurationID) FROM CUBE_CONFIGURATION)
 	IF NOT @OwnerCertificateID IS NULL
-		SELECT 111 AS RecordType, 'owner' AS Purpose, c.Content AS Certificate
+		SELECT 111 AS RecordType, 'RepositoryOwner' AS Purpose, c.Content AS Certificate
 			FROM CUBE_CERTIFICATE ce JOIN CUBE_CONTENT c ON c.ContentID = ce.ContentID
 			WHERE ce.CertificateID = @OwnerCertificateID
 	SELECT @UserID = s.UserID, @SessionUserName = u.UserName
