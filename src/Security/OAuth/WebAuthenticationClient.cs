@@ -112,7 +112,8 @@ namespace Security.OAuth
             // INITIALIZE
 
             String location = Common.UriConverter.Combine(Location, "AUTH");
-            using (HttpClient client = new HttpClient())
+            // the process-wide server certificate check (which HttpClient no longer consults by itself)
+            using (HttpClient client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => ServicePointManager.ServerCertificateValidationCallback?.Invoke(m, c, ch, e) ?? e == System.Net.Security.SslPolicyErrors.None }))
             using (CancellationTokenSource cancel = new CancellationTokenSource())
             {
                 for (Int32 step = 1; step <= 3; step++)

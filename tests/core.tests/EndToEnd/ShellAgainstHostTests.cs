@@ -1,0 +1,106 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Common;
+using Common.Data;
+using global::DORLERIA.Shell;
+using global::DORLERIA.Shell.Data;
+using global::DORLERIA.Shell.Model;
+using global::DRATAVEL.Network;
+using global::DRATAVEL.Security;
+using global::SQL2DB.BlockDevices;
+using global::SQL2DB.Client;
+using Xunit;
+
+namespace core.tests.EndToEnd;
+
+/// <summary>
+/// The repository shell against the repository's HTTPS server: the server on a loopback port over a
+/// new SQL2DB container with a self-signed repository certificate, the shell in a working folder
+/// whose trust file accepts that certificate, a user made and logged in by the shell and named
+/// supervisor of the server.
+/// </summary>
+[Collection("SQL2DB engine")]
+public class ShellAgainstHostTests : IDisposable
+{
+    private readonly string _directory = Path.Combine(Path.GetTempPath(), "e2e-" + Guid.NewGuid().ToString("N"));
+    private readonly DRATAVELWebServer _server;
+    private readonly DORLERIAShellProgram _shell;
+    private readonly int _port;
+
+    public ShellAgainstHostTests()
+    {
+        foreach (var d in new[] { "host/cache", "shell/security", "shell/docs" })
+            Directory.CreateDirectory(Path.Combine(_directory, d));
+        ObjectFactorySetup.LoadAssemblies();
+        ObjectFactorySetup.Install();
+        DbProviderDetector.DetectDrivers();
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        _port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        using var rsa = RSA.Create(2048);
+        var certificate = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllBytes(Path.Combine(_directory, "host", "repo.pfx"), certificate.Export(X509ContentType.Pfx, "secret"));
+
+        // as the host program configures it for "-u repo.pfx:plain:secret"
+        var source = HostCertificateLoader.ConvertCertificateSource("repo.pfx:plain:secret");
+        source.WorkingDirectory = Path.Combine(_directory, "host");
+        _server = new DRATAVELWebServer
+        {
+            Address = IPAddress.Loopback,
+            Port = _port,
+            RequireClientCertificate = true,
+            ConnectionString = $"Provider=VDB;Data Source={Path.Combine(_directory, "host", "cube.vdb")};Initial Catalog=cube;BlockDeviceDriver=cs:",
+            LocalCacheDirectory = Path.Combine(_directory, "host", "cache"),
+        };
+        _server.SetCertificateSource(source);
+        _server.Start();
+
+        // the user accepts the host's certificate by its hash in the shell's trust file
+        File.WriteAllText(Path.Combine(_directory, "shell", "dorleria-trust.xml"),
+            $"<Trust xmlns=\"quasadex:trust-5258\"><CertificateHash>{certificate.GetCertHashString()}</CertificateHash></Trust>");
+        File.WriteAllText(Path.Combine(_directory, "shell", "docs", "a.txt"), "hello world");
+        _shell = new DORLERIAShellProgram { WorkingDirectory = Path.Combine(_directory, "shell") };
+    }
+
+    public void Dispose()
+    {
+        _shell.Dispose();
+        _server.Dispose();
+        ConnectionPool.Instance.Clear();
+        BlockDeviceManager.Cleanup();
+        Directory.Delete(_directory, true);
+    }
+
+    private string Run(string command)
+    {
+        var result = _shell.ExecuteAsync(new ShellCommandParameters { CommandText = command, WantOutput = true }).Result;
+        Assert.True(result.Error == null, command + ": " + result.Content);
+        return result.Content;
+    }
+
+    [Fact]
+    public void TheShellConnectsPublishesAndFindsThePublication()
+    {
+        var security = Path.Combine(_directory, "shell", "security");
+        Run($"user-create -c {security} alice pw1");
+        Run($"user-login -c {security} alice pw1");
+        _server.SetSupervisorNames(_shell.Security.UserName);
+
+        // connected, with the repository's certificate, against which its manifest is checked
+        var connect = RepositoryConnectInstruction.Parse(new[] { "-d", $"https://localhost:{_port}/" });
+        using (var ic = _shell.CreateInstructionContext())
+            connect.ExecuteAsync(ic).Wait();
+        Assert.True(connect.Status[0].IsConnected);
+        Assert.NotNull(connect.Status[0].Certificate);
+        Run($"mount file://{Path.Combine(_directory, "shell", "docs")} -f /docs");
+        Run("publish -t PublicationManifest -k greeting -d docs /docs");
+
+        Assert.Contains("search found 1 result(s)", Run("search greeting"));
+    }
+}
