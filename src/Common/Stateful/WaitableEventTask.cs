@@ -18,7 +18,8 @@ namespace Common.Stateful
 
     public WaitableEventTask()
     {
-      CompletionSource = new TaskCompletionSource<R>();
+      // continuations run off the machine's processing thread, so an awaiting caller may queue events again
+      CompletionSource = new TaskCompletionSource<R>(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     #endregion

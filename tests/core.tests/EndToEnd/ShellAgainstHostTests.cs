@@ -77,30 +77,30 @@ public class ShellAgainstHostTests : IDisposable
         Directory.Delete(_directory, true);
     }
 
-    private string Run(string command)
+    private async Task<string> Run(string command)
     {
-        var result = _shell.ExecuteAsync(new ShellCommandParameters { CommandText = command, WantOutput = true }).Result;
+        var result = await _shell.ExecuteAsync(new ShellCommandParameters { CommandText = command, WantOutput = true });
         Assert.True(result.Error == null, command + ": " + result.Content);
         return result.Content;
     }
 
     [Fact]
-    public void TheShellConnectsPublishesAndFindsThePublication()
+    public async Task TheShellConnectsPublishesAndFindsThePublication()
     {
         var security = Path.Combine(_directory, "shell", "security");
-        Run($"user-create -c {security} alice pw1");
-        Run($"user-login -c {security} alice pw1");
+        await Run($"user-create -c {security} alice pw1");
+        await Run($"user-login -c {security} alice pw1");
         _server.SetSupervisorNames(_shell.Security.UserName);
 
         // connected, with the repository's certificate, against which its manifest is checked
         var connect = RepositoryConnectInstruction.Parse(new[] { "-d", $"https://localhost:{_port}/" });
         using (var ic = _shell.CreateInstructionContext())
-            connect.ExecuteAsync(ic).Wait();
+            await connect.ExecuteAsync(ic);
         Assert.True(connect.Status[0].IsConnected);
         Assert.NotNull(connect.Status[0].Certificate);
-        Run($"mount file://{Path.Combine(_directory, "shell", "docs")} -f /docs");
-        Run("publish -t PublicationManifest -k greeting -d docs /docs");
+        await Run($"mount file://{Path.Combine(_directory, "shell", "docs")} -f /docs");
+        await Run("publish -t PublicationManifest -k greeting -d docs /docs");
 
-        Assert.Contains("search found 1 result(s)", Run("search greeting"));
+        Assert.Contains("search found 1 result(s)", await Run("search greeting"));
     }
 }
