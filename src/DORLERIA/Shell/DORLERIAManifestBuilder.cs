@@ -1058,7 +1058,7 @@ public class DORLERIAManifestBuilder : IPublicationSource
 
 		var kwl = new List<ManifestKeyword>();
 
-		if (PublicationIdentifier is { } pid)
+		if ((PublicationIdentifier ?? result.PublicationIdentifier) is { } pid)
 		{
 			kwl.Add(new()
 			{
