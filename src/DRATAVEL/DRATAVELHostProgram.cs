@@ -1059,6 +1059,8 @@ namespace DRATAVEL
             ILogFollower forwarder = null;
             if (EffectiveParameters.LogDestination is string destination)
             {
+                // the collector takes the messages of the application named
+                LogContext.Default.Application ??= ApplicationName;
                 forwarder = new HttpLogMessageForwarder(destination);
                 // The forwarder is added to the default log context here, and InstallLogForwarder
                 // adds it again. The same applies to the writer.
