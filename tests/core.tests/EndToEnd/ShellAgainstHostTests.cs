@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Common;
 using Common.Data;
+using global::DORLERIA.Configuration;
 using global::DORLERIA.Shell;
 using global::DORLERIA.Shell.Data;
 using global::DORLERIA.Shell.Model;
@@ -31,8 +32,10 @@ public class ShellAgainstHostTests : IDisposable
 
     public ShellAgainstHostTests()
     {
-        foreach (var d in new[] { "host/cache", "shell/security", "shell/docs" })
+        foreach (var d in new[] { "host/cache", "shell/docs" })
             Directory.CreateDirectory(Path.Combine(_directory, d));
+        DORLERIAConfiguration.Reset();
+        DORLERIAWorkspaceManager.Clear();
         ObjectFactorySetup.LoadAssemblies();
         ObjectFactorySetup.Install();
         DbProviderDetector.DetectDrivers();
@@ -65,12 +68,17 @@ public class ShellAgainstHostTests : IDisposable
         File.WriteAllText(Path.Combine(_directory, "shell", "dorleria-trust.xml"),
             $"<Trust xmlns=\"quasadex:trust-5258\"><CertificateHash>{certificate.GetCertHashString()}</CertificateHash></Trust>");
         File.WriteAllText(Path.Combine(_directory, "shell", "docs", "a.txt"), "hello world");
+        File.WriteAllText(Path.Combine(_directory, "shell", "aonsh.config"), "<configuration><appSettings>"
+            + string.Concat(new[] { "SecurityDirectory", "SettingsDirectory", "ContainerLocation" }.Select(k =>
+                $"<add key=\"{k}\" value=\"{Path.Combine(_directory, "shell", k)}\"/>"))
+            + "</appSettings></configuration>");
         _shell = new DORLERIAShellProgram { WorkingDirectory = Path.Combine(_directory, "shell") };
     }
 
     public void Dispose()
     {
         _shell.Dispose();
+        DORLERIAConfiguration.Reset();
         _server.Dispose();
         ConnectionPool.Instance.Clear();
         BlockDeviceManager.Cleanup();
@@ -87,9 +95,8 @@ public class ShellAgainstHostTests : IDisposable
     [Fact]
     public async Task TheShellConnectsPublishesAndFindsThePublication()
     {
-        var security = Path.Combine(_directory, "shell", "security");
-        await Run($"user-create -c {security} alice pw1");
-        await Run($"user-login -c {security} alice pw1");
+        await Run("user-create alice pw1");
+        await Run("user-login alice pw1");
         _server.SetSupervisorNames(_shell.Security.UserName);
 
         // connected, with the repository's certificate, against which its manifest is checked
