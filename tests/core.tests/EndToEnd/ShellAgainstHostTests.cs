@@ -109,5 +109,9 @@ public class ShellAgainstHostTests : IDisposable
         await Run("publish -t PublicationManifest -k greeting -d docs /docs");
 
         Assert.Contains("search found 1 result(s)", await Run("search greeting"));
+
+        // republished after a change: the manifest read from the folder keeps its identifier's anchor
+        await Run("write /docs/a.txt hello again");
+        await Run("publish /docs");
     }
 }
