@@ -109,6 +109,8 @@ namespace DRATAVEL.Configuration
             typeof(AttachmentSignature),
             typeof(SignerReference),
             typeof(ReplicationReadResult),
+            typeof(AuthenticationRequest),
+            typeof(AuthenticationResponse),
         };
 
         public IEnumerable<Type> GetTypes() => _types;
