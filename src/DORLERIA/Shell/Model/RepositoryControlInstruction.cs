@@ -1,65 +1,82 @@
 using System;
 using System.Threading.Tasks;
 using System.Xml;
-using Common;
-using DORLERIA.Shell.Abstract;
-using DRATAVEL;
-using DRATAVEL.Data;
 
 namespace DORLERIA.Shell.Model
 {
+    using Common;
+    using Common.Xml;
+
+    using DORLERIA.Security;
+    using DORLERIA.Security.Data;
+    using DORLERIA.Shell.Abstract;
+
     /// <summary>
-    /// Controls a repository the way its setup does, through manifest registrations of the
-    /// repository: "public-access" grants the access group read access, "voucher-setup" sets up the
-    /// default voucher with its capacity and quota. It has no command name; the setup creates it.
+    /// A repository control instruction model: the repository's administrator sets up the default
+    /// voucher ("voucher-setup") or grants an access group read access ("public-access"), each sent
+    /// as a manifest registration to the repository, acting as the shell's security context.
     /// </summary>
-    public class RepositoryControlInstruction
+    public class RepositoryControlInstruction : InstructionModelAsync
     {
+        /// <summary>Gets or sets the action, "voucher-setup" or "public-access".</summary>
         public string Action { get; set; }
-        public string AccessGroup { get; set; }
-        public string VoucherCode { get; set; }
-        public string CapacityRequested { get; set; }
-        public string QuotaRequested { get; set; }
+
+        /// <summary>Gets or sets the repository; the shell's current repository when null.</summary>
         public IRepositoryLocator Repository { get; set; }
 
-        public async Task ExecuteAsync(IInstructionContext ic)
+        public string VoucherCode { get; set; }
+
+        public string CapacityRequested { get; set; }
+
+        public string QuotaRequested { get; set; }
+
+        public string AccessGroup { get; set; }
+
+        public override async Task ExecuteAsync(IInstructionContext ic)
         {
             var repository = Repository ?? ic.GetRepository(required: true);
-            repository.GetRepositoryService(out IBRIRORIOClient client, ic.GetSecurity(required: true));
 
-            var xd = new XmlDocument();
-            string contenttype;
+            var args = new SubscriptionParameters();
+            args.Action = "register";
+
             switch (Action)
             {
-                case "public-access":
-                    var grant = (XmlElement)xd.AppendChild(xd.CreateElement("AccessControl")).AppendChild(xd.CreateElement("grant"));
-                    grant.SetAttribute("name", AccessGroup ?? throw new ArgumentException("E4937-13: access group required."));
-                    grant.SetAttribute("permissions", PermissionLevel.ContentRead + " " + PermissionLevel.AttachmentRead);
-                    contenttype = "cube/acl-4937-05";
-                    break;
                 case "voucher-setup":
-                    var setup = (XmlElement)xd.AppendChild(xd.CreateElement("VoucherSetup", "quasadex:service:topup-4959"));
-                    setup.SetAttribute("VoucherCode", VoucherCode ?? throw new ArgumentException("E4995-20: voucher code required."));
-                    if (CapacityRequested != null) setup.SetAttribute("Capacity", CapacityRequested);
-                    if (QuotaRequested != null) setup.SetAttribute("Quota", QuotaRequested);
-                    contenttype = "cube/topup-4959";
+                    args.ContentType = "cube/topup-4959";
+                    var voucher = Create("VoucherSetup", "quasadex:service:topup-4959", out var xv);
+                    voucher.SetAttribute("VoucherCode", VoucherCode);
+                    if (CapacityRequested != null) voucher.SetAttribute("Capacity", CapacityRequested);
+                    if (QuotaRequested != null) voucher.SetAttribute("Quota", QuotaRequested);
+                    args.Content = xv.OuterXml.ToUTF8();
+                    break;
+                case "public-access":
+                    args.ContentType = "cube/acl-4937-05";
+                    var grant = (XmlElement)Create("AccessControl", null, out var xa).AppendChild(xa.CreateElement("grant"));
+                    grant.SetAttribute("name", AccessGroup);
+                    grant.SetAttribute("access", "read");
+                    args.Content = xa.OuterXml.ToUTF8();
                     break;
                 default:
-                    throw new ArgumentException("E4937-14: repository control action " + Action.Quote() + " was not supported.");
+                    throw new ArgumentException("E4937-23: repository control action " + Action.Quote() + " was not supported.");
             }
 
-            var response = await client.Manifest(new ManifestRequest { Action = "register", ContentType = contenttype, Content = xd.OuterXml.ToUTF8() });
+            repository.GetRepositoryService(out ISubscriptionService service, ic.GetSecurity(required: true));
+            var result = await service.RegisterManifest(args);
 
-            // the voucher function answers its failure in the response.
-            if (Action == "voucher-setup")
+            var xd = new XmlDocument();
+            xd.LoadBinary(result.Content);
+            if (xd.DocumentElement.GetAttribute("ErrorMessage") is string error && error.Length > 0)
             {
-                var status = new XmlDocument();
-                status.LoadXml(System.Text.Encoding.UTF8.GetString(response.Content));
-                if (status.DocumentElement.GetAttribute("ErrorMessage") is string error && error.Length > 0)
-                {
-                    throw new ApplicationException("E4995-21: voucher setup at " + repository.Location.Quote() + " failed: " + error);
-                }
+                throw new ApplicationException("E4937-24: repository control " + Action.Quote() + " at " + repository.Location.Quote() + " failed: " + error);
             }
+
+            Trace(Verbose, "M4937-25: repository control " + Action.Quote() + " done:", xd.OuterXml);
+        }
+
+        private static XmlElement Create(string name, string ns, out XmlDocument xd)
+        {
+            xd = new XmlDocument();
+            return (XmlElement)xd.AppendChild(xd.CreateElement(name, ns));
         }
     }
 }
