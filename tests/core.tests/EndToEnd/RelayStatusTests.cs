@@ -44,7 +44,7 @@ public class RelayStatusTests : IDisposable
         // certificate validator knows) on the process-wide address manager
         typeof(NetworkAddressManager).GetField(nameof(NetworkAddressManager.AddressValidationHandler),
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
-        using var net = new LoopbackAdapters();
+        await using var net = new LoopbackAdapters();
         var relay = net.Create("R");
         var ep = LoopbackAdapters.FreeEndpoint();
         relay.Bind(ep);
