@@ -86,4 +86,14 @@ public sealed class DORLERIAShellProgramTests : IDisposable
         Assert.Contains("two  blanks and one\r\n", output);
         Assert.Contains("-- listing of '/t':", output);
     }
+
+    [Fact]
+    public void HelpPrintsTheCommandListAndTheTextOfACommand()
+    {
+        var (rc, output) = Run("help", "help ls");
+
+        Assert.Equal(0, rc);
+        Assert.Contains(output, h => h.Contains("command-listing (cl)"));
+        Assert.DoesNotContain(output, h => h.Contains("M4423-01"));
+    }
 }
