@@ -189,7 +189,7 @@ namespace BRIVOTEC.Contingent
         /// </summary>
         private void StartInjection()
         {
-            // Injection starts only when every remaining guard is at or past InjectionWait,
+            // Injection starts only when every remaining guard is at or past Connected,
             // including the local guard.
             if (Indexes.All(IsReadyForInjection))
             {
@@ -211,7 +211,7 @@ namespace BRIVOTEC.Contingent
         private bool IsReadyForInjection(int index)
         {
             var ssv = this.SSVS[index];
-            return ContingentNodeState.InjectionWait <= ssv.LS;
+            return ContingentNodeState.Connected <= ssv.LS;
         }
 
         private bool ShouldSendInjectionRequest(int index)
