@@ -574,7 +574,8 @@ namespace BRIVOTEC.Network.Services
                     {
                         Trace(Verbose, "R4034-14: lookup forward to " + remoteAddresses.Count() + " address(es) ...");
 
-                        QueueEvent(new LookupForwardContext(context, element, remoteAddresses));
+                        foreach (var remote in remoteAddresses)
+                            QueueEvent(new LookupForwardContext(context, element, new[] { remote }));
                     }
                     else if (!container) // logical cache only
                     {
