@@ -8,6 +8,7 @@ using BRIVOTEC.Infrastructure;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Utilities;
+using BRIVOTEC.Security;
 using Common.Data;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
@@ -77,5 +78,34 @@ public class ConsensusStoreTests : IDisposable
         ComponentRegistry.Instance.UnRegister(node);
         Assert.NotNull(node?.Address);
         Assert.Contains($"127.0.0.1:{port}", string.Join(" ", adapter.GetAdapterBindings(BindScope.Local).SelectMany(b => b.PhysicalEndpoints)));
+    }
+    [Fact]
+    public async Task ThreeNodesOfBrivotecXmlFilesReachReady()
+    {
+        await using var net = new LoopbackAdapters();
+        var dir = Path.Combine(Path.GetTempPath(), "brivotec-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var ports = Enumerable.Range(0, 3).Select(_ => LoopbackAdapters.FreeEndpoint().Port).ToArray();
+        var contingent = "c" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".test";
+        File.WriteAllText(Path.Combine(dir, contingent + ".xml"), $"<ContingentManifest xmlns='urn:bralera.com:contingent:4776'><ContingentName>{contingent}</ContingentName>"
+            + string.Concat(ports.Select(p => $"<EndPoint>127.0.0.1:{p}</EndPoint>")) + "</ContingentManifest>");
+        ContingentManifestCache.Instance.SearchPath.Add(dir);
+        DbProviderDetector.DetectDrivers();
+        var adapters = ports.Select(_ => net.Create("N")).ToArray();
+        foreach (var a in adapters) foreach (var b in adapters) a.ACL.AddEntry(CredentialSelectorFactory.CreateSelector(b.LocalAddress.PublicKey), "read", "write");
+        var names = new List<string>();
+        for (var i = 0; i < 3; i++)
+        {
+            names.Add("n" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var xml = Path.Combine(dir, $"brivotec{i}.xml");
+            File.WriteAllText(xml, $"<Configuration><Machine condition='*'><Bind endpoint='127.0.0.1:{ports[i]}' publish='true'/>"
+                + $"<Node type='BRIVOTEC.Consensus.NetworkConsensusNode' networkname='{names[i]}' database='Provider=VDB;Data Source={Path.Combine(dir, names[i] + ".vdb")};Initial Catalog=cube;BlockDeviceDriver=cs:' contingent='{contingent}' localdirectory='{dir}'/></Machine></Configuration>");
+            new ConfigurationLoader().WithFile(xml).Apply(adapters[i]);
+        }
+        NetworkConsensusNode[] nodes = null;
+        for (var i = 0; i < 200 && !(nodes?.Count(n => n.IsReady) == 3); i++, await Task.Delay(300))
+            nodes = ComponentRegistry.Instance.GetComponents().OfType<NetworkConsensusNode>().Where(n => names.Contains(n.NetworkName)).ToArray();
+        foreach (var node in nodes) { node.Stop(); ComponentRegistry.Instance.UnRegister(node); }
+        Assert.Equal(3, nodes.Count(n => n.IsReady));
     }
 }
