@@ -105,7 +105,24 @@ public class ConsensusStoreTests : IDisposable
         NetworkConsensusNode[] nodes = null;
         for (var i = 0; i < 200 && !(nodes?.Count(n => n.IsReady) == 3); i++, await Task.Delay(300))
             nodes = ComponentRegistry.Instance.GetComponents().OfType<NetworkConsensusNode>().Where(n => names.Contains(n.NetworkName)).ToArray();
+        foreach (var node in nodes) node.Database.Manifest(new[] { AccessPrivilege.Read, AccessPrivilege.Write }.Select(p => new AccessControlRecord { UserName = "anonymous", Privilege = p }).ToArray());
+        var key = ConsensusKeyFactory.FromText("attach " + Guid.NewGuid());
+        var content = Encoding.UTF8.GetBytes("attached content");
+        nodes[0].SendToNetwork(MessageFactory.CreateInsertRequest(nodes[0], key, nodes[0].Address));
+        NetworkConsensusNode master = null;
+        for (var i = 0; i < 100 && master == null; i++, await Task.Delay(300))
+            master = nodes.FirstOrDefault(n => n.DSM.Acquire(key).State is global::BRIVOTEC.Consensus.Data.CongregationStates.Master);
+        var ml = master?.DSM.Acquire(key).MasterList;
+        var put = master?.CaptureAttachments(master.DSM.Acquire(key), new[] { new AttachParameters { Content = content, ContentType = "text/plain", ContentKey = SHA256.HashData(content), Index = "one" } }).ToList();
+        master?.DSM.Acquire(key).UpdateLastModifiedAttachment(put.Max(r => r.UpdateTime));
+        if (master != null) await master.PushReplication(master.DSM.Acquire(key));
+        var other = nodes.FirstOrDefault(n => n != master && ml?.Members.Contains(n.Address) == true);
+        IEnumerable<AttachResult> read = null;
+        for (var i = 0; i < 30 && read == null; i++, await Task.Delay(300))
+            read = other?.ReadAttachments(other.DSM.Acquire(key), new QueryParameters { Direction = QueryDirection.Forward });
         foreach (var node in nodes) { node.Stop(); ComponentRegistry.Instance.UnRegister(node); }
         Assert.Equal(3, nodes.Count(n => n.IsReady));
+        Assert.NotNull(other);
+        Assert.Equal("attached content", Encoding.UTF8.GetString(read.Single().Content));
     }
 }
