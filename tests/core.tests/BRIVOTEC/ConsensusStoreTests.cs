@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using BRIVOTEC.Consensus;
 using BRIVOTEC.Consensus.Database;
+using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Contingent;
 using BRIVOTEC.Consensus.Factory;
 using BRIVOTEC.Infrastructure;
@@ -113,9 +114,7 @@ public class ConsensusStoreTests : IDisposable
         for (var i = 0; i < 100 && master == null; i++, await Task.Delay(300))
             master = nodes.FirstOrDefault(n => n.DSM.Acquire(key).State is global::BRIVOTEC.Consensus.Data.CongregationStates.Master);
         var ml = master?.DSM.Acquire(key).MasterList;
-        var put = master?.CaptureAttachments(master.DSM.Acquire(key), new[] { new AttachParameters { Content = content, ContentType = "text/plain", ContentKey = SHA256.HashData(content), Index = "one" } }).ToList();
-        master?.DSM.Acquire(key).UpdateLastModifiedAttachment(put.Max(r => r.UpdateTime));
-        if (master != null) await master.PushReplication(master.DSM.Acquire(key));
+        nodes[0].SendToNetwork(new AttachMessage { Recipient = ml?.Members.First(), Sender = nodes[0].Address, Timestamp = TimestampFactory.GetNextTimestamp(), Key = key, Radicals = new() { new AttachParameters { Content = content, ContentType = "text/plain", ContentKey = SHA256.HashData(content), Index = "one" } } });
         var other = nodes.FirstOrDefault(n => n != master && ml?.Members.Contains(n.Address) == true);
         IEnumerable<AttachResult> read = null;
         for (var i = 0; i < 30 && read == null; i++, await Task.Delay(300))
