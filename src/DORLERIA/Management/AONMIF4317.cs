@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using MIF;
 using MIF.Data;
-using MIF.Provider;
+using DRATAVEL.MIF;
 
 namespace DORLERIA.Management
 {
@@ -11,29 +11,19 @@ namespace DORLERIA.Management
     /// </summary>
     public static class AONMIF4317
     {
-        private static readonly object _syncroot = new object();
-        private static MINamedPipeProvider _provider;
-
         /// <summary>
         /// The program name the MI manager presents, set before Start.
         /// </summary>
-        public static string ProgramName { get; set; }
+        public static string ProgramName
+        {
+            get => DRATAVELMIF.ProgramName;
+            set => DRATAVELMIF.ProgramName = value;
+        }
 
         /// <summary>
-        /// Starts the pipe provider; a second call does nothing.
+        /// Starts the process's pipe provider (the one the host's MIF starts); a second call does nothing.
         /// </summary>
-        public static void Start()
-        {
-            lock (_syncroot)
-            {
-                if (_provider == null)
-                {
-                    if (ProgramName != null) MIManager.Instance.ProgramName = ProgramName;
-                    _provider = new MINamedPipeProvider();
-                    _provider.Start();
-                }
-            }
-        }
+        public static void Start() => DRATAVELMIF.Start();
 
         /// <summary>
         /// Registers an MI source under the name as its key; an object that is no MI source itself
