@@ -114,4 +114,23 @@ public class ShellAgainstHostTests : IDisposable
         await Run("write /docs/a.txt hello again");
         await Run("publish /docs");
     }
+
+    [Fact]
+    public async Task TheExportedUserIsImportedThroughTheHostAndLogsIn()
+    {
+        await Run("user-create alice pw1");
+        await Run("user-login alice pw1");
+        _server.SetSupervisorNames(_shell.Security.UserName);
+        await Run($"repository-connect https://localhost:{_port}/");
+        var code = System.Text.RegularExpressions.Regex.Match(await Run("user-export"), "transfer code '(\\d+)'").Groups[1].Value;
+
+        // the import reads anonymously: the setup's public access, granted to the anonymous user
+        using (var ic = _shell.CreateInstructionContext())
+            await new RepositoryControlInstruction { Action = "public-access", AccessGroup = "anonymous" }.ExecuteAsync(ic);
+        await Run($"user-import {code} -r https://localhost:{_port}/");
+
+        // the transfer and the imported file carry the export's password, which is empty
+        await Run("user-login alice");
+        Assert.Contains(_shell.Security.UserName, await Run("status"));
+    }
 }
