@@ -79,9 +79,10 @@ public static class StringExtensions
     public static string WithAlt(this string argument, string alt) => argument + " (" + alt + ")";
 
     /// <summary>
-    /// Joins the elements' text with the separator (", " by default; null joins with nothing).
+    /// Joins the elements' text with the separator (", " by default; null joins with nothing);
+    /// no list joins to the empty text.
     /// </summary>
-    public static string ToSeparatorList<T>(this IEnumerable<T> argument, string separator = ", ") => string.Join(separator, argument);
+    public static string ToSeparatorList<T>(this IEnumerable<T> argument, string separator = ", ") => string.Join(separator, argument ?? Enumerable.Empty<T>());
 
     /// <summary>
     /// Joins path elements with '/', without a leading '/': a, b gives "a/b".

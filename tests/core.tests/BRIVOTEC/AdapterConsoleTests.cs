@@ -80,4 +80,33 @@ public class AdapterConsoleTests
         Assert.Contains("D4852-04: console-service", text);
         Assert.Contains($"|{b.LocalAddress.ToPrintableString(),-12}|*|in", text);
     }
+    /// <summary>
+    /// lookup through a relay: the service's adapter listens nowhere, so its binding comes back
+    /// without physical endpoints, beside the relay's.
+    /// </summary>
+    [Fact]
+    public async Task LookupPrintsTheBindingsOfAServiceBehindARelay()
+    {
+        await using var net = new LoopbackAdapters();
+        var relay = net.Create("R");
+        var server = net.Create("S");
+        var client = net.Create("C");
+        LoopbackAdapters.Connect(relay, server);
+        relay.ACL.AddEntry(global::BRIVOTEC.Security.CredentialSelectorFactory.CreateSelector(server.LocalAddress.PublicKey), "write");
+        LoopbackAdapters.Connect(relay, client);
+        var service = net.Add(new Node(server));
+        await service.ServicePublishAsync("relayed-service");
+        using var console = new AdapterConsole4850(client);
+        var capture = new CaptureFollower();
+
+        using (var context = LogContextFactory.CreateExclusiveContext(this))
+        {
+            context.AddFollower(capture);
+            console.RunCommandLine("lookup relayed-service");
+        }
+
+        var text = string.Join("\n", capture.Read().Select(m => m.Header));
+        Assert.Contains($"D4851-11: relayed-service                {service.Address} {server.LocalAddress} ", text);
+        Assert.Contains($"{service.Address} {relay.LocalAddress} {relay.LocalAddress} tcp:127.0.0.1:", text);
+    }
 }
