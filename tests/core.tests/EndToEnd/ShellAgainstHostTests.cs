@@ -114,4 +114,36 @@ public class ShellAgainstHostTests : IDisposable
         await Run("write /docs/a.txt hello again");
         await Run("publish /docs");
     }
+
+    [Fact]
+    public async Task ABoundCollectionIsPurgedAndALockTakenThroughTheShellsDAVServerIsListed()
+    {
+        await Run("user-create alice pw1");
+        await Run("user-login alice pw1");
+        _server.SetSupervisorNames(_shell.Security.UserName);
+        await Run($"repository-connect https://localhost:{_port}/");
+        await Run($"mount quasadex:collection:e2e-1 -c -r https://localhost:{_port}/ -f /col");
+        await Run("write /col/a.txt hello");
+        await Run("push /col");
+        await Run("write /col/a.txt hello again");
+        await Run("push /col");
+        // the replaced content is left on the host only: unretained there, none is left
+        Assert.Matches(@"Unretainable\s+1\s+32\n[\s\S]*Unretainable\s+0\s+0\n", await Run("purge /col -u"));
+
+        // the only lock a shell holds on a collection's file is one a WebDAV client takes through the
+        // shell's own DAV server (aonsh --dav); the listing shows this process's locks only
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        _shell.Server.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _shell.InitializeDAV();
+        using var http = new HttpClient();
+        var response = await http.SendAsync(new HttpRequestMessage(new HttpMethod("LOCK"), _shell.Server.Location + "col/a.txt")
+        {
+            Content = new StringContent("<D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockinfo>",
+                System.Text.Encoding.UTF8, "application/xml"),
+        });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("D4609-32: col/a.txt", await Run("locks"));
+    }
 }
