@@ -36,6 +36,26 @@ public class RelayStatusTests : IDisposable
     [Fact]
     public async Task StatusIsAnsweredThroughTheRelay()
     {
+        var status = await StatusThroughTheRelay(null);
+
+        Assert.Contains(status.Items, i => i is RepositoryStatus);
+    }
+
+    [Fact]
+    public async Task ALoggedInClientIsKnownByItsNameThroughTheRelay()
+    {
+        using var rsa = RSA.Create(2048);
+        var user = new CertificateRequest("CN=alice", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        string name = null;
+
+        var status = await StatusThroughTheRelay(server => { var alice = server.Protection.OpenCredential(user); name = alice.UserName; return alice; });
+
+        Assert.Equal(name, status.UPN);
+    }
+
+    private async Task<StatusResponse> StatusThroughTheRelay(Func<DRATAVELWebServer, object> credential)
+    {
         Directory.CreateDirectory(Path.Combine(_directory, "cache"));
         ObjectFactorySetup.LoadAssemblies();
         ObjectFactorySetup.Install();
@@ -72,8 +92,9 @@ public class RelayStatusTests : IDisposable
         cubenet.AddRelayEndpoints(new[] { ep.ToString() });
         cubenet.Start();
 
-        var status = await DRATAVELFactory.GetClient($"crrp:localhost?r={ep}").Status(new StatusRequest()).WaitAsync(TimeSpan.FromSeconds(30));
+        var client = (CubeNetClient)DRATAVELFactory.GetClient($"crrp:localhost?r={ep}", credential?.Invoke(server));
+        client.CertificateValidator = c => c.Thumbprint == certificate.Thumbprint;
 
-        Assert.Contains(status.Items, i => i is RepositoryStatus);
+        return await client.Status(new StatusRequest()).WaitAsync(TimeSpan.FromSeconds(30));
     }
 }
