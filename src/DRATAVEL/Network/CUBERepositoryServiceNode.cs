@@ -77,15 +77,27 @@ class CUBERepositoryServiceNode
 
 		Trace(true, LogSeverity.highlight, $"M5123-09: ====> [{query}] ...");
 
-		var answer = query is AuthenticationRequest auth
-			? this.Authenticate(request, auth)
-			: CUBERequestDispatcher.Dispatch(fcc, query);
+		// PUT content follows its header in the request body; GET content follows the answer's.
+		if (query is PutRequest content) content.Content = request.Body;
+
+		var answer = query switch {
+			AuthenticationRequest auth => this.Authenticate(request, auth),
+			PutRequest put => CUBERequestDispatcher.DispatchPut(fcc, put).GetAwaiter().GetResult(),
+			GetRequest get => CUBERequestDispatcher.DispatchGet(fcc, get),
+			_ => CUBERequestDispatcher.Dispatch(fcc, query),
+		};
 
 		Trace(true, LogSeverity.pimp, $"M5123-09: <==== [{answer}] ...");
 
 		this.Send(response);
 
 		this.Serializer.SerializeToStream(response.Body, answer);
+
+		if (answer is GetResponse got)
+		{
+			using (got.Content) got.Content.CopyTo(response.Body);
+		}
+
 		response.Body.Flush();
 
 		return done;

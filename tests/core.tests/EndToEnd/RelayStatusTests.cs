@@ -36,7 +36,7 @@ public class RelayStatusTests : IDisposable
     [Fact]
     public async Task StatusIsAnsweredThroughTheRelay()
     {
-        var status = await StatusThroughTheRelay(null);
+        var status = await ThroughTheRelay(null, client => client.Status(new StatusRequest()));
 
         Assert.Contains(status.Items, i => i is RepositoryStatus);
     }
@@ -44,17 +44,36 @@ public class RelayStatusTests : IDisposable
     [Fact]
     public async Task ALoggedInClientIsKnownByItsNameThroughTheRelay()
     {
-        using var rsa = RSA.Create(2048);
-        var user = new CertificateRequest("CN=alice", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
         string name = null;
 
-        var status = await StatusThroughTheRelay(server => { var alice = server.Protection.OpenCredential(user); name = alice.UserName; return alice; });
+        var status = await ThroughTheRelay(server => Alice(server, n => name = n), client => client.Status(new StatusRequest()));
 
         Assert.Equal(name, status.UPN);
     }
 
-    private async Task<StatusResponse> StatusThroughTheRelay(Func<DRATAVELWebServer, object> credential)
+    [Fact]
+    public async Task ContentPutThroughTheRelayIsReadBack()
+    {
+        var content = await ThroughTheRelay(server => Alice(server, server.SetSupervisorNames), async client =>
+        {
+            var key = await client.Put(new MemoryStream("hello".ToUTF8()));
+            return await new StreamReader(await client.Get(key)).ReadToEndAsync();
+        });
+
+        Assert.Equal("hello", content);
+    }
+
+    private static object Alice(DRATAVELWebServer server, Action<string> named)
+    {
+        using var rsa = RSA.Create(2048);
+        var user = new CertificateRequest("CN=alice", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var alice = server.Protection.OpenCredential(user);
+        named(alice.UserName);
+        return alice;
+    }
+
+    private async Task<T> ThroughTheRelay<T>(Func<DRATAVELWebServer, object> credential, Func<CubeNetClient, Task<T>> job)
     {
         Directory.CreateDirectory(Path.Combine(_directory, "cache"));
         ObjectFactorySetup.LoadAssemblies();
@@ -95,6 +114,6 @@ public class RelayStatusTests : IDisposable
         var client = (CubeNetClient)DRATAVELFactory.GetClient($"crrp:localhost?r={ep}", credential?.Invoke(server));
         client.CertificateValidator = c => c.Thumbprint == certificate.Thumbprint;
 
-        return await client.Status(new StatusRequest()).WaitAsync(TimeSpan.FromSeconds(30));
+        return await job(client).WaitAsync(TimeSpan.FromSeconds(30));
     }
 }
