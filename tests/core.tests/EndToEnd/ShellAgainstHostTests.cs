@@ -92,12 +92,18 @@ public class ShellAgainstHostTests : IDisposable
         return result.Content;
     }
 
-    [Fact]
-    public async Task TheShellConnectsPublishesAndFindsThePublication()
+    /// <summary>A user made and logged in by the shell, named supervisor of the server.</summary>
+    private async Task LogInAsSupervisor()
     {
         await Run("user-create alice pw1");
         await Run("user-login alice pw1");
         _server.SetSupervisorNames(_shell.Security.UserName);
+    }
+
+    [Fact]
+    public async Task TheShellConnectsPublishesAndFindsThePublication()
+    {
+        await LogInAsSupervisor();
 
         // connected, with the repository's certificate, against which its manifest is checked
         var connect = RepositoryConnectInstruction.Parse(new[] { "-d", $"https://localhost:{_port}/" });
@@ -118,9 +124,7 @@ public class ShellAgainstHostTests : IDisposable
     [Fact]
     public async Task TheExportedUserIsImportedThroughTheHostAndLogsIn()
     {
-        await Run("user-create alice pw1");
-        await Run("user-login alice pw1");
-        _server.SetSupervisorNames(_shell.Security.UserName);
+        await LogInAsSupervisor();
         await Run($"repository-connect https://localhost:{_port}/");
         var code = System.Text.RegularExpressions.Regex.Match(await Run("user-export"), "transfer code '(\\d+)'").Groups[1].Value;
 
@@ -137,9 +141,7 @@ public class ShellAgainstHostTests : IDisposable
     [Fact]
     public async Task ABoundCollectionIsPurgedAndALockTakenThroughTheShellsDAVServerIsListed()
     {
-        await Run("user-create alice pw1");
-        await Run("user-login alice pw1");
-        _server.SetSupervisorNames(_shell.Security.UserName);
+        await LogInAsSupervisor();
         await Run($"repository-connect https://localhost:{_port}/");
         await Run($"mount quasadex:collection:e2e-1 -c -r https://localhost:{_port}/ -f /col");
         await Run("write /col/a.txt hello");
