@@ -1,6 +1,7 @@
 using DRATAVEL;
 using DRATAVEL.Configuration;
 using DRATAVEL.Shell;
+using Platform.Services;
 using Xunit;
 
 namespace core.tests.DRATAVEL;
@@ -39,6 +40,22 @@ public class HostProgramTests
         Assert.Contains("E4834-04", Assert.Throws<ArgumentException>(() => host.ActionNames).Message);
 
         Assert.Contains("'HttpPort'", Assert.Throws<ArgumentException>(() => new Host("-p", "HttpPort=4713")).Message);
+    }
+
+    [Fact]
+    public void InstallRegistersTheServiceAndUninstallRemovesIt()
+    {
+        var name = "test-" + Guid.NewGuid().ToString("N");
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var installer = ServiceInstallerFactory.GetServiceInstaller();
+
+        using (var host = new DRATAVELHostProgram())
+            host.Run(new[] { "install", "-d", directory, "-p", "ServiceName=" + name });
+        Assert.True(installer.QueryStatus(name).IsInstalled);
+
+        using (var host = new DRATAVELHostProgram())
+            host.Run(new[] { "uninstall", "-d", directory, "-p", "ServiceName=" + name });
+        Assert.False(installer.QueryStatus(name).IsInstalled);
     }
 
     [Fact]
