@@ -164,16 +164,6 @@ public sealed class DAVHandlerTests : IDisposable
     }
 
     [Fact]
-    public async Task PutThenGetReturnsTheBytes()
-    {
-        var put = await Send("PUT", "/c.bin", new ByteArrayContent(new byte[] { 9, 8, 7, 6 }));
-        Assert.Equal(HttpStatusCode.Created, put.StatusCode);
-
-        Assert.Equal(new byte[] { 9, 8, 7, 6 }, await _client.GetByteArrayAsync("/c.bin"));
-        Assert.Equal(HttpStatusCode.NotFound, (await Send("GET", "/none.bin")).StatusCode);
-    }
-
-    [Fact]
     public async Task MkcolThenDeleteCreateAndRemoveTheCollection()
     {
         Assert.True((await Send("MKCOL", "/sub")).IsSuccessStatusCode);

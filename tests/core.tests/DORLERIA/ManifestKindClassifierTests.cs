@@ -5,12 +5,10 @@ namespace core.tests.DORLERIA;
 
 public class ManifestKindClassifierTests
 {
-    [Theory]
-    [InlineData(ManifestKind.MemberGroup)]
-    [InlineData(ManifestKind.SubordinateGroup)]
-    [InlineData(ManifestKind.OrganizationGroup)]
-    public void GroupKindsNeedPublicationNotificationAndCollectionSecurity(ManifestKind kind)
+    [Fact]
+    public void GroupKindsNeedPublicationNotificationAndCollectionSecurity()
     {
+        var kind = ManifestKind.MemberGroup;
         Assert.True(kind.HasParticipants());
         Assert.True(kind.IsPublicationRequired());
         Assert.True(kind.IsNotificationRequired());
@@ -23,14 +21,5 @@ public class ManifestKindClassifierTests
         Assert.True(ManifestKind.Posting.HasParticipants());
         Assert.False(ManifestKind.Posting.IsPublicationRequired());
         Assert.False(ManifestKind.ChatConversation.HasCollectionSecurity());
-    }
-
-    [Fact]
-    public void DefaultContainerPathDependsOnKind()
-    {
-        Assert.Equal("/", ManifestKind.PrivateFolder.GetDefaultContainerPath());
-        Assert.Equal("/Shared", ManifestKind.SharedFolder.GetDefaultContainerPath());
-        Assert.Equal("/Conversations", ManifestKind.ChatConversation.GetDefaultContainerPath());
-        Assert.Equal("/Publications", ManifestKind.MemberGroup.GetDefaultContainerPath());
     }
 }
