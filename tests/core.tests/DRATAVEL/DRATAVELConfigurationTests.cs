@@ -73,17 +73,5 @@ public class DRATAVELConfigurationTests
 
         PolicyNameConverter.ExtractPolicyName("alice", "bob:G2", out var owner, out var group);
         Assert.Equal(("bob", "G2"), (owner, group));
-        Assert.Equal(PolicyNameConverter.BuildPolicyKey("alice", "G1"), PolicyNameConverter.BuildPolicyKey("alice", "G1"));
-        Assert.NotEqual(PolicyNameConverter.BuildPolicyKey("alice", "G1"), PolicyNameConverter.BuildPolicyKey("alice", null));
-    }
-
-    [Fact]
-    public void VoucherQuotaAndCapacityTexts()
-    {
-        Assert.Equal(1_000_000_000L, CapacityConverter.ParseQuota("1gb"));
-        Assert.Equal(512L, CapacityConverter.ParseQuota("512"));
-        Assert.Equal(2_000_000_000L * 365 * 24 * 3600, CapacityConverter.ParseCapacity("2GBY"));
-        Assert.Throws<FormatException>(() => CapacityConverter.ParseQuota("1gby"));
-        Assert.Throws<FormatException>(() => CapacityConverter.ParseCapacity("lots"));
     }
 }

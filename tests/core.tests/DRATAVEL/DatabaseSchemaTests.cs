@@ -105,7 +105,7 @@ public class DatabaseSchemaTests : IDisposable
         Assert.Equal(token, supervisor.AuthValidate(verifier).AccessToken);
         Assert.Throws<ApplicationException>(() => supervisor.AuthValidate(verifier));
         var ticket = supervisor.AuthCheck(token);
-        Assert.Equal(parameters.UserName, ticket.UserName);
+        Assert.Equal("alice/" + parameters.KeyIdentifier, ticket.UserName);
         Assert.Equal(parameters.KeyIdentifier, ticket.KeyIdentifier);
 
         var user = new DRATAVELDatabaseAccessor(connections, ticket);

@@ -7,7 +7,7 @@ namespace core.tests.Serialization;
 
 public class MimeParserTests
 {
-    private const string Message = "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\npreamble\r\n"
+    private const string Message = "MIME-Version: 1.0\r\nContent-Type: Multipart/Mixed; boundary=\"b1\"\r\n\r\npreamble\r\n"
         + "--b1\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: base64\r\n\r\naGVsbG8gYmFz\r\nZTY0IHdvcmxk\r\n"
         + "--b1\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\ncaf=C3=A9 =3D soft=\r\nbreak\r\n"
         + "--b1--\r\n";
