@@ -94,7 +94,7 @@ namespace Common
             var e = new ProcessRunnerDataEvent(data);
             OnOutput?.Invoke(this, e);
             if (!e.Handled && ShowOutput)
-                Log.Information("> {0}", data);
+                Log.Information("M5310-03: > {0}", data);
         }
     }
 }

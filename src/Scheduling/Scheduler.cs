@@ -40,7 +40,7 @@ namespace Scheduling
             }
             catch (Exception e)
             {
-                Log.CreateWarning().WithHeader("scheduler: work item [" + work.Method.Name + "] failed:").WithExceptionData(e).Submit();
+                Log.CreateWarning().WithHeader("W5311-01: scheduler: work item [" + work.Method.Name + "] failed:").WithExceptionData(e).Submit();
             }
         }
     }

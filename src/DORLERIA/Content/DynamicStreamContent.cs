@@ -90,7 +90,7 @@ namespace DORLERIA.Content
                 base.OnAfterEventProcess(e);
 
                 if (_parent.ShowEvents)
-                    Log.CreateDebug().WithHeader("[{0,-30}] ----- [{1}]", _parent, e).Submit();
+                    Log.CreateDebug().WithHeader("[{0,-30}] M4835-12: ----- [{1}]", _parent, e).Submit();
             }
         }
 

@@ -28,7 +28,7 @@ namespace Security.Catalogs
             {
                 _records[record.KeyID] = record;
             }
-            Trace(ShowVerbose, "update record", record.KeyID.ToHex());
+            Trace(ShowVerbose, "M3506-15: update record", record.KeyID.ToHex());
         }
 
         public override void Delete(byte[] keyid)

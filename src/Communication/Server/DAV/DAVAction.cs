@@ -123,11 +123,11 @@ namespace Communication.Server.DAV
         {
             if (error == null)
             {
-                Trace(ShowSummary, method + " " + Path.ToRootedPath().Quote() + " " + Response.StatusCode, data);
+                Trace(ShowSummary, "M4330-24: " + method + " " + Path.ToRootedPath().Quote() + " " + Response.StatusCode, data);
             }
             else
             {
-                Warning(ShowWarnings, method + " " + Path.ToRootedPath().Quote() + " failed [" + error.GetType().Name + "]: " + error.Message, data);
+                Warning(ShowWarnings, "W4330-25: " + method + " " + Path.ToRootedPath().Quote() + " failed [" + error.GetType().Name + "]: " + error.Message, data);
             }
         }
     }

@@ -25,7 +25,7 @@ namespace Security.Catalogs.Implementation.Compact
             protected override void OnAfterStateChange(CatalogState sold, CatalogState snew)
             {
                 base.OnAfterStateChange(sold, snew);
-                _parent.Trace(_parent.ShowVerbose, $"state [{sold}] ====> [{snew}]");
+                _parent.Trace(_parent.ShowVerbose, $"M3506-16: state [{sold}] ====> [{snew}]");
                 _parent.OnStateChanged(sold, snew);
             }
         }
