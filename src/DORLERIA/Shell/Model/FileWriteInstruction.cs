@@ -53,7 +53,7 @@ namespace DORLERIA.Shell.Model
 		public override void Execute(IInstructionContext ic)
 		{
 			using var stream =
-				ic.GetProjector().OpenFile(FileName.PathString, Mode, FileAccess.ReadWrite);
+				ic.GetProjector().OpenFile(FileName.PathString, Mode, FileAccess.Write);
 			stream.Write(Content.ToUTF8().AsSpan());
 		}
 	}
