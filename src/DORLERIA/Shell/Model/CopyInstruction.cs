@@ -154,7 +154,10 @@ namespace DORLERIA.Shell.Model
 		private Template GetDestinationDisposition(
 			IFileSystemProjector dfs, PathSpecModel destination)
 		{
-			var template = dfs.IO.GetStats(destination.Segments)?.Kind ?? Template.invalid;
+			// A local projector is rooted at the destination folder, so local paths are looked up
+			// relative to it.
+			var segments = destination.IsLocal ? destination.Segments.Skip(Destination.Segments.Length) : destination.Segments;
+			var template = dfs.IO.GetStats(segments)?.Kind ?? Template.invalid;
 			// The root counts as a directory, so files copied to the root keep their own names.
 			template = template == Template.root ? Template.directory : template;
 			return template;
