@@ -152,16 +152,16 @@ namespace DORLERIA.Web.DAV
         CreateChangeSet().
         WithElement(ch);
 
-      // A move is a copy plus a delete of the source in the same change set, so both are written
-      // together by one Write call.
+      cs =  davs.Projector.IO.Write(cs);
+
+      // A move is a copy plus a delete of the source, written after the copy: a writer may apply
+      // the deletes of a change set before it copies the content.
       if (move)
       {
         Change
           ch2 = ChangeSetFactory.Change(src, Template.delete);
-        cs = cs.WithElement(ch2);
+        davs.Projector.IO.Write(ChangeSetFactory.CreateChangeSet().WithElement(ch2));
       }
-
-      cs =  davs.Projector.IO.Write(cs);
 
       Trace(ShowIO,
         "W4329-11: DAV action " + (move ? "MOVE" : "COPY") + " change-set applied:",
