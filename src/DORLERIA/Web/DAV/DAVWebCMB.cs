@@ -184,7 +184,7 @@ namespace DORLERIA.Web.DAV
         throw (new DAVException(403, "E4328-07: collection or file exists."));
       }
 
-      return(GetSingle(davo.Path));
+      return(GetSingle(davo.Path.Skip(CollectionPath.Length)));
     }
 
     public IDAVObject CreateFile(IDAVObject info)
@@ -216,7 +216,7 @@ namespace DORLERIA.Web.DAV
         throw (new DAVException(403, "E4328-07: collection or file exists."));
       }
 
-      return(GetSingle(davo.Path));
+      return(GetSingle(davo.Path.Skip(CollectionPath.Length)));
     }
 
     public void Delete(IDAVObject info)
