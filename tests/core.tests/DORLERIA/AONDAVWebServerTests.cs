@@ -89,6 +89,17 @@ public sealed class AONDAVWebServerTests : IDisposable
     }
 
     [Fact]
+    public async Task MoveLeavesTheContentAtTheDestinationOnly()
+    {
+        var move = new HttpRequestMessage(new HttpMethod("MOVE"), "/t/a.txt");
+        move.Headers.Add("Destination", _server.Location.TrimEnd('/') + "/t/sub/m.txt");
+        Assert.Equal(HttpStatusCode.Created, (await _client.SendAsync(move)).StatusCode);
+
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(_folder, "sub", "m.txt")));
+        Assert.False(File.Exists(Path.Combine(_folder, "a.txt")));
+    }
+
+    [Fact]
     public async Task MissingFileAnswersTheErrorPage()
     {
         var response = await _client.GetAsync("/t/none.txt");

@@ -64,6 +64,17 @@ public sealed class DORLERIAShellProgramTests : IDisposable
     }
 
     [Fact]
+    public void CopyToALocalFolderKeepsTheFileName()
+    {
+        var local = Directory.CreateDirectory(Path.Combine(_folder, "out")).FullName;
+        var (rc, _) = Run("write /t/c.txt gamma", $"copy /t/c.txt -ld {local}");
+
+        Assert.Equal(0, rc);
+        Assert.Equal(new[] { Path.Combine(local, "c.txt") }, Directory.GetFileSystemEntries(local));
+        Assert.Equal("gamma\r\n", File.ReadAllText(Path.Combine(local, "c.txt")));
+    }
+
+    [Fact]
     public void ConfigurationIsReadFromTheConfigFileAndDerivedDirectoriesFollowIt()
     {
         var (rc, _) = Run();
