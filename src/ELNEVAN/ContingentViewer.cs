@@ -289,6 +289,7 @@ namespace ELNEVAN
                         {
                             case NodeStatus ns:
                                 result.NumberOfKeys = ns.NumberOfKeys;
+                                result.IsConsensusNode = ns.IsConsensusNode;
                                 result.NumberOfNodes = ns.NumberOfNodes;
                                 result.KeyIdentifier = ns.KeyIdentifier;
                                 break;

@@ -660,7 +660,7 @@ namespace DRATAVEL.Network
 
                             rs.Owner = fcc.DispatcherR.Security?.UserName;
 
-                            if (fcc.Dispatcher.RepositoryName == "localhost")
+                            if (fcc.DispatcherR.RepositoryName == "localhost")
                             {
                                 rs.Location = "cube:localhost:" + fcc.Dispatcher.Server.Port.ToString();
                             }
@@ -847,7 +847,7 @@ namespace DRATAVEL.Network
 
                 // now break the security cache for the users referenced in this registration
 
-                ((ICubeRepositoryDispatcher)fcc.Dispatcher).InvalidateAccess(parser.Records.Select(r => r.UserName).Distinct().ToArray());
+                fcc.DispatcherR.InvalidateAccess(parser.Records.Select(r => r.UserName).Distinct().ToArray());
             }
             catch (Exception x)
             {

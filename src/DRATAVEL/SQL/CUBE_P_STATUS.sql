@@ -5,8 +5,8 @@ CREATE PROCEDURE CUBE_P_STATUS
 	@SessionIdentifier VARCHAR(64) = NULL
 AS
 BEGIN
-	-- The storage status (always one), the repository and its owner certificate when set, and
-	-- the caller's session with its access and quota.
+	-- The storage status (always one), the repository and its owner certificate when set, the
+	-- nodes, and the caller's session with its access and quota.
 	DECLARE @StorageKey VARBINARY(32), @StorageName VARCHAR(256), @SchemaVersion VARCHAR(32), @Location VARCHAR(512),
 		@OwnerCertificateID INT, @ModifiedTime DATETIME, @LastModified DATETIME, @ReplicationSequence INT,
 		@UserID INT, @SessionUserName VARCHAR(256), @GeneralAccess INT, @ActiveQuota BIGINT
@@ -26,6 +26,8 @@ BEGIN
 		SELECT 111 AS RecordType, 'RepositoryOwner' AS Purpose, c.Content AS Certificate
 			FROM CUBE_CERTIFICATE ce JOIN CUBE_CONTENT c ON c.ContentID = ce.ContentID
 			WHERE ce.CertificateID = @OwnerCertificateID
+	-- The nodes opened in this store; a consensus node answers with its own (by LNA).
+	SELECT 105 AS RecordType, NetworkName, KeyIdentifier, LNA FROM CUBE_NODE
 	SELECT @UserID = s.UserID, @SessionUserName = u.UserName
 		FROM CUBE_SESSION s JOIN CUBE_USER u ON u.UserID = s.UserID
 		WHERE s.SessionIdentifier = @SessionIdentifier

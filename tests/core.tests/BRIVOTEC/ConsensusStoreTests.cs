@@ -13,6 +13,7 @@ using BRIVOTEC.Security;
 using Common.Data;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
+using ELNEVAN;
 using global::SQL2DB.BlockDevices;
 using global::SQL2DB.Client;
 using Xunit;
@@ -81,7 +82,7 @@ public class ConsensusStoreTests : IDisposable
         Assert.Contains($"127.0.0.1:{port}", string.Join(" ", adapter.GetAdapterBindings(BindScope.Local).SelectMany(b => b.PhysicalEndpoints)));
     }
     [Fact]
-    public async Task ThreeNodesOfBrivotecXmlFilesReachReady()
+    public async Task ThreeNodesOfBrivotecXmlFilesReachReadyAndTheViewerListsTheirStatus()
     {
         await using var net = new LoopbackAdapters();
         var dir = Path.Combine(Path.GetTempPath(), "brivotec-" + Guid.NewGuid().ToString("N"));
@@ -94,6 +95,7 @@ public class ConsensusStoreTests : IDisposable
         DbProviderDetector.DetectDrivers();
         var adapters = ports.Select(_ => net.Create("N")).ToArray();
         foreach (var a in adapters) foreach (var b in adapters) a.ACL.AddEntry(CredentialSelectorFactory.CreateSelector(b.LocalAddress.PublicKey), "read", "write");
+        foreach (var a in adapters) a.ACL.AddEntry(CredentialSelectorFactory.CreatePublicSelector(), "read");
         var names = new List<string>();
         for (var i = 0; i < 3; i++)
         {
@@ -106,6 +108,8 @@ public class ConsensusStoreTests : IDisposable
         NetworkConsensusNode[] nodes = null;
         for (var i = 0; i < 200 && !(nodes?.Count(n => n.IsReady) == 3); i++, await Task.Delay(300))
             nodes = ComponentRegistry.Instance.GetComponents().OfType<NetworkConsensusNode>().Where(n => names.Contains(n.NetworkName)).ToArray();
+        // the viewer's node-listing over the ring: each node's status, as a consensus node of three
+        var viewed = (await ELNEVANContingentManager.Instance.GetViewer(contingent).GetContingentNodes()).Nodes;
         foreach (var node in nodes) node.Database.Manifest(new[] { AccessPrivilege.Read, AccessPrivilege.Write }.Select(p => new AccessControlRecord { UserName = "anonymous", Privilege = p }).ToArray());
         var key = ConsensusKeyFactory.FromText("attach " + Guid.NewGuid());
         var content = Encoding.UTF8.GetBytes("attached content");
@@ -121,6 +125,7 @@ public class ConsensusStoreTests : IDisposable
             read = other?.ReadAttachments(other.DSM.Acquire(key), new QueryParameters { Direction = QueryDirection.Forward });
         foreach (var node in nodes) { node.Stop(); ComponentRegistry.Instance.UnRegister(node); }
         Assert.Equal(3, nodes.Count(n => n.IsReady));
+        Assert.Equal(names.Order().Select(n => (n, true, 3)), viewed.Select(n => (n.NetworkName, n.IsConsensusNode, n.NumberOfNodes)).Order());
         Assert.NotNull(other);
         Assert.Equal("attached content", Encoding.UTF8.GetString(read.Single().Content));
     }
