@@ -135,9 +135,8 @@ namespace BRIVOTEC.Consensus.Statistics
                         writer.WriteEndElement();
                     }
 
-                    // Slot range across all nodes; if only one slot exists it is zero and cratio
-                    // becomes infinite.
-                    var slots = last - radians;
+                    // Slot range across all nodes; a single slot counts as one bucket wide.
+                    var slots = Math.Max(last - radians, 1d / interval);
                     var data = interval * slots;
                     var chart = outter - inner; // full radians
                     // Maps an affinity slot to a distance along the petal, from 0 at the first
