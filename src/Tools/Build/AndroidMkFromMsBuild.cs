@@ -32,7 +32,7 @@ namespace Tools.Build
         var provided = element.GetAttribute("Include");
         // Only the folder of each header is kept; the HashSet drops duplicates, and headers in the
         // project root are skipped.
-        provided = System.IO.Path.GetDirectoryName(provided);
+        provided = System.IO.Path.GetDirectoryName(NormalizePath(provided));
 
         if (!string.IsNullOrEmpty(provided))
         {
