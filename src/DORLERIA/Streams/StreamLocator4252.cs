@@ -44,9 +44,9 @@ namespace DORLERIA.Streams
 
         /// <summary>
         /// True when every segment lies in a repository, so nothing of the content is held in
-        /// this process only.
+        /// this process only; an empty map only once written, when it carries its content key.
         /// </summary>
-        public bool IsPersistent => Segments.Segments.All(s => s is RepositorySegment || (s is LocatorSegment l && l.Locator.IsPersistent));
+        public bool IsPersistent => (0 < Segments.SegmentCount || ContentKey != null) && Segments.Segments.All(s => s is RepositorySegment || (s is LocatorSegment l && l.Locator.IsPersistent));
 
         public IEnumerable<IRepositoryLocator> Repositories
         {

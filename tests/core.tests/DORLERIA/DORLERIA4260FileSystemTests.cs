@@ -186,4 +186,16 @@ public class DORLERIA4260FileSystemTests : IDisposable
         var key = DORLERIADatabaseComputations.ComputeChangeSetKey(CollectionURI, "ann", pulled.ChangeTime.Value, pulled.ID);
         Assert.Equal("ann", DORLERIAReplicationDA.GetChangeSetStatus(db, CollectionURI, key).Author);
     }
+
+    /// <summary>
+    /// A stream created and closed with nothing written is a file of no content.
+    /// </summary>
+    [Fact]
+    public void EmptyFileIsWrittenAndReadBack()
+    {
+        using var fs = Mount();
+        Write(fs, "empty.txt", "");
+
+        Assert.Equal("", Read(fs, "empty.txt"));
+    }
 }
