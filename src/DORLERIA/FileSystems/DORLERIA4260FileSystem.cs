@@ -368,7 +368,13 @@ namespace DORLERIA.FileSystems
 
             try
             {
-                if (GetReplicator(e.Repository, false) is DORLERIACollectionReplicator dorleria)
+                if (e.Repository == null)
+                {
+                    // A pull without a repository pulls from every replicator at once, as a push
+                    // does.
+                    await Task.WhenAll(GetReplicators().OfType<DORLERIACollectionReplicator>().Select((DORLERIACollectionReplicator r) => { return r.PullAsync(); }));
+                }
+                else if (GetReplicator(e.Repository, false) is DORLERIACollectionReplicator dorleria)
                 {
                     await dorleria.PullAsync();
                 }
@@ -903,8 +909,7 @@ namespace DORLERIA.FileSystems
 
         public Task PullAsync(IRepositoryLocator repository)
         {
-            var e = QueueEvent(new ReplicationPullEvent(repository));
-            return Task.Factory.FromAsync(e, (IAsyncResult ar) => { });
+            return QueueEventAsync(new ReplicationPullEvent(repository));
         }
 
 

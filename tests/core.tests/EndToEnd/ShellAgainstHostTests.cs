@@ -167,4 +167,23 @@ public class ShellAgainstHostTests : IDisposable
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("D4609-32: col/a.txt", await Run("locks"));
     }
+
+    [Fact]
+    public async Task ACollectionMountedInAnotherHomeIsPulledWithPlainPull()
+    {
+        await LogInAsSupervisor();
+        await Run($"mount quasadex:collection:e2e-2 -c -r https://localhost:{_port}/ -f /col");
+        await Run("write /col/a.txt hello");
+        await Run("push /col");
+        await Run("unmount /col");
+
+        // another home: its own containers, the collection mounted bare and bound, nothing pulled yet
+        DORLERIAConfiguration.ContainerLocation = Directory.CreateDirectory(Path.Combine(_directory, "home2")).FullName;
+        await Run("mount quasadex:collection:e2e-2 -b -f /col");
+        await Run($"replication-bind /col -r https://localhost:{_port}/");
+        Assert.DoesNotContain("a.txt", await Run("ls /col"));
+
+        await Run("pull /col");
+        Assert.Contains("a.txt", await Run("ls /col"));
+    }
 }
