@@ -292,6 +292,8 @@ namespace DORLERIA.FileSystems
                 if (e.Parameters.UnBind)
                 {
                     e.Status = await replicator.UnBindAsync();
+                    // An unbound replicator is dropped, so a later bind sets up a new one.
+                    lock (_replications) _replications.Remove(repository);
                 }
                 else if (e.Parameters.RefreshBinding)
                 {

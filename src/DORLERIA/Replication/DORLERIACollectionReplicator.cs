@@ -914,13 +914,23 @@ namespace DORLERIA.Replication
 			QueueEvent(new CompleteEvent(error));
 		}
 
-		void UnBindWork(UnBindEvent trigger, bool isaction)
+		/// <summary>
+		/// Undoes what SetupWork installed: the notification listener and the replication record,
+		/// which is kept disabled, so the status lists the repository no more.
+		/// </summary>
+		async void UnBindWork(UnBindEvent trigger, bool isaction)
 		{
 			Exception error = null;
 
 			try
 			{
-				throw new NotImplementedException("R5175-20: TODO: @UnBindWork");
+				Trace(Verbose, $"M4370-05: DORLERIA replication UNBIND collection {CollectionKey.To20String()} --> {Repository.Location} ...");
+
+				if (!DORLERIAConfiguration.DisableNotificationsGlobally)
+					(await Repository.GetProperty<INotificationService>(Security)).UnRegisterListener(CollectionKey, OnRepositoryNotification);
+
+				using (var db = new DbCommandContext(IO.GetConnection(), true))
+					DORLERIAReplicationDA.SetupReplication(db, CollectionURI, Repository.Location, isdisabled: true);
 			}
 			catch (Exception ex)
 			{

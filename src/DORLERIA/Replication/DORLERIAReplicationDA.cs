@@ -157,7 +157,7 @@ namespace DORLERIA.Replication
 				db.AddParameter( "CollectionManifest" , collectionmanifest );
 				// The manifest key is the SHA-256 of the manifest bytes and is sent alongside the
 				// manifest so the procedure can identify it by hash.
-				db.AddParameter( "ManifestKey" , collectionmanifest.ToSHA256() );
+				db.AddParameter( "ManifestKey" , collectionmanifest?.ToSHA256() );
 				db.AddParameter( "IsDisabled" , isdisabled );
 
 				db.Command.ExecuteNonQuery();
