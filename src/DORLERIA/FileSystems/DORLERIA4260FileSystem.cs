@@ -292,6 +292,8 @@ namespace DORLERIA.FileSystems
                 if (e.Parameters.UnBind)
                 {
                     e.Status = await replicator.UnBindAsync();
+                    // An unbound replicator is dropped, so a later bind sets up a new one.
+                    lock (_replications) _replications.Remove(repository);
                 }
                 else if (e.Parameters.RefreshBinding)
                 {
@@ -368,7 +370,13 @@ namespace DORLERIA.FileSystems
 
             try
             {
-                if (GetReplicator(e.Repository, false) is DORLERIACollectionReplicator dorleria)
+                if (e.Repository == null)
+                {
+                    // A pull without a repository pulls from every replicator at once, as a push
+                    // does.
+                    await Task.WhenAll(GetReplicators().OfType<DORLERIACollectionReplicator>().Select((DORLERIACollectionReplicator r) => { return r.PullAsync(); }));
+                }
+                else if (GetReplicator(e.Repository, false) is DORLERIACollectionReplicator dorleria)
                 {
                     await dorleria.PullAsync();
                 }
@@ -903,8 +911,7 @@ namespace DORLERIA.FileSystems
 
         public Task PullAsync(IRepositoryLocator repository)
         {
-            var e = QueueEvent(new ReplicationPullEvent(repository));
-            return Task.Factory.FromAsync(e, (IAsyncResult ar) => { });
+            return QueueEventAsync(new ReplicationPullEvent(repository));
         }
 
 
