@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 using Common.Data;
 using global::DORLERIA.Configuration;
+using global::DORLERIA.Repositories;
 using global::DORLERIA.Shell;
 using global::DORLERIA.Shell.Data;
 using global::DORLERIA.Shell.Model;
@@ -32,7 +33,7 @@ public class ShellAgainstHostTests : IDisposable
 
     public ShellAgainstHostTests()
     {
-        foreach (var d in new[] { "host/cache", "shell/docs" })
+        foreach (var d in new[] { "host/cache", "shell/docs", "shell/LocalCacheDirectory" })
             Directory.CreateDirectory(Path.Combine(_directory, d));
         DORLERIAConfiguration.Reset();
         DORLERIAWorkspaceManager.Clear();
@@ -69,10 +70,11 @@ public class ShellAgainstHostTests : IDisposable
             $"<Trust xmlns=\"quasadex:trust-5258\"><CertificateHash>{certificate.GetCertHashString()}</CertificateHash></Trust>");
         File.WriteAllText(Path.Combine(_directory, "shell", "docs", "a.txt"), "hello world");
         File.WriteAllText(Path.Combine(_directory, "shell", "aonsh.config"), "<configuration><appSettings>"
-            + string.Concat(new[] { "SecurityDirectory", "SettingsDirectory", "ContainerLocation" }.Select(k =>
+            + string.Concat(new[] { "SecurityDirectory", "SettingsDirectory", "ContainerLocation", "LocalCacheDirectory" }.Select(k =>
                 $"<add key=\"{k}\" value=\"{Path.Combine(_directory, "shell", k)}\"/>"))
             + "</appSettings></configuration>");
         _shell = new DORLERIAShellProgram { WorkingDirectory = Path.Combine(_directory, "shell") };
+        RepositoryManager.Instance.Clear();
     }
 
     public void Dispose()
@@ -80,6 +82,8 @@ public class ShellAgainstHostTests : IDisposable
         _shell.Dispose();
         DORLERIAConfiguration.Reset();
         _server.Dispose();
+        RepositoryManager.DefaultLocalCacheDirectory = null;
+        RepositoryManager.Instance.Clear();
         ConnectionPool.Instance.Clear();
         BlockDeviceManager.Cleanup();
         Directory.Delete(_directory, true);
@@ -119,6 +123,25 @@ public class ShellAgainstHostTests : IDisposable
         // republished after a change: the manifest read from the folder keeps its identifier's anchor
         await Run("write /docs/a.txt hello again");
         await Run("publish /docs");
+    }
+
+    [Fact]
+    public async Task AUserFindsTheUserManifestAnotherUserPublished()
+    {
+        await LogInAsSupervisor();
+        var alice = _shell.Security.UserName;
+        await Run($"repository-connect https://localhost:{_port}/");
+        await Run("publish -t UserManifest -d AliceWonder");
+
+        // bob, with a local cache that holds none of alice's streams: they are read from the host,
+        // as bob
+        var cache = Path.Combine(_directory, "shell", "LocalCacheDirectory");
+        Directory.Delete(cache, true);
+        Directory.CreateDirectory(cache);
+        await Run("user-create bob pw2");
+        await Run("user-login bob pw2");
+        _server.SetSupervisorNames(alice + "," + _shell.Security.UserName);
+        Assert.Matches($"D4953-12: {alice} *\\|AliceWonder", await Run($"contact-lookup {alice}"));
     }
 
     [Fact]

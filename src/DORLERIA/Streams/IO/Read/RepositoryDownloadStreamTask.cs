@@ -14,6 +14,7 @@ using Security.Streams;
 using Newtonsoft.Json.Linq;
 using DORLERIA.Streams.Caching;
 using DORLERIA.Extensions;
+using DORLERIA.Shell;
 
 namespace DORLERIA.Streams.IO.Read
 {
@@ -49,7 +50,10 @@ namespace DORLERIA.Streams.IO.Read
             try
             {
                 /// Need to make sure that this is the right service.
-                Repository.GetRepositoryService<IStreamRepositoryAsync>(out IStreamRepositoryAsync repo, null);
+                // The stream is read as the shell's user, the default security of its primary
+                // workspace, as the workspace's own repository calls read.
+                DORLERIAWorkspaceManager.TryLookup("$primary", out IWorkspace workspace);
+                Repository.GetRepositoryService<IStreamRepositoryAsync>(out IStreamRepositoryAsync repo, (workspace as ICollectionManager)?.DefaultSecurity);
                 // The stream that comes back is disposed right away, so this task only signals
                 // whether the fetch worked.
                 content = await repo.Get(StreamKey);

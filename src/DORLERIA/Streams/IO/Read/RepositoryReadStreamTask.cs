@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 
 using DORLERIA.Diagnostics;
 using DORLERIA.Exceptions;
+using DORLERIA.Extensions;
 
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Segments;
@@ -130,8 +131,12 @@ namespace DORLERIA.Streams.IO.Read
             Check(CIO != null);
 
             // Locations are tried one at a time; each failure moves on to the next until the list
-            // runs out.
+            // runs out. The local repository "." is passed over: Begin has read the local cache.
             IRepositoryLocator repo = DownloadLocations.GetNext();
+            while (repo.IsLocalRepository())
+            {
+                repo = DownloadLocations.GetNext();
+            }
             if (repo != null)
             {
                 RepositoryDownloadStreamTask rdst =
