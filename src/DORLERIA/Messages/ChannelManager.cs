@@ -57,11 +57,12 @@ namespace DORLERIA.Messages {
 			var cr = await resolver.Lookup(username);
 			if (cr.Security is ISecurityContext security) {
 				// An ordered set keeps the security context's repositories first and removes
-				// duplicates from the manifest list.
+				// duplicates from the manifest entry's content repositories, which join those of
+				// its source (where it was found, or the collection holding it) and its manifest's.
 				OrderedSet<String> repositories = new OrderedSet<String>();
 				repositories.AddRange(security.GetRepositoryURIs());
-				if (cr.GetManifestEntry()?.Manifest is IPublicationManifest mf) 
-					repositories.AddRange(mf.Repositories);
+				if (cr.GetManifestEntry() is IManifestEntry mentry) 
+					repositories.AddRange(mentry.GetContentRepositories().GetRepositories().Locations);
 				var result = new ChannelParameters {
 					AnchorKind = "notification",
 					Security = cr.Security,

@@ -438,7 +438,8 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
   }
 
   IRepositoryBindingSource? IManifestSource.GetContentRepositories(IEnumerable<string> path) {
-    return null;
+    // The repositories the collection holding the path is bound to.
+    return OpenCollection(path, true)?.Replication?.RepositoryBindings;
   }
 
 ////////////////////
