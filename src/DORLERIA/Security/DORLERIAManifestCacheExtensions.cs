@@ -5,6 +5,7 @@ using DORLERIA.Streams;
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
 using DORLERIA.Manifest;
+using DORLERIA.Repositories;
 
 namespace DORLERIA.Security
 {
@@ -17,7 +18,7 @@ namespace DORLERIA.Security
 		{
 			byte[] result = null;
 
-			var source = mentry.ChangeSet.BindingSource as IRepositoryBindingSource;
+			var source = mentry.ChangeSet.GetBindingSource();
 
 			var change = mentry.Self.ExtractChange(filename);
 
