@@ -233,7 +233,7 @@ VDB_API int VdbRead(void *u, uint8_t *buffer, int buflen, int *outlen)
  * A file is "<directory>/<name>": the directory is what CatalogMount got (the container key
  * "cs:..." or a plain directory). Offsets are byte offsets. Each file starts with a 16-byte
  * header ("VDB1", payload length) followed by the payload. A file stays open while its catalog is
- * mounted; without callbacks plain files are used.
+ * mounted; a container's files go through the callbacks, a plain directory's are plain files.
  */
 
 typedef struct BDFILE
@@ -246,10 +246,15 @@ typedef struct BDFILE
 static BDFILE *bdfiles;
 static int nbdfiles;
 
+static int bd_cb(const char *path)
+{
+	return bd_setup && !strncmp(path, "cs:", 3);
+}
+
 static int bd_reopen(BDFILE *b, int create)
 {
 	int64_t size = 0;
-	if (bd_setup)
+	if (bd_cb(b->path))
 		return bd_setup(BD_OPEN, b->path, 0, &b->handle, &size) ? E_DEVICE_NOT_FOUND : 0;
 	b->f = fopen(b->path, "r+b");
 	if (!b->f && create)
@@ -283,7 +288,7 @@ static BDFILE *bd_file(const char *dir, const char *name, int create, int *rc)
 static int bd_size(BDFILE *b, int64_t *size)
 {
 	*size = 0;
-	if (bd_setup)
+	if (bd_cb(b->path))
 		return bd_setup(BD_STATUS, b->path, 0, &b->handle, size) &&
 			(bd_reopen(b, 1) || bd_setup(BD_STATUS, b->path, 0, &b->handle, size)) ? E_OS_ERROR : 0;
 	fseek(b->f, 0, SEEK_END);
@@ -294,7 +299,7 @@ static int bd_size(BDFILE *b, int64_t *size)
 /* a handle left over from a container that was closed meanwhile is opened again once */
 static int bd_rw(BDFILE *b, int action, int64_t off, void *buf, int len)
 {
-	if (bd_io)
+	if (bd_cb(b->path))
 	{
 		if (!bd_io(action, b->handle, off, buf, len))
 			return 0;
@@ -319,7 +324,7 @@ void bd_close(const char *dir, const char *prefix)
 		int64_t size = 0;
 		if (strncmp(b->path, dir, n) || b->path[n] != '/' || strncmp(b->path + n + 1, prefix, strlen(prefix)))
 			continue;
-		if (bd_setup)
+		if (bd_cb(b->path))
 			bd_setup(BD_CLOSE, b->path, 0, &b->handle, &size);
 		else
 			fclose(b->f);
@@ -335,11 +340,11 @@ int bd_load(const char *dir, const char *name, uint8_t **data, size_t *len)
 	int rc;
 	int64_t size = 0;
 	uint8_t hdr[16];
-	BDFILE *b = bd_file(dir, name, bd_setup != NULL, &rc);
+	BDFILE *b = bd_file(dir, name, bd_cb(dir), &rc);
 	*data = NULL;
 	*len = 0;
 	if (!b)
-		return bd_setup ? rc : 0;
+		return bd_cb(dir) ? rc : 0;
 	rc = bd_size(b, &size);
 	if (!rc && size >= 16)
 	{
@@ -376,7 +381,7 @@ int bd_store(const char *dir, const char *name, uint8_t **image, size_t *imagele
 	if (last > first && (b = bd_file(dir, name, 1, &rc)))
 	{
 		rc = bd_rw(b, BD_WRITE, first, img + first, (int)(last - first));
-		if (!rc && bd_io)
+		if (!rc && bd_cb(dir))
 			bd_io(BD_FLUSH, b->handle, 0, NULL, 0);
 	}
 	vdb_trace("store %s/%s: %d of %d bytes, status %d", dir, name, (int)(last - first), (int)n, rc);
