@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using DORLERIA.Extensions;
 
 namespace DORLERIA.Streams
 {
@@ -42,13 +43,14 @@ namespace DORLERIA.Streams
         public IEnumerable<string> Locations => Locators.Select(l => l?.Location);
 
         /// <summary>
-        /// False when the locator is in the list already (or is null in a validating list).
+        /// False when the locator is in the list already (or, in a validating list, is null or the
+        /// local repository, which no download can come from).
         /// </summary>
         public bool Add(IRepositoryLocator locator)
         {
             lock (_locators)
             {
-                if ((Validate && locator == null) || _locators.Contains(locator))
+                if ((Validate && (locator == null || locator.IsLocalRepository())) || _locators.Contains(locator))
                 {
                     return false;
                 }
