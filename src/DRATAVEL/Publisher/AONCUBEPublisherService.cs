@@ -25,6 +25,7 @@ namespace DRATAVEL.Publisher;
 public class AONCUBEPublisherService : ICUBE4981PublisherService
 {
 	private DORLERIAWorkspace _workspace;
+	private DORLERIAShellProgram _shell;
 
 	public ISecurityContext PublisherActor { get; set; }
 	public string RepositoryURI { get; set; }
@@ -39,6 +40,11 @@ public class AONCUBEPublisherService : ICUBE4981PublisherService
 	{
 		if (PublisherActor == null)
 			throw new InvalidOperationException("E4981-18: CUBE publisher actor required.");
+		if (EnableDiagnosticShell)
+		{
+			_shell = new DORLERIAShellProgram { Security = PublisherActor };
+			_shell.InitializeRemoteShell();
+		}
 		if (LocalCacheDirectory != null)
 			RepositoryManager.DefaultLocalCacheDirectory = LocalCacheDirectory;
 		_workspace = new DORLERIAWorkspace
@@ -99,5 +105,6 @@ public class AONCUBEPublisherService : ICUBE4981PublisherService
 	public void Dispose()
 	{
 		_workspace?.Close().Wait();
+		_shell?.Dispose();
 	}
 }
