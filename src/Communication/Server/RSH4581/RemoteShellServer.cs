@@ -28,25 +28,11 @@ public class RemoteShellServer : IDisposable
     /// <summary>Creates the shell service for a connection, given the client's end point.</summary>
     public Func<IPEndPoint, IShellService> ServiceFactory { get; set; }
 
-    /// <summary>The loopback port to listen on; 0 picks a free one (see <see cref="LocalEndPoint"/>).</summary>
-    public int Port { get; set; } = DefaultPort;
-
-    public IPEndPoint LocalEndPoint => (IPEndPoint)_listener?.LocalEndpoint;
-
     public void Start()
     {
-        if (ServiceFactory == null)
-        {
-            throw new InvalidOperationException("E4581-01: remote shell server has no service factory.");
-        }
-        if (_listener != null)
-        {
-            throw new InvalidOperationException("E4581-02: remote shell server was already started.");
-        }
-
-        _listener = new TcpListener(IPAddress.Loopback, Port);
+        _listener = new TcpListener(IPAddress.Loopback, DefaultPort);
         _listener.Start();
-        Log.Create(LogSeverity.debug).WithHeader("M4581-03: remote shell listening on " + LocalEndPoint + ".").Submit();
+        Log.Create(LogSeverity.debug).WithHeader("M4581-03: remote shell listening on " + _listener.LocalEndpoint + ".").Submit();
         _ = AcceptLoop();
     }
 
