@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Common;
 using Common.Data;
+using Communication.Client.WebSocket;
 using Communication.Server.RSH4581;
 using global::DORLERIA.Configuration;
 using global::DORLERIA.Shell;
@@ -57,7 +58,10 @@ public class PublisherServiceTests
             ConnectionString = $"Provider=VDB;Data Source={Path.Combine(directory, "Database")};Initial Catalog=cube",
             LocalCacheDirectory = Path.Combine(directory, "cache"),
         };
-        // the machine trusts the host's certificate (for cuho: SSL_CERT_FILE)
+        // the machine trusts the host's certificate (for cuho: SSL_CERT_FILE), and as in a new host
+        // process no shell judges server certificates (an earlier test's shell leaves its own)
+        ServicePointManager.ServerCertificateValidationCallback = null;
+        WebSocketPool.Instance.CertificateValidator = null;
         using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         roots.Open(OpenFlags.ReadWrite);
         using var root = X509CertificateLoader.LoadCertificate(certificate.Export(X509ContentType.Cert));
