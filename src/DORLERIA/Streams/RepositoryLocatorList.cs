@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using DORLERIA.Extensions;
 
 namespace DORLERIA.Streams
 {
@@ -43,14 +42,13 @@ namespace DORLERIA.Streams
         public IEnumerable<string> Locations => Locators.Select(l => l?.Location);
 
         /// <summary>
-        /// False when the locator is in the list already (or, in a validating list, is null or the
-        /// local repository, which no download can come from).
+        /// False when the locator is in the list already (or is null in a validating list).
         /// </summary>
         public bool Add(IRepositoryLocator locator)
         {
             lock (_locators)
             {
-                if ((Validate && (locator == null || locator.IsLocalRepository())) || _locators.Contains(locator))
+                if ((Validate && locator == null) || _locators.Contains(locator))
                 {
                     return false;
                 }
