@@ -10,8 +10,9 @@ AS
 BEGIN
 	-- One batch of replication records of the catalog, of one anchor or of one policy, changed
 	-- after RTSAfter (exclusive) up to RTSBefore: a header (300), then each changed anchor with
-	-- its whole state, in the order of the replication IDs after RID (at most MaxCount anchors
-	-- when it is positive): the anchor (301), its attachments (302), each followed by its access
+	-- its whole state, in the order of the time and then the replication ID of its last change,
+	-- after the change RID names (at most MaxCount anchors when it is positive): the anchor
+	-- (301), its attachments (302), each followed by its access
 	-- entries (306) and signature (304), the policies (305) and the retentions (303); the first
 	-- batch of the catalog also carries the changed policies with their content retentions. The
 	-- trailer (349) gives the last replication ID and time read; it is effective once a batch
@@ -50,15 +51,18 @@ BEGIN
 			SET @Emitted = @Emitted + 1
 		END
 	END
+	SELECT @RTS = RTS FROM CUBE_ANCHOR_REPLICATION WHERE RID = @RID
 	WHILE @EntityKind <> 'policy' AND (COALESCE(@MaxCount, 0) <= 0 OR @Count < @MaxCount)
 	BEGIN
-		-- the next anchor by the last replication ID of its changes in the window
+		-- the next anchor by the time, then the replication ID, of its last change in the window
 		SET @NextRID = NULL
-		SELECT @NextRID = MIN(j.RID) FROM CUBE_ANCHOR_REPLICATION j
-			WHERE j.RID > @RID AND (@RTSAfter IS NULL OR j.RTS > @RTSAfter) AND (@RTSBefore IS NULL OR j.RTS <= @RTSBefore)
+		SELECT TOP 1 @NextRID = j.RID FROM CUBE_ANCHOR_REPLICATION j
+			WHERE (@RID = 0 OR j.RTS > @RTS OR (j.RTS = @RTS AND j.RID > @RID))
+				AND (@RTSAfter IS NULL OR j.RTS > @RTSAfter) AND (@RTSBefore IS NULL OR j.RTS <= @RTSBefore)
 				AND (@EntityKind <> 'anchor' OR j.AnchorID = @EntityID)
 				AND NOT EXISTS (SELECT * FROM CUBE_ANCHOR_REPLICATION k
 					WHERE k.AnchorID = j.AnchorID AND k.RID > j.RID AND (@RTSBefore IS NULL OR k.RTS <= @RTSBefore))
+			ORDER BY j.RTS, j.RID
 		IF @NextRID IS NULL
 			BREAK
 		SELECT @AnchorID = AnchorID, @RTS = RTS FROM CUBE_ANCHOR_REPLICATION WHERE RID = @NextRID

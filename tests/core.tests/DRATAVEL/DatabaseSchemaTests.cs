@@ -189,4 +189,30 @@ public class DatabaseSchemaTests : IDisposable
         Assert.Equal([2, 2, 3], new[] { read.Records.OfType<AttachmentReplicationRecord>().Count(), read.Records.OfType<AccessControlReplicationRecord>().Count(), read.Records.OfType<RetentionReplicationRecord>().Count() });
         Assert.Equal(Accessor(source, "erin").ReplicationStatus(null, null).LastModified, Accessor(target, "erin").ReplicationStatus(null, null).LastModified);
     }
+
+    [Fact]
+    public async Task BackupReadsAnchorsJournaledOutOfTimestampOrder()
+    {
+        var source = Install(NewContainer());
+        var target = Install(NewContainer());
+        var user = Accessor(source, "erin");
+        var anchors = new[] { "earlier".ToSHA256(), "later".ToSHA256() };
+        foreach (var anchor in anchors)
+            user.Attach(anchor, new AttachParameters { ActionCode = AttachAction.Attach, Content = anchor, ContentKey = anchor.ToSHA256(), ContentType = "text/plain", Index = "1" }, null);
+        // the later change journaled first, as parallel uploads do
+        foreach (var anchor in anchors.Reverse())
+            new CUBE4456ReplicationWriter(target).Write(new ReplicationWriteParameters { Records = new CUBE4456ReplicationReader(source)
+                .ReplicationRead(new ReplicationReadParameters { EntityKind = ReplicationEntityKind.Anchor, EntityKey = anchor }).Records });
+
+        var file = Path.Combine(Path.GetTempPath(), "cube-" + Guid.NewGuid().ToString("N") + ".bup");
+        _files.Add(file);
+        await BackupOperations.Backup(target, file);
+
+        using var bup = new CUBE4711BackupFile();
+        await bup.Open(file);
+        Assert.Equal(Accessor(target, "erin").ReplicationStatus(null, null).LastModified, bup.LastRTS);
+        var first = new CUBE4456ReplicationReader(target).ReplicationRead(new ReplicationReadParameters { MaxCount = 1 });
+        var next = new CUBE4456ReplicationReader(target).ReplicationRead(new ReplicationReadParameters { MaxCount = 1, RID = first.RID });
+        Assert.Equal(anchors, new[] { first, next }.Select(r => r.Records.OfType<AnchorReplicationRecord>().Single().AnchorKey));
+    }
 }
