@@ -3,8 +3,9 @@ CREATE PROCEDURE CUBE_P_PermissionsRead
 	@Format INT = NULL
 AS
 BEGIN
-	-- The permissions of a user (or group) and the groups it is a member of now; in the access
-	-- format (1) the permissions as access-control results.
+	-- The permissions of a user (or group) and the groups it is a member of now: every name but
+	-- anonymous is also a member of public (any signed-in user); in the access format (1) the
+	-- permissions as access-control results.
 	DECLARE @UserID INT, @Now DATETIME
 	SET @Now = GETUTCDATE()
 	SELECT @UserID = UserID FROM CUBE_USER WHERE UserName = @UserName
@@ -20,5 +21,7 @@ BEGIN
 		FROM CUBE_USER_GROUP m JOIN CUBE_GROUP g ON g.GroupID = m.GroupID
 		WHERE m.UserID = @UserID AND (m.NotBefore IS NULL OR m.NotBefore <= @Now) AND (m.NotAfter IS NULL OR @Now <= m.NotAfter)
 		ORDER BY g.GroupURI
+	IF @UserName <> 'anonymous' AND @UserName <> 'public'
+		SELECT 121 AS RecordType, @UserName AS MemberName, 'public' AS GroupURI
 	RETURN 0
 END

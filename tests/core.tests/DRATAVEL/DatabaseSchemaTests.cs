@@ -6,6 +6,7 @@ using Common.Data;
 using Newtonsoft.Json;
 using DRATAVEL.Converters;
 using DRATAVEL.Data;
+using DRATAVEL.Network;
 using DRATAVEL.Replication;
 using DRATAVEL.Replication.Data;
 using DRATAVEL.Security;
@@ -214,5 +215,17 @@ public class DatabaseSchemaTests : IDisposable
         var first = new CUBE4456ReplicationReader(target).ReplicationRead(new ReplicationReadParameters { MaxCount = 1 });
         var next = new CUBE4456ReplicationReader(target).ReplicationRead(new ReplicationReadParameters { MaxCount = 1, RID = first.RID });
         Assert.Equal(anchors, new[] { first, next }.Select(r => r.Records.OfType<AnchorReplicationRecord>().Single().AnchorKey));
+    }
+
+    [Fact]
+    public void PublicGrantOpensReadingToSignedInUsersButNotToAnonymous()
+    {
+        var supervisor = Accessor(Install(NewContainer()), "supervisor");
+        // the grant the setup's Grant Public Access registers
+        supervisor.Manifest(new AccessControlParser().WithSource("<AccessControl><grant name=\"public\" access=\"read\" /></AccessControl>".ToUTF8()).Records);
+        var access = new CubeHostAccessControl(new SupervisorFCC { DA = supervisor });
+
+        Assert.True(access.CheckAccess(new AuthorizationTicket { UserName = "bob/KEY1", IsAuthenticated = true }, PermissionLevel.AttachmentRead));
+        Assert.False(access.CheckAccess(new AuthorizationTicket { UserName = "anonymous" }, PermissionLevel.AttachmentRead));
     }
 }
