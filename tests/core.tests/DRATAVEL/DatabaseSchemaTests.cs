@@ -6,6 +6,7 @@ using Common.Data;
 using Newtonsoft.Json;
 using DRATAVEL.Converters;
 using DRATAVEL.Data;
+using DRATAVEL.Network;
 using DRATAVEL.Replication;
 using DRATAVEL.Replication.Data;
 using DRATAVEL.Security;
@@ -188,5 +189,43 @@ public class DatabaseSchemaTests : IDisposable
         Assert.Equal(read.Records.Select(JsonConvert.SerializeObject), back.Records.Select(JsonConvert.SerializeObject));
         Assert.Equal([2, 2, 3], new[] { read.Records.OfType<AttachmentReplicationRecord>().Count(), read.Records.OfType<AccessControlReplicationRecord>().Count(), read.Records.OfType<RetentionReplicationRecord>().Count() });
         Assert.Equal(Accessor(source, "erin").ReplicationStatus(null, null).LastModified, Accessor(target, "erin").ReplicationStatus(null, null).LastModified);
+    }
+
+    [Fact]
+    public async Task BackupReadsAnchorsJournaledOutOfTimestampOrder()
+    {
+        var source = Install(NewContainer());
+        var target = Install(NewContainer());
+        var user = Accessor(source, "erin");
+        var anchors = new[] { "earlier".ToSHA256(), "later".ToSHA256() };
+        foreach (var anchor in anchors)
+            user.Attach(anchor, new AttachParameters { ActionCode = AttachAction.Attach, Content = anchor, ContentKey = anchor.ToSHA256(), ContentType = "text/plain", Index = "1" }, null);
+        // the later change journaled first, as parallel uploads do
+        foreach (var anchor in anchors.Reverse())
+            new CUBE4456ReplicationWriter(target).Write(new ReplicationWriteParameters { Records = new CUBE4456ReplicationReader(source)
+                .ReplicationRead(new ReplicationReadParameters { EntityKind = ReplicationEntityKind.Anchor, EntityKey = anchor }).Records });
+
+        var file = Path.Combine(Path.GetTempPath(), "cube-" + Guid.NewGuid().ToString("N") + ".bup");
+        _files.Add(file);
+        await BackupOperations.Backup(target, file);
+
+        using var bup = new CUBE4711BackupFile();
+        await bup.Open(file);
+        Assert.Equal(Accessor(target, "erin").ReplicationStatus(null, null).LastModified, bup.LastRTS);
+        var first = new CUBE4456ReplicationReader(target).ReplicationRead(new ReplicationReadParameters { MaxCount = 1 });
+        var next = new CUBE4456ReplicationReader(target).ReplicationRead(new ReplicationReadParameters { MaxCount = 1, RID = first.RID });
+        Assert.Equal(anchors, new[] { first, next }.Select(r => r.Records.OfType<AnchorReplicationRecord>().Single().AnchorKey));
+    }
+
+    [Fact]
+    public void PublicGrantOpensReadingToSignedInUsersButNotToAnonymous()
+    {
+        var supervisor = Accessor(Install(NewContainer()), "supervisor");
+        // the grant the setup's Grant Public Access registers
+        supervisor.Manifest(new AccessControlParser().WithSource("<AccessControl><grant name=\"public\" access=\"read\" /></AccessControl>".ToUTF8()).Records);
+        var access = new CubeHostAccessControl(new SupervisorFCC { DA = supervisor });
+
+        Assert.True(access.CheckAccess(new AuthorizationTicket { UserName = "bob/KEY1", IsAuthenticated = true }, PermissionLevel.AttachmentRead));
+        Assert.False(access.CheckAccess(new AuthorizationTicket { UserName = "anonymous" }, PermissionLevel.AttachmentRead));
     }
 }
