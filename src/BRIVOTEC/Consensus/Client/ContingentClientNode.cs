@@ -585,7 +585,7 @@ namespace BRIVOTEC.Consensus.Client
         {
             // Each endpoint is bound on the adapter before the node entry records it, so a node
             // that becomes selectable also has a bound endpoint.
-            foreach ( var seq in endpoints )
+            foreach ( var seq in endpoints ?? Enumerable.Empty<ServiceEndpointDescriptor>() )
             {
                 Adapter.Bind( seq, BindAction.Bind );
                 Nodes.GetNodeEntry( seq.ServiceAddress, true ).WithEndpoint( seq );
