@@ -212,8 +212,9 @@ namespace ELNEVAN
         
         public void JoinNetwork(string contingent, INetworkAdapter adapter, params string[] endpoints)
         {
-            // The name is not normalized here, unlike in OpenContingent and GetClient. A name like
-            // "CUBE:x" would produce a separate entry.
+            // The name is normalized as in OpenContingent and GetClient, so "CUBE:x" binds the
+            // entry of "x".
+            contingent = NormalizeContingentName(contingent);
             var entry = GetEntry(contingent, true);
             // Bind runs once per endpoint with the same adapter. With no endpoints the adapter is
             // never bound at all.
@@ -266,6 +267,7 @@ namespace ELNEVAN
         
         public IContingentViewer GetViewer(string contingent)
         {
+            contingent = NormalizeContingentName(contingent);
             return GetEntry(contingent, true).Viewer;
         }
         

@@ -78,6 +78,7 @@ namespace BRIVOTEC.Consensus.Client
 
             public void JoinNetwork(string contingent, INetworkAdapter adapter, params string[] endpoints)
             {
+                contingent = NormalizeContingentName(contingent);
                 var entry = GetEntry(contingent, createif: true);
                 foreach (var endpoint in endpoints)
                 {
@@ -105,6 +106,7 @@ namespace BRIVOTEC.Consensus.Client
 
             public IContingentViewer GetViewer(string contingent)
             {
+                contingent = NormalizeContingentName(contingent);
                 return GetEntry(contingent, createif: true).Viewer;
             }
 
