@@ -98,7 +98,8 @@ namespace BRIVOTEC.Consensus.Client.Operations.Abstract
             {
             var recipients = this.Recipients;
             // With no recipients nothing is sent and _pending stays empty, so ReportResponse never
-            // runs and the operation never reaches Succeeded.
+            // runs; post-processing is then started here directly.
+            var sent = false;
             foreach (var recipient in recipients)
                 {
                 var relayMessage = new RelayMessage();
@@ -114,7 +115,9 @@ namespace BRIVOTEC.Consensus.Client.Operations.Abstract
                 // entry.
                 _pending.Add(recipient);
                 Send(relayMessage);
+                sent = true;
                 }
+            if (!sent) { PostProcessing(); }
             }
 
         protected override void OnTransactBefore()
