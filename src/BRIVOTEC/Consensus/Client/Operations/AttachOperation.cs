@@ -60,6 +60,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
         public AttachOperation WithAction(AttachAction action)
         {
             this.Action = action;
+            _givenparameters.ActionCode = action;
             return this;
         }
 
