@@ -126,6 +126,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
                 {
                     case GetRelayResult result when result.ErrorMessage == null:
                         // transcribe content as indicated in GET-RESULT
+                        Content.SetLength(0);
                         await response.Body.CopyToAsync(Content);
                         Content.Position = 0;
                         Trace(ShowVerbose, $"M4769-12: CUBE operation GET received {Content.Length} bytes from {response.Sender.ToPrintableString()}.");
