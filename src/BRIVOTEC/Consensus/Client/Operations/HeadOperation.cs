@@ -55,7 +55,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
 
         private void OnSingleCompleted(SingleHeadOperation result)
         {
-            if(!result.Result)
+            if(result.Result)
                 lock (_syncroot)
                 {
                     // output will consist of all streams from which GETs were successful
