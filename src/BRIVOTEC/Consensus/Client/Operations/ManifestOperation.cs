@@ -42,8 +42,8 @@ namespace BRIVOTEC.Consensus.Client.Operations
             {
                 // The request goes out when the operation first leaves Initial; later calls find
                 // Working and send nothing more.
-                SendManifestRequest();
                 SetState(new Working());
+                SendManifestRequest();
             }
         }
 
@@ -59,8 +59,8 @@ namespace BRIVOTEC.Consensus.Client.Operations
         }
 
         /// <summary>
-        /// Async void: exceptions cannot reach the caller, so every failure is caught below and
-        /// only logged as a warning.
+        /// Async void: exceptions cannot reach the caller, so every failure is caught below,
+        /// logged as a warning and fails the operation.
         /// </summary>
         private async void SendManifestRequest()
         {
@@ -91,6 +91,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             catch (Exception e)
             {
                 Warning(true, "W5242-09: manifest request sending failed.", e);
+                SetFailed(e);
             }
         }
 
