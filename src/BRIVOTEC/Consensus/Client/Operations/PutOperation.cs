@@ -279,6 +279,16 @@ namespace BRIVOTEC.Consensus.Client.Operations
             }
 
             Trace(ShowVerbose, $"M5247-03: CUBE operation PUT using {destinations.Length} for {Key.To20String()}:", ObjectDebugFormatter.ToDebugString(destinations));
+            // Several destinations each get their own copy of the content, so the copies do not
+            // share one stream position.
+            byte[] content = null;
+            if (destinations.Length > 1)
+            {
+                using var buffer = new IO::MemoryStream();
+                ContentSource.CopyTo(buffer);
+                content = buffer.ToArray();
+            }
+
             foreach (PutDestination destination in destinations)
             {
                 var put = new RelayMessage();
@@ -302,7 +312,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
                 Trace(ShowVerbose, $"M4079-12: CUBE operation PUT {Key.To20String()} send {ContentSource.Length.ToString()} bytes to {destination.Address.ToPrintableString()}:", ObjectDebugFormatter.ToDebugString(spec));
                 // The content copy runs while the message is sent. Its body is flushed whether the
                 // copy succeeds or fails, so the receiver is not left waiting.
-                var copy = new CopyStreamAsync(ContentSource, put.Body);
+                var copy = new CopyStreamAsync(content == null ? ContentSource : new IO::MemoryStream(content, false), put.Body);
                 copy.WhenCompleted(error =>
                 {
                     if (error==null)
@@ -386,7 +396,8 @@ namespace BRIVOTEC.Consensus.Client.Operations
         {
             bool allComplete = false;
             
-            if (_cispend.All(e => e.Value.IsTransferCompleted))
+            lock (_cispend)
+            if (State is SendContent && _cispend.All(e => e.Value.IsTransferCompleted))
             {
                 allComplete |= true;
                 var exceptions = _cispend.Select(e => e.Value.Error).OfType<Exception>().ToList();
