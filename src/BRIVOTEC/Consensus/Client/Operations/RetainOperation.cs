@@ -243,6 +243,7 @@ public class RetainOperation : MultiMasteredOperation<SingleRetainOperation>
             {
             Trace(true, LogSeverity.highlight, $"M5246-03: @AggregatePolicies from {sender.ToPrintableString()}:", policies.ToDebugString());
 
+            lock (_polagg)
             foreach (RetentionPolicyStatus rps in policies)
                 {
                 if (_polagg.TryGetValue(rps.PolicyKey!, out RetentionPolicyStatus? combo))
