@@ -116,7 +116,10 @@ namespace BRIVOTEC.Consensus.Client.Operations;
             
             if ((status = o as StatusResponse) is not null)
                 {
-                Responses.Add(status);
+                lock (_syncroot)
+                    {
+                    Responses.Add(status);
+                    }
                 }
             else if ((error = o as ErrorIndication) is not null)
                 {
