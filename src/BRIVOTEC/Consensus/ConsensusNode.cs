@@ -60,6 +60,11 @@ namespace BRIVOTEC.Consensus
         private readonly WaitableEventQueue<ReplicationBeginEvent> _replqueue;
 
         /// <summary>
+        /// True while a dequeued replication event is awaiting its observers.
+        /// </summary>
+        private bool _replicating;
+
+        /// <summary>
         /// This node's dispose notification queue.
         /// </summary>
         private readonly WaitableEventQueue<DisposeEvent> _disposewaiters;
@@ -1061,6 +1066,8 @@ namespace BRIVOTEC.Consensus
         private void ProcessReplicationComplete(ReplicationCompleteEvent e)
         {
             ReplicationComplete(e.Trigger, e.Error);
+            //
+            _replicating = false;
             //
             ReplicationFlush();
         }
@@ -2305,9 +2312,10 @@ namespace BRIVOTEC.Consensus
         /// </summary>
         private void ReplicationFlush()
         {
-            if (0 < _replqueue.Count)
+            if (!_replicating && 0 < _replqueue.Count)
             {
                 ReplicationBeginEvent @event = _replqueue.Dequeue();
+                _replicating = true;
                 ReplicationWork(@event);
             }
         }
