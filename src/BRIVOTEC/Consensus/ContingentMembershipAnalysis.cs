@@ -81,9 +81,9 @@ namespace BRIVOTEC.Consensus
             }
             Trace(Verbose, $"M4749-02: contingent analysis undirected adjacency matrix:", matrix.ToDebugString());
 
-            // This relies on cliques arriving largest first; cliques tied with the first are
-            // merged, and the loop stops at the first smaller one. For example, cliques {0,1,2}
-            // and {1,2,3} give {0,1,2,3}.
+            // This relies on cliques arriving largest first; the first of any cliques tied in
+            // size is kept, and the loop stops at the next one. For example, of cliques {0,1,2}
+            // and {1,2,3}, {0,1,2} is kept.
             foreach (HashSet<int> verts in BronKerbosch.GetCliques(matrix))
             { 
                 if (vertices == null)
@@ -93,8 +93,7 @@ namespace BRIVOTEC.Consensus
                 }
                 if (verts.Count == vertices.Count)
                 { 
-                    vertices = new HashSet<int>(vertices.Union(verts));
-                    continue;
+                    break;
                 }
                 if (verts.Count > 1) break;
                 break;
