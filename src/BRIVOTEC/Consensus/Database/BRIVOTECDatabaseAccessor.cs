@@ -228,9 +228,8 @@ namespace BRIVOTEC.Consensus.Database
                         var recid = (RecordIdentifier)reader.GetInt32(0);
                         if (recid == RecordIdentifier.MasterListRecord)
                         {
-                            // Only the first 4096 bytes of the column are read into the buffer.
-                            var buffer = new byte[4096];
-                            reader.GetBytes(1, 0, buffer, 0, buffer.Length);
+                            // The whole column is read into the buffer.
+                            var buffer = reader.ReadBinary(1);
                             var ml = new MasterListSerializer().Deserialize(buffer);
                             registerml(ml);
                         }
