@@ -34,7 +34,7 @@ public class DistributedStateRepository {
 		var entry = this.GetEntry(key, false);
 		if(entry != null) {
 			this.Database.LooseMasterList(this.Node.Address, key);
-			_table.Remove(key);
+			lock(_table){ _table.Remove(key); }
 		}
 	}
 
