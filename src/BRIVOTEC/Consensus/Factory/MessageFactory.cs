@@ -34,7 +34,7 @@ internal class MessageFactory
         {
             Candidate next = cycle.GetCandidate(address, distance);
 
-            if (ds.CheckAvailable(next.Address))
+            if (next.Address != address && ds.CheckAvailable(next.Address))
             {
                 return new CongregateMessage()
                 {
