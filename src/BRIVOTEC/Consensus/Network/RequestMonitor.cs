@@ -30,7 +30,8 @@ namespace BRIVOTEC.Consensus.Network
             PendingRequest pr;
             lock(_reqmap)
             {
-                _reqmap.TryGetValue(message.RequestTimestamp, out pr);
+                if (_reqmap.TryGetValue(message.RequestTimestamp, out pr))
+                    _reqmap.Remove(message.RequestTimestamp);
             }
 
             return pr;
