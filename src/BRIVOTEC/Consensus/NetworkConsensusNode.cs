@@ -141,6 +141,7 @@ namespace BRIVOTEC.Consensus
             _appsec                     = new Lazy<global::Security.Context.ISecurityContext>(ValidateApplicationSecurity);
             _accesscontrol              = new Lazy<CubeHostAccessControl>(ValidateAccessControl);
             AddHandler<StartEvent>(ProcessStart);
+            AddHandler<StopEvent>(ProcessStop);
             AddHandler<DatabaseSetupEvent>(ProcessDatabaseSetup);
             AddHandler<DatabaseConnectedEvent>(ProcessDatabaseConnected);
             AddHandler<ContingentConnectedEvent>(ProcessContingentConnected);
