@@ -59,10 +59,17 @@ namespace BRIVOTEC.Consensus.Replication
                 $"M4756-07: CUBE replication PULL key {p.ConsensusKey.To7String()} <---- [{p.RID}] (dT: {(p.RTSBefore - p.RTSAfter).TotalSeconds:0.0000000}s) from {Destination.ToPrintableString()} request ...",
                 p.ToDebugString());
 
-            SendRequest(request);
-            request.Body.ForSerializer = true;
-            ReplicationFrameSerializer.SerializeParameters(p, request.Body);
-            await request.Body.FlushAsync();
+            try
+            {
+                SendRequest(request);
+                request.Body.ForSerializer = true;
+                ReplicationFrameSerializer.SerializeParameters(p, request.Body);
+                await request.Body.FlushAsync();
+            }
+            catch (Exception x)
+            {
+                QueueEvent(new ErrorEvent(x));
+            }
         }
 
         private async void ReceiveReplicationResponse(RelayMessage message)
@@ -105,6 +112,10 @@ namespace BRIVOTEC.Consensus.Replication
                         Result.ToDebugString());
                     QueueEvent(new CompleteEvent());
                 }
+            }
+            catch (Exception x)
+            {
+                QueueEvent(new ErrorEvent(x));
             }
             finally
             {
