@@ -325,15 +325,22 @@ namespace BRIVOTEC.Consensus.Replication
             ConsensusReplicationResult cr,
             ReplicationReadResult rr)
         {
-            var body = response.Body;
-
-            using (var buffer = new MemoryStream())
+            try
             {
-                ReplicationFrameSerializer.SerializeResult(cr, buffer);
-                SerializeToStream(buffer,rr);
-                buffer.Position = 0;
-                await buffer.CopyToAsync(body);
-                await body.FlushAsync();
+                var body = response.Body;
+
+                using (var buffer = new MemoryStream())
+                {
+                    ReplicationFrameSerializer.SerializeResult(cr, buffer);
+                    SerializeToStream(buffer,rr);
+                    buffer.Position = 0;
+                    await buffer.CopyToAsync(body);
+                    await body.FlushAsync();
+                }
+            }
+            catch (Exception e)
+            {
+                Warning(true, $"W5205-23: @SendResponseBody failed: {e.Message}", e);
             }
         }
 
