@@ -43,8 +43,7 @@ namespace BRIVOTEC.Consensus.Repository
             // The database load runs at most once, on first use of WasLoaded, LastML, Insert or
             // Read.
             _wasloaded = new Lazy<bool>(() => ValidateLoaded(dsr));
-            // LastML is cached by Lazy and never reset, so inserts after the first read do not
-            // update it.
+            // LastML is cached by Lazy and reset by every insert that adds a list.
             _lastml = new Lazy<MasterList>(ValidateLastML);
 
             InvalidateIsComplete();
@@ -101,6 +100,7 @@ namespace BRIVOTEC.Consensus.Repository
                 // Any insert can change completeness, so the cached result is recomputed on the
                 // next read.
                 InvalidateIsComplete();
+                _lastml = new Lazy<MasterList>(ValidateLastML);
                 rval = true;
             }
 
