@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 using System.Xml;
@@ -159,7 +160,7 @@ namespace BRIVOTEC.Consensus.Statistics
                     writer.WriteStartElement("g");
                     // Each petal is drawn in its own frame, moved to the inner circle and rotated
                     // along its axis, so bars only need x along the petal.
-                    writer.WriteAttributeString("transform", " translate(" + x0 + ", " + y0 + ") rotate(" + rad2deg(radian) + ")");
+                    writer.WriteAttributeString("transform", " translate(" + x0.ToString(CultureInfo.InvariantCulture) + ", " + y0.ToString(CultureInfo.InvariantCulture) + ") rotate(" + rad2deg(radian).ToString(CultureInfo.InvariantCulture) + ")");
 
 
                     if (showlimits)
@@ -170,25 +171,25 @@ namespace BRIVOTEC.Consensus.Statistics
                         writer.WriteAttributeString("x1", "0");
                         writer.WriteAttributeString("y1", "0");
                         writer.WriteAttributeString("x2", "0");
-                        writer.WriteAttributeString("y2", minrad.ToString());
+                        writer.WriteAttributeString("y2", minrad.ToString(CultureInfo.InvariantCulture));
                         writer.WriteEndElement();
 
                         // draw max forward line
                         writer.WriteStartElement("line");
                         writer.WriteAttributeString("class", "blue");
-                        writer.WriteAttributeString("x1", chart.ToString());
+                        writer.WriteAttributeString("x1", chart.ToString(CultureInfo.InvariantCulture));
                         writer.WriteAttributeString("y1", "0");
-                        writer.WriteAttributeString("x2", chart.ToString());
-                        writer.WriteAttributeString("y2", maxrad.ToString());
+                        writer.WriteAttributeString("x2", chart.ToString(CultureInfo.InvariantCulture));
+                        writer.WriteAttributeString("y2", maxrad.ToString(CultureInfo.InvariantCulture));
                         writer.WriteEndElement();
 
                         // draw expected forward line
                         writer.WriteStartElement("line");
                         writer.WriteAttributeString("class", "green");
                         writer.WriteAttributeString("x1", "0");
-                        writer.WriteAttributeString("y1", mrad.ToString());
-                        writer.WriteAttributeString("x2", chart.ToString());
-                        writer.WriteAttributeString("y2", mrad.ToString());
+                        writer.WriteAttributeString("y1", mrad.ToString(CultureInfo.InvariantCulture));
+                        writer.WriteAttributeString("x2", chart.ToString(CultureInfo.InvariantCulture));
+                        writer.WriteAttributeString("y2", mrad.ToString(CultureInfo.InvariantCulture));
                         writer.WriteEndElement();
                     }
 
@@ -230,11 +231,11 @@ namespace BRIVOTEC.Consensus.Statistics
 
                         writer.WriteStartElement("rect");
                         writer.WriteAttributeString("class", "bar");
-                        writer.WriteAttributeString("x", x.ToString());
+                        writer.WriteAttributeString("x", x.ToString(CultureInfo.InvariantCulture));
                         // Bars are centred on the petal axis, extending r either side.
-                        writer.WriteAttributeString("y", (-r).ToString());
-                        writer.WriteAttributeString("width", limratio.ToString());
-                        writer.WriteAttributeString("height", (2 * r).ToString());
+                        writer.WriteAttributeString("y", (-r).ToString(CultureInfo.InvariantCulture));
+                        writer.WriteAttributeString("width", limratio.ToString(CultureInfo.InvariantCulture));
+                        writer.WriteAttributeString("height", (2 * r).ToString(CultureInfo.InvariantCulture));
 
                         writer.WriteEndElement();
                     }
