@@ -276,13 +276,16 @@ namespace BRIVOTEC.Consensus
         {
             /** NOTE: This is because neighbors detected while the node is loading may not have been assigned a score, 
             * which is updated only when the node would receive a master for that key */
-            foreach (var entry in _entries.Values)
+            lock (_entries)
             {
-                // Every known entry is rescored, including ones that already had a score from a
-                // capture.
-                var candidate = ConsensusCycleOperations.GetCandidate(address, routing, entry.Key);
+                foreach (var entry in _entries.Values)
+                {
+                    // Every known entry is rescored, including ones that already had a score from a
+                    // capture.
+                    var candidate = ConsensusCycleOperations.GetCandidate(address, routing, entry.Key);
 
-                entry.SetInitialScore(candidate.Score);
+                    entry.SetInitialScore(candidate.Score);
+                }
             }
 
             Trace(Verbose, "M4775-07: affinity map contains " + _affinitymap.Count + " entries.");
@@ -635,8 +638,8 @@ namespace BRIVOTEC.Consensus
                     // already handed out.
                     _vector = new RoutingVector(_version, _keys.Count, _weights.ToArray());
                 }
+                return _vector;
             }
-            return _vector;
         }
 
         /// <summary>
