@@ -340,9 +340,8 @@ namespace BRIVOTEC.Contingent
         private bool ShouldSetOperational(int index)
         {
             var ssv = this.SSVS[index];
-            // Every remote guard matches regardless of state; a local guard matches only when it
-            // is at JoinReady.
-            return ssv.LS == ContingentNodeState.JoinReady || !ssv.IsLocal;
+            // Only remote guards at JoinReady match.
+            return ssv.LS == ContingentNodeState.JoinReady && !ssv.IsLocal;
         }
 
     }
