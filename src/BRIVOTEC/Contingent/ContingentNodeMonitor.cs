@@ -346,17 +346,20 @@ namespace BRIVOTEC.Contingent
         }
         public void ConnectStart()
         {
-            // Reads and sets State without taking _syncroot. An Unreachable entry may also restart
+            // Reads and sets State under _syncroot. An Unreachable entry may also restart
             // here.
-            if (NodeState < ContingentNodeState.Connecting || State is Unreachable)
+            lock (_syncroot)
             {
-                if (IsLocal)
+                if (NodeState < ContingentNodeState.Connecting || State is Unreachable)
                 {
-                    SetState(new Connected());
-                }
-                else
-                {
-                    SetState(new Connecting());
+                    if (IsLocal)
+                    {
+                        SetState(new Connected());
+                    }
+                    else
+                    {
+                        SetState(new Connecting());
+                    }
                 }
             }
         }
@@ -454,6 +457,8 @@ namespace BRIVOTEC.Contingent
         {
             lock (_syncroot)
             {
+                InvalidateIsCertificateOutstanding();
+
                 if (State is Initial || State is Lookup || State is Connecting || State is Connected)
                 {
                     SetState(new InjectionWait());
@@ -639,9 +644,9 @@ namespace BRIVOTEC.Contingent
 
         private IEnumerable<AdapterData> GetBindings()
         {
-            // Locks the dictionary itself, not _syncroot, which is the lock RegisterBinding runs
+            // Locks _syncroot, which is the lock RegisterBinding runs
             // under. The returned list is a copy.
-            lock (_bindings)
+            lock (_syncroot)
             {
                 return _bindings.Values.ToList();
             }
