@@ -143,7 +143,12 @@ namespace BRIVOTEC.Infrastructure {
 		/// <param name="e">The event parameter.</param>
 		private void ProcessDispose(DisposeEvent e) {
 			if (!(State is StatefulStream.Final)) {
+				var pending = _readar;
+				_readar = null;
 				SetState(new StatefulStream.Final());
+				if (pending != null) {
+					CompleteWaitableEvent(pending, new ObjectDisposedException(GetType().Name));
+				}
 			} else {
 				ReportUnhandledEvent(e);
 			}
