@@ -217,7 +217,7 @@ namespace BRIVOTEC.MIF.Abstract {
 	/// </summary>
 	/// <param name="e">The event data.</param>
 	private void ProcessStart(StartEvent e) {
-		var complete = false;
+		var complete = true;
 		Exception error = null;
 		try {
 			// A first Start moves Initial to Starting, and the state-entry handler then queues
@@ -226,8 +226,8 @@ namespace BRIVOTEC.MIF.Abstract {
 				SetState(new Starting());
 			}
 			if (State is Starting) {
-				// In Starting the event is held until a later state change completes it, so
-				// complete stays false unless Enqueue reports otherwise.
+				// In Starting the event is held until a later state change completes it, unless
+				// Enqueue reports otherwise.
 				complete = _startwaiters.Enqueue(e);
 			} else if (!(State is Running)) {
 				throw new InvalidOperationException(
@@ -236,8 +236,8 @@ namespace BRIVOTEC.MIF.Abstract {
 		} catch (Exception ex) {
 			error = ex;
 		}
-		// An exception caught above is delivered only when complete is true, so on this path the
-		// error is never reported to the caller.
+		// Unless the event is held, it completes here, delivering any exception caught above to
+		// the caller.
 		if (complete) {
 			e.Complete(error);
 		}
