@@ -54,6 +54,7 @@ namespace BRIVOTEC.MIF.Client
 
         // Fields
         private readonly WaitableEventQueue<StartEvent> _startwaiters;
+        private readonly List<StartEvent> _pendingstarts = new();
         /// <summary>
         /// Replaced rather than reset on status change, so the next SourceMI read rebuilds from the
         /// latest StatusResult.
@@ -152,6 +153,20 @@ namespace BRIVOTEC.MIF.Client
             {
                 Parent.EnableSource(this, true);
             }
+
+            if (snew is Ready || snew is Failed)
+            {
+                CompletePendingStarts();
+            }
+        }
+
+        private void CompletePendingStarts()
+        {
+            foreach (StartEvent waiter in _pendingstarts)
+            {
+                waiter.Complete();
+            }
+            _pendingstarts.Clear();
         }
 
         protected override void OnExitState(StateBase sold)
@@ -177,6 +192,10 @@ namespace BRIVOTEC.MIF.Client
             if (State is Connecting)
             {
                 queued = _startwaiters.Enqueue(e);
+                if (queued)
+                {
+                    _pendingstarts.Add(e);
+                }
             }
             // Starts that arrive in any state other than Connecting complete immediately.
             if (!queued)
