@@ -139,12 +139,17 @@ namespace BRIVOTEC.MIF {
 
             // attempt to locate the originating request,
             // and wake up the waiting thread ...
-            if (_pendingrequests.TryGetValue(message.RequestTimestamp,out var h)) {
+            // This callback runs outside the event loop, so the map is taken under its lock.
+            ReadEvent h;
+            bool pending;
+            lock (_pendingrequests) {
+                pending=_pendingrequests.Remove(message.RequestTimestamp,out h);
+            }
+            if (pending) {
                 h.Response=message;
                 // Completion runs on a separate task because decoding the relay body is
-                // asynchronous and must not block the message callback. The entry stays in the
-                // pending map until the next tick removes it, which then also completes the read
-                // with a timeout.
+                // asynchronous and must not block the message callback. The entry is removed
+                // from the pending map first, so the read is completed only once.
                 Task.Factory.StartNew(
                     () => ReadComplete(h)
                 );
@@ -289,7 +294,9 @@ namespace BRIVOTEC.MIF {
             e.Request=CreateRequest(e);
             // The request must be in the pending map before it is sent, otherwise a fast response
             // finds no match.
-            _pendingrequests.Add(e.Request.Timestamp,e);
+            lock (_pendingrequests) {
+                _pendingrequests.Add(e.Request.Timestamp,e);
+            }
             SendRequest(e.Request,null);
         }
 
@@ -298,14 +305,21 @@ namespace BRIVOTEC.MIF {
             var now=DateTime.UtcNow;
             // A request older than 5 seconds times out; with ticks as the only check, the actual
             // wait can extend by up to one tick interval.
-            var expired=_pendingrequests.Where(
-                u => u.Key.AddSeconds(5)<now
-            ).Select(u => u.Value).ToList();
+            List<ReadEvent> expired;
+            lock (_pendingrequests) {
+                expired=_pendingrequests.Where(
+                    u => u.Key.AddSeconds(5)<now
+                ).Select(u => u.Value).ToList();
+                foreach (var d in expired) {
+                    _pendingrequests.Remove(d.Request.Timestamp);
+                }
+            }
             foreach (var d in expired) {
-                _pendingrequests.Remove(d.Request.Timestamp);
-                // A timed-out read with a trigger is not passed on here, so the triggering query
-                // is not completed by this path.
-                d.Complete(new TimeoutException("E4062-10: timeout waiting for MIF response."));
+                // A timed-out read with a trigger also completes the triggering query with the
+                // same timeout.
+                var timeout=new TimeoutException("E4062-10: timeout waiting for MIF response.");
+                d.Complete(timeout);
+                d.Trigger?.Complete(timeout);
             }
             // The lookup repeats once 10 seconds have passed since the last completed lookup, not
             // since the last request, so an unanswered lookup is resent on every tick after that.
