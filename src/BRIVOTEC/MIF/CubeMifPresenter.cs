@@ -109,6 +109,8 @@ namespace BRIVOTEC.MIF {
                 // Entering Final always stops the pipe, so disposal needs no separate
                 // Enable(false).
                 PipeStop();
+                Registry.ComponentAdded-=OnComponentRegistryChange;
+                Registry.ComponentRemoved-=OnComponentRegistryChange;
             }
         }
 
