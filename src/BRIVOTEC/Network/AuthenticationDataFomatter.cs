@@ -27,7 +27,7 @@ static class AuthenticationDataFomatter
 
     public static void ValidateMessageAuthenticationData(this IAuthenticationSession session, Message message)
     {
-        // Errors are collected so a message failing both checks reports both in one exception.
+        // Errors are collected and reported in one exception.
         List<Exception> errors = null;
         Byte[] bytes = message.AuthenticationData;
 
@@ -45,9 +45,9 @@ static class AuthenticationDataFomatter
                 errors ??= [];
                 errors.Add(new Exceptions.SessionIdentifierException("E5199-06: session identifier mismatch."));
             }
-            // Called even after an identifier mismatch, so a rejected message may still advance
+            // Only checked when the identifier matches, so a foreign message cannot advance
             // the sequence state.
-            if (!session.MessageProtection.VerifySequenceNumber(adata.SequenceNumber))
+            else if (!session.MessageProtection.VerifySequenceNumber(adata.SequenceNumber))
             {
                 errors ??= [];
                 errors.Add(new Exceptions.SessionIntegrityException("E5200-04: session sequence mismatch."));
