@@ -319,9 +319,10 @@ namespace BRIVOTEC.Network.Logical
 						return MPAction.Authenticate;
 					}
 
-					// Existing authentication data means the message was received and must be
-					// validated; none means it is being sent and needs data attached.
-					if (Message.AuthenticationData != null)
+					// A message from a remote peer, or one with authentication data, was received
+					// and must be validated (missing data fails it); otherwise it is being sent and
+					// needs data attached.
+					if (IsFromRemote || Message.AuthenticationData != null)
 					{
 						// receive
 						AuthenticationDataFomatter.ValidateMessageAuthenticationData(
