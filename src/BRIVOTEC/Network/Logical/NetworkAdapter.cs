@@ -1475,8 +1475,8 @@ namespace BRIVOTEC.Network.Logical
         }
 
         /// <summary>
-        /// async void: the failure is recorded on the context but, unlike the success path, the
-        /// context is not re-queued here.
+        /// async void: the failure is recorded on the context and, like the success path, the
+        /// context is re-queued here.
         /// </summary>
         private async void ContextAuthentication(MessageContext context)
         {
@@ -1489,6 +1489,7 @@ namespace BRIVOTEC.Network.Logical
             catch (Exception ex)
             {
                 context.SetFailed(ex, ServiceStatusCode.Successful);
+                QueueEvent(context);
             }
         }
 
@@ -1799,6 +1800,8 @@ namespace BRIVOTEC.Network.Logical
                     $"W3988-65: CUBE context [{context}] discarded silently in state [{context.FailedInState}]{(context.Error != null ? $" error [{context.Error.GetType().Name}]" : "")}:",
                     context.Error);
             }
+
+            ContextClose(context);
         }
 
         /// <summary>
