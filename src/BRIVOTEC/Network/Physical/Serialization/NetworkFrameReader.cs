@@ -82,11 +82,27 @@ namespace BRIVOTEC.Network.Physical.Serialization
                 if (available < len)
                     throw new BufferIncompleteException($"E3969-07: binary buffer incomplete ({available},{len}).");
             }
-            var buffer = ReadBytes(len);
+            var buffer = BaseStream.CanSeek ? ReadBytes(len) : ReadBytesInChunks(len);
             // Non-seekable streams are checked after the read instead.
             if (buffer.Length < len)
                 throw new BufferIncompleteException($"E3969-07: binary buffer incomplete ({buffer.Length},{len}).");
             return buffer;
+        }
+
+        private byte[] ReadBytesInChunks(int len)
+        {
+            using (var ms = new MemoryStream())
+            {
+                while (ms.Length < len)
+                {
+                    var want = (int)Math.Min(len - ms.Length, 81920);
+                    var chunk = ReadBytes(want);
+                    ms.Write(chunk, 0, chunk.Length);
+                    if (chunk.Length < want)
+                        break;
+                }
+                return ms.ToArray();
+            }
         }
 
         public ControlElementIdentifier ReadCEI()
