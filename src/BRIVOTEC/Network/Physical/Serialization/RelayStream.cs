@@ -228,7 +228,7 @@ namespace BRIVOTEC.Network.Physical.Serialization
         private void                                ProcessRegisterHandler  (RegisterHandlerEvent e_) { if (!e_.Remove) ProcessAdd(); else ProcessRemove(); void ProcessAdd() { _notifyhandlers[(int)e_.Kind] += e_.Handler; switch (e_.Kind) {
             case NotificationKind.DataAvailable: if ((DataAvailable  > 0) || IsTransmissionCompleted)   TriggerNotification(NotificationKind.DataAvailable);   break;
             case NotificationKind.BufferAvailable: if ((BufferAvailable > 0) || IsSpoolingEnabled)        TriggerNotification(NotificationKind.BufferAvailable,"ProcessRegisterHandler"); break;
-            case NotificationKind.WritingCompleted: if (IsTransmissionCompleted)                         TriggerNotification(NotificationKind.WritingCompleted); break;
+            case NotificationKind.WritingCompleted: if (State is Reading || IsTransmissionCompleted)     TriggerNotification(NotificationKind.WritingCompleted); break;
         } } void ProcessRemove  () { _notifyhandlers[(int)e_.Kind] -= e_.Handler; } }
 
         /// <summary>
