@@ -16,7 +16,7 @@ namespace BRIVOTEC.Network.Routing
 		/// <summary>
 		/// Timestamps show only ticks modulo one billion, to keep the text short.
 		/// </summary>
-		public override string ToString() => GetType().Name + "(" + Rules?.First()?.Timestamp.Ticks % 1000000000 + " .. " + Rules?.Last()?.Timestamp.Ticks % 1000000000 + ", " + Rules?.Length + ", " + (More ? "more" : "final") + ")";
+		public override string ToString() => GetType().Name + "(" + Rules?.FirstOrDefault()?.Timestamp.Ticks % 1000000000 + " .. " + Rules?.LastOrDefault()?.Timestamp.Ticks % 1000000000 + ", " + Rules?.Length + ", " + (More ? "more" : "final") + ")";
 	}
 
 	/// <summary>
