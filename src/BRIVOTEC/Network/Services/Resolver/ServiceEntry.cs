@@ -21,7 +21,16 @@ namespace BRIVOTEC.Network.Services.Resolver
 
         public NetworkAddress ServiceAddress { get; }
 
-        public IEnumerable<NetworkAddress> AdapterAddresses => _adapters.Keys;
+        public IEnumerable<NetworkAddress> AdapterAddresses
+        {
+            get
+            {
+                lock (_adapters)
+                {
+                    return _adapters.Keys.ToList();
+                }
+            }
+        }
 
         public DateTime ExpirationTime { get; private set; }
 
