@@ -169,8 +169,8 @@ namespace BRIVOTEC.Network.Sockets.Abstract
       try
       {
         IO.EndWrite(ar);
-        // The WriteCompleteEvent is queued only after a successful EndWrite; a failure queues
-        // ErrorEvent instead, which leaves _writear set.
+        // The WriteCompleteEvent carries the byte count after a successful EndWrite; a failure
+        // queues ErrorEvent followed by a WriteCompleteEvent with a count of zero.
         if (ar.AsyncState is byte[] buffer)
           this.QueueEvent(new WriteCompleteEvent(buffer.Length));
         else
@@ -179,6 +179,7 @@ namespace BRIVOTEC.Network.Sockets.Abstract
       catch (Exception e)
       {
         this.QueueEvent(new ErrorEvent(e));
+        this.QueueEvent(new WriteCompleteEvent(0));
       }
     }
     
