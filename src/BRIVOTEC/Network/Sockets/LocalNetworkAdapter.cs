@@ -361,6 +361,18 @@ namespace BRIVOTEC.Network.Sockets
                 catch (Exception ex)
                 {
                     Log.CreateWarning().WithHeader("W4033-12: listener accept failed [" + ex.GetType().Name + "]:").WithExceptionData(ex).Submit();
+                    if (WasStarted)
+                    {
+                        // A Stop racing this callback makes the re-arm throw; the stopped
+                        // listener then needs no further accept.
+                        try
+                        {
+                            AcceptStart();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                        }
+                    }
                 }
             }
         }
@@ -572,7 +584,7 @@ namespace BRIVOTEC.Network.Sockets
                 }
                 else if (connector.IsConnected)
                 {
-                    _pendingconnectors.Remove(connector);
+                    ConnectorSetPending(connector, false);
                 }
             }
         }
@@ -599,7 +611,20 @@ namespace BRIVOTEC.Network.Sockets
         private void Accept(Listener listener, TcpClient c)
         {
             var key = "tcp:" + c.Client.RemoteEndPoint;
-            ConnectorInstall(key, () => CreateIncomingConnector(c, listener.IsProtected));
+            var used = false;
+            try
+            {
+                ConnectorInstall(key, () =>
+                {
+                    var n = CreateIncomingConnector(c, listener.IsProtected);
+                    used = true;
+                    return n;
+                });
+            }
+            finally
+            {
+                if (!used) c.Close();
+            }
         }
 
         private string GetEndPointKey(IPEndPoint ep)
