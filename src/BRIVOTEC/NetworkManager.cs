@@ -29,9 +29,9 @@ namespace BRIVOTEC
             localadapter.RoutingChange += new EventHandler((sender, args) =>
             {
                 Trace(true, LogSeverity.restraint, "M4867-08: routing change !!");
-                // A second routing change would call SetResult again on an already completed
-                // source, and that call throws.
-                signal.SetResult(localadapter);
+                // A second routing change finds the source already completed and leaves it
+                // as it is.
+                signal.TrySetResult(localadapter);
             });
             localadapter.Start();
             return signal.Task;
