@@ -306,7 +306,7 @@ namespace BRIVOTEC.Security
             {
                 // Waiting on a session still in Initial makes it the client side and starts the
                 // handshake; waiting on a host-side session throws here and that waiter fails.
-                InitiateClient();
+                if (!(State is Ready || State is Failed)) InitiateClient();
 
                 if (State is Pending)
                 {
