@@ -154,13 +154,16 @@ namespace BRIVOTEC.Security
         private void RegisterCertificateKey(SubjectEntry entry, CubeNetCertificate certificate)
         {
             string keyid = certificate.Subject.PublicKey.KeyIdentifier;
-            if (!_keymap.TryGetValue(keyid, out HashSet<SubjectEntry> set))
+            lock (_entries)
             {
-                set = new HashSet<SubjectEntry>();
-                _keymap.Add(keyid, set);
-            }
+                if (!_keymap.TryGetValue(keyid, out HashSet<SubjectEntry> set))
+                {
+                    set = new HashSet<SubjectEntry>();
+                    _keymap.Add(keyid, set);
+                }
 
-            set.Add(entry);
+                set.Add(entry);
+            }
         }
 
         /// <inheritdoc />
@@ -274,24 +277,27 @@ namespace BRIVOTEC.Security
         {
             Subject result = null;
 
-            if (_keymap.TryGetValue(keyid, out HashSet<SubjectEntry> entries))
+            lock (_entries)
             {
-                if (name == null)
+                if (_keymap.TryGetValue(keyid, out HashSet<SubjectEntry> entries))
                 {
-                    // Without a name the key identifier must map to exactly one subject; more than
-                    // one is ambiguous and throws.
-                    if (1 < entries.Count)
+                    if (name == null)
                     {
-                        throw new InvalidOperationException("E4765-03: multiple subject entries exist for given key-identifier.");
-                    }
+                        // Without a name the key identifier must map to exactly one subject; more than
+                        // one is ambiguous and throws.
+                        if (1 < entries.Count)
+                        {
+                            throw new InvalidOperationException("E4765-03: multiple subject entries exist for given key-identifier.");
+                        }
 
-                    result = entries.First().Certificate.Subject;
-                }
-                else
-                {
-                    // With a name, the first entry with that network name is taken, or null if
-                    // none matches.
-                    result = entries.Where(e => e.Subject.NetworkName == name)?.FirstOrDefault()?.Subject;
+                        result = entries.First().Certificate.Subject;
+                    }
+                    else
+                    {
+                        // With a name, the first entry with that network name is taken, or null if
+                        // none matches.
+                        result = entries.Where(e => e.Subject.NetworkName == name)?.FirstOrDefault()?.Subject;
+                    }
                 }
             }
 
