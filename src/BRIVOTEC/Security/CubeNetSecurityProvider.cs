@@ -516,7 +516,8 @@ namespace BRIVOTEC.Security
 
         public virtual CertificateValidationResult ValidateCertificate(CubeNetCertificate certificate)
         {
-            certificate = ConvertCertificateRawItems(certificate);
+            if (certificate == null || (certificate.Subject?.PublicKey != null && certificate.Signatures?.Length > 0))
+                certificate = ConvertCertificateRawItems(certificate);
 
             var subject = certificate.Subject;
             var sigs = certificate.Signatures ?? Enumerable.Empty<Signature>();
