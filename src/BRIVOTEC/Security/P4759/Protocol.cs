@@ -606,8 +606,13 @@ namespace BRIVOTEC.Security.P4759
                 c.Secret = DecodeNode(n, ref i, null);
                 c.AccessTicket = DecodeNode(n, ref i, 1);
                 c.AccessToken = DecodeNode(n, ref i, 2);
-                // TokenTTL (tag 3) is not decoded here, so it keeps its default of 0 after
-                // decoding.
+                // TokenTTL (tag 3) is optional; when absent it keeps its default of 0.
+                var ttl = i < n.Nodes.Count ? n.Nodes[i] : null;
+                if (ttl != null && ttl.Tag.Number == 3 && 0 < ttl.Nodes.Count)
+                {
+                    c.TokenTTL = ttl.Nodes[0].GetInt32();
+                    i++;
+                }
                 result = c as T;
             }
             else
@@ -844,9 +849,15 @@ namespace BRIVOTEC.Security.P4759
         /// <returns>Response message derived from the challenge.</returns>
         private byte[] ReceiveTicket(byte[] input)
         {
-            // The ticket has to be decrypted with the client's own certificate. requireenvelope is
-            // left at false, so a ticket that is only signed is still accepted.
-            var v = UnWrapCms(input, null, ClientCertificate);
+            // The ticket has to be decrypted with the client's own certificate and must be signed
+            // by the host certificate accepted with the challenge.
+            var v = UnWrapCms(input, sinfos =>
+            {
+                Check(
+                    0 < sinfos.Count && sinfos.Cast<SignerInfo>().All(s => s.Certificate != null && s.Certificate.RawData.SequenceEqual(RemoteCertificate.RawData)),
+                    "E4763-16: ticket signer was not the host certificate."
+                    );
+            }, ClientCertificate, true);
 
             var kid = CubeNetSecurityConverter.GetKeyIdentifier(RemoteCertificate).ToBase32();
 
