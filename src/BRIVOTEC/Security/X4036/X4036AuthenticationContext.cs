@@ -89,6 +89,10 @@ namespace BRIVOTEC.Security.X4036
 							message = null;
 							IsAuthenticated = true;
 							break;
+
+						default:
+							DecodeCheck(false);
+							break;
 					}
 				}
 			}
