@@ -123,8 +123,8 @@ namespace BRIVOTEC.Storage
 
             var response = PrepareResponse(request);
             // This is fire-and-forget: the caller gets the response before any bytes are written.
-            // Because GET_Work is async void, an exception thrown after its try block is not
-            // observed by any caller.
+            // GET_Work is async void, so it catches and logs its own errors, since no caller
+            // observes them.
             Task.Factory.StartNew(() => GET_Work(fcc, response, getrequest));
             return response;
         }
@@ -153,14 +153,26 @@ namespace BRIVOTEC.Storage
                 result.Status = 5;
             }
 
-            CommandSerializer.SerializeResult(response.Body, result);
-            if (stream != null)
+            try
             {
-                await stream.CopyToAsync(response.Body);
-            }
+                CommandSerializer.SerializeResult(response.Body, result);
+                if (stream != null)
+                {
+                    await stream.CopyToAsync(response.Body);
+                }
 
-            TraceIO("GET", result, error);
-            response.Body.Flush();
+                TraceIO("GET", result, error);
+                response.Body.Flush();
+            }
+            catch (Exception ex)
+            {
+                var writeError = ex.PruneToSignificant();
+                Warning(true, $"W4753-15: CUBE storage GET error: " + writeError.Message, writeError);
+            }
+            finally
+            {
+                stream?.Dispose();
+            }
         }
 
         RelayMessage PUT_Start(IFunctionCallContext fcc, RelayMessage request, RelayStream input, PutRelayParameters put)
