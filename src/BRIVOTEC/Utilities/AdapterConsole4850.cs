@@ -290,7 +290,10 @@ namespace BRIVOTEC.Utilities
             OutboundTransactionEvent st;
             lock (_outbound)
             {
-                _outbound.TryGetValue(message.RequestTimestamp, out st);
+                if (_outbound.TryGetValue(message.RequestTimestamp, out st))
+                {
+                    _outbound.Remove(message.RequestTimestamp);
+                }
             }
             return st;
         }
