@@ -179,6 +179,13 @@ namespace BRIVOTEC.Utilities
             {
                 _readar = null;
                 e.Count = IO.EndRead(e.AR);
+                if (e.Count == 0)
+                {
+                    // The server closed its side; no more echoed data will arrive.
+                    BP.Release(b);
+                    QueueEvent<TerminateEvent>(new TerminateEvent());
+                    return;
+                }
                 // Compares the echoed bytes against what was sent at the check position; only
                 // transitions into and out of a mismatch are logged, not each byte.
                 _buffer.Position = _checkpos;
