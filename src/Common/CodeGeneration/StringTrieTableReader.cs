@@ -148,8 +148,8 @@ namespace Common.CodeGeneration
                         index = 1;
                     }
                 }
-                // The values come from a lazy iterator over the shared stream.
-                return ReadValues();
+                // The values are read from the shared stream while the lock is still held.
+                return new List<string>(ReadValues());
             }
         }
 
