@@ -170,7 +170,7 @@ namespace Common.Collections
             // present.
             if (_set.Remove(item))
             {
-                _list.Remove(item);
+                _list.RemoveAt(IndexOf(item));
                 result = true;
             }
             return result;
@@ -223,7 +223,7 @@ namespace Common.Collections
         /// <returns>The index returned by the <see cref="List{T}"/> for the given value.</returns>
         public int IndexOf(T item)
         {
-            return _list.IndexOf(item);
+            return _list.FindIndex(x => _set.Comparer.Equals(x, item));
         }
     }
 }
