@@ -21,18 +21,19 @@ namespace Common.Data
             {
                 sql.Open();
                 DataTable schema = sql.GetSchema("Tables");
-                List<string> tables = schema.Rows
+                List<DataRow> tables = schema.Rows
                     .Cast<DataRow>()
                     .Where(r => string.Equals(r["TABLE_TYPE"].ToString(), "BASE TABLE", StringComparison.OrdinalIgnoreCase))
-                    .Select(r => (string)r["TABLE_NAME"])
-                    .Where(t => filter.IsMatch(t))
-                    .OrderBy(name => name)
+                    .Where(r => filter.IsMatch((string)r["TABLE_NAME"]))
+                    .OrderBy(r => (string)r["TABLE_NAME"])
                     .ToList();
-                foreach (string table in tables)
+                foreach (DataRow row in tables)
                 {
+                    string table = (string)row["TABLE_NAME"];
+                    string owner = (string)row["TABLE_SCHEMA"];
                     // Doubling any "]" keeps a table name containing brackets inside one quoted
                     // identifier.
-                    using (SqlDataAdapter ada = new SqlDataAdapter("SELECT * FROM [" + table.Replace("]", "]]") + "]", sql))
+                    using (SqlDataAdapter ada = new SqlDataAdapter("SELECT * FROM [" + owner.Replace("]", "]]") + "].[" + table.Replace("]", "]]") + "]", sql))
                     {
                         DataTable result = new DataTable(table);
                         ada.Fill(result);
