@@ -14,9 +14,9 @@ namespace Common.Data
         /// </summary>
         public static Mapping[] GetRecordMapping(IDataReader reader, Type recordtype, int startindex = 1)
         {
-            // The key leaves out the record type, so two record types read from the same column
-            // set get the same cached mapping.
-            string fsk = GetFieldSetKey(reader, startindex);
+            // The key includes the record type, so two record types read from the same column
+            // set get separate cached mappings.
+            string fsk = recordtype.AssemblyQualifiedName + "|" + GetFieldSetKey(reader, startindex);
             Mapping[] ma;
             lock (_cache)
             {
@@ -56,6 +56,7 @@ namespace Common.Data
         {
             int fn = reader.FieldCount;
             StringBuilder sb = new();
+            sb.Append(startindex).Append('/').Append(fn).Append('|');
             for (int i = startindex; i < fn; ++i)
             {
                 sb.AppendFormat("({0}:{1})", reader.GetName(i), reader.GetFieldType(i));
