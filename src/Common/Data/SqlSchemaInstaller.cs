@@ -317,9 +317,13 @@ namespace Common.Data
                         string updatesql = UpdateScriptInquiry.TryGetUpdateScript(template, sobject.Name, previouschecksum, sobject.Checksum);
                         if (updatesql != null)
                         {
+                            _affected.Add(sobject);
                             Log.CreateDebug().WithHeader("R5135-02: search table update script for " + sobject.Name.Quote() + " version " + previouschecksum + " -> " + sobject.Checksum + " ...").WithData(updatesql).Submit();
-                            Host.InstallUpgradeScript(updatesql);
+                            if (!CheckOnly)
+                                Host.InstallUpgradeScript(updatesql);
                             UpdateComponentVersion(template, sobject);
+                            elements.updatecount++;
+                            _changecount++;
                         }
                         else
                             throw new SqlSchemaInstallerException("E2127-09: schema object " + sobject.Name.Quote() + " is incompatible in database [" + Host + "]", null);
