@@ -136,7 +136,7 @@ namespace Common.Html
 			// level Top is null and the text passes through.
 			if(!(this.Top?.NoMUI ?? true) && ResourceManager != null){
 				editted = new Regex("\\{([a-z0-9\\.\\-_}]+)\\}", RegexOptions.IgnoreCase).Replace(
-					text,
+					System.Security.SecurityElement.Escape(text),
 					m => { count++; return this.EvaluateResource(m); });
 			}else {
 				editted = text;
@@ -148,7 +148,7 @@ namespace Common.Html
 				new HtmlRewriter().WriteFragmentHtmlText(this,editted);
 				return;
 			}
-			EmitText(editted);
+			EmitText(text);
 		}
 
 		private string EvaluateResource(System.Text.RegularExpressions.Match match)
