@@ -53,9 +53,9 @@ namespace Common.Implementation
 
             if (this.IsSingleton)
             {
-                // For a type built by name, the singleton is always created by the constructor and
-                // bypasses the InstanceProperty mode handled in ValidateSingleton.
-                _singletoninstance = new Lazy<object>(() => CreateSomeInstance());
+                // For a type built by name, the singleton is obtained through ValidateSingleton,
+                // which honours the type's factory mode.
+                _singletoninstance = new Lazy<object>(ValidateSingleton);
             }
         }
 
