@@ -161,11 +161,11 @@ namespace Common.Implementation.TypeResolver
         }
 
         /// <summary>
-        /// Assemblies loaded before Ready are ignored here and counted only through the load scan.
+        /// Assemblies reported after the load inquiry are scanned here once loading has begun.
         /// </summary>
         private void ProcessAssemblyLoaded(AssemblyLoadedEvent e)
         {
-            if (this.State is Ready)
+            if (this.State is Loading || this.State is Applying || this.State is Ready)
             {
                 this.ProcessAssembly(e.Assembly);
             }
