@@ -150,14 +150,14 @@ namespace Common.InformationSchema
     }
 
     /// <summary>
-    /// Combining two values wraps them as a collection; a null operand is passed to Combine as a
-    /// collection item.
+    /// Combining two values wraps them as a collection; a null operand is left out before Combine
+    /// is called.
     /// </summary>
     public static class DocumentMetaDataExtensions
     {
         public static DocumentMetaData CombineWith(this DocumentMetaData left, DocumentMetaData right)
         {
-            return DocumentMetaData.Combine(new[] { left, right });
+            return DocumentMetaData.Combine(new[] { left, right }.Where(e => e != null));
         }
     }
 
