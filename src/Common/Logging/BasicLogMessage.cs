@@ -78,6 +78,7 @@ namespace Common.Logging
             Severity = message.Severity;
             Source = message.Source;
             ThreadIdentifier = message.ThreadIdentifier;
+            Context = (message as ILogMessageTemplate)?.Context ?? new object[0];
         }
 
         #region Interface ILogMessageTemplate
