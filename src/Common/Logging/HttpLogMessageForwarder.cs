@@ -327,7 +327,7 @@ namespace Common.Logging
         {
             // A request to "setup" must succeed before any message is sent. Only success or
             // failure of the call matters, not the response body.
-            _ = (HttpWebResponse)await CreateRequest("setup").GetResponseAsync();
+            (await CreateRequest("setup").GetResponseAsync()).Dispose();
         }
 
         private void ProcessDiscoverSetup(DiscoverSetupEvent e)
@@ -368,10 +368,17 @@ namespace Common.Logging
                 }
 
                 // Messages queued while connecting go out after the normal delay. With an empty
-                // queue the forwarder waits for the next Submit.
+                // queue the forwarder waits for the next Submit, or finishes disposal if it has started.
                 if (_submitqueue.Count == 0)
                 {
-                    SetState(new Connected());
+                    if (!_wasdisposed)
+                    {
+                        SetState(new Connected());
+                    }
+                    else
+                    {
+                        SetState(new Disposing());
+                    }
                 }
                 else
                 {
@@ -434,7 +441,7 @@ namespace Common.Logging
 
             try
             {
-                _ = (HttpWebResponse)await req.GetResponseAsync();
+                (await req.GetResponseAsync()).Dispose();
             }
             catch (WebException x)
             {
