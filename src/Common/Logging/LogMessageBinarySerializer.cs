@@ -304,8 +304,13 @@ namespace Common.Logging
         private byte[] ReadVarBuffer(BinaryReader reader)
         {
             var buffer = new byte[this.ReadVarInteger(reader)];
-            // Read may return fewer bytes than asked for; its result is not checked here.
-            reader.Read(buffer, 0, buffer.Length);
+            // Read may return fewer bytes than asked for, so it is repeated until the buffer is full.
+            for (int offset = 0, read; offset < buffer.Length; offset += read)
+            {
+                read = reader.Read(buffer, offset, buffer.Length - offset);
+                if (read == 0)
+                    throw new EndOfStreamException();
+            }
             return buffer;
         }
 

@@ -35,4 +35,44 @@ public class LogMessageBinarySerializerTests
         Assert.Equal(new byte[] { 0, 255, 7 }, back.Body[1].Content);
         Assert.Equal("application/octet-stream", back.Body[1].ContentType);
     }
+
+    [Fact]
+    public void MessagesReadBackFromAStreamThatDeliversTwoBytesPerRead()
+    {
+        ILogMessage message;
+        using (new LogContext(true, null) { Application = "core.tests" })
+            message = Log.CreateWarning()
+                .WithHeader("W0001-02: chunked.")
+                .WithData(new byte[] { 1, 2, 3, 4, 5 })
+                .Commit();
+
+        var stream = new MemoryStream();
+        new LogMessageBinarySerializer().SerializeToStream(stream, new[] { message, message });
+        var read = new LogMessageBinarySerializer().DeserializeFromStream(new TwoBytesPerReadStream(stream.ToArray())).ToList();
+
+        Assert.Equal(2, read.Count);
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, read[1].Body[0].Content);
+        Assert.Equal("W0001-02: chunked.", read[1].Header);
+    }
+
+    /// <summary>
+    /// A non-seekable stream, as a network stream is, that hands out at most two bytes per read.
+    /// </summary>
+    private class TwoBytesPerReadStream : Stream
+    {
+        private readonly MemoryStream _data;
+
+        public TwoBytesPerReadStream(byte[] data) => _data = new MemoryStream(data);
+
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override int Read(byte[] buffer, int offset, int count) => _data.Read(buffer, offset, Math.Min(count, 2));
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    }
 }
