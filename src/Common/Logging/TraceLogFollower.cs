@@ -59,6 +59,8 @@ namespace Common.Logging
                 {
                     text.Append(log.Header);
                 }
+
+                System.Diagnostics.Trace.WriteLine(text.ToString());
             }
             else
             {
@@ -73,6 +75,8 @@ namespace Common.Logging
                 }
 
                 text += log.Header;
+
+                System.Diagnostics.Trace.WriteLine(text);
             }
         }
     }
