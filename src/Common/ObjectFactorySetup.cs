@@ -67,9 +67,8 @@ namespace Common
             {
                 try
                 {
-                    // Analysis runs outside the lock and writes _interfaces without holding it, so
-                    // concurrent calls to LoadAssembly can touch the dictionary together.
-                    Analyze( a.GetTypes() );
+                    // Analysis writes _interfaces while holding the lock, as Install reads it.
+                    lock ( _lockobj ) Analyze( a.GetTypes() );
                 }
                 catch ( Exception x )
 
