@@ -161,9 +161,9 @@ public struct RationalNumber
         // Padding to at least digits+1 characters would keep the integer part non-empty; with
         // exactly digits characters, as for 1/8 at 4 digits giving "1250", the integer part is
         // empty.
-        var s = n.ToString("D" + digits);
+        var s = n.ToString("D" + digits, System.Globalization.CultureInfo.InvariantCulture);
         var intpart = s.Substring(0, s.Length - digits);
         var valpart = s.Substring(s.Length - digits);
-        return decimal.Parse(intpart + "." + valpart);
+        return decimal.Parse(intpart + "." + valpart, System.Globalization.CultureInfo.InvariantCulture);
     }
 }
