@@ -171,9 +171,8 @@ public class SerializationTypeCollection : TypeCollection
             {
                 return true;
             }
-            // An ambiguous short name is stored as null, so this can return true with a null
-            // result.
-            if ((TryState.shortname == state) && (_shortnames.TryGetValue(argument, out result!)))
+            // An ambiguous short name is stored as null and is passed over to the later lookups.
+            if ((TryState.shortname == state) && (_shortnames.TryGetValue(argument, out result!)) && (result != null))
             {
                 return true;
             }
@@ -294,8 +293,9 @@ public class SerializationTypeCollection : TypeCollection
         {
             if (sid.IsGuid)
             {
-                // GUID identifiers set only the primary name; _guidmap is not filled here.
+                // GUID identifiers set the primary name and the GUID map.
                 _typeprimaryname.Add(type, sid.Guid.ToString());
+                _guidmap.Add(Guid.Parse(sid.Guid.ToString()), type);
             }
             else
             {
