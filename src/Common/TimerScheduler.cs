@@ -149,6 +149,10 @@ namespace Common
                     } // if ...
 
                     _actions.Remove(first.Key);
+                    foreach (var firedKey in _map.Where(kv => kv.Value == first.Key).Select(kv => kv.Key).ToList())
+                    {
+                        _map.Remove(firedKey);
+                    } // foreach ...
                     actions.Add(first.Value);
                 } // while ...
 
