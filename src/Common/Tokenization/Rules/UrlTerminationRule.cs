@@ -32,7 +32,7 @@ namespace Common.Tokenization.Rules
 
             // Walks downwards from the top. A terminator met before the pattern completes means
             // nothing is reduced.
-            for (; start > -ts.Count; start--) {
+            for (; start >= -ts.Count; start--) {
                 ts.TryGet(start, out tok);
                 // First check for termination.  Termination outside of the bounds of the 
                 // URL component signals normal (return false) reduction.
