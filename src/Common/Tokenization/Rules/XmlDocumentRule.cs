@@ -32,7 +32,7 @@ namespace Common.Tokenization.Rules
             }
             // Detect opening elements.
             int index = s.Count, i = index - 1, state = 1, end = int.MinValue;
-            while (i > 0) {
+            while (i > 0 && state != 0) {
                 i--;
                 // Match components of the sequence <OpeningElement> Content K+ <EndElement>.
                 if (s.TryGet(i, out XmlNode obj)) {
@@ -47,7 +47,7 @@ namespace Common.Tokenization.Rules
             }
             // Convert the matched XML document.
             if (state == 0) {
-                // Converted only if the count is exactly zero after scanning to the bottom.
+                // Converted only if the count reached exactly zero during the scan.
                 // Example: [<a>, <b>, </b>, </a>] gives end 0 and replaces 4 entries. Earlier
                 // XmlDocumentTokens in the range go through Expand with no depth limit.
                 var toProduce = new XmlDocumentToken(
