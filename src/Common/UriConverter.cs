@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 
 namespace Common
 {
@@ -48,6 +49,10 @@ namespace Common
         public static Uri TranslateUriHost(this Uri url, IPAddress ip)
         {
             string host = ip.ToString();
+            if (ip.AddressFamily == AddressFamily.InterNetworkV6)
+            {
+                host = "[" + host + "]";
+            }
             if (!url.IsDefaultPort)
             {
                 host += ":" + url.Port;
@@ -198,7 +203,7 @@ namespace Common
             combinedpath = (new[] { absolute }).Concat(relativepath ?? new string[] { }).ToPath();
             if (!combinedpath.StartsWith("/"))
             {
-                combinedpath += root;
+                combinedpath = root + combinedpath;
             }
             result = combinedpath;
             return (result);
