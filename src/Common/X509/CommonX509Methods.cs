@@ -98,9 +98,8 @@ namespace Common.X509
 				foreach (var item in argument)
 				{
 					if (0 < result.Length) result.AppendLine();
-					// The string goes through AppendFormat as a format string, so a brace in a
-					// subject can throw FormatException.
-					result.AppendFormat("D4811-79: " + item.GetCertHashString() + " " + (item.HasPrivateKey ? "*" : "-") + " " + item.Subject.PadRight(36));
+					// The string is appended as is, so a brace in a subject is kept literally.
+					result.Append("D4811-79: " + item.GetCertHashString() + " " + (item.HasPrivateKey ? "*" : "-") + " " + item.Subject.PadRight(36));
 				}
 			}
 			else
