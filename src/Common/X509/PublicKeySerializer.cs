@@ -62,10 +62,13 @@ namespace Common.X509
         //same as https://docs.microsoft.com/en-us/dotnet/api/system.security.cryptography.ecparameters?view=netframework-4.7.2
         public static byte[] EncodeECPublicKeyParameters(ECParameters argument)
         {
-            // The curve identifier is always prime256v1, whatever curve the parameters carry.
+            // The curve identifier is taken from the parameters; prime256v1 is used when they carry none.
+            Oid curveOid = argument.Curve.Oid;
+            string curveValue = curveOid?.Value ?? (curveOid?.FriendlyName != null ? new Oid(curveOid.FriendlyName).Value : null);
+            ObjectIdentifier curveid = curveValue != null ? ObjectIdentifier.Parse(curveValue) : prime256v1;
             BERNode sequence = BERNode.CreateSequence(
                 BERNode.CreateObjectIdentifier(idEC), //key type
-                BERNode.CreateObjectIdentifier(prime256v1) //ASN1 curve ID
+                BERNode.CreateObjectIdentifier(curveid) //ASN1 curve ID
                 );
 
             // The point is written uncompressed as 0x04 || X || Y; X and Y are taken as exported,

@@ -34,4 +34,15 @@ public class CommonX509Tests
         Assert.Equal(rsa.ExportSubjectPublicKeyInfo(), rsa2.ExportSubjectPublicKeyInfo());
         Assert.Equal(ec.ExportSubjectPublicKeyInfo(), ec2.ExportSubjectPublicKeyInfo());
     }
+
+    [Fact]
+    public void PublicKeyEncodingKeepsACurveOtherThanP256()
+    {
+        using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP384);
+
+        Assert.Equal(ec.ExportSubjectPublicKeyInfo(), PublicKeySerializer.EncodePublicKey(ec));
+
+        using var ec2 = PublicKeySerializer.DecodePublicKey(PublicKeySerializer.EncodePublicKey(ec));
+        Assert.Equal(ec.ExportSubjectPublicKeyInfo(), ec2.ExportSubjectPublicKeyInfo());
+    }
 }
