@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Globalization;
 
 namespace Common.Xml
 {
@@ -114,8 +115,8 @@ namespace Common.Xml
             decimal d;
 
             // A missing attribute fails TryParse, so absence and bad format give the same error.
-            // Parsing uses the current culture.
-            if ( Decimal.TryParse( reader.GetAttribute( name ), out d ) == false )
+            // Parsing uses the invariant culture.
+            if ( Decimal.TryParse( reader.GetAttribute( name ), NumberStyles.Number, CultureInfo.InvariantCulture, out d ) == false )
                 throw new ArgumentException( $"E2416-10: XML attribute " + name.Quote() + " decimal value required." );
             return d;
         }
@@ -157,7 +158,7 @@ namespace Common.Xml
                 else
                     throw new ArgumentException( $"E2374-16: XML attribute " + name.Quote() + " required." );
             }
-            else if ( Double.TryParse( arg, out f64 ) == false )
+            else if ( Double.TryParse( arg, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out f64 ) == false )
                 throw new ArgumentException( $"E2374-17: XML attribute " + name.Quote() + " double value required." );
 
             return f64;
