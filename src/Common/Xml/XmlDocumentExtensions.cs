@@ -100,7 +100,7 @@ namespace Common.Xml
                     throw new XmlAttributeException( "E3561-13: attribute " + attribute.Quote() + " required." );
                 }
             }
-            else if ( !Double.TryParse( value, out result ) )
+            else if ( !Double.TryParse( value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result ) )
             {
                 throw new XmlAttributeException( "E3561-14: attribute " + attribute.Quote() + " integer value required." );
             }
