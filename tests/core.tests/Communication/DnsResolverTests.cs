@@ -125,4 +125,16 @@ public class DnsResolverTests
         // The server is gone: the answer comes from the resolver cache.
         Assert.Empty(resolver.GetHostAddresses("unknown.repo.test"));
     }
+
+    [Fact]
+    public void DefaultResolverAsksItsConfiguredServerForServiceRecords()
+    {
+        using var dns = new LoopbackDnsResponder()
+            .AddSrv("_cube._https.default.test", 20, 1, 4713, "host2.default.test")
+            .Start();
+        var resolver = new DefaultDnsResolver { ServerAddress = dns.EndPoint.Address, ServerPort = dns.EndPoint.Port };
+
+        var srv = resolver.GetServiceRecords("default.test", "cube", "https").Single();
+        Assert.Equal((20, 1, 4713, "host2.default.test"), (srv.Priority, srv.Weight, srv.Port, srv.Target));
+    }
 }

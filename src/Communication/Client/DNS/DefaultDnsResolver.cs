@@ -81,7 +81,16 @@ namespace Communication.Client.DNS
 
         private StandaloneDnsResolver CreateStandaloneResolver()
         {
-            return new StandaloneDnsResolver();
+            var resolver = new StandaloneDnsResolver();
+            if (this.ServerAddress != null)
+            {
+                resolver.ServerAddress = this.ServerAddress;
+            }
+            if (this.ServerPort != 0)
+            {
+                resolver.ServerPort = this.ServerPort;
+            }
+            return resolver;
         }
     }
 }
