@@ -149,10 +149,10 @@ namespace Communication.Client.POP3
             }
             else if (State is RequestCapabilities cap)
             {
-                // Switch to a secure connection when the server offers STARTTLS:
-                if (!IsSecure && cap.Items.Contains("STARTTLS"))
+                // Switch to a secure connection when the server offers STLS:
+                if (!IsSecure && cap.Items.Contains("STLS"))
                 {
-                    SendCommand("STARTTLS");
+                    SendCommand("STLS");
                     SetState(new RequestSecuritySwitch());
                 }
                 else
@@ -219,10 +219,19 @@ namespace Communication.Client.POP3
         /// <param name="e"></param>
         private void ProcessQuit(QuitEvent e)
         {
+            if (State is Final)
+            {
+                e.Complete(null);
+                return;
+            }
             _closewaiters.Enqueue(e);
             if (State is Ready)
             {
                 SetState(new Quitting());
+            }
+            else if (!(State is Quitting))
+            {
+                SetState(new Final());
             }
         }
 
