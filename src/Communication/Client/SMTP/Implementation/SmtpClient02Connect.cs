@@ -151,6 +151,12 @@ namespace Communication.Client.SMTP.Implementation
             {
             var flagsuccess = false;
 
+            if (!(State is ConnectingSocket) || _dnsentry == null)
+                {
+                ReportUnhandledEvent(e);
+                return;
+                }
+
             // The index persists across failed attempts, so each ConnectCompleteEvent failure
             // resumes with the next address in the list.
             while (!flagsuccess && _nextaddress < _dnsentry.AddressList.Length)
