@@ -66,7 +66,7 @@ namespace Communication.Client.SMTP.Implementation
                 // After a write with nothing left to send, the client turns to reading, except in
                 // Transmission, where writes continue.
                 if (!IsSendPending && !(State is Transmission)) ReadBegin();
-                else QueueEvent(new WriteEvent());
+                else if (IsSendPending) QueueEvent(new WriteEvent());
                 }
 
             else ReportUnhandledEvent(e);
@@ -208,7 +208,10 @@ namespace Communication.Client.SMTP.Implementation
 
             else
             if (State is ReadPrompt)
+                {
+                if (0 == _linenumber) _responselines.Clear();
                 _responselines.Add(text);
+                }
 
             if (!more)
                 {
