@@ -173,7 +173,12 @@ namespace Communication.Client.SMTP
 				else
 				{
 					// With credentials present but no shared method, the client carries on without
-					// logging in, even when AuthenticationRequired is set.
+					// logging in, unless AuthenticationRequired is set.
+					if (AuthenticationRequired)
+					{
+						TriggerError("E2251-35: authentication failed.");
+						return;
+					}
 					Warning("W2251-36: SMTP client, server does not support any shared authentication method, skip authentication; supported methods (" + Capabilities.Where(c => c.StartsWith("AUTH-", StringComparison.InvariantCultureIgnoreCase)).ToSeparatorList() + ")");
 
 					SetState(new Ready());
