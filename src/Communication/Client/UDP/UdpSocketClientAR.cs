@@ -256,7 +256,7 @@ namespace Communication.Client.UDP
                 _remoteendpoint = new IPEndPoint(IPAddress.Any, 0);
                 try
                 {
-                    _socketreceivear = _socket.BeginReceiveFrom(_receivebuffer, 0, _receivebuffer.Length, SocketFlags.Partial, ref _remoteendpoint, ar => QueueEvent(new SocketReceiveCompleteEvent(ar)), null);
+                    _socketreceivear = _socket.BeginReceiveFrom(_receivebuffer, 0, _receivebuffer.Length, SocketFlags.None, ref _remoteendpoint, ar => QueueEvent(new SocketReceiveCompleteEvent(ar)), null);
                 }
                 catch (Exception ex)
                 {
