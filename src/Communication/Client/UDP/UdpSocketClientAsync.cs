@@ -372,10 +372,9 @@ namespace Communication.Client.UDP
             }
 
             // A datagram handed to the machine already restarts receiving when it is processed;
-            // otherwise a callback restarts it here, unless the machine is mid-processing.
+            // otherwise a callback restarts it here.
             if (shouldresubmit &&
-                fromcallback &&
-                !IsEventProcessing)
+                fromcallback)
             {
                 QueueEvent(new SocketReceiveStartEvent());
             }
@@ -460,8 +459,24 @@ namespace Communication.Client.UDP
                 _wasclosed = true;
             }
 
-            // Runs on every close, even repeated ones, so receivers queued after the first close
-            // are still failed. Queued senders are not completed here.
+            // Runs on every close, even repeated ones, so receivers and senders queued after the
+            // first close are still failed.
+            Exception sendclosed =
+                new UdpConnectionClosedException(
+                    $"E3227-12: UDP socket [{this}] closed.");
+
+            if (_socketsendar?.AsyncState is SendEvent inflight)
+            {
+                _socketsendar = null;
+
+                inflight.Complete(sendclosed);
+            }
+
+            while (0 < _pendingsenders.Count)
+            {
+                _pendingsenders.Dequeue().Complete(sendclosed);
+            }
+
             _pendingreceivers.Complete(
                 new UdpConnectionClosedException(
                     $"E3227-12: UDP socket [{this}] closed."),
