@@ -50,6 +50,7 @@ namespace Communication.Client.WebSocket
 		protected Uri URI { get => _uri.Value; }
 
 		private readonly Queue<Frame> _sendqueue;
+		private bool _flushing;
 		private readonly Lazy<Uri> _uri;
 		private WebSocketWriteFrameBuffer WriteBuffer { get; }
 		private WebSocketReadFrameBuffer ReadBuffer { get; }
@@ -154,10 +155,11 @@ namespace Communication.Client.WebSocket
 					break;
 				case WebSocketState.Open:
 					OnEnterOpen();
+					SendResume();
 					break;
 				case WebSocketState.Closed:
-					// Pending frames are dropped; their Delivered tasks are never completed.
-					_sendqueue.Clear();
+					// Pending frames are dropped; their Delivered tasks are failed.
+					SendFailPending();
 					OnEnterClosed();
 					break;
 				default:
@@ -234,7 +236,7 @@ namespace Communication.Client.WebSocket
 
 						// tls
 
-						ssl = new SslStream(io, false, CertificateValidator, SelectClientCertificate);
+						ssl = new SslStream(io, false, Parameters.CertificateValidator ?? CertificateValidator, SelectClientCertificate);
 						X509Certificate2Collection list = null;
 
 						if (HasCertificates)
@@ -327,9 +329,11 @@ namespace Communication.Client.WebSocket
 			// prefer Parameters.AccessToken, secondly probe
 
 			var headers = new NameValueCollection();
+			headers["Host"] = URI.Authority;
 			headers["Connection"] = "Upgrade";
 			headers["Upgrade"] = "websocket";
 			headers["Sec-WebSocket-Key"] = SecKey;
+			headers["Sec-WebSocket-Version"] = "13";
 
 			// An explicit token wins; the factory is asked only when certificates exist but did
 			// not authenticate the client.
@@ -350,7 +354,7 @@ namespace Communication.Client.WebSocket
 			using (var osw = new StreamWriter(ms, Encoding.ASCII))
 			{
 				osw.NewLine = "\r\n";
-				osw.WriteLine("GET / HTTP/1.1");
+				osw.WriteLine("GET " + URI.PathAndQuery + " HTTP/1.1");
 
 				foreach (var key in headers.Keys)
 					osw.WriteLine(key + ": " + headers[key as string]);
@@ -597,9 +601,10 @@ namespace Communication.Client.WebSocket
 
 			lock (_sendqueue)
 			{
-				// Only the caller that finds the queue empty starts a flush loop, keeping one
+				// Only the caller that finds no flush loop running starts one, keeping one
 				// writer on the stream at a time.
-				isstart = (0 == _sendqueue.Count);
+				isstart = !_flushing;
+				_flushing = true;
 				_sendqueue.Enqueue(frame);
 			}
 
@@ -613,11 +618,43 @@ namespace Communication.Client.WebSocket
 
 			lock (_sendqueue)
 			{
-				if (0 < _sendqueue.Count)
+				if ((WebSocketState.Open == State) && (0 < _sendqueue.Count))
 					frame = _sendqueue.Dequeue();
+				else
+					_flushing = false;
 			}
 
 			return frame;
+		}
+
+		private void SendResume()
+		{
+			bool isstart;
+
+			lock (_sendqueue)
+			{
+				isstart = !_flushing && (0 < _sendqueue.Count);
+
+				if (isstart)
+					_flushing = true;
+			}
+
+			if (isstart)
+				SendFlush();
+		}
+
+		private void SendFailPending()
+		{
+			Frame[] pending;
+
+			lock (_sendqueue)
+			{
+				pending = _sendqueue.ToArray();
+				_sendqueue.Clear();
+			}
+
+			foreach (var frame in pending)
+				frame.SetFailed(new WebSocketException("E4557-03: web-socket client is closed."));
 		}
 
 		/// <summary>
@@ -625,7 +662,7 @@ namespace Communication.Client.WebSocket
 		/// </summary>
 		private async void SendFlush()
 		{
-			while (WebSocketState.Open == State)
+			while (true)
 			{
 				var frame = SendDequeue();
 
