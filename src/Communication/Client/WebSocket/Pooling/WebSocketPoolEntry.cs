@@ -146,6 +146,8 @@ internal class WebSocketPoolEntry
 				disposals = new Common.DisposalContext(true);
 				disposals.AddDisposal(this._idlesockets);
 				this._idlesockets.Clear();
+				this._busysockets.Remove(socket);
+				this._pendingsockets.Remove(socket);
 			} else if (this._busysockets.Remove(socket)) {
 				// This is a socket currently in use.
 				if (reuse) {
