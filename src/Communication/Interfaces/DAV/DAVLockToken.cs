@@ -53,9 +53,9 @@ namespace Communication.Interfaces.DAV
 
 		public static bool Validate(string key)
 		{
-			// The pattern allows only "quasadex:" followed by exactly 52 upper-case letters or digits;
+			// The pattern allows only "quasadex:dav-lock:" followed by exactly 52 upper-case letters or digits;
 			// a fresh Regex is built on every call.
-			return new Regex("^quasadex\\:[A-Z0-9]{52}$").IsMatch(key);
+			return new Regex("^quasadex\\:dav-lock\\:[A-Z0-9]{52}$").IsMatch(key);
 		}
 	}
 }
