@@ -33,6 +33,8 @@ namespace Communication.Interfaces.DNS
       flags = isquery ? 0 : 0x8000;
       flags |= (int)opcode;
       flags |= (int)rcode;
+      if (authoritative) flags |= 0x0400;
+      if (truncated) flags |= 0x0200;
       if (recurserequested) flags |= 0x0100;
       if (recurseavailable) flags |= 0x0080;
       this.WriteBe16((ushort)flags);
