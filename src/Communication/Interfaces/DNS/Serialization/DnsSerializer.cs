@@ -108,6 +108,8 @@ namespace Communication.Interfaces.DNS.Serialization
     {
       message.QuestionCount = (ushort)message.Questions.Count();
       message.AnswerCount = (ushort)message.Answers.Count();
+      message.AuthorityCount = 0;
+      message.AdditionalCount = 0;
       foreach (var record in message.Answers)
       {
         if (record.ContentBytes == null)
