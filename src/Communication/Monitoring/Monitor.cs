@@ -92,7 +92,9 @@ namespace Communication.Monitoring
 		{
 			var _event = new CommunicationMonitorEventArgs(eventcode, protocol, endpoint, actor);
 			var entry = Instance.GetEntry(_event);
-			var changed = entry.Report(_event.Code, error);
+			bool changed;
+			lock (entry)
+				changed = entry.Report(_event.Code, error);
 
 			if (ShowVerbose)
 				Log.Create(CommunicationMonitorEventCode.Success == eventcode ? LogSeverity.debug : LogSeverity.warning).WithHeader("R5169-15: communication report ({0}, {1}, {2}) {3}", protocol, endpoint, actor, eventcode).Submit();
@@ -139,14 +141,15 @@ namespace Communication.Monitoring
 
 		private static CommunicationMonitorStatus ConvertStatus(Entry entry)
 		{
-			return new CommunicationMonitorStatus
-			{
-				Protocol = entry.Protocol,
-				Location = entry.Location,
-				IsFailed = entry.IsFailed,
-				Error = entry.Errors.CombineToOne(),
-				Actor = entry.Actor,
-			};
+			lock (entry)
+				return new CommunicationMonitorStatus
+				{
+					Protocol = entry.Protocol,
+					Location = entry.Location,
+					IsFailed = entry.IsFailed,
+					Error = entry.Errors.CombineToOne(),
+					Actor = entry.Actor,
+				};
 		}
 	}
 
