@@ -77,6 +77,10 @@ namespace Communication.Server.DAV.Actions
 			try
 			{
 				info = Info;
+				if (IsMove)
+				{
+					CheckPreconditionsAndLocks(info, checkLock: true);
+				}
 				array = CheckDestination();
 				FileSystem.CopyMove(info, array, IsMove);
 				// A replaced target answers 204 and a newly created one answers 201, as WebDAV
