@@ -192,4 +192,13 @@ public sealed class DAVHandlerTests : IDisposable
         Assert.True(accepted.IsSuccessStatusCode);
         Assert.Equal("changed", File.ReadAllText(Path.Combine(_folder, "a.txt")));
     }
+
+    [Fact]
+    public async Task LockWithTheTimeoutListAWindowsClientSendsIsGranted()
+    {
+        var lockinfo = "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope>"
+            + "<D:locktype><D:write/></D:locktype></D:lockinfo>";
+        var locked = await Send("LOCK", "/b.bin", new StringContent(lockinfo, Encoding.UTF8, "application/xml"), ("Timeout", "Infinite, Second-4100000000"));
+        Assert.True(locked.IsSuccessStatusCode);
+    }
 }

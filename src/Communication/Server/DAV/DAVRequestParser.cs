@@ -113,8 +113,8 @@ namespace Communication.Server.DAV
         }
 
         /// <summary>
-        /// Only "Second-n" is accepted, case-insensitive; any other form, including "Infinite",
-        /// throws.
+        /// The first "Second-n" entry of the list is used, case-insensitive; a header without one,
+        /// such as "Infinite" alone, throws.
         /// </summary>
         private TimeSpan? ParseTimeout(HttpRequestBase request, string name)
         {
@@ -123,12 +123,13 @@ namespace Communication.Server.DAV
             if (headerValue != null)
             {
                 headerValue = headerValue.ToLower();
+                string entry = headerValue.Split(',').Select(e => e.Trim()).FirstOrDefault(e => e.StartsWith("second-"));
                 long interval;
-                if (headerValue.StartsWith("second-"))
+                if (entry != null)
                 {
-                    // Int32.Parse throws on a non-numeric or out-of-range count. Ticks are 100 ns,
+                    // UInt32.Parse throws on a non-numeric or out-of-range count. Ticks are 100 ns,
                     // so "Second-3600" gives 36,000,000,000 ticks, one hour.
-                    interval = Int32.Parse(headerValue.Substring(7));
+                    interval = UInt32.Parse(entry.Substring(7));
                     interval = interval * 10000000L;
                 } 
                 else
