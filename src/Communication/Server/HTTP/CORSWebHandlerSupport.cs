@@ -25,7 +25,7 @@ namespace Communication.Server.HTTP
                 }
                 else
                 {
-                    rsp.Headers.Add("Access-Control-Allow-Origin",origin.ToString());                                                         
+                    rsp.Headers.Add("Access-Control-Allow-Origin",origin.GetLeftPart(UriPartial.Authority));
                 }
             }
             else
