@@ -104,6 +104,10 @@ namespace Communication.Server.HTTP
 						SetState(new Parameter1Valid());
 						VerifyCookieSupport();
 					}
+					else
+					{
+						SetState(new CookieSupportExpired());
+					}
 				}
 			}
 
@@ -199,8 +203,8 @@ namespace Communication.Server.HTTP
 			rs.SetCookie(test);
 
 			// Use redirection to try again.
-			qs = hr.QueryString;
-			qs.Add(VerificationParameter1,VerificationValue1);
+			qs = new NameValueCollection(hr.QueryString);
+			qs.Set(VerificationParameter1,VerificationValue1);
 			Redirect(qs);
 		}
 
@@ -260,7 +264,7 @@ namespace Communication.Server.HTTP
 
 			// 3. Remove cookie validation parameter from redirect so
 			// browser URL is identical to one requested by client.
-			var qs = hr.QueryString;
+			var qs = new NameValueCollection(hr.QueryString);
 			qs.Remove(VerificationParameter1);
 			Redirect(qs);
 		}
