@@ -18,7 +18,7 @@ namespace Communication.Server.HTTP
             {
                 // A status reported by the exception itself wins over the type checks below.
                 if(error is IHttpExceptionStatus ihs)
-                    status = ihs.Status;
+                    return ihs.Status;
                 else if(error is ServerBusyException)
                     status = 503;
                 else if(error is UriNotMappedException)
