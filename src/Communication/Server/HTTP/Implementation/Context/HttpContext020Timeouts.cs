@@ -25,14 +25,17 @@ namespace Communication.Server.HTTP.Implementation.Context
         }
 
         /// <summary>
-        /// Passing false does nothing here; the timer is only cleared by ClearContextTimer, such as
-        /// on entering Final.
+        /// Passing false clears the timer through ClearContextTimer, as does entering Final.
         /// </summary>
         protected override void EnableIdleTimer(bool enable)
         {
             if (enable && !DisabledConnectionIdleTimeout)
             {
                 SetContextTimer(ConnectionIdleTimeoutLong);
+            }
+            else if (!enable)
+            {
+                ClearContextTimer();
             }
         }
 
