@@ -361,7 +361,11 @@ namespace Communication.Server.HTTP.Implementation
                         // Reset happens under the lock so a Set from ProcessContent cannot fall
                         // between an empty check and the wait.
                         _contentsignal.Reset();
+                        if (_content.Length > _readposition || _readercompleted)
+                            compare = 1;
                     }
+                    if (1 == compare)
+                        continue;
 
                     var wait = new Stopwatch();
                     wait.Start();
@@ -418,7 +422,7 @@ namespace Communication.Server.HTTP.Implementation
                     string s = ((array3.Length > 1) ? array3[1] : string.Empty);
                     // Keys stay escaped while values are unescaped and trimmed; an empty pair from
                     // "&&" adds an empty key.
-                    _queryparams.Add(array3[0], Uri.UnescapeDataString(s).Trim());
+                    _queryparams.Add(array3[0], Uri.UnescapeDataString(s.Replace('+', ' ')).Trim());
                 }
             }
         }

@@ -93,7 +93,7 @@ namespace Communication.Server.HTTP.X5262
             else
             {
                 path = Uri.UnescapeDataString(rawPath.Substring(0, queryIndex));
-                query = UriConverter.DecodeQueryString(rawPath.Substring(queryIndex + 1));
+                query = UriConverter.DecodeQueryString(rawPath.Substring(queryIndex + 1).Replace('+', ' '));
             }
             return (path, query);
         }
