@@ -121,9 +121,14 @@ public abstract class WebSessionManager02Cache: WebSessionManager01State
 
         // When the identifier is already present, the caller's object is replaced by the cached
         // one, so only one session per identifier exists.
-        if(!_map.TryGetValue(id, out existing))
+        lock (_map)
         {
-            _map.Add(id, session);
+            if(!_map.TryGetValue(id, out existing))
+                _map.Add(id, session);
+        }
+
+        if(existing == null)
+        {
             TraceSessionCache("M2189-21: session " + DigestFormatter.To7String(id) + " [" + session + "] was added.");
             session.SessionAdded();// Start expiration.
             OnSessionAdded(session);
@@ -139,9 +144,18 @@ public abstract class WebSessionManager02Cache: WebSessionManager01State
 
         // Removing only the exact cached instance stops a stale object from evicting a newer
         // session with the same identifier.
-        if(_map.TryGetValue(id, out test) && ReferenceEquals(session, test))
+        bool removed;
+
+        lock (_map)
         {
-            _map.Remove(id);
+            removed = _map.TryGetValue(id, out test) && ReferenceEquals(session, test);
+
+            if(removed)
+                _map.Remove(id);
+        }
+
+        if(removed)
+        {
             OnSessionRemoved(session);
             session.Unload();
             TraceSessionCache("M2238-03: session " + DigestFormatter.To7String(id) + " was unloaded.");
