@@ -59,7 +59,7 @@ namespace Communication.Server.HTTP.Implementation.Response {
                     // The default DateTime marks a session cookie, so no Expires attribute is
                     // written for it.
                     if (cookie.Expires != new DateTime())
-                        s.AppendFormat("; Expires={0}", cookie.Expires.ToString("r"));
+                        s.AppendFormat("; Expires={0}", cookie.Expires.ToUniversalTime().ToString("r"));
                     if (!string.IsNullOrEmpty(cookie.Path))
                         s.AppendFormat("; Path={0}", cookie.Path);
                     if (cookie.HttpOnly)
