@@ -137,6 +137,28 @@ public class HttpServerTests
     }
 
     [Fact]
+    public async Task ChunkedPostWithAChunkExtensionIsReadWhole()
+    {
+        using var server = new LoopbackHttpsServer(new EchoHandler());
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, server.Port);
+        using var ssl = new System.Net.Security.SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
+        await ssl.AuthenticateAsClientAsync("localhost");
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+
+        var request = "POST /upload HTTP/1.1\r\nHost: localhost\r\nTransfer-Encoding: chunked\r\n\r\n5;part=1\r\nhello\r\n0\r\n\r\n";
+        await ssl.WriteAsync(Encoding.ASCII.GetBytes(request), timeout.Token);
+
+        var answer = new StringBuilder();
+        var buffer = new byte[4096];
+        int count;
+        while (!answer.ToString().Contains("olleh") && (count = await ssl.ReadAsync(buffer, timeout.Token)) > 0)
+            answer.Append(Encoding.ASCII.GetString(buffer, 0, count));
+        Assert.StartsWith("HTTP/1.1 200", answer.ToString());
+        Assert.Contains("olleh", answer.ToString());
+    }
+
+    [Fact]
     public async Task FailingHandlerIsAnswered500AndTheConnectionClosed()
     {
         using var server = new LoopbackHttpsServer(new EchoHandler());

@@ -67,10 +67,14 @@ namespace Communication.Server.HTTP.Readers
 
                 if (c == 0x0D)
                 {
-                    // A failed parse leaves the length at 0, so a bad size line ends the body as
-                    // if it were the last chunk. Any chunk extension after ';' also fails the
-                    // parse.
-                    Int64.TryParse(Encoding.UTF8.GetString(_header, 0, _headerPosition), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out _chunkremaining);
+                    // Any chunk extension after ';' is ignored; a size line that does not parse
+                    // throws.
+                    String sizeline = Encoding.UTF8.GetString(_header, 0, _headerPosition);
+                    Int32 extension = sizeline.IndexOf(';');
+                    if (extension >= 0)
+                        sizeline = sizeline.Substring(0, extension);
+                    if (!Int64.TryParse(sizeline, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out _chunkremaining))
+                        throw new Exception("invalid chunk size in chunked header (1).");
                     _chunklength = _chunkremaining;
                     Trace("starting chunk {0}", _chunklength);
                     SetState(ChunkedState.separator11);
