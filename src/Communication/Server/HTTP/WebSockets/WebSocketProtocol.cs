@@ -197,7 +197,7 @@ namespace Communication.Server.HTTP.WebSockets
             public override string ToString() => GetType().Name;
         }
 
-        private class CloseEvent
+        private class CloseEvent : EventBase
         {
             public Boolean WasReceived { get; }
             public Byte[] Payload { get; }
@@ -319,7 +319,7 @@ namespace Communication.Server.HTTP.WebSockets
         {
             // Only buffers the bytes; nothing reaches the socket until Flush wraps the buffered
             // data into one frame.
-            QueueEvent(new WriteEvent(buffer, offset, count, true));
+            QueueEvent(new WriteEvent(buffer, offset, count, true)).WaitAndValidate();
         }
 
         public override IAsyncResult BeginWrite(Byte[] buffer, Int32 offset, Int32 count, AsyncCallback callback, Object state)
@@ -741,7 +741,7 @@ namespace Communication.Server.HTTP.WebSockets
                 e.CurrentOffset += result;
                 e.Remaining -= result;
                 e.Result += result;
-                exitloop = islast;
+                exitloop = islast || e.Remaining == 0;
             }
             else if (islast)
             {
@@ -759,7 +759,10 @@ namespace Communication.Server.HTTP.WebSockets
             else if (BR.Position <= BR.Length)
             {
                 /* we have more content in this frame, but didn't need all */
-                BR.ClearFrame();
+                if (BR.IsAtEof)
+                {
+                    BR.ClearFrame();
+                }
                 QueueEvent(e);
             }
             else
@@ -774,8 +777,8 @@ namespace Communication.Server.HTTP.WebSockets
         private void ReceivePing(Byte[] content)
         {
             // A pong frame built by hand: 0x8A is FIN plus opcode 10, with an unmasked length byte
-            // of 0 prepended to the echoed content.
-            var command = new Byte[] { 0x8A, 0 };
+            // giving the content length, prepended to the echoed content.
+            var command = new Byte[] { 0x8A, (Byte)content.Length };
             var message = command.Concat(content);
             WriteSocket(new ArraySegment<byte>(message), null);
 
