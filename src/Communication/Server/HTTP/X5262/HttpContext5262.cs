@@ -127,7 +127,7 @@ namespace Communication.Server.HTTP.X5262
             }
             finally
             {
-                _io.Close();
+                _io?.Close();
                 _io = null;
                 Client.Dispose();
                 Info.ReportContext(this, HttpServerClientEvent.Closed);
