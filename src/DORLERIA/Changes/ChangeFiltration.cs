@@ -48,12 +48,16 @@ namespace DORLERIA.Changes
 					args.DisableRecurse = false;
 					bool ch = TriggerFilterBefore(args);
 					// A change the handler set to null is dropped with all its children. With
-					// DisableRecurse set, nothing is pushed, so this loop never adds that change.
+					// DisableRecurse set, nothing is pushed and the change is added to the parent as is.
 					if (ch && !args.DisableRecurse)
 					{
 						// Children come from the original change. They are collected into a clone
 						// of the change the handler may have replaced.
 						stack.Push(new StackEntry(c.Elements, args.Change.Clone()));
+					}
+					else if (ch)
+					{
+						cur.Result.AddElement(args.Change);
 					}
 				}
 				else
