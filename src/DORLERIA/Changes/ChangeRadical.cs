@@ -58,30 +58,30 @@ namespace DORLERIA.Changes
 
         public ChangeRadical WithChangeTime(Nullable<DateTime> changetime)
         {
-            // The With methods pass only kind, times, content and author to the constructor, so
+            // The With methods pass kind, times, content, author and RTS to the constructor, so
             // the new radical takes the constructor's defaults for the rest.
-            return new ChangeRadical(Kind, Incarnation, changetime, Content, Author);
+            return new ChangeRadical(Kind, Incarnation, changetime, Content, Author, RTS);
         }
 
         public ChangeRadical WithIncarnation(Nullable<DateTime> incarnation)
         {
-            return new ChangeRadical(Kind, incarnation, ChangeTime, Content, Author);
+            return new ChangeRadical(Kind, incarnation, ChangeTime, Content, Author, RTS);
         }
 
         public ChangeRadical WithContent(object content)
         {
-            return new ChangeRadical(Kind, Incarnation, ChangeTime, content, Author);
+            return new ChangeRadical(Kind, Incarnation, ChangeTime, content, Author, RTS);
         }
 
         public ChangeRadical WithKind(Template kind)
         {
-            return new ChangeRadical(kind, Incarnation, ChangeTime, Content, Author);
+            return new ChangeRadical(kind, Incarnation, ChangeTime, Content, Author, RTS);
         }
 
 
         public ChangeRadical WithAuthor(object author)
         {
-            return new ChangeRadical(Kind, Incarnation, ChangeTime, Content, author);
+            return new ChangeRadical(Kind, Incarnation, ChangeTime, Content, author, RTS);
         }
     }
 }
