@@ -87,7 +87,7 @@ namespace DORLERIA.Changes
 			var heads = new List<Head>();
 			// The attributes must be read while the reader is still on the snapshot start element,
 			// before ReadStartElement moves past it.
-			ContentKey = reader.GetAttributeBinary("sref", false);
+			ContentKey = reader.GetAttributeBinary("sref", true);
 			SnapshotTime = reader.ReadAttributeDateTime("ts");
 			Label = reader.GetOptionalAttribute("label");
 			Author = reader.GetOptionalAttribute("a");
