@@ -226,12 +226,17 @@ namespace DORLERIA.Collections;
                     Task.WhenAll(tasks)
                         .ContinueWith(t => e.Complete(t.Exception));
                 }
+                else
+                {
+                    e.Complete(null);
+                }
             }
             catch (Exception error)
             {
-                // A handler that throws synchronously is only logged here, and the event is not
-                // completed.
+                // A handler that throws synchronously is logged here, and the event is completed
+                // with the error.
                 Warning(true, $"W4606-07: notification processing error.", error);
+                e.Complete(new AggregateException(error));
             }
         }
 
