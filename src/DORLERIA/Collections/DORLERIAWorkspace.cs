@@ -243,8 +243,11 @@ namespace DORLERIA.Collections
       && !Inventory.IsMounting)
       {
         Trace(ShowMountTable, "W4350-10: collection mount persisting {0} ...", entry.FileName.Quote());
-        if (TryOpenInventoryProjector() == null)
+        var fs = TryOpenInventoryProjector();
+        if (fs == null)
           Warning(true, "E4351-03: inventory collection was not found, ignored.");
+        else
+          MountTableUpdate(fs, entry);
       }
       if (entry.IsDefaultApplication)
       {
@@ -325,7 +328,9 @@ namespace DORLERIA.Collections
     private void ProcessClose(CloseEvent e)
     {
       var wait = false;
-      if (State is Ready)
+      if (State is Ready
+        && !(State is Closing)
+        && !(State is Disposing))
       {
         wait = EnqueueClose(e);
         SetState(new Closing());
