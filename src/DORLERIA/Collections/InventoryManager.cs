@@ -39,6 +39,7 @@ namespace DORLERIA.Collections
         private Lazy<INotificationAcquirer> _notificationacquire;
         private Lazy<IPublicationManager> _publications;
         private readonly OrderedSet<string> _unmountlist;
+        private Boolean _closepending;
         private DisposalContext _disposal;
         public IDashboardManager Dashboard => _dashboard.Value;
         public IContactManager ContactManager => _contactmanager.Value;
@@ -313,15 +314,25 @@ namespace DORLERIA.Collections
                 Warning(true, "W4441-10: DORLERIA workspace inventory unavailable.");
                 // Pending Mount calls fail with the stored mount error.
                 _mountwaiters.Complete(unavailable.Error);
+                if (_closepending)
+                {
+                    _closepending = false;
+                    QueueEvent(new CloseEvent());
+                }
             }
             else if (snew is Closing closing)
             {
+                NotificationDispatcher.RawEvent -= OnRawEvent;
+                NotificationDispatcher.AppEvent -= OnAppEvent;
                 CloseWork(closing.Previous.Entry);
             }
             else if (snew is Initial or Final)
             {
+                NotificationDispatcher.RawEvent -= OnRawEvent;
+                NotificationDispatcher.AppEvent -= OnAppEvent;
                 // Entering Initial or Final releases every pending Close call, including those
                 // queued while a mount was still running.
+                _closepending = false;
                 _closewaiters.Complete();
             }
         }
@@ -406,6 +417,11 @@ namespace DORLERIA.Collections
             if (State is Mounting)
             {
                 SetState(new Available(e.Entry));
+                if (_closepending)
+                {
+                    _closepending = false;
+                    QueueEvent(new CloseEvent());
+                }
             }
             else
             {
@@ -440,7 +456,7 @@ namespace DORLERIA.Collections
             {
                 if (e.Info.ShouldCapture)
                 {
-                    Notifications.Update(e.Info);
+                    Notifications?.Update(e.Info);
                 }
             }
             else if (State is not Initial
@@ -466,6 +482,7 @@ namespace DORLERIA.Collections
                 else if (State is Mounting)
                 {
                     wait = _closewaiters.Enqueue(e);
+                    _closepending = true;
                 }
                 else if (!WasDisposed)
                 {
