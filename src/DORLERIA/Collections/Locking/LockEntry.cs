@@ -251,6 +251,11 @@ namespace DORLERIA.Collections.Locking
 				{
 					case true:
 
+						if (State is Acquired done && done.Deescalate != null)
+						{
+							SignalHandle(handle, true);
+						}
+						else
 						if (State is Acquired previous)
 						{
 							_escalating.Enqueue(handle);
@@ -321,6 +326,14 @@ namespace DORLERIA.Collections.Locking
 			{
 				Warning(true, $"E5127-01: ### FATAL ### lock entry error in state [{State}]:", e.Error);
 				SetState(new Failed(e.Error));
+
+				DisposalContext disposal = DetachLockWaste();
+
+				if (disposal != null)
+					DeferredCompletionWorker.Instance.QueueWork(() => disposal.Dispose());
+
+				while (0 < _escalating.Count)
+					SignalHandle(_escalating.Dequeue(), false);
 			}
 		}
 
@@ -601,7 +614,7 @@ namespace DORLERIA.Collections.Locking
 		// computed from collection uri and document presentation path
 
 		private byte[] ComputeGarrivanAnchor (ICollectionManagerEntry colentry,IEnumerable<string> relpath) =>
-			StringExtensions.ToSHA256(colentry.CollectionURI + "/" + relpath);
+			StringExtensions.ToSHA256(colentry.CollectionURI + "/" + string.Join("/", relpath));
 
 		private async Task PushAfter()
 		{
