@@ -142,6 +142,8 @@ namespace DORLERIA.Collections
                     // Optional columns fall back to the type default (null or DateTime.MinValue)
                     // when the cell is DBNull or of another type.
                     DisplayName = ReadColumnValue<string>(trow, "DisplayName");
+                    Description = ReadColumnValue<string>(trow, "Description");
+                    ManifestKind = ReadColumnValue<string>(trow, "ManifestKind");
                     PublicationDate = ReadColumnValue<DateTime>(trow, "PublicationDate");
                     FirstMounted = ReadColumnValue<DateTime>(trow, "FirstMounted");
                     SetState(new NotMounted());
