@@ -217,8 +217,11 @@ namespace DORLERIA.Collections
 
         private bool ReadRecords(ReadRecordsEvent e)
         {
-            // Runs on the manager's event queue; _entries is read here without its lock.
-            e.Result = _entries.Values
+            // Runs on the manager's event queue; _entries is copied under its lock before filtering.
+            MountEntry[] entries;
+            lock (_entries)
+                entries = _entries.Values.ToArray();
+            e.Result = entries
                               .Where(r => MatchQuery(r, e.Parameters))
                               .Select(ConvertEntry)
                               .ToArray();
