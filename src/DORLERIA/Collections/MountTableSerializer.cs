@@ -83,7 +83,7 @@ public class MountTableSerializer
         {
             line +=
                 " " +
-                repositories.Select(u => "-r " + u).ToSeparatorList(" ");
+                repositories.Select(u => "-r " + QuoteIfNecessary(u)).ToSeparatorList(" ");
         }
 
         return line;
