@@ -216,7 +216,8 @@ public class SynchronizedFileAccessor : StatefulObject, IFileAccessor
     protected override void Dispose(bool disposing)
     {
         // Disposal goes through the normal close path. The DisposeEvent is queued once Closed is
-        // reached, so the lock and stream are released before Final.
+        // reached, or at once when the file is not open, so the lock and stream are released
+        // before Final.
         WasDisposed = true;
         this.QueueEvent(new CloseStartEvent());
     }
@@ -314,7 +315,7 @@ public class SynchronizedFileAccessor : StatefulObject, IFileAccessor
     {
         if (this.State is Opening)
         {
-            this.SetState(new Opened(e));
+            this.SetState(WasDisposed ? (StateBase)new Closing(e) : new Opened(e));
         }
         else
         {
@@ -355,6 +356,10 @@ public class SynchronizedFileAccessor : StatefulObject, IFileAccessor
         else if (this.State is Initial || this.State is Failed || this.State is Closed)
         {
             // not open: nothing to do
+            if (WasDisposed)
+            {
+                this.QueueEvent(new DisposeEvent());
+            }
         }
         else
         {
@@ -383,7 +388,7 @@ public class SynchronizedFileAccessor : StatefulObject, IFileAccessor
 
     private void ProcessDispose(DisposeEvent e)
     {
-        if (this.State is Closed)
+        if (this.State is Closed || this.State is Initial || this.State is Failed)
         {
             this.SetState(new Final());
         }
@@ -472,10 +477,16 @@ public class SynchronizedFileAccessor : StatefulObject, IFileAccessor
                 this.Verbose,
                 $"M5126-12: close [{e.Content}] ...");
 
-            e.Content.Dispose();
-            // The stream is disposed before the lock is released, so pending writes are flushed
-            // while the lock is still held.
-            e.LockHandle.Dispose();
+            try
+            {
+                e.Content.Dispose();
+            }
+            finally
+            {
+                // The stream is disposed before the lock is released, so pending writes are flushed
+                // while the lock is still held.
+                e.LockHandle.Dispose();
+            }
         }
         catch (Exception exception)
         {
