@@ -21,7 +21,7 @@ namespace DORLERIA.Content
         private Stream _stream; 
 
         /// <summary>
-        /// Stored but never read in this class; CloseStream closes the stream whatever its value.
+        /// When true, CloseStream closes the underlying stream; otherwise the caller keeps it open.
         /// </summary>
         private readonly Boolean _owner;
 
@@ -80,7 +80,8 @@ namespace DORLERIA.Content
         /// </summary>
         protected override void CloseStream()
         {
-            _stream?.Close();
+            if (_owner)
+                _stream?.Close();
             _stream = null;
         }
     }

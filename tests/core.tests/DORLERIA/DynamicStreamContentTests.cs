@@ -43,6 +43,18 @@ public class DynamicStreamContentTests
     }
 
     [Fact]
+    public void ClosingContentLeavesTheStreamOfTheCallerOpen()
+    {
+        var stream = new MemoryStream(Data);
+        using (var content = new AdHocStreamContent(stream))
+            Assert.Equal(SHA256.HashData(Data), content.CalculateDigest());
+
+        stream.Position = 0;
+        Assert.Equal(Data, stream.ToArray());
+        Assert.Equal(Data[0], stream.ReadByte());
+    }
+
+    [Fact]
     public void LocalFileDigestIsKeptUntilTheFileChanges()
     {
         var file = Path.GetTempFileName();
