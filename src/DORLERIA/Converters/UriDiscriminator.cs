@@ -38,7 +38,8 @@ namespace DORLERIA.Converters
 
                 IsLocal = true;
 
-                if (workingdirectory != null && absolute && fullname.StartsWith(workingdirectory))
+                if (workingdirectory != null && absolute && fullname.StartsWith(workingdirectory)
+                    && (fullname.Length == workingdirectory.Length || workingdirectory.EndsWith("/") || fullname[workingdirectory.Length] == '/'))
                 {
                     fullname = fullname.Substring(workingdirectory.Length).TrimStart('/');
                     InWorkingDirectory = true;
