@@ -119,8 +119,8 @@ namespace DORLERIA.Database
     {
       get
       {
-        // The base Security returns null, so this throws unless a subclass supplies a security
-        // context.
+        // The base Security returns null, so this is "anonymous" unless a subclass supplies a
+        // security context.
         return Security.GetUserName();
       }
     }
