@@ -68,6 +68,7 @@ namespace DORLERIA.Database
         /// </summary>
         public ChangeSet Read(DbCommandContext db, string colluri, ReadOptions query)
         {
+            query = query ?? new ReadOptions();
             QueryParameters parameters = TranslateQuery(query);
             var changeset = ChangeSetFactory.CreateChangeSet();
 
