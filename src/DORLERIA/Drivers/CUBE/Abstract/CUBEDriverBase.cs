@@ -161,7 +161,7 @@ namespace DORLERIA.Drivers.CUBE.Abstract
         }
         protected AttachmentSignature ComputeAttachmentSignature(byte[] anchorkey, AttachParameters insert, ISecurityContext attachmentsigner)
         {
-            return this.Security.ComputeAttachmentSignature(anchorkey, insert);
+            return attachmentsigner.ComputeAttachmentSignature(anchorkey, insert);
         }
         protected bool ValidateSignature(CubeSignatureData sigdat, ISecurityContext signercontext)
         {
