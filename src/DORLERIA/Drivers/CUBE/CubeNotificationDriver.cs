@@ -87,6 +87,7 @@ namespace DORLERIA.Drivers.CUBE
                 // A listener still connecting is not waited for or disposed here.
                 if (_listener.IsValueCreated && _listener.Value.IsCompleted)
                 {
+                    ReleaseListener(_listener.Value);
                     _listener.Value.Dispose();
                     Trace(Verbose, "M4553-11: notification driver disposed.");
                 } // if
@@ -98,12 +99,23 @@ namespace DORLERIA.Drivers.CUBE
             // Only a listener whose task was already started is disposed; an unstarted lazy needs
             // nothing released.
             if (_listener?.IsValueCreated ?? false)
-                _listener.Value.Dispose();
+                _ = _listener.Value.ContinueWith(ReleaseListener, TaskScheduler.Default);
 
             // Lazy defers the connection until the first await of Listener; replacing it makes the
             // next access build a fresh listener.
             _listener = new Lazy<Task<INotificationListener>>(ValidateListener);
         } // InvalidateListener
+
+        private void ReleaseListener(Task<INotificationListener> task)
+        {
+            if (task.Status != TaskStatus.RanToCompletion || task.Result == null)
+                return;
+
+            INotificationListener listener = task.Result;
+            listener.AnchorAttachment -= new CubeNotificationEventHandler(OnAnchorAttachment);
+            listener.Closed -= new EventHandler(OnClosed);
+            (listener as IDisposable)?.Dispose();
+        } // ReleaseListener
 
         private static string ValidateInstance()
         {
