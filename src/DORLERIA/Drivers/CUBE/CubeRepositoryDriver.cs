@@ -271,7 +271,7 @@ namespace DORLERIA.Drivers.CUBE
 
 		public byte[] Put(Stream stream, object parameter = null)
 		{
-			return Client.Put(stream, null).Result;
+			return Client.Put(stream, ConvertPutParameters(parameter)).Result;
 		}
 
 		#endregion
