@@ -1,6 +1,7 @@
 using DRATAVEL.Data;
 using Common;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 
@@ -65,10 +66,13 @@ namespace DORLERIA.Drivers.CUBE.Locking
 			{
 				query.Parameters.After = after;
 
-				var attachments = (await this.Client.Query(query)).Attachments;
+				// A response with no attachment list counts as an empty page.
+				var attachments = (await this.Client.Query(query)).Attachments ?? new List<AttachResult>();
+				var anyAttachment = false;
 
 				foreach (var attachment in attachments)
 				{
+					anyAttachment = true;
 					after = attachment.InsertTime;
 					// An entry whose insert time plus MaximumLockLifeTime seconds lies before now
 					// counts as expired. Example: inserted at 10:00:00 with a 60-second lifetime,
@@ -92,6 +96,9 @@ namespace DORLERIA.Drivers.CUBE.Locking
 						break;
 					}
 				}
+
+				if (!anyAttachment)
+					break;
 			}
 			while (!(granted | incompatible));
 
