@@ -70,6 +70,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
             AddHandler<ReleaseEvent>(ProcessRelease);
             AddHandler<DisposeEvent>(ProcessDispose);
             AddHandler<ErrorEvent>(ProcessError);
+            AddHandler<AcquireTimeoutEvent>(ProcessAcquireTimeout);
         }
 
         public override string ToString()
@@ -118,10 +119,12 @@ namespace DORLERIA.Drivers.CUBE.Locking
             }
             else if (snew is Inquiry)
             {
-                // If the query faults, reading t.Result throws inside the continuation, so the
-                // InquiryCompleteEvent is never queued for that failure.
+                // A faulted or cancelled query arrives as an InquiryCompleteEvent carrying the
+                // exception, so the result is read only after a successful run.
                 this.InquiryRequest()
-                    .ContinueWith(t => QueueEvent(new InquiryCompleteEvent(t.Exception, t.Result)));
+                    .ContinueWith(t => QueueEvent(new InquiryCompleteEvent(
+                        t.IsFaulted ? t.Exception : (t.IsCanceled ? new TaskCanceledException(t) : null),
+                        t.Status == TaskStatus.RanToCompletion && t.Result)));
             }
             else if (snew is Failed failed)
             {
@@ -190,6 +193,10 @@ namespace DORLERIA.Drivers.CUBE.Locking
                 if (State is Initial)
                 {
                     Trigger = e;
+                    if (e.Timeout is TimeSpan timeout)
+                    {
+                        Task.Delay(timeout).ContinueWith(_ => QueueEvent(new AcquireTimeoutEvent(e)));
+                    }
                     SetState(new Subscribing());
                     // Set once the transition succeeds, so the event's completion is left to
                     // CompleteTrigger when the lock is granted or fails.
@@ -243,6 +250,13 @@ namespace DORLERIA.Drivers.CUBE.Locking
         private void ProcessNotificationStatus(NotificationStatusEvent e)
         {
 
+        }
+        private void ProcessAcquireTimeout(AcquireTimeoutEvent e)
+        {
+            if (Trigger != null && ReferenceEquals(Trigger, e.Trigger))
+            {
+                ProcessError(new ErrorEvent(new TimeoutException("acquire timed out after " + e.Trigger.Timeout + ".")));
+            }
         }
         /// <summary>
         /// A notification on the anchor only cuts the wait short; outside Waiting it is dropped
@@ -540,6 +554,14 @@ namespace DORLERIA.Drivers.CUBE.Locking
         private class DisposeEvent : StatefulObject.EventBase
         {
             public DisposeEvent() : base() { }
+        }
+        private class AcquireTimeoutEvent : StatefulObject.EventBase
+        {
+            public AcquireEvent Trigger { get; }
+            public AcquireTimeoutEvent(AcquireEvent trigger) : base()
+            {
+                this.Trigger = trigger;
+            }
         }
     }
 }
