@@ -42,14 +42,14 @@ namespace DORLERIA.Extensions
 
 
     /// <summary>
-    /// Depth 1 lists the direct children by name only, so their kinds are not checked.
+    /// Depth 0 lists the direct children by name only, so their kinds are not checked.
     /// </summary>
     public static IEnumerable<string> GetFiles(this INamespaceIO io, string pathspec)
       => io.Read(
           new ReadOptions
           {
             Path = PathBuilder.Parse(pathspec).ToArray(),
-            MaximumDepth = 1,
+            MaximumDepth = 0,
           }
         ).Elements
         .Select(e=>e.Name)
