@@ -125,8 +125,8 @@ namespace DORLERIA.Local
                 byte[] buffer = AllocateTransferBuffer(contentlength);
                 while (contentlength > 0)
                 {
-                    // A read that returns 0 before the byte count is reached repeats the loop
-                    // without any progress.
+                    // A read that returns 0 before the byte count is reached ends the copy with
+                    // an error.
                     int count = content.Read(buffer, 0, buffer.Length);
                     if (count > 0)
                     {
@@ -137,6 +137,10 @@ namespace DORLERIA.Local
                         tw.CompleteBytes = count;
                         contentlength -= count;
                         _tc?.ReportWork(tw);
+                    }
+                    else
+                    {
+                        throw new EndOfStreamException("content stream ended before its reported length was reached.");
                     }
                 }
             }
