@@ -17,6 +17,7 @@ namespace DORLERIA.Local
         private readonly string _path;
         private Stream _stream;
         private LocalStateData _lsd;     // this is a hack to transport the existing digest into the end result
+        private DateTime _openedWriteTime;
 
         public DateTime Incarnation => File.GetCreationTimeUtc(_path);
         public DateTime ChangeTime => File.GetLastWriteTimeUtc(_path);
@@ -61,6 +62,7 @@ namespace DORLERIA.Local
         {
             if( _stream == null)
             {
+                _openedWriteTime = File.GetLastWriteTimeUtc(_path);
                 _stream = File.OpenRead(_path);
             }
 
@@ -92,9 +94,12 @@ namespace DORLERIA.Local
             base.SetDigest(e);
 
             FileInfo info = new FileInfo(_path);
-            // The cache entry records the write time at the moment the digest completes. A file
-            // changed after hashing will mismatch at the next lookup.
-            LocalStateCache.Instance.Update(_path, info.LastWriteTimeUtc, e.Digest);
+            // The cache entry records the write time taken when the stream was opened, and only when
+            // the file has not changed since then. A file changed later will mismatch at the next lookup.
+            if (info.LastWriteTimeUtc == _openedWriteTime)
+            {
+                LocalStateCache.Instance.Update(_path, _openedWriteTime, e.Digest);
+            }
         }
 
         protected override bool ShouldCountReader(MultiplexReadStream reader)

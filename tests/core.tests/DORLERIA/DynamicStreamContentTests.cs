@@ -80,4 +80,30 @@ public class DynamicStreamContentTests
             File.Delete(file);
         }
     }
+
+    [Fact]
+    public void LocalFileChangedWhileItsDigestIsTakenIsHashedAgain()
+    {
+        var file = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllBytes(file, Data);
+            var changed = Data.Reverse().ToArray();
+            using (var content = new LocalStreamContent(file))
+            using (var reader = content.GetContent())
+            {
+                reader.ReadExactly(new byte[500]);
+                File.WriteAllBytes(file, changed);
+                File.SetLastWriteTimeUtc(file, File.GetLastWriteTimeUtc(file).AddSeconds(2));
+                reader.ReadExactly(new byte[500]);
+            }
+
+            using (var content = new LocalStreamContent(file))
+                Assert.Equal(SHA256.HashData(changed), content.CalculateDigest());
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
 }
