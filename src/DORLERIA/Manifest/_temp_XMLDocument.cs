@@ -450,6 +450,7 @@ namespace DORLERIA.Manifest
         info                     = new PublisherInfo();
         info.PublisherName       = element.ReadAttributeString("PublisherName");
         info.Version             = element.ReadAttributeInt32("Version");
+        info.PublicationTime     = element.ReadAttributeDateTime("PublicationTime", optional: true);
       }
       return info;
     }
@@ -746,12 +747,18 @@ namespace DORLERIA.Manifest
 
         container.AppendChild(pe);
       }
+
+      _publications = new (() => ReadPublications($"m:Publications/m:Publication").ToArray());
     }
 
     public void SetKeywords(IEnumerable<ManifestKeyword> keywords)
     {
       // SetKeywords with keyword objects replaces the list; the string overload only adds.
-      _keywords.Value.Clear();
+      if (GetContainer("Keywords", createif: false) is XmlElement container)
+      {
+        foreach (var old in container.SelectNodes("m:Text", NM)!.OfType<XmlElement>().ToArray()) container.RemoveChild(old);
+      }
+      InvalidateKeywords();
       AddKeywords(keywords);
     }
 
@@ -777,9 +784,9 @@ namespace DORLERIA.Manifest
       if (isdirty)
       {
         var container = GetContainer("Keywords");
-        // The Keywords container is rewritten from the list, which removes every Anchor element in
-        // it as well.
-        container.RemoveAll();
+        // The Text elements of the Keywords container are rewritten from the list; Anchor elements
+        // in it are kept.
+        foreach (var old in container.SelectNodes("m:Text", NM)!.OfType<XmlElement>().ToArray()) container.RemoveChild(old);
 
         foreach (var keyword in Keywords)
         {
@@ -801,13 +808,14 @@ namespace DORLERIA.Manifest
       var key       = anchor.ToBase32();
       var container = GetContainer("Keywords");
     
-      // An anchor already present with the same Base32 text is not added twice; anchors are not
-      // cached, so no invalidation is needed.
+      // An anchor already present with the same Base32 text is not added twice; the anchors cache
+      // is reset when one is added.
       if (container!.SelectSingleNode("m:Anchor[text() = " + key.CQuote() + "]", NM) is not XmlElement element)
       {
         element = CreateElement("Anchor", DocumentElement!.NamespaceURI);
         element.InnerText = key;
         container.AppendChild(element);
+        _anchors = new (() => ValidateAnchors().ToArray());
       }
     }
 
@@ -943,6 +951,7 @@ namespace DORLERIA.Manifest
       // The role is rewritten even when the participant already exists, since GetParticipant sets
       // it only on creation.
       element.SetAttribute("Role", sp.Role.ToString() );
+      _participants = new (() => ReadParticipants($"m:Participants").ToArray());
     }
 
     public void AddParticipants(SharingGroup sgroup)
@@ -964,9 +973,9 @@ namespace DORLERIA.Manifest
 
         if (container.SelectSingleNode(query, NM) is XmlElement element)
         {
-          // No cache is reset here, so Participants keeps returning the removed entry until
-          // another edit invalidates.
+          // The participants cache is reset so Participants no longer returns the removed entry.
           container.RemoveChild(element);
+          _participants = new (() => ReadParticipants($"m:Participants").ToArray());
           isRemoved = true;
         }
       }
@@ -975,8 +984,8 @@ namespace DORLERIA.Manifest
 
     public void SetServices(IEnumerable<ServiceDescriptor>? services)
     {
-      // Services are appended to any existing ones, and nothing is cached for them, so Services
-      // keeps its earlier value until an invalidation.
+      // Services are appended to any existing ones, and the services cache is reset so Services
+      // reflects them.
       if (services != null && services.Any())
       {
         var container = GetContainer("Services");
@@ -990,6 +999,7 @@ namespace DORLERIA.Manifest
           if (!string.IsNullOrEmpty(sd.Location)) element.SetAttribute("Location", sd.Location);
           container.AppendChild(element);
         }
+        _services = new (() => ReadServiceDescriptors("m:Services/m:Service").ToArray());
       }
     }
 
@@ -1000,6 +1010,7 @@ namespace DORLERIA.Manifest
       container.WriteAttributeString("PublisherName", info.PublisherName, false);
       container.WriteAttributeDateTime("PublicationTime", info.PublicationTime);
       container.WriteAttributeInt32("Version", info.Version);
+      _publisherinfo = new (() => ReadPublisherInfo("m:PublisherInfo"));
     }
 
     // Manifest helpers 

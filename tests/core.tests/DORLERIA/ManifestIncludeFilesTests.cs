@@ -4,8 +4,10 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using DORLERIA;
+using DORLERIA.Manifest;
 using DORLERIA.Manifest.Builder;
 using DORLERIA.Manifest.Inspection;
+using DORLERIA.Repositories;
 using DORLERIA.Shell;
 using Xunit;
 
@@ -53,6 +55,22 @@ public class ManifestIncludeFilesTests : IDisposable
         var file = Assert.Single(builder.IncludeFiles.Files);
         Assert.IsType<StaticIncludeFile>(file);
         Assert.Equal(SHA256.HashData(Encoding.UTF8.GetBytes("rewritten")), DigestOf(file));
+    }
+
+    /// <summary>
+    /// The repository manifest adds its location as a keyword after the builder's anchors were
+    /// written into the same Keywords container.
+    /// </summary>
+    [Fact]
+    public void RepositoryManifestKeepsTheAnchorsBesideItsKeywords()
+    {
+        var anchor = SHA256.HashData(Encoding.UTF8.GetBytes("an anchor"));
+        var builder = new DORLERIAManifestBuilder { WorkingDirectory = new Uri(_dir).ToString(), Kind = ManifestKind.RepositoryManifest }
+            .WithRepository(RepositoryManager.Instance.GetRepositoryLocator("https://repo.example.org/"))
+            .WithManifestPropertyText("Owner", "alice");
+        builder.SetKeyword(anchor);
+
+        Assert.Contains(anchor, builder.ManifestToCapture.Anchors);
     }
 
     [Fact]
