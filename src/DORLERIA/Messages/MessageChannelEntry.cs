@@ -202,7 +202,7 @@ namespace DORLERIA.Messages {
 			if (State is Idle) SetState(new Fetching());
 		}
 		private void ProcessError(ErrorEvent e) {
-			if (State is Fetching) SetState(new Failed(e.Error));
+			if (State is Fetching || State is Setup) SetState(new Failed(e.Error));
 		}
 
 		#endregion
