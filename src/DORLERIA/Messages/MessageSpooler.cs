@@ -202,6 +202,7 @@ namespace DORLERIA.Messages
 
         public Task<ChannelStatus> Fetch(ChannelParameters p = null)
         {
+            p = p ?? ChannelManager.GetChannelParameters(Security, Collections.DefaultRepository);
             return QueueEvent(new FetchEvent(p)).Task;
         }
         public Task<MessageResultCollection> Read(MessageReadingParameters p = null)
@@ -310,6 +311,7 @@ namespace DORLERIA.Messages
                     PopulateMessages(newHeaders, e.Entry)
                         .ContinueWith(t =>
                         {
+                            if (t.Status == TaskStatus.RanToCompletion) e.Result = t.Result;
                             e.Complete(t.Exception);
                         });
                     executed = true;
@@ -356,17 +358,20 @@ namespace DORLERIA.Messages
             if (0 < e.Messages.Length)
             {
                 Trace(true, "M4606-38: capture " + e.Messages.Length + " message(s) in state [" + State + "] ...");
+                var inserted = new List<MessageResult>();
                 foreach (MessageResult m in e.Messages)
                 {
-                    // The publication row is written for every message; a notification is queued
-                    // for each message newly added to the message table.
+                    // The publication row is written for every message; one notification is queued
+                    // for the messages newly added to the message table.
                     DS.Publications.InsertMessage(m);
                     if (Messages.InsertMessage(m))
                     {
-                        // Each notification carries the whole capture, so the dispatcher and
-                        // dashboard are told about every message in the batch each time.
-                        QueueEvent(new NotifyEvent(e));
+                        inserted.Add(m);
                     }
+                }
+                if (0 < inserted.Count)
+                {
+                    QueueEvent(new NotifyEvent(new CaptureEvent(inserted.ToArray())));
                 }
                 Trace(true, "M4531-04: now " + Messages.Rows.Count + " message(s) in spooler.", ObjectDebugFormatter.ToDebugString(e.Messages));
                 QueueEvent(new DataSetModifiedEvent());
@@ -389,9 +394,11 @@ namespace DORLERIA.Messages
             Exception exception = null;
             try
             {
-                // Forgets the channel entries and the message rows, but leaves DS.Channels and
-                // DS.Publications as they are.
+                // Disposes and forgets the channel entries and forgets the message rows, but leaves
+                // DS.Channels and DS.Publications as they are.
+                var cleared = _channels.Values.ToList();
                 _channels.Clear();
+                _ = Task.WhenAll(cleared.Select(c => c.DisposeAsync()));
                 this.Messages.Clear();
                 Trace(true, "M4534-18: message spooler cleared.");
             }
@@ -581,9 +588,9 @@ namespace DORLERIA.Messages
                             // Each name matches either a recipient or the signer, and any name
                             // matching is enough. A recipient list holding several names does not
                             // equal a single name.
-                            list.Add(filter.Value.Split(';').Select(s => nameof(MessageManifestHeaderRecord.Recipient) + " = " + s.Quote()
+                            list.Add("(" + filter.Value.Split(';').Select(s => nameof(MessageManifestHeaderRecord.Recipient) + " = " + s.Quote()
                                 + " OR " + nameof(MessageManifestHeaderRecord.SignerUserName) + " = " + s.Quote())
-                            .ToSeparatorList(" OR "));
+                            .ToSeparatorList(" OR ") + ")");
                             break;
                         default: throw new ArgumentException("E4607-01: message reading filter property " + filter.Property.Quote()
                             + " was not suported.");
@@ -680,7 +687,7 @@ namespace DORLERIA.Messages
         {
             // A modified channel is registered again, which records its binding if it is new; a
             // read was already started by the first registration.
-            QueueEvent(new ChannelRegisterEvent(entry));
+            QueueEvent(new ChannelRegisterEvent(entry) { WasReadInitiated = true });
         }
 
         /// <summary>
