@@ -91,7 +91,7 @@ namespace DORLERIA.Messages.Tables
 					,ContentKey = (byte[])row[0]
 					,PublicationKey = (byte[])row[1]
 					,PublicationTime = (DateTime)row[2]
-					,SignerUserName = (string)row[3]
+					,SignerUserName = row[3] as string
 					,Recipient = row[4] as string
 					,DisplayName = row[5] as string
 					,Description = row[6] as string
