@@ -447,7 +447,10 @@ public abstract class Namespace02RepositoryTransfer : Namespace01State
             ValidateEventProcessing(false);
 
             stream = ReadContent(source, null);
-            result = WriteContent(stream, source, target, e.Transfer.TC, e.Directed);
+            using (stream)
+            {
+                result = WriteContent(stream, source, target, e.Transfer.TC, e.Directed);
+            }
             if (ShowIO)
             {
                 Log.CreateDebug()
