@@ -181,7 +181,7 @@ namespace DORLERIA.Namespaces
 			if (sarg.IncludeHistory)
 				result = entry.GetItemsInRange(sarg.NotAfter, null); // Read all items in range.
 			else
-				result = new NamespaceItem[] { entry.GetCurrent(sarg.NotAfter) }; // Read latest item in range.
+				result = entry.GetCurrent(sarg.NotAfter) is NamespaceItem current ? new NamespaceItem[] { current } : new NamespaceItem[0]; // Read latest item in range.
 
 			return result;
 		}
