@@ -214,6 +214,7 @@ public class NamespaceComparer
 			if (recurse && Recurse(c!,cna, cnb, depth+1))
 			{
 				add = true;
+				count++;
 			}
 
 			// add the result to the output
