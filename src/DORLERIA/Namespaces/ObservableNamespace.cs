@@ -58,7 +58,7 @@ public class ObservableNamespace : RootNamespace
 		{
 			var topob = _observers.Get(obs.Path);
 			// return if this handler has already been removed down in namespace observing...
-			if (topob != obs) return;
+			if (topob != obs && _treeobservers.Get(obs.Path) != obs) return;
 
 			obs.Handler -= handler;
 		}
