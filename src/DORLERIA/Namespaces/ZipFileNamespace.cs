@@ -233,7 +233,8 @@ namespace DORLERIA.Namespaces
       {
          // The length check means an entry equal to the prefix is excluded, so the directory entry
          // at the prefix is skipped.
-         return argument.StartsWith(prefix) && prefix.Length < argument.Length;
+         return argument.StartsWith(prefix) && prefix.Length < argument.Length
+            && (prefix.Length == 0 || prefix.EndsWith("/") || argument[prefix.Length] == '/');
       }
 
       private ZipFileContent GetContentForEntry(ZipArchiveEntry entry)
