@@ -97,6 +97,8 @@ namespace DORLERIA.Notifications
                 SetDataSetModified();
             }
 
+            e.Result = ConvertResult(new DataView(DS.Notifications).Cast<DataRowView>().First(v => v.Row == row));
+
             return true;
         }
 
