@@ -171,10 +171,10 @@ namespace DORLERIA.Notifications
 		// "_acquirermap" is a regular expression that combines all the acquirer
 		// filters into one regular expression. Each filter 'F' becomes a named
 		// group of the form '(?<Qn>F)', where 'n' is the index of the acquirer
-		// and the '*' and '?' wildcards are translated. The groups are joined
-		// with the logical or '|' operator and the whole map is anchored as
-		// '^(...)$'. The successful 'Q' groups of a match are used to look up
-		// the acquirers in '_rxindex'.
+		// and the '*' and '?' wildcards are translated. Each group is placed in
+		// an optional lookahead anchored as '(?:(?=(?<Qn>F)$))?' and the
+		// lookaheads follow a leading '^', so every filter is tried. The successful
+		// 'Q' groups of a match are used to look up the acquirers in '_rxindex'.
 
 
 		// Internal counter used for acquirer indexing.
@@ -279,6 +279,16 @@ namespace DORLERIA.Notifications
 		{
 			lock (_syncroot)
 			{
+				if (e.Unregister)
+				{
+					if (_acquirers.TryGetValue(e.Acquirer, out AcquirerEntry existing))
+					{
+						_rxindex.Remove(existing.Index);
+						_acquirers.Remove(e.Acquirer);
+						BuildAcquirerMap();
+					}
+					return;
+				}
 				if (!_acquirers.TryGetValue(e.Acquirer, out AcquirerEntry entry))
 				{
 					// Indexes only grow and are never reused, so a group name from an earlier map
@@ -399,14 +409,14 @@ namespace DORLERIA.Notifications
 			
 			lock (_syncroot)
 			{
-				// The map is anchored with '^...$', so a filter must match the whole kind. A kind
+				// Each filter is anchored with '^' and '$', so a filter must match the whole kind. A kind
 				// can match several groups, and each successful one adds its acquirer.
 				if ((match = _acquirermap.Match(kind)).Success)
 				{
 					foreach (Group g in match.Groups)
 					{
-						// Regex.Groups also returns numbered groups, such as the outer '(...)'
-						// group 1. Only the named 'Q' groups carry acquirer indexes.
+						// Regex.Groups also returns numbered groups, such as the whole-match
+						// group 0. Only the named 'Q' groups carry acquirer indexes.
 						if (g.Success && (g.Name?.StartsWith("Q") ?? false))
 						{
 							int index = int.Parse(g.Name.Substring(1));
@@ -527,8 +537,8 @@ namespace DORLERIA.Notifications
 			// dictionaries, which change under that same lock.
 			if (!Monitor.IsEntered(_syncroot)) throw new InvalidOperationException("E5116-03: lock required.");
 			// Entries with a null filter produce null and are dropped by OfType. With no acquirers
-			// the map is '^()$', which matches only the empty kind and has no 'Q' groups.
-			_acquirermap = new Regex("^(" + _acquirers.Values.Select(MakeRegex).OfType<string>().ToSeparatorList("|") + ")$");
+			// the map is '^', which has no 'Q' groups.
+			_acquirermap = new Regex("^" + string.Concat(_acquirers.Values.Select(MakeRegex).OfType<string>().Select(s => "(?:(?=" + s + "$))?")));
 			Trace(Verbose, "M5094-06: BuildAcquirerMap with " + _acquirers.Count + " entries:", _acquirermap.ToString());
 		}
 
