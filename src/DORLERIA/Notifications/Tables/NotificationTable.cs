@@ -57,9 +57,9 @@ namespace DORLERIA.Notifications.Tables
 			row["Content"]       = content;
 			row["EventTime"]     = eventTime;
 			// The status arrives as a string but the column type is NotificationReceiptStatus. The
-			// conversion is left to DataRow, and if the text cannot be converted the assignment
+			// text is parsed by name into the enum, and if it cannot be converted the parse
 			// throws.
-			row["ReceiptStatus"] = receiptStatus;
+			row["ReceiptStatus"] = (NotificationReceiptStatus)Enum.Parse(typeof(NotificationReceiptStatus), receiptStatus);
 
 			Rows.Add(row);
 			return row;
