@@ -55,7 +55,7 @@ public class PublicationCacheManifestSource : IManifestSource
     IRepositoryBindingSource? IManifestSource.GetContentRepositories(IEnumerable<string> path)
     {
         IRepositoryBindingSource? repositories = null;
-        var pentry = PublicationCache.Lookup(path);
+        var pentry = GetPublicationEntry(path);
         if (pentry != null)
         {
             repositories = pentry.ContentRepositories;
