@@ -54,6 +54,7 @@ public class PublicationContent
             using (stream = new PublicationContentStream(this, locator))
             {
                 await stream.CopyToAsync(buffer);
+                buffer.Position = 0;
                 return new XmlChangeSetSerializer().Read(buffer);
             }
         }
