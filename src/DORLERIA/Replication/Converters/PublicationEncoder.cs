@@ -131,10 +131,9 @@ namespace DORLERIA.Replication.Converters
                 content = prot.UnProtect(ppub.ProtectedContent);
             }
 
-            // When a fixed Protection is set, the content is unprotected again even after the
-            // wrapper was removed, so it is applied twice for wrapped publications and once for
-            // bare ones.
-            if (Protection != null)
+            // When a fixed Protection is set, bare content is unprotected with it here, so it is
+            // applied once for both wrapped and bare publications.
+            if (ppub == null && Protection != null)
             {
                 content = Protection.UnProtect(content);
             }
