@@ -150,6 +150,8 @@ namespace DORLERIA.Replication
 			else if (snew is Closed)
 			{
 				_closewaiters.Complete(null);
+				if (WasDisposeRequested)
+					SetState(new Final());
 			}
 			else if (snew is Final)
 			{
@@ -225,6 +227,7 @@ namespace DORLERIA.Replication
 				else if (State is Failed && e is UnBindEvent ub)
 				{
 					SetState(new UnBinding(ub));
+					success = true;
 				}
 				else throw new InvalidOperationException($"E4805-03: cannot [{e}] in state [{State}].");
 			}
@@ -307,6 +310,8 @@ namespace DORLERIA.Replication
 				Trace(true, LogSeverity.warning, $"M4964-13: collection PUBLIC access enabled.");
 				_ispublic = true;
 			}
+
+			e.Complete(null);
 		}
 
 		void ProcessClose(CloseEvent e)
