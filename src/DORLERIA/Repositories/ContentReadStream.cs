@@ -33,9 +33,8 @@ namespace DORLERIA.Repositories
 		{
 			get
 			{
-				if (_stream != null) return _stream.Length;
-				// Before the stream has been acquired the length is unknown and reported as -1.
-				return -1;
+				// The stream is acquired on first use so the length is always known.
+				return AcquireStream().Length;
 			}
 		}
 
@@ -93,12 +92,18 @@ namespace DORLERIA.Repositories
 		}
 
 		/// <summary>
-		/// Seeking is unsupported even though CanSeek is true; callers move through Position
-		/// instead.
+		/// Seeking moves the tracked position relative to the given origin, as Position does.
 		/// </summary>
 		public override long Seek(long offset, SeekOrigin origin)
 		{
-			throw new NotSupportedException("E3152-18: " + "[ContentReadStream]" + " is read-only.");
+			switch (origin)
+			{
+				case SeekOrigin.Begin: Position = offset; break;
+				case SeekOrigin.Current: Position = _position + offset; break;
+				case SeekOrigin.End: Position = AcquireStream().Length + offset; break;
+				default: throw new ArgumentException("origin");
+			}
+			return _position;
 		}
 
 		public override void SetLength(long value)
