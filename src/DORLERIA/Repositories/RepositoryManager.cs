@@ -177,7 +177,12 @@ namespace DORLERIA.Repositories
                 // unknown alias throws rather than being treated as a host.
                 if (NameValidation.ValidateIdentifier(uri))
                 {
-                    if (!this._aliases.TryGetValue(uri, out result))
+                    bool found;
+                    lock (this._repositories)
+                    {
+                        found = this._aliases.TryGetValue(uri, out result);
+                    }
+                    if (!found)
                     {
                         throw new ApplicationException($"E5167-07: repository alias {uri.Quote()} was not defined.");
                     }
