@@ -189,21 +189,23 @@ namespace DORLERIA.Repositories
       if(features != 0 && currentfeatures != features)
       { WriteField(row, "Features", features); }
 
-      // The storage row is looked up and created even when StorageKey is null, keyed by whatever
-      // the session reports.
-      DataRow srow = DS.Storages.Rows.Find(update.StorageKey);
-      if(srow == null)
+      // The storage row is looked up and created only when the session reports a StorageKey.
+      if(update.StorageKey != null)
       {
-        srow = DS.Storages.NewRow();
-        srow["StorageKey"] = update.StorageKey;
-        DS.Storages.Rows.Add(srow);
-        Trace(ShowModifications, LogSeverity.pimp, "M4984-10: storage " + DigestFormatter.To20String(update.StorageKey) + " inserted.");
-      }
+        DataRow srow = DS.Storages.Rows.Find(update.StorageKey);
+        if(srow == null)
+        {
+          srow = DS.Storages.NewRow();
+          srow["StorageKey"] = update.StorageKey;
+          DS.Storages.Rows.Add(srow);
+          Trace(ShowModifications, LogSeverity.pimp, "M4984-10: storage " + DigestFormatter.To20String(update.StorageKey) + " inserted.");
+        }
 
-      // CanWrite and Owner are written on every update, so the Storages row always mirrors the
-      // latest session.
-      WriteField(srow, "CanWrite", update.CanWrite());
-      WriteField(srow, "Owner", update.Owner);
+        // CanWrite and Owner are written on every such update, so the Storages row always mirrors
+        // the latest session.
+        WriteField(srow, "CanWrite", update.CanWrite());
+        WriteField(srow, "Owner", update.Owner);
+      }
 
       // Changes are accepted before the modified event is queued; persistence is then driven by
       // the event rather than by the row states.
