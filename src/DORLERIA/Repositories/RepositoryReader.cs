@@ -87,6 +87,8 @@ namespace DORLERIA.Repositories
         offset += ri.Length;
       }
 
+      if(composite == null) { composite = Combine(null, null); }
+
       Check(composite != null); // must have [at least] 1 reader [thus far]
 
       return composite;
