@@ -398,6 +398,8 @@ internal class RepositorySessionMonitor : StatefulObject
 	{
 		if (IsEnabled != e.IsEnabled)
 		{
+			IsEnabled = e.IsEnabled;
+
 			if (e.IsEnabled)
 			{
 				// reset:
