@@ -128,7 +128,7 @@ public class RepositoryWriter : RepositoryIoBase, IRepositoryWriter
 		{
             var range = locator.Read(0, locator.ContentLength);
 
-            plan = BuildSegmentPlan(range);
+            plan = BuildSegmentPlan(range) ?? this.BuildFragmentationPlan(locator);
 
 			// A digest task is added only when there is no content key yet, so DeriveContentKey
 			// can use its digest.
