@@ -68,7 +68,7 @@ public abstract class ChainValidator: IChainValidator
         {
             var certificateChain = CertificateChain;
 
-            return true;
+            return certificateChain != null;
         }
         catch (Exception e)
         {
