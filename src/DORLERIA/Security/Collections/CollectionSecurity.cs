@@ -289,16 +289,16 @@ namespace DORLERIA.Security.Collections {
 					return;
 				}
 
+				if (e.Error != null) {
+					SetState(new Failed(e.Error));
+					return;
+				}
+
 				// Creation is tried at most once per object, because WasCreateAttempted is never
 				// reset. After publishing, a second search that still finds no key ends in
 				// NotFound or Failed rather than creating again.
 				if (AllowCreate && !WasCreateAttempted) {
 					SetState(new Creating());
-					return;
-				}
-
-				if (e.Error != null) {
-					SetState(new Failed(e.Error));
 					return;
 				}
 
@@ -432,7 +432,14 @@ namespace DORLERIA.Security.Collections {
 						SearchResult = argument
 					};
 
-					CollectionProtectionKey cpk = TryLoadProtectionKey(manifest, out ChangeSet cset);
+					ChangeSet cset = null;
+					CollectionProtectionKey cpk = null;
+					try {
+						cpk = TryLoadProtectionKey(manifest, out cset);
+					} catch (Exception ex) {
+						error = error ?? ex;
+						continue;
+					}
 
 					if (cpk != null) {
 						Trace(Verbose,
@@ -527,6 +534,7 @@ namespace DORLERIA.Security.Collections {
 				}
 			} catch (Exception ex) {
 				Warning(true, "W4395-08: collection security publication retrieval error.", ex);
+				throw;
 			}
 
 			return cpk;
@@ -587,7 +595,8 @@ namespace DORLERIA.Security.Collections {
 
 			lock (_cpkmap) {
 				// Keys are deduplicated by KeyIdentifier, so a key found in several publications
-				// is registered and weighed for activation only once.
+				// is registered only once; a newer publication of the active key becomes the
+				// activation result.
 				if (!_cpkmap.TryGetValue(keyid, out CollectionProtectionKey existing)) {
 					_cpkmap.Add(keyid, cpk);
 
@@ -605,6 +614,8 @@ namespace DORLERIA.Security.Collections {
 						_activateresult = _activateresult ?? result;
 						Trace(Verbose, "M4707-16: CPK (" + DigestFormatter.To20String(keyid) + ") registered.");
 					}
+				} else if (existing == _cpk && (_activateresult == null || _activateresult.Publication.PublicationTime < result.Publication.PublicationTime)) {
+					_activateresult = result;
 				}
 			}
 
