@@ -155,6 +155,7 @@ public class DORLERIACertificateFactory
             else
             {
                 StoreCertificateToFile(p, c);
+                filename = PfxProtectionService.DerivePfxFileName(p);
             }
         }
 
@@ -165,7 +166,7 @@ public class DORLERIACertificateFactory
             result.CertHashString = c.GetCertHashString();
             result.RepositoryURI  = p.RepositoryURI;
             result.Disposition    = "created";
-            // The filename local is never assigned, so FileName in the result is always null.
+            // FileName holds the PFX path for file storage and is null when a store was used.
             result.FileName       = filename;
         }
         return result;
