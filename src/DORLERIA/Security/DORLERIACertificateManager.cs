@@ -117,10 +117,13 @@ public class DORLERIACertificateManager :StatefulObject,ICertificateManager
             bool result;
             lock (_syncroot)
             {
-                // Only the first context registered for this certificate is kept; later ones just
-                // wait for the analysis result.
-                if(_current == null)
+                // Only the first context registered for this certificate is kept unless its analysis
+                // failed; later ones just wait for the analysis result.
+                if(_current == null || Error != null)
+                {
                     _current = e.Security;
+                    Error    = null;
+                }
 
                 if(User == null)
                 {
@@ -141,6 +144,10 @@ public class DORLERIACertificateManager :StatefulObject,ICertificateManager
                     result = false;
                 }
             }
+            // A known user is refreshed with its own context so lookups queued behind a
+            // pending factory are released.
+            if(!result)
+                User.SetSecurity(User.Security);
             return result;
         }
 
@@ -175,8 +182,8 @@ public class DORLERIACertificateManager :StatefulObject,ICertificateManager
                 // 构造一个新的事件，并设置为新的登记请求，并注册之。
                 
                 request = new RegisterEvent(factory());
-                // Enqueue fills a null Current with the new context, so a retry after an error
-                // analyzes the newly loaded one.
+                // Enqueue replaces a null or failed Current with the new context, so a retry after
+                // an error analyzes the newly loaded one.
                 if (!Enqueue(request))
                 {
                     result = request;
@@ -261,8 +268,14 @@ public class DORLERIACertificateManager :StatefulObject,ICertificateManager
             if (result)
             {
                 _factorypending = true;
-                factory()
-                    .ContinueWith(OnFactoryComplete);
+                try{
+                    factory()
+                        .ContinueWith(OnFactoryComplete);
+                }catch(Exception x){
+                    _factorypending = false;
+                    SetFailed(x);
+                    throw;
+                }
             }
             return result;
         }
