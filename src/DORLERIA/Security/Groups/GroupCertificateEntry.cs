@@ -264,9 +264,8 @@ namespace DORLERIA.Security.Groups
 		/// <returns>PublicationManifestHeader.</returns>
 		private PublicationManifestHeader ValidateHeader()
 		{
-			// Returns the last entry in dictionary enumeration order, which follows insertion
-			// order only while nothing is removed; an empty dictionary yields null.
-			return _headers.LastOrDefault().Value;
+			// Returns the entry with the latest publication time; an empty dictionary yields null.
+			return _headers.OrderBy(kv => kv.Key).LastOrDefault().Value;
 		}
 
 		/// <summary>
