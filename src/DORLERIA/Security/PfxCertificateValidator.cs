@@ -50,7 +50,7 @@ namespace DORLERIA.Security
 
         /// <summary>
         /// Holds the given certificates, the lazily validated chain and the per-usage assertions
-        /// for one certificate hash. Assertions are read and written under _syncroot.
+        /// for one certificate hash. Assertions are read and written under a lock on _assertions.
         /// </summary>
         protected class CertificateEntry : ICertificateEntry
         {
@@ -102,18 +102,21 @@ namespace DORLERIA.Security
                     // list that was given.
                     var assertions = this.Parent.ExtractAssertions(validator.CertificateChain);
 
-                    // This runs inside the Lazy factory and not under _syncroot, so it can overlap
-                    // with SetAccept on another thread.
-                    this.UpdateUsage(assertions);
-
+                    // This runs inside the Lazy factory and not under _syncroot, so it shares the
+                    // lock on _assertions with SetAccept on another thread.
                     var asserted = validator.CertificateChain;
 
-                    this.Parent.Trace(
-                        this.Parent.Verbose,
-                        LogSeverity.success,
-                        $"M5030-06: certificate {asserted[0].Subject.Quote()} ({CertHash.ToHex()}) accepted:",
-                            asserted.ToDebugString(),
-                            _assertions.Select(a => a.Key.ToString() + " (" + a.Value.Origin.ToString() + ")").ToSeparatorList());
+                    lock (_assertions)
+                    {
+                        this.UpdateUsage(assertions);
+
+                        this.Parent.Trace(
+                            this.Parent.Verbose,
+                            LogSeverity.success,
+                            $"M5030-06: certificate {asserted[0].Subject.Quote()} ({CertHash.ToHex()}) accepted:",
+                                asserted.ToDebugString(),
+                                _assertions.Select(a => a.Key.ToString() + " (" + a.Value.Origin.ToString() + ")").ToSeparatorList());
+                    }
 
                     // Registers the key identifier only after the chain was accepted, so
                     // LookupKeyIdentifier never returns an entry whose chain failed.
@@ -137,7 +140,7 @@ namespace DORLERIA.Security
                     // only after ValidateChain has run.
                     _ = this.Chain;
 
-                    lock (_syncroot)
+                    lock (_assertions)
                     {
                         Assertion assertion;
 
@@ -191,7 +194,7 @@ namespace DORLERIA.Security
             /// </summary>
             public bool SetAccept(DORLERIACertificateUsage purpose, bool accept = true)
             {
-                lock (_syncroot)
+                lock (_assertions)
                 {
                     _assertions[purpose] = new Assertion(accept, AssertionOrigin.Explicit);
                 }
@@ -233,9 +236,23 @@ namespace DORLERIA.Security
                 {
                     PrivateKeyManager.RegisterPrivateKey(certificate);
 
-                    // Only the RSA private key is carried over. GetRSAPrivateKey returns null for
-                    // other key types.
-                    copy = copy.CopyWithPrivateKey(certificate.GetRSAPrivateKey());
+                    // RSA, ECDSA and DSA private keys are carried over; other key types are not.
+                    var rsa = certificate.GetRSAPrivateKey();
+                    var ecdsa = rsa == null ? certificate.GetECDsaPrivateKey() : null;
+                    var dsa = rsa == null && ecdsa == null ? certificate.GetDSAPrivateKey() : null;
+
+                    if (rsa != null)
+                    {
+                        copy = copy.CopyWithPrivateKey(rsa);
+                    }
+                    else if (ecdsa != null)
+                    {
+                        copy = copy.CopyWithPrivateKey(ecdsa);
+                    }
+                    else if (dsa != null)
+                    {
+                        copy = copy.CopyWithPrivateKey(dsa);
+                    }
                 }
 
                 return copy;

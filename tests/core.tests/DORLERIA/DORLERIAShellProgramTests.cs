@@ -107,4 +107,13 @@ public sealed class DORLERIAShellProgramTests : IDisposable
         Assert.Contains(output, h => h.Contains("command-listing (cl)"));
         Assert.DoesNotContain(output, h => h.Contains("M4423-01"));
     }
+
+    [Fact]
+    public void AnEllipticCurveUserLogsIn()
+    {
+        var (rc, output) = Run("user-create alice -m ecc -p-", "login alice");
+
+        Assert.Equal(0, rc);
+        Assert.Contains("M4830-10: user 'alice' created.", output);
+    }
 }
