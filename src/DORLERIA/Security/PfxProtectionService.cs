@@ -407,7 +407,7 @@ namespace DORLERIA.Security
                         }
                         else if (certhashprefix != null)
                         {
-                            certs = store.Certificates.Find(X509FindType.FindByThumbprint, certhashprefix, false);
+                            certs = store.Certificates;
                         }
                         else
                         {
@@ -417,7 +417,7 @@ namespace DORLERIA.Security
                         {
                             // on LH version we do not use the name as-is, but consider it a prefix that would allow store-local disabmiguation based on thumbprint.
                             // so we have to recheck whether the candidate's formatted name actually matches the argument
-                            if (username == c.ExtractUserName())
+                            if (string.IsNullOrEmpty(username) || username == c.ExtractUserName())
                             {
                                 matches.Add(c);
                             }
