@@ -254,7 +254,10 @@ namespace DORLERIA.Security
         {
             // Registration happens in any state and does not start loading. A root added before
             // the first load stays when the load later fills the map.
-            RegisterCertificate(e.Parameters, "(custom)");
+            Exception error = null;
+            try { RegisterCertificate(e.Parameters, "(custom)"); }
+            catch (Exception x) { error = x; }
+            e.Complete(error);
         }
 
         #endregion // Event processing
@@ -467,6 +470,7 @@ namespace DORLERIA.Security
         {
             // The certificate is filed under its own subject name, which is the key that issuer
             // lookups use.
+            lock (_map)
             if (GetEntry(certificate.SubjectName).AddCertificate(certificate, filename))
                 Trace(Verbose,
                     $"M5001-10: certificate {certificate.Subject.Quote()} ({certificate.GetCertHashString()}) inserted.",
