@@ -196,6 +196,7 @@ namespace DORLERIA.Security.Publications
                     // Every waiter is released together; push waiters also get the cryptogram hash
                     // through SetWaiterResult.
                     _availablewaiters.Complete(null, SetWaiterResult);
+                    _pullpending.Complete(null, null);
                     break;
 
                 case Failed failed:
@@ -255,7 +256,8 @@ namespace DORLERIA.Security.Publications
                         if (!_available.Contains(e.Parameters))
                         {
                             // No cryptogram available, so add it to be pushed...
-                            _pushpending.Add(e.Parameters);
+                            if (_pushpending.Add(e.Parameters))
+                                _ = PushToRepository(e.Parameters);
                             enqueued = _availablewaiters.Enqueue(e);
                         }
                         else
@@ -417,7 +419,12 @@ namespace DORLERIA.Security.Publications
             _pushpending.Remove(e.Repository);
 
             if (e.Error is null)
+            {
                 _available.Add(e.Repository);
+
+                if (State is Pushing round)
+                    round.Succeeded = true;
+            }
 
             switch (State)
             {
@@ -427,7 +434,7 @@ namespace DORLERIA.Security.Publications
                 case Pushing pushing
                     when (_pushpending.Count == 0):
 
-                    if (_available.Any())
+                    if (pushing.Succeeded)
                     {
                         // Cryptogram included at least once!
                         SetState(new Available());
@@ -661,6 +668,8 @@ namespace DORLERIA.Security.Publications
             }
 
             public StateBase Previous { get; }
+
+            public Boolean Succeeded { get; set; }
         }
 
         [SuppressMessage("ReSharper", "ClassNeverInstantiated.Local")]
