@@ -303,7 +303,16 @@ namespace DORLERIA.Security.Resolver
         async void LookupSearchRepositories()
         {
             ReportContextEvent? completed = null;
-            var repositories = await GetSearchRepositories();
+            IRepositoryLocator[] repositories;
+            try
+            {
+                repositories = await GetSearchRepositories();
+            }
+            catch (Exception error)
+            {
+                Warning(true, "W5006-03: search repositories unavailable:", error);
+                repositories = new IRepositoryLocator[0];
+            }
             foreach (var repository in repositories)
             {
                 try
@@ -432,7 +441,7 @@ namespace DORLERIA.Security.Resolver
 
         /// <summary>
         /// Errors, including a user name mismatch, are only warned here; the method then returns
-        /// whatever context was set, which can be null, and the caller treats null as not accepted.
+        /// null, and the caller treats null as not accepted.
         /// </summary>
         async Task<ISecurityContext> TryAcceptUserManifest(string username, PublicationManifestHeader ph, IManifestEntry mentry, IRepositoryLocator repository)
         {
@@ -454,6 +463,7 @@ namespace DORLERIA.Security.Resolver
             catch (Exception error)
             {
                 Warning(true, "W4512-17: certificate " + username.Quote() + " from manifest-entry failed.", error);
+                context = null;
             }
             return context!;
         }
