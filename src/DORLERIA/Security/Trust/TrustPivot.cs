@@ -133,6 +133,13 @@ namespace DORLERIA.Security.Trust
              */
             if (result.Entry.WasDiscarded)
             {
+                lock (SyncRoot)
+                {
+                    if (_current == result)
+                    {
+                        _current = null;
+                    }
+                }
                 InvalidateCurrent();
 
                 result = await Current;
