@@ -291,10 +291,14 @@ namespace DORLERIA.Serialization
 
          // state action for ready state
 
-         else if (State is Ready)
+         else if (State is Ready ready)
          {
             // Requests held during Loading or Saving are replayed now that the dataset is usable.
             _pending.Requeue(e => QueueEvent(e));
+
+            // A restored Ready with unsaved changes restarts the auto-save cancelled on exit.
+            if (ready.WasModified)
+               Scheduler.SetTimeout("auto-save", AutoSaveTimeout, () => QueueEvent(new SaveEvent()));
          }
 
          // state action for other states
@@ -515,6 +519,11 @@ namespace DORLERIA.Serialization
          else if (State is Saving)
          {
             waiting = _disposers.Enqueue(e);
+         }
+         else if (State is Synchronizing)
+         {
+            // Replayed when Ready is restored, so unsaved changes are written first.
+            waiting = _pending.Enqueue(e);
          }
 
          else
