@@ -1472,6 +1472,7 @@ public class DORLERIAManifestBuilder : IPublicationSource
 			delta = Projector.IO.Write(delta);
 
 			Trace(Verbose, "M4966-11: manifest delta applied:", delta.ToDebugString());
+			result = true;
 		}
 
 		return result;
