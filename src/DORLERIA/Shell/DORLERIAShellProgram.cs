@@ -1288,7 +1288,7 @@ namespace DORLERIA.Shell
 
         IFileSystemProjector ValidateFileSystem()
         {
-            IFileSystemProjector fs = new DORLERIAWorkspaceProjector(Workspace);
+            IFileSystemProjector fs = _selectedfs ?? new DORLERIAWorkspaceProjector(Workspace);
 
             Trace(ShowValidation, "M4377-13: using file-system [" + fs + "].");
 
