@@ -225,7 +225,10 @@ class WinFSPServiceManager : Common.Stateful.StatefulObject, IDisposable
     private void ProcessServiceTerminated(ServiceTerminatedEvent e)
     {
         // This is entered after any return of Run, including one where Run threw, so a failure
-        // during Starting leads to Stopped and leaves start waiters pending.
+        // during Starting fails the start waiters and leads to Stopped.
+        if (State is Starting)
+            _startwaiters.Complete(new InvalidOperationException("E4645-29: FSP service terminated while starting."));
+
         SetState(new Stopped());
     }
 
