@@ -103,7 +103,18 @@ namespace DORLERIA.Shell
 
         private void ProcessDispose(DisposeEvent e)
         {
-            base.Dispose(true);
+            Exception error = null;
+
+            try
+            {
+                base.Dispose(true);
+            }
+            catch (Exception bad)
+            {
+                error = bad;
+            }
+
+            e.Complete(error);
         }
 
         private void ProcessStart(StartEvent e)
