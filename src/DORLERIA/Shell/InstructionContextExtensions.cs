@@ -317,8 +317,8 @@ namespace DORLERIA.Shell
         {
             foreach( var rs in rlist)
             {
-                // The count prints empty when Publications is null, but the next call would then
-                // enumerate null.
+                // The count prints empty when Publications is null, and the next call then lists
+                // no publishers.
                 ic.Print(string.Format("  D4522-05: {0}|{1}", rs.Publications?.Count, rs.CollectionURI));
                 PrintPublisherStatus(ic, rs.Publications);
             }
@@ -326,7 +326,7 @@ namespace DORLERIA.Shell
 
         public static void PrintPublisherStatus(this IInstructionContext ic, IEnumerable<CollectionPublisherStatus> publications)
         {
-            foreach (var ps in publications)
+            foreach (var ps in publications ?? Enumerable.Empty<CollectionPublisherStatus>())
                 ic.Print(string.Format("  D4522-06: {0}|{1,-10}|{2}|{3}|{4}", ps.IsEnabled ? "·" : "-", ps.State, ps.LastReplicatedRTS.ToString("yyyy-MM-dd HH:mm:ss"), ps.LastReceivedAT.ToString("yyyy-MM-dd HH:mm:ss"), ps.RepositoryURI));
         }
 
