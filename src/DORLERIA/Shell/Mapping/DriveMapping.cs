@@ -176,6 +176,9 @@ namespace DORLERIA.Shell.Mapping
                     if( _wasdisposed ){
                         SetState( new StatefulObject.Final() );
                     }
+                } else
+                if( State is Failed && _wasdisposed ){
+                    SetState( new StatefulObject.Final() );
                 } else {
                     throw new InvalidOperationException( $"E5263-08: can not stop mapper in state [{State?.ToString()}]." );
                 }
