@@ -142,7 +142,7 @@ public class ChecksumInstruction
     }
 
     private ChecksumResult ChecksumFile(IFileSystemProjector fs, String rpath)
-    {   using var stream = fs.OpenFile(rpath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+    {   using var stream = fs.OpenFile(rpath, FileMode.Open, FileAccess.Read);
         return this.ChecksumStream(stream);
     }
 
