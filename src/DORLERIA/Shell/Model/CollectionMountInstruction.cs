@@ -149,9 +149,10 @@ public class CollectionMountInstruction
     private async Task ExecuteMountCollection(IInstructionContext ic)
     {   if (this.MountPath is null) throw new ArgumentException($"E4943-04: mount-path required.");
 
-        // A missing or blank URI is replaced with a random one, but the value passed to Mount
-        // below is the unchanged property, which can still be null.
-        var colluri = new Uri(this.CheckCollectionURI(this.CollectionURI));
+        // A missing or blank URI is replaced with a random one, and that value is kept in the
+        // property passed to Mount below.
+        this.CollectionURI = this.CheckCollectionURI(this.CollectionURI);
+        var colluri = new Uri(this.CollectionURI);
         var repos = ic.GetRepositories(this.Repositories, false, true);
 
         // Only schemes that do not name a local or web source need a repository, and a bare mount
