@@ -75,6 +75,17 @@ public sealed class DORLERIAShellProgramTests : IDisposable
     }
 
     [Fact]
+    public void MoveToALocalFolderRemovesTheSource()
+    {
+        var local = Directory.CreateDirectory(Path.Combine(_folder, "out")).FullName;
+        var (rc, _) = Run("write /t/m.txt delta", $"move /t/m.txt -ld {local}");
+
+        Assert.Equal(0, rc);
+        Assert.Equal("delta\r\n", File.ReadAllText(Path.Combine(local, "m.txt")));
+        Assert.False(File.Exists(Path.Combine(_collection, "m.txt")));
+    }
+
+    [Fact]
     public void ConfigurationIsReadFromTheConfigFileAndDerivedDirectoriesFollowIt()
     {
         var (rc, _) = Run();

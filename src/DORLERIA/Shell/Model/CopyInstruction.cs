@@ -26,6 +26,8 @@ namespace DORLERIA.Shell.Model
 		public PathSpecModel Destination { get; set; }
 		public bool DeleteAfter { get; set; }
 		public bool Overwrite { get; set; }
+		private readonly List<KeyValuePair<IFileSystemProjector, Change>> pendingDeletes =
+			new List<KeyValuePair<IFileSystemProjector, Change>>();
 
 		/// <summary>
 		/// Every non-switch token becomes a source. "-d" or "-ld" makes the next token the
@@ -113,6 +115,7 @@ namespace DORLERIA.Shell.Model
 			// All sources are collected into one change set and written in a single call. A
 			// failure is logged with the pending set and then rethrown.
 			var rset = ChangeSetFactory.CreateChangeSet();
+			pendingDeletes.Clear();
 
 			var dfs = GetDestinationProjector(ic);
 			foreach (var source in Sources)
@@ -131,6 +134,8 @@ namespace DORLERIA.Shell.Model
 					$"M4520-17: copy instruction failed:", e, rset.ToDebugString());
 				throw e.PreserveStackTrace();
 			}
+			foreach (var pending in pendingDeletes)
+				pending.Key.IO.Write(ChangeSetFactory.CreateChangeSet().WithElement(pending.Value));
 		}
 
 		/// <summary>
@@ -265,6 +270,8 @@ namespace DORLERIA.Shell.Model
 					scset = scset.WithElement(strip);
 					strip = null;
 				}
+				if (strip != null)
+					pendingDeletes.Add(new KeyValuePair<IFileSystemProjector, Change>(sProj, strip));
 			}
 
 			Trace(Verbose,
