@@ -69,6 +69,7 @@ namespace DORLERIA.Shell.Model
 			// segments means the path names the collection itself.
 			var cpath = Path.Segments.Skip(centry.PresentationPath.Length).ToArray();
 			var iscollection = cpath.Length == 0;
+			Check(iscollection || issearchresult || centry.IsWritable, "E5108-20: collection is read-only.");
 			if (ispublished)
 			{
 				var result = await DORLERIAPublisher.Query(manifest, actor);
