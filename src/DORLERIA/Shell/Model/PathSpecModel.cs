@@ -52,8 +52,8 @@ namespace DORLERIA.Shell.Model
             }
              
             var countshr = countmax - 1;
-            // The container of a/b/c is a/b; the result is never local and is relative by default.
-            return PathSpecModel.FromPath(source.Segments.Take(countshr));
+            // The container of a/b/c is a/b; the result keeps the source's local flag and is relative by default.
+            return PathSpecModel.FromPath(source.Segments.Take(countshr), islocal: source.IsLocal);
         }
 
         public static PathSpecModel Combine(PathSpecModel root, PathSpecModel rpath)
