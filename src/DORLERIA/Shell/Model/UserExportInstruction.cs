@@ -28,7 +28,7 @@ public class UserExportInstruction : InstructionModelAsync
 
     public UserExportInstruction()
     {
-        // Defaults to empty because no option sets the password; the check below then compares
+        // Defaults to empty when the "-p" option is not given; the check below then compares
         // against an empty password.
         Password = string.Empty;
     }
@@ -53,6 +53,11 @@ public class UserExportInstruction : InstructionModelAsync
                             break;
                         }
 
+                        case "-p": {
+                            mode = 4;
+                            break;
+                        }
+
                         default: {
                             throw new ArgumentException("E4586-15: option " + token.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + " was not supported.");
                         }
@@ -70,6 +75,10 @@ public class UserExportInstruction : InstructionModelAsync
                 }
                 else if (mode == 3) {
                     instruction.Repository = RepositoryManager.Lookup(token);
+                    mode = 1;
+                }
+                else if (mode == 4) {
+                    instruction.Password = token;
                     mode = 1;
                 }
             }
