@@ -84,7 +84,7 @@ namespace DORLERIA.Streams.Caching
         /// <summary>
         /// Verification and the move run off the event thread, and their outcome comes back as an
         /// event, so state only changes inside a handler. A failure queues ErrorEvent, which is
-        /// reported but leaves the entry in Installing.
+        /// reported and moves the entry from Installing to Failed.
         /// </summary>
         void OnEnterInstalling(Installing installing)
         {
@@ -375,13 +375,17 @@ namespace DORLERIA.Streams.Caching
             return;
         }
         /// <summary>
-        /// Errors are logged and reported as unhandled; the state is not changed.
+        /// Errors are logged; during Installing the entry moves to Failed, otherwise the error is
+        /// reported as unhandled and the state is not changed.
         /// </summary>
         void ProcessError(ErrorEvent e)
         {
             var error = e.Error.PruneToSignificant();
             Warning(true, "E4539-10: local stream error: " + error.Message, error);
-            ReportUnhandledEvent(e);
+            if (State is Installing)
+                SetState(new Failed(error));
+            else
+                ReportUnhandledEvent(e);
             return;
         }
         CacheInstallResult GetInstallResult(bool wasinstalled)
