@@ -396,6 +396,7 @@ namespace DORLERIA.Streams
             try
             {
                 this.EnsureWriting();
+                this.Check(this.CanWrite, "E4253-06: stream is read-only.");
                 // Seeking to a negative position clamps to 0, and seeking past Length is allowed;
                 // a later read there returns 0 bytes.
                 this.SegmentMap.Truncate(0, e.Argument);
