@@ -156,7 +156,17 @@ namespace DORLERIA.Streams.IO
 				_running.Add(task);
 				Trace(ShowQueue,"M4496-11: ----- QUEUE [" + task + "] ...");
 				// Begin runs off the event loop so a slow upload does not block event processing.
-				Task.Factory.StartNew(task.Begin);
+				Task.Factory.StartNew(() =>
+				{
+					try
+					{
+						task.Begin();
+					}
+					catch(Exception x)
+					{
+						task.SetComplete(x);
+					}
+				});
 			}
 		}
 	}
