@@ -5,6 +5,7 @@ using DORLERIA;
 using DORLERIA.Repositories;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
+using DORLERIA.Streams.IO.Contexts;
 using Xunit;
 
 namespace core.tests.DORLERIA;
@@ -93,6 +94,27 @@ public class DORLERIAStreamTests : IDisposable
 
         Assert.Equal(1, locator.Segments.SegmentCount);
         Assert.Equal(SegmentFormat.LocatorData, locator.Segments.Segments.Single().Format);
+        Assert.Equal(data, ReadAll(LocatorFormatter.FromSourceString(LocatorFormatter.ToSourceString(locator))));
+    }
+
+    /// <summary>
+    /// With fragments of 16 bytes and two segments a level, 40 bytes make three fragments, the
+    /// last one alone on a fresh level.
+    /// </summary>
+    [Fact]
+    public void ContentOfMoreFragmentsThanALevelHoldsIsStoredWhole()
+    {
+        var data = new byte[40];
+        new Random(4254).NextBytes(data);
+
+        IStreamLocator locator;
+        using (new RepositoryWriteContext { Fragmentation = new FragmentationParameters { MaximumFragmentLength = 16, MaximumNumberOfSegments = 2 } })
+        using (var stream = new DORLERIAStream())
+        {
+            stream.Write(data, 0, data.Length);
+            locator = new RepositoryWriter().Write(stream.Locator);
+        }
+
         Assert.Equal(data, ReadAll(LocatorFormatter.FromSourceString(LocatorFormatter.ToSourceString(locator))));
     }
 

@@ -152,7 +152,14 @@ namespace DORLERIA.Streams.IO.Write
                 }
                 else
                 {
-                    result_segments = next.Segments;
+                    if (0 < stack.Count)
+                    {
+                        await FragmentPush(stack, next);
+                    }
+                    else
+                    {
+                        result_segments = next.Segments;
+                    }
                 }
             }
 
