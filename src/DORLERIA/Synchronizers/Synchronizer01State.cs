@@ -318,7 +318,7 @@ namespace DORLERIA.Synchronizers
 
         private void UnRegisterNamespaceEvents()
         {
-            var nsevents = (INamespaceEvents)IO;
+            var nsevents = IO as INamespaceEvents;
 
             if (Store != null)
             {
@@ -351,7 +351,6 @@ namespace DORLERIA.Synchronizers
             // Disposal is routed through the event queue so shutdown follows the state transitions
             // instead of tearing down mid-event.
             QueueEvent(new DisposeEvent());
-            Dispose();
         }
 
         // === [ IQueryableService ] ===========================================
