@@ -67,11 +67,11 @@ namespace DORLERIA.Web.DAV
 				case "TITLE":
 					return "Request Failed - DORLERIA";
 				case "HEADER":
-					return status;
+					return System.Net.WebUtility.HtmlEncode(status);
 				case "MESSAGE":
 					// Only an exception result gives a summary; any other result leaves error null
 					// here.
-					return error.ToSummaryString();
+					return System.Net.WebUtility.HtmlEncode(error.ToSummaryString());
 				default:
 					return string.Empty;
 			}
