@@ -95,7 +95,7 @@ namespace DORLERIA.Web.DAV
 
 			try {
 				// Only the requested entry itself is read; child entries are never listed.
-				if(query.IncludeSelf) {
+				if(query?.IncludeSelf == true) {
 					Change change = null;
 					string name = query.Path.LastOrDefault();
 
@@ -119,9 +119,9 @@ namespace DORLERIA.Web.DAV
 					result.AddElement(change);
 				}
 
-				this.Trace($"read {query.Path.ToPath().Quote(QuoteFormat.SingleQuoteEscapeDuplicate)}:\n{result.ToDebugString()}");
+				this.Trace($"read {query?.Path.ToPath().Quote(QuoteFormat.SingleQuoteEscapeDuplicate)}:\n{result.ToDebugString()}");
 			} catch(Exception e) {
-				this.Trace($"read {query.Path.ToPath().Quote(QuoteFormat.SingleQuoteEscapeDuplicate)}: {e.Message}");
+				this.Trace($"read {query?.Path.ToPath().Quote(QuoteFormat.SingleQuoteEscapeDuplicate)}: {e.Message}");
 				// Rethrown after logging so the caller still sees the failure.
 				throw;
 			}
