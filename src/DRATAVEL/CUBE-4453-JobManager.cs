@@ -99,8 +99,9 @@ namespace DRATAVEL
                 _disposewaiters = new WaitableEventQueue<DisposeEvent>();
 
 
-                // Every event type queued by this class needs a handler here; ErrorEvent has none.
+                // Every event type queued by this class needs a handler here.
                 AddHandler<StartEvent>(ProcessStart);
+                AddHandler<ErrorEvent>(ProcessError);
                 AddHandler<FetchCompleteEvent>(ProcessFetchComplete);
                 AddHandler<ExecuteNextEvent>(ProcessExecuteNext);
                 AddHandler<ExecuteCompleteEvent>(ProcessExecuteComplete);
@@ -137,6 +138,7 @@ namespace DRATAVEL
                 }
                 else if (snew is Final)
                 {
+                    _syncwaiters.Complete();
                     _disposewaiters.Complete();
                     // Final is the only place the base object is disposed, so pending dispose
                     // waiters are completed first.
@@ -246,6 +248,25 @@ namespace DRATAVEL
                 }
             }
 
+            private void ProcessError(ErrorEvent e)
+            {
+                if (State is Fetching)
+                {
+                    if (_wasdisposed)
+                    {
+                        SetState(new Final());
+                    }
+                    else
+                    {
+                        SetState(new Idle());
+                    }
+                }
+                else
+                {
+                    ReportUnhandledEvent(e);
+                }
+            }
+
             void ProcessSynchronize(SynchronizeEvent e)
             {
                 bool queued = false;
@@ -299,7 +320,7 @@ namespace DRATAVEL
                     _wasdisposed = true;
                 }
 
-                if (!(State is Final))
+                if (!queued && !(State is Final))
                 {
                     SetState(new Final());
                 }
@@ -399,8 +420,8 @@ namespace DRATAVEL
                 catch (Exception e)
                 {
                     Warning(true, "W4453-07: CUBE job FETCH failed: " + e.Message, e);
-                    // No handler is registered for ErrorEvent, so after a failed fetch the manager
-                    // stays in Fetching and no FetchCompleteEvent arrives.
+                    // ErrorEvent ends the fetch cycle, moving the manager to Idle (or Final when
+                    // disposing) since no FetchCompleteEvent arrives.
                     QueueEvent(new ErrorEvent(e));
                 }
                 return;

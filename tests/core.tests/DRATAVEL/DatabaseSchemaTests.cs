@@ -1,4 +1,5 @@
 using System.Data;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Common;
@@ -6,7 +7,9 @@ using Common.Data;
 using Newtonsoft.Json;
 using DRATAVEL.Converters;
 using DRATAVEL.Data;
+using DRATAVEL.Jobs;
 using DRATAVEL.Network;
+using DRATAVEL.Network.Abstract;
 using DRATAVEL.Replication;
 using DRATAVEL.Replication.Data;
 using DRATAVEL.Security;
@@ -157,6 +160,20 @@ public class DatabaseSchemaTests : IDisposable
         Assert.Equal(0, jobs.ContentReport(key, ContentEventCode.LocalCacheDeleted, containeruri: "cache").LocalState);
         jobs.JobReport(new JobResult { JobID = cleanup.JobID, ErrorMessage = "reported" });
         Assert.Empty(jobs.JobFetch(default, 1).Jobs);
+    }
+
+    public class UnreachableDispatcher : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo method, object[] args) => throw new InvalidOperationException("database unreachable");
+    }
+
+    [Fact]
+    public void AFailedJobFetchLeavesTheJobManagerIdle()
+    {
+        var manager = new CUBE4453JobManager(DispatchProxy.Create<IWebDispatcher, UnreachableDispatcher>());
+        manager.Start();
+        Assert.True(manager.Synchronize().Wait(TimeSpan.FromSeconds(10)));
+        manager.Dispose();
     }
 
     [Fact]
