@@ -26,7 +26,7 @@ namespace DRATAVEL.Converters
          var acl = new AttachmentAccessControl();
          acl.Entries = new List<AccessControlEntry>();
          // acltext must not be null, because Split is called on it directly.
-         foreach (string s in acltext.Split(new[] {' ', '\t', '\n', '\r' }))
+         foreach (string s in acltext.Split(new[] {' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
          {
             // Only a token that ends in a colon is a marker. "r:u1" written without a space does
             // not end in a colon, so it is kept as a user name.
