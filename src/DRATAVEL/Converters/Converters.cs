@@ -233,16 +233,16 @@ namespace DRATAVEL.Converters
                      Privilege = item
                   };
                }
-            }
-            foreach (var item in permissions)
-            {
-               yield return new Data.AccessControlRecord
+               foreach (var item in permissions)
                {
-                  IsRevoke = isrevoke,
-                  UserName = username,
-                  InitialQuota = quota,
-                  Permission = item
-               };
+                  yield return new Data.AccessControlRecord
+                  {
+                     IsRevoke = isrevoke,
+                     UserName = username,
+                     InitialQuota = quota,
+                     Permission = item
+                  };
+               }
             }
          }
       }

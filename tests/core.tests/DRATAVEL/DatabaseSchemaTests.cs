@@ -235,6 +235,13 @@ public class DatabaseSchemaTests : IDisposable
     }
 
     [Fact]
+    public void AnInquiryWithPermissionsGrantsNothing()
+    {
+        var records = new AccessControlParser().WithSource("<AccessControl><inquire name=\"bob\" permissions=\"ContentWrite\" /></AccessControl>".ToUTF8()).Records;
+        Assert.True(Assert.Single(records).IsQuery);
+    }
+
+    [Fact]
     public void PublicGrantOpensReadingToSignedInUsersButNotToAnonymous()
     {
         var supervisor = Accessor(Install(NewContainer()), "supervisor");
