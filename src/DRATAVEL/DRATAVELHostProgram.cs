@@ -1783,8 +1783,8 @@ namespace DRATAVEL
                             // containing spaces are not kept together by ReadCommandFile.
                             string arguments = ReadCommandFile(filename);
                             unhandled = ArgumentParser.Parse(arguments);
-                            this.Check(unhandled != null, "E4630-15: unhandled command file arguments: " +
-                                unhandled.ToSeparatorList());
+                            this.Check(string.IsNullOrEmpty(unhandled), "E4630-15: unhandled command file arguments: " +
+                                unhandled?.ToSeparatorList());
                         }
                         else state = 0;
                     break;
