@@ -22,7 +22,7 @@ namespace DRATAVEL.Extensions
 					if (0 < buffer.Length) { buffer.AppendLine(); } // not on last
 					// "*" marks a certificate with a private key and "-" one without. The subject
 					// is padded to 36 characters.
-					buffer.AppendFormat(
+					buffer.Append(
 						$"D4811-79: {item.GetCertHashString()} {(item.HasPrivateKey ? "*" : "-")} {item.Subject.PadRight(36)}");
 				}
 			}
