@@ -242,6 +242,9 @@ namespace DRATAVEL.Network
 
             try
             {
+                CheckFCC(fcc);
+                CheckAccess(fcc, PermissionLevel.ContentWrite);
+
                 response = fcc.DA.Delete(request);
             }
             catch (Exception x)
@@ -343,6 +346,9 @@ namespace DRATAVEL.Network
                 var keyset = request.KeysToCheck;
                 if (keyset != null)
                 {
+                    CheckAccess(fcc, PermissionLevel.ContentRead);
+
+                    // KeysExisting carries the keys this host lacks: the publisher uploads exactly these.
                     response.KeysExisting = new StreamKeySet();
                     response.KeysExisting.StreamKeys = keyset.StreamKeys.Where(k => !((IStreamRepository)fcc.LSR).Head(k, null)).ToList();
                 }
