@@ -686,9 +686,11 @@ public class CubeHttpClient : StatefulObject, IBRIRORIOClient, ICubeHttpClient
                 await source.CopyToAsync(digeststream);
                 sdigest = digeststream.GetDigest();
             }
-            string? rdigest =
-                ((HttpWebResponse)await request.GetResponseAsync())
-                .GetResponseHeader("X4263-15_SHA256");
+            string? rdigest;
+            using (HttpWebResponse putresponse = (HttpWebResponse)await request.GetResponseAsync())
+            {
+                rdigest = putresponse.GetResponseHeader("X4263-15_SHA256");
+            }
             // A missing or undecodable digest header also fails, so an upload is only accepted
             // when the host has confirmed the digest.
             if (rdigest != null && Base32Encoding.TryGetBytes(rdigest, out byte[]? rdbytes))
