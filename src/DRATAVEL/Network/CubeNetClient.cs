@@ -297,9 +297,14 @@ namespace DRATAVEL.Network
             // notifications start to arrive.
             var listener = await this.NotificationListener;
 
+            // A null request is replaced by an empty one so serialization always has an object.
+            request = request ?? new SubscribeRequest();
             var r = await TransactAPI<SubscribeRequest, SubscribeResponse>("SUBSCRIBE", request);
 
-            ((CUBE5122ClientNode)await Node).RegisterNotificationListener(listener, request.Add);
+            if (request.Add != null)
+            {
+                ((CUBE5122ClientNode)await Node).RegisterNotificationListener(listener, request.Add);
+            }
 
             return r;
         }
@@ -360,8 +365,17 @@ namespace DRATAVEL.Network
         private async Task<R> TransactAPI<Q, R>(string method, Q input, TransactParameters p = null)
         {
             // Every call first waits for authentication so the token is in place before the
-            // request is sent; a failed authentication fails every call.
-            await this.Ticket;
+            // request is sent; a failed authentication fails the calls waiting on it and is
+            // run again on the next call.
+            try
+            {
+                await this.Ticket;
+            }
+            catch
+            {
+                this.InvalidateAccessTicket();
+                throw;
+            }
 
             var node = await Node;
 
