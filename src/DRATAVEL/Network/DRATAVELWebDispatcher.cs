@@ -927,7 +927,7 @@ namespace DRATAVEL.Network
         if (_publisher.IsValueCreated)
         {
           Trace(ShowCleanup, "M5027-06: cleanup publisher ...");
-          _publisher.Value.Dispose();
+          _publisher.Value?.Dispose();
         }
 
         if (_jobmanager.IsValueCreated)
