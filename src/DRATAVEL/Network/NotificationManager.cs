@@ -95,7 +95,10 @@ namespace DRATAVEL.Network
                 var entry = GetEntry(receiver.UserName, false);
                 if (entry != null)
                 {
-                    if (entry.Receivers.Remove(receiver.Instance))
+                    INotificationReceiver current;
+                    if (entry.Receivers.TryGetValue(receiver.Instance, out current)
+                        && object.ReferenceEquals(current, receiver)
+                        && entry.Receivers.Remove(receiver.Instance))
                     {
                         Trace(Verbose, $"M4552-11: CUBE notification receiver removed.");
                     }
