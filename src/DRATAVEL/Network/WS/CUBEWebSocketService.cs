@@ -192,9 +192,9 @@ namespace DRATAVEL.Network.WS
       {
       try
         {
-        // A response means the previous dispatch has finished, so the next queued request may
-        // start.
-        _isworking = false;
+        // A response other than a notification means the previous dispatch has finished, so the
+        // next queued request may start.
+        if (e.Response is not NotificationIndication) _isworking = false;
         _responsequeue.Enqueue(e);
         FlushResponseQueue();
         FlushRequestQueue();
