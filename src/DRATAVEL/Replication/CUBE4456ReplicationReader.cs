@@ -72,7 +72,7 @@ namespace DRATAVEL.Replication
 			continue;
 		    }
 		    if (record is ReplicationRecord rrecord) {
-			records.Add(rrecord);
+			if (!(rrecord is ContentReplicationRecord)) records.Add(rrecord);
 			if (rrecord is AnchorReplicationRecord arecord) {
 			    // Anchor timestamps must not decrease within a batch; equal values are accepted, a
 			    // smaller one aborts the read.
