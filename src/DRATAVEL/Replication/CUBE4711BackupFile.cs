@@ -514,7 +514,7 @@ namespace DRATAVEL.Replication
       Exception e = new ObjectDisposedException(nameof(CUBE4711BackupFile));
       _openwaiters.Complete(e);
       _writewaiters.Complete(e);
-      _frames.Clear();
+      _frames?.Clear();
       base.Dispose(true);
       } // OnEnterFinal
 
@@ -868,15 +868,17 @@ namespace DRATAVEL.Replication
       ReplicationHeader header = fs.PrepareWrite();
       if (null != header)
         {
+        Check(default != header.LastRTS, "E5134-22: RTS missing.");
+        Check(_frames.LastRTS == DateTimeConverter.NormalizeTimestamp(header.AfterRTS), "E5134-23: RTS sequence.");
         frame = new ReplicationFrameFromCatalog(header);
         using (Stream stream = File.Open(FileName, FileMode.Append))
         using (BinaryWriter writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
           {
           long s = stream.Length;
-          frame.PositionStart = stream.Length;
           // The file tag and file header are written only when the file is still empty, so they
           // appear once, at the very start.
           if (0 == s) { WriteFileHeader(writer, frame.Header); }
+          frame.PositionStart = stream.Length;
           // Header records go before the buffered body, matching the order LoadReplicationFrames
           // reads: header, header records, content.
           foreach (ReplicationRecord record in fs.HeaderRecords) { WriteRecord(writer, record); }
@@ -895,7 +897,7 @@ namespace DRATAVEL.Replication
     private void WriteCheck(ReplicationReadResult rr)
       {
       Check(null != rr.Header && null != rr.Trailer, "E4712-17: replication frame required.");
-      if (null != Header && null != Trailer)
+      if (null != Header)
         {
         // Once a backup exists, later writes must come from the same storage key.
         Check(
@@ -905,9 +907,10 @@ namespace DRATAVEL.Replication
           {
           // The new frame may not start before the last applied trailer, so the RTS chain never
           // goes backwards.
+          DateTime applied = null != Trailer ? Trailer.LastRTS : LastRTS;
           Check(
-            Trailer.LastRTS <= rr.Header.AfterRTS,
-            "E4712-19: replication timestamp mismatch: applied: " + Trailer.LastRTS.ToString("O") +
+            applied <= rr.Header.AfterRTS,
+            "E4712-19: replication timestamp mismatch: applied: " + applied.ToString("O") +
             " received: " + rr.Header.AfterRTS.ToString("O"));
           }
         Trace(Verbose, "M4712-20: continue backup ...");

@@ -235,6 +235,33 @@ public class DatabaseSchemaTests : IDisposable
     }
 
     [Fact]
+    public async Task ABackupFileRefusesAFrameOfAnotherStorage()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "cube-" + Guid.NewGuid().ToString("N") + ".bup");
+        _files.Add(file);
+        var t1 = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        ReplicationReadResult Frame(string storage, DateTime after, DateTime last) => new()
+        {
+            Header = new ReplicationHeader { StorageKey = storage.ToSHA256(), IsEffective = true, AfterRTS = after },
+            Records = [new AnchorReplicationRecord { AnchorKey = storage.ToSHA256(), RTS = last }],
+            Trailer = new ReplicationTrailer { RID = 1, LastRTS = last, IsEffective = true },
+        };
+        using (var bup = new CUBE4711BackupFile())
+        {
+            await bup.Open(file);
+            await bup.Write(Frame("a", default, t1));
+        }
+        var length = new FileInfo(file).Length;
+
+        using (var bup = new CUBE4711BackupFile())
+        {
+            await bup.Open(file);
+            Assert.Contains("E4712-18", (await Assert.ThrowsAnyAsync<Exception>(() => bup.Write(Frame("b", t1, t1.AddMinutes(1))))).Message);
+        }
+        Assert.Equal(length, new FileInfo(file).Length);
+    }
+
+    [Fact]
     public void AnInquiryWithPermissionsGrantsNothing()
     {
         var records = new AccessControlParser().WithSource("<AccessControl><inquire name=\"bob\" permissions=\"ContentWrite\" /></AccessControl>".ToUTF8()).Records;
