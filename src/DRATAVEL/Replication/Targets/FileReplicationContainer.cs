@@ -63,6 +63,8 @@ namespace DRATAVEL.Replication.Targets
         {
             using (CUBE4711BackupFile bup = new CUBE4711BackupFile())
             {
+                bup.ContentSink = (key, stream) => ContentDestination(stream);
+
                 await bup.Open(this.LocalPath);
 
                 return (await bup.GetRecords(null));
