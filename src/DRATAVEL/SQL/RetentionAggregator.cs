@@ -21,8 +21,8 @@ namespace DRATAVEL.SQL
 			var statusmap = existing.ToDictionary((e) => e.PolicyName);
 			List<RetentionParameters> changelist = new List<RetentionParameters>();
 			// Normalizing happens before the lookup, so names are compared in their rebuilt form.
-			// An empty or null request turns into one Retain on the user's own policy.
-			requested = ValidateParameters(requested, ticket);
+			// An empty or null request turns into one defaultaction request on the user's own policy.
+			requested = ValidateParameters(requested, ticket, defaultaction);
 			foreach (RetentionParameters r in requested)
 			{
 				var action = r.ActionCode == RetentionAction.Unspecified ? defaultaction : r.ActionCode;
