@@ -161,7 +161,18 @@ namespace DRATAVEL.Security
                 // check on a new entry sets Expires before it is compared.
                 lock(SyncRoot)
                 {
-                    refresh = Permissions == null || Expires < now; 
+                    try
+                    {
+                        refresh = Permissions == null || Expires < now;
+                    }
+                    catch
+                    {
+                        // a failed read must not stay cached; the next check reads again
+                        _info = null;
+                        _permissions = null;
+                        Invalidate();
+                        throw;
+                    }
                     if(refresh)
                     {
                         Invalidate();
