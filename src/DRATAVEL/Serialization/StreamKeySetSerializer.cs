@@ -54,11 +54,11 @@ namespace DRATAVEL.Serialization
             int rem = 0;
             int i;
 
-            // The count is checked only between reads, so one read can add more keys than count
-            // asks for.
+            // The count is checked only between reads, so each read is limited to the bytes of
+            // the keys still asked for.
             while (result.StreamKeys.Count < count)
             {
-                nrd = stream.Read(b, rem, b.Length - rem);
+                nrd = stream.Read(b, rem, (int)Math.Min(b.Length - rem, (long)(count - result.StreamKeys.Count) * KeyLength - rem));
                 if (0 == nrd)
                 {
                     // End of stream with a partial key left means the data is not a whole number
