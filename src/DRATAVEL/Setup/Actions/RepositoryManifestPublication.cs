@@ -100,7 +100,7 @@ internal class RepositoryManifestPublication : ConfiguratorAction
 			NameValueCollection query = new NameValueCollection();
 			// Relay endpoints may be separated by space, comma or semicolon; each becomes its own
 			// "r" query parameter.
-			foreach (string v in P.CubeNetRelayEndpoints.Split(' ', ',', ';'))
+			foreach (string v in P.CubeNetRelayEndpoints.Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
 				query.Add("r", v);
 			locations.Add($"crrp:{P.HostName}?{UriConverter.EncodeQueryString(query)}");
 		}
