@@ -29,8 +29,8 @@ internal class ServiceInstallation : ConfiguratorAction
 	}
 
 	/// <summary>
-	/// Install and start are each skipped when already done; the wait loop below runs regardless of
-	/// ShouldStart.
+	/// Install and start are each skipped when already done; the wait loop below runs only when
+	/// ShouldStart is set.
 	/// </summary>
 	protected override async Task ExecuteOverride()
 	{
@@ -58,6 +58,7 @@ internal class ServiceInstallation : ConfiguratorAction
 
 			// Polls every 500 ms, so the first check comes after at least half a second; gives up
 			// after ServiceStartTimeout seconds.
+			if (ShouldStart)
 			do
 			{
 				await Task.Delay(500);
@@ -65,7 +66,7 @@ internal class ServiceInstallation : ConfiguratorAction
 				if (status.IsRunning)
 					break;
 			} while (swatch.Elapsed.TotalSeconds < ServiceStartTimeout);
-			if (!status.IsRunning)
+			if (ShouldStart && !status.IsRunning)
 				throw new ApplicationException($"E5003-11: service was NOT started (timeout).");
 
 		}
