@@ -1713,6 +1713,7 @@ namespace DRATAVEL.Setup
                 case P_DatabaseBackupFileName _:
                     return new P_CommunicationModel();
                 case P_CommunicationModel _:
+                    _wasprotocolconfigured.Clear();
                     return GetNextCommunicationSetup(argument);
                 case P_RepositoryLocalIPAddress _:
                     return new P_RepositoryLocalHttpPort();
@@ -1728,9 +1729,9 @@ namespace DRATAVEL.Setup
                 case P_ServiceName _:
                     // Each protocol is marked as configured only after its last input state is
                     // accepted, so the chain visits HTTPS address and port first, then relay
-                    // endpoints, then the manifest catalog. The set is never cleared, so a second
-                    // editing pass in the same session skips the protocol steps already done and
-                    // goes straight to the manifest catalog.
+                    // endpoints, then the manifest catalog. The set is cleared when the communication
+                    // model is accepted, so a second editing pass in the same session visits the
+                    // protocol steps again.
                     return new P_ServiceDisplayName();
                 case P_ServiceDisplayName _:
                     return new P_ManagementDomain();

@@ -64,6 +64,20 @@ public class SetupTests
     }
 
     [Fact]
+    public void SecondEditingPassAsksForThePortAgain()
+    {
+        var directory = CreateDirectory();
+        var chain = ConfigurationChain.ToArray();
+        chain[3] = Path.Combine(directory, "data");
+        // Edit Configuration in the same session: every answer kept but the port
+        var edit = new[] { "2", "", "", "", "", "", "", "", "", "47121" }.Concat(ConfigurationChain.Skip(11));
+        RunSetup(directory, chain.Concat(edit).Append("q").ToArray());
+
+        var p = ConfigurationHelper.LoadConfigurationParameters(Path.Combine(directory, "default.config"));
+        Assert.Equal(("47121", "REPO"), (p.RepositoryLocalHttpPort, p.ServiceName));
+    }
+
+    [Fact]
     public void SelfSignedCertificateServesTheHostName()
     {
         var directory = CreateDirectory();
