@@ -647,7 +647,7 @@ namespace BRIVOTEC.Security
                 var n = DateTime.UtcNow;
                 // The time of day is dropped so the validity starts at midnight UTC. A credential
                 // made at 15:42 on a day is valid from 00:00 that day for ten years.
-                n = new DateTime(n.Year, n.Month, n.Day);
+                n = new DateTime(n.Year, n.Month, n.Day, 0, 0, 0, DateTimeKind.Utc);
 
                 key = GeneratePrivateKey();
 

@@ -534,7 +534,7 @@ namespace DRATAVEL.Setup
         var today = DateTime.UtcNow;
         // Truncates to midnight UTC so the validity starts on a day boundary. For example,
         // 2024-05-10 14:30Z becomes 2024-05-10 00:00Z, and the certificate expires 100 days later.
-        today = new DateTime(today.Year, today.Month, today.Day, 0, 0, 0);
+        today = new DateTime(today.Year, today.Month, today.Day, 0, 0, 0, DateTimeKind.Utc);
         today = today.ToUniversalTime();
         var notbefore = new DateTimeOffset(today);
         var notafter = new DateTimeOffset(today).AddDays(100);
@@ -558,7 +558,12 @@ namespace DRATAVEL.Setup
       using (var store = new X509Store("MY", StoreLocation.LocalMachine))
       {
         store.Open(OpenFlags.ReadWrite);
-        store.Add(CertificateJustCreated);
+        var persisted = new X509Certificate2(
+          CertificateJustCreated.Export(X509ContentType.Pfx),
+          (string?)null,
+          X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet
+        );
+        store.Add(persisted);
         // The thumbprint is returned as the reference used to find the certificate in the store
         // again.
         thumbprint = CertificateJustCreated.GetCertHashString();
