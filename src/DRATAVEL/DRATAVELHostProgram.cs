@@ -1809,7 +1809,7 @@ namespace DRATAVEL
             // through unchanged. Embedded double quotes are not escaped.
             if (Regex.IsMatch(argument, @"\s"))
             {
-                argument = "\"" + argument + "\"";
+                argument = "\"" + Regex.Replace(argument, @"(\\+)$", "$1$1") + "\"";
             }
 
             return argument;

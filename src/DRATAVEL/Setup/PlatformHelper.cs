@@ -87,7 +87,8 @@ namespace DRATAVEL.Setup
          Regex r = new Regex(@"[\s""]");
          if (r.IsMatch(argument))
          {
-            argument = '"' + argument.Replace("\"", "\\\"") + '"';
+            argument = Regex.Replace(argument, @"(\\*)""", @"$1$1\""");
+            argument = '"' + Regex.Replace(argument, @"(\\+)$", @"$1$1") + '"';
          }
          return argument;
       }
