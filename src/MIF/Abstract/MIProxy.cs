@@ -121,7 +121,7 @@ namespace MIF.Abstract
 		/// </summary>
 		private void ProcessQueryCompleted(QueryCompletedEvent e)
 		{
-			if (e.Trigger==_current)
+			if (e.Trigger==_current || _current==null)
 			{
 				_current = null;
 
@@ -151,15 +151,18 @@ namespace MIF.Abstract
 		/// </summary>
 		protected virtual void QueryTrigger()
 		{
+			QueryEvent? dequeued = null;
 			try
 			{
 				if (_current==null && 0<_queryqueue.Count)
 				{
-					QueueDispatch(_queryqueue.Dequeue());
+					dequeued = _queryqueue.Dequeue();
+					QueueDispatch(dequeued);
 				}
 			}
 			catch (Exception ex)
 			{
+				dequeued?.Complete(ex);
 				QueueEvent(new ErrorEvent(ex));
 			}
 		}
