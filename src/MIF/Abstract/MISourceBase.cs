@@ -46,7 +46,7 @@ namespace MIF.Abstract
 		{
 			MIResult result = null;
 
-			if (t.Exception is null)
+			if (t.Exception is null && !t.IsCanceled)
 			{
 				if (t.Result != null)
 				{
@@ -61,7 +61,7 @@ namespace MIF.Abstract
 			else
 			{
 				result              = CreateResult();
-				result.ErrorMessage = t.Exception.ToSummaryString();
+				result.ErrorMessage = t.Exception?.ToSummaryString() ?? "MI source query was cancelled.";
 			}
 
 			if (cpath != null)
