@@ -33,6 +33,8 @@ namespace MIF.Converters
 				result = new MIRecordSet();
 				result.Path       = argument.Path;
 				result.Flags      = argument.Flags;
+				result.TotalCount = argument.TotalCount;
+				result.Offset     = argument.Offset;
 				result.Items      = new List<object>();
 
 				var d = new MIRecordDescriptor();
