@@ -18,6 +18,7 @@ namespace MIF.Logging
     public class MILogCollector : MISourceBase, ILogFollower
     {
         private readonly List<ILogMessage> _messages;
+        private int _nextSequence;
 
         protected static MIManager Manager => MIManager.Instance;
         protected int MessageCountLimit => 10000;
@@ -129,9 +130,9 @@ namespace MIF.Logging
         {
             lock (this._messages)
             {
-                // Sequence is the count before insertion, for example 3 for the fourth message;
-                // once the limit is reached it stays at 10000 and stops increasing.
-                message.Sequence = _messages.Count;
+                // Sequence is the number of messages submitted before, for example 3 for the fourth message;
+                // it keeps increasing after the limit is reached.
+                message.Sequence = _nextSequence++;
                 // Inserting at the front keeps newest first, so offset 0 pages from the latest
                 // message; the oldest are trimmed from the end.
                 this._messages.Insert(0,message);
