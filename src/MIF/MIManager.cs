@@ -243,7 +243,7 @@ namespace MIF
                     e.Result = CreateResult().WithRecordSet(GetSourcesRS());
                     e.Complete();
                 }
-                else if (_sources.TryGetValue(firstname, out var entry))
+                else if (TryLookupSource(firstname, out var entry))
                 {
                     // Completion happens on the continuation, so the method returns true before
                     // the source has answered.
@@ -326,6 +326,14 @@ namespace MIF
                 }
             }
             return result;
+        }
+
+        private bool TryLookupSource(string key, out SourceEntry entry)
+        {
+            lock (_syncroot)
+            {
+                return _sources.TryGetValue(key, out entry);
+            }
         }
 
         private MIComponent ConvertEntry(SourceEntry argument)
@@ -413,11 +421,12 @@ namespace MIF
                     {
                         // overriding source identifier
                         _givenkey = parameters!.Key;
+                        result = true;
                     }
                     // pick-up tag
                     var tags = parameters?.Tags;
-                    // Empty or missing tags clear any existing tags; the result is true only if
-                    // there were tags to clear.
+                    // Empty or missing tags clear any existing tags; clearing existing tags also
+                    // sets the result.
                     if (null != tags && 0 < tags.Count)
                     {
                         // prepare first
@@ -429,7 +438,7 @@ namespace MIF
                     }
                     else
                     {
-                        result = Tags != null; Tags = null;
+                        result |= Tags != null; Tags = null;
                     }
                 }
                 return result;
