@@ -177,7 +177,7 @@ namespace MIF.Monitor
                   // name lookups go to the most recent one.
                   _namedproxies[pname] = e.Proxy;
                }
-               else
+               else if (_namedproxies.TryGetValue(pname, out var named) && named == e.Proxy)
                {
                   _namedproxies.Remove(pname);
                }
@@ -233,6 +233,15 @@ namespace MIF.Monitor
          // Only moves to Final once; repeated dispose events leave the state as it is.
          if (State is not Final)
          {
+            lock (_proxies)
+            {
+               foreach (var proxy in _proxies.Values)
+               {
+                  proxy.Dispose();
+               }
+               _proxies.Clear();
+            }
+
             SetState(new Final());
          }
       }
