@@ -233,7 +233,14 @@ namespace MIF.Monitor
         protected override void ProcessStart(StartEvent e)
         {
             if (State is Initial || State is Failed)
+            {
+                _pipe?.Dispose();
+                _pipe = null;
+                _readar = null;
+                _writear = null;
+                _readbuffer.SetLength(0);
                 SetState(new Starting());
+            }
         }
         private void ProcessWriteBegin(WriteBeginEvent e)
         {
@@ -248,6 +255,8 @@ namespace MIF.Monitor
         }
         private void ProcessWriteComplete(WriteCompleteEvent e)
         {
+            if (e.AR != _writear)
+                return;
             try
             {
                 Assert(e.AR == _writear);
@@ -282,6 +291,8 @@ namespace MIF.Monitor
         }
         private void ProcessReadComplete(ReadCompleteEvent e)
         {
+            if (e.AR != _readar)
+                return;
             byte[] buffer = e.AR.AsyncState as byte[];
             int count;
             try
