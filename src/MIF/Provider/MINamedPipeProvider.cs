@@ -273,6 +273,7 @@ namespace MIF.Provider
             catch (Exception x)
             {
                 Warning("W4093-06: MIF pipe server error [" + x.GetType().Name + "]: " + x.Message, x);
+                QueueEvent(new PipeInitiateEvent());
             }
             finally
             {
