@@ -66,7 +66,7 @@ namespace SQL2DB.BlockDevices.Protection
       switch (origin)
       {
         case SeekOrigin.Begin: lastPosition = offset; break;
-        case SeekOrigin.End: lastPosition = Length - offset; break;
+        case SeekOrigin.End: lastPosition = Length + offset; break;
         case SeekOrigin.Current: lastPosition = Position + offset; break;
         default: throw new ArgumentException();
       }
