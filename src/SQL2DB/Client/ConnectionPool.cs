@@ -60,7 +60,7 @@ namespace SQL2DB.Client
                 Parameters = p;
                 // Creation runs outside the pool lock on first read of Adapter; Lazy's default
                 // mode runs it once even if several threads race, and caches any exception it
-                // throws.
+                // throws, so GetAdapter drops an entry whose creation failed.
                 _adapter = new Lazy<IDataEngineAdapter>(()=>CreateAdapter(p));
             }
 
@@ -135,7 +135,22 @@ namespace SQL2DB.Client
             }
             // Read outside the lock, so a slow or failing adapter creation does not block lookups
             // for other settings.
-            return entry.Adapter;
+            try
+            {
+                return entry.Adapter;
+            }
+            catch
+            {
+                lock(_adaptermap)
+                {
+                    AdapterEntry current;
+                    if (_adaptermap.TryGetValue(key, out current) && current == entry)
+                    {
+                        _adaptermap.Remove(key);
+                    }
+                }
+                throw;
+            }
         }
 
         public void ReleaseAdapter(IDataEngineAdapter adapter)
