@@ -17,7 +17,7 @@ namespace SQL2DB.Client
         /// ConnectionString.
         /// </summary>
         readonly IDataEngineAdapter _cshared;
-        readonly Lazy<IDataEngineAdapter> _adapter;
+        Lazy<IDataEngineAdapter> _adapter;
         IDataEngineAdapter _ccreated;
         internal IDataEngineAdapter Statement
         {
@@ -105,6 +105,7 @@ namespace SQL2DB.Client
                 // The pooled adapter is not disposed; it remains shared in the pool, and later
                 // calls to Close do nothing.
                 _ccreated = null;
+                _adapter = new Lazy<IDataEngineAdapter>(() => _cshared ?? CreateAdapter());
             }
         }
 
