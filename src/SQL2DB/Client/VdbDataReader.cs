@@ -53,7 +53,8 @@ internal class VdbDataReader : IDataReader {
     }
         
     public DataTable GetSchemaTable() {
-        if (_itset.Current != null)
+        InitializeResultIterator();
+        if (_itset?.Current != null)
             return new VdbSchemaTable(_itset.Current);
         else
             throw new Exception("no current recordset.");
@@ -79,12 +80,15 @@ internal class VdbDataReader : IDataReader {
     }
 
     public void Close() {
+        IsClosed = true;
+        _closed = true;
         _itset = null!;
         _itrecord = null!;
         _rset = null!;
     }
 
     public string GetName(int i) {
+        InitializeResultIterator();
         return _itset.Current.Layout.Fields[i].Name;
     }
 
@@ -93,6 +97,7 @@ internal class VdbDataReader : IDataReader {
     }
 
     public Type GetFieldType(int i) {
+        InitializeResultIterator();
         return _itset.Current.Layout.Fields[i].DataType.GetRuntimeType();
     }
 
