@@ -15,11 +15,11 @@ class TEXT : ImageDataType
     }
 
     /// <summary>
-    /// The runtime type is Int32, not string.
+    /// The runtime type is string.
     /// </summary>
     public override Type GetRuntimeType()
     {
-        return typeof(System.Int32);
+        return typeof(System.String);
     }
 
     /// <summary>
