@@ -160,11 +160,10 @@ namespace SQL2DB.Engine.Implementation
     {
       var ex = failed.Error;
 
-      // The error may be null here; the type name is null-guarded, but the message is read
-      // directly.
+      // The error may be null here; the type name and the message are null-guarded.
       Log
         .CreateError()
-        .WithHeader("E4632-26: SQL2DB engine error [{0}] in state [{1}]: {2}", ex?.GetType()?.Name, failed.Previous, ex.Message)
+        .WithHeader("E4632-26: SQL2DB engine error [{0}] in state [{1}]: {2}", ex?.GetType()?.Name, failed.Previous, ex?.Message)
         .WithExceptionData(ex)
         .Submit();
     }
