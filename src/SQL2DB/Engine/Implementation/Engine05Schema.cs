@@ -235,7 +235,7 @@ namespace SQL2DB.Engine.Implementation
 
           pending = true;
         }
-        else if (State is SchemaWait)
+        else if (State is SchemaWait || State is SchemaPending)
         {
           pending = _schemawaiters.Enqueue(e);
         }
