@@ -131,6 +131,18 @@ namespace SQL2DB.Interop
                     break;
                 }
 
+                while (rc % 4 != 0)
+                {
+                    int more = input.Read(buf, rc, buf.Length - rc);
+
+                    if (0 >= more)
+                    {
+                        break;
+                    }
+
+                    rc += more;
+                }
+
                 Decode(buf, 0, rc);
             }
         }
