@@ -158,7 +158,12 @@ namespace SQL2DB.Interop
                 // Entering data writes the header word first, so the single extra word follows it.
                 SetState(State.data);
             }
-            else if (_state != State.variable)
+            else if (_state == State.variable)
+            {
+                // Entering data writes the header word before the variable payload.
+                SetState(State.data);
+            }
+            else
             {
                 throw new InvalidOperationException("E4238-10: variable length instruction required."); // NOTRANS
             }
@@ -222,12 +227,12 @@ namespace SQL2DB.Interop
         }
 
         /// <summary>
-        /// A length equal to the limit passes this check but overflows into the next field; data
-        /// longer than that is rejected.
+        /// A length must stay below the limit to fit the length field; data of the limit length
+        /// or longer is rejected.
         /// </summary>
         private void SetLength(int length)
         {
-            if (InstructionFormat.LengthLimit < length)
+            if (InstructionFormat.LengthLimit <= length)
             {
                 throw new InstructionArgumentException("E4238-11: argument exceeds " + InstructionFormat.LengthBits + " bits limit of length field."); // NOTRANS
             }
