@@ -155,7 +155,7 @@ namespace SQL2DB.Language
             {
                 // One line per node of the tree: type name, data type or "(undefined)", then SQL
                 // text.
-                sb.AppendFormat("  [{0,-30}] {1,-20} {2}", e.GetType().Name, e.BucketDataType?.TypeName ?? "(undefined)", e.ToSQL());
+                sb.AppendFormat("  [{0,-30}] {1,-20} {2}", e.GetType().Name, DataTypeNameOrUndefined(e), e.ToSQL());
                 sb.AppendLine();
             }
             return sb.ToString();
@@ -171,10 +171,25 @@ namespace SQL2DB.Language
             foreach (var e in buckets)
             {
                 // Lists only the given buckets, not their descendants.
-                sb.AppendFormat("  {0,-30} {1,-23} {2}", e.GetType().Name.SQLIDQuote(), e.BucketDataType?.TypeName ?? "(undefined)", e.ToSQL());
+                sb.AppendFormat("  {0,-30} {1,-23} {2}", e.GetType().Name.SQLIDQuote(), DataTypeNameOrUndefined(e), e.ToSQL());
                 sb.AppendLine();
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        ///   <para>Returns the data type name of the bucket, or "(undefined)" if none is set or it cannot be determined.</para>
+        /// </summary>
+        private static string DataTypeNameOrUndefined(Bucket e)
+        {
+            try
+            {
+                return e.BucketDataType?.TypeName ?? "(undefined)";
+            }
+            catch (Exception)
+            {
+                return "(undefined)";
+            }
         }
     }
 }
