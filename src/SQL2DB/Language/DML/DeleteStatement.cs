@@ -36,8 +36,14 @@ namespace SQL2DB.Language.DML
 			if (rest.Any())
 			{
 				sb.Append(" FROM ");
+				bool sep = false;
 				foreach (var a in rest)
+				{
+					if (sep)
+						sb.Append(", ");
 					sb.Write(a);
+					sep = true;
+				}
 			}
 			// The WHERE clause is written only when the condition has content, so an unfiltered
 			// delete is written without it.
