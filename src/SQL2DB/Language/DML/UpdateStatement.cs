@@ -44,8 +44,13 @@ namespace SQL2DB.Language.DML
 			if (aliases.Skip(1).Any())
 			{
 				sb.Append(" FROM ");
+				separator = string.Empty;
 				foreach (var a in aliases.Skip(1))
+				{
+					sb.Append(separator);
 					((ISQLRewriteElement)a).GetReparseableString(sb);
+					separator = ", ";
+				}
 			}
 			// Here only null is tested, unlike DeleteStatement, which tests IsEmpty.
 			if (this.Condition != null)
