@@ -25,6 +25,11 @@ internal class ExecuteStatement : Statement
     public override void GetReparseableString(IRewriteContext sb)
     {
         sb.Append("EXECUTE ");
+        if (Result is not null)
+        {
+            Result.GetReparseableString(sb);
+            sb.Append(" = ");
+        }
         sb.Append(ProcedureName);
         if (Arguments.Any())
         {
