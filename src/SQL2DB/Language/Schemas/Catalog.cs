@@ -153,6 +153,7 @@ namespace SQL2DB.Language.Schemas
             
             // The schema is listed only after AddToCatalog has succeeded.
             _schemas.Add(schema);
+            _map.Add(schema.Name, schema);
         }
     }
 }
