@@ -265,6 +265,7 @@ namespace SQL2DB.Language.Schemas
                 // The synthesized key is named after the table with the "_InlinePK" suffix.
                 _primarykey = new PrimaryKeyConstraint(this.Name + "_InlinePK");
                 _primarykey.AddObject(new ColumnName(cd.Name));
+                _primarykey.AddToTable(this, 0);
             }
 
             foreach (ISQLResolutionElement ir in this.Indexes.OfType<ISQLResolutionElement>())
