@@ -28,7 +28,8 @@ namespace SQL2DB.Language.Statements.Flow
         {
             sb.Append("WHILE ");
             Condition.GetReparseableString(sb);
-            ((Bucket)InnerStatement).GetReparseableString(sb);
+            sb.Write(" ");
+            sb.Write(InnerStatement);
         }
 
         public override void AllocateVariables(StatementContext context)
