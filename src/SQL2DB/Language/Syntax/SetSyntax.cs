@@ -23,7 +23,7 @@ namespace SQL2DB.Language.Syntax
 		/// The words must match exactly as written and in lower case, since the set uses the
 		/// default case-sensitive comparer.
 		/// </summary>
-		static readonly HashSet<string> _isolationkeywords = new ( new[] { "isolation", "level", "serializable", "read", "commited", "uncommited" });
+		static readonly HashSet<string> _isolationkeywords = new ( new[] { "isolation", "level", "serializable", "read", "committed", "uncommitted" });
 
 		public object Parse(ISQLParserContext reader)
 		{
