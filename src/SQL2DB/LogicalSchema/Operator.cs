@@ -85,6 +85,8 @@ namespace SQL2DB.LogicalSchema
                     return "-";
                 case OperatorIdentifier.CompareEquality: 
                     return "=";
+                case OperatorIdentifier.CompareInequality:
+                    return "<>";
                 
                 case OperatorIdentifier.CompareLess: 
                     return "<";
