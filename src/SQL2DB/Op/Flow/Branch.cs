@@ -15,9 +15,20 @@ namespace SQL2DB.Op.Flow
         public Label Label { get; }
 
         /// <summary>
-        /// A value of 0 means unresolved.
+        /// Unresolved until a value is assigned.
         /// </summary>
-        public int TargetAddress { get; set; }
+        public int TargetAddress
+        {
+            get => _targetAddress;
+            set
+            {
+                _targetAddress = value;
+                _isTargetResolved = true;
+            }
+        }
+
+        private int _targetAddress;
+        private bool _isTargetResolved;
 
         #endregion
 
@@ -38,9 +49,8 @@ namespace SQL2DB.Op.Flow
 
         public override void Emit(IInstructionWriter writer)
         {
-            // An address of 0 is treated as unresolved, so a real target at address 0 cannot be
-            // encoded.
-            if (TargetAddress == 0)
+            // A target that was never assigned is treated as unresolved.
+            if (!_isTargetResolved)
             {
                 // -1 marks the target as unresolved.
                 writer.WriteIndex(-1);
