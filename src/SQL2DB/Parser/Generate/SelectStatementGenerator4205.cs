@@ -611,7 +611,7 @@ internal class SelectStatementGenerator4205 : DataStatementGenerator
 
         if (stage.IsQuantified)
         {
-            SetLabel(StopLabel);
+            SetLabel(stage.StopLabel);
         }
         else
         if (stage is IterationStage iteration)
