@@ -175,6 +175,7 @@ namespace SQL2DB.Language
         /// <summary>
         /// Cases in which we deem two expressions equivalent
         /// 
+        /// 0) the same bucket, such as an ORDER BY expression looked up in the values it was added to
         /// 1) two columns from the same alias with the same name
         /// 2) two matching aggregate calls where their argument are equivalent
         /// </summary>
@@ -187,7 +188,10 @@ namespace SQL2DB.Language
             // Labels are removed first, so "x AS y" compares equal to x.
             left = Simplify(left);
             right = Simplify(right);
-            if (left is IQueryColumn t && right is IQueryColumn s) {
+            if (ReferenceEquals(left, right)) {
+                equivalent = true;
+            }
+            else if (left is IQueryColumn t && right is IQueryColumn s) {
                 equivalent = t.Alias == s.Alias && t.Name == s.Name;
             } 
 

@@ -26,12 +26,13 @@ internal class IndexSelector
     private Lazy<AllCondition> _condition;
     private OrderingExpression _ordering;
     private GroupingExpression _grouping;
+    private bool _hasexpressionordering;
 
     protected AllCondition Condition => _condition.Value;
 
     protected bool IsGroupingRequired => _isgroupingrequired.Value;
 
-    protected bool IsSortingRequired => 0 < OrderingColumns.Count;
+    protected bool IsSortingRequired => 0 < OrderingColumns.Count || _hasexpressionordering;
 
     public Plan Plan => _plan.Value;
 
@@ -186,6 +187,7 @@ internal class IndexSelector
     private OrderingColumns ValidateOrderingColumns()
     {
         List<OrderingColumn> columns = new();
+        _hasexpressionordering = false;
         if (_ordering != null)
         {
             foreach (OrderingValue value in _ordering)
@@ -196,8 +198,9 @@ internal class IndexSelector
                 }
                 else
                 {
-                    // A non-column expression anywhere in ORDER BY drops all ordering columns, so
-                    // IsSortingRequired becomes false and no Sorting step is added.
+                    // A non-column expression anywhere in ORDER BY drops all ordering columns, and
+                    // the Sorting step is always added.
+                    _hasexpressionordering = true;
                     columns.Clear();
                     break;
                 }

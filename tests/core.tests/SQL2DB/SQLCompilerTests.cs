@@ -117,6 +117,16 @@ CREATE TABLE 2 shop.orders (id INT NOT NULL, customer INT NOT NULL, amount INT N
     }
 
     [Fact]
+    public void OrderingByAnExpressionSortsTheRows()
+    {
+        var listing = Compile("SELECT c.name FROM customers c ORDER BY LEN(c.name)\n"
+            + "SELECT o.customer, SUM(o.amount) FROM orders o GROUP BY o.customer ORDER BY SUM(o.amount) DESC").Listing;
+
+        // one sort for each ORDER BY, one for the grouping
+        Assert.Equal(3, Regex.Matches(listing, @"SpoolerSort").Count);
+    }
+
+    [Fact]
     public void ScalarSubqueryAndBuiltInCalls()
     {
         var body = string.Join("|", Body(Compile("DECLARE @a INT\nSET @a = (SELECT MAX(o.amount) FROM orders o WHERE o.customer = 1)\n"
