@@ -265,9 +265,20 @@ namespace SQL2DB.Tokens
             // Removes comment blocks.
             bool incomment = false;
 
-            IEnumerable<Match> matches = _rxsplit.Matches(_text).OfType<Match>();
-            foreach (Match match in matches)
+            int pos = 0;
+            Match match;
+            while ((match = _rxsplit.Match(_text, pos)).Success)
             {
+                pos = match.Index + match.Length;
+
+                // Inside a block comment, a match that runs past a closing marker is scanned again
+                // one character further on, so the marker is still seen.
+                if (incomment && match.Value.IndexOf("*/", StringComparison.Ordinal) > 0)
+                {
+                    ++_columnnumber;
+                    pos = match.Index + 1;
+                    continue;
+                }
                 // The Space group also matches newlines, but LineBreak is tested first; a break
                 // folded into a wider Space match still does not advance the line count.
                 if (match.Groups["LineBreak"].Success)

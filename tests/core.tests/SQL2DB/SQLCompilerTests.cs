@@ -164,6 +164,14 @@ CREATE TABLE 2 shop.orders (id INT NOT NULL, customer INT NOT NULL, amount INT N
     }
 
     [Fact]
+    public void CodeAfterABlockCommentWithDashesOrAQuoteIsCompiled()
+    {
+        var body = Body(Compile("/* -- it's the note */\nPRINT 'a'"));
+
+        Assert.Equal(new[] { "LoadString a", "Print" }, body.Take(2));
+    }
+
+    [Fact]
     public void SyntaxErrorNamesItsLine()
     {
         var e = Assert.Throws<ParserSyntaxErrorException>(() => Compile("DECLARE @a INT\nSET @a = 1 + * 2\nPRINT @a"));
