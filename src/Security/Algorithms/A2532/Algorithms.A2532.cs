@@ -59,7 +59,8 @@ namespace Security.Algorithms.A2532
         {
             Trace("compute tag, ktag " + ktag.ToHex() + " ...");
 
-            return _hash.TransformFinalBlock(null, 0, 0);
+            _hash.TransformFinalBlock(new byte[0], 0, 0);
+            return _hash.Hash;
         }
 
         public IGHASHChild CreateChild()
