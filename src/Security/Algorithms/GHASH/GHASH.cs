@@ -141,6 +141,8 @@ namespace Security.Algorithms.GHASH
     {
         private GF128Element _a;
         private int _blockcount;
+        private readonly byte[] _partial = new byte[16];
+        private int _partialcount;
         protected long _contentlength;
         public abstract GF128Element H {get;}
  
@@ -156,13 +158,13 @@ namespace Security.Algorithms.GHASH
 
         public void Write(byte[] data)
         {
-            AccumulateDataSection(data, 0, data.Length);
+            AccumulateContent(data, 0, data.Length);
             AccumulateContentLength(data.Length);
         }
 
         public void Write(byte[] data, int offset, int count)
         {
-            AccumulateDataSection(data, offset, count);
+            AccumulateContent(data, offset, count);
             AccumulateContentLength(count);
         }
 
@@ -194,6 +196,32 @@ namespace Security.Algorithms.GHASH
             if(c < b)
             {
                 Accumulate(new GF128Element(data, offset + c, b-c));
+            }
+        }
+
+        private void AccumulateContent(byte[] data, int offset, int count)
+        {
+            while(count > 0)
+            {
+                int n = Math.Min(BlockSize - _partialcount, count);
+                Array.Copy(data, offset, _partial, _partialcount, n);
+                _partialcount += n;
+                offset += n;
+                count -= n;
+                if(_partialcount == BlockSize)
+                {
+                    Accumulate(new GF128Element(_partial, 0, BlockSize));
+                    _partialcount = 0;
+                }
+            }
+        }
+
+        protected void FlushContent()
+        {
+            if(_partialcount > 0)
+            {
+                Accumulate(new GF128Element(_partial, 0, _partialcount));
+                _partialcount = 0;
             }
         }
 
@@ -255,6 +283,7 @@ namespace Security.Algorithms.GHASH
 
         public byte[] ComputeTag(byte[] ktag)
         {
+           FlushContent();
            var ac = new byte[BlockSize];
 
            System.Array.Copy(
