@@ -143,6 +143,10 @@ namespace Security.Catalogs.Implementation.Compact
                 {
                     Update(e);
                 }
+                else
+                {
+                    completed = true;
+                }
             }
             catch(Exception x)
             {
@@ -157,6 +161,7 @@ namespace Security.Catalogs.Implementation.Compact
 
         private void ProcessDelete(CompactCatalog00.DeleteEvent e)
         {
+            bool completed = false;
             Exception error = null;
 
             try
@@ -165,13 +170,20 @@ namespace Security.Catalogs.Implementation.Compact
                 {
                     Delete(e);
                 }
+                else
+                {
+                    completed = true;
+                }
             }
             catch(Exception x)
             {
                 error = x;
             }
 
-            e.Complete(error);
+            if(!completed)
+            {
+                e.Complete(error);
+            }
         }
 
         private void ProcessCommit(CompactCatalog00.CommitEvent e)
