@@ -299,7 +299,7 @@ namespace Security.CodeGeneration
         }
 
         private static string ConvertStubParameter(ParameterInfo p)
-            => (p.IsOut ? "out " : "") + p.Name;
+            => (p.IsOut ? "out " : p.ParameterType.IsByRef ? "ref " : "") + p.Name;
 
         /// <summary>
         /// Out and ref parameters have by-ref types, so the element type is taken to get a name
@@ -319,6 +319,8 @@ namespace Security.CodeGeneration
             string prefix = "";
             if (p.IsOut)
                 prefix = "out ";
+            else if (p.ParameterType.IsByRef)
+                prefix = "ref ";
 
             return prefix + type.FullName + " " + p.Name;
         }
@@ -347,13 +349,16 @@ namespace Security.CodeGeneration
 
             var results = provider.CompileAssemblyFromSource(parms, code);
 
-            // Compile errors are only logged at debug level; the compiled assembly is read
-            // afterwards either way.
+            // Compile errors are logged at debug level; a failed compilation throws before the
+            // compiled assembly is read.
             if (results.Errors.Count > 0)
             {
                 foreach (var error in results.Errors)
                     Log.Debug("E2128-21: [" + typeof(KeyStoreSerializationCodeGenerator)?.ToString() + "] compilation error: {0}", error);
             }
+            if (results.Errors.HasErrors)
+                throw new InvalidOperationException("E2128-21: compilation of [" + label + "] failed: "
+                    + string.Join("; ", results.Errors.Cast<System.CodeDom.Compiler.CompilerError>().Where(e => !e.IsWarning).Select(e => e.ToString())));
 
             Assembly result = results.CompiledAssembly;
             stopwatch.Stop();
