@@ -30,6 +30,6 @@ public static class KeyStoreConfigurationDefaults
 	{
 		if (!PscmKeyStoreConfiguration.IsAvailable)
 			return typeof(Security.KeyStores.Managed.ECManagedKeyStore);
-		return PscmKeyStoreConfiguration.GetImplementation();
+		return PscmKeyStoreConfiguration.GetImplementation() ?? typeof(Security.KeyStores.Managed.ECManagedKeyStore);
 	}
 }
