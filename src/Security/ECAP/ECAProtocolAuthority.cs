@@ -122,10 +122,10 @@ internal class ECAProtocolAuthority : ECAProtocolServer
     private object IssueCertificate()
     {
         byte[] completion;
-        // The certificate is issued for the subscriber name as sent, not the validated
-        // SubscriberName; the completion value goes with it so the client can finish the implicit
+        // The certificate is issued for the validated SubscriberName; the completion value goes
+        // with it so the client can finish the implicit
         // certificate.
-        var issued = this.GetService<IPrincipalAuthority>().Issue(this, SN.Name, Alpha, out completion);
+        var issued = this.GetService<IPrincipalAuthority>().Issue(this, SubscriberName, Alpha, out completion);
         var response = Construct(typeof(Status), new CertificateIssueReason(), new IssuedCertificateElement(issued.GetBytes()), new ImplicitCertificateCompletionValue()
             {
                 RawData = completion
