@@ -219,7 +219,8 @@ namespace Security.ECAP
             if (TicketCheckout != null)
             {
                 SetState(new ServerTicketCheckout());
-                TicketCheckout(this);
+                if (!TicketCheckout(this))
+                    throw new InvalidOperationException("ECAP ticket checkout rejected the peer.");
             }
             SetState(new ServerTicketPrepare());
 
