@@ -495,12 +495,16 @@ namespace Security.ECIC
 
             if (sp.TryGetService(out ICertificateRootTrustProvider? trustp))
             {
-                if (!trustp.IsValidSelfSignedKey(k) && ShowValidationStatus)
+                if (!trustp.IsValidSelfSignedKey(k))
                 {
-                    Log.CreateWarning()
-                        .WithEventCode(this, "ValidateSelfSigned")
-                        .WithHeader("root key {0} is not trusted by [{1}].", k.ID.ToBase32(), sp)
-                        .Submit();
+                    if (ShowValidationStatus)
+                    {
+                        Log.CreateWarning()
+                            .WithEventCode(this, "ValidateSelfSigned")
+                            .WithHeader("root key {0} is not trusted by [{1}].", k.ID.ToBase32(), sp)
+                            .Submit();
+                    }
+                    throw new CertificateTrustException("root key " + k.ID.ToBase32() + " is not trusted by [" + sp + "].");
                 }
             }
             else if (ShowValidationStatus)
