@@ -390,7 +390,10 @@ namespace Security.Foundation
             {
                 BigInteger x = BigIntegerEncoding.DecodeOctetString(data, 0, lbytes);
                 BigInteger y = BigIntegerEncoding.DecodeOctetString(data, lbytes, lbytes);
-                return new ECPoint(domain.Curve, x, y);
+                var point = new ECPoint(domain.Curve, x, y);
+                if (!point.Validate())
+                    throw new Exception("bad curve point.");
+                return point;
             }
             if (data.Length == lbytes + 1)
             {
@@ -975,7 +978,7 @@ namespace Security.Foundation
             BigInteger bi;
             BigInteger d = max - min;
             int logb = (int)Math.Floor(BigInteger.Log(d, 2.0));
-            int octets = (logb + 7) / 8;
+            int octets = (logb + 8) / 8;
             logb = 8 * octets;
             var dp = BigInteger.Pow(2, logb) - 1;
             BigInteger dn, rm, rn;
