@@ -163,9 +163,9 @@ namespace Security.KeyStores {
       if (_qualifiers.Add(qualifier)) { SetModified(); } }
     public bool RemoveQualifier(string qualifier) {
       ValidateCanPersist();
-      // Unlike AddQualifier, removal does not mark the key modified, so it is not queued for
-      // saving.
-      return _qualifiers.Remove(qualifier); }
+      // Like AddQualifier, removal marks the key modified, so it is queued for saving.
+      if (_qualifiers.Remove(qualifier)) { SetModified(); return true; }
+      return false; }
     public byte[] GetAttribute(int id) {
       _attributes.TryGetValue(id, out var got);
       return got; }
