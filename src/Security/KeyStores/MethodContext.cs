@@ -25,8 +25,8 @@ namespace Security.KeyStores {
     public MethodContext(KeyStore store) {
       // A nested context takes no lock and does nothing on Dispose, so only the outermost one
       // flushes and unlocks.
-      if (_current.Value != null) return;
       _store = store;
+      if (_current.Value != null) return;
       Monitor.Enter(_store.SyncRoot);
       _entered = true;
       _current.Value = this;
@@ -41,10 +41,13 @@ namespace Security.KeyStores {
         _entered = false;
         // Queued catalog updates are written while the lock is still held, before other threads
         // can see the keys.
-        _store.ConcludeMethod();
-        Monitor.Exit(_store.SyncRoot);
-        // Cleared last, so the thread can open a fresh outermost context later.
-        _current.Value = null;
+        try {
+          _store.ConcludeMethod();
+        } finally {
+          Monitor.Exit(_store.SyncRoot);
+          // Cleared last, so the thread can open a fresh outermost context later.
+          _current.Value = null;
+        }
       }
     }
     public void TranslateKey<T>(Key key, out T result) where T: KeyObject {
