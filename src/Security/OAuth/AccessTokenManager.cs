@@ -3,6 +3,7 @@ using Common.Stateful;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Security.OAuth
@@ -372,7 +373,7 @@ namespace Security.OAuth
             {
                 Request = request;
                 _client = new(() => new WebAuthenticationClient(URI));
-                _credential = new Lazy<object?>(ValidateCredential);
+                _credential = new Lazy<object?>(ValidateCredential, LazyThreadSafetyMode.PublicationOnly);
                 _waiters = new WaitableEventQueue<AcquireTokenEvent>();
             }
 
