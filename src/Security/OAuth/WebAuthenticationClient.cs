@@ -173,6 +173,7 @@ namespace Security.OAuth
                     }
                     else if (3 == step)
                     {
+                        if (!response.IsSuccessStatusCode) CheckStatus(response.StatusCode, HttpStatusCode.OK);
                         using (Stream istream = await response.Content.ReadAsStreamAsync())
                         {
                             WebAuthenticationSerializer serializer = new WebAuthenticationSerializer();
