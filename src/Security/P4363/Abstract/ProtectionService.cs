@@ -271,10 +271,9 @@ public abstract class ProtectionService : IDatabaseProtectionService
 		if (String.IsNullOrWhiteSpace(argument))
 			throw new ArgumentException("E4281-02: key-identifier required.");
 
-		// Any identifier that decodes as Base32 passes; the length test is reached only when
-		// decoding fails.
+		// An identifier passes only when it decodes as Base32 to exactly 20 bytes.
 		if (!Common.Base32Encoding.TryGetBytes(argument, out byte[]? bv)
-			&& 20 != bv.Length)
+			|| bv == null || 20 != bv.Length)
 			throw new ArgumentException("E5258-18: key-identifier malformed.");
 
 		// Normalization happens after validation, so stored keys and lookups always use the
