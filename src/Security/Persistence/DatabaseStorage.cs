@@ -51,12 +51,13 @@ namespace Security.Persistence
 		ICatalog OpenFromConnectionString(string cs, string label)
 		{
 			lock (_glockobj) {
-				// Add returns true only for a new entry, so the installer runs once per string. If
-				// installation throws, the string stays recorded and is not retried.
-				if (_installedlocations.Add(cs)) {
+				// The string is recorded only after a successful install, so the installer runs once per string. If
+				// installation throws, the string is not recorded and is retried on a later open.
+				if (!_installedlocations.Contains(cs)) {
 					// need to check/install schema
 					SqlSchemaInstaller installer = new SqlSchemaInstaller(new MsSqlSchemaHost(cs));
 					installer.Install(new KeyStoreDatabaseSchemaTemplate());
+					_installedlocations.Add(cs);
 				}
 			}
 
