@@ -146,16 +146,14 @@ namespace Security.Protection
         {
             int offset, i;
             bool identical = true;
+            int diff = 0;
 
             offset = buffer.Length - TagSize;
             for (i = 0; i < TagSize; ++i)
             {
-                if (buffer[offset + i] != ctag[i])
-                {
-                    identical = false;
-                    break;
-                }
+                diff |= buffer[offset + i] ^ ctag[i];
             }
+            identical = diff == 0;
             if (!identical)
                 throw new ProtectionException("E2533-04: A2532 authentication tag error.");
         }

@@ -170,7 +170,7 @@ namespace Security.Protection
 						to.Read(digest, 0, 16);
 						to.SetLength(to.Length - 16);
 
-						if(ByteArrayComparer.CompareS(authsecret, digest) != 0)
+						if(!CryptographicOperations.FixedTimeEquals(authsecret, digest))
 							throw new ProtectionException("E3056-01: protection authentication-tag mismatch.");
 
 						return to.ToArray();

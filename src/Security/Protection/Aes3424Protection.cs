@@ -199,7 +199,7 @@ namespace Security.Protection
 
 						var tag = ComputeAuthenticationTag(authsecret, to.ToArray());
 
-						if(ByteArrayComparer.CompareS(digest, tag) != 0)
+						if(!CryptographicOperations.FixedTimeEquals(digest, tag))
 							throw new ProtectionException("E3056-01: protection authentication-tag mismatch.");
 
 						return to.ToArray();

@@ -146,9 +146,7 @@ namespace Security.Protection
 						ci = h.Hash;
 					}
 
-				var c = new ByteArrayComparer();
-
-				if(c.Compare(ci, digest) != 0)
+				if(!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(ci, digest))
 					throw new SecurityProtocolException("E3743-05: data protection MAC error.");
 
 				byte[] plain;
@@ -234,7 +232,7 @@ namespace Security.Protection
 				var p = new byte[MACLength];
 				stream.Read(p, 0, p.Length);
 
-				if(!new ByteArrayComparer().Equals(p, mac)) throw new System.Exception("MAC error.");
+				if(!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(p, mac)) throw new System.Exception("MAC error.");
 				
 				to.Position = 0;
 				return to;

@@ -68,7 +68,7 @@ namespace Security.Protection.Streams
 		{
 			if (!Options.OmitTag) {
 				var verifyauthtag = GHASH.ComputeTag(KTag);
-				if (!new ByteArrayComparer().Equals(verifyauthtag, _authtag)) {
+				if (!CryptographicOperations.FixedTimeEquals(verifyauthtag, _authtag)) {
 					throw new SecurityAuthenticationException("E2027-05: authentication tag validation error.");
 				}
 			}
