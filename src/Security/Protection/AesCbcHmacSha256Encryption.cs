@@ -54,7 +54,7 @@ namespace Security.Protection
 			{
 				// support interface IKeyedCipher
 
-				_aesecb = new System.Lazy<System.Security.Cryptography.Aes>(ValidateAesEcb);
+				_aesecb = new System.Lazy<System.Security.Cryptography.Aes>(ValidateAesEcb, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 			}
 
 		[Conditional("VERBOSE")]
@@ -86,7 +86,7 @@ namespace Security.Protection
 
 				_ivsource = argument as ISymmetricKeyStaticIV; // defined key is delimiter of mode.
 
-				_ehmac =  System.Security.Cryptography.HMAC.Create();
+				_ehmac =  new System.Security.Cryptography.HMACSHA256();
 			}
 
 		/// <inheritdoc/>
@@ -259,7 +259,7 @@ namespace Security.Protection
 
 		private System.Security.Cryptography.HashAlgorithm CreateMAC()
 			{
-				var mac = System.Security.Cryptography.HMAC.Create(); // hmac
+				var mac = new System.Security.Cryptography.HMACSHA256(); // hmac
 
 				mac.Key = _key;
 
@@ -269,7 +269,7 @@ namespace Security.Protection
 		#region IKeyedCipher
 		public byte[] EncryptBlock(byte[] counter)
 			{
-				using(var e = _aesecb.Value.CreateEncryptor()) return e.TransformFinalBlock(counter, 0, counter.Length);
+				using(var e = _aesecb.Value.CreateEncryptor(_key, _aesecb.Value.IV)) return e.TransformFinalBlock(counter, 0, counter.Length);
 			}
 
 		#endregion
