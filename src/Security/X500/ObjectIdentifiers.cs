@@ -74,7 +74,7 @@ namespace Security.X500
             ObjectIdentifier.Parse("1.2.840.10045.3.1.7");
 
         public static readonly ObjectIdentifier secp224r1 =
-            ObjectIdentifier.Parse("1.3.132.0.15");
+            ObjectIdentifier.Parse("1.3.132.0.33");
 
         public static readonly ObjectIdentifier AES =
             ObjectIdentifier.Parse("2.16.840.1.101.3.4.1");
