@@ -77,7 +77,7 @@ namespace Security.X509
 
 			Log.CreateDebug().WithHeader("M2395-07: X509 name " + this.UPN.Quote() + " key container " + this.KeyContainerName.To20String() + ".").Submit();
 
-			tbs.Extensions.Add(new BasicConstraintsExtension() { IsCA = true, PathLength = 1 });
+			tbs.Extensions.Add(new BasicConstraintsExtension());
 
 			var san = new SubjectAlternativeNameExtension();
 			san.Names.Add(new GeneralName(GeneralNameKind.dNSName, this.UPN));
