@@ -51,8 +51,8 @@ namespace Security.X509
 		public CapiCertificate(byte[] rawdata, string password)
 		{
 			_cert = new X509Certificate2(rawdata, password);
-			_certid = rawdata.ToSHA256();
-			Initialize(rawdata);
+			_certid = _cert.RawData.ToSHA256();
+			Initialize(_cert.RawData);
 		}
 
 		private void Trace(string format, params object[] args)
@@ -75,13 +75,13 @@ namespace Security.X509
 			_iselfsigned = ByteArrayComparer.CompareS(subjectdata, issuerdata) == 0;
 
 			// Nodes[0] is the TBSCertificate. With the explicit version, child 6 is
-			// subjectPublicKeyInfo, so fewer than 7 children is rejected. A v1 certificate without
-			// the version field has only 6.
+			// subjectPublicKeyInfo; a v1 certificate without the version field has it at child 5.
 			var node = BERNode.Parse(rawdata).Nodes[0];
-			if (node.Nodes.Count < 7)
+			int offset = node.Nodes.Count > 0 && node.Nodes[0].Tag.Number == 0 ? 1 : 0;
+			if (node.Nodes.Count < 6 + offset)
 				throw new CertificateFormatException("E2553-01: CAPI missing [PublicKeyInfo] in X.509 certificate data.");
 
-			KeyInfo = PublicKeyInfo.Load(node.Nodes[6]);
+			KeyInfo = PublicKeyInfo.Load(node.Nodes[5 + offset]);
 			SerialNumber = _cert.GetSerialNumber();
 			_name = Security.Converters.DistinguishedNameConverter.ConvertToPrincipalName(Subject);
 			foreach (var cert in _cert.Extensions)
