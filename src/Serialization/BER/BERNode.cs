@@ -324,18 +324,18 @@ namespace Serialization.BER
             byte[] bits = new byte[9];
             int index = bits.Length;
 
-            // Stops at zero, so a negative value keeps all eight bytes plus a sign check, e.g. -1
-            // encodes as eight 0xFF octets. The shift is arithmetic, so once eight bytes are
+            // Stops once only sign bits remain (zero or minus one), so a sign check below adds an
+            // octet only when needed. The shift is arithmetic, so once eight bytes are
             // consumed lval holds only sign bits.
-            for (; (lval != 0) && (0 < index); lval >>= 8)
+            for (; (lval != 0) && (lval != -1) && (0 < index); lval >>= 8)
             {
                 bits[--index] = (byte)lval;
             }
 
-            // The loop wrote nothing when the value is zero, so one 0x00 octet is stored instead.
+            // The loop wrote nothing when the value is zero or minus one, so one sign octet is stored instead.
             if (index == bits.Length)
             {
-                bits[--index] = 0;
+                bits[--index] = (byte)lval;
             }
 
             bool neg = (lval < 0);
@@ -387,14 +387,14 @@ namespace Serialization.BER
         {
             // Two-digit year, no seconds fraction, with a literal Z. The DateTime is formatted as
             // given and not converted to UTC.
-            string asn = t.ToString(_utctimeformat) + "Z";
+            string asn = t.ToString(_utctimeformat, System.Globalization.CultureInfo.InvariantCulture) + "Z";
             byte[] ascii = System.Text.Encoding.UTF8.GetBytes(asn);
             return new BERNode(UniversalTags.UTCTime, ascii);
         }
 
         public static BERNode CreateGeneralizedTime(DateTime t)
         {
-            string asn = t.ToString(_generalizedtimeformat) + "Z";
+            string asn = t.ToString(_generalizedtimeformat, System.Globalization.CultureInfo.InvariantCulture) + "Z";
             byte[] ascii = System.Text.Encoding.UTF8.GetBytes(asn);
             return new BERNode(UniversalTags.GeneralizedTime, ascii);
         }
@@ -673,7 +673,7 @@ namespace Serialization.BER
             // with offsets or fractional seconds are rejected.
             string text = this.GetUTF8String().TrimEnd('Z');
 
-            if (!DateTime.TryParseExact(text, BERNode._utctimeformat, null, System.Globalization.DateTimeStyles.None, out result))
+            if (!DateTime.TryParseExact(text, BERNode._utctimeformat, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))
             {
                 throw new BERException("E4056-08: specified value is not a UTCTime.");
             }
@@ -686,7 +686,7 @@ namespace Serialization.BER
             DateTime result;
             string text = this.GetUTF8String().TrimEnd('Z');
 
-            if (!DateTime.TryParseExact(text, BERNode._generalizedtimeformat, null, System.Globalization.DateTimeStyles.None, out result))
+            if (!DateTime.TryParseExact(text, BERNode._generalizedtimeformat, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))
             {
                 throw new BERException("E4056-08: specified value is not a GeneralizedTime.");
             }
