@@ -21,7 +21,7 @@ namespace Serialization.BER
 			{
 				for(int i = 0; i < bytes.Length; i++)
 				{
-					if(0 < i && 0 == (i % (2 * maxwidth)))
+					if(0 < i && 0 == (i % maxwidth))
 					{
 						sb.AppendLine();
 						sb.Append(new string(' ', indent));
