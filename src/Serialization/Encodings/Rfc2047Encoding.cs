@@ -13,10 +13,10 @@ namespace Serialization.Encodings
     {
         /// <summary>
         /// Matches an encoded word, a whitespace run or a word run; any other character, such as
-        /// punctuation, matches nothing and is dropped from decoded output.
+        /// punctuation, matches as a single plain character and is kept in decoded output.
         /// </summary>
         private static readonly Regex _ex =
-                new Regex(@"(?<qsection>\=\?(?<charset>[^\?]+)\?(?<enc>[qQbB])\?(?<body>[^\?]*)\?\=)|(?<space>[\s]+)|(?<plain>[\w]+)");
+                new Regex(@"(?<qsection>\=\?(?<charset>[^\?]+)\?(?<enc>[qQbB])\?(?<body>[^\?]*)\?\=)|(?<space>[\s]+)|(?<plain>[\w]+|.)");
 
         private static readonly Regex _reqseq = new Regex(@"[^A-Za-z0-9 ]+");
 
@@ -24,10 +24,12 @@ namespace Serialization.Encodings
         {
             int decodes = 0;
 
+            bool lastEncoded = false;
+
             StringBuilder text = new StringBuilder();
 
-            // Whitespace is discarded, including between plain words, so "Ann =?utf-8?Q?B?="
-            // decodes to "AnnB".
+            // Whitespace is kept, except between two adjacent encoded words, so "Ann =?utf-8?Q?B?="
+            // decodes to "Ann B".
             foreach (var match in _ex.Matches(encoded).OfType<Match>())
             {
                 if (match.Groups["qsection"].Success)
@@ -46,13 +48,21 @@ namespace Serialization.Encodings
                     text.Append(this.GetText(body, charset, binary));
 
                     decodes++;
+
+                    lastEncoded = true;
                 }
                 else if (match.Groups["plain"].Success)
                 {
                     text.Append(match.Groups["plain"].Value);
+
+                    lastEncoded = false;
                 }
                 else if (match.Groups["space"].Success)
                 {
+                    Match next = match.NextMatch();
+
+                    if (!(lastEncoded && next.Success && next.Groups["qsection"].Success))
+                        text.Append(match.Value);
                 }
             }
 
