@@ -193,8 +193,8 @@ namespace Serialization.MIME.Parsers
             if (_state == snew)
                 return;
 
-            // Leaving NewLine starts a new line, so the collected boundary text is reset.
-            if (_state == BoundaryState.NewLine)
+            // Leaving NewLine or Complete starts a new line, so the collected boundary text is reset.
+            if (_state == BoundaryState.NewLine || _state == BoundaryState.Complete)
             {
                 _position = 0;
             }
