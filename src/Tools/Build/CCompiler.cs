@@ -377,8 +377,11 @@ namespace Tools.Build
             }
 
             // Called from two output threads; the buffer and log file are shared between them.
-            _logbuffer.AppendLine(data);
-            _logfile.WriteLine(data);
+            lock (_logbuffer)
+            {
+                _logbuffer.AppendLine(data);
+                _logfile.WriteLine(data);
+            }
         }
 
         private void DeleteTemporaryFiles()
