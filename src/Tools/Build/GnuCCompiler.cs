@@ -150,9 +150,8 @@ namespace Tools.Build
 
         private IEnumerable<string> GetSearchPath()
         {
-            // Splits on both ':' and ';', so a Windows entry like "C:\bin" is broken at its drive
-            // colon.
-            return Environment.GetEnvironmentVariable("PATH").Split(new char[] { ':', ';' });
+            // Splits on the platform's PATH separator, so a Windows entry like "C:\bin" stays whole.
+            return Environment.GetEnvironmentVariable("PATH").Split(new char[] { Path.PathSeparator });
         }
 
         private string LocateCompiler()
