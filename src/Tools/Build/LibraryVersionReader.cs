@@ -75,6 +75,8 @@ namespace Tools.Build
             byte[] buffer = new byte[16384];
             var searched = new byte[MagicLength];
             _searchstate = 0;
+            _data = null;
+            this.IsVersionPresent = false;
 
             int length;
             while (0 < (length = file.Read(buffer, 0, buffer.Length)))
