@@ -74,9 +74,10 @@ namespace Tools.SoftwareDetectors
 
             if (!candidates.Any())
             {
-                // Throws rather than returning false, so Detect never reaches the framework
-                // fallback once the VS7 key exists but is empty.
-                throw new NotSupportedException($"[{this?.ToString()}] VisualStudio installation was not found.");
+                // Returns false, so Detect reaches the framework fallback once the VS7 key
+                // exists but is empty.
+                Trace($"[{this?.ToString()}] VisualStudio installation was not found.");
+                return false;
             }
 
             // Choose latest installation.
