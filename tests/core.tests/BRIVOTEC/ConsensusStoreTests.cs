@@ -77,37 +77,12 @@ public class ConsensusStoreTests : IDisposable
         for (var i = 0; i < 100 && node?.Address == null; i++, await Task.Delay(300))
             node = ComponentRegistry.Instance.GetComponents().OfType<NetworkConsensusNode>().FirstOrDefault(n => n.NetworkName == name);
         node?.Stop();
-        ComponentRegistry.Instance.UnRegister(node);
-        Assert.NotNull(node?.Address);
-        Assert.Contains($"127.0.0.1:{port}", string.Join(" ", adapter.GetAdapterBindings(BindScope.Local).SelectMany(b => b.PhysicalEndpoints)));
-    }
-    [Fact]
-    public async Task NodeOfABrivotecXmlIsNoLongerStartedAfterStop()
-    {
-        await using var net = new LoopbackAdapters();
-        var adapter = net.Create("A");
-        var port = LoopbackAdapters.FreeEndpoint().Port;
-        var dir = Path.Combine(Path.GetTempPath(), "brivotec-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "stop.test.xml"), $"<ContingentManifest xmlns='urn:bralera.com:contingent:4776'><ContingentName>stop.test</ContingentName><EndPoint>127.0.0.1:{port}</EndPoint></ContingentManifest>");
-        ContingentManifestCache.Instance.SearchPath.Add(dir);
-        DbProviderDetector.DetectDrivers();
-        var name = "n" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        var xml = Path.Combine(dir, "brivotec.xml");
-        File.WriteAllText(xml, $"<Configuration><Machine condition='*'><Bind endpoint='127.0.0.1:{port}'/>"
-            + $"<Node type='BRIVOTEC.Consensus.NetworkConsensusNode' networkname='{name}' database='Provider=VDB;Data Source={_file};Initial Catalog=cube;BlockDeviceDriver=cs:' contingent='stop.test' localdirectory='{dir}'/></Machine></Configuration>");
-
-        new ConfigurationLoader().WithFile(xml).Apply(adapter);
-
-        NetworkConsensusNode node = null;
-        for (var i = 0; i < 100 && node?.Address == null; i++, await Task.Delay(300))
-            node = ComponentRegistry.Instance.GetComponents().OfType<NetworkConsensusNode>().FirstOrDefault(n => n.NetworkName == name);
-        node?.Stop();
         for (var i = 0; i < 50 && node?.IsStarted == true; i++)
             await Task.Delay(100);
         ComponentRegistry.Instance.UnRegister(node);
         Assert.NotNull(node?.Address);
         Assert.False(node.IsStarted);
+        Assert.Contains($"127.0.0.1:{port}", string.Join(" ", adapter.GetAdapterBindings(BindScope.Local).SelectMany(b => b.PhysicalEndpoints)));
     }
 
     [Fact]

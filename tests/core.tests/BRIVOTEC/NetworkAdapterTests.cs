@@ -46,28 +46,12 @@ public class NetworkAdapterTests
         var client = net.Add(new Node(c));
         var x = await Assert.ThrowsAsync<ServiceLookupException>(() => client.ServiceLookupAsync("ping-service"));
         Assert.Contains("rejected", x.InnerException?.Message);
-    }
-
-    /// <summary>
-    /// The refused request fails in its adapter and is answered there; its context is then closed.
-    /// </summary>
-    [Fact]
-    public async Task ARefusedRequestLeavesNoMessageContextBehind()
-    {
-        await using var net = new LoopbackAdapters();
-        var a = net.Create("A");
-        var c = net.Create("C");
-        LoopbackAdapters.Connect(a, c, grantread: false);
-
-        var service = net.Add(new Node(a));
-        await service.ServicePublishAsync("ping-service");
-
-        var client = net.Add(new Node(c));
-        await Assert.ThrowsAsync<ServiceLookupException>(() => client.ServiceLookupAsync("ping-service"));
+        // The refused request fails in its adapter and is answered there; its context is then closed.
         for (var i = 0; i < 50 && a.ActiveContexts.Any(); i++)
             await Task.Delay(100);
         Assert.Empty(a.ActiveContexts);
     }
+
 
     [Fact]
     public async Task AServicePublishedBehindARelayIsFoundThroughTheRelay()
