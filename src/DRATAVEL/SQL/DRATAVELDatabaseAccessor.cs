@@ -574,15 +574,15 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 
 	private void RetentionApply(DbCommandContext db, byte[] itemkey, RetentionKind kind, IEnumerable<RetentionParameters> parameters, DateTime timestamp, RetentionAction actioncode = RetentionAction.Retain, byte[] anchorkey = null) {
 		// Current retention state is read first so the aggregator can work out only the changes
-		// needed against it; agg5 may be empty, in which case no update call is made.
+		// needed against it; changes may be empty, in which case no update call is made.
 		var inquiry = RetentionInquire(db, itemkey, parameters);
-		var agg2 = RetentionAggregator.ValidateParameters(parameters, Ticket, actioncode).ToArray();
-		var agg5 = RetentionAggregator.Aggregate(inquiry, agg2, Ticket, actioncode).ToArray();
-		Trace(ShowRetention, LogSeverity.debug, "M4364-12: CUBE retention " + itemkey.To20String() + " action " + actioncode.ToString() + " apply " + agg5.Count() + " change(s):",
+		var validated = RetentionAggregator.ValidateParameters(parameters, Ticket, actioncode).ToArray();
+		var changes = RetentionAggregator.Aggregate(inquiry, validated, Ticket, actioncode).ToArray();
+		Trace(ShowRetention, LogSeverity.debug, "M4364-12: CUBE retention " + itemkey.To20String() + " action " + actioncode.ToString() + " apply " + changes.Count() + " change(s):",
 			ObjectDebugFormatter.ToDebugString(inquiry),
-			ObjectDebugFormatter.ToDebugString(agg2),
-			ObjectDebugFormatter.ToDebugString(agg5));
-		foreach (var update in agg5) {
+			ObjectDebugFormatter.ToDebugString(validated),
+			ObjectDebugFormatter.ToDebugString(changes));
+		foreach (var update in changes) {
 			PolicyNameConverter.ExtractPolicyName(UserName, update.PolicyName, out var owner, out var groupname);
 			var policynamehash = PolicyNameConverter.BuildPolicyKey(owner, groupname);
 			db.PrepareProcedure("CUBE_P_RetentionControl");
