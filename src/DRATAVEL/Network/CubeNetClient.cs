@@ -415,9 +415,9 @@ namespace DRATAVEL.Network
 
                 // The server reports failures in place of the expected response, so an
                 // ErrorIndication becomes an exception carrying the server message.
-                if (output is ErrorIndication error1)
+                if (output is ErrorIndication indication)
                 {
-                    throw new ApplicationException($"E5123-12: CUBE client {method} transaction error.").ParseSummaryErrorMessage(error1.ErrorMessage);
+                    throw new ApplicationException($"E5123-12: CUBE client {method} transaction error.").ParseSummaryErrorMessage(indication.ErrorMessage);
                 }
                 else if (!(output is R))
                 {
