@@ -86,7 +86,7 @@ internal class CUBE_GET: WebTask
 
 	private async Task Work()
 	{
-		if (this.P.StreamKey is byte[] scd4)
+		if (this.P.StreamKey is byte[] streamkey)
 		{
 			// Status and content type are set before the copy, since response headers cannot
 			// change once body bytes are written.
@@ -96,7 +96,7 @@ internal class CUBE_GET: WebTask
 			DRATAVEL.Data.GetRequest request = new();
 
 			request.Parameters = new();
-			request.Parameters.ContentKey = scd4;
+			request.Parameters.ContentKey = streamkey;
 
 			using var source = CUBEFunctionDriver.Get(this,request);
 
