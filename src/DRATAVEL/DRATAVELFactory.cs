@@ -48,7 +48,7 @@ namespace DRATAVEL
             if (Uri.TryCreate(epuri, UriKind.Absolute, out Uri pruri))
             {
                 Type t = null;
-                Type t2 = null;
+                Type implementation = null;
                 switch (pruri.Scheme)
                 {
                     case "http":
@@ -83,13 +83,13 @@ namespace DRATAVEL
                 // t has been set.
                 if (null == factory)
                 {
-                    if (null == (t2 = ObjectFactory.TryGetInstanceType(t)))
+                    if (null == (implementation = ObjectFactory.TryGetInstanceType(t)))
                     {
                         throw new NotSupportedException("E5166-10: CUBE driver implementation for " +
                                                         t.Name.SQLIDQuote() + " was not found.");
                     }
 
-                    factory = (IBRIRORIOClient)Activator.CreateInstance(t2);
+                    factory = (IBRIRORIOClient)Activator.CreateInstance(implementation);
                 }
 
                 // Location keeps the caller's original string rather than the normalized Uri text.
