@@ -985,13 +985,13 @@ namespace DRATAVEL.Replication
 
     private ReplicationWriteParameters ReadWork(ReplicationReadParameters parameters)
       {
-      ReplicationWriteParameters parameters2 = new ReplicationWriteParameters();
+      ReplicationWriteParameters result = new ReplicationWriteParameters();
       IEnumerable<ReplicationFrame> frames = _frames.GetFrames(parameters.RTSAfter, parameters.RTSBefore);
       // The records run from the first matching frame's start to the last one's limit. With no
       // frame in range, First throws InvalidOperationException, which ProcessRead passes to the
       // caller's task.
-      parameters2.Records = LoadReplicationRecords(frames.First().PositionStart, frames.Last().PositionLimit).ToList();
-      return parameters2;
+      result.Records = LoadReplicationRecords(frames.First().PositionStart, frames.Last().PositionLimit).ToList();
+      return result;
       } // ReadWork
 
     private void WriteFileHeader(BinaryWriter writer, ReplicationHeader frameheader)
