@@ -152,14 +152,14 @@ namespace DRATAVEL.Converters
          {
             // Load from the supplied memory stream so we have control over the
             // XML features that are used
-            using (var content2 = new MemoryStream(content))
+            using (var stream = new MemoryStream(content))
             {
                xdom = new XmlDocument();
                // With no resolver, no external DTD or entity is fetched while loading.
                // PreserveWhitespace keeps element text as written.
                xdom.XmlResolver = null;
                xdom.PreserveWhitespace = true;
-               xdom.Load(content2);
+               xdom.Load(stream);
             }
          }
          catch (Exception ex)
