@@ -403,7 +403,7 @@ namespace DRATAVEL.Network
 
     private ICUBE4981PublisherService ValidatePublisher()
     {
-      ICUBE4981PublisherService produck = null;
+      ICUBE4981PublisherService publisher = null;
 
       // The publisher type is resolved by name at run time; when it cannot be found the property
       // stays null and only a warning is logged.
@@ -411,19 +411,19 @@ namespace DRATAVEL.Network
 
       if (pubtype != null)
       {
-        produck = (ICUBE4981PublisherService)Activator.CreateInstance(pubtype);
-        produck.LocalCacheDirectory = Configuration.LocalCacheDirectory;
+        publisher = (ICUBE4981PublisherService)Activator.CreateInstance(pubtype);
+        publisher.LocalCacheDirectory = Configuration.LocalCacheDirectory;
         // Reads Server.Location, so the publisher must not be created before a web server has been
         // assigned.
-        produck.RepositoryURI = this.Server.Location;
-        produck.PublisherActor = Security;
+        publisher.RepositoryURI = this.Server.Location;
+        publisher.PublisherActor = Security;
       }
       else
       {
         Warning(true, "W4981-05: CUBE publisher service unavailable.");
       }
 
-      return produck;
+      return publisher;
     }
 
     public void Initialize()
