@@ -1557,7 +1557,7 @@ namespace DRATAVEL
 
             // The flag is set only when reading the console throws. The program then waits for
             // Ctrl+C instead of returning straight away and tearing the server down.
-            bool awaitasteroid = false;
+            bool waitforcancel = false;
 
             // A startup failure is only logged, so the interactive shell or ENTER prompt still
             // comes up. This lets setup or inspection proceed without a running server.
@@ -1585,10 +1585,10 @@ namespace DRATAVEL
                 catch (Exception error)
                 {
                     this.Warning(true, "W4634-09: console unavailable, wait forever: " + error.Message, error);
-                    awaitasteroid = true;
+                    waitforcancel = true;
                 }
 
-                if (awaitasteroid)
+                if (waitforcancel)
                 {
                     using ManualResetEvent signal = new ManualResetEvent(false);
                     // The handler sets a signal that is local to this method. The using
