@@ -26,17 +26,17 @@ namespace DRATAVEL.Network.Services
       var sr = DRATAVELFactory.GetSerializer();
       
       PublisherRequest pr;
-      PublisherResponse pr_obj;
+      PublisherResponse response;
 
       try
         {
         pr = sr.DeserializeFromBuffer<PublisherRequest>(content);
-        pr_obj = await GetPublisherService(fcc).Accept(fcc, pr);
+        response = await GetPublisherService(fcc).Accept(fcc, pr);
         }
       catch (Exception xe)
         {
         xe = xe.PruneToSignificant();
-        pr_obj = new PublisherResponse
+        response = new PublisherResponse
           {
           Disposition  = "error",
           ErrorMessage = xe.ToSummaryString()
@@ -49,7 +49,7 @@ namespace DRATAVEL.Network.Services
         }
 
       // Serializes in both the success and the error case.
-      return sr.SerializeToArray(pr_obj);
+      return sr.SerializeToArray(response);
       }
 
     static ICUBE4981PublisherService GetPublisherService(IFunctionCallContext fcc)
