@@ -86,32 +86,32 @@ abstract class ManifestValidator
 	/// </summary>
 	public virtual async Task<IManifestEntry> Capture(IManifestEntry entry)
 	{
-		IPublicationManifest pmt1 = entry.Manifest;
+		IPublicationManifest incoming = entry.Manifest;
 		string pid =  GetPublicationIdentifier(entry);
 		// update path
 		// get manifest for publication
-		IPublicationManifestTemplate? pmt2;
+		IPublicationManifestTemplate? existing;
 		// A unique time, so two captures never record the same publication time.
 		DateTime capture = UniqueTimeSource.GetUniqueTime();
 		string[] path = GetCapturePath(entry);
 		CapturePath = path;
 		// CapturePath must be set before ReportPublications runs, since that method writes to the
 		// same location.
-		pmt2 = GetManifest(CapturePath);
-		ExistingManifest = pmt2;
-		ManifestToCapture = XmlManifestFactory.Clone(pmt1);
+		existing = GetManifest(CapturePath);
+		ExistingManifest = existing;
+		ManifestToCapture = XmlManifestFactory.Clone(incoming);
 		PublisherInfo pi;
 		// check if the manifest exists
-		if (null != pmt2)
+		if (null != existing)
 		{
 			// do the merge: 
 			// publisher fields
 			// publications array
 			// everything else is as per the publication
-			Trace(true, LogSeverity.warning, "R4983-11: TODO: merge manifest:", pmt2.ToDebugString(), pmt1.ToDebugString());
-			ManifestToCapture.SetPublications(pmt2.Publications);
+			Trace(true, LogSeverity.warning, "R4983-11: TODO: merge manifest:", existing.ToDebugString(), incoming.ToDebugString());
+			ManifestToCapture.SetPublications(existing.Publications);
 			// Assumes an existing stored manifest always carries publisher info.
-			pi = pmt2.PublisherInfo!;
+			pi = existing.PublisherInfo!;
 		}
 		else
 		{ 			
@@ -180,14 +180,14 @@ abstract class ManifestValidator
 	protected IPublicationManifestTemplate? GetManifest(IEnumerable<string> container)
 	{
 		IEnumerable<string>? mpath = container.Append("manifest.xml");
-		IPublicationManifestTemplate? pmt2 = null;
+		IPublicationManifestTemplate? manifest = null;
 		Change? cx = Collections.GetStats(mpath);
 		if (cx != null)
 		{
 			using var fs = DORLERIAStreamFactory.OpenFile(cx);
-			pmt2 = XmlManifestFactory.Read(fs);
+			manifest = XmlManifestFactory.Read(fs);
 		}
-		return pmt2;
+		return manifest;
 	}
 	protected Change GetManifestToCaptureElement()
 	{
