@@ -6,7 +6,7 @@ namespace DRATAVEL.Network;
 
 internal class QUAMEZAContentTracker
 {
-    private readonly Dictionary<StreamKey, StreamEntry> _stable;
+    private readonly Dictionary<StreamKey, StreamEntry> _streamtable;
     private readonly Dictionary<string, ContainerEntry> _ctable;
 
     public Data.ContentContainerStatus[] Containers => _ctable.Values.Select(e => e.Status).ToArray();
@@ -15,15 +15,15 @@ internal class QUAMEZAContentTracker
     public QUAMEZAContentTracker()
     {
         _ctable = new Dictionary<string, ContainerEntry>();
-        _stable = new Dictionary<StreamKey, StreamEntry>();
+        _streamtable = new Dictionary<StreamKey, StreamEntry>();
     }
     private Data.ContentTrackerSummary ValidateSummary()
     {
         return new Data.ContentTrackerSummary()
         {
             NumberOfContainers = _ctable.Count,
-            NumberOfStreams = _stable.Count,
-            NumberOfMissingStreams = _stable.Values.Where(s => !s.IsContentInDatabase && s.Containers.Count == 0).Count()
+            NumberOfStreams = _streamtable.Count,
+            NumberOfMissingStreams = _streamtable.Values.Where(s => !s.IsContentInDatabase && s.Containers.Count == 0).Count()
         };
     }
     public void AddContainer(Data.ContentContainerStatus status)
@@ -76,10 +76,10 @@ internal class QUAMEZAContentTracker
         // Entries are looked up by the loaded StreamKey, so the same key from a file and from the
         // database lands in one entry.
         var key = StreamKeyManager.LoadKey(contentkey);
-        if (!_stable.TryGetValue(key, out sentry))
+        if (!_streamtable.TryGetValue(key, out sentry))
         {
             sentry = new StreamEntry(key);
-            _stable.Add(key, sentry);
+            _streamtable.Add(key, sentry);
         }
         return sentry;
     }
