@@ -544,8 +544,7 @@ namespace DRATAVEL
                 Type t = GetJobRuntimeType(jobtype);
                 // Each job type needs a public parameterless constructor and must implement
                 // ICUBE4453Job, otherwise creation throws here.
-                var ojob = ((ICUBE4453Job)Activator.CreateInstance(t));
-                return ojob;
+                return (ICUBE4453Job)Activator.CreateInstance(t);
             }
 
 

@@ -107,8 +107,7 @@ namespace DRATAVEL
         private static IBRIRORIOClient CreateFromSchemeFactory(Uri uri, object credential,
             ClientFactory cf)
         {
-            var client = cf(uri, credential);
-            return client;
+            return cf(uri, credential);
         }
 
         private static void InitializeCubeUnityFactory()

@@ -902,8 +902,7 @@ namespace DRATAVEL
 
             this.Trace(Verbose, "R5168-14: using CUBE.NET credential " + pfxfilename.Quote() + ".");
 
-            var server = new CUBE5122Server(ServerHttp.Dispatcher);
-            return server;
+            return new CUBE5122Server(ServerHttp.Dispatcher);
         }
 
 
@@ -1093,8 +1092,7 @@ namespace DRATAVEL
             
         PfxProtectionService ValidateProtectionService()
         {
-            var service = new PfxProtectionService();
-            return service;
+            return new PfxProtectionService();
         }
 
 

@@ -293,8 +293,7 @@ namespace ELNEVAN
             
             lock (_contingents)
             {
-                var result = _contingents.Values.ToArray();
-                return result;
+                return _contingents.Values.ToArray();
             }
         }
         

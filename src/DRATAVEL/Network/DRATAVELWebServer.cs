@@ -270,13 +270,11 @@ namespace DRATAVEL.Network
         private PfxProtectionService _givenprotection;
         private PfxProtectionService ValidateProtection()
         {
-            var _v = _givenprotection ?? new PfxProtectionService();
-            return _v;
+            return _givenprotection ?? new PfxProtectionService();
         }
         private DRATAVELWebHandler ValidateWebHandler()
         {
-            var _v = new DRATAVELWebHandler(Dispatcher);
-            return _v;
+            return new DRATAVELWebHandler(Dispatcher);
         }
         /// <summary>
         /// Creating the dispatcher installs the server certificate first, which reads Security and

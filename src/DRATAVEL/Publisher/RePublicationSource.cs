@@ -103,8 +103,7 @@ class RePublicationSource : IPublicationSource
 	{
 		// Copies the entry's element list into a new change set so the entry itself is left as it
 		// was.
-		var cs = ChangeSetFactory.CreateChangeSet().WithElements([.. Entry.Self.Elements]);
-		return cs;
+		return ChangeSetFactory.CreateChangeSet().WithElements([.. Entry.Self.Elements]);
 	}
 
 	public IEnumerable<PublicationResult> GetNotifications(SharingParticipant sp)

@@ -74,8 +74,7 @@ namespace ELNEVAN.Monitoring
             await Parent.Viewer.Execute(op);
 
             // Gives null when the status operation produced no response.
-            var status = op.Responses.FirstOrDefault();
-            return status;
+            return op.Responses.FirstOrDefault();
         }
     }
 }

@@ -42,8 +42,7 @@ namespace ELNEVAN.Monitoring.Serialization
         /// </summary>
         public object? Deserialize(string argument)
         {
-            object result = JsonConvert.DeserializeObject(argument, Settings);
-            return result;
+            return JsonConvert.DeserializeObject(argument, Settings);
         }
 
         /// <summary>
@@ -51,8 +50,7 @@ namespace ELNEVAN.Monitoring.Serialization
         /// </summary>
         public string Serialize(object? argument)
         {
-            string result = JsonConvert.SerializeObject(argument, Settings);
-            return result;
+            return JsonConvert.SerializeObject(argument, Settings);
         }
 
         public void Serialize(object value, Stream s, bool leaveopen = false)
