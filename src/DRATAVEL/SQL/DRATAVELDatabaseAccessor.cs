@@ -40,7 +40,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 		using (db = OpenDatabase()) {
 			timestamp = UniqueTimeSource.GetUniqueTime();
 			PrepareProcedure(db, "CUBE_P_ConfigurationControl", timestamp, request.Action.ToString());
-			db.AddParameter("Argument1", (object)request.Argument1);
+			db.AddParameter("Argument1", request.Argument1);
 			db.AddParameter("Argument2S", request.Argument2S);
 			db.AddParameter("Argument2Key", request.Argument2Key);
 			db.AddParameter("Argument2Key20", request.Argument2Key?.To20String());
@@ -140,7 +140,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 			db.AddParameter("PublicKeyInfo", arp.PublicKeyInfo);
 			db.AddParameter("AlgorithmOID", arp.AlgorithmOID);
 			db.AddParameter("CommonName", arp.UserName);
-			db.AddParameter("KeyBitSize", (object)arp.KeyBitSize);
+			db.AddParameter("KeyBitSize", arp.KeyBitSize);
 			db.AddParameter("IsTrustedName", arp.IsTrustedName != false ? 1 : 0);
 			TraceSQL(db, "M4286-10: CUBE procedure [CUBE_P_Authenticate] (certificate) ...");
 			ReadRecords(db);
@@ -355,8 +355,8 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 			this.PrepareProcedure(db, "CUBE_P_QUOTA", timestamp, request.Action.ToString());
 			db.AddParameter("AffectedUserName", request.AffectedUserName);
 			db.AddParameter("UserNameRestriction", request.UserNameRestriction);
-			db.AddParameter("CapacityRequested", (object)request.CapacityRequested);
-			db.AddParameter("QuotaRequested", (object)request.QuotaRequested);
+			db.AddParameter("CapacityRequested", request.CapacityRequested);
+			db.AddParameter("QuotaRequested", request.QuotaRequested);
 			db.AddParameter("VoucherCode", request.VoucherCode);
 			TraceSQL(db, true, "M4915-09: CUBE procedure [CUBE_P_QUOTA]:");
 			response.Items = ReadRecords(db).ToList<object>();
@@ -458,7 +458,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 						db.AddParameter("Action", ac.IsRevoke ? "revoke" : "grant");
 						db.AddParameter("AffectedUserName", ac.UserName);
 						db.AddParameter("PermissionLevel", (int)lx);
-						db.AddParameter("InitialQuota", (object)ac.InitialQuota);
+						db.AddParameter("InitialQuota", ac.InitialQuota);
 						TraceSQL(db, "M4538-01: CUBE procedure [CUBE_P_PermissionSet] " + ac.UserName + ", " + ac.Privilege.ToString() + ":");
 						results.AddRange(ReadRecords(db).OfType<AccessControlResult>());
 					}
@@ -676,7 +676,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 		db.AddParameter("ContentIndex", p.Index);
 		db.AddParameter("AttachmentKey", attachmentkey);
 		db.AddParameter("AttachmentKey20", attachmentkey.To20String());
-		db.AddParameter("SignatureMethod", (object)p.Signature?.Method);
+		db.AddParameter("SignatureMethod", p.Signature?.Method);
 		db.AddParameter("SignerUserName", signer?.UserName);
 		db.AddParameter("SignerKeyIdentifier", signer?.KeyIdentifier);
 		// SignatureTime is likewise omitted, not sent as null, when the signature has no time.
@@ -741,7 +741,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 		using (db = OpenDatabase()) {
 			db.PrepareProcedure("CUBE_P_JobReport");
 			db.AddDateTimeParameter("Timestamp", timestamp);
-			db.AddParameter("JobID", (object)jobresult.JobID);
+			db.AddParameter("JobID", jobresult.JobID);
 			db.AddParameter("Disposition", disposition);
 			db.AddParameter("ErrorMessage", jobresult.ErrorMessage);
 			TraceSQL(db, "M4454-06: CUBE procedure [CUBE_P_JobReport]");
@@ -755,7 +755,7 @@ public class DRATAVELDatabaseAccessor : DRATAVEL.SQL.Abstract.DatabaseAccessorBa
 			db.PrepareProcedure("CUBE_P_JobSchedule");
 			db.AddDateTimeParameter("Timestamp", timestamp);
 			db.AddParameter("JobType", parameters.JobType);
-			db.AddParameter("SubjectID", (object)parameters.SubjectID);
+			db.AddParameter("SubjectID", parameters.SubjectID);
 			db.AddParameter("JobParameters", parameters.EncodedParameters);
 			TraceSQL(db, "M4715-07: CUBE procedure [CUBE_P_JobSchedule]:");
 			ReadRecords(db);
