@@ -55,7 +55,7 @@ internal class QUAMEZAContentTracker
                 var filename = Path.GetFileNameWithoutExtension(file);
                 // Only file names that decode to a 32-byte key are tracked; other .mob files are
                 // skipped.
-                if (Base32Encoding.TryGetBytes(filename, out var contentkey) && contentkey.Length == 32)
+                if (Base32Encoding.TryGetBytes(filename, out var contentkey) && contentkey.Length == Data.ByteLength.SHA256Digest)
                 {
                     GetStreamEntry(contentkey).FoundInContainer(centry);
                 }

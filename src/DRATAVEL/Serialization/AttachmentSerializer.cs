@@ -161,7 +161,7 @@ namespace DRATAVEL.Serialization
             }
             // Exactly 32 bytes, the size of a SHA-256 value; both serialized forms rely on this
             // fixed length.
-            if (32 != key.Length)
+            if (ByteLength.SHA256Digest != key.Length)
             {
                 throw new DataElementMalformedException("E4288-07: element key 256-bit value required.");
             }

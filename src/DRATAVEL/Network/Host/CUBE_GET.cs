@@ -54,7 +54,7 @@ internal class CUBE_GET: WebTask
 		{
 			Check(Base32Encoding.TryGetBytes(d,out byte[] streamkey),"E4263-09: digest decoding error.");
 
-			Check(32 == streamkey.Length,"E4263-10: digest decoding error.");
+			Check(ByteLength.SHA256Digest == streamkey.Length,"E4263-10: digest decoding error.");
 
 			result.StreamKey = streamkey;
 		}
