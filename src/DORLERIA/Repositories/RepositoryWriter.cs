@@ -317,10 +317,10 @@ public class RepositoryWriter : RepositoryIoBase, IRepositoryWriter
 		// A locator with no repository is checked against the limit of the "." repository.
 		if (repository == null) repository = this.Manager.GetRepositoryLocator(".");
 
-		var eddlen = locator.EncodedData.Length;
+		var encodedlength = locator.EncodedData.Length;
 		var inlinelimit = repository.MaximumInlineContentLength;
 
-		if (inlinelimit < eddlen)
+		if (inlinelimit < encodedlength)
 		{
 			rc = true;
 		}

@@ -196,7 +196,7 @@ namespace DORLERIA.Security
         /// </summary>
         private IEnumerable<X509Certificate2> LookupKeyStore(X500DistinguishedName issuername)
         {
-            var result2 = new OrderedSet<X509Certificate2>(new CertificateComparer());
+            var result = new OrderedSet<X509Certificate2>(new CertificateComparer());
 
             foreach (var storeLocation in StoreLocations)
             {
@@ -224,7 +224,7 @@ namespace DORLERIA.Security
                         this.Trace(this.Verbose, LogSeverity.debug, $"M4993-03: issuer {TruncateNameForTrace(issuername.Name).Quote()} found {certs.Count()} certificate(s) in key-store ({storeName}, {storeLocation}):",
                             certs.ToDebugString());
 
-                        result2.AddRange(certs);
+                        result.AddRange(certs);
                     }
                     else
                     {
@@ -233,7 +233,7 @@ namespace DORLERIA.Security
                 }
             }
 
-            return result2;
+            return result;
         }
     }
 }

@@ -239,13 +239,13 @@ namespace DORLERIA.Security
         {
             // Precedence: one end-entity certificate, else one self-signed certificate, else the
             // first given one. Two or more at the chosen level throw.
-            var ceefs = certs.Where(c => c.IsEndEntity()).ToList();
-            int count = ceefs.Count;
+            var candidates = certs.Where(c => c.IsEndEntity()).ToList();
+            int count = candidates.Count;
 
             if (count == 0)
             {
-                ceefs = certs.Where(c => c.IsSelfSigned()).ToList();
-                count = ceefs.Count;
+                candidates = certs.Where(c => c.IsSelfSigned()).ToList();
+                count = candidates.Count;
             }
             switch (count)
             {
@@ -254,7 +254,7 @@ namespace DORLERIA.Security
                 return certs.FirstOrDefault() ?? 
                         throw new ApplicationException("E5072-03: end-certificate not found.");
             case 1:
-                return ceefs.First();
+                return candidates.First();
 
             default:
                 throw new ApplicationException("E5072-04: multiple end-certificates.");

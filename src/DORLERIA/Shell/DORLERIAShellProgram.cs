@@ -1530,8 +1530,8 @@ namespace DORLERIA.Shell
 
         ISecurityContext RepositoryNameValidatorCallback(string keyid)
         {
-            ISecurityContext sc1;
-            ISecurityContext sc2 = null;
+            ISecurityContext candidate;
+            ISecurityContext result = null;
             //
             // the callback is expected to return a security context that is able to VERIFY repository names for a given
             // certificate identified by the keyid.
@@ -1543,7 +1543,7 @@ namespace DORLERIA.Shell
             // 1) lookup from current workspace environment
             // 2) lookup from current network environment
             //
-            if ((sc1 = Protection.LookupCredential(keyid) as ISecurityContext) == null)
+            if ((candidate = Protection.LookupCredential(keyid) as ISecurityContext) == null)
             {
                 //
                 // lookup the remote network.
@@ -1552,24 +1552,24 @@ namespace DORLERIA.Shell
 
                 if (entry != null)
                 {
-                    if ((sc1 = entry.Credential) == null)
+                    if ((candidate = entry.Credential) == null)
                     {
-                        sc1 = Protection.OpenCredential(entry.Chain.First());
+                        candidate = Protection.OpenCredential(entry.Chain.First());
                     }
                 }
             }
 
-            if (sc1 != null)
+            if (candidate != null)
             {
-                var cert = sc1.EndCertificate;
+                var cert = candidate.EndCertificate;
 
                 if (cert != null && Protection.Validator.ShouldAccept(DORLERIACertificateUsage.ServerAuthentication, cert, null, SslPolicyErrors.None))
                 {
-                    sc2 = sc1;
+                    result = candidate;
                 }
             }
 
-            return sc2;
+            return result;
         }
 
         ICertificateManager ValidateCertificateManager()

@@ -182,7 +182,7 @@ namespace DORLERIA.Streams
         {
             LocatorData locatordata;
             // Read once, so the locator header and the segment read use the same length.
-            long blominglength = locator.ContentLength;
+            long contentlength = locator.ContentLength;
             // The outer context compares the locator's own repository against the default
             // repository.
             using (new DefaultSerializationContext(this))
@@ -190,13 +190,13 @@ namespace DORLERIA.Streams
                 locatordata = new LocatorData();
                 locatordata.RepositoryURI = GetEffectiveRepositoryURI(locator.Repository?.Location);
                 locatordata.ContentKey = locator.ContentKey;
-                locatordata.ContentLength = blominglength;
+                locatordata.ContentLength = contentlength;
                 // Inside this inner context, segment repositories equal to the locator's
                 // repository are dropped, so they are written only where they differ.
                 using (new RepositorySerializationContent(locator.Repository?.Location))
                 {
                     // Segments are materialized here, while both contexts are still in force.
-                    locatordata.Segments = locator.Read(0, blominglength).SelectMany(ConvertSegment).ToArray();
+                    locatordata.Segments = locator.Read(0, contentlength).SelectMany(ConvertSegment).ToArray();
                 }
             }
             return locatordata;

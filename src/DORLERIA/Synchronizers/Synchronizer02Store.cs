@@ -136,7 +136,7 @@ namespace DORLERIA.Synchronizers
         private ChangeSet CommitDynamicContent(ChangeSet tobestored)
         {
             ChangeSet mergedcs;
-            INamespaceWithContainerSupport namespace1a;
+            INamespaceWithContainerSupport containernamespace;
 
             // Freezing first makes the pending-write check and commit work on a set that can no
             // longer change.
@@ -144,10 +144,10 @@ namespace DORLERIA.Synchronizers
 
             if (mergedcs.HasPendingWrites(false))
             {
-                namespace1a = IO as INamespaceWithContainerSupport;
-                if (namespace1a != null)
+                containernamespace = IO as INamespaceWithContainerSupport;
+                if (containernamespace != null)
                 {
-                    mergedcs = namespace1a.CommitPendingWrites(mergedcs);
+                    mergedcs = containernamespace.CommitPendingWrites(mergedcs);
                 }
                 else
                 {

@@ -109,18 +109,18 @@ namespace DORLERIA.Security.Publications
             if (_keymat is null)
                 throw new InvalidOperationException("E4999-14: key-material unavailable.");
 
-            EnvelopedCms cmsenvss = new(new ContentInfo(_keymat));
+            EnvelopedCms envelope = new(new ContentInfo(_keymat));
 
-            cmsenvss.Encrypt(Recipients);
+            envelope.Encrypt(Recipients);
 
-            Byte[] tocksnvelope = cmsenvss.Encode();
+            Byte[] cryptogram = envelope.Encode();
 
             Trace(Verbose,
-                  $"M5000-08: CMS cryptogram generated {tocksnvelope.Length} bytes:",
-                  BERNode.Parse(tocksnvelope)
+                  $"M5000-08: CMS cryptogram generated {cryptogram.Length} bytes:",
+                  BERNode.Parse(cryptogram)
                          .ToPrettyString());
 
-            return tocksnvelope;
+            return cryptogram;
         }
 
         /// <summary>

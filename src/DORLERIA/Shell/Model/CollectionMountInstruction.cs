@@ -175,8 +175,8 @@ public class CollectionMountInstruction
 
         // The connection string is set only for this workspace type; for other collection managers
         // it is left unassigned.
-        if (ic.Collections is DORLERIAWorkspace workspace2)
-        {   parameters.ConnectionString = workspace2.DefaultConnectionString;
+        if (ic.Collections is DORLERIAWorkspace workspace)
+        {   parameters.ConnectionString = workspace.DefaultConnectionString;
         }
         
         this.Trace(this.Verbose, $"M4329-13: collection {this.CollectionURI.Quote()} mounting ...", parameters.ToDebugString());

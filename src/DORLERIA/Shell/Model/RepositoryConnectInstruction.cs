@@ -149,7 +149,7 @@ namespace DORLERIA.Shell.Model
             var status = Task.WhenAll(
                 repositories.Select(e => this.CheckConnection(ic, e))).Result;
 
-            var operations2 = status
+            var failures = status
                 .Where(s => !s.IsConnected)
                 .ToList();
 
@@ -157,21 +157,21 @@ namespace DORLERIA.Shell.Model
             // one combined line, and nothing when the context is silent.
             if (this.Verbose)
             {
-                foreach (var position in operations2)
+                foreach (var failure in failures)
                 {
                     ic.Print(
                         "E5125-13: repository "
-                        + position.Location.Quote()
+                        + failure.Location.Quote()
                         + " is NOT connected:\n"
-                        + position.Error.ToSummaryString(),
+                        + failure.Error.ToSummaryString(),
                         LogSeverity.error);
                 }
             }
-            else if (operations2.Any() && !ic.IsSilent)
+            else if (failures.Any() && !ic.IsSilent)
             {
                 ic.Print(
                     "E5125-53: repository "
-                    + operations2.Select(
+                    + failures.Select(
                         r => r.Location.Quote()).ToSeparatorList()
                     + " connection failed.",
                     LogSeverity.error);

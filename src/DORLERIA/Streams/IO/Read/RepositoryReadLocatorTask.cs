@@ -64,7 +64,7 @@ namespace DORLERIA.Streams.IO.Read
                     locator = task.Result;
                     // The requested offset is relative to this segment, so the segment's own
                     // content offset is added to it.
-                    long contentoffset2 = Segment.ContentOffset + ContentOffset;
+                    long contentoffset = Segment.ContentOffset + ContentOffset;
 
                     /// Now, this could be the tricky part...
                     context = new RepositoryReadContext(
@@ -72,7 +72,7 @@ namespace DORLERIA.Streams.IO.Read
 
                     Parent.ReadAsync(
                             locator.Segments,
-                            contentoffset2,
+                            contentoffset,
                             Buffer,
                             BufferOffset,
                             Length)

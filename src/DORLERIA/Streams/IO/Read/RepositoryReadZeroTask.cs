@@ -23,8 +23,8 @@ namespace DORLERIA.Streams.IO.Read
             Exception error = null;
             try {
                 Array.Clear(Buffer, BufferOffset, Length);
-            } catch (Exception howler) {
-                error = howler;
+            } catch (Exception e) {
+                error = e;
             }
             SetComplete(error);
             return;

@@ -90,20 +90,20 @@ namespace DORLERIA.Streams.IO.Write
                     /// Digest the contents of the segment as we go, reading the
                     /// segment map into a buffered stream used for both copy and
                     /// digest operations.
-                    DORLERIAStream saon;
+                    DORLERIAStream sectionstream;
                     RepositoryWriteResult result;
-                    using (saon = new DORLERIAStream(map, true, bs))
+                    using (sectionstream = new DORLERIAStream(map, true, bs))
                     {
                         /// Copy the buffer into both 
-                        saon.Position = 0;
+                        sectionstream.Position = 0;
                         // The whole-content digest is fed section by section in offset order, so
                         // it covers the full content exactly once.
-                        await saon.CopyToAsync(Digestor);
+                        await sectionstream.CopyToAsync(Digestor);
 
                         // The stream was just read to its end for the digest, so it must be
                         // rewound before the write task reads it.
-                        saon.Position = 0;
-                        var task = CreateWriteStreamTask(saon, section, SegmentFormat.Content);
+                        sectionstream.Position = 0;
+                        var task = CreateWriteStreamTask(sectionstream, section, SegmentFormat.Content);
                         result = await task.Start();
                     }
 
