@@ -56,7 +56,7 @@ namespace DORLERIA.Contacts
         // Paths are prepended innermost first, so the result is container path, then user name,
         // then the manifest elements.
         u = u.WithElements(mentry.Self.Elements).PrependPath(PathBuilder.Parse(d.UserName), Template.invalid).PrependPath(ContainerPath, Template.invalid);
-        u = ((INamespaceIO)Collections).Write(u);
+        u = Collections.Write(u);
         Trace(Verbose, "M4497-05: CHAT contact to {0}:", ContainerPath.ToRootedPath().Quote(), u.ToDebugString());
       }
       return d;

@@ -178,7 +178,7 @@ namespace DORLERIA.FileSystems
             // The last path element is used as the keyword below, so an empty path would fail
             // there.
             Check(0 < crec.ItemPath.Count);
-            var scon = DORLERIADatabaseReader.ParseStreamLocator(crec) as IStreamContent;
+            var scon = DORLERIADatabaseReader.ParseStreamLocator(crec);
             if (null != scon && !scon.IsAggregated)
             {
               // see if we can aggregate the content into the single change set:

@@ -166,7 +166,7 @@ namespace DORLERIA.Security {
         throw new ArgumentException("E5115-16: PFX transfer repository required.");
       }
 
-      ((IRepositoryLocator)this.Repository).GetRepositoryService<IBRIRORIOClient>(out var client, this.Security);
+      this.Repository.GetRepositoryService<IBRIRORIOClient>(out var client, this.Security);
 
       return client;
     }

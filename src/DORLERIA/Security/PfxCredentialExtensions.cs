@@ -263,11 +263,11 @@ namespace DORLERIA.Security
 				{
 					// Tags are compared as context-specific general-name choices; other name forms
 					// such as URIs or directory names are skipped without error.
-					if ((GenericTag)gn.Tag == (GenericTag)UniversalTags.CS1P)      // Email-Address
+					if (gn.Tag == UniversalTags.CS1P)      // Email-Address
 					{
 						yield return gn.GetUTF8String();
 					}
-					else if ((GenericTag)gn.Tag == (GenericTag)UniversalTags.CS2P) // Machine-Name or Domain-Name
+					else if (gn.Tag == UniversalTags.CS2P) // Machine-Name or Domain-Name
 					{
 						yield return gn.GetUTF8String();
 					}
@@ -554,7 +554,7 @@ namespace DORLERIA.Security
 			String retval = null;
 			// RDN sets are flattened so every attribute pair in the DN is checked in encoding
 			// order; the first common name or e-mail found wins, whichever comes first.
-			var matches = dn.Nodes.SelectMany(s => s.Nodes).Where(s => (GenericTag)s.Tag == (GenericTag)UniversalTags.SEQUENCE && s.Nodes.Count >= 2);
+			var matches = dn.Nodes.SelectMany(s => s.Nodes).Where(s => s.Tag == UniversalTags.SEQUENCE && s.Nodes.Count >= 2);
 			foreach (var rdn in matches)
 			{
 				var oid = rdn.Nodes[0].GetObjectIdentifier();
@@ -587,7 +587,7 @@ namespace DORLERIA.Security
 		/// <returns></returns>
 		static string ExtractDNValue(BERNode node)
 		{
-			if ((GenericTag)node.Tag == (GenericTag)UniversalTags.BMPString)
+			if (node.Tag == UniversalTags.BMPString)
 			{
 				// BMPString holds big-endian UTF-16 code units; decoding it as UTF-8 would garble
 				// the text.

@@ -533,7 +533,7 @@ namespace DORLERIA.Serialization
 				length,
 				source);
 
-			if (_selectedrepository != null) result = (IStreamContent)StreamContentExtensions.WithRepository(result, _selectedrepository);
+			if (_selectedrepository != null) result = StreamContentExtensions.WithRepository(result, _selectedrepository);
 
 			return result;
 		}

@@ -86,7 +86,7 @@ namespace DORLERIA.Shell
             // value for it.
             CopyPropertiesFromGivenManifest(builder, givenmanifest);
             Trace(true,LogSeverity.highlight, "M4973-11: posting manager publish:", builder.ToDebugString());
-            ((IServiceProvider)Collections).TryGetService<IPublicationManager>(out var fallback);
+            Collections.TryGetService<IPublicationManager>(out var fallback);
             result.PublicationResults = await DORLERIAPublisher.Publish(
                 source: builder,
                 signer: actor, pubman: fallback);

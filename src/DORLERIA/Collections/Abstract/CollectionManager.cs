@@ -108,7 +108,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
 
   protected virtual IAONProtectionService ValidateProtection() {
     var protection = _customprotection ?? new PfxProtectionService(); 
-    Trace(ShowValidation, $"M4504-07: using protection-service [{(protection as IAONProtectionService)}].");
+    Trace(ShowValidation, $"M4504-07: using protection-service [{protection}].");
     return protection;
   }
 
@@ -205,7 +205,7 @@ public abstract class CollectionManager : StatefulObject, ICollectionFactoryPara
     }
     if (tresult is not null) {
       path = path.Skip(tresult.Path.Length);
-      if (((ICollectionManagerEntry?)(container = tresult.Value)) is {} entry) {
+      if ((container = tresult.Value) is {} entry) {
         if (entry.FS is {} fs) {
           result = fs.IO.GetStats(path);
         }

@@ -68,7 +68,7 @@ public static class CubeClientFactory
     {
         var myAuth = security == null ? null : security.GetX509Certificate2();
         // Blocks on the async lookup. A null security passes a null certificate.
-        return CubeContingentManager.Instance.GetClient(uri.ToString(), (X509Certificate2)myAuth).Result;
+        return CubeContingentManager.Instance.GetClient(uri.ToString(), myAuth).Result;
     }
 
     private static IBRIRORIOClient CreateCubeNetIsolatedClient(Uri uri, ISecurityContext security)

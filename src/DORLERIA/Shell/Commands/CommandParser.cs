@@ -76,7 +76,7 @@ namespace DORLERIA.Shell.Commands
         public IInstruction Parse( string text )
         {
             string[] tokens = new CommandTokenizer().Split( text );
-            return Parse( (IEnumerable<string>)tokens );
+            return Parse( tokens );
         }
 
         /// <summary>

@@ -128,7 +128,7 @@ namespace DORLERIA.Streams.Caching
         {
             if (IsProcessing)
                 Log.CreateRestraint().WithHeader("E4375-09: LSR must not be event-processing:").WithStackTrace().Submit();
-            return new MultiplexReadStream((IMultiplexStreamSource)this);
+            return new MultiplexReadStream(this);
         }
         /// <summary>
         /// Blocks until the install finishes; this must not be called from a handler.

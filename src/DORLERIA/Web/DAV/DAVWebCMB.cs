@@ -514,7 +514,7 @@ namespace DORLERIA.Web.DAV
       // included.
       ro.MaximumDepth = argument.Depth;
       ro.IncludeSelf = true;
-      cs = ((INamespaceIO)Collections).Read(ro);
+      cs = Collections.Read(ro);
 
       return(new AONDAVChangeSetConverter4329().
         WithBaseURI(davo.Path).Convert(cs));
@@ -674,7 +674,7 @@ namespace DORLERIA.Web.DAV
       ReadOptions
         ro = GetCollectionReadOptions(davo.Path, format);
 
-      cs = ((INamespaceIO)Collections).Read(ro);
+      cs = Collections.Read(ro);
       Trace(ShowIO,
         "R4322-51: D-READ " + davo.Path.ToPath().Quote() + " format [" + format.GetType().Name + "]:",
         ro.ToDebugString(),
@@ -715,7 +715,7 @@ namespace DORLERIA.Web.DAV
 
         ro.IncludeSelf = true;
         ro.MaximumDepth = 0;
-        cs = ((INamespaceIO)Collections).Read(ro);
+        cs = Collections.Read(ro);
 
         new AONDAVChangeSetConverter(davo).
           WithFormat(format).Convert(cs, destination);

@@ -94,7 +94,7 @@ namespace DORLERIA.Streams.IO.Read
             {
                 // The local cache is checked first, and the download path is taken only when the
                 // stream key is not there.
-                if (!((IStreamRepository)Manager.LocalStreamCache).Head(StreamKey))
+                if (!Manager.LocalStreamCache.Head(StreamKey))
                 {
                     DownloadRequestTrigger();
                 }
@@ -187,7 +187,7 @@ namespace DORLERIA.Streams.IO.Read
                 // Reading starts only once per task, so a second source would mean a double start.
                 Check(Source == null);
 
-                IStreamRepository lsc = Manager.LocalStreamCache as IStreamRepository;
+                IStreamRepository lsc = Manager.LocalStreamCache;
                 Stream cascade = Source = lsc.Get(Segment.StreamKey);
 
                 if (Segment.Protection != null)

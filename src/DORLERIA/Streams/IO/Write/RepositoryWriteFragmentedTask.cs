@@ -72,7 +72,7 @@ namespace DORLERIA.Streams.IO.Write
 
             Stack<RepositoryWriteResult> stack = new Stack<RepositoryWriteResult>();
 
-            IRepositoryBindingSource bs = Parent.BindingSource as IRepositoryBindingSource;
+            IRepositoryBindingSource bs = Parent.BindingSource;
 
             try
             {
