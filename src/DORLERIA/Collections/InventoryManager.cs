@@ -767,7 +767,7 @@ namespace DORLERIA.Collections
                 // A search priority below 1 is raised to 999 for the default repository.
                 if (settings.SearchPriority < 1)
                 {
-                    await RepositoryPreferences.SetSearchPriority(Repository, 999);
+                    await RepositoryPreferences.SetSearchPriority(Repository, DORLERIAWorkspace.DefaultHomeSearchPriority);
                     Trace(Verbose, "M4935-20: search priority adjusted for " + Repository.Location.Quote() + ".");
                 }
                 Workspace.Repositories.Enlist(await LookupRepositoryLocators());

@@ -39,7 +39,7 @@ namespace DORLERIA.Streams.Data
             FileLength = section.Length;
             Format = segment.Format;
             // A segment without protection is stored as method value 0.
-            Protection = segment.Protection?.Method ?? 0;
+            Protection = segment.Protection?.Method ?? ProtectionMethod.None;
             Compression = segment.Compression;
             // Adds the caller's offset to the segment's own one; for example a segment content
             // offset of 100 read at offset 20 is stored as 120.
