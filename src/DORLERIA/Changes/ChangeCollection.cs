@@ -85,8 +85,7 @@ namespace DORLERIA.Changes
         {
             if(_changes != null)
             {
-                var i = _changes.GetEnumerator();
-                return i;
+                return _changes.GetEnumerator();
             }
             // A shared empty array stands in for a list that was never allocated.
             return _emptyset.OfType<Change>().GetEnumerator();
@@ -96,8 +95,7 @@ namespace DORLERIA.Changes
         {
             if(_changes != null)
             {
-                var i = _changes.GetEnumerator();
-                return i;
+                return _changes.GetEnumerator();
             }
             return _emptyset.OfType<Change>().GetEnumerator();
         }

@@ -50,8 +50,7 @@ namespace DORLERIA.Dashboard
         #region Dataset mapping methods
         protected override DashboardDataSet CreateDataSet()
         {
-            DashboardDataSet dS = new DashboardDataSet();
-            return dS;
+            return new DashboardDataSet();
         }
         #endregion
 

@@ -392,8 +392,7 @@ namespace DORLERIA.Database
                 , record.RTS.Ticks
             );
 
-            var newchange = ChangeSetFactory.Change(name, change);
-            return newchange;
+            return ChangeSetFactory.Change(name, change);
         }
 
         private IStreamContent AssociateRepository(IStreamContent content, string uri)

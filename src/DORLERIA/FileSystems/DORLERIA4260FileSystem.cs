@@ -792,8 +792,7 @@ namespace DORLERIA.FileSystems
 
         public Change Stats(string pathspec)
         {
-            var change = IO.GetStats(pathspec);
-            return change;
+            return IO.GetStats(pathspec);
         }
 
 

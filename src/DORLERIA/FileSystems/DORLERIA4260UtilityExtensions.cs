@@ -98,9 +98,7 @@ namespace DORLERIA.FileSystems
           {
             await rs.CopyToAsync(to);
             var lsl = await RepositoryManager.Instance.GetWriter().WriteAsync(to.Locator);
-            var nc = new DORLERIA4260Content(fs, lsl);
-
-            return nc;
+            return new DORLERIA4260Content(fs, lsl);
           }
         }
       }

@@ -231,9 +231,7 @@ namespace DORLERIA.Local
             string localpath = uri.LocalPath.TrimEnd(new[] { '/', '\\' });
             // OpenOrCreate creates the file when it is missing; an existing file is opened without
             // truncation.
-            Stream stream = File.Open(localpath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-
-            return stream;
+            return File.Open(localpath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
         }
 
         public LocalVolumeInformation GetVolumeInformation(string path)

@@ -130,8 +130,7 @@ namespace DORLERIA.Publications
         {
             // Each record becomes its own result with a single binding marked Found.
             PublicationBinding b = new PublicationBinding() { AnchorKey = p.AnchorKey, RepositoryURI = p.RepositoryLocation, Disposition = PublicationBindingDisposition.Found };
-            PublicationResult r = new PublicationResult { ContentKey = p.ContentKey, ContentType = p.ContentType, Index = p.ContentIndex, Bindings = new[] { b }.ToList(), Signatures = p.Signatures };
-            return r;
+            return new PublicationResult { ContentKey = p.ContentKey, ContentType = p.ContentType, Index = p.ContentIndex, Bindings = new[] { b }.ToList(), Signatures = p.Signatures };
         }
 
         // ---

@@ -281,9 +281,7 @@ public class RepositoryWriter : RepositoryIoBase, IRepositoryWriter
 		var contentoffset = segofs + lseg.StreamOffset;
 		var contentlength = section.Length;
 		var range = lseg.Locator.Read(contentoffset, contentlength);
-		var task = BuildSegmentPlan(range);
-
-		return task;
+		return BuildSegmentPlan(range);
 	}
 
 	/// <summary>

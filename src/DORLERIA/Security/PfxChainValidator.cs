@@ -185,9 +185,7 @@ namespace DORLERIA.Security
 
         private IEnumerable<X509Certificate2> LookupCache(X500DistinguishedName issuername)
         {
-            var used = this.Cache.LookupBySubjectName(issuername);
-
-            return used;
+            return this.Cache.LookupBySubjectName(issuername);
         }
 
         /// <summary>

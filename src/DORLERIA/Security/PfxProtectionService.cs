@@ -147,8 +147,7 @@ namespace DORLERIA.Security
                 }
             }
 
-            ISecurityContext credential = this.LoadFromFile(cp);
-            return credential;
+            return this.LoadFromFile(cp);
         }
 
         private ISecurityContext LoadFromFile(ICredentialParameters cp)
@@ -195,8 +194,7 @@ namespace DORLERIA.Security
                 CredentialParameters cp = new CredentialParameters();
                 cp.Pkcs12Content = data;
                 cp.Password = PasswordFactory.FromPlainText(password);
-                var sec = this.OpenCredential(cp);
-                return sec;
+                return this.OpenCredential(cp);
             }
             catch (Exception e)
             {
@@ -208,8 +206,7 @@ namespace DORLERIA.Security
         {
             byte[] rawcontent = certdata.ReadArray();
             X509Certificate2Collection certs = PfxCertificateLoader.GetCollection(rawcontent);
-            var sec = this.OpenCredentialCached(certs.Cast<X509Certificate2>());
-            return sec;
+            return this.OpenCredentialCached(certs.Cast<X509Certificate2>());
         }
 
         public SecurityStatusResult CreateCredential(CredentialParameters p)
@@ -246,8 +243,7 @@ namespace DORLERIA.Security
 
         public ISecurityContext OpenCredential(X509Certificate2Collection col)
         {
-            var cert = this.OpenCredentialCached(col.Cast<X509Certificate2>());
-            return cert;
+            return this.OpenCredentialCached(col.Cast<X509Certificate2>());
         }
 
         public void Save(ISecurityContext s, CredentialParameters p)
@@ -459,8 +455,7 @@ namespace DORLERIA.Security
             {
                 throw new ApplicationException("E4517-06: certificate specification ambigous, possible candidates: " + matches.Select(c => c.ToPrintableString()).ToSeparatorList());
             }
-            var ctx = this.OpenCredential(certificate);
-            return ctx;
+            return this.OpenCredential(certificate);
         }
 
         private ISecurityContext OpenFromPkcs12Content(byte[] content, IPasswordHandle? hpassword)
@@ -496,8 +491,7 @@ namespace DORLERIA.Security
             cert = certs[0];
             this.Check(cert.HasPrivateKey, "E4680-33: certificate private-key required.");
 
-            var ctx = this.OpenCredentialCached(certs.Cast<X509Certificate2>());
-            return ctx;
+            return this.OpenCredentialCached(certs.Cast<X509Certificate2>());
         }
 
         /// <summary>

@@ -1506,8 +1506,7 @@ public class DORLERIAManifestBuilder : IPublicationSource
 	{
 		byte[] bytes = new byte[16];
 		RandomNumberGenerator.Create().GetBytes(bytes);
-		var pid = "quasadex:publication:" + bytes.ToBase32();
-		return pid;
+		return "quasadex:publication:" + bytes.ToBase32();
 	}
 
 	private string? GetWorkingDirectory()

@@ -43,8 +43,7 @@ namespace DORLERIA.Shell
                 Warning(true, "E5106-10: posting repository required:", manifest.ToDebugString());
                 throw new RepositoryRequiredException("E5106-10: posting repository required.");
             }
-            var result = await SendPosting(manifest.PublicationIdentifier, repositories, cset, actor, manifest.Participants, parameters);
-            return result;
+            return await SendPosting(manifest.PublicationIdentifier, repositories, cset, actor, manifest.Participants, parameters);
         }
 
         public async Task<PostingResult> SendPosting(String commenton, IEnumerable<IRepositoryLocator> repositories,

@@ -146,8 +146,7 @@ namespace DORLERIA.Shell
                 results.Publications = results.Publications.Where(p => MatchPublication(pubkey, p, actor)).ToArray();
             }
 
-            var publications = results.ConvertSearchResult().ToArray();
-            return publications;
+            return results.ConvertSearchResult().ToArray();
         }
 
         public static async Task<PublicationResultCollection> Recall(

@@ -503,8 +503,7 @@ namespace DORLERIA.Shell
 
             _commandparser = new Lazy<CommandParser>(() =>
             {
-                var p = new CommandParser();
-                return p;
+                return new CommandParser();
             });
 
             _workspace = new Lazy<ICollectionManager>(ValidateWorkspace);
@@ -1679,9 +1678,7 @@ namespace DORLERIA.Shell
 
         private WinFSPServiceManager ValidateFspServiceManager()
         {
-            var m = new WinFSPServiceManager(Workspace);
-
-            return m;
+            return new WinFSPServiceManager(Workspace);
         }
 
         LibraryStatus ValidateLIBDBStatus()

@@ -131,8 +131,7 @@ namespace DORLERIA.Streams
             // is never given such data.
             Check(locatordata.Segments != null);
             LocatorFactory factory = new LocatorFactory(DefaultRepository);
-            IStreamLocator locator = factory.Load(locatordata);
-            return locator;
+            return factory.Load(locatordata);
         }
         public IStreamLocator Deserialize(byte[] source)
         {

@@ -247,9 +247,7 @@ namespace DORLERIA.Collections.Abstract
         /// </summary>
         protected virtual string GetDefaultPresentationPath()
         {
-            var grp = CollectionURI.ToSHA256().To20String();
-
-            return grp;
+            return CollectionURI.ToSHA256().To20String();
         }
 
         protected virtual CollectionMountStatus GetMountStatus()

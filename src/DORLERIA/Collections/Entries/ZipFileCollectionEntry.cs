@@ -57,9 +57,7 @@ namespace DORLERIA.Collections.Entries
         {
             var zipns = _zipns.Value;
 
-            var rc = new ZipFileSystemProjector(zipns);
-
-            return rc;
+            return new ZipFileSystemProjector(zipns);
         }
 
         /// <summary>
@@ -141,9 +139,7 @@ namespace DORLERIA.Collections.Entries
 
             public DORLERIA.Changes.Change Stats(string pathspec)
             {
-                var rv = IO.GetStats(pathspec);
-
-                return rv;
+                return IO.GetStats(pathspec);
             }
         }
     }

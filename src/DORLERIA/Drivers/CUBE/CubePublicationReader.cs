@@ -150,8 +150,7 @@ namespace DORLERIA.Drivers.CUBE
             var signer = new CubeAttachmentSigner(signercontext);
             var signable = new AttachmentToBeSigned(AnchorKey, attachment);
             var signatureFormatter = new AttachmentSignatureFormatter(signer);
-            bool result = signatureFormatter.VerifySignature(signable, signature);
-            return result;
+            return signatureFormatter.VerifySignature(signable, signature);
         } // ValidateSignature
     } // CubePublicationReader
 } // DORLERIA.Drivers.CUBE

@@ -61,8 +61,7 @@ namespace DORLERIA.Shell.Model
 
         private bool ShouldUnMountCollection( ICollectionManagerEntry entry, ISecurityContext security )
         {
-            bool result = entry.Security == security && !entry.IsDefaultApplication;
-            return result;
+            return entry.Security == security && !entry.IsDefaultApplication;
         }
 
         #endregion

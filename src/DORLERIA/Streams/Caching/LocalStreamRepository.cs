@@ -163,8 +163,7 @@ namespace DORLERIA.Streams.Caching
 
 				// Relocate the file into the LSR.
 				var s = GetLocalStream(digest);
-				var result = await s.InstallFileAsync(filename);
-				return result;
+				return await s.InstallFileAsync(filename);
 			}
 			finally {
 				// File.Delete does nothing if the file is already gone, so this also holds when
