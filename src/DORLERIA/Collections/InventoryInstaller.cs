@@ -140,11 +140,11 @@ namespace DORLERIA.Collections;
             }
             // Retrieve the existing file and compare it to the
             // new certificate.
-            else if (FS.IO.GetStats(cp) is { } __s
-                && __s.Kind == Template.file
-                && __s.Content is IStreamContent __sc)
+            else if (FS.IO.GetStats(cp) is { } stats
+                && stats.Kind == Template.file
+                && stats.Content is IStreamContent content)
             {
-                overwrite = ByteArrayComparer.CompareS(cert.ToSHA256(), __sc.OriginalDigest) != 0;
+                overwrite = ByteArrayComparer.CompareS(cert.ToSHA256(), content.OriginalDigest) != 0;
             }
             else
             {

@@ -182,10 +182,10 @@ namespace DORLERIA.FileSystems
             if (null != scon && !scon.IsAggregated)
             {
               // see if we can aggregate the content into the single change set:
-              var trk = LocatorFormatter.FromSourceString(scon.Source);
+              var locator = LocatorFormatter.FromSourceString(scon.Source);
               // Only locators with exactly one segment in Content format are merged into the
               // shared stream aggregate; other content is kept as it is.
-              if (null != trk && IsEligibleLocator(trk))
+              if (null != locator && IsEligibleLocator(locator))
               {
                 ar.Streams = ar.Streams ?? new StreamContentAggregate(LSR);
                 scon = ar.Streams.AddContent(scon);
