@@ -179,7 +179,7 @@ public abstract class IoContext : IDisposable
 	 * the management of repositories (such as setting the WasProtected flag), or that they are utilized
 	 * under different business rules.
 	 */
-	public DownloadRequestEventArgs TriggerDownloadRequest2(byte[] streamkey)
+	public DownloadRequestEventArgs TriggerDownloadRequest(byte[] streamkey)
 	{
 		IoContext? ci;
 		List<IoContext> contexts;

@@ -114,7 +114,7 @@ namespace DORLERIA.Streams.IO.Read
         /// </summary>
         private void DownloadRequestTrigger()
         {
-            DownloadRequestEventArgs args = CIO.TriggerDownloadRequest2(StreamKey);
+            DownloadRequestEventArgs args = CIO.TriggerDownloadRequest(StreamKey);
 
             DownloadLocations = args.Repositories;
 
