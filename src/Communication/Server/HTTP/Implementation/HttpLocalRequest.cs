@@ -151,12 +151,12 @@ namespace Communication.Server.HTTP.Implementation
             byte[] buffer = new byte[count];
             // A single Read may return fewer bytes than asked; the result is trimmed to what was
             // actually read.
-            int num = InputStream.Read(buffer, 0, count);
-            if (num < count)
+            int bytesRead = InputStream.Read(buffer, 0, count);
+            if (bytesRead < count)
             {
-                byte[] array = new byte[num];
-                Array.Copy(buffer, 0, array, 0, num);
-                return array;
+                byte[] result = new byte[bytesRead];
+                Array.Copy(buffer, 0, result, 0, bytesRead);
+                return result;
             }
 
             return buffer;
@@ -164,16 +164,16 @@ namespace Communication.Server.HTTP.Implementation
 
         private void PopulateServerVariablesFromContext()
         {
-            var constbytes = Context.Client?.Client;
-            if (constbytes != null)
+            var socket = Context.Client?.Client;
+            if (socket != null)
             {
-                if (constbytes.LocalEndPoint is IPEndPoint localEndPoint)
+                if (socket.LocalEndPoint is IPEndPoint localEndPoint)
                 {
                     _servervariables.Add("SERVER_PORT", localEndPoint.Port.ToString());
                     _servervariables.Add("LOCAL_ADDR", localEndPoint.Address.ToString());
                 }
 
-                if (constbytes.RemoteEndPoint is IPEndPoint remoteEndPoint)
+                if (socket.RemoteEndPoint is IPEndPoint remoteEndPoint)
                 {
                     _servervariables.Add("REMOTE_ADDR", remoteEndPoint.Address.ToString());
                     _servervariables.Add("REMOTE_PORT", remoteEndPoint.Port.ToString());
@@ -194,10 +194,10 @@ namespace Communication.Server.HTTP.Implementation
             _rawUrl = match.Groups[2].Value;
             SetHeaderVersion(match.Groups[3].Value);
             // Splits only at the first '?', so further '?' stay inside the query string.
-            string[] array = _rawUrl.Split(new char[1] { '?' }, 2);
-            _filepath = Uri.UnescapeDataString(array[0]);
+            string[] parts = _rawUrl.Split(new char[1] { '?' }, 2);
+            _filepath = Uri.UnescapeDataString(parts[0]);
             // Skip(1) leaves only the single part after '?', so the join rebuilds it unchanged.
-            if (array.Length > 1) ParseQueryString(array.Skip(1).ToSeparatorList(""));
+            if (parts.Length > 1) ParseQueryString(parts.Skip(1).ToSeparatorList(""));
         }
 
         internal void ProcessHeaderLine(string header)
@@ -207,46 +207,46 @@ namespace Communication.Server.HTTP.Implementation
             {
                 // Names are lower-cased so all later lookups, such as "referer", are
                 // case-insensitive in effect.
-                string text = match.Groups[1].Value.ToLower();
-                string text2 = match.Groups[2].Value.Trim();
+                string headerName = match.Groups[1].Value.ToLower();
+                string headerValue = match.Groups[2].Value.Trim();
                 // Repeated headers are added, so NameValueCollection joins their values with
                 // commas.
-                _headers.Add(text, text2);
-                if (text == "content-length")
+                _headers.Add(headerName, headerValue);
+                if (headerName == "content-length")
                 {
-                    SetContentLength(text2);
+                    SetContentLength(headerValue);
                 }
-                else if (text == "content-type")
+                else if (headerName == "content-type")
                 {
-                    _contentType = text2.Trim();
+                    _contentType = headerValue.Trim();
                 }
-                else if (text == "cookie")
+                else if (headerName == "cookie")
                 {
-                    ProcessCookie(text2);
+                    ProcessCookie(headerValue);
                 }
-                else if (text == "user-agent")
+                else if (headerName == "user-agent")
                 {
-                    _useragent = text2;
+                    _useragent = headerValue;
                 }
-                else if (text == "transfer-encoding")
+                else if (headerName == "transfer-encoding")
                 {
-                    IsChunked = string.Compare(text2, "chunked", ignoreCase: true) == 0;
+                    IsChunked = string.Compare(headerValue, "chunked", ignoreCase: true) == 0;
                 }
-                else if (text == "connection")
+                else if (headerName == "connection")
                 {
-                    ProcessConnectionHeader(text2);
+                    ProcessConnectionHeader(headerValue);
                 }
-                else if (text == "accept")
+                else if (headerName == "accept")
                 {
-                    ProcessAcceptHeader(text2);
+                    ProcessAcceptHeader(headerValue);
                 }
-                else if (text == "host")
+                else if (headerName == "host")
                 {
-                    _host = text2;
+                    _host = headerValue;
                 }
-                else if (text == "x-forwarded-for")
+                else if (headerName == "x-forwarded-for")
                 {
-                    _forwardedfor = text2;
+                    _forwardedfor = headerValue;
                     // The forwarded address replaces REMOTE_ADDR only when proxy headers are
                     // enabled and the value is not empty.
                     if (IsFromTrustedProxy && !string.IsNullOrEmpty(_forwardedfor))
@@ -256,8 +256,8 @@ namespace Communication.Server.HTTP.Implementation
                 }
 
                 // Example: "user-agent" becomes server variable HTTP_USER_AGENT.
-                string name = ("http_" + text.Replace('-', '_')).ToUpper();
-                _servervariables.Add(name, text2);
+                string name = ("http_" + headerName.Replace('-', '_')).ToUpper();
+                _servervariables.Add(name, headerValue);
             }
             else
             {
@@ -301,10 +301,10 @@ namespace Communication.Server.HTTP.Implementation
         }
         internal int ReadContent(byte[] buffer, int offset, int count)
         {
-            int num = count;
+            int remaining = count;
             // The loop is a small state machine: try to copy buffered bytes, or wait for more,
             // until done.
-            int compare = 1;             // 0 - Return, 1 - Attempt, 2 - Wait
+            int state = 1;               // 0 - Return, 1 - Attempt, 2 - Wait
             if ( count == 0 )
             {
                 Warning(ShowWarnings, "W2352-14: HTTP zero buffer supplied.");
@@ -317,21 +317,21 @@ namespace Communication.Server.HTTP.Implementation
                 Warning(ShowWarnings,"W2454-14: HTTP missing content buffer.");
                 return 0;
             }
-            for (; compare > 0; )
+            for (; state > 0; )
             {
-                if (1 == compare)      // ReadContent / Attempt
+                if (1 == state)        // ReadContent / Attempt
                 {
                     lock(_lockobj)     // -------------- I have Content Buffer Lock
                     {
-                        int num2;
+                        int chunk;
                         // Uses the full buffer length, not what remains after _readposition, to
                         // size the read; Read returns the actual count taken.
-                        num2 = (int)_content.Length;
-                        num2 = num2 < num ? num2 : num;
-                        if (num2 > 0)
+                        chunk = (int)_content.Length;
+                        chunk = chunk < remaining ? chunk : remaining;
+                        if (chunk > 0)
                         {
                             _content.Position = _readposition;
-                            num2 = _content.Read(buffer, offset, num2);
+                            chunk = _content.Read(buffer, offset, chunk);
                             _readposition = _content.Position;
                             // Once everything buffered is read, the buffer is emptied and reset to
                             // 0 so memory does not grow over a long body.
@@ -341,20 +341,20 @@ namespace Communication.Server.HTTP.Implementation
                                 _readposition = 0L;
                             }
 
-                            num -= num2;
-                            offset += num2;
+                            remaining -= chunk;
+                            offset += chunk;
                             // Stops only once the caller's count is filled, or when the body is
                             // complete and the buffer is empty.
-                            if (num == 0)
-                                compare = 0;
+                            if (remaining == 0)
+                                state = 0;
                         }
                         else if (_readercompleted)
-                            compare = 0;
+                            state = 0;
                         else
-                            compare = 2;
+                            state = 2;
                     }
                 }
-                else if ( 2 == compare )
+                else if ( 2 == state )
                 {
                     lock(_lockobj)
                     {
@@ -362,9 +362,9 @@ namespace Communication.Server.HTTP.Implementation
                         // between an empty check and the wait.
                         _contentsignal.Reset();
                         if (_content.Length > _readposition || _readercompleted)
-                            compare = 1;
+                            state = 1;
                     }
-                    if (1 == compare)
+                    if (1 == state)
                         continue;
 
                     var wait = new Stopwatch();
@@ -378,11 +378,11 @@ namespace Communication.Server.HTTP.Implementation
                     wait.Stop();
                     if ( wait.Elapsed.TotalSeconds > 2 )
                         Common.Log.Warning("W2443-06: HTTP waited {0:0.000}s for content.",wait.Elapsed.TotalSeconds);
-                    compare = 1;
+                    state = 1;
                 }
             }
             // Bytes actually copied; can be less than count only when the body has ended.
-            return count - num;
+            return count - remaining;
         }
 
         private void SetHeaderVersion(string value)
@@ -411,18 +411,18 @@ namespace Communication.Server.HTTP.Implementation
         private void ParseQueryString(string argument)
         {
             _querystring = argument;
-            string[] array = _querystring.Split('&');
-            foreach (string text in array)
+            string[] pairs = _querystring.Split('&');
+            foreach (string pair in pairs)
             {
-                string[] array3 = text.Split(new char[1] { '=' }, 2);
+                string[] keyValue = pair.Split(new char[1] { '=' }, 2);
                 // Split always yields at least one element, so a key with no "=" gets an empty
                 // value.
-                if (array3.Length != 0)
+                if (keyValue.Length != 0)
                 {
-                    string s = ((array3.Length > 1) ? array3[1] : string.Empty);
+                    string s = ((keyValue.Length > 1) ? keyValue[1] : string.Empty);
                     // Keys stay escaped while values are unescaped and trimmed; an empty pair from
                     // "&&" adds an empty key.
-                    _queryparams.Add(array3[0], Uri.UnescapeDataString(s.Replace('+', ' ')).Trim());
+                    _queryparams.Add(keyValue[0], Uri.UnescapeDataString(s.Replace('+', ' ')).Trim());
                 }
             }
         }
@@ -430,11 +430,11 @@ namespace Communication.Server.HTTP.Implementation
         private void ProcessCookie(string value)
         {
             // Pairs without "=" or with disallowed name characters are skipped silently.
-            string[] array = value.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string text in array)
+            string[] parts = value.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string part in parts)
             {
-                string value2 = text.Trim();
-                Match match = _parsecookie.Match(value2);
+                string pair = part.Trim();
+                Match match = _parsecookie.Match(pair);
                 if (match.Success)
                 {
                     _cookies.Add(new HttpCookie(match.Groups[1].Value, match.Groups[2].Value));
