@@ -71,9 +71,9 @@ namespace Communication.Server.DAV.Actions
 		public override void Execute()
 		{
 			IDAVObject info;
-			string[] array = null;
-			string str = IsMove ? "MOVE" : "COPY";
-			Exception ex = null;
+			string[] destination = null;
+			string method = IsMove ? "MOVE" : "COPY";
+			Exception error = null;
 			try
 			{
 				info = Info;
@@ -81,21 +81,21 @@ namespace Communication.Server.DAV.Actions
 				{
 					CheckPreconditionsAndLocks(info, checkLock: true);
 				}
-				array = CheckDestination();
-				FileSystem.CopyMove(info, array, IsMove);
+				destination = CheckDestination();
+				FileSystem.CopyMove(info, destination, IsMove);
 				// A replaced target answers 204 and a newly created one answers 201, as WebDAV
 				// expects.
 				Response.StatusCode = (Overwriting ? 204 : 201);
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				ex = ex3;
+				error = ex;
 				// The exception is recorded so the summary in finally can report the failure.
-				throw ex3.PreserveStackTrace();
+				throw ex.PreserveStackTrace();
 			}
 			finally
 			{
-				TraceSummary(str, ex, " -> " + ((array != null) ? array.ToRootedPath() : null));
+				TraceSummary(method, error, " -> " + ((destination != null) ? destination.ToRootedPath() : null));
 			}
 		}
 
@@ -121,8 +121,8 @@ namespace Communication.Server.DAV.Actions
 			CheckPreconditionsAndLocks(single, checkLock: true);
 			// The parent of the destination must be an existing collection, otherwise the request
 			// fails with 409.
-			IDAVObject single2 = FileSystem.GetSingle(destination.Take(destination.Length - 1).ToArray(), false);
-			if (single2 == null || !single2.IsCollection)
+			IDAVObject parent = FileSystem.GetSingle(destination.Take(destination.Length - 1).ToArray(), false);
+			if (parent == null || !parent.IsCollection)
 			{
 				throw new DAVException(409);
 			}

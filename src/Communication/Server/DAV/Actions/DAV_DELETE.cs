@@ -20,7 +20,7 @@ namespace Communication.Server.DAV.Actions
 
 		public override void Execute()
 		{
-			Exception ex = null;
+			Exception error = null;
 			try
 			{
 				IDAVObject info = Info;
@@ -33,14 +33,14 @@ namespace Communication.Server.DAV.Actions
 				CheckPreconditionsAndLocks(info, checkLock: true);
 				FileSystem.Delete(info);
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				ex = ex3;
-				throw ex3.PreserveStackTrace();
+				error = ex;
+				throw ex.PreserveStackTrace();
 			}
 			finally
 			{
-				TraceSummary("DELETE", ex, Array.Empty<object>());
+				TraceSummary("DELETE", error, Array.Empty<object>());
 			}
 		}
 	}

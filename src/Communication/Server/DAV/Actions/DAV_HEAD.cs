@@ -20,7 +20,7 @@ namespace Communication.Server.DAV.Actions
 
 		public override void Execute()
 		{
-			Exception ex = null;
+			Exception error = null;
 			try
 			{
 				if (!Info.IsExisting)
@@ -30,14 +30,14 @@ namespace Communication.Server.DAV.Actions
 				// Reads the size to touch the file's metadata. The value is discarded.
 				_ = Info.FileSize.HasValue;
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				ex = ex3;
-				throw ex3.PreserveStackTrace();
+				error = ex;
+				throw ex.PreserveStackTrace();
 			}
 			finally
 			{
-				TraceSummary("HEAD", ex, Array.Empty<object>());
+				TraceSummary("HEAD", error, Array.Empty<object>());
 			}
 		}
 	}
