@@ -66,7 +66,7 @@ namespace Communication.Server.HTTP
             {
                 lock (_syncroot)
                 {	// first loop up combined service
-                    foreach (IServiceProvider p in _services2)
+                    foreach (IServiceProvider p in _serviceProviders)
                     {
                         result = p.GetService(stype);
                         if (result != null)
@@ -77,7 +77,7 @@ namespace Communication.Server.HTTP
                     // then look up directly
                     if (result == null)
                     {
-                        _services1.TryGetValue(stype,out result);
+                        _serviceObjects.TryGetValue(stype,out result);
                     }
                 }
             }
@@ -97,7 +97,7 @@ namespace Communication.Server.HTTP
         {
             lock (_syncroot)
             {
-                _services2.Add(service);	
+                _serviceProviders.Add(service);	
             } 
         }
         
@@ -219,11 +219,11 @@ namespace Communication.Server.HTTP
         {
             lock(_syncroot)
             {
-                if(_services1.ContainsKey(serviceType))
+                if(_serviceObjects.ContainsKey(serviceType))
                 {
                     Log.Warning("[BasicWebSessionManager] overwriting service binding [{0}].",serviceType.FullName);
                 }
-                _services1[serviceType] = obj;
+                _serviceObjects[serviceType] = obj;
             }
         }
 
@@ -324,8 +324,8 @@ namespace Communication.Server.HTTP
 
         readonly object _syncroot = new object();
         readonly Dictionary<string,HostProfile> _hosts = new Dictionary<string, HostProfile>();
-        readonly Dictionary<Type,object> _services1 = new Dictionary<Type, object>();
-        readonly List<IServiceProvider> _services2 = new List<IServiceProvider>();
+        readonly Dictionary<Type,object> _serviceObjects = new Dictionary<Type, object>();
+        readonly List<IServiceProvider> _serviceProviders = new List<IServiceProvider>();
         bool _disposed;
         HostProfile _defaulthost;
     }
