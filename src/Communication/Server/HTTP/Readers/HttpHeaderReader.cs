@@ -160,17 +160,17 @@ namespace Communication.Server.HTTP.Readers
         /// CR (13) and LF (10); CR only marks a pending line end, and LF both ends the line and
         /// clears the mark.
         /// </summary>
-        const byte evenChar = 13, oddChar = 10;
+        const byte crChar = 13, lfChar = 10;
         private void ProcessHeaderByte(uint c)
         {
-            if (c == evenChar)
+            if (c == crChar)
             {
                 // Two CRs in a row without an LF between them are rejected as a format error.
                 if (LineFeedPending)
                     throw new HttpHeaderFormatException(1);
                 LineFeedPending = true;
             }
-            else if (c == oddChar)
+            else if (c == lfChar)
             {
                 LineFeedPending = false;
                 // Bytes are gathered raw and decoded as UTF-8 only at LF, so a multi-byte
