@@ -338,13 +338,12 @@ namespace MIF
 
         private MIComponent ConvertEntry(SourceEntry argument)
         {
-            MIComponent result = new MIComponent()
+            return new MIComponent()
             {
                 Key = argument.Key,
                 TypeIdentifier = argument.Source.GetType().AssemblyQualifiedName,
                 Tags = argument.Tags?.ToList(),
             };
-            return result;
         }
 
         /// <summary>

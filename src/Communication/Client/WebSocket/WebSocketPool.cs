@@ -105,9 +105,7 @@ public class WebSocketPool : IDisposable
 		// Entries are keyed by location, user name and access token; identical parameters always
 		// reach the same entry and share its sockets.
 		var entry = GetEntry(parameters);
-		var result = await entry.Allocate();
-
-		return result;
+		return await entry.Allocate();
 	}
 
 	/// <summary>

@@ -63,8 +63,7 @@ namespace Communication.Server.DAV.Factory
             if (type != null)
             {
                 // The cast yields null if the registered type is not a DAVAction.
-                var action = CreateAction(type, davc) as DAVAction;
-                return action;
+                return CreateAction(type, davc) as DAVAction;
             }
             // Unknown methods are rejected with status 403.
             throw new DAVException(403, "E4340-02: method " + method.Quote() + " was not supported.");

@@ -274,8 +274,7 @@ namespace Communication.Server.HTTP.WebSockets
 
             // Blocks the caller until the event loop completes the read; the count is the total
             // copied across frames.
-            var result = e.WaitAndValidate().Result;
-            return result;
+            return e.WaitAndValidate().Result;
         }
 
         public override IAsyncResult BeginRead(Byte[] buffer, Int32 offset, Int32 count, AsyncCallback callback, Object state)
