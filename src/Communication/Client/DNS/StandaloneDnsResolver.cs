@@ -87,7 +87,7 @@ public class StandaloneDnsResolver : DnsResolver0Z, IDnsResolver, IDnsResolverIO
         }
 
         // Example: ServerPort 0 gives endpoint port 53; ServerPort 5353 stays 5353.
-        int port = (ServerPort == 0) ? 53 : ServerPort;
+        int port = (ServerPort == 0) ? DnsManager.DefaultPort : ServerPort;
 
         return new IPEndPoint(address, port);
     }

@@ -1,4 +1,5 @@
 using Communication.Exceptions;
+using Communication.Server.HTTP.Abstract;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,7 +66,7 @@ namespace Communication.Server.HTTP.Readers
         {
             _stream = new MemoryStream();
             _headertext = new StringBuilder();
-            _headerLine = new byte[4096];
+            _headerLine = new byte[HttpContextLocal.HeaderLineMaximumBytes];
             _headerlines =new List<string>();
         }
 

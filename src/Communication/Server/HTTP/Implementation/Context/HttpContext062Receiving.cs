@@ -18,7 +18,7 @@ public abstract class HttpContext062Receiving : HttpContext061Sending
     /// One receive buffer per connection, 32 KiB to match BufferSize; a read is only issued once it
     /// has been fully drained (see IsReadyToReceive).
     /// </summary>
-    private byte[] _receivebuffer = new byte[32768];
+    private byte[] _receivebuffer = new byte[BufferSize];
 
     /// <summary>
     /// Total across finished requests; the current request is added from _inputbytes in

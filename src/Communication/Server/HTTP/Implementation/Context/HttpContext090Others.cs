@@ -14,7 +14,7 @@ namespace Communication.Server.HTTP.Implementation.Context
 /// </summary>
 public abstract class HttpContext090Others : HttpContext071RawIO
 {
-    private Byte [] _headerLine = new Byte [ 4096 ];
+    private Byte [] _headerLine = new Byte [ HeaderLineMaximumBytes ];
     private Queue<Event> _eventQueue = new Queue<Event>();
     
     /// <summary>
