@@ -520,21 +520,21 @@ namespace MIF.Provider
         private void
         TransactBegin(PipeContext pc)
         {
-            object did = null;
+            object request = null;
             object response = null;
 
             // Input must hold a complete frame here, since this runs only after
             // IsReadMessageComplete has returned true.
-            did = Serializer.DeserializeFrame(pc.Input);
+            request = Serializer.DeserializeFrame(pc.Input);
 
-            if (did is MIStatus mis)
+            if (request is MIStatus mis)
             {
                 TraceIO("M4096-12: ----> STATUS  " + pc.Input.Length.ToString("D6"), mis.ToDebugString());
                 // Status requests are answered at once on this path; queries answer later through
                 // TransactComplete.
                 response = Status(mis);
             }
-            else if (did is MIQuery miq)
+            else if (request is MIQuery miq)
             {
                 TraceIO("M4096-11: ----> QUERY  " + pc.Input.Length.ToString("D6"), miq.ToDebugString());
                 Query(miq).ContinueWith(t => TransactComplete(pc, t));
@@ -543,7 +543,7 @@ namespace MIF.Provider
             {
                 // An unknown message type ends up in ProcessReadComplete's catch and becomes a
                 // PipeErrorEvent for this pipe.
-                throw new NotSupportedException("E4094-05: MI provider message [" + did + "] was not supported.");
+                throw new NotSupportedException("E4094-05: MI provider message [" + request + "] was not supported.");
             }
 
             if (response != null)
