@@ -67,9 +67,9 @@ public class WebSocketWriteFrameBuffer : WebSocketFrameBuffer
 
 		// For example, a 300-byte client payload has a 2+2+4=8 byte header written starting at
 		// offset 12.
-		var fakhdrlen = 2 + lenlen + (this.IsClient ? 4 : 0);
+		var headerlength = 2 + lenlen + (this.IsClient ? 4 : 0);
 
-		this.Position = (WebSocketWriteFrameBuffer.Reserve-fakhdrlen);
+		this.Position = (WebSocketWriteFrameBuffer.Reserve-headerlength);
 
 		// Every frame is sent as final; fragmentation is never produced here.
 		this.WriteByte((byte) (0x80 | (int)frame.Code));
@@ -92,10 +92,10 @@ public class WebSocketWriteFrameBuffer : WebSocketFrameBuffer
 
 		// ToArray copies the data, so the buffer can be reset and reused while the returned
 		// segment stays valid.
-		result = new ArraySegment<byte>(this.Buffer.ToArray(), WebSocketWriteFrameBuffer.Reserve-fakhdrlen, (int)(fakhdrlen+avail));
+		result = new ArraySegment<byte>(this.Buffer.ToArray(), WebSocketWriteFrameBuffer.Reserve-headerlength, (int)(headerlength+avail));
 
 		if (maskingKey != null) {
-			var start = result.Offset + fakhdrlen;
+			var start = result.Offset + headerlength;
 			long x = 0;
 			long y = avail;
 			byte[] array = result.Array;
