@@ -101,7 +101,7 @@ public class WebSocketWriteFrameBuffer : WebSocketFrameBuffer
 			byte[] array = result.Array;
 
 			while (x < y) {
-				array[start] ^= (byte)(maskingKey[x & 0x0003]);
+				array[start] ^= maskingKey[x & 0x0003];
 				x++;
 				start++;
 			}
