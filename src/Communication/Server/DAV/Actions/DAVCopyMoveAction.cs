@@ -40,10 +40,10 @@ namespace Communication.Server.DAV.Actions
 		private bool ValidateIsOverwrite()
 		{
 			bool answer;
-			string text = Request.Headers["Overwrite"];
-			text = string.IsNullOrWhiteSpace(text) ? null : text.Trim();
-			text = text?.ToLower();
-			answer = text == "t";
+			string header = Request.Headers["Overwrite"];
+			header = string.IsNullOrWhiteSpace(header) ? null : header.Trim();
+			header = header?.ToLower();
+			answer = header == "t";
 			Trace(true, "M4329-20: using [Overwrite] " + answer.ToString() + ".", Array.Empty<object>());
 			return answer;
 		}
@@ -59,11 +59,11 @@ namespace Communication.Server.DAV.Actions
 			}
 			// Drops the query string. The path is unescaped twice, so a doubly encoded name such
 			// as %2520 becomes a space.
-			string text = reference.AbsoluteUri.Split('?').FirstOrDefault();
-			text = Uri.UnescapeDataString(text);
-			text = Uri.UnescapeDataString(text);
-			text = text.Normalize();
-			target = ConvertExternalPath(text);
+			string url = reference.AbsoluteUri.Split('?').FirstOrDefault();
+			url = Uri.UnescapeDataString(url);
+			url = Uri.UnescapeDataString(url);
+			url = url.Normalize();
+			target = ConvertExternalPath(url);
 			Trace(ShowValidation, "M4329-08: using [Destination] " + target.ToPath().Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + ".", Array.Empty<object>());
 			return target;
 		}

@@ -90,56 +90,56 @@ namespace Communication.Server.DAV.Factory
 		/// </summary>
 		private IDAVFileSystemBinding ValidateBinding()
 		{
-			object obj = _bindingargument;
+			object candidate = _bindingargument;
 			while (true)
 			{
-				if (!(obj is IDAVFileSystemBinding result))
+				if (!(candidate is IDAVFileSystemBinding result))
 				{
-					if (!(obj is Communication.Interfaces.DAV.IDAVFileSystemBindingFactory davFileSystemBindingFactory))
+					if (!(candidate is Communication.Interfaces.DAV.IDAVFileSystemBindingFactory davFileSystemBindingFactory))
 					{
 						break;
 					}
-					obj = davFileSystemBindingFactory.Create();
+					candidate = davFileSystemBindingFactory.Create();
 					continue;
 				}
 				return result;
 			}
 			// A null argument, or a factory that yields null, is reported as missing. Any other
 			// unusable object is reported by its ToString.
-			if (obj == null)
+			if (candidate == null)
 			{
 				throw new ArgumentException("E4320-13: DAV binding is required.");
 			}
-			throw new ArgumentException("E4320-14: DAV cannot use [" + obj?.ToString() + "].");
+			throw new ArgumentException("E4320-14: DAV cannot use [" + candidate?.ToString() + "].");
 		}
 
 		private string[] ValidatePath()
 		{
 			// An explicit path overrides the request path. A blank or whitespace-only path becomes
 			// the empty path.
-			string text = _pathargument ?? Context.Request.Path;
-			if (string.IsNullOrWhiteSpace(text))
+			string path = _pathargument ?? Context.Request.Path;
+			if (string.IsNullOrWhiteSpace(path))
 			{
-				text = string.Empty;
+				path = string.Empty;
 			}
 			// Unicode-normalizes the path so that differently composed names resolve to the same
 			// segments.
-			if (text != null && !text.IsNormalized())
+			if (path != null && !path.IsNormalized())
 			{
-				text = text.Normalize();
+				path = path.Normalize();
 			}
-			return Common.PathBuilder.Parse(text).ToArray();
+			return Common.PathBuilder.Parse(path).ToArray();
 		}
 
 		private DAVCondition ValidateCondition()
 		{
 			DAVCondition result;
-			string text = Context.Request.Headers["If"];
+			string header = Context.Request.Headers["If"];
 			// Without an If header the context still gets an empty condition rather than null.
-			if (text != null)
+			if (header != null)
 			{
-				DAVConditionParser dAVConditionParser = new DAVConditionParser();
-				result = dAVConditionParser.Parse(text);
+				DAVConditionParser parser = new DAVConditionParser();
+				result = parser.Parse(header);
 			}
 			else
 			{
