@@ -304,14 +304,14 @@ namespace Communication.Client.SMTP
 			}
 			else if (State is Submission)
 			{
-				var tmp = (Submission)State;
+				var submission = (Submission)State;
 				if (e.Status == 250)
 				{
-					ContinueSubmission(tmp);
+					ContinueSubmission(submission);
 				}
 				else if (e.Status == 354)
 				{
-					SetState(new Transmission(tmp));
+					SetState(new Transmission(submission));
 				}
 				else
 				{
@@ -367,18 +367,18 @@ namespace Communication.Client.SMTP
 			{
 				if (State is ActiveStateBase)
 				{
-					var ser = e.Error;
+					var error = e.Error;
 					// An IO error ends the connection. Any other error fails only the current
 					// message and returns the client to Ready.
-					if (ser is IOException)
+					if (error is IOException)
 					{
-						((ActiveStateBase)State).SetError(ser);
-						SetState(new TerminatingAbnormally(ser));
+						((ActiveStateBase)State).SetError(error);
+						SetState(new TerminatingAbnormally(error));
 					}
 					else
 					{
-						Warning("E2209-02: SMTP message transmission error [" + ser.GetType().Name + "] in state [" + State + "]:", ser);
-						((ActiveStateBase)State).SetError(ser);
+						Warning("E2209-02: SMTP message transmission error [" + error.GetType().Name + "] in state [" + State + "]:", error);
+						((ActiveStateBase)State).SetError(error);
 						SetState(new Ready());
 					}
 				}
