@@ -116,27 +116,27 @@ namespace Communication.Interfaces.DNS.Serialization
     public string ReadTextData()
     {
       int n;
-      var tmp = new MemoryStream();
+      var buffer = new MemoryStream();
       while (this.BaseStream.Position < this.BaseStream.Length)
       {
         n = base.ReadByte();
-        tmp.Write(this.ReadBytes(n));
+        buffer.Write(this.ReadBytes(n));
       }
-      return Encoding.UTF8.GetString(tmp.ToArray());
+      return Encoding.UTF8.GetString(buffer.ToArray());
     }
     private void SkipName()
     {
       int stateoffset;
       int ch;
-      bool nameend = true;
+      bool inname = true;
       stateoffset = 0;
-      while (nameend)
+      while (inname)
       {
         ch = this.ReadByte();
         switch (stateoffset)
         {
           case 0:
-            if (0 == ch) nameend = false;
+            if (0 == ch) inname = false;
             else
             {
               if (0xC0 == (ch & 0xC0)) stateoffset = -1;
@@ -144,7 +144,7 @@ namespace Communication.Interfaces.DNS.Serialization
             }
             break;
           case -1:
-            nameend = false;
+            inname = false;
             break;
           default:
             stateoffset--;
