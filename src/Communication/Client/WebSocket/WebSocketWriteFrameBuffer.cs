@@ -120,16 +120,16 @@ public class WebSocketWriteFrameBuffer : WebSocketFrameBuffer
 
 	private void EncodeLength(long payloadlength, int lengthbytes)
 	{
-		byte[] tmp = new byte[lengthbytes];
+		byte[] field = new byte[lengthbytes];
 		int p = lengthbytes;
 
 		// Leading bytes stay zero, so the length is big-endian and fills the whole 2- or 8-byte
 		// field.
 		while (0 < payloadlength) {
-			tmp[--p] = (byte)(payloadlength & 0x00ff);
+			field[--p] = (byte)(payloadlength & 0x00ff);
 			payloadlength >>= 8;
 		}
 
-		this.Buffer.Write(tmp);
+		this.Buffer.Write(field);
 	}
 }

@@ -33,11 +33,11 @@ namespace Communication.Interfaces.DNS.Serialization
     }
     public byte[] SerializeMessage(DnsMessage message)
     {
-      using (var tmp = new MemoryStream())
-        using (var dw = new DnsWriter(tmp))
+      using (var buffer = new MemoryStream())
+        using (var dw = new DnsWriter(buffer))
         {
           this.SerializeMessage(message, dw);
-          return tmp.ToArray();
+          return buffer.ToArray();
         }
     }
     public DnsMessage DeserializeMessage(byte[] argument)
