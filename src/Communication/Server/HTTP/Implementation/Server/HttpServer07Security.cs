@@ -168,7 +168,7 @@ namespace Communication.Server.HTTP.Implementation.Server {
         protected override void OnBeforeStart() {
             // The value is forced before starting so configuration errors surface at startup
             // rather than on the first connection.
-            var cert1 = _certificate.Value;
+            _ = _certificate.Value;
             base.OnBeforeStart();
         }
 
