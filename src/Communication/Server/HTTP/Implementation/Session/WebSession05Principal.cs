@@ -24,11 +24,11 @@ public abstract class WebSession05Principal : WebSession04Authentication
     {
         base.OnStateChanged(sold);
         // invalidate the cached authenticated principal
-        var authed1 = sold is AuthenticatedSessionState;
-        var authed2 = State is AuthenticatedSessionState;
+        var wasAuthenticated = sold is AuthenticatedSessionState;
+        var isAuthenticated = State is AuthenticatedSessionState;
         // Only a change across the authenticated boundary invalidates the cache; moving between
         // two authenticated states keeps it.
-        if (authed1 != authed2)
+        if (wasAuthenticated != isAuthenticated)
         {
             Reset();
         }
