@@ -106,8 +106,7 @@ namespace Common
         {
             var assembly = Assembly.Load(assemblyname);
             // Returns null, not an exception, when the assembly has no type of that name.
-            var type = assembly.GetType(fullname);
-            return type;
+            return assembly.GetType(fullname);
         } // method GetType
 
         protected IEnumerable<Type> Lookup(string suffix)
