@@ -11,7 +11,7 @@ namespace Common.Tokenization.Attributes
         /// <summary>
         /// Initializes an instance of <see cref="RegularExpressionAttribute"/>.
         /// </summary>
-        public RegularExpressionAttribute(string e, int priority = 10)
+        public RegularExpressionAttribute(string e, int priority = Tokens.TokenPriority.SimpleToken)
         {
             // The expression is stored as given, without being validated or compiled here.
             Expression = e;
