@@ -349,9 +349,9 @@ namespace Presentation.PHTML
                         return;
                     }
             }
-            foreach (HtmlNode childNode2 in argument.ChildNodes)
+            foreach (HtmlNode childNode in argument.ChildNodes)
             {
-                Recurse(writer, childNode2);
+                Recurse(writer, childNode);
             }
         }
 
