@@ -310,9 +310,9 @@ namespace Common.Logging
                     ReportUnhandledEvent(e);
                 }
             }
-            catch (Exception error2)
+            catch (Exception exception)
             {
-                error = error2;
+                error = exception;
             }
 
             // Once connecting has started, the ConnectEvent is left open here. It is completed at
