@@ -53,11 +53,10 @@ namespace Presentation.PHTML
         {
             HtmlDocument doc = new HtmlDocument();
             doc.Load(input, true);
-            Stream stream = output;
             XmlWriterSettings xmlWriterSettings = new XmlWriterSettings();
             xmlWriterSettings.Indent = true;
             xmlWriterSettings.Encoding = Encoding.UTF8;
-            using (XmlWriter writer = XmlWriter.Create(stream, xmlWriterSettings))
+            using (XmlWriter writer = XmlWriter.Create(output, xmlWriterSettings))
             {
                 writer.WriteStartElement("div");
                 writer.WriteAttributeString("class", "PHTML");
@@ -79,11 +78,10 @@ namespace Presentation.PHTML
                 Collect("domain", BaseURI.Host);
             HtmlDocument doc = new HtmlDocument();
             doc.Load(input, true);
-            Stream stream = output;
             XmlWriterSettings xmlWriterSettings = new XmlWriterSettings();
             xmlWriterSettings.Indent = true;
             xmlWriterSettings.Encoding = Encoding.UTF8;
-            using (XmlWriter writer = XmlWriter.Create(stream, xmlWriterSettings))
+            using (XmlWriter writer = XmlWriter.Create(output, xmlWriterSettings))
             {
                 writer.WriteStartElement("html");
                 writer.WriteStartElement("body");
@@ -260,8 +258,7 @@ namespace Presentation.PHTML
         /// </summary>
         private void Recurse(XmlWriter writer, HtmlNode argument)
         {
-            HtmlNodeType nodeType = argument.NodeType;
-            switch (nodeType)
+            switch (argument.NodeType)
             {
                 case HtmlNodeType.Document:
                     RecurseChildren(writer, argument);
