@@ -376,7 +376,7 @@ namespace Presentation.PHTML
                 writer.WriteString(childNode.OuterHtml);
                 writer.WriteEndElement();
                 string value = null;
-                string text = null;
+                string name = null;
                 foreach (HtmlAttribute attribute in childNode.Attributes)
                 {
                     switch (attribute.Name)
@@ -385,19 +385,19 @@ namespace Presentation.PHTML
                         case "name":
                             // When a tag has both property and name, whichever attribute comes
                             // later wins.
-                            text = attribute.Value;
+                            name = attribute.Value;
                             break;
                         case "content":
                             value = attribute.Value;
                             break;
                     }
                 }
-                if (text != null && value != null)
+                if (name != null && value != null)
                 {
                     // Only title, og:url, og:type and description are collected; any other meta
                     // name is skipped. Title falls through to the same Collect call under the same
                     // key.
-                    switch (text)
+                    switch (name)
                     {
                         default:
                             continue;
@@ -409,7 +409,7 @@ namespace Presentation.PHTML
                         case "description":
                             break;
                     }
-                    Collect(text, value);
+                    Collect(name, value);
                 }
             }
         }
