@@ -33,14 +33,12 @@ namespace Presentation.PHTML
         public static async Task<SiteInfo> GetSiteInfo(Uri uri)
         {
             NameValueCollection info = new NameValueCollection();
-            HttpClientHandler httpClientHandler = new HttpClientHandler
+            using (HttpClientHandler handler = new HttpClientHandler
             {
                 ServerCertificateCustomValidationCallback = ValidateServerCertificate
-            };
-            using (HttpClientHandler handler = httpClientHandler)
+            })
             {
-                HttpClient client = new HttpClient(handler);
-                using (client)
+                using (HttpClient client = new HttpClient(handler))
                 {
                     // Non-success HTTP status codes raise an exception from GetStreamAsync, so no
                     // SiteInfo is returned.
@@ -80,7 +78,7 @@ namespace Presentation.PHTML
             }
             // Open Graph keys take priority and plain meta names are the fallback; audio, video
             // and Elements are never set here.
-            SiteInfo siteInfo = new SiteInfo
+            return new SiteInfo
             {
                 Properties = info,
                 title = GetPropertyValue(info, "og:title", "title"),
@@ -91,7 +89,6 @@ namespace Presentation.PHTML
                 site_name = GetPropertyValue(info, "og:site_name"),
                 locale = GetPropertyValue(info, "og:locale")
             };
-            return siteInfo;
         }
         private static bool ValidateServerCertificate(HttpRequestMessage message, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
         {
