@@ -12,7 +12,7 @@ namespace Common.Html
 		{
 			// The alternation covers the five XML-special characters; each match maps to its named
 			// entity, e.g. a<b becomes a&lt;b.
-			var result = new Regex(@"\<|\>|\""|\'|\&").Replace(
+			return new Regex(@"\<|\>|\""|\'|\&").Replace(
 				text,
 				m =>
 				{
@@ -22,7 +22,6 @@ namespace Common.Html
 						default: return m.Value;
 					}
 				});
-			return result;
 		}
 	}
 }
