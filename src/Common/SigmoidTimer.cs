@@ -37,15 +37,15 @@ public class SigmoidTimer
         _successrate = 0.9d;
     }
 
-    private const double MAV = 20;
-    private const double QX = 4;
+    private const double HistoryWeight = 20;
+    private const double SigmoidLimit = 4;
 
     /// Report an attempt and its success or failure.
     public void Report(bool success)
     {
         // Moving average weighting history 20 to 1, e.g. 0.9 and one failure gives 18/21, about
         // 0.857.
-        _successrate = (_successrate * MAV + (success ? 1 : 0)) / (MAV + 1);
+        _successrate = (_successrate * HistoryWeight + (success ? 1 : 0)) / (HistoryWeight + 1);
 
         UpdateTimeout();
     }
@@ -54,7 +54,7 @@ public class SigmoidTimer
     {
         // Success rate 1 gives sigmoid(-4), about 0.018 of the range, rate 0.5 gives half and rate
         // 0 about 0.98, so Timeout stays inside MinimumDelay to MaximumDelay.
-        var increase = (MaximumDelay - MinimumDelay) * Sigmoid(-QX + 2 * QX * (1 - _successrate));
+        var increase = (MaximumDelay - MinimumDelay) * Sigmoid(-SigmoidLimit + 2 * SigmoidLimit * (1 - _successrate));
         Timeout = MinimumDelay + increase;
     }
 
