@@ -22,10 +22,10 @@ public static class StreamExtensions
     {
         if (!s.CanSeek)
         {
-            var tmp = new MemoryStream();
-            s.CopyTo(tmp);
-            tmp.Position = 0;
-            return tmp;
+            var copy = new MemoryStream();
+            s.CopyTo(copy);
+            copy.Position = 0;
+            return copy;
         }
         return s;
     }
