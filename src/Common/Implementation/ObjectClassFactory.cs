@@ -100,12 +100,12 @@ namespace Common.Implementation
 
         private static Type ResolveInstanceType(string qname)
         {
-            if (!PartialTypeResolver.TryResolve(qname, null, out Type difftype))
+            if (!PartialTypeResolver.TryResolve(qname, null, out Type resolvedtype))
             {
                 throw new ArgumentException("E2060-01: object factory could not resolve type reference " + qname.SQLIDQuote() + ".");
             }
 
-            return difftype;
+            return resolvedtype;
         }
 
         private object CreateSomeInstance(params object[] ctorarguments)
