@@ -163,7 +163,7 @@ namespace Common
         /// </summary>
         private static Boolean Analyze( IEnumerable<Type> types )
         {
-            int neelected = 0;
+            int newinterfaces = 0;
 
             foreach ( var inter in types.Where( t => t.IsInterface ) )
             {
@@ -177,12 +177,12 @@ namespace Common
                     {
                         o = new ObjectFactoryInterface( inter );
                         _interfaces[ inter ] = o;
-                        neelected++;
+                        newinterfaces++;
                     }
                 }
             }
 
-            return neelected > 0;
+            return newinterfaces > 0;
         }
 
         private static void MapImplementations( IEnumerable<Type> types )
