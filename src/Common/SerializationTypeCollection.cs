@@ -165,7 +165,7 @@ public class SerializationTypeCollection : TypeCollection
         }
         // Iteration follows the declared order of TryState, so reordering its members changes
         // lookup priority.
-        foreach (var state in ((TryState[])Enum.GetValues(typeof(TryState))).Cast<TryState>())
+        foreach (var state in ((TryState[])Enum.GetValues(typeof(TryState))))
         {
             if ((TryState.fullname == state) && (_fullnames.TryGetValue(argument, out result!)))
             {
