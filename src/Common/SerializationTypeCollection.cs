@@ -135,11 +135,11 @@ public class SerializationTypeCollection : TypeCollection
             ;
     }
 
-    public static SerializationTypeCollection LoadTypeSet(string itsi)
+    public static SerializationTypeCollection LoadTypeSet(string typesetidentifier)
     {
-        return (PartialTypeResolver.TryResolve(itsi, null, out var t) && typeof(ITypeSet).IsAssignableFrom(t)) ?
+        return (PartialTypeResolver.TryResolve(typesetidentifier, null, out var t) && typeof(ITypeSet).IsAssignableFrom(t)) ?
             LoadTypeSet(t) :
-            throw new ArgumentException("E2474-20: CR serializer dynamic type-set identifier " + itsi.Quote() + " was not resolved.");
+            throw new ArgumentException("E2474-20: CR serializer dynamic type-set identifier " + typesetidentifier.Quote() + " was not resolved.");
     }
 
     #endregion
