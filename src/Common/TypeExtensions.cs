@@ -63,23 +63,23 @@ namespace Common
             // Includes the type itself, since IsAssignableFrom is true for it, and for an
             // interface also abstract implementers; GetTypes throws ReflectionTypeLoadException if
             // a type cannot load.
-            var appdomain = type.Assembly.GetTypes();
-            return appdomain
+            var types = type.Assembly.GetTypes();
+            return types
                 .Where(t => type.IsAssignableFrom(t));
         } // method GetDerivedTypesWithinAssembly
 
         public static IEnumerable<Type> GetDerivedInterfacesWithinAssembly(this Type type)
         {
-            var appdomain = type.Assembly.GetTypes();
+            var types = type.Assembly.GetTypes();
             // Keeps interfaces only; the type itself is included when it is an interface.
-            return appdomain
+            return types
                 .Where(t => t.IsInterface && type.IsAssignableFrom(t));
         } // GetDerivedInterfacesWithinAssembly
 
         public static IEnumerable<Type> GetDerivedTypesWithinAssembly(this Type type, Assembly assembly)
         {
-            var appdomain = assembly.GetTypes();
-            return appdomain
+            var types = assembly.GetTypes();
+            return types
                 .Where(t => type.IsAssignableFrom(t));
         } // method GetDerivedTypesWithinAssembly
 
