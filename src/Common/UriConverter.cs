@@ -196,7 +196,7 @@ namespace Common
         public static string Combine(string absolute, IEnumerable<string> relativepath)
         {
             absolute = absolute ?? throw (new ArgumentNullException(nameof(absolute)));
-            string result, combinedpath;
+            string combinedpath;
             // This is read before trimming, because a base of "/" trims to an empty string.
             string root = absolute.StartsWith("/") ? "/" : "";
             absolute = absolute.TrimEnd(new[] { '/', '\\' });
@@ -205,8 +205,7 @@ namespace Common
             {
                 combinedpath = root + combinedpath;
             }
-            result = combinedpath;
-            return (result);
+            return (combinedpath);
         }
 
         /// <summary>
