@@ -26,8 +26,8 @@ namespace Common.Data
         {
             // Only table, stored procedure, view and function are supported; any other flag, alone
             // or combined, gives false.
-            const SqlSchemaObjectType XMAP = SqlSchemaObjectType.table | SqlSchemaObjectType.procedure | SqlSchemaObjectType.view | SqlSchemaObjectType.function;
-            return 0 == (sotype & ~XMAP);
+            const SqlSchemaObjectType SupportedTypes = SqlSchemaObjectType.table | SqlSchemaObjectType.procedure | SqlSchemaObjectType.view | SqlSchemaObjectType.function;
+            return 0 == (sotype & ~SupportedTypes);
         }
 
         /// <summary>
