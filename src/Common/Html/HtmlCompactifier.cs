@@ -12,15 +12,15 @@ namespace Common.Html
         {
             public readonly string Name;
 
-            readonly Lazy<string> _readit;
+            readonly Lazy<string> _content;
 
-            public string Content => _readit.Value;
+            public string Content => _content.Value;
 
             public ResourceEntry(string name, Stream content)
             {
                 this.Name = name;
                 // The stream is read once, on first use of Content, and is never disposed here.
-                this._readit = new Lazy<string>(() =>
+                this._content = new Lazy<string>(() =>
                 {
                     return new StreamReader(content).ReadToEnd();
                 });
