@@ -182,13 +182,13 @@ namespace Common.Html
 		private HtmlElement Pop()
 		{
 			var popped = Top.Element;
-			var hasclo = Top.HasCloaked;
+			var hascloaked = Top.HasCloaked;
 			_stack.Pop();
 			
 			// The end tag of the cloaking element is also suppressed, since the flag is cleared
 			// only after this check.
 			if(!_iscloaked) EmitEndElement(popped);
-			if(hasclo) this._iscloaked = false;
+			if(hascloaked) this._iscloaked = false;
 			// Flush happens each time the stack becomes empty.
 			if(!_stack.Any()) EmitFlush();
 			
