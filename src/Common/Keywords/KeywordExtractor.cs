@@ -150,14 +150,12 @@ namespace Common.Keywords
         /// </summary>
         protected virtual long GetMetaBoostFactor(string name)
         {
-            var boost = name switch
+            return name switch
             {
                 "keywords" => 5,
                 "quasadex:relative:docid" => 3,
                 _ => 0
             };
-
-            return boost;
         }
 
         protected virtual bool ShouldKeywordBeIncluded(string value)
@@ -313,9 +311,7 @@ namespace Common.Keywords
 
             if (ShouldKeywordBeIncluded(keyword))
             {
-                var score = this.Score;
-
-                score = this.Score + keyword.Length;
+                var score = this.Score + keyword.Length;
                 // Rounded up: Score 21 with "title" gives 26; with divisor 2 that is ceil(13.0) =
                 // 13, and with divisor 3 it is ceil(8.67) = 9.
                 score = (long)Math.Ceiling((1.0d * score) / divisor);
