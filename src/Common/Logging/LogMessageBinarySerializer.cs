@@ -172,7 +172,7 @@ namespace Common.Logging
             List<ArchivedLogContent> contents = null;
 
             // A missing tag here throws, because expecteof is false inside a message.
-            for (LogElementTag tag; (LogElementTag)(tag = this.ReadTag(reader)) != LogElementTag.EndOfRecord;)
+            for (LogElementTag tag; (tag = this.ReadTag(reader)) != LogElementTag.EndOfRecord;)
                 switch (tag)
                 {
                     case LogElementTag.MessageHeader:
