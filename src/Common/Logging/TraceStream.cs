@@ -10,7 +10,7 @@ namespace Common.Logging
     /// </summary>
     public abstract class TraceStream : Stream
     {
-        private readonly Stream _s;
+        private readonly Stream _inner;
         private List<Byte[]> _capturelist = new List<Byte[]>();
         private MemoryStream _capture = null;
 
@@ -18,12 +18,12 @@ namespace Common.Logging
 
         public IEnumerable<Byte[]> Captures => this._capturelist;
 
-        protected Stream S => this._s;
+        protected Stream InnerStream => this._inner;
         protected abstract bool IsWriting { get; }
 
         protected TraceStream(Stream s)
         {
-            this._s = s;
+            this._inner = s;
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Common.Logging
             // Commit runs before the inner flush, so the capture holds everything written up to
             // this point.
             this.Commit();
-            this.S.Flush();
+            this.InnerStream.Flush();
         }
 
         public override long Length => throw new InvalidOperationException();
@@ -54,7 +54,7 @@ namespace Common.Logging
         {
             if (!this.IsWriting)
             {
-                var c = this.S.Read(buffer, offset, count);
+                var c = this.InnerStream.Read(buffer, offset, count);
                 // Captures only the count actually read, not the count asked for.
                 this.Capture(buffer, offset, c);
                 return c;
@@ -77,7 +77,7 @@ namespace Common.Logging
         {
             if (this.IsWriting)
             {
-                this.S.Write(buffer, offset, count);
+                this.InnerStream.Write(buffer, offset, count);
                 this.Capture(buffer, offset, count);
                 return;
             }
