@@ -7,11 +7,9 @@ namespace Common.Logging
         /// </summary>
         public static LogPrinterFormat GetEffective(this LogPrinterFormat format)
         {
-            format = format == LogPrinterFormat.Default
+            return format == LogPrinterFormat.Default
                 ? Log.DefaultFormat == LogPrinterFormat.Default ? LogPrinterFormat.minimal : Log.DefaultFormat
                 : format;
-
-            return format;
         }
     }
 }
