@@ -35,9 +35,9 @@ namespace Common.Tokenization.Rules
             // A string or separator next to a Wildcard, on either side, starts a new two-element
             // WildcardString.
             if (s.MatchRight(Pattern1) || s.MatchRight(Pattern2)) {
-                var obj = s.Get<Token>(-2);
+                var left = s.Get<Token>(-2);
                 var top = s.Get<Token>(-1);
-                s.Replace(2, new WildcardString(obj, top));
+                s.Replace(2, new WildcardString(left, top));
                 return true;
             }
             return false;
