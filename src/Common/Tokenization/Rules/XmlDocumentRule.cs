@@ -35,11 +35,11 @@ namespace Common.Tokenization.Rules
             while (i > 0 && state != 0) {
                 i--;
                 // Match components of the sequence <OpeningElement> Content K+ <EndElement>.
-                if (s.TryGet(i, out XmlNode obj)) {
+                if (s.TryGet(i, out XmlNode node)) {
                     // Nested end elements deepen the count and non-empty openings reduce it. Empty
                     // (self-closing) elements are ignored.
-                    if (obj is XmlEndElement) state++;
-                    else if (obj is XmlElement && !((XmlElement)obj).IsEmptyElement) state--;
+                    if (node is XmlEndElement) state++;
+                    else if (node is XmlElement && !((XmlElement)node).IsEmptyElement) state--;
                     // Matching opening element having closed the document, set the pointer 
                     // indicating absolute final position.
                     if (state == 0) end = i;
