@@ -150,7 +150,7 @@ namespace Common.X509
 
             // The name is a sequence of RDN sets, each holding type/value sequences. Children are
             // flattened across sets, and the first matching attribute wins when there are several.
-            foreach ( var sn in dn.Nodes.SelectMany( s => s.Nodes ).Where( s => (GenericTag) s.Tag == (GenericTag)UniversalTags.SEQUENCE && 2 <= s.Nodes.Count ) )
+            foreach ( var sn in dn.Nodes.SelectMany( s => s.Nodes ).Where( s => s.Tag == UniversalTags.SEQUENCE && 2 <= s.Nodes.Count ) )
             {
                 var oid = sn.Nodes[ 0 ].GetObjectIdentifier();
                 if ( oids.Contains( oid.ToString() ) == true )
@@ -168,7 +168,7 @@ namespace Common.X509
             String result;
             // BMPString is UTF-16 big-endian; other string types are read as UTF-8, which also
             // covers ASCII-based PrintableString and IA5String.
-            if ( (GenericTag) node.Tag == (GenericTag)UniversalTags.BMPString )
+            if ( node.Tag == UniversalTags.BMPString )
             {
                 result = Encoding.BigEndianUnicode.GetString( node.Value );
             }
