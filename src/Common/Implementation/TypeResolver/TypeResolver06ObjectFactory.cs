@@ -116,13 +116,11 @@ namespace Common.Implementation.TypeResolver
 
         private void RegisterFactories()
         {
-            var numberOfTypes = 0;
             // Empties the queue, so interfaces registered later wait for the next Applying
             // transition.
             while (_pendinginterfaces.Any())
             {
                 _pendinginterfaces.Dequeue().Elect();
-                ++numberOfTypes;
             }
         }
     }
