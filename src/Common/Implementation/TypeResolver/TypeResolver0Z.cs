@@ -18,12 +18,12 @@ namespace Common.Implementation.TypeResolver
             {
                 // Fire and forget: any exception from queuing stays inside the task and never
                 // reaches the caller.
-                var j = new Task(() => 
+                var task = new Task(() => 
                     {
                         QueueEvent(new PopulateEvent());
                     });
 
-                j.Start();
+                task.Start();
             }
         }
 
