@@ -155,14 +155,14 @@ namespace Common.Implementation.TypeResolver
 
                 // Expected: type-arguments without VS-generated parameters and namespace-names in front of name.
                 // Example input: "VTable" or "VTable,"
-                var TypeArgument = e.Suffix
+                var suffix = e.Suffix
                     .Split(',', 2, StringSplitOptions.RemoveEmptyEntries)
                     .FirstOrDefault()
                     ?? throw new ArgumentException("E2332-08: type-resolver suffix missing.");
 
                 // The optional type filter is applied after the suffix lookup, so the filter only
                 // narrows hits and never widens them.
-                var suffixhits = TypeCache.LookupSuffix(TypeArgument);
+                var suffixhits = TypeCache.LookupSuffix(suffix);
 
                 if (e.Types != null)
                 {
@@ -176,7 +176,7 @@ namespace Common.Implementation.TypeResolver
                         // With a filter, a miss is not reported, so a conditional lookup can fail
                         // quietly and the caller continues with the tree search.
                         if (e.Types is null) // When Types are conditional, let it time out.
-                            ReportNotFound(TypeArgument);
+                            ReportNotFound(suffix);
                         break;
 
                     case 1:
@@ -191,7 +191,7 @@ namespace Common.Implementation.TypeResolver
 
                         // MARK2255-04: Found multiple results, should be one => report
                         // unique results to tell the developer how to tell the search.
-                        throw new InvalidOperationException($"E3344-09: type resolver found multiple matches for suffix {TypeArgument.SQLIDQuote()}: could be one of \n" +
+                        throw new InvalidOperationException($"E3344-09: type resolver found multiple matches for suffix {suffix.SQLIDQuote()}: could be one of \n" +
                             string.Join("\n", suffixhits.Select(t => t.AssemblyQualifiedName)) + ".");
                 }
             }
