@@ -420,11 +420,11 @@ namespace Tools.Build
             elements = doc.SelectNodes("//z:AdditionalIncludeDirectories", nsmgr).OfType<XmlElement>();
             // Only the first AdditionalIncludeDirectories element is used, and each entry
             // separated by ';' is resolved against the project folder.
-            string theValue = elements.Select(e => e.InnerText).FirstOrDefault();
+            string additionalincludes = elements.Select(e => e.InnerText).FirstOrDefault();
 
-            if (null != theValue)
+            if (null != additionalincludes)
             {
-                IncludeDirectories = theValue.Split(';').Select(i => Path.Combine(SourceDirectory, i)).ToArray();
+                IncludeDirectories = additionalincludes.Split(';').Select(i => Path.Combine(SourceDirectory, i)).ToArray();
             }
 
             elements = doc.SelectNodes("//z:TargetName", nsmgr).OfType<XmlElement>();
