@@ -103,12 +103,12 @@ namespace Tools.SoftwareDetectors
         {
             Log.Debug("M2067-04: detecting VisualStudio installation (VCINSTALLDIR) ...");
 
-            var version = false;
+            var versionfound = false;
             var installdir = VisualStudioDirectory;
             // Version folders are expected directly under Tools\MSVC.
             installdir = Path.Combine(installdir, "Tools\\MSVC");
 
-            version = false;
+            versionfound = false;
             // Ordinal descending sort, so "14.38.x" beats "14.29.x", but "9.0.x" would beat
             // "14.0.x".
             foreach (var dirname in Directory.GetDirectories(installdir).OrderByDescending(e => e))
@@ -124,12 +124,12 @@ namespace Tools.SoftwareDetectors
 
                     // Record visual-studio version.
                     _version = name;
-                    version = true;
+                    versionfound = true;
                     break;
                 }
             }
 
-            if (!version)
+            if (!versionfound)
             {
                 throw new NotSupportedException("E2241-06: MSVC compiler was not found in " + installdir.Quote() + ".");
             }
