@@ -27,9 +27,9 @@ namespace QUASADEX.Database
 		public RecordSetDescriptor ParseResource(Assembly assembly, string filename)
 		{
 			var doc = new XmlDocument();
-			using (var textreader = assembly.GetResourceStream(filename))
+			using (var stream = assembly.GetResourceStream(filename))
 			{
-				doc.Load(textreader);
+				doc.Load(stream);
 			}
 
 			return new RecordSetDescriptorParser().ParseXml(doc.DocumentElement);
