@@ -102,8 +102,7 @@ namespace SQL2DB.Language
 
         private static SQLSyntaxDictionary ValidateSyntaxMap()
         {
-            var dictionary = new SQLSyntaxDictionary();
-            return dictionary;
+            return new SQLSyntaxDictionary();
         }
 
         /// <summary>

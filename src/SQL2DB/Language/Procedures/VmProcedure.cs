@@ -96,8 +96,7 @@ namespace SQL2DB.Language.Procedures
 			// a procedure, such as a CREATE PROCEDURE.
 			var aq = ParseResult.SyntaxObject as AdHocQuery ?? throw new SchemaException(DB_STATUS.E_BAD_SCHEMA, "E2125-18: expected [AdHocQuery].");
 			var so = aq.Statements.TheOneAndOnly() as SQL2DB.Language.Statements.Schemas.SchemaModificationStatement ?? throw new SchemaException(DB_STATUS.E_BAD_SCHEMA, "E2125-19: expected [SchemaModificationStatement].");
-			var result = so.SchemaObject as IProcedure ?? throw new SchemaException(DB_STATUS.E_BAD_SCHEMA, "E2125-20: expected [IProcedure].");
-			return result;
+			return so.SchemaObject as IProcedure ?? throw new SchemaException(DB_STATUS.E_BAD_SCHEMA, "E2125-20: expected [IProcedure].");
 		}
 
 		private IDataEngineCodelet QueryProcedureMetadata()

@@ -10,7 +10,6 @@ class DropTableSyntax : ISQLSyntax
     public object Parse(ISQLParserContext reader)
     {
         // Nothing after the name is consumed; the statement terminator is left to the caller.
-        var stmt = new DropTableStatement(reader.ParseQualifiedName());
-        return stmt;
+        return new DropTableStatement(reader.ParseQualifiedName());
     }
 }
