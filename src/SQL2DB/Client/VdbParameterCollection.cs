@@ -162,7 +162,7 @@ internal class VdbParameterCollection : IDataParameterCollection, IEnumerable<ID
             Entry? pentry;
             lock (SyncRoot) {
                 if (_dictionary.TryGetValue(name, out pentry)) {
-                    pentry.Update((VdbParameter) parameter!);
+                    pentry.Update(parameter!);
                     return;
                 } 
                 // Add takes the lock again. This is allowed because Monitor locks are reentrant on

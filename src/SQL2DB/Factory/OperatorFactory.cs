@@ -27,7 +27,7 @@ namespace SQL2DB.Factory
                 // for that operator.
                 try
                 {
-                    if ((Type?)null == (type = typeof(Operator).Assembly.GetType(name)))
+                    if (null == (type = typeof(Operator).Assembly.GetType(name)))
                     {
                         throw new ArgumentException("E4238-03: type " + name.SQLIDQuote() + " not found."); // NOTRANS
                     }

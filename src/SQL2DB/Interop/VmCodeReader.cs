@@ -286,10 +286,10 @@ namespace SQL2DB.Interop
         private void DecodeInstruction(uint iw0)
         {
             _cls = (Op.OpcodeClass)(iw0 >> Op.InstructionFormat.ClassOffset);
-            _inscode = (InstructionCode)((uint)(iw0 >> Op.InstructionFormat.OpcodeOffset) & (Op.InstructionFormat.OpcodeLimit - 1));
-            _flags = (int)((uint)(iw0 >> Op.InstructionFormat.FlagsOffset) & (Op.InstructionFormat.FlagsLimit - 1));
+            _inscode = (InstructionCode)((iw0 >> Op.InstructionFormat.OpcodeOffset) & (Op.InstructionFormat.OpcodeLimit - 1));
+            _flags = (int)((iw0 >> Op.InstructionFormat.FlagsOffset) & (Op.InstructionFormat.FlagsLimit - 1));
 
-            int length = (int)((uint)iw0 & (Op.InstructionFormat.LengthLimit - 1));
+            int length = (int)(iw0 & (Op.InstructionFormat.LengthLimit - 1));
 
             switch (_cls)
             {

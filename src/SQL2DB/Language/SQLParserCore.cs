@@ -361,7 +361,7 @@ namespace SQL2DB.Language
                 // state behind.
                 _reader = reader; // allow recursive [re-]entrance on subqueries.
                 Stack.Clear();
-                ((ISQLParserContext)this).ReadExpect<StartOfFile>();
+                this.ReadExpect<StartOfFile>();
                 if (startstate != null)
                     Push(startstate, element);
                 // Each top-level result is added to the nearest container on the stack.

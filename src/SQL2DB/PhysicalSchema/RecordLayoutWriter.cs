@@ -33,7 +33,7 @@ internal class RecordLayoutWriter
         foreach (Bucket source in values)
         {
             IDataType type = source.BucketDataType;
-            DataTypeIdentifier typeid = (DataTypeIdentifier)type.SerializeAsTypeID;
+            DataTypeIdentifier typeid = type.SerializeAsTypeID;
             RuntimeChecking.Check(typeid != 0, "E4241-08: record layout bucket [" + source + "] datatype undefined.");
             bool isfixedlength = type is DataTypes.Abstract.FixedLengthDataType;
             bool isvarlength = type is DataTypes.Abstract.VariableLengthDataType;

@@ -169,7 +169,7 @@ namespace SQL2DB.DataTypes.Abstract
             int value = 0;
             for (int i = 0; i < 4; i++)
             {
-                value = value | (int)(buffer[offset + i] << (i * 8));
+                value = value | (buffer[offset + i] << (i * 8));
             }
             return value;
         }

@@ -86,7 +86,7 @@ namespace SQL2DB.Language.DML
                 }
                 // The validated binding replaces the original entry, so later passes see resolved
                 // columns.
-                Values[i] = (Bucket)cv;
+                Values[i] = cv;
 			}
 			Condition?.Validate(this);
 		}

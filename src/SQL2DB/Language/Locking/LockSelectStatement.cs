@@ -107,7 +107,7 @@ namespace SQL2DB.Language.Locking
 
 		public static string BuildOrderingKey(ILockRequest e)
 		{
-			return BuildOrderingKey((LOCK_TYPE)e.LockType, e);
+			return BuildOrderingKey(e.LockType, e);
 		}
 
 		//---------
@@ -115,7 +115,7 @@ namespace SQL2DB.Language.Locking
 		//---------
 		public string BuildGroupingKey(ILockRequest e)
 		{
-			var type = (LOCK_TYPE)e.LockType;
+			var type = e.LockType;
 			if (!EnableTableLocks && type == LOCK_TYPE.LockTable)
 				type = LOCK_TYPE.LockSchema;
 			return BuildOrderingKey(type, e);
@@ -125,8 +125,8 @@ namespace SQL2DB.Language.Locking
 		{
 			var first = grouping.First();
 			// The lowest enum value is taken as the mode for the merged request.
-			var mode = (LOCK_MODE)grouping.Min(e => e.LockMode);
-			return new LockRequestData((LOCK_TYPE)first.LockType, mode, first.SchemaID, first.TableID);
+			var mode = grouping.Min(e => e.LockMode);
+			return new LockRequestData(first.LockType, mode, first.SchemaID, first.TableID);
 		}
 	}
 }

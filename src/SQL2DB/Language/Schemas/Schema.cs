@@ -147,9 +147,7 @@ internal class Schema : ISchema, ICatalogObject, ISQLContainer, ISQLResolutionEl
         }
         else
         {
-            // The cast throws for a NamedObject that is not a Bucket, after the key check has
-            // already passed.
-            this._namedobjects[argument.Name] = (Bucket) argument;
+            this._namedobjects[argument.Name] = argument;
             if (argument is Table t)
             {
                 AddTable(t);

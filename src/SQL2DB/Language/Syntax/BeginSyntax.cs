@@ -24,7 +24,7 @@ namespace SQL2DB.Language.Syntax
             var nc = reader.StackElements.OfType<ISQLResolutionContext>().First();
             while (!reader.Match(typeof(END)))
             {
-                var stmt = reader.ParseStatement() as IStatement;
+                var stmt = reader.ParseStatement();
                 try
                 {
                    result.AddObject(nc.Validate(stmt));

@@ -22,6 +22,6 @@ class DumpTableSyntax : ISQLSyntax
             // Read returns the consumed token, whose value is the index number.
             index = int.Parse(reader.Read().Value);
         }
-        return new DumpTableStatement((ITableAlias)alias, index);
+        return new DumpTableStatement(alias, index);
     }
 }

@@ -64,7 +64,7 @@ namespace SQL2DB.Op.Procedures
                     // MemoryRequired of 40000 is written as -25536.
                     ms.WriteInt16((short)Procedure.Parameters.Count());
                     ms.WriteInt16((short)Procedure.Variables.Count());
-                    ms.WriteInt16((short)(3));
+                    ms.WriteInt16(3);
                     ms.WriteInt16((short)MemoryRequired);
                     writer.WriteData(ms.ToArray());
                 }

@@ -56,7 +56,7 @@ namespace SQL2DB.Op.Spooler
                 if (Ordering != null)
                 {
                     ms.WriteVarInteger(12);
-                    ms.WriteVarInteger((long)Ordering.Length);
+                    ms.WriteVarInteger(Ordering.Length);
                     foreach (var o in Ordering)
                     {
                         // Each ordering entry is written as its sort order followed by its field

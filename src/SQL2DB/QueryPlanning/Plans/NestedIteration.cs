@@ -35,7 +35,7 @@ namespace SQL2DB.QueryPlanning.Plans
             foreach (Iteration iteration in _entries)
             {
                 IPivot pivot = iteration.Pivot;
-                ITableAlias tablealias = (ITableAlias)iteration.Table;
+                ITableAlias tablealias = iteration.Table;
                 string table = (tablealias.Table?.ToString()) + "." + ((pivot == null) ? tablealias.Table.PrimaryKey.Name.SQLIDQuote() : (iteration.Pivot.Index.Name.SQLIDQuote() + ((pivot.Direction != CursorDirection.Forward) ? (" " + pivot.Direction) : "")));
                 StringBuilder sb = new StringBuilder();
                 sb.AppendFormat(" {0,-7}", tablealias.Name.SQLIDQuote());
@@ -92,7 +92,7 @@ namespace SQL2DB.QueryPlanning.Plans
                 iteration = new IndexRangeScan();
                 _estimatedrowcount *= table.EstimatedRowCount;
             }
-            iteration.Table = (ITableAlias)table;
+            iteration.Table = table;
             iteration.Pivot = pivot;
             iteration.EstimatedRowCount = _estimatedrowcount;
             _entries.Add(iteration);
