@@ -30,7 +30,7 @@ namespace SQL2DB.Language.Syntax
 			do
 			{
 				VariableReference variable = null;
-				Token name1=null;
+				Token label=null;
 
 				ColumnReference destinationcolumn = null;
 				if (reader.Read<Multiply>())
@@ -62,47 +62,47 @@ namespace SQL2DB.Language.Syntax
 					}
 					else if (reader.Match<Identifier>())
 					{
-						name1 = reader.Read();
+						label = reader.Read();
 						// "name = expr" is read the same way in SELECT and UPDATE. Outside UPDATE
 						// the name is kept and becomes the label, like "expr AS name".
 						if (reader.Read <Equality>())
 						{
 							if (isupdate)
 							{
-								destinationcolumn = new(name1);
+								destinationcolumn = new(label);
 							}
 						}
 						else
 						{
-							reader.PutBack(name1);
-							name1 = null;
+							reader.PutBack(label);
+							label = null;
 						}
 					}
 
-					var bucket1 = reader.ParseExpression();
+					var expression = reader.ParseExpression();
 
 					// A later AS label replaces any label taken from "name =".
 					if (reader.Read<AS>())
 					{
-						name1 = reader.ReadExpect<Identifier>();
+						label = reader.ReadExpect<Identifier>();
 					}
 					if (variable is not null)
 					{
-						results.Add(new VariableAssignment(variable, bucket1));
+						results.Add(new VariableAssignment(variable, expression));
 					}
 					else if(destinationcolumn is not null)
 					{
-						results.Add(new ColumnValueBinding(destinationcolumn, bucket1));
+						results.Add(new ColumnValueBinding(destinationcolumn, expression));
 					}
 					else
 					{
 						// Labels only apply to plain expressions; assignments and column bindings
 						// drop the name.
-						if (name1 is not null)
+						if (label is not null)
 						{
-							bucket1 = new LabeledExpression(bucket1, name1.Value);
+							expression = new LabeledExpression(expression, label.Value);
 						}
-						results.Add(bucket1);
+						results.Add(expression);
 					}
 				}
 			} while (reader.Read<Comma>());
