@@ -501,12 +501,12 @@ namespace SQL2DB.Language
                 parm.ParameterIndex = i;
                 // A parameter is optional when it has a default or an undefined type; the
                 // null-to-default substitution is emitted only when the type is defined.
-                var p1 = parm.DefaultValue != null;
-                var p2 = parm.DataType is UndefinedDataType;
-                var ok = p1 || p2;
+                var hasdefault = parm.DefaultValue != null;
+                var untyped = parm.DataType is UndefinedDataType;
+                var optional = hasdefault || untyped;
                 this.EmitComment("parameter " + parm.Name);    
-                this.Emit(new ParameterLoad(parm) { Optional = ok });
-                if (ok && !p2)
+                this.Emit(new ParameterLoad(parm) { Optional = optional });
+                if (optional && !untyped)
                 {
                     var label = this.CreateLabel();
                     // The loaded value is duplicated because the null test consumes one copy; if
@@ -515,7 +515,7 @@ namespace SQL2DB.Language
                     this.Emit(new UnaryOperation(new IsNullOperator(), DataTypeFactory.BIT));
                     this.Emit(new BranchIfFalse(label));
                     this.Emit(new Pop());
-                    if (p1)
+                    if (hasdefault)
                     {
                         this.Emit(parm.DefaultValue);
                     }
