@@ -284,7 +284,7 @@ namespace SQL2DB.CodeGeneration.VM
 
                     if (dataType.IsComparable)
                     {
-                        var op2 = GetCompareFunction(dataType);
+                        var comparefunction = GetCompareFunction(dataType);
 
                         foreach (var op in allops.OfType<CompareOperator>())
                         {
@@ -303,7 +303,7 @@ namespace SQL2DB.CodeGeneration.VM
                                 // Non-numeric types use VmCompare_<TypeName>, which returns a
                                 // three-way value tested against 0. For example, CompareLess
                                 // becomes VmCompare_X(left, right) < 0.
-                                EmitCode($"r.Value.rbit = {op2}(left, right) {op.GetCString()} 0;");
+                                EmitCode($"r.Value.rbit = {comparefunction}(left, right) {op.GetCString()} 0;");
                             }
 
                             EmitCaseBreak();
