@@ -509,9 +509,9 @@ namespace SQL2DB.CodeGeneration
 				io.Append("\"" + field.Parameter.Name + "\"");
 
 				var dt = field.DataType;
-				var s2 = string.Format("DB_TYPE_ID({0})", dt.TypeName);
+				var typeid = string.Format("DB_TYPE_ID({0})", dt.TypeName);
 
-				io.Append(", " + s2);
+				io.Append(", " + typeid);
 
 				// The -1 is written for every parameter.
 				io.Append(", -1");
