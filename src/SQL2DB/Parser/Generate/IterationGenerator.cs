@@ -202,18 +202,18 @@ namespace SQL2DB.Parser.Generate
 
                 var pivot = entry.Pivot;
 
-                IConstraint index1;
+                IConstraint queryindex;
                 var reverse = false;
                 // Without a pivot the table is scanned in primary-key order, forward.
                 if (pivot != null)
                 {
-                    index1 = pivot.Index;
+                    queryindex = pivot.Index;
                     reverse = pivot.Direction == CursorDirection.Reverse;
                 }
                 else
-                    index1 = entry.Table.Table.PrimaryKey;
+                    queryindex = entry.Table.Table.PrimaryKey;
 
-                var cursoropen = new CursorOpen(entry.Table, index1, reverse);
+                var cursoropen = new CursorOpen(entry.Table, queryindex, reverse);
                 entry.Cursor = cursoropen;
 
                 this.Emit(cursoropen);
