@@ -274,12 +274,12 @@ namespace BRIVOTEC.Network.Logical
 				var server = (require && IsFromRemote) || (!require && !IsFromRemote); // Seen from request sender
 				// For responses sender and recipient are swapped so the session is always keyed
 				// request-sender to request-recipient.
-				var cender = require ? Message.Sender : Message.Recipient;
-				var cecip = require ? Message.Recipient : Message.Sender;
+				var origin = require ? Message.Sender : Message.Recipient;
+				var destination = require ? Message.Recipient : Message.Sender;
 				// Only requests ask for a result, and from remote only the authentication message
 				// itself does.
 				var result = require && (IsAuthentication || !IsFromRemote);
-				var session = authmgr.AcquireSession(cender, cecip, result, server);
+				var session = authmgr.AcquireSession(origin, destination, result, server);
 
 				if (session == null)
 				{
