@@ -65,9 +65,9 @@ public static class CredentialSelectorFactory
                 selpar.QualifiedName = publickey.KeyCertificate == null ? null : CubeNetSecurityConverter.GetQualifiedUserName(publickey.KeyCertificate);
                 break;
             case CredentialSelectionParameters selparrg: selpar = selparrg; break;
-            case CubeNetCertificate x5098:
-                selpar.KeyIdentifier = x5098.Subject.PublicKey.KeyIdentifier;
-                selpar.NetworkName = x5098.Subject.NetworkName;
+            case CubeNetCertificate certificate:
+                selpar.KeyIdentifier = certificate.Subject.PublicKey.KeyIdentifier;
+                selpar.NetworkName = certificate.Subject.NetworkName;
                 break;
             case null: throw new ArgumentNullException(nameof(argument));
             default:
