@@ -464,7 +464,7 @@ namespace BRIVOTEC.Security.P4759
         /// <param name="c">BERNode root element.</param>
         /// <param name="value">BERNode value argument.</param>
         /// <param name="ctag">BERNode context tag.</param>
-        protected void EncodeNodeZZ(BERNode c, byte[] value, int? ctag = null)
+        protected void EncodeOctetStringNode(BERNode c, byte[] value, int? ctag = null)
         {
             // Unlike EncodeNode, an untagged null value is not rejected here; it is passed
             // straight to CreateOctetString.
