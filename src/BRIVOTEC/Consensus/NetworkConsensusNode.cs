@@ -101,7 +101,7 @@ namespace BRIVOTEC.Consensus
 
         protected ILocalStreamRepository                LSR                         => _lsr.Value;
         public override string                          NetworkName                 { get; }
-        public override BRIVOTEC.Security.ISecurityProvider NetworkSecurity             => ((IServiceProvider)Adapter).GetService<BRIVOTEC.Security.ISecurityProvider>();
+        public override BRIVOTEC.Security.ISecurityProvider NetworkSecurity             => Adapter.GetService<BRIVOTEC.Security.ISecurityProvider>();
         protected override ContingentNotificationMapper Notifications               { get; }
         internal IReplicationService                    Replication                 => _replicationserivce.Value;
         internal RequestMonitor                         Requests                    { get; }

@@ -15,7 +15,7 @@ namespace BRIVOTEC.Consensus.Database
 		/// </summary>
 		public static IBRIVOTECDA CreateDatabase(string connectionstring, IAuthorizationTicket ticket)
 		{
-            return new BRIVOTECDatabaseAccessor(((IDbConnectionFactory)new DRATAVELDatabaseFactory(connectionstring)).GetConnection, ticket);
+            return new BRIVOTECDatabaseAccessor(new DRATAVELDatabaseFactory(connectionstring).GetConnection, ticket);
         }//CreateDatabase
 
         public static IBRIVOTECDA CreateDatabase(Func<IDbConnection> dbfac, IAuthorizationTicket ticket, INotificationManager? notifysink)

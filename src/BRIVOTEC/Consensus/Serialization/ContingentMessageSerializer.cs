@@ -211,7 +211,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags;
             var status = new StatusMessage();
-            flags = (int) reader.ReadByte();
+            flags = reader.ReadByte();
             status.Intent = (StatusIntent) reader.ReadByte();
             if ((0x02 & flags) != 0)
             {
@@ -271,7 +271,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags;
             var message = new FailureMessage();
-            flags = (int) reader.ReadByte();
+            flags = reader.ReadByte();
             message.ReasonCode = (FailureReasonCode) reader.ReadByte();
             if ((0x01 & flags) != 0)
             {
@@ -315,7 +315,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags = 0;
             var insert = new InsertRequest();
-            flags = (int) reader.ReadUInt16();
+            flags = reader.ReadUInt16();
             if ((0x01 & flags) != 0)
             {
                 insert.Key = DeserializeConsensusKey(reader);
@@ -367,7 +367,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags = 0;
             var attach = new AttachMessage();
-            flags = (int) reader.ReadUInt16();
+            flags = reader.ReadUInt16();
             if ((0x01 & flags) != 0)
             {
                 attach.Key = DeserializeConsensusKey(reader);
@@ -414,7 +414,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags = 0;
             var query = new QueryMessage();
-            flags = (int) reader.ReadUInt16();
+            flags = reader.ReadUInt16();
             if ((0x01 & flags) != 0)
             {
                 query.Key = DeserializeConsensusKey(reader);
@@ -473,7 +473,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags = 0;
             var master = new MasterMessage();
-            flags = (int) reader.ReadUInt16();
+            flags = reader.ReadUInt16();
             if ((0x01 & flags) != 0)
             {
                 master.Key = DeserializeConsensusKey(reader);
@@ -517,7 +517,7 @@ namespace BRIVOTEC.Consensus.Serialization
 
             if ((0x02 & flags) != 0)
             {
-                writer.Write((long) quota.BytesAffected);
+                writer.Write(quota.BytesAffected);
             }
 
             if ((0x04 & flags) != 0)
@@ -530,7 +530,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags;
             var quota = new QuotaControlMessage();
-            flags = (int) reader.ReadByte();
+            flags = reader.ReadByte();
             if ((0x01 & flags) != 0)
             {
                 quota.Action = (QuotaInquiryAction) reader.ReadByte();
@@ -672,7 +672,7 @@ namespace BRIVOTEC.Consensus.Serialization
 
             if ((0x02 & flags) != 0)
             {
-                writer.Write((long) sync.Last.Ticks);
+                writer.Write(sync.Last.Ticks);
             }
 
             if ((0x04 & flags) != 0)
@@ -690,7 +690,7 @@ namespace BRIVOTEC.Consensus.Serialization
         {
             int flags;
             var sync = new SynchronizeMessage();
-            flags = (int) reader.ReadByte();
+            flags = reader.ReadByte();
             if ((0x01 & flags) != 0)
             {
                 sync.Lost = DeserializeKeyList(reader).ToArray();

@@ -159,7 +159,7 @@ namespace BRIVOTEC.Network.Sockets
 		private IAuthenticationProtocol ValidateAC()
 		{
 			var ac = CubeNetAuthenticationFactory.CreateConnectorSession(
-				((IServiceProvider)Adapter).GetService<IAuthenticationManager>(),
+				Adapter.GetService<IAuthenticationManager>(),
 				LocalAddress, IsInbound, "P5191");
 
 			Trace(ShowSecurity, $"M4056-12: authentication " +
@@ -393,7 +393,7 @@ namespace BRIVOTEC.Network.Sockets
 		{
 			AuthenticatedAddress = NetworkAddressManager.AM.Register(AC.RemoteCredential);
 
-			((IServiceProvider)Adapter).GetService<IAuthenticationManager>(out var am);
+			Adapter.GetService<IAuthenticationManager>(out var am);
 			am.RegisterSession(new ConnectorAuthenticationSession(AC,
 				IsInbound ? AuthenticatedAddress : LocalAddress,
 				IsInbound ? LocalAddress : AuthenticatedAddress,

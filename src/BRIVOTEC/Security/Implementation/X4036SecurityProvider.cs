@@ -46,7 +46,7 @@ namespace BRIVOTEC.Security.Implementation
             // across key types.
             var key_id = CubeNetSecurityConverter.GetKeyIdentifier(encoded).ToBase32();
 
-            private_ = IsPrivateKeyAvailable(rsa as AsymmetricAlgorithm);
+            private_ = IsPrivateKeyAvailable(rsa);
 
             return new X4036PublicKeyInfo(key_id, rsa, encoded, private_, CubeNetKeyFormat.SubjectPublicKey);
         }

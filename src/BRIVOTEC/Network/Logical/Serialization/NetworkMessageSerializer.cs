@@ -330,7 +330,7 @@ public class NetworkMessageSerializer: IMessageSerializer
 
         // Must come first, because the writer puts the address before the mask byte.
         result.ServiceAddress = reader.ReadAddress();
-        fieldmask = (int)reader.ReadByte();
+        fieldmask = reader.ReadByte();
 
         if ((fieldmask & 0x0001)!= 0)
         {
@@ -448,7 +448,7 @@ public class NetworkMessageSerializer: IMessageSerializer
     private Message DeserializeServiceStatus(MessageReader reader)
     {
         var result = new ServiceStatusMessage();
-        int fieldmask = (int)reader.ReadByte();
+        int fieldmask = reader.ReadByte();
 
         if ((fieldmask & 0x0001)!= 0)
         {

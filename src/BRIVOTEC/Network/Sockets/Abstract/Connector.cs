@@ -1266,16 +1266,16 @@ namespace BRIVOTEC.Network.Sockets.Abstract
 			// Start flag allows a new one to be created. Otherwise a non-zero RCN addresses one of
 			// this side's outgoing channels. A frame with both at zero carries only control
 			// elements and gets no channel.
-			if (frame.SCN != (ushort)(0))
+			if (frame.SCN != 0)
 				outreturn = Channels.LookupIncoming(frame.SCN, (frame.Flags & FrameFlags.Start) != 0);
-			else if (frame.RCN != (ushort)(0))
+			else if (frame.RCN != 0)
 				outreturn = Channels.LookupOutgoing(frame.RCN);
 			else
 				outreturn = null;
 
 			if (outreturn == null)
 			{
-				if ((frame.RCN != (ushort)(0)) || (frame.SCN != (ushort)(0)))
+				if ((frame.RCN != 0) || (frame.SCN != 0))
 					Warning("W3971-08: channel for frame [" + frame + "] was not found.");
 			}
 

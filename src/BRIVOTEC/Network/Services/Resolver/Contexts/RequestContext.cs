@@ -31,7 +31,7 @@ namespace BRIVOTEC.Network.Services.Resolver.Contexts
 			// completed.
 			IsContextCompleted = true;
 			// Elements are re-parented here so their completion reaches this context.
-			Items.AddRange(elements.Select(e => (ResolverContext)e.WithParent(this)));
+			Items.AddRange(elements.Select(e => e.WithParent(this)));
 			_response = new Lazy<NetworkStatusMessage>(ValidateResponse);
 		}
 
