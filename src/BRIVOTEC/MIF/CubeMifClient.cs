@@ -369,7 +369,7 @@ namespace BRIVOTEC.MIF {
             // Without a source address the request goes to this node's own adapter address.
             var destaddr=e.Address??Adapter.LocalAddress;
             var relay=new RelayMessage(null);
-            relay.Type=new MessageType(0x0081);
+            relay.Type=new MessageType(MessageKind.ManagementInformation);
             // A fresh timestamp per request is what responses echo back and the pending map is
             // keyed by.
             relay.Timestamp=TimestampFactory.GetNextTimestamp();

@@ -81,7 +81,7 @@ namespace BRIVOTEC.Consensus.Replication
             {
                 Recipient = request.Sender,
                 Sender = request.Recipient,
-                Type = new MessageType((ushort)84),
+                Type = new MessageType(MessageKind.ReplicationMessage),
                 RequestTimestamp = request.Timestamp,
             };
 

@@ -551,7 +551,7 @@ namespace BRIVOTEC.MIF.Abstract {
 		bool rs;
 		if (message is RelayMessage r) {
 			// Select an inbound request message specifying the CUBE/MI protocol service.
-			rs = (r.Type.TypeID == 129);
+			rs = (r.Type.Kind == MessageKind.ManagementInformation);
 		} else {
 			// Select an inbound response message to a pending request of this service.
 			rs = message.IsResponse && (GetPendingRequest(message.RequestTimestamp) != null);

@@ -570,7 +570,7 @@ namespace BRIVOTEC.Network.Logical
 			get
 			{
 				// Type id 0x103 identifies the authentication message.
-				var xresult = MessageClass.GetMessageType(Message).TypeID == 0x103;
+				var xresult = MessageClass.GetMessageType(Message).Kind == MessageKind.AuthenticationMessage;
 				return xresult;
 			}
 		}

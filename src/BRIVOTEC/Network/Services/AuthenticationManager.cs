@@ -46,7 +46,7 @@ namespace BRIVOTEC.Network.Services
     private static bool MessageSelector(Message message)
     {
       // This node handles only messages whose type ID is 259.
-      return message.GetMessageType().TypeID == 259;
+      return message.GetMessageType().Kind == MessageKind.AuthenticationMessage;
     }
 
     // used for verbose tracing.

@@ -292,7 +292,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             foreach (PutDestination destination in destinations)
             {
                 var put = new RelayMessage();
-                put.Type = new MessageType(83);
+                put.Type = new MessageType(MessageKind.StorageMessage);
                 put.Timestamp = BRIVOTEC.Security.TimestampFactory.GetNextTimestamp();
                 put.Recipient = destination.Address;
 

@@ -103,7 +103,7 @@ namespace BRIVOTEC.Consensus.Client.Operations.Abstract
             foreach (var recipient in recipients)
                 {
                 var relayMessage = new RelayMessage();
-                relayMessage.Type = new MessageType(87);
+                relayMessage.Type = new MessageType(MessageKind.ControlInterface);
                 relayMessage.Recipient = recipient;
                 var request = new ControlRequestHeader();
                 request.Action = this.Action;
