@@ -443,7 +443,7 @@ namespace BRIVOTEC.Consensus
                     //
                     string value = message.IsRequest ? "Q" : "R";
                     //
-                    Trace(ShowIO, (LogSeverity)110, tag + ": " + (sending ? "<___" + value : value + "___>") + " [" + message + "]:", certs.Select(c => c.ToDebugString()).ToSeparatorList("\n"), ObjectDebugFormatter.ToDebugString(message));
+                    Trace(ShowIO, LogSeverity.network, tag + ": " + (sending ? "<___" + value : value + "___>") + " [" + message + "]:", certs.Select(c => c.ToDebugString()).ToSeparatorList("\n"), ObjectDebugFormatter.ToDebugString(message));
                 }
             }
         }
@@ -523,7 +523,7 @@ namespace BRIVOTEC.Consensus
         {
             BRIVOTEC.Security.Data.CubeNetCertificate certificate = BRIVOTEC.Contingent.ContingentCertificateFactory.Issue(this, Address, BRIVOTEC.Security.Data.CertificateDisposition.Active);
             //
-            Trace(Verbose, (LogSeverity)100, "M5231-12: using certificate [" + certificate + "]:", ObjectDebugFormatter.ToDebugString(certificate));
+            Trace(Verbose, LogSeverity.debug, "M5231-12: using certificate [" + certificate + "]:", ObjectDebugFormatter.ToDebugString(certificate));
             //
             return certificate;
         }
@@ -1641,7 +1641,7 @@ namespace BRIVOTEC.Consensus
             }
             else
             {
-                Trace(true, (LogSeverity)181, "R5246-11: CUBE service status from " + NetworkAddressConverter.ToDisplayString(address) + " (" + address + ") was not accepted.");
+                Trace(true, LogSeverity.pimp, "R5246-11: CUBE service status from " + NetworkAddressConverter.ToDisplayString(address) + " (" + address + ") was not accepted.");
             }
             //
             ServiceStatusMessage response = new ServiceStatusMessage();
@@ -1757,7 +1757,7 @@ namespace BRIVOTEC.Consensus
                 Certificates = certificates.ToArray()
             };
             //
-            Trace(true, (LogSeverity)110, "M4061-02: CUBE consensus NODE certificate for [" + subject + "] signer [" + this.InstanceSubject + "] created:", ObjectDebugFormatter.ToDebugString(response));
+            Trace(true, LogSeverity.network, "M4061-02: CUBE consensus NODE certificate for [" + subject + "] signer [" + this.InstanceSubject + "] created:", ObjectDebugFormatter.ToDebugString(response));
             //
             node.ReceiveInject();
             //
@@ -1901,7 +1901,7 @@ namespace BRIVOTEC.Consensus
             {
                 // Lost keys from a peer are counted in the trace but never deleted locally, so the
                 // applied count stays at 0.
-                Trace(true, (LogSeverity)105, "R5236-03: @ApplySynchronization: ignore delete from [" + node + "].");
+                Trace(true, LogSeverity.restraint, "R5236-03: @ApplySynchronization: ignore delete from [" + node + "].");
             }
             //
             node.SynchronizationReceived(data);
