@@ -34,8 +34,7 @@ namespace BRIVOTEC.Contingent
             NetworkAddress subject, string contingent, 
             CertificateDisposition disposition = CertificateDisposition.Active)
         {
-            var certificate = netsec.CreateCertificate(signer, (Subject)subject, disposition, contingent);
-            return certificate;
+            return netsec.CreateCertificate(signer, (Subject)subject, disposition, contingent);
         }
     }
 }

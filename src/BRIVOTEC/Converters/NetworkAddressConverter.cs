@@ -92,8 +92,7 @@ namespace BRIVOTEC.Converters
             // The address string must be at least 8 characters long or Substring throws. For
             // example, "ABCDEFGHXY" becomes "ABC-DEF-GH".
             var sa = address.SAddress;
-            var da = sa.Substring(0, 3) + "-" + sa.Substring(3, 3) + "-" + sa.Substring(6, 2);
-            return da;
+            return sa.Substring(0, 3) + "-" + sa.Substring(3, 3) + "-" + sa.Substring(6, 2);
         }
 
         /// <summary>

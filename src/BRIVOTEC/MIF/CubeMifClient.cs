@@ -501,8 +501,7 @@ namespace BRIVOTEC.MIF {
             var self=new CubeMifClientMI();
             self.LogicalAddress=Address.ToString();
             self.Implementation=GetType().AssemblyQualifiedName;
-            var rs=MIRecordSetFactory.CreateSelf(self);
-            return rs;
+            return MIRecordSetFactory.CreateSelf(self);
         }
 
         // returns a collection rs:
@@ -539,8 +538,7 @@ namespace BRIVOTEC.MIF {
             // loop can process, which would deadlock.
             Check(!IsProcessing);
             var e=new ReadEvent(entry,null,query);
-            var result=await QueueEvent(e).Task;
-            return result;
+            return await QueueEvent(e).Task;
         }
 
         internal void EnableSource(

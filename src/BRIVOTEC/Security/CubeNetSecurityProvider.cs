@@ -496,9 +496,7 @@ namespace BRIVOTEC.Security
 
             var kp = ConvertToKeyObject(key);
             var d = SelectDriver(kp);
-            var s = d.Sign(kp, content);
-
-            return s;
+            return d.Sign(kp, content);
         }
 
         public virtual bool Verify(object key, byte[] content, byte[] signature)

@@ -66,7 +66,6 @@ internal class ContingentTokenEntry
 			.WithFormattedData(authenticate.TokenReceived)
 			.Submit();
 
-		var tokenbytes = authenticate.TokenReceived.AccessToken;
-		return tokenbytes;
+		return authenticate.TokenReceived.AccessToken;
 	}
 }

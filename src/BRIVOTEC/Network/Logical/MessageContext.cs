@@ -37,8 +37,7 @@ namespace BRIVOTEC.Network.Logical
 		{
 			// Message.IsRequest is read before the null-conditional Message?, so a null Message
 			// throws here rather than printing empty.
-			string xresult = "MP:" + _id.ToString("D4") + ":" + (Message.IsRequest ? "Q" : "R") + ":" + Message?.ToString() + ":" + State.ToString();
-			return xresult;
+			return "MP:" + _id.ToString("D4") + ":" + (Message.IsRequest ? "Q" : "R") + ":" + Message?.ToString() + ":" + State.ToString();
 		}
 		
 		private int _id;
@@ -528,8 +527,7 @@ namespace BRIVOTEC.Network.Logical
 		{
 			// With no route options, or options that give no answer, the default is to relay
 			// without deserializing.
-			var result = (Route as ILogicalRouteOptions)?.WantRelay(message) ?? true;
-			return result;
+			return (Route as ILogicalRouteOptions)?.WantRelay(message) ?? true;
 		}
 
 		#endregion
@@ -560,8 +558,7 @@ namespace BRIVOTEC.Network.Logical
 			{
 				var metric = Route?.Metric;
 				// A null Route gives a null metric, which counts as remote.
-				var result = 0 != metric;
-				return result;
+				return 0 != metric;
 			}
 		}
 		
@@ -570,8 +567,7 @@ namespace BRIVOTEC.Network.Logical
 			get
 			{
 				// Type id 0x103 identifies the authentication message.
-				var xresult = MessageClass.GetMessageType(Message).Kind == MessageKind.AuthenticationMessage;
-				return xresult;
+				return MessageClass.GetMessageType(Message).Kind == MessageKind.AuthenticationMessage;
 			}
 		}
 		
@@ -582,8 +578,7 @@ namespace BRIVOTEC.Network.Logical
 		{
 			get
 			{
-				var result = !IsFromRemote && !IsToRemote;
-				return result;
+				return !IsFromRemote && !IsToRemote;
 			}
 		}
 		
@@ -594,8 +589,7 @@ namespace BRIVOTEC.Network.Logical
 		{
 			get
 			{
-				var result = IsFromRemote && IsToRemote;
-				return result;
+				return IsFromRemote && IsToRemote;
 			}
 		}
 
@@ -606,8 +600,7 @@ namespace BRIVOTEC.Network.Logical
 			get
 			{
 				var body = Message as RelayMessage;
-				var result = body?.Type?.TypeID ?? default(ushort);
-				return result;
+				return body?.Type?.TypeID ?? default(ushort);
 			}
 		}
 
@@ -617,8 +610,7 @@ namespace BRIVOTEC.Network.Logical
 		{
 			get
 			{
-				var addrsource = (Source as IConnector)?.RemoteAddress;
-				return addrsource;
+				return (Source as IConnector)?.RemoteAddress;
 			}
 		}
 
@@ -630,8 +622,7 @@ namespace BRIVOTEC.Network.Logical
 			{
 				// A recipient still being registered waits 0.5 s for a route; later states wait 3
 				// s.
-				var xresult = _state == MPState.Register ? 0.500d : 3.000d;
-				return xresult;
+				return _state == MPState.Register ? 0.500d : 3.000d;
 			}
 		}
 

@@ -13,8 +13,7 @@ namespace BRIVOTEC.Utilities.Commands
     {
         public static ConfigurationInstruction Parse(string[] arguments)
         {
-            var instruction = new ConfigurationInstruction();
-            return instruction;
+            return new ConfigurationInstruction();
         }
 
         protected override Task ExecuteOverride()
