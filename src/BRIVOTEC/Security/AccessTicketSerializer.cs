@@ -281,7 +281,7 @@ namespace BRIVOTEC.Security
             // fails.
             tbs.Nodes.AddRange(GetSignatureTbs(s));
 
-            bool isvictory;
+            bool isvalid;
 
             // The caller must pass only the tbs elements; a trailing signature set would become
             // part of the verified data.
@@ -299,14 +299,14 @@ namespace BRIVOTEC.Security
                 {
                     using (RSA rsa = inv.GetRSAPublicKey())
                     {
-                        isvictory = rsa.VerifyData(tbsdata, s.VerifyData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                        isvalid = rsa.VerifyData(tbsdata, s.VerifyData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                     }
                 }
                 else if (keyoid == EC)
                 {
                     using (var ecdsa = inv.GetECDsaPublicKey())
                     {
-                        isvictory = ecdsa.VerifyData(tbsdata, s.VerifyData, HashAlgorithmName.SHA256);
+                        isvalid = ecdsa.VerifyData(tbsdata, s.VerifyData, HashAlgorithmName.SHA256);
                     }
                 }
                 else
@@ -320,7 +320,7 @@ namespace BRIVOTEC.Security
                 throw new AccessTicketException($"E4761-13: CUBE access-ticket signer {s.KeyIdentifier.ToBase32()} unavailable.");
             }
 
-            return isvictory;
+            return isvalid;
         }
 
         /// <summary>
