@@ -387,7 +387,7 @@ namespace BRIVOTEC.Consensus.Client
                     // A master message is offered to every operation registered under its key, and
                     // each operation's output is prepared and protected separately.
                     var output = operation.Transact( new Message[] { master } );
-                    Transact7( context, operation, output );
+                    AddOperationOutput( context, operation, output );
                 }
             }
         }
@@ -405,7 +405,7 @@ namespace BRIVOTEC.Consensus.Client
             // ToArray makes the operation's Transact run fully here, before any of its output is
             // prepared and registered.
             var output = operation.Transact( new[] { message } ).ToArray(); // Constrain the IEnumerable.
-            Transact7( context, operation, output );
+            AddOperationOutput( context, operation, output );
         }
 
         protected override bool OnResponseReceived( Message message )
@@ -553,7 +553,7 @@ namespace BRIVOTEC.Consensus.Client
             }
         }
 
-        private void Transact7( TransactContext context, Operation operation, IEnumerable<Message> output )
+        private void AddOperationOutput( TransactContext context, Operation operation, IEnumerable<Message> output )
         {
             if ( operation != null )
             {
