@@ -374,8 +374,8 @@ public abstract class ProtectedStream : StatefulStream
     /// </summary>
     private void UserReadTryComplete()
     {
-        Boolean event1 = false;
-        Boolean event2 = false;
+        Boolean bufferemptied = false;
+        Boolean readcompleted = false;
         UserReadEvent request = _readar;
 
         if (request != null)
@@ -393,7 +393,7 @@ public abstract class ProtectedStream : StatefulStream
 
                     _readar = null;
 
-                    event2 = true;
+                    readcompleted = true;
                 }
                 else 
                 if(0 < _readbuffer.Length)
@@ -402,15 +402,15 @@ public abstract class ProtectedStream : StatefulStream
 
                     _readpos = 0L;
 
-                    event1 = true;
+                    bufferemptied = true;
                 }
             }
 
             // Completion and events run outside the lock so handlers may reenter the stream.
-            if (event2)
+            if (readcompleted)
                 CompleteWaitableEvent(request, null);
 
-            if (event1)
+            if (bufferemptied)
                 BufferAvailable?.Invoke(this, null);
         }
     }
