@@ -43,10 +43,10 @@ namespace BRIVOTEC.Utilities.Commands
             // Duplicate endpoints collapse into one pending entry.
             var pending = Endpoints.ToHashSet();
 
-            foreach (var epstr2 in Endpoints)
+            foreach (var endpoint in Endpoints)
             {
-                Print($"-- connecting to {epstr2} ...");
-                Adapter.Bind(epstr2, BindAction.Connect);
+                Print($"-- connecting to {endpoint} ...");
+                Adapter.Bind(endpoint, BindAction.Connect);
             }
             // Waits until every requested endpoint shows as active; the callback returning true
             // ends the wait.
