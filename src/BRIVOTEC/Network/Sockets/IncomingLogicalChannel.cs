@@ -206,11 +206,8 @@ namespace BRIVOTEC.Network.Sockets
          Message[] messages;
          lock( _syncroot )
          {
-            var temp =
-               Messages.ToArray();
-
             messages =
-               temp;
+               Messages.ToArray();
 
             // IsFinal is set before the set is cleared, so a later UpdateBufferAvailable with no
             // messages does not log the unexpected-empty restraint.
