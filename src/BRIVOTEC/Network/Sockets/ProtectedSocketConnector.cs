@@ -407,7 +407,7 @@ namespace BRIVOTEC.Network.Sockets
 			 * after connection was completed, but nothing
 			 * is stored in write buffer yet. */
 
-			if (4 == _writebuffer.Position &&
+			if (HeaderByteSize == _writebuffer.Position &&
 				(State is Connecting || State is Ready) &&
 				PIO.IsDataAvailable)
 			{
