@@ -474,7 +474,7 @@ namespace BRIVOTEC.MIF.Abstract {
 		if (r != null) {
 			// A status code of 0 means success; a response with no resolver element also counts as
 			// a failure.
-			e = (r.StatusCode == 0) ? null :
+			e = (r.StatusCode == ServiceResolverStatusCode.Successful) ? null :
 				new ApplicationException("E4122-06: service publication failed (" + r.StatusCode + "): " + r.ErrorMessage);
 		} else {
 			e = new ApplicationException("E5177-14: publication response data missing.");
