@@ -506,15 +506,14 @@ namespace BRIVOTEC.MIF {
 
         // returns a collection rs:
         private MIRecordSet GetCollectionRS() {
-            var rs=MIRecordSetFactory.CreateCollection(
+            return MIRecordSetFactory.CreateCollection(
 				new MICollection("Sources")
             );
-            return rs;
         }
 
         // a list of sources:
         private MIRecordSet GetSourcesRS() {
-            var rs=MIRecordSetFactory.Create(
+            return MIRecordSetFactory.Create(
                 "Sources",
                 _sourcekeys.Values.Where(
                     s => s.IsAvailable
@@ -523,7 +522,6 @@ namespace BRIVOTEC.MIF {
                 ),
                 MIRecordSetFlags.None
             );
-            return rs;
         }
 
         #endregion
