@@ -234,8 +234,8 @@ public class CubeContingentClient : IBRIRORIOClient
 
 	public async Task<DRATAVEL.Data.QueryResponse> Query(DRATAVEL.Data.QueryRequest request)
 	{
-		var knit = ConsensusKeyFactory.FromBytes(request.AnchorKey);
-		using var query = new QueryOperation(knit!)
+		var key = ConsensusKeyFactory.FromBytes(request.AnchorKey);
+		using var query = new QueryOperation(key!)
 		{
 			Security = Security,
 		};
