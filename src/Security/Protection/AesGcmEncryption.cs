@@ -264,7 +264,7 @@ namespace Security.Protection
 
 				_counterbase = _parent.DecryptBlock(iv);
 
-				if(BitConverter.ToInt32(_counterbase, BlockSize - 4) != (int)_magic)
+				if(BitConverter.ToInt32(_counterbase, BlockSize - 4) != _magic)
 					throw new SecuritySerializationException("E2146-33: security header integrity validation error [" + this.GetType().Name +  "].");
 
 				return this;

@@ -78,7 +78,7 @@ namespace Security.Protection
 
 								counter[i] = (byte)x;
 
-								k          = (int)x >> 8;
+								k          = x >> 8;
 							}
 						else if(0 < k)
 							{

@@ -27,7 +27,7 @@ namespace Serialization.S4450
 		/// <returns></returns>
 		public static long ReadVarInt64(this BinaryReader reader)
 		{
-			return (long) Common.IntegerEncoding.Decode(reader.ReadByte);
+			return Common.IntegerEncoding.Decode(reader.ReadByte);
 		}
 
 		/// <summary>
