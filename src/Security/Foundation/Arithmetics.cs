@@ -298,8 +298,7 @@ namespace Security.Foundation
                     var gx = BigInteger.Parse("48439561293906451759052585252797914202762949526041747995844080717082404635286");
                     var gy = BigInteger.Parse("36134250956749795798585127919587881956611106672985015071877198253568414405109");
                     var n = BigInteger.Parse("115792089210356248762697446949407573529996955224135760342422259061068512044369");
-                    var domain = new ECDomainParameters(p, a, b, gx, gy, n){Name = "secp256r1", OID = ObjectIdentifier.Parse("1.2.840.10045.3.1.7")};
-                    return domain;
+                    return new ECDomainParameters(p, a, b, gx, gy, n){Name = "secp256r1", OID = ObjectIdentifier.Parse("1.2.840.10045.3.1.7")};
                 }
 
             case "secp256k1":
@@ -911,8 +910,7 @@ namespace Security.Foundation
             FieldElement b1 = b.power(r / 2);
             FieldElement j = new FieldElement(this, y * b1);
 
-            var result = new FieldElement[] { j, Zero - j };
-            return result;
+            return new FieldElement[] { j, Zero - j };
         }
         
         /// <summary>
@@ -944,8 +942,7 @@ namespace Security.Foundation
                     x = ax;
                     y = ay;
                 }
-                var result = new FP2Element(_f, x, y, _w2);
-                return result;
+                return new FP2Element(_f, x, y, _w2);
             }
         }
     }

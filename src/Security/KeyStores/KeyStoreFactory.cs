@@ -60,8 +60,7 @@ namespace Security.KeyStores {
     }
     private ISecurityStorage ValidateStorage(KeyStoreConfiguration configuration, string? path) {
       if (null != configuration.Storage) {
-        var result = (ISecurityStorage)Activator.CreateInstance(configuration.Storage);
-        return result;
+        return (ISecurityStorage)Activator.CreateInstance(configuration.Storage);
       }
       // A path with no storage type throws; with neither one, null is returned and CreateKeyStore
       // then throws.

@@ -531,8 +531,7 @@ namespace Serialization.S4450;
                 throw new Exceptions.InvalidTagException("E4451-15: member tag " + tag + " ");
             }
 
-            var result = DeserializeObject(context, desc);
-            return result;
+            return DeserializeObject(context, desc);
         }
 
         static object DeserializeObject(SerializationContext context, TagMap.Descriptor d)
