@@ -53,7 +53,7 @@ namespace Security
 		/// <returns>True if the signature is valid.</returns>
 		public static bool VerifyPKCS1Signature(this X509Certificate2 c, byte[] tobesigned, byte[] verifydata)
 		{
-			bool flag;
+			bool valid;
 
 			var key = global::Serialization.BER.ObjectIdentifier.Parse(c.GetKeyAlgorithm());
 
@@ -61,7 +61,7 @@ namespace Security
 			{
 				using (var rsa = c.GetRSAPublicKey())
 				{
-					flag = rsa.VerifyHash(tobesigned.ToSHA256(), verifydata, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+					valid = rsa.VerifyHash(tobesigned.ToSHA256(), verifydata, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 				}
 			}
 			else
@@ -69,7 +69,7 @@ namespace Security
 				throw new NotSupportedException("E4536-32: signature algorithm "+key+" was not supported.");
 			}
 
-			return flag;
+			return valid;
 		}
 	}
 }
