@@ -125,7 +125,7 @@ namespace Security.Algorithms.GHASH
             return new GF2Element(0, blocksize);
         }
 
-        private static void Multiply001(byte[] block, byte[] val)
+        private static void MultiplyBlock(byte[] block, byte[] val)
         {
             byte[] mpy = new byte[16];       // goes from c[X]*2^j
             byte[] result = new byte[16];    // accumulator
