@@ -186,7 +186,7 @@ public abstract class ProtectionService : IDatabaseProtectionService
 
 		ms.Write(ciphertext);
 		ms.Position = 0;
-		byte[] iv = ms.ReadBuffer(16);
+		byte[] iv = ms.ReadBuffer(BlockSize);
 		using ICryptoTransform xrm = handle.CreateDecryptor(iv);
 
 		using var csr = new CryptoStream(ms, xrm, CryptoStreamMode.Read);
