@@ -26,10 +26,10 @@ namespace Security.X509
 			byte[] TBSEncoded = cbs.Content;
 			BERNode TBS = BERNode.Parse(TBSEncoded);
 
-			var forma = new AlgorithmConverter().ConvertToSignatureFormatter(cbs.SignatureAlgorithm);
+			var formatter = new AlgorithmConverter().ConvertToSignatureFormatter(cbs.SignatureAlgorithm);
 			var name = new AlgorithmConverter().ConvertToHashAlgorithmName(cbs.SignatureAlgorithm);
 
-			forma.SetKey(signerkey);
+			formatter.SetKey(signerkey);
 
 			byte[] hash = null;
 			// Only SHA-256 is supported; any other method fails after the formatter was already
@@ -43,9 +43,9 @@ namespace Security.X509
 				throw new NotSupportedException("E4578-08: hash algorithm " + name.Quote() + " was not supported.");
 			}
 
-			forma.SetHashAlgorithm(name);
+			formatter.SetHashAlgorithm(name);
 
-			byte[] signature = forma.CreateSignature(hash);
+			byte[] signature = formatter.CreateSignature(hash);
 
 			var signatureAlgorithm = new AlgorithmConverter().ConvertToAlgorithmIdentifier(cbs.SignatureAlgorithm);
 			var signatureValue = BERNode.CreateBitString(signature);
