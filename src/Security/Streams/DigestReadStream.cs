@@ -18,8 +18,8 @@ namespace Security.Streams
 		private readonly Lazy<byte[]> _hash;
 		private readonly HashAlgorithm _sha;
 		private readonly Stream _base;
-		private bool _canwrite = true;
-		private long _writecount = 0;
+		private bool _canread = true;
+		private long _readcount = 0;
 
 		public byte[] DigestCopy => _hash.Value;
 
@@ -58,13 +58,13 @@ namespace Security.Streams
 
 		public override int Read(byte[] buffer, int offset, int length)
 		{
-			if (!_canwrite)
+			if (!_canread)
 				throw new InvalidOperationException();
 			// Only the bytes actually read, c, are hashed; at end of stream c is 0 and nothing is
 			// added.
 			var c = _base.Read(buffer, offset, length);
 			_sha.TransformBlock(buffer, offset, c, null, 0);
-			_writecount += c;
+			_readcount += c;
 			return c;
 		}
 
@@ -80,7 +80,7 @@ namespace Security.Streams
 
 		public override long Position
 		{
-			get => _writecount;
+			get => _readcount;
 			set => throw new NotSupportedException();
 		}
 	}
