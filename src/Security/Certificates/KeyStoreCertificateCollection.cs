@@ -162,7 +162,7 @@ namespace Security.Certificates
                     // Validation receives this collection, so it can resolve other certificates
                     // and services through it.
                     template.Validate(this);
-                    list.Add( (ICertificate)template );
+                    list.Add( template );
                 }
                 catch(Exception x)
                 {

@@ -250,7 +250,7 @@ namespace Security.OAuth
         /// <param name="method">HTTP request method.</param>
         private HttpWebRequest CreateRequest(String method)
         {
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.CreateHttp(Common.UriConverter.Combine(Location, "AUTH"));
+            HttpWebRequest request = HttpWebRequest.CreateHttp(Common.UriConverter.Combine(Location, "AUTH"));
             request.KeepAlive = true;
             request.Method = method;
             request.Timeout = 5000;

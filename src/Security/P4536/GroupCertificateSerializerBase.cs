@@ -225,7 +225,7 @@ namespace Security.P4536
                     switch (state)
                     {
                         case 1:
-                            if ((GenericTag)node.Tag == (GenericTag)CustomTag1)
+                            if (node.Tag == CustomTag1)
                             {
                                 c.SubGroup = node.Nodes[0].GetUTF8String();
                                 state = 2;

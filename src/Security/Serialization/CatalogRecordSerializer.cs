@@ -22,29 +22,29 @@ namespace Security.Serialization
             while (!reader.Read().IsEndTag)
             {
                 Tag current = reader.Node.Tag;
-                if ((GenericTag)current == (GenericTag)PrivateKeyTag)
+                if (current == PrivateKeyTag)
                     key.PrivateKey = reader.Node.Value;
-                else if ((GenericTag)current == (GenericTag)PublicKeyTag)
+                else if (current == PublicKeyTag)
                     key.PublicKey = reader.Node.Value;
-                else if ((GenericTag)current == (GenericTag)LabelsKeyTag)
+                else if (current == LabelsKeyTag)
                 {
                     while (!reader.Read().IsEndTag)
                     {
-                        if ((GenericTag)reader.Node.Tag != (GenericTag)UniversalTags.UTF8String)
+                        if (reader.Node.Tag != UniversalTags.UTF8String)
                             throw new Exception("expected UTF8String for label.");
                         labels.Add(reader.Node.GetUTF8String());
                     }
                 }
-                else if ((GenericTag)current == (GenericTag)QualifiersKeyTag)
+                else if (current == QualifiersKeyTag)
                 {
                     while (!reader.Read().IsEndTag)
                     {
-                        if ((GenericTag)reader.Node.Tag != (GenericTag)UniversalTags.UTF8String)
+                        if (reader.Node.Tag != UniversalTags.UTF8String)
                             throw new Exception("expected UTF8String for qualfier.");
                         qualifiers.Add(reader.Node.GetUTF8String());
                     }
                 }
-                else if ((GenericTag)current == (GenericTag)AttributeTag)
+                else if (current == AttributeTag)
                 {
                     CatalogAttribute attr = new CatalogAttribute();
                     attr.Kind = reader.ReadInt32();
@@ -52,7 +52,7 @@ namespace Security.Serialization
                     reader.ReadEndElement();
                     attributes.Add(attr);
                 }
-                else if ((GenericTag)current == (GenericTag)KeyKindTag)
+                else if (current == KeyKindTag)
                 {
                     string typename = reader.ReadUTF8String();
                     reader.ReadEndElement();

@@ -31,9 +31,9 @@ namespace Security.Serialization
                 while (!reader.Read().IsEndTag)
                 {
                     Tag tag = reader.Node.Tag;
-                    if ((GenericTag)tag == (GenericTag)new Tag(TagClass.CONTEXT, true, 0))
+                    if (tag == new Tag(TagClass.CONTEXT, true, 0))
                         domain = reader.ReadObjectIdentifier();
-                    else if ((GenericTag)tag == (GenericTag)new Tag(TagClass.CONTEXT, true, 1))
+                    else if (tag == new Tag(TagClass.CONTEXT, true, 1))
                         reader.ReadOctetString();
                     else
                         reader.Skip();

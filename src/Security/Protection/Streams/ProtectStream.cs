@@ -81,7 +81,7 @@ namespace Security.Protection.Streams
 			countermode.XorBuffer(_buffer.Data, buffersize, xorsize, _logicalposition);
 
 			if (!Options.OmitTag) {
-				((Interfaces.Algorithms.IGHASHChild)GHASH).Write(_buffer.Data, buffersize, xorsize);
+				GHASH.Write(_buffer.Data, buffersize, xorsize);
 			}
 
 			_logicalposition += xorsize;

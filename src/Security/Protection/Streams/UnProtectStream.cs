@@ -90,7 +90,7 @@ namespace Security.Protection.Streams
 
 				_buffer.W -= this.BlockSize;
 
-				((Interfaces.Algorithms.IGHASHChild)this.GHASH).Write(this._buffer.Data, 0, _buffer.W);
+				this.GHASH.Write(this._buffer.Data, 0, _buffer.W);
 			}
 
 			var countermode = new CounterModeOperation(this.P, this.Y0);

@@ -19,7 +19,7 @@ namespace Serialization.MIME.Transforms
                 var value = ibuffer[i0 + index];
                 if (!MimeCharacterSets.IsSevenBitCharacter(value))
                     throw new MimeCharacterSetException("[" + this + "] unexpected character " + value.ToString("X2") + ".");
-                obuffer[o0 + jndex++] = (byte)value;
+                obuffer[o0 + jndex++] = value;
             }
 
             icount = index;
