@@ -268,7 +268,7 @@ namespace Security.Algorithms.GHASH
 
         public GHASHRoot(byte[] h)
         {
-            _h = new GF128Element(h, 0, 16);
+            _h = new GF128Element(h, 0, BlockSize);
             Initialize();
         }
 
@@ -294,7 +294,7 @@ namespace Security.Algorithms.GHASH
               System.BitConverter.GetBytes(
                  ContentLength*8).Reverse().ToArray(), 0, ac, 8, 8);
 
-           Accumulate(new GF128Element(ac, 0, 16));
+           Accumulate(new GF128Element(ac, 0, BlockSize));
 
            byte[] t = (byte[]) Accumulator.Value.Clone();
 
