@@ -67,7 +67,7 @@ namespace Security.X509.Extensions
 				// 4294967295.
 				this.Node.Nodes.Add
 				(
-					BERNode.CreateUnsignedInteger((uint)this.PathLength.Value)
+					BERNode.CreateUnsignedInteger((ulong)(uint)this.PathLength.Value)
 				);
 			}
 		}
