@@ -46,7 +46,7 @@ namespace Security.Methods
             {
                 byte[] secretid, ephemeral, kcv;
                 kcv = iencryption.CreateKeyCryptogram(_secret, recipient, out secretid, out ephemeral);
-                wire.WriteVarInteger(35);
+                wire.WriteVarInteger((int)SecuritySerializationIdentifier.KeyCryptogram1675);
                 wire.WriteVarInteger(7);
                 wire.WriteVarBuffer(secretid);
                 wire.WriteVarBuffer(ephemeral);
@@ -63,7 +63,7 @@ namespace Security.Methods
             SetState(State.import);
             MemoryStream memory = new MemoryStream(data);
 
-            if (memory.ReadVarInteger() != 35)
+            if (memory.ReadVarInteger() != (int)SecuritySerializationIdentifier.KeyCryptogram1675)
                 throw new ArgumentException("E2250-12: cryptogram syntax mismatch.");
 
             Int64 version = memory.ReadVarInteger();

@@ -12,7 +12,7 @@ namespace Security.Serialization
         {
             using (MemoryStream stream = new MemoryStream())
             {
-                stream.WriteVarInteger(0x23); // Cryptogram Type (Key Encryption: 35)
+                stream.WriteVarInteger((int)SecuritySerializationIdentifier.KeyCryptogram1675); // Cryptogram Type (Key Encryption: 35)
                 stream.WriteVarInteger(0x0007); // cryptogram syntax version.
                 stream.WriteVarBuffer(argument.C1);
                 stream.WriteVarBuffer(argument.C2);
@@ -26,7 +26,7 @@ namespace Security.Serialization
         {
             MemoryStream stream = new MemoryStream(data);
             int type = (int)stream.ReadVarInteger();   // Cryptogram Type (Key Encryption: 35)
-            if(0x23 != type)
+            if((int)SecuritySerializationIdentifier.KeyCryptogram1675 != type)
                 throw new ArgumentException("[KeyExchange1675Serializer] cryptogram syntax mismatch.");
 
             var arg = new KeyEncryptionCryptogramInformation();
