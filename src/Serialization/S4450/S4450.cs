@@ -573,14 +573,14 @@ namespace Serialization.S4450;
             int t;
             System.Collections.IList container = null;
             var member_type = element.GetElementType();
-            var member_list = typeof(System.Collections.Generic.List<>).MakeGenericType(member_type);
+            var list_type = typeof(System.Collections.Generic.List<>).MakeGenericType(member_type);
             // Each object element carries its own descriptor tag, so elements of different
             // concrete types can share one list. The loop stops at the zero tag that
             // SerializeObjectCollection always writes.
             while (0 != (t = DeserializeTag(context.Reader)))
             {
                 // lazy instantiation so that empty collection at end of input will be null collection in container '>0' tests or null collection.
-                container = container ?? (System.Collections.IList) Activator.CreateInstance(member_list);   
+                container = container ?? (System.Collections.IList) Activator.CreateInstance(list_type);   
                 var e_desc = context.Map.GetDescriptor(t);
                 container.Add(DeserializeObject(context, e_desc));
             }
@@ -591,12 +591,12 @@ namespace Serialization.S4450;
         {
             System.Collections.IList container = null;
             var member_type = element.GetElementType();
-            var member_list = typeof(System.Collections.Generic.List<>).MakeGenericType(member_type);
+            var list_type = typeof(System.Collections.Generic.List<>).MakeGenericType(member_type);
             int count = context.Reader.ReadVarInt32();
             while (0 < count--)
             {
                 // lazy instantiation so that empty collection at end of input will be null collection in container '>0' tests or null collection.
-                container = container ?? (System.Collections.IList)Activator.CreateInstance(member_list);
+                container = container ?? (System.Collections.IList)Activator.CreateInstance(list_type);
                 container.Add(valuereader(context));
             }
             return container;
