@@ -356,10 +356,8 @@ public class ReplicationDataSerializer
 	{
 		if (data != null)
 		{
-			var temp = (byte[])data;
-
 			writer.WriteTag(tag);
-			writer.WriteBuffer(temp);
+			writer.WriteBuffer(data);
 		}
 		else if (!optional)
 		{

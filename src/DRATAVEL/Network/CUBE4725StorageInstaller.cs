@@ -538,7 +538,7 @@ internal class CUBE4725StorageInstaller : StatefulObject
             if (Status.StorageKey == null)
                 StorageIdentifierSet(BUP.Header.StorageKey, frombackup: true);
 
-            await BackupOperations.Restore(FCC.Dispatcher.GetConnection, BUP, (IRepositoryCertificateCache)FCC.Dispatcher.Server.CCM);
+            await BackupOperations.Restore(FCC.Dispatcher.GetConnection, BUP, FCC.Dispatcher.Server.CCM);
 
             // Registering after the restore records the media as the active default backup for the
             // restored store.

@@ -307,7 +307,7 @@ namespace DRATAVEL.Network
                 CheckAccess(fcc, PermissionLevel.ContentRead);
 
                 response = new HeadResponse();
-                response.Exists = ((IStreamRepository)fcc.LSR).Head(request.ContentKey, null);
+                response.Exists = fcc.LSR.Head(request.ContentKey, null);
             }
             catch (Exception x)
             {
@@ -340,7 +340,7 @@ namespace DRATAVEL.Network
                     CheckAccess(fcc, PermissionLevel.ContentRead);
 
                     response = new HeadResponse();
-                    response.Exists = ((IStreamRepository)fcc.LSR).Head(parameters.ContentKey, null);
+                    response.Exists = fcc.LSR.Head(parameters.ContentKey, null);
                 }
 
                 var keyset = request.KeysToCheck;
@@ -350,7 +350,7 @@ namespace DRATAVEL.Network
 
                     // KeysExisting carries the keys this host lacks: the publisher uploads exactly these.
                     response.KeysExisting = new StreamKeySet();
-                    response.KeysExisting.StreamKeys = keyset.StreamKeys.Where(k => !((IStreamRepository)fcc.LSR).Head(k, null)).ToList();
+                    response.KeysExisting.StreamKeys = keyset.StreamKeys.Where(k => !fcc.LSR.Head(k, null)).ToList();
                 }
             }
             catch (Exception x)

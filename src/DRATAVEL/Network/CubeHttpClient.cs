@@ -1193,7 +1193,7 @@ public class CubeHttpClient : StatefulObject, IBRIRORIOClient, ICubeHttpClient
         // stays unchanged.
         if (certs != null && certs.Cast<X509Certificate2>().FirstOrDefault() != null)
         {
-            request.ClientCertificates.AddRange((X509CertificateCollection)certs);
+            request.ClientCertificates.AddRange(certs);
             result = true;
         }
         return result;

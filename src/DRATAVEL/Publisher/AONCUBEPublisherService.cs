@@ -63,7 +63,7 @@ public class AONCUBEPublisherService : ICUBE4981PublisherService
 		{
 			ManifestKind.UserManifest => new UserManifestValidator(),
 			ManifestKind.RepositoryManifest => new RepositoryManifestValidator(),
-			ManifestKind.PublicationFrame => (ManifestValidator)new PublicationFrameValidator(),
+			ManifestKind.PublicationFrame => new PublicationFrameValidator(),
 			_ => throw new NotSupportedException($"E4981-24: manifest kind {request.ManifestKind.Quote()} was not supported."),
 		};
 		validator.Collections = _workspace ?? throw new InvalidOperationException("E4981-20: CUBE publisher was not initialized.");

@@ -96,7 +96,7 @@ namespace DRATAVEL.Replication
 
 	    await bup.Open(filename);
 
-	    await Backup(cs, (IStorageBackupFile) bup, maxcount);
+	    await Backup(cs, bup, maxcount);
 	}
 
 	/// <summary>
@@ -149,7 +149,7 @@ namespace DRATAVEL.Replication
 
 	    await bup.Open(filename);
 
-	    await Restore(cs, (IStorageBackupFile) bup, ccm);
+	    await Restore(cs, bup, ccm);
 	}
 
 	/// <summary>

@@ -65,7 +65,7 @@ namespace Communication.Server.HTTP
         /// Blocks until the queued event has been processed and validated, then returns its
         /// results.
         /// </summary>
-        public IEnumerable<HttpHandlerMapping> HandlerMappings => ((GetHandlerMappingsEvent) this.QueueEvent(new GetHandlerMappingsEvent()).WaitAndValidate()).Results;
+        public IEnumerable<HttpHandlerMapping> HandlerMappings => this.QueueEvent(new GetHandlerMappingsEvent()).WaitAndValidate().Results;
 
         /// <summary>
         /// Gets or sets the session manager used by the server to track browser sessions; the default is null.

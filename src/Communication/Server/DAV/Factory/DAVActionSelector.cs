@@ -63,7 +63,7 @@ namespace Communication.Server.DAV.Factory
             if (type != null)
             {
                 // The cast yields null if the registered type is not a DAVAction.
-                return CreateAction(type, davc) as DAVAction;
+                return CreateAction(type, davc);
             }
             // Unknown methods are rejected with status 403.
             throw new DAVException(403, "E4340-02: method " + method.Quote() + " was not supported.");
