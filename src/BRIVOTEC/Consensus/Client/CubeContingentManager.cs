@@ -160,7 +160,7 @@ namespace BRIVOTEC.Consensus.Client
                 // see if this is a repository host:name:port triple, or a path
                     contingent = CubeRepositoryFinder.GetHostName(argument);
 
-                contingent = contingent.ToLower(); // OSN-1588 names can never have capitals, no need for runtime checking
+                contingent = contingent.ToLower(); // names can never have capitals, no need for runtime checking
                 return contingent;
             }
 
@@ -189,7 +189,7 @@ namespace BRIVOTEC.Consensus.Client
                     foreach(var file in filelist)
                     {
                         var name = System.IO.Path.GetFileNameWithoutExtension(file);
-                        name = name.ToLower(); // OSN-1588 names can never have capitals, no need for runtime checking
+                        name = name.ToLower(); // names can never have capitals, no need for runtime checking
                         if (BRIVOTEC.Contingent.ContingentManifestCache.IsValidContingentName(name))
                             contingents.Add(GetEntry(name, createif: true));
                     }

@@ -11,7 +11,7 @@ namespace Communication.Client.DNS
     /// <summary>
     /// Keeps the extensions type referenced so its assembly is loaded together with this class.
     /// </summary>
-    [IncludeType(typeof(DnsResolverExtensions))] // EF-4957 (assure static Client assembly is loaded)
+    [IncludeType(typeof(DnsResolverExtensions))] // assure static Client assembly is loaded
     public static class DnsManager
     {
         private static readonly Object _syncroot = new Object();
@@ -120,14 +120,14 @@ namespace Communication.Client.DNS
 
         private static void SetupResolver()
         {
-            // NOTE HFM settings require explicit reload of resolver (NOTE HFM-180)
+            // NOTE HFM settings require explicit reload of resolver
             lock(_syncroot)
             {
                 // An instance is only replaced once its value has been created; an unused one
                 // already picks up the new settings when first read.
                 if(_dnsresolver == null || _dnsresolver.IsValueCreated)
                 {
-                    // OCR-141094: DNS cache does not consider TTL of resolved entries
+                    // DNS cache does not consider TTL of resolved entries
                     //     set-up object factory provided resolver if redundant mode enabled
                     //     keep using the default resolver instance (initial get will be invoked once)
                     _dnsresolver = new Lazy<IDnsResolver>(CreateDefaultResolver);
@@ -178,7 +178,7 @@ namespace Communication.Client.DNS
             return resolver;
         }
 
-        // NOTE HFM-22: DNSServerList configuration option may be used to specify preferred DNS endpoint(s)
+        // NOTE: DNSServerList configuration option may be used to specify preferred DNS endpoint(s)
         // subsequent (redundant) DNS requests should apply LDAP's recommendation on DNS retry and fallback logic
         // https://docs.microsoft.com/en-us/windows/win32/ad/dns-operation
         private static IDnsResolver CreateResolver(IDnsServerEntry entry)

@@ -66,7 +66,7 @@ namespace Communication.Client.HTTP
             }
             // From here on, uri may carry an IP address instead of the name.
             request = (HttpWebRequest)WebRequest.Create(uri);
-            // OCR-118907: Work-around to mimick Host header when querying by an IP address
+            // Work-around to mimick Host header when querying by an IP address
             request.Host = hostname;
             if(DnsManager.UseDefaultResolver)
             {
@@ -120,7 +120,7 @@ namespace Communication.Client.HTTP
         private static bool CheckCertificate(Object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
             System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors errors) 
         {
-            // OCR-126620: Certificate validation for non-DNS HTTP requests
+            // Certificate validation for non-DNS HTTP requests
             if(errors != SslPolicyErrors.None)
             {
                 Log.CreateRestraint().

@@ -69,7 +69,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             return _givenparameters;
         }
 
-        protected override void EnterState(Operation.StateBase sold, Operation.StateBase snew) // OSN-19
+        protected override void EnterState(Operation.StateBase sold, Operation.StateBase snew)
         {
             base.EnterState(sold, snew);
 
@@ -138,7 +138,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
 
         private void SendAttachRequest()
         {
-            var attach = new AttachMessage //hotfix OSN-2880
+            var attach = new AttachMessage
             {
                 Recipient = this.MasterList.Members.First(),
                 Radicals = new[] { this.ToBeAttached}.ToList(),

@@ -52,13 +52,13 @@ namespace BRIVOTEC.Consensus.Client.Operations
 
         protected override bool ShowIO => false;
 
-        private void Check(bool condition, string message = null) // OSN-512 temporary code
+        private void Check(bool condition, string message = null) // temporary code
         {
             if (!condition)
                 throw new ApplicationException(message ?? "E4760-03: CUBE operation AUTH failed CHECK.");
         }
 
-        private void CheckTask(Task t) // OSN-512 temporary code
+        private void CheckTask(Task t) // temporary code
         {
             var ex = t.Exception;
             if (ex != null)
@@ -92,17 +92,17 @@ namespace BRIVOTEC.Consensus.Client.Operations
         {
             if (ticket == null) // ticket optional (not given for simple authentication)
             {
-                Check(TicketExisting != null); // OSN-512
+                Check(TicketExisting != null);
                 this.TicketReceived = TicketExisting;
             }
             else
             {// received ticket must check out
-                Check(ticket.IsValid); // OSN-512
-                Check(ticket.ClientCertificate != null); // OSN-512
+                Check(ticket.IsValid);
+                Check(ticket.ClientCertificate != null);
                 this.TicketReceived = ticket;
             }
 
-            Check(token != null); //HOTFIX OSN-512
+            Check(token != null);
             this.TokenReceived = token;
             return null;
         }

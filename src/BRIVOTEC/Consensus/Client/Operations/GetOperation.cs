@@ -20,7 +20,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
 {
     public class GetOperation : MasteredOperation
     {
-        private readonly Queue<StorageContentLocator> _locators; // OSN-3229
+        private readonly Queue<StorageContentLocator> _locators;
 
         public Stream Content { get; set; }
         public override string OperationName => "GET";

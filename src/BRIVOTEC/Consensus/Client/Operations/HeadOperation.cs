@@ -23,7 +23,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             this.Output = new StreamKeySet();
         }
 
-        protected override void OnTransactBefore() // OSN-2225
+        protected override void OnTransactBefore()
         {
             switch (this.State)
             {
