@@ -186,9 +186,9 @@ internal class CubeContingentEntry : IContingentEntry
 	{
 		Exception? error = null;
 		IContingentAccessTicket? ticket = null;
-		var cert = e.Security!.GetCertificate();
 		try
 		{
+			var cert = e.Security!.GetCertificate();
 			ticket = await GetTicket(cert!);
 			Check(ticket.ClientCertificate != null);
 		}
