@@ -27,7 +27,7 @@ namespace BRIVOTEC.Network.Physical.Connections
         public event ConnectionAvailabilityEventHandler             StateChanged                        ;
 
         public NetworkAddress                                       Address                             { get; }
-        public IEnumerable<IConnector>                              Connectors                          => _connectors;
+        public IEnumerable<IConnector>                              Connectors                          { get { lock (_connectors) return _connectors.ToList(); } }
         public bool                                                 IsAvailable                         => SelectedConnector != null;
         public IConnector?                                          SelectedConnector                   { get; private set; }
 
