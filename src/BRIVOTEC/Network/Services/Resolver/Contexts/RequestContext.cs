@@ -32,7 +32,7 @@ namespace BRIVOTEC.Network.Services.Resolver.Contexts
 			IsContextCompleted = true;
 			// Elements are re-parented here so their completion reaches this context.
 			Items.AddRange(elements.Select(e => e.WithParent(this)));
-			_response = new Lazy<NetworkStatusMessage>(ValidateResponse);
+			_response = new Lazy<NetworkStatusMessage>(ValidateResponse, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 		}
 
 		/// <summary>
