@@ -211,12 +211,11 @@ public abstract class ProtectedStream : StatefulStream
         {
             Initialize();
 
-            // DataAvailable is raised only on the transition from empty to non-empty, not on every
-            // write.
-            first = _writebuffer.Length == 0L;
-
             lock (_writebuffer)
             {
+                // DataAvailable is raised only on the transition from empty to non-empty, not on every
+                // write.
+                first = _writebuffer.Length == 0L;
                 _writebuffer.Seek(0L, SeekOrigin.End);
                 _writebuffer.Write(e.Buffer, e.Offset, e.Count);
             }
