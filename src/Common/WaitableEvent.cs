@@ -11,7 +11,8 @@ namespace Common
     public abstract class WaitableEvent
     {
         private readonly object _syncroot = new object();
-        private readonly Lazy<ManualResetEvent> _waithandle;
+        private Lazy<ManualResetEvent> _waithandle;
+        private int _waiters;
         private bool _completed;
 
         public event EventHandler? OnComplete;
@@ -80,6 +81,7 @@ namespace Common
                     if (!_completed)
                     {
                         signal = _waithandle.Value;
+                        _waiters++;
                     }
                 }
                 if (signal != null)
@@ -94,11 +96,15 @@ namespace Common
                 {
                     WaitableContext.EndWait(signal);
                 }
-                // The handle is disposed after every Wait; Complete ignores the
-                // ObjectDisposedException a later Set raises.
-                if (_waithandle.IsValueCreated)
+                // The last Wait that waited disposes the handle and leaves a new one for later
+                // callers, so no disposed handle is handed out.
+                lock (_syncroot)
                 {
-                    _waithandle.Value.Dispose();
+                    if (signal != null && --_waiters == 0)
+                    {
+                        signal.Dispose();
+                        _waithandle = new Lazy<ManualResetEvent>(() => (new ManualResetEvent(false)));
+                    }
                 }
             }
             return (this);
