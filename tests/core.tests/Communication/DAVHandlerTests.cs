@@ -194,6 +194,14 @@ public sealed class DAVHandlerTests : IDisposable
     }
 
     [Fact]
+    public async Task PutOfANewFileNamingALockTokenNotHeldLeavesNoFile()
+    {
+        var refused = await Send("PUT", "/new.txt", new StringContent("new"), ("If", "(<opaquelocktoken:e71d4fae-5dec-22d6-fea5-00a0c91e6be4>)"));
+        Assert.Equal(HttpStatusCode.PreconditionFailed, refused.StatusCode);
+        Assert.False(File.Exists(Path.Combine(_folder, "new.txt")));
+    }
+
+    [Fact]
     public async Task LockWithTheTimeoutListAWindowsClientSendsIsGranted()
     {
         var lockinfo = "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope>"

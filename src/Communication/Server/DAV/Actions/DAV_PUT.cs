@@ -19,6 +19,7 @@ namespace Communication.Server.DAV.Actions
             try
             {
                 IDAVObject info = Info;
+                CheckPreconditionsAndLocks(info,checkLock:true);
                 if (!info.IsExisting)
                 {
                     info = FileSystem.CreateFile(info);
@@ -28,7 +29,6 @@ namespace Communication.Server.DAV.Actions
                 {
                     throw new DAVException(405,"M4423-06: object is a collection.");
                 }
-                CheckPreconditionsAndLocks(info,checkLock:true);
 
                 var stream = FileSystem.GetStreamBinding(info,AcquiredLock);
 
