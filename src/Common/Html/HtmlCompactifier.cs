@@ -97,12 +97,12 @@ namespace Common.Html
                 {
                     if (reader.IsStartElement() && !reader.IsEmptyElement)
                     {
-                        // Skips the original script body so that only the inlined content remains.
+                        // Skips the original script body so that only the inlined content remains;
+                        // the reader stays on the end tag, which the caller's next Read passes.
                         while (reader.NodeType != XmlNodeType.EndElement)
                         {
                             reader.Read();
                         }
-                        reader.ReadEndElement();
                     }
                     r = false;
                 }
@@ -135,7 +135,7 @@ namespace Common.Html
                     reader.Read();
                 }
 
-                reader.ReadEndElement();
+                // The reader stays on the end tag, which the caller's next Read passes.
                 writer.WriteEndElement();
 
                 r = false;
