@@ -33,11 +33,15 @@ namespace Communication.Server.HTTP
                 erase = false;
             }
             if(erase)
-            {   // Allow cookies in cross-origin situation
+            {   // Allow cookies in cross-origin situation, but only for an origin
+                // on the server's own host; a foreign origin gets no credentials.
                 // If cookies are not accepted overriding may not work as
                 // desired.
                 // Cors https://stackoverflow.com/a/48185010
-                rsp.Headers.Add("Access-Control-Allow-Credentials","true");
+                if(string.Equals(origin.Host,source.Host,StringComparison.OrdinalIgnoreCase))
+                {
+                    rsp.Headers.Add("Access-Control-Allow-Credentials","true");
+                }
                 // https://stackoverflow.com/questions/1653135/when-do-browsers-send-a-preflight-request
                 rsp.Headers.Add("Access-Control-Allow-Methods","GET, POST");                        
                 rsp.Headers.Add("Access-Control-Allow-Headers","Content-Type");
