@@ -8,6 +8,9 @@ using System.Threading.Tasks;
 using Common;
 using Communication.Client.DNS;
 using Communication.Interfaces;
+using Communication.Interfaces.DNS;
+using Communication.Interfaces.DNS.Records;
+using Communication.Interfaces.DNS.Serialization;
 using Xunit;
 
 namespace core.tests.Communication;
@@ -136,5 +139,29 @@ public class DnsResolverTests
 
         var srv = resolver.GetServiceRecords("default.test", "cube", "https").Single();
         Assert.Equal((20, 1, 4713, "host2.default.test"), (srv.Priority, srv.Weight, srv.Port, srv.Target));
+    }
+
+    [Fact]
+    public void EmptyAddressReplyCachedForANameDoesNotAnswerItsServiceQuery()
+    {
+        using var dns = new LoopbackDnsResponder()
+            .AddSrv("_cube._https.typed.test", 30, 2, 4714, "host3.typed.test")
+            .Start();
+        var resolver = CreateResolver(dns.EndPoint);
+
+        Assert.Empty(resolver.GetHostAddresses("_cube._https.typed.test"));
+
+        Assert.Equal(4714, resolver.GetServiceRecords("typed.test", "cube", "https").Single().Port);
+    }
+
+    [Fact]
+    public void StartOfAuthorityRecordKeepsItsMinimumThroughSerialization()
+    {
+        var soa = new SOA { Name = "repo.test", Type = DnsType.SOA, TTL = 300, DomainName = "ns.repo.test", Maintainer = "admin.repo.test", Serial = 7, Refresh = 3600, Retry = 600, Expire = 86400, Minimum = 120 };
+        var serializer = new DnsSerializer();
+
+        var read = (SOA)serializer.DeserializeMessage(serializer.SerializeMessage(new DnsResponse { Flags = 0x8180, Answers = new DnsRecord[] { soa } })).Answers.Single();
+
+        Assert.Equal((86400u, 120u), (read.Expire, read.Minimum));
     }
 }

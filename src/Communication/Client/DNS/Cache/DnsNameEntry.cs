@@ -65,14 +65,21 @@ namespace Communication.Client.DNS.Cache
     }
 
     /// <summary>
-    /// The server knew no record of the name; kept for NegativeTimeToLive seconds.
+    /// The server knew no record of the name for this type and class; kept for
+    /// NegativeTimeToLive seconds.
     /// </summary>
     internal class DnsNotFoundItem : DnsCacheItem
     {
         public static double NegativeTimeToLive = 60.0;
 
-        public DnsNotFoundItem()
+        public DnsType Type { get; }
+
+        public DnsClass Class { get; }
+
+        public DnsNotFoundItem(DnsType type, DnsClass cls)
         {
+            Type = type;
+            Class = cls;
             Expires = DateTime.UtcNow.AddSeconds(NegativeTimeToLive);
         }
     }

@@ -157,6 +157,7 @@ namespace Communication.Interfaces.DNS.Serialization
       writer.WriteBe32(soa.Refresh);
       writer.WriteBe32(soa.Retry);
       writer.WriteBe32(soa.Expire);
+      writer.WriteBe32(soa.Minimum);
     }
     private IEnumerable<Question> ReadQuestions(DnsReader reader, int count)
     {
@@ -250,6 +251,7 @@ namespace Communication.Interfaces.DNS.Serialization
       soa.Refresh = reader.ReadBe32();
       soa.Retry = reader.ReadBe32();
       soa.Expire = reader.ReadBe32();
+      soa.Minimum = reader.ReadBe32();
     }
     private DnsRecord CreateRecord(DnsType ltype)
     {

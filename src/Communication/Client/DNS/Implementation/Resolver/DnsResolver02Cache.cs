@@ -24,15 +24,15 @@ public abstract class DnsResolver02Cache : DnsResolver01State, IDnsResolverCache
     {
         if (result != null)
         {
-            // A reply with no answers is cached as not-found under the first question name, so
-            // repeated misses stay local.
+            // A reply with no answers is cached as not-found under the first question name, for
+            // its type and class, so repeated misses stay local.
             if (!result.Answers.Any())
             {
                 var query = result.Questions.FirstOrDefault();
 
                 if (query != null)
                 {
-                    Cache.AddEntry(query.Name, new DnsNotFoundItem());
+                    Cache.AddEntry(query.Name, new DnsNotFoundItem(query.Type, query.Class));
                 }
             }
             else
@@ -112,7 +112,7 @@ public abstract class DnsResolver02Cache : DnsResolver01State, IDnsResolverCache
                     Answers = results
                 };
             }
-            else if (cached.OfType<DnsNotFoundItem>().Any())
+            else if (cached.OfType<DnsNotFoundItem>().Any(n => n.Type == query!.Type && n.Class == query.Class))
             {
                 //
                 // NO data response.
