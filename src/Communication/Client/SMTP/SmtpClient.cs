@@ -368,9 +368,11 @@ namespace Communication.Client.SMTP
 				if (State is ActiveStateBase)
 				{
 					var error = e.Error;
-					// An IO error ends the connection. Any other error fails only the current
-					// message and returns the client to Ready.
-					if (error is IOException)
+					// An IO error ends the connection, and so does any error while the data is sent,
+					// as the server stays in DATA mode. Any other error fails only the current message
+					// and returns the client to Ready; in Submission only after RSET has ended the
+					// server's transaction and its reply has come, as in Conclusion.
+					if (error is IOException || State is Transmission)
 					{
 						((ActiveStateBase)State).SetError(error);
 						SetState(new TerminatingAbnormally(error));
@@ -379,7 +381,14 @@ namespace Communication.Client.SMTP
 					{
 						Warning("E2209-02: SMTP message transmission error [" + error.GetType().Name + "] in state [" + State + "]:", error);
 						((ActiveStateBase)State).SetError(error);
-						SetState(new Ready());
+						if (State is Submission)
+						{
+							var reset = new Conclusion((Submission)State);
+							reset.SetError(error);
+							SetState(reset);
+							SendCommand("RSET");
+						}
+						else SetState(new Ready());
 					}
 				}
 				else

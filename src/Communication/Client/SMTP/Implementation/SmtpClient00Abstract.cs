@@ -190,7 +190,7 @@ namespace Communication.Client.SMTP.Implementation
 
 		protected class Conclusion : ActiveStateBase
 		{
-			public Conclusion(Transmission s) : base(s.E)
+			public Conclusion(ActiveStateBase s) : base(s.E)
 			{
 			}
 		}
