@@ -458,8 +458,9 @@ namespace DORLERIA.Security
             certEntry.Report(sslPolicyErrors);
 
             // An exception thrown inside the entry becomes a false result here rather than
-            // propagating.
-            var should = certEntry.ShouldAccept(purpose) || this.AcceptAll;
+            // propagating. A certificate issued for another host name is rejected whatever its
+            // chain.
+            var should = (certEntry.ShouldAccept(purpose) && (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0) || this.AcceptAll;
 
             this.Trace(
                 this.Verbose || !should,
