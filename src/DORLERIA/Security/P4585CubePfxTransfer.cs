@@ -271,7 +271,7 @@ namespace DORLERIA.Security {
     }
 
     private string AllocateTransferCode() {
-      return RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
+      return RandomNumberGenerator.GetString("0123456789", 16);
     }
 
     private async Task<byte[]> EncodeCredential() {
