@@ -58,13 +58,13 @@ namespace BRIVOTEC.Network.Logical
         }
 
         public void AddCertificate(CubeNetCertificate certificate) {
+            Assign(certificate.Subject.NetworkName,certificate.Subject.PublicKey);
             lock (SyncRoot) {
                 _assignedcertificates.Add(certificate);
                 // Any value already computed is dropped so the next read picks up this
                 // certificate.
                 InvalidateCertificate();
             }
-            Assign(certificate.Subject.NetworkName,certificate.Subject.PublicKey);
         }
     }
 }
