@@ -7,6 +7,7 @@ using BRIVOTEC.Security.Data;
 using BRIVOTEC.Security.P4759;
 using Common;
 using Common.Stateful;
+using Common.X509;
 using Serialization.BER;
 using System;
 using System.Collections.Generic;
@@ -312,7 +313,13 @@ namespace BRIVOTEC.Security
                     break;
                 case "contingent-client":
                     CUBESecurityMonitor.Report(SecurityEventCode.ClientCertCheck, cert);
-                    status = true;
+                    // A self-signed certificate names its holder by its key; any other names its
+                    // holder as its issuer vouches, so the issuer must chain to a trusted root.
+                    using (var chain = new X509Chain())
+                    {
+                        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                        status = cert.IsSelfSigned() || chain.Build(cert);
+                    }
                     break;
             }
             return status;
