@@ -58,10 +58,11 @@ public class PublisherServiceTests
             ConnectionString = $"Provider=VDB;Data Source={Path.Combine(directory, "Database")};Initial Catalog=cube",
             LocalCacheDirectory = Path.Combine(directory, "cache"),
         };
-        // the machine trusts the host's certificate (for cuho: SSL_CERT_FILE), and as in a new host
-        // process no shell judges server certificates (an earlier test's shell leaves its own)
-        ServicePointManager.ServerCertificateValidationCallback = null;
-        WebSocketPool.Instance.CertificateValidator = null;
+        // the machine trusts the host's certificate (for cuho: SSL_CERT_FILE; here the user's root
+        // store, and its hash where the platform does not honour that store); the callbacks replace
+        // any an earlier test's shell left, as in a new host process no shell judges certificates
+        WebSocketPool.Instance.CertificateValidator = ServicePointManager.ServerCertificateValidationCallback =
+            (_, c, _, _) => c?.GetCertHashString() == certificate.GetCertHashString();
         using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         roots.Open(OpenFlags.ReadWrite);
         using var root = X509CertificateLoader.LoadCertificate(certificate.Export(X509ContentType.Cert));
