@@ -45,12 +45,11 @@ namespace DORLERIA.Extensions
         }
 
         /// <summary>
-        /// The underlying snapshot call always passes false for both flags, whatever includeself
-        /// is.
+        /// The underlying snapshot call passes includeself on and never includes deleted entries.
         /// </summary>
         public static ChangeSet GetSnapshot(this INamespaceNode node, bool includeself = false)
         {
-            return node.N.GetSnapshot(node.Path, false, false);
+            return node.N.GetSnapshot(node.Path, includeself, false);
         }
 
         // not a position to ask for a path because we'd be reading nothing, also we wouldn't be able to determine whether the final element is an attribute or not.

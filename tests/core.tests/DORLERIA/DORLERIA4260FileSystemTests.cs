@@ -10,6 +10,7 @@ using DORLERIA.Database;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
+using DORLERIA.Namespaces;
 using DORLERIA.Replication;
 using DORLERIA.Repositories;
 using global::SQL2DB.BlockDevices;
@@ -197,5 +198,16 @@ public class DORLERIA4260FileSystemTests : IDisposable
         Write(fs, "empty.txt", "");
 
         Assert.Equal("", Read(fs, "empty.txt"));
+    }
+
+    [Fact]
+    public void ASnapshotOfANodeThatIncludesItselfHoldsTheNode()
+    {
+        using var fs = Mount();
+        Write(fs, "docs/a.txt", "a");
+        var root = new NamespaceNode(fs.IO);
+        var docs = root.GetChildren().Single();
+
+        Assert.Equal("docs", docs.GetSnapshot(includeself: true).Elements.Single().Name);
     }
 }
