@@ -325,8 +325,8 @@ namespace DORLERIA.FileSystems
                 {
                     // A push without a repository goes to every replicator at once;
                     // PushCompletedEvent is queued only after all pushes finish and is what clears
-                    // the change-set flag.
-                    await Task.WhenAll(GetReplicators().Select((IReplicator r) => { return r.PushAsync(); })).ContinueWith((Task<ReplicationResult[]> r) => QueueEvent(new PushCompletedEvent()));
+                    // the change-set flag; a failed push still fails this event.
+                    await Task.WhenAll(GetReplicators().Select((IReplicator r) => { return r.PushAsync(); })).ContinueWith((Task<ReplicationResult[]> r) => { QueueEvent(new PushCompletedEvent()); return r; }).Unwrap();
                 }
                 else
                 {

@@ -210,4 +210,14 @@ public class DORLERIA4260FileSystemTests : IDisposable
 
         Assert.Equal("docs", docs.GetSnapshot(includeself: true).Elements.Single().Name);
     }
+
+    [Fact]
+    public async System.Threading.Tasks.Task APushToAllReplicatorsFailsWhenOneOfTheirPushesFails()
+    {
+        using var fs = Mount();
+        var unreachable = RepositoryManager.Instance.GetRepositoryLocator("https://localhost:1/");
+        await Assert.ThrowsAnyAsync<Exception>(() => fs.BindToRepositoryAsync(unreachable));
+
+        await Assert.ThrowsAnyAsync<Exception>(() => fs.PushAsync(null));
+    }
 }
