@@ -127,4 +127,19 @@ public sealed class DORLERIAShellProgramTests : IDisposable
         Assert.Equal(0, rc);
         Assert.Contains("M4830-10: user 'alice' created.", output);
     }
+
+    [Fact]
+    public void ChecksumWithContentCheckingReportsAContentThatNoLongerMatchesItsDigest()
+    {
+        Run("write /t/k.txt kappa", "checksum /t -cc");
+        var file = Path.Combine(_collection, "k.txt");
+        var written = File.GetLastWriteTimeUtc(file);
+        File.WriteAllText(file, "KAPPA\r\n");
+        File.SetLastWriteTimeUtc(file, written);
+        DORLERIAWorkspaceManager.Clear();
+
+        var error = Assert.ThrowsAny<Exception>(() => Run("checksum /t -cc"));
+
+        Assert.StartsWith("E5053-09", error.GetBaseException().Message);
+    }
 }

@@ -236,12 +236,17 @@ public class ChecksumInstruction
 
     /// <summary>
     /// The work runs synchronously and is wrapped in a completed task, so awaiting it never yields.
+    /// A content whose digest differs from the stored one throws.
     /// </summary>
     private Task<ChecksumResult> ChecksumContent(IStreamContent content)
     {   using var readopts = new RepositoryReadContext();
         readopts.WithRepositories(this.Repositories);
 
         using var stream = content.GetContent();
-        return Task.FromResult(this.ChecksumStream(stream));
+        var result = this.ChecksumStream(stream);
+        if (! new ByteArrayComparer().Equals(result.Digest, content.OriginalDigest))
+        {   throw new InvalidDataException($"E5053-09: stream {content.OriginalDigest.ToBase32()} content digest mismatch.");
+        }
+        return Task.FromResult(result);
     }
 }
