@@ -11,6 +11,7 @@ using Serialization;
 
 using Common;
 using DORLERIA.Security.Data;
+using DORLERIA.Repositories;
 
 using DRATAVEL;
 using DRATAVEL.Data;
@@ -235,6 +236,11 @@ namespace DORLERIA.Security {
 
       // The anchors are derived from the transfer code.
       var anchgen = new AnchorGenerator(argument.TransferCode);
+
+      // A token that names its repository is read from there rather than the configured one.
+      if (argument.Location != null) {
+        this.Repository = RepositoryManager.Lookup(argument.Location);
+      }
 
       var qparam = new QueryParameters() {
         Direction = QueryDirection.Forward, ContentType = "application/octet-stream",

@@ -6,6 +6,8 @@ using Common;
 using Common.Data;
 using global::DORLERIA.Configuration;
 using global::DORLERIA.Repositories;
+using global::DORLERIA.Security;
+using global::DORLERIA.Security.Data;
 using global::DORLERIA.Shell;
 using global::DORLERIA.Shell.Data;
 using global::DORLERIA.Shell.Model;
@@ -159,6 +161,21 @@ public class ShellAgainstHostTests : IDisposable
         // the transfer and the imported file carry the export's password, which is empty
         await Run("user-login alice");
         Assert.Contains(_shell.Security.UserName, await Run("status"));
+    }
+
+    [Fact]
+    public async Task AnExportedUserIsAcquiredFromTheRepositoryItsTransferTokenNames()
+    {
+        await LogInAsSupervisor();
+        await Run($"repository-connect https://localhost:{_port}/");
+        var code = System.Text.RegularExpressions.Regex.Match(await Run("user-export"), "transfer code '(\\d+)'").Groups[1].Value;
+        using var ic = _shell.CreateInstructionContext();
+        await new RepositoryControlInstruction { Action = "public-access", AccessGroup = "anonymous" }.ExecuteAsync(ic);
+
+        var transfer = new P4585CubePfxTransfer { Provider = (ISecurityTransfer)ic.Protection };
+        var credential = await transfer.Acquire(new SecurityTransferToken { TransferCode = code, Location = $"https://localhost:{_port}/" });
+
+        Assert.Equal(_shell.Security.UserName, credential.UserName);
     }
 
     [Fact]
