@@ -64,7 +64,7 @@ namespace SQL2DB.LogicalSchema
         public IEnumerable<IColumnDefinition> GetColumns(IEnumerable<object> names);
         
         /// <summary>
-        /// Position of a column within Columns.
+        /// Number of an index of the table (as in Indexes): 0 for the primary key, unique keys from 1.
         /// </summary>
         public int IndexOf(object c);
 	}

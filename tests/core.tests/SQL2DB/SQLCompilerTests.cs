@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using SQL2DB.Exceptions;
 using SQL2DB.Interfaces;
+using SQL2DB.Language.Constraints;
+using SQL2DB.Language.Schemas;
 using SQL2DB.Parser;
 using Xunit;
 
@@ -176,5 +178,16 @@ CREATE TABLE 2 shop.orders (id INT NOT NULL, customer INT NOT NULL, amount INT N
     {
         var e = Assert.Throws<ParserSyntaxErrorException>(() => Compile("DECLARE @a INT\nSET @a = 1 + * 2\nPRINT @a"));
         Assert.Equal(2, e.Location.LineNumber);
+    }
+
+    [Fact]
+    public void IndexOfAUniqueKeyIsItsNumberAfterThePrimaryKey()
+    {
+        var table = new Table(new UnresolvedName("t"));
+        table.AddConstraint(new PrimaryKeyConstraint("t_pk"));
+        table.AddConstraint(new UniqueKeyConstraint("t_uk"));
+
+        // the primary key is index 0, the first unique key index 1, as in Indexes
+        Assert.Equal(new[] { 0, 1 }, table.Indexes.Select(table.IndexOf));
     }
 }

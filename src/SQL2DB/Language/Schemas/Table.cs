@@ -205,8 +205,9 @@ namespace SQL2DB.Language.Schemas
 
         /// <summary>
         /// Any argument that is not the primary key is cast to UniqueKeyConstraint, so other types
-        /// throw. A missing unique key gives -1, and the result is zero-based, unlike the numbers
-        /// passed to AddToTable.
+        /// throw. A missing unique key gives -1; otherwise the result is the number passed to
+        /// AddToTable, which is also the position in Indexes: 0 for the primary key, unique keys
+        /// from 1.
         /// </summary>
         public int IndexOf(object c)
         {
@@ -215,7 +216,8 @@ namespace SQL2DB.Language.Schemas
                 return 0;
             }
 
-            return _uniquekeys.IndexOf((UniqueKeyConstraint)c);
+            int position = _uniquekeys.IndexOf((UniqueKeyConstraint)c);
+            return position < 0 ? -1 : position + 1;
         }
 
         #region ITableDefinition
