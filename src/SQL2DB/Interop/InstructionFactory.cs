@@ -133,7 +133,10 @@ namespace SQL2DB.Interop
 					// looked up again on every call and throws each time.
 					attribute = instype.GetCustomAttributes(false).OfType<OpcodeAttribute>().FirstOrDefault();
 					if (attribute != null)
+					{
+						attribute.Instruction = instype;
 						_attributes.Add(instype, attribute);
+					}
 				}
                 // didn't we have a valid attribute? throw an exception
 				if (attribute == null)

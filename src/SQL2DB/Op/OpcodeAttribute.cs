@@ -6,13 +6,17 @@ namespace SQL2DB.Op
     public class OpcodeAttribute : Attribute
     {
         public OpcodeClass Class { get; }
+        /// <summary>
+        /// The instruction class this attribute decorates; InstructionFactory sets it when it
+        /// reads the attribute of that class.
+        /// </summary>
+        internal Type Instruction { get; set; }
         public InstructionCode ID
         {
             get
             {
-                // Looks up the code by the attribute's own type rather than by the instruction
-                // class it decorates.
-                return InstructionFactory.GetInstructionCode(this.GetType());
+                // Looks up the code by the instruction class the attribute decorates.
+                return InstructionFactory.GetInstructionCode(this.Instruction);
             }
         }
         public bool HasData
