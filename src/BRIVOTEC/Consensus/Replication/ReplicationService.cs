@@ -146,9 +146,10 @@ namespace BRIVOTEC.Consensus.Replication
         {
             IReplicationObserver observer;
 
+            // A request gets one response or status, so its entry ends here.
             lock (_requestmap)
             {
-                _requestmap.TryGetValue(timestamp, out observer);
+                _requestmap.Remove(timestamp, out observer);
             }
 
             return observer;
