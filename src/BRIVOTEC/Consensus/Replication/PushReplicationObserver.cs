@@ -110,10 +110,6 @@ namespace BRIVOTEC.Consensus.Replication
                     await buffer.CopyToAsync(request.Body);
                 }
 
-                SendRequest(request);
-
-                await request.Body.FlushAsync();
-
                 if (rr.Trailer.LastRTS <= LastModified)
                 {
                     throw new ApplicationException(
@@ -121,6 +117,10 @@ namespace BRIVOTEC.Consensus.Replication
                 }
                 LastModified = rr.Trailer.LastRTS;
                 LastRID = rr.RID;
+
+                SendRequest(request);
+
+                await request.Body.FlushAsync();
             }
             catch (Exception e)
             {
