@@ -175,8 +175,8 @@ namespace BRIVOTEC.Security
             // because the result is cached by the Lazy.
             if (DefaultPfxFileName != null)
             {
-                // CredentialTryLoad returns null both when the file is missing and when it cannot
-                // be read, so either case ends up in the exception below.
+                // CredentialTryLoad returns null when the file is missing, which ends up in the
+                // exception below, and throws itself when the file cannot be read.
                 var cert = CredentialTryLoad(DefaultPfxFileName);
 
                 if (cert != null)
@@ -197,8 +197,8 @@ namespace BRIVOTEC.Security
 
         /// <summary>
         /// load the key with the file-name, the file-name is the default source for loading the public/private key,
-        /// from this point the only format accepted is PFX. when the file isn't there or unable to load,
-        /// we'll generate a new one, and if that cannot be loaded either we'll throw.
+        /// from this point the only format accepted is PFX. when the file isn't there we'll generate a new one,
+        /// and when the file or the new one cannot be loaded we'll throw.
         /// </summary>
         protected virtual CubeNetPublicKeyInfo OpenKey(string containername, Data.CubeCredentialParameters? cp = null)
         {
@@ -227,8 +227,8 @@ namespace BRIVOTEC.Security
 
             string c = System.IO.Path.Combine(SecurityDirectory, containername);
 
-            // A file that exists but cannot be loaded is treated the same as a missing one and
-            // gets overwritten by a newly generated credential.
+            // Only a missing file gets a newly generated credential. A file that exists but cannot
+            // be loaded throws, so the stored key is never overwritten.
             cert = CredentialTryLoad(c);
 
             if (cert == null)
@@ -669,8 +669,8 @@ namespace BRIVOTEC.Security
         }
 
         /// <summary>
-        /// attempts to load the pre-generated key from file, designated file-name, and if we cannot load the
-        /// key we'll warn and return null.
+        /// attempts to load the pre-generated key from file, designated file-name, returns null when there is no
+        /// such file and throws when the file cannot be loaded.
         /// </summary>
         X509Certificate2 CredentialTryLoad(string filename)
         {
@@ -690,11 +690,9 @@ namespace BRIVOTEC.Security
             }
             catch (Exception e)
             {
-                cert = null;
-
-                // The warning is only logged and null is returned, and OpenKey then generates a
-                // new credential over this file.
-                this.Warning(true, "W5121-06: CUBE security failed to load credential from " + filename.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + ", regenerate ...", e);
+                // A file that exists but cannot be loaded now is reported to the caller, so OpenKey
+                // does not generate a new credential over the stored key.
+                throw new ApplicationException("E5121-06: CUBE security failed to load credential from " + filename.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + ".", e);
             }
 
             return cert;
