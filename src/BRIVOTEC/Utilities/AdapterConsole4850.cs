@@ -197,8 +197,7 @@ namespace BRIVOTEC.Utilities
 
                 var input_command_line = Console.ReadLine();
                 string[] input_arguments = tokenizer.Split(input_command_line);
-                // Blank lines are skipped, which keeps First() in RunCommand from throwing on an
-                // empty array.
+                // Blank lines are skipped.
                 if (input_arguments.Length == 0)
                 {
                     continue;
@@ -213,6 +212,10 @@ namespace BRIVOTEC.Utilities
         }
         public bool RunCommand(string[] arguments)
         {
+            // An empty command line does nothing and keeps the console running, as in RunInteractive.
+            if (arguments.Length == 0)
+                return true;
+
             var command = arguments.First().ToLower();
             Type instruction_type;
 

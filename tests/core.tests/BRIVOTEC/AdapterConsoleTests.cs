@@ -48,6 +48,14 @@ public class AdapterConsoleTests
         }
     }
 
+    [Fact]
+    public void AnEmptyCommandLineDoesNothing()
+    {
+        using var net = new LoopbackAdapters();
+        using var console = new AdapterConsole4850(net.Create("A"));
+        Assert.True(console.RunCommandLine("  "));
+    }
+
     private class Node : UserNetworkNode
     {
         public Node(INetworkAdapter adapter) : base(adapter)
