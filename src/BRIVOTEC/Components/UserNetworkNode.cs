@@ -232,6 +232,11 @@ namespace BRIVOTEC.Components
             // The default timeout is 5 seconds. The return value is ignored here; on a timeout,
             // Response stays null and the next Check throws.
             waiter.Wait();
+            // A waiter whose reply never came is taken out here, so unanswered pings do not pile up.
+            lock (this.Waiters)
+            {
+                this.Waiters.Remove(waiter);
+            }
             reply = waiter.Response;
             Check("Response", reply != null);
             // The echoed UserText confirms that the reply belongs to this ping, because
