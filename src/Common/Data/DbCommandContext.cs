@@ -115,11 +115,12 @@ namespace Common.Data
             if (!_disposed)
             {
                 _disposed = true;
-                // A transaction still open at disposal is rolled back, so work is kept only after
-                // an explicit CommitTransaction.
-                RollbackTransaction();
+                // A transaction still open at disposal is rolled back when this context owns the
+                // command, so work is kept only after an explicit CommitTransaction; a shared copy
+                // or a borrowed command leaves the owner's transaction alone.
                 if (_closecommandondispose)
                 {
+                    RollbackTransaction();
                     _cmd?.Dispose();
                 }
                 if (_closeconnectionondispose)
