@@ -279,9 +279,9 @@ namespace ELNEVAN
         {
             Exception error = null;
             var ticket = null as IContingentAccessTicket;
-            var cert = e.Security.GetCertificate();
             try
             {
+                var cert = e.Security.GetCertificate();
                 ticket = await GetTicket(cert);
                 // A ticket without a client certificate is treated as an error. This matches the
                 // check that GetTokenEntry makes later.
