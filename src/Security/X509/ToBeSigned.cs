@@ -173,10 +173,10 @@ namespace Security.X509
 
 			BERNode times = BERNode.CreateSequence();
 
-			// Both times are encoded as UTCTime, which only holds years 1950 to 2049; a NotAfter
-			// past that cannot be encoded this way.
-			times.Nodes.Add(BERNode.CreateUTCTime(this.NotBefore.Value));
-			times.Nodes.Add(BERNode.CreateUTCTime(this.NotAfter.Value));
+			// Each time is encoded as UTCTime for the years 1950 to 2049 and as GeneralizedTime
+			// outside them, as RFC 5280 requires, since a two-digit year cannot hold them.
+			times.Nodes.Add(CreateTime(this.NotBefore.Value));
+			times.Nodes.Add(CreateTime(this.NotAfter.Value));
 
 			ret.Nodes.Add(times);
 
@@ -222,6 +222,11 @@ namespace Security.X509
 				return this.KeyInfo.KeyID.ToBase32();
 			}
 			return null;
+		}
+
+		static BERNode CreateTime(DateTime t)
+		{
+			return (t.Year < 1950 || t.Year >= 2050) ? BERNode.CreateGeneralizedTime(t) : BERNode.CreateUTCTime(t);
 		}
 
 		private List<ICertificateExtension> _extensions;
