@@ -86,6 +86,13 @@ public class HttpServerTests
         }
     }
 
+    private sealed class ThrowingCallHandler : IWebHandlerCall
+    {
+        public string Prefix { get; set; }
+
+        public void Process(IHttpCallContext call) => throw new InvalidOperationException("call handler failed");
+    }
+
     private sealed class EchoService : IRawSocketService
     {
         public event EventHandler Closed;
@@ -185,5 +192,16 @@ public class HttpServerTests
         var received = await ws.ReceiveAsync(buffer, timeout.Token);
         Assert.Equal(WebSocketMessageType.Text, received.MessageType);
         Assert.Equal("hello socket", Encoding.UTF8.GetString(buffer, 0, received.Count));
+    }
+
+    [Fact]
+    public async Task FailingCallHandlerIsAnswered500()
+    {
+        using var server = new LoopbackHttpsServer(new ThrowingCallHandler());
+        using var client = server.CreateClient();
+        client.Timeout = TimeSpan.FromSeconds(10);
+
+        var response = await client.GetAsync("call");
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
     }
 }

@@ -12,6 +12,8 @@ namespace Communication.Server.HTTP.Wrappers
 
         public bool IsReusable => false;
 
+        private System.Exception _error;
+
         public CallHandlerWrapper(IWebHandlerCall handler) : base(handler)
         {
             Handler = handler;
@@ -27,7 +29,16 @@ namespace Communication.Server.HTTP.Wrappers
 
             new System.Threading.Tasks.Task(() =>
             {
-                Process(cc);
+                try
+                {
+                    Process(cc);
+                }
+                catch (System.Exception error)
+                {
+                    // A failing handler completes the call, and EndProcessRequest hands on its error.
+                    _error = error;
+                    cc.SetCompleted();
+                }
             }).Start();
 
             return cc;
@@ -36,6 +47,10 @@ namespace Communication.Server.HTTP.Wrappers
         // IHttpAsyncHandler member
         public void EndProcessRequest(System.IAsyncResult result)
         {
+            if (_error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_error).Throw();
+            }
         }
 
         // IHttpCallHandlerWrapper member
