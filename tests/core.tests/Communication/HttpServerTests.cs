@@ -93,6 +93,19 @@ public class HttpServerTests
         public void Process(IHttpCallContext call) => throw new InvalidOperationException("call handler failed");
     }
 
+    /// <summary>
+    /// Disposed from within its own start, so the dispose is handled while the server is still
+    /// starting with its listener already bound.
+    /// </summary>
+    private sealed class DisposedWhileStartingServer : HttpServer
+    {
+        protected override void OnBeforeStart()
+        {
+            base.OnBeforeStart();
+            Dispose();
+        }
+    }
+
     private sealed class EchoService : IRawSocketService
     {
         public event EventHandler Closed;
@@ -203,5 +216,22 @@ public class HttpServerTests
 
         var response = await client.GetAsync("call");
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task DisposeWhileStartingFailsTheStartAndReleasesThePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        var server = new DisposedWhileStartingServer { Address = IPAddress.Loopback, Port = port };
+        var start = Task.Run(server.Start);
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => start.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        probe = new TcpListener(IPAddress.Loopback, port);
+        probe.Start();
+        probe.Stop();
     }
 }

@@ -72,8 +72,8 @@ namespace Communication.Server.HTTP.Implementation.Server
             base.OnStateChanged(sold, snew);
 
             // Leaving Running by any path stops the listener, so Stopped, Failed and Final all
-            // release the port.
-            if (sold is Running)
+            // release the port; so does a dispose handled while still Starting.
+            if ((sold is Running) || ((sold is Starting) && (snew is Final) && (_listener != null)))
             {
                 DoStop();
             }
@@ -109,6 +109,11 @@ namespace Communication.Server.HTTP.Implementation.Server
             else if (snew is Failed f)
             {
                 _startupwaiters.Complete(f.Error, null);
+            }
+            else if (snew is Final)
+            {
+                // A start still waiting when the server is disposed fails instead of waiting forever.
+                _startupwaiters.Complete(new ObjectDisposedException(ToString()), null);
             }
 
             return;
