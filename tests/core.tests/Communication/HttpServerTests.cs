@@ -6,6 +6,7 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -233,5 +234,46 @@ public class HttpServerTests
         probe = new TcpListener(IPAddress.Loopback, port);
         probe.Start();
         probe.Stop();
+    }
+
+    [Fact]
+    public async Task ClientWebSocketSendsAMessageInPartsAsFragments()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            using var ws = new global::Communication.Client.WebSocket.ClientWebSocket(
+                new global::Communication.Client.WebSocket.WebSocketConnectParameters { Location = $"ws://127.0.0.1:{port}/" });
+            var connect = ws.ConnectAsync();
+            using var peer = await listener.AcceptTcpClientAsync();
+            var stream = peer.GetStream();
+            stream.ReadTimeout = 10000;
+
+            var upgrade = new StringBuilder();
+            var buffer = new byte[4096];
+            while (!upgrade.ToString().Contains("\r\n\r\n"))
+                upgrade.Append(Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
+            var key = Regex.Match(upgrade.ToString(), "Sec-WebSocket-Key: (.*)\r\n").Groups[1].Value;
+            var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n"));
+            await connect;
+
+            var text = global::Communication.Client.WebSocket.WebSocketMessageType.Text;
+            await ws.SendAsync(Encoding.ASCII.GetBytes("hel"), text, false, CancellationToken.None);
+            await ws.SendAsync(Encoding.ASCII.GetBytes("lo"), text, true, CancellationToken.None);
+
+            // Two masked frames: 2 header bytes, 4 mask bytes, then 3 and 2 payload bytes.
+            var frames = new byte[6 + 3 + 6 + 2];
+            for (int offset = 0; offset < frames.Length; )
+                offset += stream.Read(frames, offset, frames.Length - offset);
+            Assert.Equal(0x01, frames[0]); // text, not final
+            Assert.Equal(0x80, frames[9]); // continuation, final
+        }
+        finally
+        {
+            listener.Stop();
+        }
     }
 }

@@ -51,6 +51,7 @@ namespace Communication.Client.WebSocket
 
 		private readonly Queue<Frame> _sendqueue;
 		private bool _flushing;
+		private bool _continuing;
 		private readonly Lazy<Uri> _uri;
 		private WebSocketWriteFrameBuffer WriteBuffer { get; }
 		private WebSocketReadFrameBuffer ReadBuffer { get; }
@@ -674,7 +675,17 @@ namespace Communication.Client.WebSocket
 					var bytes = frame.Content;
 					WriteBuffer.Write(bytes.Array, bytes.Offset, bytes.Count);
 
-					var framebuf = WriteBuffer.PrepareToSend(frame.MessageType);
+					// A part after one that did not end its message goes as a continuation;
+					// control frames (close, pong) may come between the parts.
+					var code = frame.MessageType;
+					if (WebSocketCode.Close > code)
+					{
+						if (_continuing)
+							code = WebSocketCode.Continuation;
+						_continuing = !frame.EndOfMessage;
+					}
+
+					var framebuf = WriteBuffer.PrepareToSend(code, frame.EndOfMessage);
 					await WriteIO(framebuf);
 					frame.SetDelivered();
 				}

@@ -38,7 +38,7 @@ public class WebSocketWriteFrameBuffer : WebSocketFrameBuffer
 		}
 	}
 
-	public ArraySegment<byte> PrepareToSend(WebSocketCode code)
+	public ArraySegment<byte> PrepareToSend(WebSocketCode code, bool final = true)
 	{
 		ArraySegment<byte> result;
 		byte[] maskingKey = null;
@@ -71,8 +71,8 @@ public class WebSocketWriteFrameBuffer : WebSocketFrameBuffer
 
 		this.Position = (WebSocketWriteFrameBuffer.Reserve-headerlength);
 
-		// Every frame is sent as final; fragmentation is never produced here.
-		this.WriteByte((byte) (0x80 | (int)frame.Code));
+		// A frame that does not end its message goes without the final bit.
+		this.WriteByte((byte) ((final ? 0x80 : 0) | (int)frame.Code));
 
 		if (this.IsClient) {
 			this.WriteByte((byte) (0x80 | b));
