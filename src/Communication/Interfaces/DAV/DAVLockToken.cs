@@ -37,12 +37,13 @@ namespace Communication.Interfaces.DAV
 		}
 
 		/// <summary>
-		/// Key is never assigned here, so a token built from lock information has a null Key, and
-		/// ToString shows an empty key.
+		/// The information carries no key, so a token built from it gets a fresh key as a new token
+		/// does, and keeps the lock's handle.
 		/// </summary>
 		public DAVLockToken(IDAVLockInformation info)
 		{
 			Spec       = new DAVLockSpec("unspecified@lockowner.example");
+			Key        = new DAVLockToken(Spec).Key;
 			LockHandle = info.Handle;
 		}
 
