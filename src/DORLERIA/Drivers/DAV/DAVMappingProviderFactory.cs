@@ -4,6 +4,8 @@ using DORLERIA.Web.DAV;
 using Common;
 using System;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 
 namespace DORLERIA.Drivers.DAV;
@@ -43,24 +45,47 @@ class DAVMappingProviderFactory : IDriveMappingProvider
             drivehost = new AONDAVWebServer(workspace, parameters.CollectionPath);
             drivehost.ServerCertificate = Shell.DORLERIADriveMapper.ServerCertificate;
             drivehost.HostName = "localhost";
-            // The port is fixed, so a second mapping in the same process uses the same port as the
-            // first.
-            drivehost.Port = 4444;
+            // Each mapping has its own server: it takes port 4444, or a port that is free now when
+            // an earlier mapping in this process still holds 4444.
+            var probe = new TcpListener(IPAddress.Loopback, 4444);
+            try
+            {
+                probe.Start();
+            }
+            catch (SocketException)
+            {
+                probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+            }
+            drivehost.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             drivehost.Start();
             // net.exe maps the drive to the server's own Location.
             hosturi = drivehost.Location;
         }
 
-        await ConnectScript(drive, hosturi);
+        try
+        {
+            if (await ConnectScript(drive, hosturi) != 0)
+                throw new ApplicationException("E5263-15: network drive " + drive.Quote() + " could not be mapped to " + hosturi.Quote() + ".");
+        }
+        catch
+        {
+            drivehost?.Dispose();
+            throw;
+        }
 
         return new Handle(drivehost, drive);
     }
 
     public async Task Disconnect(object handle)
     {
-        // Only the mapping is removed; the server held in the handle is not disposed here.
+        // The mapping is removed first, then the server held in the handle is disposed.
         if (handle is Handle drive)
+        {
             await DisconnectScript(drive.Drive);
+            drive.Dispose();
+        }
     }
 
     private Task<int> ConnectScript(string drive, string hosturi)
