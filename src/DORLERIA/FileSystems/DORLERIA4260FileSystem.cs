@@ -561,8 +561,13 @@ namespace DORLERIA.FileSystems
             else if (snew is StatefulObject.Final)
             {
                 // Dispose waiters are released before the base object is disposed, so Dispose
-                // returns only after Final is reached.
+                // returns only after Final is reached; reports the worker left queued fail, so
+                // their streams are not left waiting.
                 _disposewaiters.Complete(null);
+                lock (_reportqueue)
+                {
+                    _reportqueue.Complete(new ObjectDisposedException(ToString()));
+                }
                 base.Dispose(true);
             }
         }
@@ -1086,7 +1091,7 @@ namespace DORLERIA.FileSystems
                 {
                     // Entering Disposing sets the signal after UnMountWork starts, so the worker
                     // wakes here, sees the flag and leaves; reports still queued at that point are
-                    // not processed.
+                    // not processed but failed on entering Final.
                     if (this._wasdisposed)
                     {
                         break;
@@ -1291,8 +1296,15 @@ namespace DORLERIA.FileSystems
             if (manifest != null)
             {
                 // The manifest goes to every current replicator at once; this method is async
-                // void, so failures here do not reach the event.
-                await Task.WhenAll(Replicators.Select((IReplicator r) => { return r.SetManifest(manifest); }));
+                // void, so failures here do not reach the event and are only logged.
+                try
+                {
+                    await Task.WhenAll(Replicators.Select((IReplicator r) => { return r.SetManifest(manifest); }));
+                }
+                catch (Exception x)
+                {
+                    Warning(true, "W4966-13: manifest apply error, ignored: " + x.Message, x);
+                }
             }
             else { Warning(true, "W4966-12: manifest unavailable."); }
         }

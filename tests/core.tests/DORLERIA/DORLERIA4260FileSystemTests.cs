@@ -220,4 +220,23 @@ public class DORLERIA4260FileSystemTests : IDisposable
 
         await Assert.ThrowsAnyAsync<Exception>(() => fs.PushAsync(null));
     }
+
+    /// <summary>
+    /// A stream reported once disposal has begun (the flag Dispose sets first) is released when
+    /// the file system is disposed, not left waiting.
+    /// </summary>
+    [Fact]
+    public void AReportStillQueuedWhenTheFileSystemIsDisposedIsCompleted()
+    {
+        var fs = Mount();
+        var stream = fs.OpenFile("a.txt", FileMode.Create);
+        stream.Write(new byte[] { 1 }, 0, 1);
+        typeof(DORLERIA4260FileSystem).GetField("_wasdisposed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(fs, true);
+
+        var report = stream.FlushAsync();
+        fs.Dispose();
+
+        Assert.True(((IAsyncResult)report).AsyncWaitHandle.WaitOne(10000));
+        Assert.True(report.IsFaulted);
+    }
 }
