@@ -316,6 +316,11 @@ namespace DORLERIA.Collections.Locking
 			if (State is Acquired acquired)
 				ReleaseOne(acquired, e.Handle);
 			else
+			if (State is Escalating escalating && !_escalating.Contains(e.Handle))
+				// The other holders and waiters are released as when acquired; a handle waiting
+				// for the escalation stays active, so the entry keeps its state.
+				ReleaseOne(escalating.Previous, e.Handle);
+			else
 				ReportUnhandledEvent(e);
 		}
 
