@@ -194,7 +194,7 @@ namespace DORLERIA.Security
                 CredentialParameters cp = new CredentialParameters();
                 cp.Pkcs12Content = data;
                 cp.Password = PasswordFactory.FromPlainText(password);
-                return this.OpenCredential(cp);
+                return this.OpenFromPkcs12Content(data, cp.Password, persistkeyset);
             }
             catch (Exception e)
             {
@@ -458,7 +458,7 @@ namespace DORLERIA.Security
             return this.OpenCredential(certificate);
         }
 
-        private ISecurityContext OpenFromPkcs12Content(byte[] content, IPasswordHandle? hpassword)
+        private ISecurityContext OpenFromPkcs12Content(byte[] content, IPasswordHandle? hpassword, bool persistkeyset = true)
         {
             X509Certificate2Collection certs;
             X509Certificate2 cert;
@@ -475,13 +475,13 @@ namespace DORLERIA.Security
                 | X509KeyStorageFlags.Exportable
                 | X509KeyStorageFlags.PersistKeySet;
 
-            X509KeyStorageFlags keyflags = KeyStorageFlagsProtected;
+            X509KeyStorageFlags keyflags = persistkeyset ? KeyStorageFlagsProtected : KeyStorageFlagsProtected & ~X509KeyStorageFlags.PersistKeySet;
 
             certs = new X509Certificate2Collection();           
-            // The key storage flags combine MachineKeySet, Exportable and PersistKeySet, so the
-            // private key is kept in the machine key store beyond this call and can be exported
-            // again later. Exportable is what lets SaveToFile and ExportForTransfer rewrite the
-            // key into a new PFX.
+            // The key storage flags combine MachineKeySet, Exportable and, unless the caller asks
+            // not to persist, PersistKeySet, so the private key is kept in the machine key store
+            // beyond this call and can be exported again later. Exportable is what lets SaveToFile
+            // and ExportForTransfer rewrite the key into a new PFX.
             certs.Import(content, passtext, keyflags);
             // The first certificate of the imported collection is taken to be the end-entity
             // certificate. It must carry a private key, otherwise the credential could not sign or
