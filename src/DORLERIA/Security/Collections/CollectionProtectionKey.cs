@@ -47,9 +47,10 @@ namespace DORLERIA.Security.Collections
 		public string ProtectionAlgorithm => DefaultProtectionAlgorithm;
 		
 		/// <summary>
-		/// get publication time
+		/// get publication time: the creation time of a new key, or the time of the publication a
+		/// key was loaded from
 		/// </summary>
-		public DateTime PublicationTime { get; }
+		public DateTime PublicationTime { get; internal set; }
 
 		/// <summary>
 		/// get key material
@@ -70,7 +71,7 @@ namespace DORLERIA.Security.Collections
 
 			RandomNumberGenerator.Create().GetBytes(cryptogram.KeyMaterial);
 
-			return new CollectionProtectionKey(cryptogram);
+			return new CollectionProtectionKey(cryptogram) { PublicationTime = DateTime.UtcNow };
 		}
 
 		/// <summary>

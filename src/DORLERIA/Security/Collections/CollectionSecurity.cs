@@ -530,6 +530,7 @@ namespace DORLERIA.Security.Collections {
 
 					if (item != null) {
 						cpk = DecodeProtectedCryptogram(item);
+						cpk.PublicationTime = mpub.PublicationTime;
 					}
 				}
 			} catch (Exception ex) {
