@@ -79,9 +79,9 @@ namespace DORLERIA.Security.Trust
                     }
                     else
                     {
-                        // Written without the SyncRoot lock, so it may overwrite an Add made while
-                        // the search ran, even with a newer time.
-                        _current = t.Result;
+                        // Stored through Add, so an Add made while the search ran with a newer
+                        // time is kept.
+                        Add(t.Result);
 
                         result.TrySetResult(t.Result);
                     } 
@@ -109,9 +109,11 @@ namespace DORLERIA.Security.Trust
                 // Add always succeeds because default(DateTime) is the minimum.
                 if ((_current?.PublicationTime ?? default(DateTime)) <= info.PublicationTime)
                 {
-                    // A completion created before this Add still holds the older info; only
-                    // TryGetCurrent sees the new one at once.
+                    // The completion is discarded, so Current and GetCurrent see the new info
+                    // as TryGetCurrent does.
                     _current = info;
+
+                    InvalidateCurrent(info);
 
                     result = true;
                 }
