@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Xml;
@@ -33,6 +34,24 @@ public class XmlAttributeExtensionsTests
         Assert.Equal(Time, reader.ReadAttributeDateTime("t"));
         Assert.Equal(DateTimeKind.Utc, reader.ReadAttributeDateTime("t").Kind);
         Assert.Equal(Time, reader.ReadAttributeDateTime("u"));
+    }
+
+    [Fact]
+    public void DecimalAttributeReadsAlikeUnderACommaDecimalCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            using var reader = XmlReader.Create(new StringReader("<e d='1.5'/>"));
+            reader.MoveToContent();
+
+            Assert.Equal(1.5m, reader.ReadAttributeDecimal("d"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]
