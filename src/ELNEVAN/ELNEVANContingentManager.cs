@@ -216,12 +216,9 @@ namespace ELNEVAN
             // entry of "x".
             contingent = NormalizeContingentName(contingent);
             var entry = GetEntry(contingent, true);
-            // Bind runs once per endpoint with the same adapter. With no endpoints the adapter is
-            // never bound at all.
-            foreach (var endpoint in endpoints)
-            {
-                entry.Bind(adapter, endpoint);
-            }
+            // One Bind gives the adapter and every endpoint, so the adapter is bound also when no
+            // endpoints are given.
+            entry.Bind(adapter, endpoints);
         }
         
         /// <summary>

@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using BRIVOTEC.Contingent;
+using BRIVOTEC.Network.Sockets;
 using Communication.Server.HTTP;
+using ELNEVAN;
 using ELNEVAN.Monitoring;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -52,6 +54,27 @@ public class ContingentViewerWebHandlerTests
         finally
         {
             server.Dispose();
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task JoiningWithoutEndpointsBindsTheGivenAdapter()
+    {
+        var name = "join" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".test";
+        Directory.CreateDirectory(ContingentManifestCache.DefaultSearchPath);
+        var file = Path.Combine(ContingentManifestCache.DefaultSearchPath, name + ".xml");
+        File.WriteAllText(file, $"<Contingent xmlns='urn:bralera.com:contingent:4776'><ContingentName>{name}</ContingentName></Contingent>");
+        using var adapter = new InternetNetworkAdapter();
+        try
+        {
+            var manager = new ELNEVANContingentManager();
+            var entry = (ELNEVANContingentEntry)manager.OpenContingent(name);
+            manager.JoinNetwork(name, adapter);
+            Assert.Same(adapter, await entry.Adapter);
+        }
+        finally
+        {
             File.Delete(file);
         }
     }
