@@ -1309,6 +1309,13 @@ namespace SQL2DB.BlockDevices
 
         private void ProtectionWork(ProtectionEvent e)
         {
+            // Only consolidation rewrites the contents under a key the container does not hold
+            // yet. While it is disabled such a key is refused here, as the queued consolidation
+            // would fail with nobody waiting for it.
+            if (!this.IsConsolidationEnabled && !this.Protection.Entries.Any(p => p.KeyIdentifier == e.P.KeyIdentifier))
+            {
+                throw new InvalidOperationException("E4245-07: container protection cannot change while consolidation is disabled.");
+            }
             if (this.ProtectionApply(e))
             {
                 // A protection change that took effect triggers consolidation, so the contents are

@@ -73,6 +73,15 @@ public class BlockDeviceTests : IDisposable
         Assert.Equal(0, container.Open("scratch", DeviceKind.TEMP).FileSize);
     }
 
+    [Fact]
+    public void ProtectingAMountedContainerFailsWhileItCannotBeRewritten()
+    {
+        var container = Map();
+        Write(container.Open("shop.catalog"), 0, "abc");
+        Assert.Throws<InvalidOperationException>(() => container.SetProtection(Password("secret")));
+        Assert.False(container.IsProtected);
+    }
+
     private static string Layout(BlockDeviceSegmentMap map, long offset, long length)
         => string.Join(" ", map.Read(offset, length).Select(r => $"{r.FileOffset}+{r.Length}:{(r.Content == null ? "-" : r.Content.TS + "@" + r.ContentOffset)}"));
 
