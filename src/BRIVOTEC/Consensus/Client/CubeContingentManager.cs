@@ -80,10 +80,7 @@ namespace BRIVOTEC.Consensus.Client
             {
                 contingent = NormalizeContingentName(contingent);
                 var entry = GetEntry(contingent, createif: true);
-                foreach (var endpoint in endpoints)
-                {
-                    entry.Bind(adapter, endpoint);
-                }
+                entry.Bind(adapter, endpoints);
             }
 
             public async Task<IBRIRORIOClient> GetClient(string contingent, X509Certificate2 credential)
