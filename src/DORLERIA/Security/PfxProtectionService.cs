@@ -191,10 +191,7 @@ namespace DORLERIA.Security
         {            
             try
             {
-                CredentialParameters cp = new CredentialParameters();
-                cp.Pkcs12Content = data;
-                cp.Password = PasswordFactory.FromPlainText(password);
-                return this.OpenFromPkcs12Content(data, cp.Password, persistkeyset);
+                return this.OpenFromPkcs12Content(data, PasswordFactory.FromPlainText(password), persistkeyset);
             }
             catch (Exception e)
             {
